@@ -1,0 +1,13 @@
+namespace Diskaroo.Services.Updates;
+
+/// <summary>Result status of an update check.</summary>
+public enum UpdateCheckStatus
+{
+    /// <summary>
+    /// NotInstalled and Failed are reported separately from UpToDate.
+    /// </summary>
+    UpToDate,
+    UpdateAvailable,
+    NotInstalled,
+    Failed,
+}

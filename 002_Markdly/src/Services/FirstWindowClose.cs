@@ -1,0 +1,64 @@
+namespace Markdly.Services;
+
+/// <summary>What closing the first window should do.</summary>
+public enum FirstWindowCloseAction
+{
+    /// <summary>Nothing stands in the way; the window closes.</summary>
+    Quit,
+    /// <summary>Step back to the editor, then ask about unsaved work.</summary>
+    BackToEditorThenAsk,
+    /// <summary>Ask, then save-and-quit or quit-keeping-unsaved.</summary>
+    Ask,
+    /// <summary>Another window is showing; this one steps aside.</summary>
+    StepAside,
+    /// <summary>Another window is showing; leave the settings page, then step aside.</summary>
+    LeaveSettingsThenStepAside,
+    /// <summary>Quit while keeping the unsaved work.</summary>
+    QuitKeepingUnsaved,
+}
+
+/// <summary>Decides what closing the first window does, as a pure function of
+/// where it stands and what is unsaved.</summary>
+public static class FirstWindowClose
+{
+    public static FirstWindowCloseAction Decide(
+        bool answered, bool onEditor, bool onSettings,
+        bool otherWindowShowing, bool anyUnsaved, bool hardBlocked)
+    {
+        if (answered)
+        {
+            return FirstWindowCloseAction.Quit;
+        }
+        if (otherWindowShowing && onEditor)
+        {
+            return FirstWindowCloseAction.StepAside;
+        }
+        if (otherWindowShowing && onSettings)
+        {
+            return FirstWindowCloseAction.LeaveSettingsThenStepAside;
+        }
+        if (!anyUnsaved)
+        {
+            return FirstWindowCloseAction.Quit;
+        }
+        if (hardBlocked)
+        {
+            return FirstWindowCloseAction.QuitKeepingUnsaved;
+        }
+        if (!onEditor)
+        {
+            return FirstWindowCloseAction.BackToEditorThenAsk;
+        }
+        return FirstWindowCloseAction.Ask;
+    }
+
+    /// <summary>What the local recovery store does when the last window closes:
+    /// it keeps its entries while unsaved work remains unanswered, and is cleared
+    /// otherwise.</summary>
+    public static RecoveryOnQuit Recovery(bool anyUnsaved, bool everyUnsavedAnswered)
+    {
+        return anyUnsaved && !everyUnsavedAnswered
+            ? RecoveryOnQuit.Keep
+            : RecoveryOnQuit.Clear;
+    }
+}

@@ -1,0 +1,7 @@
+namespace SayCopyPaste.Platform;
+
+public interface ILaunchAtLogin
+{
+    bool IsEnabled { get; }
+    void SetEnabled(bool enabled);
+}
