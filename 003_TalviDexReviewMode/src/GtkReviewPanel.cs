@@ -183,13 +183,13 @@ public sealed class GtkReviewPanel : Box {
 	// and falls through when the clipboard's text is what the paste shortcut should carry.
 	private bool OnBodyKey(uint keyval, ModifierType state) {
 		var ctrl = (state & ModifierType.ControlMask) != 0;
-		if (ctrl && keyval is GtkKey.Return or GtkKey.KP_Enter) {
+		if (ctrl && keyval is Gdk.Constants.KEY_Return or Gdk.Constants.KEY_KP_Enter) {
 			session.Send();
 			return true;
 		}
 		// Pasting a picture is refused while a send is locking the body; any other Ctrl+V falls
 		// through to the text view's own paste.
-		if (ctrl && keyval is GtkKey.v or GtkKey.V && !session.IsSending) return PastePicture();
+		if (ctrl && keyval is Gdk.Constants.KEY_v or Gdk.Constants.KEY_V && !session.IsSending) return PastePicture();
 		return false;
 	}
 

@@ -439,7 +439,7 @@ public sealed class GtkReviewWindowHost : IReviewWindowHost
 
         // A popover is used only for a balloon whose anchor is mapped. Otherwise the panel falls
         // back to a sheet window.
-        if (presentation.Kind == ReviewPresentationKind.Balloon &&
+        if (presentation.Kind == ReviewPresentationKind.Popover &&
             Anchor is { } anchor && anchor.GetMapped())
         {
             var popover = Popover.New();

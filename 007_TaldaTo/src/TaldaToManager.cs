@@ -44,7 +44,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
     internal string? InstallTokenPlatform { get; set; }
 
     /// <summary>Turns an install token into a signed-in session.</summary>
-    public async Task<TaldaTo> SignInWithInstallTokenAsync(
+    public async Task<TaldaToAccount> SignInWithInstallTokenAsync(
         string installToken,
         CancellationToken ct = default)
     {
@@ -458,7 +458,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
         byte[]? Bas,
         string? Refresh,
         SessionMeta? Meta,
-        TaldaTo? Account,
+        TaldaToAccount? Account,
         bool AccountUnavailable,
         bool Unreadable = false,
         bool AccountUnreadable = false);

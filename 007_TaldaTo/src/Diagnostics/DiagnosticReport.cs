@@ -47,6 +47,8 @@ public enum ConsentToggleResult
     NeedsOptOutNote,
     /// <summary>無効のまま作成しただけ。送信まではネットワークに出ない旨の約束（EU opt-in）。</summary>
     NeedsEuOptInNote,
+    /// <summary>The opt-out was asked for while reports are on: it waits for ConfirmOptOutAsync (or KeepEnabledAsync).</summary>
+    ConfirmationRequired,
 }
 
 /// <summary>端緒エントリ記録の成否 (diagnostic-report spec §4.1-3)。</summary>

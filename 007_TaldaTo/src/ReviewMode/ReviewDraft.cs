@@ -40,7 +40,7 @@ public sealed record ReviewDraft
 
     [JsonIgnore]
     public IReadOnlyList<ReviewPinPayload> PayloadPins => Pins.Select((pin, i) => new ReviewPinPayload(
-        Ordinal: i + 1,
+        Number: i + 1,
         X: Math.Round(pin.X, MidpointRounding.AwayFromZero),
         Y: Math.Round(pin.Y, MidpointRounding.AwayFromZero),
         Text: pin.Text,

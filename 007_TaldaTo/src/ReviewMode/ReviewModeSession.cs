@@ -259,7 +259,7 @@ public sealed class ReviewModeService {
     /// </summary>
     private async Task<ReviewHttpResult> SendWithOneRetryAsync(ReviewSubmission submission, CancellationToken ct) {
         try {
-            return await transport.SendAsync(submission, secondSend: false, ct);
+            return await transport.SendAsync(submission, fresh: false, ct);
         } catch (ReviewTransportFailure failure) when (ReviewSendRetry.ShouldRetry(failure)) {
             // A signed-out account or a cancelled token rethrows the first failure instead of
             // sending the second attempt.
@@ -268,7 +268,7 @@ public sealed class ReviewModeService {
                 + "before the router had it; retrying once on a fresh connection");
             // If the second attempt fails, its exception propagates as is and goes through no
             // retry filter, so there is no third send.
-            return await transport.SendAsync(submission, secondSend: true, ct);
+            return await transport.SendAsync(submission, fresh: true, ct);
         } catch (ReviewTransportFailure failure) {
             Log($"review send: code={failure.Code} bodySent={(failure.BodyFullySent ? "true" : "false")}; "
                 + "not retried");

@@ -40,7 +40,7 @@ public sealed record ReviewSubmission
 /// </summary>
 public static class ReviewModeEndpoints
 {
-    public static Uri Base { get; } = new("https://identity.example");
+    public static Uri Base { get; } = LanvabexConfig.ServerBase("https://identity.example");
     public static Uri Status(Uri? baseUri = null) => new(baseUri ?? Base, "/api/review-mode");
     public static Uri Items(Uri? baseUri = null) => new(baseUri ?? Base, "/api/review-mode/items");
 }
@@ -241,6 +241,6 @@ public static class ReviewAttachmentPlan
         if (pinCount <= spare) return ReviewCrops.Separate;
         if (spare < 1) return ReviewCrops.None;
         // Not enough spare slots for one crop per pin: put a shared sheet beside what fits.
-        return ReviewCrops.OneSheet;
+        return ReviewCrops.Sheet;
     }
 }

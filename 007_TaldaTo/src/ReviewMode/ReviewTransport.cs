@@ -45,7 +45,7 @@ public static class ReviewSendRetry {
         // A failure that is neither stalled nor a connect failure or reset is not retried, even
         // when its body was not fully sent.
         return failure.Stalled
-            || failure.Code is ReviewTransportFailureCode.ConnectFailed or ReviewTransportFailureCode.ConnectionReset;
+            || failure.Code is ReviewTransportFailureCode.Other or ReviewTransportFailureCode.ConnectionLost;
     }
 
     /// <summary>How long the first attempt may go without progress before it counts as stalled.</summary>

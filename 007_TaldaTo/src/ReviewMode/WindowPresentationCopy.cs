@@ -29,7 +29,7 @@ public enum ReviewModeLimitKind
 public enum ReviewCrops
 {
     Separate,
-    OneSheet,
+    Sheet,
     None,
 }
 
@@ -44,16 +44,6 @@ public enum ReviewLane
 {
     DevQueue,
     Submitted,
-}
-
-public enum ReviewPresentationKind
-{
-    /// <summary>
-    /// None is 0, so a default-initialised field means no presentation.
-    /// </summary>
-    None,
-    Popover,
-    Sheet,
 }
 
 public enum ReviewTransportFailureCode
@@ -80,7 +70,7 @@ public interface IReviewWindowHost
 {
     IReviewImageCodec Codec { get; }
     bool HasWindow(Guid id);
-    (double, double)? WindowSize(Guid id);
+    (double Width, double Height)? WindowSize(Guid id);
     ReviewWindow Window(Guid id);
     /// <summary>
     /// Redactions are passed only here, so anything to hide must be given at snapshot time; Render

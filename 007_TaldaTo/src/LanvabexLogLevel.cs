@@ -1,0 +1,6 @@
+namespace TaldaTo;
+
+/// <summary>
+/// Listed in rising severity.
+/// </summary>
+public enum LanvabexLogLevel { Debug, Info, Warn, Error }

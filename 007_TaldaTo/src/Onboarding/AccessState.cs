@@ -1,0 +1,17 @@
+namespace TaldaTo.Onboarding;
+
+/// <summary>What the account may use in this app right now. Unknown (the default) is never entitled.</summary>
+public sealed record AccessState(AccessStateKind Kind, Entitlement? Entitlement = null, TrialStatus? Trial = null)
+{
+    public static AccessState Unknown { get; } = new(AccessStateKind.Unknown);
+
+    public static AccessState Unentitled { get; } = new(AccessStateKind.Unentitled);
+
+    public static AccessState Entitled(Entitlement? entitlement) => new(AccessStateKind.Entitled, entitlement);
+
+    /// <summary>Paid for: the app's pro entitlement from a paid store.</summary>
+    public bool IsPurchased => Kind == AccessStateKind.Entitled;
+
+    /// <summary>The app opens: paid, a running trial, or an onboarding pass.</summary>
+    public bool IsUsable => Kind is AccessStateKind.Entitled or AccessStateKind.TrialActive or AccessStateKind.OnboardingPass;
+}

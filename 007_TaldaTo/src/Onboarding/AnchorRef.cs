@@ -1,0 +1,4 @@
+namespace TaldaTo.Onboarding;
+
+/// <summary>Names a control an experience step points at; the host resolves it to a frame.</summary>
+public readonly record struct AnchorRef(string Id);

@@ -1,0 +1,4 @@
+namespace TaldaTo;
+
+/// <summary>The account's trial for this app as the service reports it.</summary>
+public sealed record TrialStatus(bool Active, LanvabexTrialKind KindValue, DateTimeOffset? StartedAt, DateTimeOffset? ExpiresAt);

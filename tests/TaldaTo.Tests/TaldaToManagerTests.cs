@@ -1,0 +1,185 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using TaldaTo.Diagnostics;
+using TaldaTo.Onboarding;
+
+namespace TaldaTo.Tests;
+
+public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<StandInServer>
+{
+    private static string NewEmail() => $"t{Guid.NewGuid():N}@lanvabex.test";
+
+    private async Task<TaldaToManager> SignedInAsync(string email, ILanvabexStorage? storage = null)
+    {
+        var manager = await TaldaToManager.CreateAsync(server.Config(email), storage);
+        await manager.SignInAsync("test", default, OAuthClient.ProviderHint.Email);
+        return manager;
+    }
+
+    [Fact]
+    public async Task SignsInThroughTheLoopbackAndReadsUnpaidAccess()
+    {
+        var email = NewEmail();
+        await using var manager = await SignedInAsync(email);
+
+        Assert.Equal(TaldaToManager.State.SignedIn, manager.CurrentState);
+        Assert.Equal(email, manager.Account!.Email);
+        var access = await manager.GetAccessStateAsync(LanvabexEntitlementReadKind.Fresh);
+        Assert.Equal(AccessStateKind.Unentitled, access.Kind);
+        Assert.False(access.IsUsable);
+        Assert.True(manager.HasResolvedAccessVerdict);
+    }
+
+    [Fact]
+    public async Task AccessIsPaidOnlyAfterTheTestCall()
+    {
+        var email = NewEmail();
+        await using var manager = await SignedInAsync(email);
+        var changes = 0;
+        manager.EntitlementsChanged += (_, e) => changes += e.IsPremiumActive ? 1 : 0;
+        Assert.Equal(AccessStateKind.Unentitled, (await manager.GetAccessStateAsync()).Kind);
+
+        await server.SetPaidAsync(email, "markdly", true);
+        var access = await manager.GetAccessStateAsync(LanvabexEntitlementReadKind.ForceRefresh);
+
+        Assert.True(access.IsPurchased);
+        Assert.Equal("markdly_pro", access.Entitlement!.LookupKey);
+        Assert.Equal(1, changes);
+        Assert.True(await manager.WaitForActivationAsync("markdly_pro", new CancellationTokenSource(5000).Token));
+    }
+
+    [Fact]
+    public async Task CheckoutGivesAUrlAndLeavesTheAccountUnpaid()
+    {
+        await using var manager = await SignedInAsync(NewEmail());
+
+        var url = await manager.OpenCheckoutAsync(new PaddlePlan { Plan = "monthly" });
+        var poll = await manager.ReadForActivationPollAsync();
+
+        Assert.StartsWith(new Uri(server.BaseUrl, "/checkout/").ToString(), url);
+        Assert.Equal(ActivationPollOutcome.Pending, poll.Outcome);
+        Assert.False((await manager.GetAccessStateAsync()).IsPurchased);
+        Assert.EndsWith("/portal", await manager.GetSubscriptionPortalUrlAsync());
+    }
+
+    [Fact]
+    public async Task TrialsAndClaimsAreRefused()
+    {
+        await using var manager = await SignedInAsync(NewEmail());
+
+        var trial = await manager.StartTrialAsync(LanvabexTrialKind.NoCardPremium24h, "marker-1", "linux", "install-1");
+        var claim = await manager.ConsumeClaimAsync("claim-1");
+        var gift = await manager.ClaimOfferAsync("gift_diskaroo", "linux", "install-1");
+
+        Assert.Equal((false, "trial_unavailable"), (trial.Granted, trial.RefusedReason));
+        Assert.False(claim.Bound);
+        Assert.Equal(Offer.OfferClaimOutcome.Unavailable, gift.Outcome);
+        Assert.Equal(AccessStateKind.Unentitled, (await manager.GetAccessStateAsync()).Kind);
+    }
+
+    [Fact]
+    public async Task SessionIsRestoredFromStorage()
+    {
+        var email = NewEmail();
+        var storage = new MemoryStorage();
+        await (await SignedInAsync(email, storage)).DisposeAsync();
+
+        await using var restored = await TaldaToManager.CreateAsync(server.Config(email), storage);
+        var result = await restored.RestoreWithResultAsync();
+
+        Assert.Equal(RestoreOutcome.SignedIn, result.Outcome);
+        Assert.Equal(email, restored.Account!.Email);
+        Assert.True(restored.HasPersistedSession);
+        Assert.True(result.AccessResolved);
+    }
+
+    [Fact]
+    public async Task SignOutEndsTheSessionHereAndAtTheService()
+    {
+        var email = NewEmail();
+        var storage = new MemoryStorage();
+        await using var manager = await SignedInAsync(email, storage);
+        var bas = Encoding.UTF8.GetString(storage.Values["bas.v1"]);
+
+        await manager.SignOutAsync();
+
+        Assert.Equal(TaldaToManager.State.SignedOut, manager.CurrentState);
+        Assert.Equal(AccessStateKind.Unknown, manager.AccessState.Kind);
+        await using var next = await TaldaToManager.CreateAsync(server.Config(email), storage);
+        Assert.Equal(RestoreOutcome.NoSession, (await next.RestoreWithResultAsync()).Outcome);
+        using var whoami = new HttpRequestMessage(HttpMethod.Get, new Uri(server.BaseUrl, "/api/whoami"));
+        whoami.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bas);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Http.SendAsync(whoami)).StatusCode);
+    }
+
+    [Fact]
+    public async Task OfflineRestoreUsesTheVerifiedCacheAndRejectsATamperedOne()
+    {
+        var email = NewEmail();
+        var storage = new MemoryStorage();
+        await using (var manager = await SignedInAsync(email, storage))
+            await manager.GetAccessStateAsync();
+        var offline = new Uri("http://127.0.0.1:9/");
+
+        await using (var intact = await TaldaToManager.CreateAsync(server.Config(email, offline), storage))
+        {
+            Assert.Equal(RestoreOutcome.SignedInOffline, (await intact.RestoreWithResultAsync()).Outcome);
+            Assert.Equal(AccessStateKind.Unentitled, intact.AccessState.Kind);
+            Assert.False(intact.LastEntitlementReadResolved);
+        }
+
+        // A payload granting pro, written without the key: its MAC no longer matches.
+        using var record = JsonDocument.Parse(storage.Values["entitlement_cache.v1"]);
+        var payload = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(
+            Convert.FromBase64String(record.RootElement.GetProperty("payload").GetString()!))!;
+        payload["Entitlements"] = JsonSerializer.SerializeToElement(new[] { new Entitlement("markdly_pro", "markdly", "paddle", true) });
+        storage.Values["entitlement_cache.v1"] = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string>
+        {
+            ["payload"] = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload)),
+            ["mac"] = record.RootElement.GetProperty("mac").GetString()!,
+        });
+        await using var tampered = await TaldaToManager.CreateAsync(server.Config(email, offline), storage);
+        await tampered.RestoreWithResultAsync();
+
+        Assert.Equal(AccessStateKind.Unknown, tampered.AccessState.Kind);
+        Assert.False(tampered.AccessState.IsUsable);
+    }
+
+    [Fact]
+    public async Task ErrorsReachTheFirehoseOnlyWithConsent()
+    {
+        Environment.SetEnvironmentVariable(LanvabexConfig.ServerUrlVariable, server.BaseUrl.ToString());
+        var marker = Guid.NewGuid().ToString("N");
+        await ErrorFirehoseClient.InitializeSharedAsync(new MemoryStorage(), "install-1", "markdly", "linux", "1.2.3", "Debian 12");
+        var client = ErrorFirehoseClient.Shared!;
+
+        Assert.Equal(ConsentToggleResult.NeedsEuOptInNote, await client.Consent.ResolveRegionAsync(new GeoResult("DE", true)));
+        client.Observe("error", "test", "dropped-" + marker);
+        await client.Consent.EnableAsync();
+        client.Observe("error", "test", "kept-" + marker, new InvalidOperationException("boom"));
+        await client.FlushAsync(default);
+
+        var log = await server.Http.GetStringAsync(new Uri(server.BaseUrl, "/test/log/firehose"));
+        Assert.Contains("kept-" + marker, log);
+        Assert.DoesNotContain("dropped-" + marker, log);
+        Assert.Equal(ConsentToggleResult.ConfirmationRequired, await client.Consent.TryRequestOptOutAsync());
+        Assert.True(await client.Consent.IsEnabledAsync());
+        await client.Consent.ConfirmOptOutAsync();
+        Assert.False(await client.Consent.IsEnabledAsync());
+    }
+
+    [Fact]
+    public void TrialCountsOnlyWhileRunningWithAKind()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var running = new TrialStatus(true, LanvabexTrialKind.NoCardPremium24h, now.AddHours(-1), now.AddMinutes(5));
+
+        Assert.True(TaldaToManager.IsTrialActiveAt(running, now));
+        Assert.False(TaldaToManager.IsTrialActiveAt(running, now.AddMinutes(5)));
+        Assert.False(TaldaToManager.IsTrialActiveAt(running with { KindValue = LanvabexTrialKind.None }, now));
+        Assert.False(TaldaToManager.IsTrialActiveAt(running with { Active = false }, now));
+        Assert.False(TaldaToManager.IsTrialActiveAt(running with { ExpiresAt = null }, now));
+    }
+}
