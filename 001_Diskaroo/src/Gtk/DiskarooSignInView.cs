@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using TaldaTo.OAuthClient;
+using static TaldaTo.OAuthClient;
 using TalviDex;
 using Diskaroo.Services;
 using Diskaroo.ViewModels;

@@ -83,7 +83,7 @@ internal static class RemovalChoiceDialog
 
         var trash = Button.NewWithLabel("Move to Trash");
         trash.AddCssClass("cta-loud");
-        trash.OnClicked += (_, _) => CommitChoice(RemovalMode.Trash);
+        trash.OnClicked += (_, _) => CommitChoice(RemovalMode.MoveToTrash);
         actions.Append(trash);
 
         box.Append(actions);

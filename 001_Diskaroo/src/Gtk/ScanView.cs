@@ -404,7 +404,7 @@ internal sealed class ScanView : Box
         // This handler runs for both the old and the new button. The equality check below means
         // settings are saved only when the mode really changes. The views are still told to
         // refresh each time, and that is harmless.
-        var mode = _colorTypeToggle.Active ? TreemapColorMode.Category : TreemapColorMode.Theme;
+        var mode = _colorTypeToggle.Active ? TreemapColorMode.Category : TreemapColorMode.Folder;
         if (_vm.Settings.ColorMode != mode)
         {
             _vm.Settings.ColorMode = mode;
@@ -500,7 +500,7 @@ internal sealed class ScanView : Box
         content.Append(volumesTitle);
         var volumesList = new ListBox();
         volumesList.AddCssClass("navigation-sidebar");
-        volumesList.OnRowActivated += (_, e) =>
+        volumesList.OnRowActivated += (sender, e) =>
         {
             // Each row's Name holds its path; this is set in the Populate methods. Empty names are
             // ignored.
@@ -515,7 +515,7 @@ internal sealed class ScanView : Box
         content.Append(bookmarksTitle);
         var bookmarksList = new ListBox();
         bookmarksList.AddCssClass("navigation-sidebar");
-        bookmarksList.OnRowActivated += (_, e) =>
+        bookmarksList.OnRowActivated += (sender, e) =>
         {
             var path = e.Row?.GetName();
             if (!string.IsNullOrEmpty(path)) _ = _vm.ScanPathAsync(path);
@@ -528,7 +528,7 @@ internal sealed class ScanView : Box
         content.Append(recentTitle);
         var recentList = new ListBox();
         recentList.AddCssClass("navigation-sidebar");
-        recentList.OnRowActivated += (_, e) =>
+        recentList.OnRowActivated += (sender, e) =>
         {
             var path = e.Row?.GetName();
             if (!string.IsNullOrEmpty(path)) _ = _vm.ScanPathAsync(path);
@@ -791,7 +791,7 @@ internal sealed class ScanView : Box
         // Only offer Remove when the item is already collected, and only offer Add when CanCollect
         // allows it. If neither holds, the collect item is left out of the menu.
         if (alreadyAdded || _vm.CanCollect(node)) menu.Append(alreadyAdded ? "Remove from Collector" : "Add to Collector", "tile.collect");
-        menu.Append(node.Kind == FileNodeKind.File ? "Reveal in file manager" : "Reveal folder in file manager", "tile.reveal");
+        menu.Append(node.Kind == FileKind.File ? "Reveal in file manager" : "Reveal folder in file manager", "tile.reveal");
         menu.Append("Open enclosing folder", "tile.open");
         menu.Append("Copy path", "tile.copy");
 

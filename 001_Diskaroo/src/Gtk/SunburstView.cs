@@ -437,7 +437,7 @@ internal sealed class SunburstView : Box
         PaletteColor color;
         // Category colouring applies only to non-directories. Directories always take depth
         // colours keyed by their top-level branch.
-        if (mode == TreemapColorMode.Category && node.Kind != NodeKind.Directory)
+        if (mode == TreemapColorMode.Category && node.Kind != FileKind.Directory)
         {
             color = TreemapColorPalette.ColorForCategory(node.Category, seg.Ring, IsDark);
         }
@@ -508,7 +508,7 @@ internal sealed class SunburstView : Box
         }
         // Only a directory with children drills in. Empty directories and files become the
         // selection instead.
-        if (node.Kind == NodeKind.Directory && node.Children.Count > 0)
+        if (node.Kind == FileKind.Directory && node.Children.Count > 0)
         {
             NodeActivated?.Invoke(node);
             return;

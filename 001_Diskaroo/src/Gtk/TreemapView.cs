@@ -360,7 +360,7 @@ internal sealed class TreemapView : Box
             canvas.DrawRect(rect, fillPaint);
 
             // Stroke: black 0.45 alpha, hairline for leaves / files, thicker container outlines.
-            var isLeaf = tile.Node.Kind != FileNodeKind.Folder || tile.Node.Children.Count == 0;
+            var isLeaf = tile.Node.Kind != FileKind.Directory || tile.Node.Children.Count == 0;
             // Container outlines thin with depth: depth 0 is 1.5, depth 1 is 1.1, depth 2 is 0.7,
             // and depth 3 or deeper clamps to 0.5.
             var strokeWidth = isLeaf ? 0.5f : Math.Max(0.5f, 1.5f - (tile.Depth * 0.4f));
@@ -615,7 +615,7 @@ internal sealed class TreemapView : Box
     private SKColor ColorFor(TreemapRect tile, TreemapColorMode mode)
     {
         // Folders always use the top-level-index palette, even in Category mode.
-        var color = (mode == TreemapColorMode.Category && tile.Node.Kind != FileNodeKind.Folder)
+        var color = (mode == TreemapColorMode.Category && tile.Node.Kind != FileKind.Directory)
             ? TreemapColorPalette.ColorForCategory(tile.Node.Category, IsDark)
             : TreemapColorPalette.ColorForDepth(tile.TopLevelIndex, IsDark);
         return new SKColor(color.R, color.G, color.B, color.A);
@@ -661,7 +661,7 @@ internal sealed class TreemapView : Box
         // here; anything else re-lays out to show the selection.
         _selected = tile;
         NodeSelected?.Invoke(tile);
-        if (tile.Kind == FileNodeKind.Folder && tile.Children.Count > 0)
+        if (tile.Kind == FileKind.Directory && tile.Children.Count > 0)
         {
             NodeActivated?.Invoke(tile);
         }

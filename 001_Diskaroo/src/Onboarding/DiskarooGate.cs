@@ -44,8 +44,8 @@ public static class DiskarooAccess
         if (LanvabexLaunchRouter.IsHold(route)) return DiskarooSurface.Hold;
         return route switch
         {
-            LaunchRoute.MainApp => DiskarooSurface.App,
-            LaunchRoute.GiftCardHold => DiskarooSurface.Gift,
+            LaunchRoute.App => DiskarooSurface.App,
+            LaunchRoute.Offer => DiskarooSurface.Gift,
             _ => DiskarooSurface.Hold,
         };
     }
@@ -78,13 +78,13 @@ internal static class DiskarooExperience
         ExperienceStep.Guided(
             id: FirstScanStepId,
             title: "Scan your first folder",
-            message: ScanAsk(preflight),
+            ask: ScanAsk(preflight),
             anchor: new AnchorRef(ScanHomeAnchorId),
             completionSignal: FirstScanStepId),
         ExperienceStep.Guided(
             id: FirstDrilldownStepId,
             title: "Click the biggest thing",
-            message: "The biggest block on the map is the biggest folder. Click it to see what is inside.",
+            ask: "The biggest block on the map is the biggest folder. Click it to see what is inside.",
             anchor: new AnchorRef(TreemapAnchorId),
             completionSignal: FirstDrilldownStepId),
     ];

@@ -21,4 +21,5 @@ public enum DiskarooRead
     SyncPurchases,
     ActivationPoll,
     LaunchOrHold,
+    PersonalHoldOrSettings,
 }

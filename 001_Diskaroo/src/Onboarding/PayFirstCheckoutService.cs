@@ -15,7 +15,7 @@ namespace Diskaroo.Onboarding;
 /// </summary>
 public sealed class PayFirstCheckoutService
 {
-    private const string ClaimsConsumeUrl = "https://identity.vendor.example/api/payfirst/claims/consume";
+    private static readonly string ClaimsConsumeUrl = (Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") is { Length: > 0 } server ? server.TrimEnd('/') : "https://identity.vendor.example") + "/api/payfirst/claims/consume";
 
     /// <summary>
     /// One shared client for the process avoids opening a new connection pool per call; the 30
@@ -58,12 +58,12 @@ public sealed class PayFirstCheckoutService
 
             // Other failures go to the diagnostic log.
             DiagnosticFailureLog.LogCheckoutFailure(
-                stage: "claim_consume",
+                failureClass: "claim_consume",
                 httpStatus: (int)response.StatusCode,
-                transactionId: null,
-                errorType: null,
-                requestUrl: ClaimsConsumeUrl,
-                responseBody: null);
+                serverError: null,
+                exceptionType: null,
+                endpoint: ClaimsConsumeUrl,
+                elapsedMs: null);
             // Only the status and URL are logged; the response body and tokens are never written
             // to the log.
             return false;
@@ -76,12 +76,12 @@ public sealed class PayFirstCheckoutService
         catch (Exception ex)
         {
             DiagnosticFailureLog.LogCheckoutFailure(
-                stage: "claim_consume",
+                failureClass: "claim_consume",
                 httpStatus: null,
-                transactionId: null,
-                errorType: ex.GetType().FullName,
-                requestUrl: ClaimsConsumeUrl,
-                responseBody: null);
+                serverError: null,
+                exceptionType: ex.GetType().FullName,
+                endpoint: ClaimsConsumeUrl,
+                elapsedMs: null);
             // Network, timeout and serialization errors all yield false, and only the exception
             // type name is recorded.
             return false;

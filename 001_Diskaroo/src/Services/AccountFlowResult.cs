@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using AppConstants = Diskaroo.Utilities.Constants;
+using AppConstants = Diskaroo.Constants;
 
 namespace Diskaroo.Services;
 

@@ -26,19 +26,19 @@ internal static class DiagnosticFailureLog
     private static readonly object FileLock = new();
 
     /// <summary>
-    /// Records a structured auth failure. Every argument beyond <paramref name="reason"/> is
+    /// Records a structured auth failure. Every argument beyond <paramref name="class_"/> is
     /// optional and nullable — pass only what's known at the failure site. The freeform OAuth
     /// description and the whole JSON line go through <see cref="LogRedaction.Redact"/>.
     /// </summary>
     public static void LogAuthFailure(
-        string reason,
-        int? statusCode = null,
+        string class_,
+        int? httpStatus = null,
         string? serverError = null,
-        string? errorDescription = null,
+        string? message = null,
         string? exceptionType = null,
-        string? source = null,
-        string? providerHint = null,
-        long? durationMs = null,
+        string? flow = null,
+        string? provider = null,
+        long? elapsedMs = null,
         DiagnosticLogBuffer? buffer = null,
         string? jsonlFilePath = null)
     {
@@ -50,12 +50,12 @@ internal static class DiagnosticFailureLog
         // line carries the same field set.
         var props = new Dictionary<string, object?>
         {
-            ["reason"] = reason,
-            ["status_code"] = statusCode,
+            ["reason"] = class_,
+            ["status_code"] = httpStatus,
             ["server_error"] = serverError,
-            ["error_description"] = errorDescription is null ? null : LogRedaction.Redact(errorDescription),
-            ["exception_type"] = exceptionType, ["source"] = source,
-            ["provider_hint"] = providerHint, ["duration_ms"] = durationMs, ["timestamp"] = timestamp
+            ["error_description"] = message is null ? null : LogRedaction.Redact(message),
+            ["exception_type"] = exceptionType, ["source"] = flow,
+            ["provider_hint"] = provider, ["duration_ms"] = elapsedMs, ["timestamp"] = timestamp
         };
 
         // The optional buffer and file path let a caller direct output away from the shared ring
@@ -64,9 +64,9 @@ internal static class DiagnosticFailureLog
         // The ring line omits error_description and timestamp, which only the JSONL record
         // carries. Missing values are shown as "-".
         ring.Warn("auth",
-            $"auth failed reason={reason} status={statusCode?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
-            $"server_error={serverError ?? "-"} step={source ?? "-"} provider={providerHint ?? "-"} " +
-            $"exception={exceptionType ?? "-"} duration_ms={durationMs?.ToString(CultureInfo.InvariantCulture) ?? "-"}");
+            $"auth failed reason={class_} status={httpStatus?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
+            $"server_error={serverError ?? "-"} step={flow ?? "-"} provider={provider ?? "-"} " +
+            $"exception={exceptionType ?? "-"} duration_ms={elapsedMs?.ToString(CultureInfo.InvariantCulture) ?? "-"}");
 
         // The file append comes after the ring write and swallows its own errors, so a failed
         // append never loses the ring entry.
@@ -77,12 +77,12 @@ internal static class DiagnosticFailureLog
     /// Records a checkout failure as a WARN in the in-process ring, which the user can read/copy
     /// from the Diagnostics tab. No separate file is written.
     /// </summary>
-    public static void LogCheckoutFailure(string step, int? statusCode = null, string? serverError = null,
-        string? exceptionType = null, string? endpoint = null, DiagnosticLogBuffer? buffer = null)
+    public static void LogCheckoutFailure(string failureClass, int? httpStatus = null, string? serverError = null,
+        string? exceptionType = null, string? endpoint = null, long? elapsedMs = null, DiagnosticLogBuffer? buffer = null)
         => (buffer ?? DiagnosticLogBuffer.Shared).Warn("checkout",
-            $"checkout failed step={step} status={statusCode?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
+            $"checkout failed step={failureClass} status={httpStatus?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
             $"server_error={serverError ?? "-"} endpoint={RedactEndpoint(endpoint)} " +
-            $"exception={exceptionType ?? "-"}");
+            $"exception={exceptionType ?? "-"} elapsed_ms={elapsedMs?.ToString(CultureInfo.InvariantCulture) ?? "-"}");
 
     /// <summary>
     /// Records an activation outcome as an INFO in the in-process ring; no separate durable file.

@@ -83,7 +83,7 @@ public sealed class DiagnosticLogBuffer
         {
             case "debug": lv = (int)LanvabexLogLevel.Debug; break;
             case "info": lv = (int)LanvabexLogLevel.Info; break;
-            case "warn": lv = (int)LanvabexLogLevel.Warning; break;
+            case "warn": lv = (int)LanvabexLogLevel.Warn; break;
             case "error": lv = (int)LanvabexLogLevel.Error; break;
             // An unrecognized level string is ranked as Info for the floor but stored with its
             // original text.

@@ -23,7 +23,7 @@ namespace Diskaroo.Services
     {
         public static readonly DiagnosticUploader Instance = new DiagnosticUploader(null);
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-        private const string DiagnosticsUrl = "https://api.vendor.example/diagnostics";
+        private static readonly string DiagnosticsUrl = (Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") is { Length: > 0 } server ? server.TrimEnd('/') : "https://api.vendor.example") + "/diagnostics";
         private const long MaxBlobBytes = 5 * 1024 * 1024;
         private const string ClientKind = "diskaroo-windows";
         private const string BasStorageKey = "bas.v1";
@@ -44,6 +44,24 @@ namespace Diskaroo.Services
             _logger = logger;
         }
 
+        private readonly Func<CancellationToken, Task<string?>>? _getBasToken;
+        private readonly Func<bool>? _isEnabled;
+        private readonly Action<string, Dictionary<string, object?>>? _trackEvent;
+
+        /// <summary>
+        /// The Linux app's uploader: the BAS comes from the signed-in account, the Diagnostics
+        /// switch is read on every upload, and a sent report is tracked.
+        /// </summary>
+        public DiagnosticUploader(
+            Func<CancellationToken, Task<string?>> getBasToken,
+            Func<bool> isEnabled,
+            Action<string, Dictionary<string, object?>> trackEvent) : this((ILogger<DiagnosticUploader>?)null)
+        {
+            _getBasToken = getBasToken;
+            _isEnabled = isEnabled;
+            _trackEvent = trackEvent;
+        }
+
         /// <summary>
         /// Returns the short_code on success, or null if an upload is already
         /// in flight. Throws when not signed in, on an unexpected response,
@@ -60,6 +78,10 @@ namespace Diskaroo.Services
             }
             try
             {
+                if (_isEnabled?.Invoke() == false)
+                {
+                    throw new InvalidOperationException("Diagnostics are turned off in Settings.");
+                }
                 var bas = await ResolveBasAsync(ct).ConfigureAwait(false);
                 // A missing, empty or unreadable BAS all arrive here as null, since
                 // ResolveBasAsync swallows storage errors.
@@ -76,6 +98,7 @@ namespace Diskaroo.Services
                 {
                     throw new InvalidOperationException("The diagnostics server returned an unexpected response.");
                 }
+                _trackEvent?.Invoke("diagnostic_uploaded", new Dictionary<string, object?> { ["kind"] = "manual", ["short_code"] = code });
                 return code;
             }
             finally
@@ -104,6 +127,7 @@ namespace Diskaroo.Services
         {
             try
             {
+                if (_getBasToken is not null) return await _getBasToken(ct).ConfigureAwait(false);
                 var bytes = await _storage.GetSecretAsync(BasStorageKey, ct).ConfigureAwait(false);
                 if (bytes is null || bytes.Length == 0) return null;
                 // Trimmed so stray whitespace or a trailing newline in the stored secret does not
@@ -130,7 +154,7 @@ namespace Diskaroo.Services
                 ["kind"] = kind,
                 ["session_id"] = null,
                 ["client_kind"] = ClientKind,
-                ["client_version"] = Truncate(Constants.AppVersion, 64),
+                ["client_version"] = Truncate(Constants.Version, 64),
                 ["client_role"] = null,
                 ["os_version"] = Truncate(ResolveOsVersion(), 128),
                 ["terminate_reason"] = terminateReason,
@@ -193,7 +217,7 @@ namespace Diskaroo.Services
                 {
                     ["app"] = new Dictionary<string, object?>
                     {
-                        ["version"] = Truncate(Constants.AppVersion, 64),
+                        ["version"] = Truncate(Constants.Version, 64),
                         ["platform"] = ClientKind,
                         ["session_id"] = null,
                     },

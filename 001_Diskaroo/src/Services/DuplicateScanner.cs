@@ -12,7 +12,8 @@ public record DuplicateScanProgress(
     int FilesExamined,
     int FilesToExamine,
     int GroupsFound,
-    long BytesWasted);
+    long BytesWasted,
+    DuplicateScanPhase Phase = DuplicateScanPhase.QuickHash);
 
 /// <summary>
 /// One duplicate set. <see cref="Files"/> contains every copy of the
@@ -21,7 +22,8 @@ public record DuplicateScanProgress(
 public record DuplicateGroup(
     string Id,
     long SizeBytes,
-    IReadOnlyList<FileNode> Files)
+    IReadOnlyList<FileNode> Files,
+    bool IsDifferentNameMatch = false)
 {
     /// <summary>
     /// Bytes recoverable by deleting all but one copy of this group.

@@ -62,7 +62,7 @@ public class ScannerRouter
             // The turbo service may run non-parallel itself, so the mode comes from its result
             // rather than from this branch.
             return new ScannerResult(tr.Root, new ScannerTelemetry(
-                Mode: tr.Mode == ScannerMode.Parallel ? "turbo_parallel" : "classic",
+                Mode: tr.Mode == TurboScanMode.Parallel ? "turbo_parallel" : "classic",
                 DurationMs: (long)sw.Elapsed.TotalMilliseconds,
                 FileCount: tr.FileCount,
                 FolderCount: tr.FolderCount,
@@ -102,7 +102,7 @@ public class ScannerRouter
         long files = 0, folders = 0;
         foreach (var node in root.WalkDepthFirst())
         {
-            if (node.Kind == FileKind.Folder)
+            if (node.Kind == FileKind.Directory)
                 folders++;
             else if (node.Kind == FileKind.File)
                 files++;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
-using AppConstants = Diskaroo.Utilities.Constants;
+using AppConstants = Diskaroo.Constants;
 using TaldaTo;
 
 namespace Diskaroo.Services;
@@ -33,7 +33,7 @@ public sealed class TaldaToObserver : IAsyncDisposable
     {
         var config = LanvabexConfig.Production(
             "diskaroo",
-            AppConstants.AppVersion,
+            AppConstants.Version,
             TaldaToLibVersion);
 
         try

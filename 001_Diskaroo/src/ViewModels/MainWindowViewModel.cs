@@ -5,7 +5,6 @@ using Diskaroo.Services.Updates;
 using TaldaTo;
 using TaldaTo.Onboarding;
 using TalviDex;
-using NuGet.Versioning;
 
 namespace Diskaroo.ViewModels;
 
@@ -590,7 +589,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     private void ShowGift()
     {
         if (account is null || entitlements is null) return;
-        var gift = new GiftViewModel(account, entitlements, new LibraryGiftClaimClient(account.Manager));
+        var gift = new GiftViewModel(account, entitlements, new LibraryGiftClaimClient(account.Manager.ClaimOfferAsync));
         // ShowMain creates the scan view model if needed. LandInApp then skips its own ShowMain
         // because Screen is already Main, and only emits app_landed.
         gift.ProActivated += () =>

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Diskaroo.Models;
+using Diskaroo.ViewModels;
 
 namespace Diskaroo.Views;
 

@@ -4,7 +4,8 @@ namespace Diskaroo.Services.Updates;
 public enum UpdateCheckStatus
 {
     /// <summary>
-    /// NotInstalled and Failed are reported separately from UpToDate.
+    /// NotInstalled and Failed are reported separately from UpToDate. NotInstalled means the
+    /// running build is not managed by the updater.
     /// </summary>
     UpToDate,
     UpdateAvailable,
