@@ -20,6 +20,9 @@ internal sealed class NoteGripDrag(NoteHeightModel model)
     private double _lastPressX;
     private double _lastPressY;
 
+    /// <summary>True between a press that started a drag and its release.</summary>
+    public bool IsDragging => _startY is not null;
+
     /// <summary>
     /// Pressing the grip starts a drag — or, the second time within the double-click time
     /// and distance of the previous press, resets the note. Returns true on the reset press.

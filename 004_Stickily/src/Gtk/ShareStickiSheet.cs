@@ -8,6 +8,9 @@ using Stickily.Services;
 using Stickily.Utilities;
 using EventArgs = System.EventArgs;
 using Task = System.Threading.Tasks.Task;
+using Action = System.Action;
+using TimeSpan = System.TimeSpan;
+using WrapMode = Pango.WrapMode;
 
 namespace Stickily.Gtk;
 

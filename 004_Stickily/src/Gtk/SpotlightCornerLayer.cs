@@ -21,6 +21,8 @@ internal sealed class SpotlightCornerLayer : DrawingArea, ISpotlightCorners
     private AnchorRect? _anchor;
     private double _cornerRadius;
     private (double R, double G, double B, double A) _scrim;
+    private bool _veiled;
+    private bool _trayAvailable = true;
 
     public SpotlightCornerLayer(Func<string> scrimRgba)
     {
@@ -54,7 +56,7 @@ internal sealed class SpotlightCornerLayer : DrawingArea, ISpotlightCorners
 
             _anchor = anchor;
             _cornerRadius = cornerRadius;
-            Visible = true;
+            Visible = _veiled;
             QueueDraw();
         });
     }
@@ -69,8 +71,20 @@ internal sealed class SpotlightCornerLayer : DrawingArea, ISpotlightCorners
         });
     }
 
+    public void ApplyTrayAvailability(bool available) => UiDispatcher.Post(() => _trayAvailable = available);
+
+    public void ShowVeil() => UiDispatcher.Post(() => _veiled = true);
+
+    public void ClearVeil()
+    {
+        UiDispatcher.Post(() => _veiled = false);
+        Clear();
+    }
+
     private void Draw(DrawingArea area, Context cr, int width, int height)
     {
+        // An anchor outside the window can only be the status area; without one there is no hole to round.
+        if (!_trayAvailable && _anchor is { } a && (a.Right <= 0 || a.Bottom <= 0 || a.X >= width || a.Y >= height)) return;
         var slivers = SpotlightCorners.For(width, height, _anchor, _cornerRadius);
         // No slivers means nothing to round off, for example after Clear.
         if (slivers.Count == 0) return;

@@ -109,7 +109,7 @@ sealed class StickilyApp
             // path has no click point, hence (0, 0) with hasTrayPoint false.
             if (anchorToTray && !wasVisible && _trayAvailable)
             {
-                _mainWindow.PresentAtTray(0, 0, hasTrayPoint: false);
+                _mainWindow.PresentAtTray(0, 0, hasHint: false);
             }
             else
             {
@@ -445,7 +445,7 @@ sealed class StickilyApp
                     new PostHog.PostHogOptions
                     {
                         ProjectApiKey = PostHogProjectApiKey,
-                        HostUrl = new Uri("https://us.i.posthog.com")
+                        HostUrl = new Uri(Stickily.Utilities.Constants.PostHogHost)
                     }));
             }
             catch (Exception)
@@ -474,8 +474,7 @@ sealed class StickilyApp
         _onboardingState,
         _licenseService.IsAuthenticated,
         Stickily.Services.AppAccess.Destination(_licenseService.AccessState),
-        trustPositiveStatus: true,
-        storageUnavailable: _licenseService.SessionStorageUnavailable);
+        sessionStorageUnavailable: _licenseService.SessionStorageUnavailable);
 
     async Task ReloadOnboardingStateAsync()
     {
@@ -939,7 +938,7 @@ sealed class StickilyApp
                 UiDispatcher.Post(async () =>
                 {
                     var owner = _mainWindowVisible ? _mainWindow : null;
-                    await UpdatePrompt.PresentAsync(result, owner).ConfigureAwait(true);
+                    await UpdatePrompt.PresentAsync(result, owner, null).ConfigureAwait(true);
                 });
             }
             catch (Exception ex)

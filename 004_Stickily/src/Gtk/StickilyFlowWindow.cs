@@ -39,7 +39,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
         StickiStore store,
         LaunchDestination destination,
         StickilyFlowViewModel.FlowEntry entry = StickilyFlowViewModel.FlowEntry.Route)
-        : base(Array.Empty<ConstructArgument>())
+        : base(Array.Empty<GObject.ConstructArgument>())
     {
         _app = host;
         _store = store;
@@ -50,7 +50,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
 
         _vm = new StickilyFlowViewModel(license, settings, destination, entry);
 
-        _stack = new Stack(Array.Empty<ConstructArgument>())
+        _stack = new Stack(Array.Empty<GObject.ConstructArgument>())
         {
             Hexpand = true,
             Vexpand = true
@@ -69,7 +69,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
 
         // Overlay hosts the stack plus the onboarding host's dim/anchor layers
         // (bottom → top: stack, dim, anchors, guide card).
-        _overlay = new Overlay(Array.Empty<ConstructArgument>())
+        _overlay = new Overlay(Array.Empty<GObject.ConstructArgument>())
         {
             Hexpand = true,
             Vexpand = true
@@ -287,7 +287,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
         var composer = GtkUi.Box(Orientation.Vertical, 12);
         composer.Hexpand = true;
         composer.Vexpand = true;
-        _noteView = new TextView(Array.Empty<ConstructArgument>())
+        _noteView = new TextView(Array.Empty<GObject.ConstructArgument>())
         {
             Hexpand = true,
             Vexpand = true
@@ -298,7 +298,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
         _noteView.RightMargin = 12;
         _noteView.TopMargin = 12;
         _noteView.BottomMargin = 12;
-        var scroller = new ScrolledWindow(Array.Empty<ConstructArgument>())
+        var scroller = new ScrolledWindow(Array.Empty<GObject.ConstructArgument>())
         {
             Hexpand = true,
             Vexpand = true
@@ -310,7 +310,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
         scroller.SetSizeRequest(-1, 200);
 
         // Muted placeholder, mirroring the Mac demo-card hint (slice 205).
-        _placeholder = new Label(Array.Empty<ConstructArgument>())
+        _placeholder = new Label(Array.Empty<GObject.ConstructArgument>())
         {
             Halign = Align.Start,
             Valign = Align.Start,

@@ -15,7 +15,7 @@ internal sealed class StickilyStartupHoldWindow : ApplicationWindow
     private TaskCompletionSource _retry = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public StickilyStartupHoldWindow(Application app, Action onQuit)
-        : base(Array.Empty<ConstructArgument>())
+        : base(Array.Empty<GObject.ConstructArgument>())
     {
         Application = app;
         Title = "Sticki.ly";

@@ -22,4 +22,11 @@ internal interface ISpotlightCorners
     /// </summary>
     void Show(AnchorRect anchor, double cornerRadius);
     void Clear();
+
+    /// <summary>Whether the desktop has a status area the walkthrough can point at.</summary>
+    void ApplyTrayAvailability(bool available);
+
+    /// <summary>The veil is up while a step is presented; corners are painted only then.</summary>
+    void ShowVeil();
+    void ClearVeil();
 }

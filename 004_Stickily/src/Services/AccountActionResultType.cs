@@ -4,11 +4,15 @@ namespace Stickily.Services;
 public enum AccountActionResultType
 {
     /// <summary>
-    /// Only Success is a completed action; the other four are distinct outcomes.
+    /// Only Success is a completed action; the others are distinct outcomes.
     /// </summary>
     Success,
     AuthRequired,
     Timeout,
     Cancelled,
     Failed,
+    /// <summary>The sign-in reply failed its state (CSRF) check.</summary>
+    BadStateOrCsrf,
+    /// <summary>The account service answered with an error of its own, shown as is.</summary>
+    AppError,
 }

@@ -17,7 +17,7 @@ public sealed class AutoStickiService : IDisposable
     private const int HistoryPollIntervalMs = 60000;
     private const int HistoryLimit = 50;
     private const long MaxTextBytes = 100_000;
-    private const string ClipboardEndpoint = "https://notes-sync.example/api/stickily/clipboard";
+    private static readonly string ClipboardEndpoint = Stickily.Utilities.Constants.SyncServerUrl + "/api/stickily/clipboard";
 
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 

@@ -6,24 +6,6 @@ using TaldaTo.Diagnostics;
 namespace Stickily.Services;
 
 /// <summary>
-/// Seam over the library's per-install error-report consent
-/// (<see cref="ErrorTelemetryConsent"/>) so the choice state machine can be exercised without
-/// storage. The adapter below is the only production binding.
-/// </summary>
-internal interface IErrorReportConsent
-{
-    Task<bool> IsUnreadableAsync();
-
-    Task<bool> IsEnabledAsync();
-
-    Task EnableAsync();
-
-    Task<ConsentToggleResult> TryRequestOptOutAsync();
-
-    Task ConfirmOptOutAsync();
-}
-
-/// <summary>
 /// Every call passes CancellationToken.None, so consent reads and writes cannot be cancelled.
 /// </summary>
 internal sealed class LibraryErrorReportConsent : IErrorReportConsent

@@ -40,7 +40,7 @@ public sealed class AutoStickiWindowViewModel : ViewModelBase
     {
         if (item is null)
             return;
-        await _service.PasteItemAsync(item, "panel", hideAfter: true);
+        await _service.PasteItemAsync(item, "panel", synthesizePaste: false);
         Analytics.Track(Env.StickilyPostHogKey, "auto_sticki_item_selected");
     }
 

@@ -148,7 +148,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     }
 
     public void SetColor(string stickiId, string colorName) =>
-        _store.SetColor(stickiId, colorName);
+        _store.UpdateColor(stickiId, colorName);
 
     public void TogglePin(string stickiId)
     {

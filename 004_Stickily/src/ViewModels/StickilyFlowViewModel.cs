@@ -132,6 +132,9 @@ namespace Stickily.ViewModels
         public TimeSpan TrialRemaining => _access.Remaining(DateTimeOffset.UtcNow);
         public TimeSpan TrialAge => _license.Manager.Trial?.StartedAt is { } t ? DateTimeOffset.UtcNow - t : TimeSpan.Zero;
         public OfferSlot? BusySlot { get => _busySlot; private set => SetField(ref _busySlot, value); }
+
+        /// <summary>True while an offer's checkout is being activated.</summary>
+        public bool IsActivating => IsBusy && BusySlot is not null;
         public string? StatusMessage { get => _statusMessage; private set => SetField(ref _statusMessage, value); }
         public RelayCommand SyncPurchasesCommand { get; }
 
@@ -293,7 +296,7 @@ namespace Stickily.ViewModels
             try
             {
                 using var response = await ConnectivityHttp
-                    .GetAsync("https://identity.accounts.example/api/whoami").ConfigureAwait(false);
+                    .GetAsync(Stickily.Utilities.Constants.AccountServerUrl + "/api/whoami").ConfigureAwait(false);
                 return false;
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return true; }
@@ -963,7 +966,7 @@ namespace Stickily.ViewModels
                             return false;
                         }
                         var destination = LaunchRouter.Route(state, _license.IsAuthenticated,
-                            AppAccess.Destination(_access), liveTrialSurface: true, sessionStorageProblem: _license.SessionStorageUnavailable);
+                            AppAccess.Destination(_access), sessionStorageUnavailable: _license.SessionStorageUnavailable);
                         // Another Hold from the launch router means still undecided. Returning
                         // false keeps the loop backing off.
                         if (destination is LaunchDestination.Hold) return false;
