@@ -679,7 +679,7 @@ internal sealed partial class NorlaToApp
         }
 
                 _updateProvider = UpdateProviderFactory.Create(
-            channelFilePath: null,
+            feedUrl: null,
             beta: UpdateProviderFactory.ResolveBeta(Settings));
         // Not awaited: the update check runs in the background and must not delay startup.
         _updateProvider.CheckAndApplyAsync();
@@ -847,23 +847,23 @@ internal sealed partial class NorlaToApp
                 CaptureDelayRegion: s => UiDispatcher.Post(() => _ = RunCaptureWithDelayAsync(CaptureMode.Region, s)),
                 CaptureDelayFullscreen: s => UiDispatcher.Post(() => _ = RunCaptureWithDelayAsync(CaptureMode.Fullscreen, s)),
                 CaptureDelayWindow: s => UiDispatcher.Post(() => _ = RunCaptureWithDelayAsync(CaptureMode.Window, s)),
-                Record: () => UiDispatcher.Post(ToggleRecording),
+                ToggleRecord: () => UiDispatcher.Post(ToggleRecording),
                 RecordRegion: () => UiDispatcher.Post(ToggleRecordingRegion),
-                OpenLastScreenshot: () => UiDispatcher.Post(OpenLastScreenshot),
-                EditLastScreenshot: () => UiDispatcher.Post(EditLastScreenshot),
-                OpenLibrary: () => UiDispatcher.Post(ShowLibrary),
+                OpenLast: () => UiDispatcher.Post(OpenLastScreenshot),
+                EditLast: () => UiDispatcher.Post(EditLastScreenshot),
+                ShowLibrary: () => UiDispatcher.Post(ShowLibrary),
                 OpenSaveFolder: () => UiDispatcher.Post(OpenSaveFolder),
-                OpenSettings: () => UiDispatcher.Post(() => ShowSettings(SettingsTab.General)),
+                Settings: () => UiDispatcher.Post(() => ShowSettings(SettingsTab.General)),
                 CheckForUpdates: () => UiDispatcher.Post(() => _ = CheckForUpdatesAsync()),
-                OpenPreferences: () => UiDispatcher.Post(() => ShowSettings(SettingsTab.General)),
+                StorageFull: () => UiDispatcher.Post(() => ShowSettings(SettingsTab.General)),
                 Quit: () => UiDispatcher.Post(Quit),
-                OpenControl: () => UiDispatcher.Post(ShowModePickerBar),
-                OpenOffers: ShowOffersFromChip,
+                LeftClick: () => UiDispatcher.Post(ShowModePickerBar),
+                SeeOffers: ShowOffersFromChip,
                 IsRecording: () => Recording?.IsRecording == true,
                 // The chip watches the same signal the library banner does (#1400),
                 // so the two surfaces turn on the edge and the cause together.
-                IsStorageFull: () => Sync?.State == SyncState.StorageFull,
-                OpenSharedLinks: () => UiDispatcher.Post(ShowSharedLinks));
+                StorageFullActive: () => Sync?.State == SyncState.StorageFull,
+                ShowSharedLinks: () => UiDispatcher.Post(ShowSharedLinks));
 
             // Any failure from here to the end leaves the app without a tray. The routing code
             // then falls back to the control window because _trayRegistered stays false.
@@ -935,13 +935,13 @@ internal sealed partial class NorlaToApp
         return _onboardingStateUnread
             ? LaunchDestination.Hold
             : LaunchRouter.Route(
-                firstRunCompleted: _onboardingState.FirstRunCompleted,
+                welcomeAcknowledged: _onboardingState.FirstRunCompleted,
                 isSignedIn: Account!.IsSignedIn,
-                hasActivePro: Account.HasActivePro,
-                onboardingCompleted: _onboardingState.OnboardingCompleted,
+                entitled: Account.HasActivePro,
+                experienceCompleted: _onboardingState.OnboardingCompleted,
                 hasPendingPurchase: NorlaTo.Onboarding.PayFirstOnboardingState.Load().HasPendingPurchase,
                 accessResolved: Account.AccessResolved,
-                isSessionStorageHold: Account.IsSessionStorageHold);
+                sessionStorageUnavailable: Account.IsSessionStorageHold);
     }
 
     /// <summary>
@@ -1105,7 +1105,7 @@ internal sealed partial class NorlaToApp
         // building the new one.
         try { _updateProvider?.StopPeriodicChecks(); } catch { }
         _updateProvider = UpdateProviderFactory.Create(
-            channelFilePath: null,
+            feedUrl: null,
             beta: UpdateProviderFactory.ResolveBeta(Settings));
         _updateProvider.CheckAndApplyAsync();
         _updateProvider.StartPeriodicChecks();
@@ -1117,7 +1117,7 @@ internal sealed partial class NorlaToApp
     /// </summary>
     public IUpdateProvider UpdateProvider =>
         _updateProvider ??= UpdateProviderFactory.Create(
-            channelFilePath: null,
+            feedUrl: null,
             beta: UpdateProviderFactory.ResolveBeta(Settings));
 
     private bool HandleCliCapture(string[] args)
@@ -1428,7 +1428,7 @@ internal sealed partial class NorlaToApp
                     ? "Scrolling capture uses slurp and grim — free command-line tools that aren't installed yet."
                     : "Scrolling capture uses slop to pick the area and maim to grab it — free command-line tools that aren't installed yet.",
                 wayland ? new[] { "slurp", "grim" } : new[] { "slop", "maim" },
-                isInstalled: () => new ScrollCaptureService(false).IsSupported,
+                isSatisfied: () => new ScrollCaptureService(false).IsSupported,
                 onReady: () => _ = RunCaptureAsync(CaptureMode.Scroll));
             // Reported as a cancel, not a failure, because the dependency guide already explains
             // what is missing. No second failure notification appears.
@@ -1557,7 +1557,7 @@ internal sealed partial class NorlaToApp
                 "Screen recording needs FFmpeg",
                 "Recording your screen uses FFmpeg, a free command-line tool that isn't installed yet.",
                 new[] { "ffmpeg" },
-                isInstalled: () => RecordingService.FfmpegAvailable,
+                isSatisfied: () => RecordingService.FfmpegAvailable,
                 onReady: () => { if (!Recording!.IsRecording) _ = StartRecordingGatedAsync(); });
             return;
         }
@@ -1645,13 +1645,13 @@ internal sealed partial class NorlaToApp
                 "Region recording needs a tool or two",
                 "Recording your screen uses FFmpeg, and picking a region uses slop — free command-line tools that aren't installed yet.",
                 new[] { "ffmpeg", "slop" },
-                isInstalled: () => RecordingService.FfmpegAvailable && RegionSelector.IsAvailable(false),
+                isSatisfied: () => RecordingService.FfmpegAvailable && RegionSelector.IsAvailable(false),
                 onReady: () => { if (!Recording!.IsRecording) _ = StartRegionRecordingGatedAsync(); });
             return;
         }
 
         // The X11 selector is forced here because Wayland was refused above.
-        var pick = await RegionSelector.SelectAsync(isWayland: false);
+        var pick = await RegionSelector.SelectAsync(wayland: false);
         if (pick.Error is not null)
         {
             await UiDispatcher.InvokeAsync(() => ShowRecordingProblem("Region recording couldn't start", pick.Error));
@@ -2212,7 +2212,7 @@ internal sealed partial class NorlaToApp
                         "“Copy Text from Screen” reads the words in the area you select. " +
                         "This machine has no text recognition engine available yet.",
                         new[] { "tesseract" },
-                        isInstalled: () => OcrService.EnglishAvailable,
+                        isSatisfied: () => OcrService.EnglishAvailable,
                         onReady: () => _ = RunTextCaptureAsync());
                     break;
 
@@ -2222,7 +2222,7 @@ internal sealed partial class NorlaToApp
                         "The text recognition engine on this machine is missing its English language " +
                         "data, so it can't read the words yet.",
                         new[] { "tesseract" },
-                        isInstalled: () => OcrService.EnglishAvailable,
+                        isSatisfied: () => OcrService.EnglishAvailable,
                         onReady: () => _ = RunTextCaptureAsync());
                     break;
 
@@ -2272,6 +2272,45 @@ internal sealed partial class NorlaToApp
         {
             // The still is deleted once the pick is over, whether it was picked, cancelled or
             // failed.
+            try { File.Delete(screen.FilePath); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// Region capture through the app's own overlay, for backends whose selector can't run here:
+    /// one full-screen still, the drag on it, and the dragged area cut out of that same still.
+    /// Text capture takes its still without the pointer. Cancelling the overlay is a cancel; a
+    /// failed still is the capture's own failure.
+    /// </summary>
+    private async Task<CaptureResult> RunRegionOverlayCaptureAsync(
+        RegionPickerWindow.Purpose purpose = RegionPickerWindow.Purpose.Capture)
+    {
+        var screen = purpose == RegionPickerWindow.Purpose.Text
+            ? await Capture!.CaptureWithoutPointerAsync(CaptureMode.Fullscreen)
+            : await Capture!.CaptureAsync(CaptureMode.Fullscreen);
+        if (screen.Cancelled || !screen.Success || screen.FilePath is null) return screen;
+
+        try
+        {
+            var picked = await ShowRegionPickerAsync(screen.FilePath, purpose);
+            if (picked is not { } region) return CaptureResult.UserCancelled();
+
+            // The still spans the whole layout, so screen coordinates shift by its origin.
+            var origin = await UiDispatcher.InvokeAsync(() =>
+                RegionSelection.LayoutBounds(ScreenMonitors.All().Select(m => m.Pixels).ToList()));
+            var cut = Path.Combine(Path.GetTempPath(), $"norlato-{Guid.NewGuid():N}.png");
+            return RegionSelection.CropPng(screen.FilePath,
+                       region with { X = region.X - origin.X, Y = region.Y - origin.Y }, cut) is null
+                ? CaptureResult.Failed("The selected area is outside the screen.")
+                : CaptureResult.Ok(cut);
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"Region overlay capture failed: {e.Message}", "capture");
+            return CaptureResult.Failed("The area picker couldn't open.");
+        }
+        finally
+        {
             try { File.Delete(screen.FilePath); } catch { }
         }
     }
@@ -2352,14 +2391,14 @@ internal sealed partial class NorlaToApp
         // settings changes apply without rebuilding.
         CloudDeleteFollower = new CloudDeleteFollower(
             // Runs only with the delete-local preference on and sync able to run.
-            canRun: () => Settings.DeleteLocalOnCloudDelete && Sync!.CanUploadNow,
-            getEpoch: () => Settings.DeleteLocalEpoch,
+            isOn: () => Settings.DeleteLocalOnCloudDelete && Sync!.CanUploadNow,
+            epoch: () => Settings.DeleteLocalEpoch,
             accountId: () => Account!.TaldaToId,
-            getCursor: account =>
+            getWatermark: account =>
                 Settings.DeleteLocalWatermarks is { } m && m.TryGetValue(account, out var at)
                     ? at
                     : null,
-            setCursor: (account, at, epoch) =>
+            setWatermark: (account, at, epoch) =>
             {
                 // Dispatcher-confined: an arming or sign-out that landed first
                 // invalidates this page's epoch, and the write must drop rather
@@ -2376,20 +2415,20 @@ internal sealed partial class NorlaToApp
                     Settings.Save();
                 }).Wait(TimeSpan.FromSeconds(5));
             },
-            fetchDeletedSince: async (since, ct) =>
+            fetch: async (since, ct) =>
             {
                 var page = await CloudLibrary!.ListDeletedSinceAsync(since, ct).ConfigureAwait(false);
                 // A failed page comes back as null rather than throwing into the follower.
                 return page.Ok ? page.Value : null;
             },
-            mappedFilesFor: (ids, account) => SyncOutbox!.MappedFilesFor(ids, account),
+            mappedFiles: (ids, account) => SyncOutbox!.MappedFilesFor(ids, account),
             () => Settings.SavePath,
             stat: CloudDeleteFollower.StatOnDisk,
-            moveToTrash: path => LocalFiles.MoveToTrash(path).Ok,
-            forgetPath: path => SyncOutbox!.ForgetPath(path),
+            trash: path => LocalFiles.MoveToTrash(path).Ok,
+            forget: path => SyncOutbox!.ForgetPath(path),
             forgetCloudId: cloudId => SyncOutbox!.ForgetCloudId(cloudId),
-            nowUnixMs: () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            onApply: cleared =>
+            nowMs: () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            moved: cleared =>
             {
                 Services.Analytics.Track("cloud_delete_synced_local",
                     new Dictionary<string, object> { ["count"] = cleared });
@@ -2417,15 +2456,15 @@ internal sealed partial class NorlaToApp
                 Account.TaldaToId),
             // The user's idle time, read on the GTK thread; no answer within two
             // seconds reads as unknown.
-            probe: () =>
+            idle: () =>
             {
                 var idle = UiDispatcher.InvokeAsync<TimeSpan?>(
                     () => (idleProbe ??= X11IdleProbe.Create()).Invoke());
                 // No answer within two seconds counts as unknown idle time (null).
                 return idle.Wait(TimeSpan.FromSeconds(2)) ? idle.Result : null;
             },
-            fetchFrom: (since, ct) => Sync!.FetchPhoneClipboardAsync(since, ct),
-            putImage: bytes => UiDispatcher.InvokeAsync(() =>
+            fetch: (since, ct) => Sync!.FetchPhoneClipboardAsync(since, ct),
+            putOnClipboard: bytes => UiDispatcher.InvokeAsync(() =>
             {
                 try
                 {
@@ -2443,13 +2482,13 @@ internal sealed partial class NorlaToApp
                     return false;
                 }
             }),
-            notify: platform =>
+            received: platform =>
             {
                 NotifyInfo("Copied from your phone", "Paste it anywhere.");
                 Services.Analytics.Track("clipboard_received_from_phone",
                     new Dictionary<string, object> { ["platform"] = platform });
             },
-            cursorStore: new PhoneClipboardCursorStore(
+            cursor: new PhoneClipboardCursorStore(
                 Path.Combine(Constants.ConfigDir, "phone-clipboard.json")));
         PhoneClipboard.Start();
     }

@@ -152,7 +152,7 @@ internal sealed class StatusNotifierTray : IDisposable
             {
                 // No session bus: no watcher to register with — the
                 // resident window is the anchor.
-                Log.Debug("No D-Bus session bus; tray unavailable — resident window stands in.", tag: "tray");
+                Log.Debug("No D-Bus session bus; tray unavailable — resident window stands in.", category: "tray");
                 // Completing the probe as false lets waiters fall back without a bus.
                 _hostPresenceProbed.TrySetResult(false);
                 return;
@@ -223,12 +223,12 @@ internal sealed class StatusNotifierTray : IDisposable
             else
             {
                 _hostPresenceProbed.TrySetResult(false);
-                Log.Debug("No status-area host on the bus; tray dormant until one appears.", tag: "tray");
+                Log.Debug("No status-area host on the bus; tray dormant until one appears.", category: "tray");
             }
         }
         catch (Exception ex)
         {
-            Log.Warn("Tray setup failed; resident window stands in: " + ex.GetType().Name, tag: "tray");
+            Log.Warn("Tray setup failed; resident window stands in: " + ex.GetType().Name, category: "tray");
             // Any setup failure, including connecting, completes the probe as false.
             _hostPresenceProbed.TrySetResult(false);
         }
@@ -304,7 +304,7 @@ internal sealed class StatusNotifierTray : IDisposable
         // re-registers when the next owner shows up.
         if (string.IsNullOrEmpty(newOwner))
         {
-            Log.Debug("Status-area host left the bus; tray dormant until a new one appears.", tag: "tray");
+            Log.Debug("Status-area host left the bus; tray dormant until a new one appears.", category: "tray");
             return;
         }
         // A new watcher owner: register with it, even if no host has
@@ -345,7 +345,7 @@ internal sealed class StatusNotifierTray : IDisposable
                 {
                     await connection.CallMethodAsync(CreateRegisterMessage(connection)).ConfigureAwait(false);
                     Touch();
-                    Log.Info("StatusNotifierItem registered (" + reason + ").", tag: "tray");
+                    Log.Info("StatusNotifierItem registered (" + reason + ").", category: "tray");
                     // Hosts can arrive in bursts, each re-registering —
                     // fire once, on the first success.
                     if (Interlocked.Exchange(ref _registeredFired, 1) == 0)
@@ -364,7 +364,7 @@ internal sealed class StatusNotifierTray : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Log.Warn("Tray registration failed (" + reason + "): " + ex.GetType().Name, tag: "tray");
+                    Log.Warn("Tray registration failed (" + reason + "): " + ex.GetType().Name, category: "tray");
                 }
             }
         }
@@ -409,7 +409,7 @@ internal sealed class StatusNotifierTray : IDisposable
         }
         catch (Exception ex)
         {
-            Log.Warn("Tray left-click action threw: " + ex.GetType().Name, tag: "tray");
+            Log.Warn("Tray left-click action threw: " + ex.GetType().Name, category: "tray");
         }
     }
 
@@ -453,7 +453,7 @@ internal sealed class StatusNotifierTray : IDisposable
         }
         catch (Exception ex)
         {
-            Log.Warn($"Tray action {id} threw: {ex.GetType().Name}", tag: "tray");
+            Log.Warn($"Tray action {id} threw: {ex.GetType().Name}", category: "tray");
         }
     }
 
@@ -609,7 +609,7 @@ internal sealed class StatusNotifierTray : IDisposable
             }
             catch (Exception ex)
             {
-                Log.Warn("LayoutUpdated emission failed; menu refreshes on next open: " + ex.GetType().Name, tag: "tray");
+                Log.Warn("LayoutUpdated emission failed; menu refreshes on next open: " + ex.GetType().Name, category: "tray");
             }
         }
     }
@@ -640,7 +640,7 @@ internal sealed class StatusNotifierTray : IDisposable
         {
             var reason = await connection.DisconnectedAsync().ConfigureAwait(false);
             if (reason is not null)
-                Log.Warn("Tray D-Bus connection dropped: " + reason.GetType().Name, tag: "tray");
+                Log.Warn("Tray D-Bus connection dropped: " + reason.GetType().Name, category: "tray");
         }
         catch { }
     }
@@ -689,7 +689,7 @@ internal sealed class StatusNotifierTray : IDisposable
         }
         catch (Exception ex)
         {
-            Log.Warn("Tray icon decode failed; using generic icon: " + ex.GetType().Name, tag: "tray");
+            Log.Warn("Tray icon decode failed; using generic icon: " + ex.GetType().Name, category: "tray");
         }
         // One pixel with all four bytes zero, alpha included, so it is fully transparent.
         return (1, 1, new byte[4]);
@@ -828,7 +828,7 @@ internal sealed class StatusNotifierTray : IDisposable
             {
                 // Answer with a typed error instead of letting the exception
                 // surface on the bus receive task.
-                Log.Warn("SNI item handler failed (" + context.Request.MemberAsString + "): " + ex.GetType().Name, tag: "tray");
+                Log.Warn("SNI item handler failed (" + context.Request.MemberAsString + "): " + ex.GetType().Name, category: "tray");
                 try
                 {
                     // Replying can itself throw when the call was already answered or expects no
@@ -1056,7 +1056,7 @@ internal sealed class StatusNotifierTray : IDisposable
             }
             catch (Exception ex)
             {
-                Log.Warn("dbusmenu handler failed (" + member + "): " + ex.GetType().Name, tag: "tray");
+                Log.Warn("dbusmenu handler failed (" + member + "): " + ex.GetType().Name, category: "tray");
                 try
                 {
                     context.ReplyError("org.freedesktop.DBus.Error.Failed", "internal error");
@@ -1249,7 +1249,7 @@ internal sealed class StatusNotifierTray : IDisposable
             }
             catch (Exception ex)
             {
-                Log.Warn("Menu event parse failed: " + ex.GetType().Name, tag: "tray");
+                Log.Warn("Menu event parse failed: " + ex.GetType().Name, category: "tray");
             }
 
             // Answered even when parsing failed, so the caller is not left waiting for a reply.

@@ -13,7 +13,7 @@ static class WindowLifetime
     public static bool IsGone(Window window) => !IsToplevel(window);
 
     /// Runs the handler once, on the first unrealize after which the window is gone.
-    public static void WhenGone(Window window, Action gone)
+    public static void WhenGone(Window window, System.Action gone)
     {
         // Unrealize can fire more than once, so this flag keeps the handler to a single call.
         bool fired = false;

@@ -19,6 +19,9 @@ public static class Analytics
     private static DeviceService? _device;
     private static string _appVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
     private static bool _optedOut;
+    private static string? _deviceId;
+    private static string? _taldaToId;
+    private static string? _installId;
     private static readonly HttpClient EventHttp = new() { Timeout = TimeSpan.FromSeconds(5) };
     private static readonly HashSet<string> NativeFunnelEvents = new(StringComparer.Ordinal)
     {
@@ -55,6 +58,46 @@ public static class Analytics
         _settings = settings;
         _device = device;
     }
+
+    /// <summary>
+    /// Early start-up wiring, before the account host exists: the install's device id (the
+    /// anonymous distinct_id) and the persisted opt-out. Opted out, no client is made.
+    /// </summary>
+    public static void Setup(string deviceId, bool optedOut)
+    {
+        _deviceId = deviceId;
+        _optedOut = optedOut;
+        if (optedOut || _client is not null) return;
+        try
+        {
+            var host = Environment.GetEnvironmentVariable("NORLATO_ANALYTICS_HOST");
+            _client = new PostHogClient(new PostHogOptions
+            {
+                ProjectApiKey = Utilities.Constants.AnalyticsApiKey,
+                HostUrl = new Uri(string.IsNullOrWhiteSpace(host) ? Utilities.Constants.AnalyticsHost : host),
+            });
+        }
+        catch (Exception)
+        {
+            // No client, no telemetry; the app goes on.
+        }
+    }
+
+    /// <summary>The signed-in account id, which becomes the distinct_id from now on.</summary>
+    public static void SetTaldaToId(string? taldaToId) => _taldaToId = taldaToId;
+
+    /// <summary>The install id minted by the install-metrics bootstrap; rides on every event.</summary>
+    public static void SetInstallId(string? installId) => _installId = installId;
+
+    public static string? CurrentInstallId => _installId;
+
+    /// <summary>The version changed since the last launch (an upgrade or a downgrade).</summary>
+    public static void TrackAppUpdated(string fromVersion, string toVersion) =>
+        Track("app_updated", new Dictionary<string, object?>
+        {
+            ["from_version"] = fromVersion,
+            ["to_version"] = toVersion,
+        });
 
     public static void SetOptedOut(bool optedOut)
     {
@@ -120,6 +163,8 @@ public static class Analytics
         {
             props["taldato_id"] = _settings.TaldaToId;
         }
+        else if (!string.IsNullOrWhiteSpace(_taldaToId)) props["taldato_id"] = _taldaToId;
+        if (_installId is not null) props["install_id"] = _installId;
 
         // Never throw out of UI-triggered telemetry.
         try
@@ -177,13 +222,14 @@ public static class Analytics
         {
             return _settings.TaldaToId;
         }
+        if (!string.IsNullOrEmpty(_taldaToId)) return _taldaToId;
 
         return CurrentAnonymousDistinctId();
     }
 
     private static string CurrentAnonymousDistinctId()
     {
-        var raw = _device?.CurrentDeviceId ?? string.Empty;
+        var raw = _device?.CurrentDeviceId ?? _deviceId ?? string.Empty;
         if (string.IsNullOrWhiteSpace(raw))
         {
             return string.Empty;
@@ -215,7 +261,8 @@ public static class Analytics
         if (!NativeFunnelEvents.Contains(@event)) return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://identity.accounts.example/api/app-events")
+            using var request = new HttpRequestMessage(HttpMethod.Post,
+                (Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") is { Length: > 0 } server ? server.TrimEnd('/') : "https://identity.accounts.example") + "/api/app-events")
             {
                 Content = JsonContent.Create(new
                 {
@@ -224,7 +271,7 @@ public static class Analytics
                     installChannel = "velopack", properties,
                 }),
             };
-            CentralAuthService.TryApplyStoredAuthorization(request, _device);
+            await Account.TaldaToService.TryApplyStoredAuthorizationAsync(request);
             await EventHttp.SendAsync(request).ConfigureAwait(false);
         }
         catch (Exception)

@@ -17,7 +17,11 @@ public static class CloudRequests
     /// </summary>
     public const long ClipboardMaxBytes = 10 * 1024 * 1024;
 
-    private const string Api = "https://screenshots.example/api/norlato";
+    private static readonly string Api = (Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") is { Length: > 0 } server
+        ? server.TrimEnd('/') : "https://screenshots.example") + "/api/norlato";
+
+    /// <summary>The screenshots collection: list, thumbnails and deletes hang off it.</summary>
+    public static string Base => Api + "/screenshots";
 
     /// <summary>
     /// The id is escaped as a single path segment, so an id containing '/' or '?' can't change the
@@ -217,7 +221,7 @@ public static class CloudRequests
     /// was unreachable; a 401/403 always reads as an expired sign-in. Otherwise the server's
     /// error text is returned when present, else a generic line chosen by status.
     /// </summary>
-    public static string DescribeFailure(int? status, string? serverError)
+    public static string DescribeFailure(int? status, string? serverError = null)
     {
         // A null status means no HTTP response arrived at all.
         if (status == null) return "Couldn't reach the server. Check your connection and try again.";

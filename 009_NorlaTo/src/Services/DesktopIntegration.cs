@@ -53,7 +53,7 @@ internal static class DesktopIntegration
         var exec = debLauncher ?? appImage;
         // With neither a deb launcher nor APPIMAGE, exec is null: DesktopEntry receives "", while
         // PlanUserEntry receives the null.
-        var desired = OpenWith.DesktopEntry(exec ?? "", exec, IconName, ownsSeed: true,
+        var desired = OpenWith.DesktopEntry(exec ?? "", exec, IconName, generated: true,
             mimeTypes: OpenWith.MimeTypesFor(avif));
         var action = OpenWith.PlanUserEntry(exec, existing, desired);
 

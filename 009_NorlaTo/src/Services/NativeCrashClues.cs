@@ -65,7 +65,7 @@ internal static class NativeCrashClues
 
         // Scrubbing runs before the path check, so whatever LogScrubber rewrites no longer counts
         // as a path.
-        var clean = LogScrubber.Scrub(trimmed);
+        var clean = LogRedaction.Redact(trimmed);
         clean = Quoted.Replace(clean, "<…>");
         // Null here means the whole line is lost, not just the personal part of it.
         return StillPersonal.IsMatch(clean) || KeyedSecret.IsMatch(clean) ? null : clean;
@@ -390,7 +390,7 @@ internal static class NativeCrashClues
     }
 
     // The short name of the renderer GTK picked for a window, read through P/Invoke; "none" while it has none.
-    public static string RendererOf(Gtk.Window window)
+    public static string RendererOf(global::Gtk.Window window)
     {
         try
         {

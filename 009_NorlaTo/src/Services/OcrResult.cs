@@ -1,6 +1,4 @@
 using TaldaTo;
-using NorlaTo.Services.OcrClients;
-using static NorlaTo.Services.OcrClients.OcrClientGemini;
 
 namespace NorlaTo.Services;
 
@@ -10,5 +8,5 @@ namespace NorlaTo.Services;
 public readonly record struct OcrResult(
     OcrStatus Status,
     string Text,
-    string Detail,
+    string Detail = "",
     bool IsSingleLink = false);

@@ -281,7 +281,7 @@ public static class OcrService
             return string.IsNullOrEmpty(text)
                 ? new OcrResult(OcrStatus.NoText, null)
                 : new OcrResult(OcrStatus.Success, text,
-                    acceptedLinkJoin: singleLink);
+                    IsSingleLink: singleLink);
         }
         catch (OperationCanceledException)
         {

@@ -26,6 +26,13 @@ public static class Constants
 
     public const string SettingsFileName = "settings.json";
     public const string AppDataFolderName = "NorlaTo";
+
+    /// <summary>Per-user config folder: $XDG_CONFIG_HOME/NorlaTo, else ~/.config/NorlaTo.</summary>
+    public static string ConfigDir => System.IO.Path.Combine(
+        Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } xdg
+            ? xdg
+            : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"),
+        AppDataFolderName);
     /// <summary>
     /// A path under HKEY_CURRENT_USER or HKEY_LOCAL_MACHINE; which hive is used is decided where
     /// the key is opened.

@@ -15,6 +15,8 @@ public static class StoragePath
             // MyPictures can be redirected or relocated, so the default folder is not guaranteed
             // to sit under the user profile root.
             var pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            // Without an XDG pictures folder .NET answers "", so ~/Pictures stands in.
+            if (string.IsNullOrEmpty(pictures)) pictures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Pictures");
             return CombineUnderRoot(pictures, "Screenshots");
         }
     }

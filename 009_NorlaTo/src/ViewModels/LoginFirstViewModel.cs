@@ -45,7 +45,10 @@ public sealed class LoginFirstViewModel : ViewModelBase
         FinalPaywall,
         Nudge,
         /// <summary>Waiting until an access read answers.</summary>
-        Hold
+        Hold,
+        /// <summary>Pay-first: the plans offered before any trial, and the purchase waiting to bind.</summary>
+        PayFirstOffer,
+        PayFirstPending
     }
 
     private enum HoldOrigin
@@ -397,7 +400,7 @@ public sealed class LoginFirstViewModel : ViewModelBase
         // Any HTTP status counts as reachable; only a thrown request or timeout marks the device
         // offline.
         using var response =
-            await ConnectivityHttp.GetAsync("https://identity.account.example/api/whoami", ct)
+            await ConnectivityHttp.GetAsync((Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") is { Length: > 0 } server ? server.TrimEnd('/') : "https://identity.account.example") + "/api/whoami", ct)
                 .ConfigureAwait(false);
         // Any answer means the device reached the host.
         return true;
@@ -1097,12 +1100,12 @@ public sealed class LoginFirstViewModel : ViewModelBase
         if (_activationCts != cts) return;
         if (cts.IsCancellationRequested) return;
 
-        if (outcome == ActivationOutcome.Activated)
+        if (outcome == ActivationOutcome.Active)
             await RefreshAccessAsync(false).ConfigureAwait(false);
 
         await UiDispatcher.InvokeAsync(() =>
         {
-            if (outcome == ActivationOutcome.Activated)
+            if (outcome == ActivationOutcome.Active)
             {
                 // After a relaunch no card was picked in this session, so the slot comes from the
                 // pending purchase stored in the ledger.

@@ -44,7 +44,7 @@ internal sealed class CountdownOverlayWindow : ApplicationWindow
     private bool _finished;
     private bool _statesReasked; // one-shot retry of window-state adds, see Tick
 
-    public CountdownOverlayWindow(Gtk.Application app, int seconds)
+    public CountdownOverlayWindow(global::Gtk.Application app, int seconds)
         : base(Array.Empty<GObject.ConstructArgument>())
     {
         // Clamped to at least 1 so a zero or negative delay still shows a single tick before

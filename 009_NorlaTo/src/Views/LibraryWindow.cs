@@ -946,10 +946,10 @@ internal sealed class LibraryWindow : ApplicationWindow
         // share actions are null and the menu is told no copy exists.
         var cloudId = _app.SyncOutbox.CloudIdFor(path, _app.Sync.CurrentAccountId);
         var actions = new LocalMenuActions(
-            Preview: () => _app.ShowMarkupEditor(path),
+            Edit: () => _app.ShowMarkupEditor(path),
             CopyImage: () => CopyLocalImageAsync(path),
-            ShareFor: cloudId == null ? null : duration => ShareLinks.CreateAndCopyAsync(_app, this, cloudId, name, duration),
-            ManageLinks: cloudId == null ? null : () => ShareLinks.ShowList(_app, this, cloudId, name),
+            CopyShareLink: cloudId == null ? null : duration => ShareLinks.CreateAndCopyAsync(_app, this, cloudId, name, duration),
+            SharedLinks: cloudId == null ? null : () => ShareLinks.ShowList(_app, this, cloudId, name),
             ShowInFolder: () => LocalFiles.ShowInFolder(path),
             ExtractText: () => ExtractTextAsync(path, deleteAfter: false),
             MoveToTrash: () => MoveToTrashAsync(path, name, cell));
@@ -961,13 +961,13 @@ internal sealed class LibraryWindow : ApplicationWindow
     private void ShowCloudMenu(Widget cell, double x, double y, CloudLibraryService.CloudItem item)
     {
         var actions = new CloudMenuActions(
-            Preview: () => OpenOnWeb(item.Id),
+            OpenOnWeb: () => OpenOnWeb(item.Id),
             CopyImage: () => CopyCloudImageAsync(item),
-            ShareFor: duration => ShareLinks.CreateAndCopyAsync(_app, this, item.Id, item.FileName, duration),
-            ManageLinks: () => ShareLinks.ShowList(_app, this, item.Id, item.FileName),
+            CopyShareLink: duration => ShareLinks.CreateAndCopyAsync(_app, this, item.Id, item.FileName, duration),
+            SharedLinks: () => ShareLinks.ShowList(_app, this, item.Id, item.FileName),
             Download: () => DownloadAsync(item),
             ExtractText: () => ExtractCloudTextAsync(item),
-            DeleteFromCloud: () => DeleteCloudAsync(item, cell));
+            Delete: () => DeleteCloudAsync(item, cell));
         ItemMenu.Popup(cell, x, y, LibraryItemMenus.Cloud(actions), () => !_destroyed);
     }
 
@@ -1185,7 +1185,7 @@ internal sealed class LibraryWindow : ApplicationWindow
         // The window can close while the dialog is open, so _destroyed is checked after it
         // returns.
         if (!await PslyDialog.ConfirmAsync(this, $"Move “{name}” to the Trash?", body,
-                "Move to Trash", danger: true, cancelLabel: "Cancel") || _destroyed)
+                "Move to Trash", destructive: true, cancelLabel: "Cancel") || _destroyed)
         {
             return;
         }
@@ -1218,7 +1218,7 @@ internal sealed class LibraryWindow : ApplicationWindow
         if (!await PslyDialog.ConfirmAsync(this, "Delete from your cloud library?",
                 CloudDeleteCopy.MessageFor(
                     _app.Settings.DeleteLocalOnCloudDelete && _app.Sync.CanUploadNow),
-                "Delete", danger: true, cancelLabel: "Cancel") || _destroyed)
+                "Delete", destructive: true, cancelLabel: "Cancel") || _destroyed)
         {
             return;
         }

@@ -10,6 +10,8 @@ using static TalviDex.GtkUi;
 using Application = Gtk.Application;
 using Align = Gtk.Align;
 using Orientation = Gtk.Orientation;
+using Action = System.Action;
+using Task = System.Threading.Tasks.Task;
 using WrapMode = Pango.WrapMode;
 
 namespace NorlaTo.Views;
@@ -89,7 +91,7 @@ internal static class ShareLinks
         // If there is no default display, the copy is skipped silently. Only the exception type is
         // logged, never the link text.
         try { Display.GetDefault()?.GetClipboard().SetText(text); }
-        catch (Exception ex) { Log.Warn("Link copy failed: " + ex.GetType().Name, source: "library"); }
+        catch (Exception ex) { Log.Warn("Link copy failed: " + ex.GetType().Name, category: "library"); }
     }
 
     /// <summary>One account-wide list. At most one window; showing it again reloads it.</summary>
@@ -702,7 +704,7 @@ internal static class ShareLinks
                     }
                     catch (Exception ex)
                     {
-                        Log.Warn("Shared links thumbnail failed: " + ex.GetType().Name, source: "library");
+                        Log.Warn("Shared links thumbnail failed: " + ex.GetType().Name, category: "library");
                     }
                 }).ConfigureAwait(false);
             });

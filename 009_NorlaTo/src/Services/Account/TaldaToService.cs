@@ -78,7 +78,24 @@ public sealed class TaldaToService
             http,
             ct).ConfigureAwait(false);
 
-        return new TaldaToService(secretStore, manager);
+        return Current = new TaldaToService(secretStore, manager);
+    }
+
+    /// <summary>The service created last; lets static best-effort senders (analytics) authorize.</summary>
+    internal static TaldaToService? Current { get; private set; }
+
+    /// <summary>Adds the stored session as a bearer token when there is one; never throws.</summary>
+    public static async Task TryApplyStoredAuthorizationAsync(HttpRequestMessage request)
+    {
+        try
+        {
+            if (Current is { } service && await service.GetSessionTokenAsync().ConfigureAwait(false) is { } token)
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        }
+        catch (Exception)
+        {
+            // Unsigned, the event still goes out.
+        }
     }
 
     // ---- public surface -------------------------------------------------
@@ -167,19 +184,19 @@ public sealed class TaldaToService
         {
             // A 408 status is logged as a loopback timeout. A status of 0 is logged as null, so an
             // absent status is not reported as a real HTTP code.
-            FailureLog.Auth(ex.StatusCode == 408 ? "loopback_timeout" : "api_exception", ex.StatusCode == 0 ? null : ex.StatusCode, ex.ServerError, exception: ex, operation: "restore", durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
+            FailureLog.Auth(ex.StatusCode == 408 ? "loopback_timeout" : "api_exception", ex.StatusCode == 0 ? null : ex.StatusCode, ex.ServerError, exception: ex, source: "restore", durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
             return false;
         }
         catch (OperationCanceledException ex)
         {
             // Cancellation is logged and mapped to false like any other failure. Callers never see
             // OperationCanceledException from restore.
-            FailureLog.Auth("cancelled", exception: ex, operation: "restore", durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
+            FailureLog.Auth("cancelled", exception: ex, source: "restore", durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
             return false;
         }
         catch (Exception ex)
         {
-            FailureLog.Auth("exception", exception: ex, operation: "restore", durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
+            FailureLog.Auth("exception", exception: ex, source: "restore", durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
             return false;
         }
         finally
@@ -208,17 +225,17 @@ public sealed class TaldaToService
         {
             // Same status mapping as restore: 408 is logged as a loopback timeout, and 0 is logged
             // as no status.
-            FailureLog.Auth(ex.StatusCode == 408 ? "loopback_timeout" : "api_exception", ex.StatusCode == 0 ? null : ex.StatusCode, ex.ServerError, exception: ex, operation: "sign_in", providerHint: hint, durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
+            FailureLog.Auth(ex.StatusCode == 408 ? "loopback_timeout" : "api_exception", ex.StatusCode == 0 ? null : ex.StatusCode, ex.ServerError, exception: ex, source: "sign_in", providerHint: hint.ToString().ToLowerInvariant(), durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
             return false;
         }
         catch (OperationCanceledException ex)
         {
-            FailureLog.Auth("cancelled", exception: ex, operation: "sign_in", providerHint: hint, durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
+            FailureLog.Auth("cancelled", exception: ex, source: "sign_in", providerHint: hint.ToString().ToLowerInvariant(), durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
             return false;
         }
         catch (Exception ex)
         {
-            FailureLog.Auth("exception", exception: ex, operation: "sign_in", providerHint: hint, durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
+            FailureLog.Auth("exception", exception: ex, source: "sign_in", providerHint: hint.ToString().ToLowerInvariant(), durationMs: (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds);
             return false;
         }
         finally
@@ -328,7 +345,7 @@ public sealed class TaldaToService
         }
         catch (LanvabexApiException ex)
         {
-            FailureLog.Auth("api_exception", ex.StatusCode == 0 ? (int?)null : ex.StatusCode, ex.ServerError, exception: ex, operation: "start_trial");
+            FailureLog.Auth("api_exception", ex.StatusCode == 0 ? (int?)null : ex.StatusCode, ex.ServerError, exception: ex, source: "start_trial");
             return null;
         }
         catch (Exception ex)
@@ -358,7 +375,7 @@ public sealed class TaldaToService
         }
         catch (LanvabexApiException ex)
         {
-            FailureLog.Auth("api_exception", ex.StatusCode == 0 ? (int?)null : ex.StatusCode, ex.ServerError, exception: ex, operation: "extend_trial");
+            FailureLog.Auth("api_exception", ex.StatusCode == 0 ? (int?)null : ex.StatusCode, ex.ServerError, exception: ex, source: "extend_trial");
             return null;
         }
         catch (Exception ex)
@@ -451,7 +468,7 @@ public sealed class TaldaToService
         catch (InvalidOperationException ex)
         {
             // Not signed in or no session JWT -- the token stays stored for the next attempt.
-            FailureLog.Auth("exception", exception: ex, operation: "claim_bind");
+            FailureLog.Auth("exception", exception: ex, source: "claim_bind");
             // Each exception maps to RecoverableError rather than NotBound. The stored claim token
             // is then kept for a retry instead of being treated as consumed.
             return ClaimBindResult.RecoverableErrorResult();
@@ -459,12 +476,12 @@ public sealed class TaldaToService
         catch (LanvabexApiException ex)
         {
             // The claim exchange could not be confirmed; keep the token so a retry can recover.
-            FailureLog.Auth(ex.StatusCode == 408 ? "loopback_timeout" : "api_exception", ex.StatusCode == 0 ? (int?)null : ex.StatusCode, ex.ServerError, exception: ex, operation: "claim_bind");
+            FailureLog.Auth(ex.StatusCode == 408 ? "loopback_timeout" : "api_exception", ex.StatusCode == 0 ? (int?)null : ex.StatusCode, ex.ServerError, exception: ex, source: "claim_bind");
             return ClaimBindResult.RecoverableErrorResult();
         }
         catch (Exception ex)
         {
-            FailureLog.Auth("exception", exception: ex, operation: "claim_bind");
+            FailureLog.Auth("exception", exception: ex, source: "claim_bind");
             return ClaimBindResult.RecoverableErrorResult();
         }
         finally

@@ -102,7 +102,7 @@ internal static class PortalScreenshot
         try
         {
             // A refused registration is answered by reopening the bus and going on regardless.
-            if (!await TryRegisterAppIdAsync(connection, "dev.example.norlato").ConfigureAwait(false))
+            if (!await TryRegisterAppIdAsync(connection, "dev.lanvabex.norlato").ConfigureAwait(false))
             {
                 // The failed call may leave this connection unusable, so a fresh one is opened
                 // rather than reused.

@@ -184,12 +184,17 @@ internal sealed class PortalGlobalShortcut : IDisposable
     {
         try
         {
+            // The writer is a ref struct, so it is finished in its own block before the await (CS4007).
+            MessageBuffer call;
+            {
             using var message = connection.GetMessageWriter();
             message.WriteMethodCallHeader(PortalService, PortalPath, RegistryInterface, "Register", "sa{sv}");
             message.WriteString(appId);
             var options = message.WriteDictionaryStart();
             message.WriteDictionaryEnd(options);
-            await connection.CallMethodAsync(message.CreateMessage()).WaitAsync(CallTimeout).ConfigureAwait(false);
+            call = message.CreateMessage();
+            }
+            await connection.CallMethodAsync(call).WaitAsync(CallTimeout).ConfigureAwait(false);
             Log.Info("Shortcuts: app id registered with the desktop portal.", "hotkey");
             return true;
         }
@@ -363,11 +368,15 @@ internal sealed class PortalGlobalShortcut : IDisposable
     {
         try
         {
+            MessageBuffer call;
+            {
             using var message = _connection.GetMessageWriter();
             message.WriteMethodCallHeader(PortalService, PortalPath, PropertiesInterface, "Get", "ss");
             message.WriteString(ShortcutsInterface);
             message.WriteString("version");
-            uint version = await _connection.CallMethodAsync(message.CreateMessage(), static (Message m, object? _) =>
+            call = message.CreateMessage();
+            }
+            uint version = await _connection.CallMethodAsync(call, static (Message m, object? _) =>
             {
                 var reader = m.GetBodyReader();
                 string signature = reader.ReadSignature().ToString();

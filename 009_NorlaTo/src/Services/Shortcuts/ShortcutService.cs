@@ -234,7 +234,7 @@ internal sealed class ShortcutService : IDisposable
 
         var requests = wanted.Select(w => new PortalShortcutRequest(w.Slot.Action.Id, w.Slot.Action.Title, w.Combo)).ToList();
 
-        var binding = PortalGlobalShortcut.BindAsync(requests, "example.norlato",
+        var binding = PortalGlobalShortcut.BindAsync(requests, "dev.lanvabex.norlato",
             ApprovalTimeout, cancellationToken);
 
         // When the desktop hasn't answered after a short while, it is most likely asking the user for approval.
@@ -349,7 +349,7 @@ internal sealed class ShortcutService : IDisposable
                 // desktop shortcut is reported as the route that works, not as an ordinary active
                 // shortcut.
                 var wasUsedByAnother = slot.FallbackReason == NotActiveReason.Taken;
-                SetStatus(slot, new(wasUsedByAnother ? TextShortcutState.ActiveThroughDesktopShortcuts : TextShortcutState.Active,
+                SetStatus(slot, new(wasUsedByAnother ? TextShortcutState.ActiveInDesktopShortcuts : TextShortcutState.Active,
                     TextShortcutCopy.Added(combo.Display, wasUsedByAnother, slot.Action.Phrase), DesktopShortcutOffer.None));
             }
             else

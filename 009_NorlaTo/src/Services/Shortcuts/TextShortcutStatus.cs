@@ -30,7 +30,7 @@ internal sealed record TextShortcutStatus(TextShortcutState State, string Messag
         /// True for the three states in which the shortcut works.
         /// </summary>
         public bool IsActive => State is TextShortcutState.Active
-                or TextShortcutState.ActiveViaDesktopShortcut
+                or TextShortcutState.ActiveThroughDesktop
                 or TextShortcutState.ActiveInDesktopShortcuts;
 
         internal static TextShortcutStatus DecideFallback(DesktopShortcutFamily family,
@@ -44,11 +44,11 @@ internal sealed record TextShortcutStatus(TextShortcutState State, string Messag
                 // Add is offered only when the desktop family is known, its entries could be read
                 // and there is a command to put in an entry; any one missing leaves nothing to
                 // write.
-                var canAutomate = family != DesktopShortcutFamily.Unknown && entries is not null && command is not null;
+                var canAutomate = family != DesktopShortcutFamily.None && entries is not null && command is not null;
 
                 // With no entries or an unknown family there is nothing to read back, so the
                 // decision falls straight through to the grab's own reason.
-                if (entries is not null && family != DesktopShortcutFamily.Unknown)
+                if (entries is not null && family != DesktopShortcutFamily.None)
                 {
                         // Keyed on ours and on the copy's own program, not only on the
                         // keys matching, so the row speaks of an entry whose keys were

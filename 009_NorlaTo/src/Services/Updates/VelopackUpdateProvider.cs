@@ -34,7 +34,7 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
     {
         // A blank or whitespace feed argument falls back to the default feed.
         string rawFeed = string.IsNullOrWhiteSpace(feedUrl)
-            ? "https://downloads.example/appcast/norlato-linux/"
+            ? Environment.GetEnvironmentVariable("NORLATO_UPDATE_FEED_URL") ?? "https://downloads.example/appcast/norlato-linux/"
             : feedUrl.Trim();
 
         var source = new SimpleWebSource(rawFeed);
@@ -66,7 +66,7 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
             // A throwaway manager, used only to read the installed version, so the channel setting
             // does not matter here.
             var probe = new UpdateManager(
-                new SimpleWebSource("https://downloads.example/appcast/norlato-linux/"),
+                new SimpleWebSource(Environment.GetEnvironmentVariable("NORLATO_UPDATE_FEED_URL") ?? "https://downloads.example/appcast/norlato-linux/"),
                 locator: null);
             // A dev run that is not installed yields null, letting the recorded choice or stable
             // decide.

@@ -18,7 +18,7 @@ internal static class MarkupDialog
         // Resolved once by whichever comes first: a button click, Escape, or closing the window;
         // TrySetResult makes the later calls no-ops.
         var done = new TaskCompletionSource<string?>();
-        var win = Gtk.Window.New();
+        var win = global::Gtk.Window.New();
         win.Title = title;
         win.Modal = true;
         win.SetTransientFor(parent);

@@ -1,0 +1,3 @@
+namespace NorlaTo.Models;
+
+public enum CaptureMode { Region, Window, Fullscreen, Scroll }
