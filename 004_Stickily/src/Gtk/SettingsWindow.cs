@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using TaldaTo;
-using TaldaTo.OAuthClient;
+using static TaldaTo.OAuthClient;
 using TalviDex;
 using Gtk;
 using Pango;

@@ -618,7 +618,7 @@ sealed class StickilyApp
         var access = _licenseService.AccessState;
         // Only trialing users are nudged; any other access kind returns false before the policy is
         // consulted.
-        if (access.Kind != AccessStateKind.Trialing)
+        if (access.Kind != AccessStateKind.TrialActive)
         {
             return false;
         }
@@ -1023,7 +1023,6 @@ sealed class StickilyApp
             _syncService?.Dispose();
             _licenseService?.Dispose();
             PaywallProvider?.Dispose();
-            _deviceService?.Dispose();
             Stickily.Services.Analytics.Dispose();
             _verboseExpiryTimer?.Dispose();
             // The firehose dispose is started but not awaited, so quitting does not wait on it.

@@ -409,7 +409,7 @@ internal sealed class StickilyFlowWindow : ApplicationWindow
             StickilyFlowViewModel.FlowStep.TrialChooser => TaldaTo.Offer.OfferWindowStep.Chooser,
             StickilyFlowViewModel.FlowStep.TrialExpiry => TaldaTo.Offer.OfferWindowStep.Chooser,
             StickilyFlowViewModel.FlowStep.Hold => TaldaTo.Offer.OfferWindowStep.Chooser,
-            _ => TaldaTo.Offer.OfferWindowStep.Auth
+            _ => TaldaTo.Offer.OfferWindowStep.SignIn
         };
 
         try

@@ -32,6 +32,9 @@ public sealed class AppSettings
 
     public bool BetaUpdatesEnabled { get; set; }
     public bool BetaUpdatesDecided { get; set; }
+    /// <summary>The update staged for the next start (from → to), until that start reports it.</summary>
+    public string? StagedUpdateFromVersion { get; set; }
+    public string? StagedUpdateToVersion { get; set; }
 
     public bool AutoStickiEnabled { get; set; }
     public HotKeyBinding AutoStickiCopyHotKey { get; set; } = HotKeyBinding.AltCopyDefault();

@@ -15,7 +15,7 @@ internal static class ConfirmOnOpenRule
             return false;
         }
 
-        if (access.Kind == AccessStateKind.Unpaid)
+        if (access.Kind == AccessStateKind.Unentitled)
         {
             return true;
         }
@@ -27,7 +27,7 @@ internal static class ConfirmOnOpenRule
 internal static class TrialChipVisibility
 {
     internal static bool Shows(AccessState access) =>
-        access.Kind == AccessStateKind.Trialing;
+        access.Kind == AccessStateKind.TrialActive;
 }
 
 /// While on trial, re-check access about every 55 seconds.

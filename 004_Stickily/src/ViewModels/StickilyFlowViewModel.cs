@@ -158,7 +158,7 @@ namespace Stickily.ViewModels
             }
             if (_entry is FlowEntry.OffersFromChip or FlowEntry.OffersFromApp)
             {
-                var origin = _entry == FlowEntry.OffersFromChip ? OffersOrigin.Chip : OffersOrigin.Manage;
+                var origin = _entry == FlowEntry.OffersFromChip ? OffersOrigin.Chip : OffersOrigin.InApp;
                 await UiDispatcher.InvokeAsync(() => ShowOffers(origin)).ConfigureAwait(false);
                 return;
             }
@@ -437,15 +437,15 @@ namespace Stickily.ViewModels
             OnPropertyChanged(nameof(OffersOrigin));
             var step = surface switch
             {
-                MoneySurface.TrialExpiry => FlowStep.TrialExpiry,
-                MoneySurface.FinalPaywall => FlowStep.FinalPaywall,
+                MoneySurface.ExpiryChooser => FlowStep.TrialExpiry,
+                MoneySurface.FinalWall => FlowStep.FinalPaywall,
                 _ => FlowStep.TrialChooser
             };
             EnterStep(step);
         }
 
         public void ChooseSeeOffers() => ShowOffers(OffersOrigin.Direct);
-        public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.TrialExpiry);
+        public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.Expiry);
         /// <summary>
         /// Completes without a server call. The trial is assumed to be applied already by the card
         /// the user just saw.
@@ -467,9 +467,9 @@ namespace Stickily.ViewModels
         {
             switch (_offersOrigin)
             {
-                case OffersOrigin.TrialExpiry: EnterStep(FlowStep.TrialExpiry); break;
+                case OffersOrigin.Expiry: EnterStep(FlowStep.TrialExpiry); break;
                 case OffersOrigin.Nudge: EnterStep(FlowStep.Nudge); break;
-                case OffersOrigin.Chip: case OffersOrigin.Manage: Complete(); break;
+                case OffersOrigin.Chip: case OffersOrigin.InApp: Complete(); break;
                 default: EnterStep(FlowStep.TrialChooser); break;
             }
         }
@@ -580,8 +580,8 @@ namespace Stickily.ViewModels
             // (hook → Annual; v6.5 friction closure).
             var plan = slot switch
             {
-                OfferSlot.Annual => LicenseService.OfferPlan.Annual,
-                OfferSlot.Lifetime => LicenseService.OfferPlan.Lifetime,
+                OfferSlot.Gso => LicenseService.OfferPlan.Annual,
+                OfferSlot.FrontLtv => LicenseService.OfferPlan.Lifetime,
                 _ => LicenseService.OfferPlan.Hook
             };
             // For example, an Annual slot gives "onboarding_v2:" plus that slot's wire value. The
@@ -601,7 +601,7 @@ namespace Stickily.ViewModels
                 if (!_license.IsAuthenticated)
                 {
                     var auth = await _license.SignInAsync("checkout:" + source).ConfigureAwait(false);
-                    if (auth.Type != AccountActionType.CompletedBrowserCheckout)
+                    if (auth.Type != AccountActionResultType.Success)
                     {
                         await UiDispatcher.InvokeAsync(() => StatusMessage = auth.Message).ConfigureAwait(false);
                         return;
@@ -652,7 +652,7 @@ namespace Stickily.ViewModels
                     // session_create/not_available; every other failure logs store_error.
                     var step = browserFailed ? "open_url" : "session_create";
                     var reason = browserFailed ? "browser_open_failed"
-                        : failed.Reason == OfferPurchaseFailure.OfferingUnavailable ? "not_available"
+                        : failed.Reason == OfferPurchaseFailure.NotAvailable ? "not_available"
                         : "store_error";
                     DiagnosticLogBuffer.Shared.Add("warn", "checkout", $"Checkout failed: step={step} plan={planToken} reason={reason}");
                     _license.NotePlanScreenCheckoutProblem(source, step, reason);
@@ -712,7 +712,7 @@ namespace Stickily.ViewModels
                 {
                     // Only a Paid access completes the flow. A usable trial alone leaves the step
                     // where it is.
-                    if (_access.Kind == AccessStateKind.Paid) Complete();
+                    if (_access.Kind == AccessStateKind.Entitled) Complete();
                 }).ConfigureAwait(false);
             }
             catch (Exception ex) { DiagnosticFailureLog.Persist("activation_rearm", ex); }
@@ -735,7 +735,7 @@ namespace Stickily.ViewModels
                     {
                         // Either signal is enough: a refreshed Paid access, or the restore result
                         // saying Pro.
-                        if (_access.Kind == AccessStateKind.Paid || result.IsPro) Complete();
+                        if (_access.Kind == AccessStateKind.Entitled || result.IsPro) Complete();
                         else StatusMessage = "We couldn't confirm a purchase on this account yet. If you just bought, give it a moment and try again.";
                     }).ConfigureAwait(false);
                 }
@@ -749,7 +749,7 @@ namespace Stickily.ViewModels
             if (!_license.IsAuthenticated) return;
             // Unless forced, screens are fetched only when a money surface is due or access has
             // expired. Signed-out users never fetch.
-            if (!force && MoneySurfaceRouter.For(_access) == MoneySurface.None && _access.Kind != AccessStateKind.Expired) return;
+            if (!force && MoneySurfaceRouter.For(_access) == MoneySurface.None && _access.Kind != AccessStateKind.TrialExpired) return;
             await ResolveOfferScreensAsync().ConfigureAwait(false);
         }
 
@@ -1064,7 +1064,7 @@ namespace Stickily.ViewModels
         /// must never yank them away — the confirmed word still commits access.</summary>
         private bool IsDeliberatePresentation =>
             Step == FlowStep.Nudge
-            || (Step == FlowStep.Offers && _offersOrigin is OffersOrigin.Nudge or OffersOrigin.Chip or OffersOrigin.Manage);
+            || (Step == FlowStep.Offers && _offersOrigin is OffersOrigin.Nudge or OffersOrigin.Chip or OffersOrigin.InApp);
 
         /// <summary>Applies a projection to the in-memory state.</summary>
         private void ApplyAccess(AccessState access)
