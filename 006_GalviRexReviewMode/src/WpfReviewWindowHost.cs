@@ -219,7 +219,7 @@ public sealed class WpfReviewWindowHost : TaldaTo.ReviewMode.IReviewWindowHost
         // 2 fails to crop, the result is pin-1 and pin-3.
         IReadOnlyList<(string, TaldaTo.ReviewMode.ReviewImage)> references = crops switch
         {
-            TaldaTo.ReviewMode.ReviewCrops.PerPin => marked
+            TaldaTo.ReviewMode.ReviewCrops.Separate => marked
                 .Select((c, i) => ($"pin-{i + 1}", c))
                 .Where(c => c.Item2 is not null)
                 .Select(c => (c.Item1, c.Item2))

@@ -6,16 +6,13 @@ public enum LaunchRoute
     App,
     Offer,
     SignIn,
-    /// <summary>
-    /// Shares Offer's value 1, so a switch cannot list both and ToString may print either name;
-    /// Welcome is then pinned to 3.
-    /// </summary>
-    TrialChooser = Offer,
     Welcome = 3,
     SignInAccountAware,
     ConsentConfirm,
     Experience,
     Hold,
+    /// <summary>A value of its own (it once shared Offer's 1), so a switch can tell the two apart.</summary>
+    TrialChooser,
 }
 
 /// <summary>The result of restoring a stored session.</summary>

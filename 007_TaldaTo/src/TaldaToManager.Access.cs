@@ -93,7 +93,9 @@ public sealed partial class TaldaToManager
         }
         catch (LanvabexApiException e) when (e.StatusCode == 401)
         {
-            SetAccess(new AccessState(AccessStateKind.ReconnectRequired), [], null, resolved: true);
+            // Refused even after a refresh; a refresh the service refused has already signed out (access Unknown).
+            if (IsSignedInOrOffline)
+                SetAccess(new AccessState(AccessStateKind.ReconnectRequired), [], null, resolved: true);
             return AccessState;
         }
         var (read, readTrial) = ReadEntitlements(answer);
@@ -478,7 +480,10 @@ public sealed partial class TaldaToManager
             ? parsed
             : LanvabexTrialKind.None;
         return new TrialStatus(t.TryGetProperty("active", out var a) && a.ValueKind == JsonValueKind.True, kind,
-            DateOf(t, "started_at"), DateOf(t, "expires_at"));
+            DateOf(t, "started_at"), DateOf(t, "expires_at"))
+        {
+            ExtensionAvailable = t.TryGetProperty("extension_available", out var x) && x.ValueKind == JsonValueKind.True,
+        };
     }
 
     private static string? StringOf(JsonElement e, string name)

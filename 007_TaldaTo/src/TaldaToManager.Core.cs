@@ -162,24 +162,26 @@ public sealed partial class TaldaToManager
         Func<Exception, bool> passThrough)
     {
         ObjectDisposedException.ThrowIf(IsDisposed, this);
+        // The code is obtained before the gate is taken: the browser may take minutes, and a restore, refresh or
+        // sign-out must not wait for it.
+        SignInCode code;
+        try
+        {
+            code = await obtainCode(ct).ConfigureAwait(false);
+        }
+        catch (Exception e) when (!passThrough(e) && e is not OperationCanceledException and not LanvabexApiException)
+        {
+            throw new LanvabexApiException(0, "sign_in_failed", e.Message, e);
+        }
         await sessionGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            TokenAnswer tokens;
-            try
-            {
-                var code = await obtainCode(ct).ConfigureAwait(false);
-                tokens = await authClient.ExchangeCodeAsync(code.Code, code.CodeVerifier, code.RedirectUri, ct)
-                    .ConfigureAwait(false);
-            }
-            catch (Exception e) when (!passThrough(e) && e is not OperationCanceledException and not LanvabexApiException)
-            {
-                throw new LanvabexApiException(0, "sign_in_failed", e.Message, e);
-            }
-            await PersistSessionAsync(tokens, ct).ConfigureAwait(false);
-            await storage.RemoveSecretAsync(SignOutTombstoneKey, ct).ConfigureAwait(false);
+            var tokens = await authClient.ExchangeCodeAsync(code.Code, code.CodeVerifier, code.RedirectUri, ct)
+                .ConfigureAwait(false);
+            var persisted = await PersistSessionAsync(tokens, ct).ConfigureAwait(false)
+                && await storage.RemoveSecretAsync(SignOutTombstoneKey, ct).ConfigureAwait(false);
             Adopt(tokens.AccessToken, tokens.RefreshToken, tokens.Account, State.SignedIn, newSession: true);
-            NoteStorage(StorageReadStatus.Found, storage.Persistent);
+            NoteStorage(StorageReadStatus.Found, persisted && storage.Persistent);
             LanvabexLog.Event(logger, LanvabexLogLevel.Info, "signed_in",
                 new Dictionary<string, string?> { ["provider"] = provider?.ToString() });
             return tokens.Account;
@@ -393,14 +395,13 @@ public sealed partial class TaldaToManager
 
     private void RaisePropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-    private async Task PersistSessionAsync(TokenAnswer tokens, CancellationToken ct)
-    {
-        await storage.WriteSecretAsync(BasKey, EncodeToken(tokens.AccessToken)!, ct).ConfigureAwait(false);
-        await storage.WriteSecretAsync(RefreshKey, EncodeToken(tokens.RefreshToken)!, ct).ConfigureAwait(false);
-        await storage.WriteSecretAsync(SessionMetaKey,
-            JsonSerializer.SerializeToUtf8Bytes(new SessionMeta(tokens.ExpiresAt, DateTimeOffset.UtcNow)), ct).ConfigureAwait(false);
-        await storage.WriteSecretAsync(AccountKey, JsonSerializer.SerializeToUtf8Bytes(tokens.Account), ct).ConfigureAwait(false);
-    }
+    /// <summary>Stores the session; false when any write failed.</summary>
+    private async Task<bool> PersistSessionAsync(TokenAnswer tokens, CancellationToken ct)
+        => await storage.WriteSecretAsync(BasKey, EncodeToken(tokens.AccessToken)!, ct).ConfigureAwait(false)
+            & await storage.WriteSecretAsync(RefreshKey, EncodeToken(tokens.RefreshToken)!, ct).ConfigureAwait(false)
+            & await storage.WriteSecretAsync(SessionMetaKey,
+                JsonSerializer.SerializeToUtf8Bytes(new SessionMeta(tokens.ExpiresAt, DateTimeOffset.UtcNow)), ct).ConfigureAwait(false)
+            & await storage.WriteSecretAsync(AccountKey, JsonSerializer.SerializeToUtf8Bytes(tokens.Account), ct).ConfigureAwait(false);
 
     private async Task ClearStoredSessionAsync(CancellationToken ct)
     {

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using TaldaTo.Diagnostics;
 using TaldaTo.Onboarding;
+using TaldaTo.ReviewMode;
 
 namespace TaldaTo.Tests;
 
@@ -168,6 +169,81 @@ public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<St
         Assert.True(await client.Consent.IsEnabledAsync());
         await client.Consent.ConfirmOptOutAsync();
         Assert.False(await client.Consent.IsEnabledAsync());
+    }
+
+    [Fact]
+    public async Task ReviewIsFiledAtTheStandIn()
+    {
+        await using var manager = await SignedInAsync(NewEmail());
+        var service = new ReviewModeService(new TaldaToReviewTransport(manager), null);
+        service.AccountDidChange(manager.Account!.TaldaToId);
+        await service.WaitForCheckAsync();
+
+        var filed = await service.SubmitAsync(new ReviewSubmission
+        {
+            Body = "Bold does nothing",
+            App = "markdly",
+            Version = "1.2.3",
+            Channel = "stable",
+            System = "Debian GNU/Linux 12",
+            Attachments = [new ReviewAttachment("window.png", "image/png", [137, 80, 78, 71])],
+        });
+
+        Assert.True(service.IsEligible);
+        Assert.True(filed.Number > 0);
+        Assert.Equal(1, filed.Attached);
+    }
+
+    [Fact]
+    public async Task JourneyEventsReachTheAppEventsEndpoint()
+    {
+        await using var manager = await SignedInAsync(NewEmail());
+        var marker = Guid.NewGuid().ToString("N");
+
+        manager.Journey.Emit("trial_chooser_choice", ("choice", marker));
+
+        for (var i = 0; i < 50 && !(await server.Http.GetStringAsync(new Uri(server.BaseUrl, "/test/log/app-events"))).Contains(marker); i++)
+            await Task.Delay(100);
+        var log = await server.Http.GetStringAsync(new Uri(server.BaseUrl, "/test/log/app-events"));
+        Assert.Contains(marker, log);
+        Assert.Contains("trial_chooser_choice", log);
+    }
+
+    [Fact]
+    public async Task OnboardingStateIsKeptPerAccountInTheAppStorage()
+    {
+        var storage = new MemoryStorage();
+        var store = new LanvabexOnboardingStateStore(storage);
+        await store.SetAccountAsync("acct-a");
+        await store.SaveAsync(OnboardingState.Empty with { FirstRunCompleted = true, CompletedStepIds = ["bold"] });
+
+        await store.SetAccountAsync("acct-b");
+        Assert.Equal(OnboardingState.Empty, await store.LoadAsync());
+        var again = new LanvabexOnboardingStateStore(storage);
+        await again.SetAccountAsync("acct-a");
+        Assert.Equal(OnboardingState.Empty with { FirstRunCompleted = true, CompletedStepIds = ["bold"] }, await again.LoadAsync());
+    }
+
+    [Fact]
+    public async Task UnreadableStorageHoldsTheAccountInsteadOfSigningOut()
+    {
+        await using var manager = await TaldaToManager.CreateAsync(server.Config(NewEmail()), new LockedStorage());
+
+        var result = await manager.RestoreWithResultAsync();
+
+        Assert.Equal(RestoreOutcome.StorageUnavailable, result.Outcome);
+        Assert.Equal(TaldaToManager.State.SessionStorageUnavailable, manager.CurrentState);
+        Assert.Equal(StorageReadStatus.Unavailable, manager.SessionStorageStatus);
+        Assert.Equal(AccessStateKind.Unknown, (await manager.GetAccessStateAsync()).Kind);
+    }
+
+    private sealed class LockedStorage : ILanvabexStorage
+    {
+        public Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default) => throw new LanvabexStorageUnavailableException();
+
+        public Task<byte[]?> GetSecretAsync(string key, CancellationToken ct = default) => throw new LanvabexStorageUnavailableException();
+
+        public Task RemoveSecretAsync(string key, CancellationToken ct = default) => throw new LanvabexStorageUnavailableException();
     }
 
     [Fact]
