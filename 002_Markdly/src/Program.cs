@@ -95,7 +95,7 @@ internal static class Program
    var display = Gdk.Display.GetDefault();
    if (display != null) Services.WindowIcon.Apply(display, null);
    // Error reporting starts in the background.
-   _ = Task.Run(InitFirehoseAsync);
+   _ = System.Threading.Tasks.Task.Run(InitFirehoseAsync);
 
 		var vm = new ViewModels.MainWindowViewModel();
 	 var window = new Views.MainWindow(app, vm);
@@ -113,7 +113,7 @@ internal static class Program
  /// <summary>
  /// Failure to start error reporting is swallowed so it can never take down startup.
  /// </summary>
- private static async Task InitFirehoseAsync()
+ private static async System.Threading.Tasks.Task InitFirehoseAsync()
  {
   try
   {

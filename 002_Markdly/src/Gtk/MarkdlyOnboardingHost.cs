@@ -158,7 +158,7 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
         // The button is added at most once per card, only for steps that show Continue, and only
         // once the card's footer exists; until then a later tick tries again.
         if (_continueButton is not null ||
-            !MarkdlyExperience.ShowsContinue(step.Id) ||
+            !MarkdlyExperience.ShowsContinueImmediately(step.Id) ||
             FooterOf(coachMark.Callout) is not Box footer)
             return;
 
@@ -337,8 +337,8 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
             return;
 
         var place = MarkdlySpotlight.PlaceCard(width, height, cardWidth, cardHeight, outline);
-        var left = (int)Math.Round(place.Left);
-        var top = (int)Math.Round(place.Top);
+        var left = (int)Math.Round(place.X);
+        var top = (int)Math.Round(place.Y);
         // The end margin stays at the edge inset, while the start and top margins carry the
         // position.
         var right = (int)Math.Round(edge);

@@ -7,6 +7,7 @@ using Gtk;
 using Markdly.Services;
 using Markdly.Utilities;
 using Version = System.Version;
+using ToolbarOverflow = Markdly.Utilities.ToolbarOverflow;
 
 namespace Markdly.Gtk;
 

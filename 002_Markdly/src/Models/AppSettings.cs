@@ -101,6 +101,14 @@ namespace Markdly.Models
         /// <summary>Opts the shared MCP into desktop tools that mutate or open documents.</summary>
         public bool McpWriteAccessEnabled { get; set; }
 
+        // ── Window (the first window's size, restored at launch; 0 = not saved yet) ──
+        public int WindowWidth { get; set; }
+        public int WindowHeight { get; set; }
+
+        // ── Session (open tabs across windows, restored at launch) ──
+        public List<SessionDocument> SessionDocuments { get; set; } = new();
+        public string? SelectedSessionId { get; set; }
+
         // ── Workspace (Phase 2 page/folder browser) ──
         public List<WorkspaceFavorite> WorkspaceFavorites { get; set; } = new();
 
@@ -174,6 +182,10 @@ namespace Markdly.Models
         // ── First-run ──
         public bool HasSeenWelcome { get; set; }
         public bool HasFiredAppFirstOpened { get; set; }
+        /// <summary>The guided first run has been shown; cleared by Reset Local Data.</summary>
+        public bool HasSeenOnboarding { get; set; }
+        /// <summary>The account library's onboarding state was seeded from these settings once.</summary>
+        public bool OnboardingV2StateSeeded { get; set; }
 
         private static readonly string SettingsDir = AppPaths.AppDataDirectory;
         private static readonly string SettingsPath = AppPaths.SettingsFile;
@@ -267,7 +279,7 @@ namespace Markdly.Models
             if (string.IsNullOrWhiteSpace(s.DeviceId) || !s.DeviceId.StartsWith("dev_", StringComparison.Ordinal))
                 s.DeviceId = "dev_" + Guid.NewGuid().ToString("N");
 
-            s.AppearanceMode = AppTheme.Normalize(s.AppearanceMode);
+            s.AppearanceMode = s.AppearanceMode is "Light" or "Dark" ? s.AppearanceMode : "Auto";
 
             // Merge account + entitlement cache from the shared TaldaTo session last (S2.10).
             if (OperatingSystem.IsWindows())

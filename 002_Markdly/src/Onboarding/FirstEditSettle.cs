@@ -48,6 +48,9 @@ public sealed class FirstEditSettle
     /// or was created.</summary>
     public void Reset() => _lastEditAt = null;
 
+    /// <summary>An edit has been noted since the last reset.</summary>
+    public bool HasPendingEdit => _lastEditAt.HasValue;
+
     /// <summary>True once the document has changed, there has been an
     /// edit, and the quiet period has elapsed since it, measured against
     /// <paramref name="now"/>.</summary>

@@ -16,6 +16,7 @@ using TaldaTo.Onboarding;
 
 using AnchorRect = TaldaTo.Onboarding.AnchorRect;
 using OnboardingCopy = TaldaTo.Onboarding.OnboardingCopy;
+using Path = System.Windows.Shapes.Path;
 
 namespace Markdly.Onboarding;
 

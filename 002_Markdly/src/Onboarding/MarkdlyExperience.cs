@@ -109,7 +109,7 @@ public static class MarkdlyExperience
                 title: "Make a word bold",
                 ask: $"We selected the word \"{BoldWord}\" for you. Click Bold to mark it up.",
                 anchor: new AnchorRef(BoldAnchorId),
-                completeWhenSignal: BoldSignal,
+                completionSignal: BoldSignal,
                 successMessage: BoldSuccess),
 
             ExperienceStep.Guided(
@@ -117,7 +117,7 @@ public static class MarkdlyExperience
                 title: "The Visual tab",
                 ask: "Visual is the finished document, with every mark turned into formatting. You can write in it too.",
                 anchor: new AnchorRef(PreviewAnchorId),
-                completeWhenSignal: PreviewViewSignal,
+                completionSignal: PreviewViewSignal,
                 successMessage: PreviewSuccess),
 
             ExperienceStep.Guided(
@@ -125,7 +125,7 @@ public static class MarkdlyExperience
                 title: "The Split view tab",
                 ask: "Split view puts the markdown and the finished document side by side. Write in either one.",
                 anchor: new AnchorRef(SplitAnchorId),
-                completeWhenSignal: SplitViewSignal,
+                completionSignal: SplitViewSignal,
                 successMessage: SplitSuccess),
 
             ExperienceStep.Guided(
@@ -133,9 +133,41 @@ public static class MarkdlyExperience
                 title: "Add it to your cloud library",
                 ask: "Put this document in your library so it opens on your other devices.",
                 anchor: new AnchorRef(CloudAnchorId),
-                completeWhenSignal: "first_cloud_upload",
+                completionSignal: "first_cloud_upload",
                 successMessage: CloudSuccess),
         ];
+
+    /// <summary>The account library's onboarding setup for Markdly: its identity, promise and steps.</summary>
+    public static OnboardingConfig Config(object? lockup = null) => new()
+    {
+        AppSlug = "markdly",
+        AppName = "Markdly",
+        Promise = Promise,
+        Lockup = lockup,
+        Steps = BuildSteps(),
+    };
+
+    /// <summary>Markdly's own anchors get the rounded highlight; any other anchor a square one.</summary>
+    public static double CornerRadiusFor(string anchorId) =>
+        anchorId.StartsWith("markdly.", System.StringComparison.Ordinal) ? HighlightCornerRadius : 0;
+
+    /// <summary>The signal that choosing a view mode fires for the view steps; null for other modes.</summary>
+    public static string? SignalForViewMode(string viewMode) => viewMode switch
+    {
+        Utilities.ViewModeNames.Visual => PreviewViewSignal,
+        Utilities.ViewModeNames.Split => SplitViewSignal,
+        _ => null,
+    };
+
+    /// <summary>
+    /// The view a step starts from: the Markdown source, where Bold works and where the Visual and
+    /// Split tabs are still there to be clicked. Null leaves the view as it is.
+    /// </summary>
+    public static string? ViewModeFor(string? stepId) => stepId switch
+    {
+        BoldStepId or PreviewStepId or SplitStepId => Utilities.ViewModeNames.Markdown,
+        _ => null,
+    };
 
     /// <summary>
     /// Steps whose task needs no further action from the writer, so they

@@ -63,7 +63,7 @@ internal sealed class OnboardingRuntime
         // The account is read through a delegate each time it is needed, so a later sign-in or
         // sign-out is seen without rebuilding the runtime.
         var binding = new OnboardingAccountBinding(stateStore,
-                                                   currentAccount: () => observer?.Manager.Account?.TaldaToId);
+                                                   signedInAccount: () => observer?.Manager.Account?.TaldaToId);
 
         return new OnboardingRuntime(settings, storage, stateStore, journey, binding);
     }

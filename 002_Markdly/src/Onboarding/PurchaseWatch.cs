@@ -1,3 +1,4 @@
+using Markdly.ViewModels;
 using TaldaTo.Onboarding;
 
 namespace Markdly.Onboarding;
@@ -26,15 +27,15 @@ internal static class PurchaseWatch
 
     /// <summary>What to check when the reader returns to Markdly: nothing unless the trial runs and no poll is running; an activation read
     /// within the checkout hand-off window; a passive read otherwise.</summary>
-    internal static PurchaseCheck OnResume(bool trialRunning, TimeSpan? sinceCheckoutOpened, bool pollRunning)
+    internal static PurchaseWatchKind OnResume(bool trialRunning, TimeSpan? sinceCheckoutOpened, bool pollRunning)
     {
         // A running poll is already checking, so a second check is not started on resume.
-        if (!trialRunning || pollRunning) return PurchaseCheck.None;
+        if (!trialRunning || pollRunning) return PurchaseWatchKind.None;
         // Elapsed time from zero through 30 minutes counts as a checkout return; a negative value,
         // from a clock change, or null falls back to a passive read.
         return sinceCheckoutOpened is { } elapsed && elapsed >= TimeSpan.Zero && elapsed <= CheckoutHandoffWindow
-            ? PurchaseCheck.Activation
-            : PurchaseCheck.Passive;
+            ? PurchaseWatchKind.Activation
+            : PurchaseWatchKind.Passive;
     }
 
     /// <summary>Whether the trial's non-modal read should fire: the trial is running, no money surface is standing, no poll is running and

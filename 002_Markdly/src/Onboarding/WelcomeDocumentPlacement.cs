@@ -37,6 +37,22 @@ public static class WelcomeDocumentPlacement
     }
 
     /// <summary>
+    /// Where the welcome document goes: nowhere when the active tab already shows it, the tab that
+    /// holds it when another does, the active tab when that is a pristine Untitled, otherwise a
+    /// tab of its own.
+    /// </summary>
+    internal static WelcomeDocumentPlan For(
+        string welcome, string? activeText, bool activeIsPristine, IReadOnlyList<string?> tabTexts, int activeIndex)
+    {
+        ArgumentNullException.ThrowIfNull(tabTexts);
+        if (string.Equals(activeText, welcome, StringComparison.Ordinal))
+            return new WelcomeDocumentPlan(WelcomeDocumentAction.AlreadyShowing, activeIndex);
+        var tab = TabToShow(tabTexts.Select(t => string.Equals(t, welcome, StringComparison.Ordinal)).ToList(), activeIndex);
+        if (tab >= 0) return new WelcomeDocumentPlan(WelcomeDocumentAction.SwitchToTab, tab);
+        return new WelcomeDocumentPlan(activeIsPristine ? WelcomeDocumentAction.SeedActiveTab : WelcomeDocumentAction.OpenNewTab);
+    }
+
+    /// <summary>
     /// What to put in the active, pathless buffer once its stored content has
     /// been read: the stored text when the buffer was edited, welcome's body
     /// for an unedited welcome buffer, and otherwise the stored text.

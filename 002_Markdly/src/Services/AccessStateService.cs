@@ -20,7 +20,7 @@ public sealed class AccessStateService : IDisposable
     private readonly object stateLock = new();
 
     /// <summary>Last derived access state, shared across reader threads.</summary>
-    private AccessState _state = AccessState.Unknown;
+    private TaldaTo.Onboarding.AccessState _state = TaldaTo.Onboarding.AccessState.Unknown;
 
     public AccessStateService(TaldaToService account, EntitlementService entitlements, AnalyticsService analytics)
     {
@@ -31,7 +31,7 @@ public sealed class AccessStateService : IDisposable
 
     public event Action? StateChanged;
 
-    public AccessState State
+    public TaldaTo.Onboarding.AccessState State
     {
         get
         {
@@ -73,7 +73,7 @@ public sealed class AccessStateService : IDisposable
     {
         if (account is not { IsSignedIn: true })
         {
-            Observe(AccessState.Unknown);
+            Observe(TaldaTo.Onboarding.AccessState.Unknown);
             return;
         }
         // At launch the read always skips whatever answer is already held.
@@ -89,7 +89,7 @@ public sealed class AccessStateService : IDisposable
     {
         if (account is not { IsSignedIn: true })
         {
-            Observe(AccessState.Unknown);
+            Observe(TaldaTo.Onboarding.AccessState.Unknown);
             return false;
         }
 
@@ -186,14 +186,14 @@ public sealed class AccessStateService : IDisposable
     {
         // Logging out wipes the account's identity, so the next observation must not carry
         // anything across it.
-        Observe(AccessState.Unknown);
+        Observe(TaldaTo.Onboarding.AccessState.Unknown);
     }
 
     /// <summary>
     /// Publishes the shared state, writes the receipt for a decided state (see
     /// <see cref="McpIntegrationService"/>), and raises <see cref="StateChanged"/> when it changed.
     /// </summary>
-    private void Observe(AccessState state)
+    private void Observe(TaldaTo.Onboarding.AccessState state)
     {
         bool changed;
         bool unlocked;

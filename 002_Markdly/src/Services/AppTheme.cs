@@ -118,7 +118,7 @@ public static class AppTheme
             // Windows implementing IPinnedDarkWindow are skipped, so their captions stay dark
             // whatever the app mode.
             if (window is IPinnedDarkWindow) continue;
-            LanvabexWindowChrome.Apply(window, useDarkMode: !IsLight);
+            LanvabexWindowChrome.Apply(window, isDark: !IsLight);
         }
     }
 }

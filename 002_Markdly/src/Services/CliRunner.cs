@@ -139,7 +139,7 @@ public static class CliRunner
             var outPath = output ?? Path.ChangeExtension(input, ".html");
             var customCss = TryLoadCustomCss();
             // The CLI always renders in dark mode, whatever the app's theme setting.
-            var html = MarkdownRenderer.RenderDocument(markdown, customCss, mode: "dark");
+            var html = MarkdownRenderer.RenderDocument(markdown, customCss, colorScheme: "dark");
             try
             {
                 await File.WriteAllTextAsync(outPath, html).ConfigureAwait(false);

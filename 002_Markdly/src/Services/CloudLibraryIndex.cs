@@ -160,6 +160,35 @@ public sealed class CloudLibraryIndex
     }
 
     /// <summary>Forgets the mirror for a local file.</summary>
+    /// <summary>A renamed file keeps its cloud connection (see <see cref="CloudIndexKeys.Rekey"/>).</summary>
+    public bool Rekey(string? oldLocalPath, string? newLocalPath)
+    {
+        var oldKey = Normalize(oldLocalPath);
+        var newKey = Normalize(newLocalPath);
+        if (oldKey is null || newKey is null) return false;
+        lock (_lock)
+        {
+            EnsureLoaded();
+            if (!CloudIndexKeys.Rekey(_entries, oldKey, newKey, StringComparer.OrdinalIgnoreCase)) return false;
+            Persist();
+            return true;
+        }
+    }
+
+    /// <summary>Drops every connection to a document absent from a complete library listing.</summary>
+    public void PruneMissing(IEnumerable<string> liveDocIds)
+    {
+        var live = new HashSet<string>(liveDocIds, StringComparer.Ordinal);
+        lock (_lock)
+        {
+            EnsureLoaded();
+            var gone = _entries.Where(kv => !live.Contains(kv.Value.DocId)).Select(kv => kv.Key).ToList();
+            if (gone.Count == 0) return;
+            foreach (var k in gone) _entries.Remove(k);
+            Persist();
+        }
+    }
+
     public void Remove(string localPath)
     {
         var key = Normalize(localPath);

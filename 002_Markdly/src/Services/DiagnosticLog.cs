@@ -86,6 +86,13 @@ public sealed class DiagnosticLogBuffer
         }
     }
 
+    /// <summary>The lowest level kept: "debug" keeps debug entries (verbose mode), anything else starts at info.</summary>
+    public string MinLevel
+    {
+        get => VerboseEnabled ? "debug" : "info";
+        set => VerboseEnabled = string.Equals(value, "debug", StringComparison.Ordinal);
+    }
+
     public void Debug(string category, string msg)
     {
         Add("debug", category, msg);

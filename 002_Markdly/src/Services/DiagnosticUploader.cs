@@ -24,11 +24,15 @@ namespace Markdly.Services;
 public sealed class DiagnosticUploader
 {
     /// <summary>Endpoint URL the uploader posts to. Exposed for the Account view's help text.</summary>
-    public const string DiagnosticsUrl = "https://identity.example/diagnostics";
+    /// <summary>The account service's base URL; LANVABEX_SERVER_URL overrides it.</summary>
+    private static string ServerBase =>
+        Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL")?.TrimEnd('/') ?? "https://identity.example";
+
+    public static readonly string DiagnosticsUrl = ServerBase + "/diagnostics";
 
     /// <summary>identity-api readiness endpoint. Auto-uploads check this before attempting the
     /// POST, within a 3-second ceiling.</summary>
-    public const string HealthUrl = "https://identity.example/health";
+    public static readonly string HealthUrl = ServerBase + "/health";
 
     /// <summary>Client kind the server expects in the metadata.</summary>
     public const string ClientKind = "markdly-windows";
@@ -464,7 +468,7 @@ public sealed class DiagnosticUploader
         if (!resp.IsSuccessStatusCode)
         {
             // When the error body has no error field, the exception message is empty.
-            throw new HttpRequestException(ExtractServerError(body) ?? "");
+            throw new DiagnosticUploadException(ExtractServerError(body) ?? "");
         }
         return body;
     }

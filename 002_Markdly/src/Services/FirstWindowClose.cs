@@ -1,22 +1,5 @@
 namespace Markdly.Services;
 
-/// <summary>What closing the first window should do.</summary>
-public enum FirstWindowCloseAction
-{
-    /// <summary>Nothing stands in the way; the window closes.</summary>
-    Quit,
-    /// <summary>Step back to the editor, then ask about unsaved work.</summary>
-    BackToEditorThenAsk,
-    /// <summary>Ask, then save-and-quit or quit-keeping-unsaved.</summary>
-    Ask,
-    /// <summary>Another window is showing; this one steps aside.</summary>
-    StepAside,
-    /// <summary>Another window is showing; leave the settings page, then step aside.</summary>
-    LeaveSettingsThenStepAside,
-    /// <summary>Quit while keeping the unsaved work.</summary>
-    QuitKeepingUnsaved,
-}
-
 /// <summary>Decides what closing the first window does, as a pure function of
 /// where it stands and what is unsaved.</summary>
 public static class FirstWindowClose

@@ -121,6 +121,41 @@ public static class MarkdownGfm
     /// Cell text from source: drop the escaping backslash before a pipe.
     public static string UnescapePipes(string cell) => cell.Replace(@"\|", "|", StringComparison.Ordinal);
 
+    private static readonly MarkdownPipeline TablePipeline = new MarkdownPipelineBuilder().UsePipeTables().Build();
+
+    /// Splits a GFM table out of a closed paragraph (text directly above a table is one paragraph
+    /// to the block parser): the paragraph keeps the lines above the header row, and the table
+    /// lines, parsed as a table, follow it in its parent. A paragraph that is all table is replaced.
+    public static void SplitTableOut(BlockProcessor processor, Block block)
+    {
+        if (block is not ParagraphBlock paragraph || paragraph.Parent is not { } parent) return;
+        var lines = new List<string>(paragraph.Lines.Count);
+        for (int i = 0; i < paragraph.Lines.Count; i++) lines.Add(paragraph.Lines.Lines[i].Slice.ToString());
+        if (FindTable(lines) is not { } found) return;
+
+        var parsed = Markdown.Parse(string.Join("\n", lines.Skip(found.Header)), TablePipeline);
+        if (!parsed.OfType<Table>().Any()) return;
+        var at = parent.IndexOf(paragraph) + 1;
+        if (found.Header == 0)
+        {
+            parent.Remove(paragraph);
+            at--;
+        }
+        else
+        {
+            // The paragraph keeps only its lines above the table.
+            while (paragraph.Lines.Count > found.Header) paragraph.Lines.RemoveAt(paragraph.Lines.Count - 1);
+        }
+        foreach (var moved in parsed.ToList())
+        {
+            parsed.Remove(moved);
+            // Their inlines are parsed already; the document's own inline pass leaves them alone.
+            foreach (var leaf in moved.Descendants<LeafBlock>()) leaf.ProcessInlines = false;
+            if (moved is LeafBlock movedLeaf) movedLeaf.ProcessInlines = false;
+            parent.Insert(at++, moved);
+        }
+    }
+
     /// (0-based index of the header row, its column aligns) for the first
     /// table in <paramref name="lines"/>, or null if there is none.
     internal static (int Header, List<TableColumnAlign?> Aligns)? FindTable(IReadOnlyList<string> lines)

@@ -239,6 +239,16 @@ public static class MarkdownRenderer
     public static string RenderExportDocument(string markdown, string? documentFolder) =>
         RenderDocument(markdown, extraCss: null, colorScheme: "light", documentFolder: documentFolder);
 
+    /// <summary>Light export document with the theme CSS, inlined local images and the document's
+    /// title in place of "Preview".</summary>
+    public static string RenderExportDocument(string markdown, string? extraCss, string? documentFolder, string? title)
+    {
+        var html = RenderDocument(markdown, extraCss, "light", documentFolder);
+        return string.IsNullOrWhiteSpace(title)
+            ? html
+            : html.Replace("<title>Preview</title>", "<title>" + WebUtility.HtmlEncode(title) + "</title>");
+    }
+
     /// <summary>
     /// Wraps the Markdig-generated body inside a full HTML5 document.
     /// <para><paramref name="extraCss"/>, when given, is emitted in its own style tag inside

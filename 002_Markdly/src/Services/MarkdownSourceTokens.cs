@@ -42,6 +42,20 @@ internal static class MarkdownSourceTokens
         @"(?<!\*)\*\*\*(?=[^\s*])(?:.+?)(?<=[^\s*])\*\*\*(?!\*)|(?<![_\w])___(?=[^\s_])(?:.+?)(?<=[^\s_])___(?![_\w])|(?<!\*)\*\*_(?=\S)(?:.+?)(?<=\S)_\*\*(?!\*)|(?<![_\w])__\*(?=\S)(?:.+?)(?<=\S)\*__(?![_\w])|(?<![_\w])_\*\*(?=\S)(?:.+?)(?<=\S)\*\*_(?![_\w])",
         Opts);
 
+    /// <summary>One bold-italic run: its outer bounds and the bounds of the text between its markers.</summary>
+    public readonly record struct BoldItalicSpan(int Start, int TextStart, int TextEnd, int End);
+
+    /// <summary>Every <see cref="BoldItalic"/> run in <paramref name="text"/>, markers and text apart.</summary>
+    public static IEnumerable<BoldItalicSpan> BoldItalicSpans(string text)
+    {
+        foreach (Match m in BoldItalic.Matches(text ?? string.Empty))
+        {
+            if (m.Length < 2 * BoldItalicMarkerLength) continue;
+            yield return new BoldItalicSpan(m.Index, m.Index + BoldItalicMarkerLength,
+                m.Index + m.Length - BoldItalicMarkerLength, m.Index + m.Length);
+        }
+    }
+
     /// <summary>The 1-based line numbers of the text that the fence tracker
     /// reports as inside a fenced code block.</summary>
     public static HashSet<int> ComputeFencedLines(string documentText)

@@ -50,6 +50,29 @@ public static class McpIntegrationService
         }
     }
 
+    /// <summary>
+    /// The receipt the MCP server reads to know whether Pro tools are unlocked: written whenever the
+    /// access state is decided, never while it is unknown.
+    /// </summary>
+    public static void WriteProReceipt(bool unlocked)
+    {
+        try
+        {
+            Directory.CreateDirectory(AppPaths.AppDataDirectory);
+            var payload = new Dictionary<string, object?>
+            {
+                ["pro"] = unlocked,
+                ["updatedAt"] = DateTime.UtcNow.ToString("o"),
+                ["source"] = "linux",
+            };
+            File.WriteAllText(AppPaths.ProReceiptFile, JsonSerializer.Serialize(payload, JsonOptions));
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine($"MCP integration: unable to write the Pro receipt — {ex.Message}");
+        }
+    }
+
     public static bool IsWriteModeEnabledOnDisk()
     {
         try

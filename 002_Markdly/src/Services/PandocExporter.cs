@@ -77,6 +77,9 @@ public static class PandocFormatInfo
     /// Only PDF needs a LaTeX engine; the check happens before the converter is started.
     /// </summary>
     public static bool NeedsLatexEngine(this PandocFormat format) => format == PandocFormat.Pdf;
+
+    /// <summary>The save dialog's patterns for the format.</summary>
+    public static string[] FilePatterns(this PandocFormat format) => ["*." + format.FileExtension()];
 }
 
 /// <summary>Typed result of a Pandoc-backed export.</summary>
@@ -109,13 +112,15 @@ public static class PandocExporter
     /// pandoc or tools subfolder), then PATH.</summary>
     public static string? LocatePandoc()
     {
+        // Linux has no .exe suffix on the executable (Debian's pandoc is /usr/bin/pandoc).
+        var PandocExe = OperatingSystem.IsWindows() ? "pandoc.exe" : "pandoc";
         var baseDir = AppContext.BaseDirectory;
         // Copies next to the app win over PATH, in this order.
         var candidates = new[]
         {
-            Path.Combine(baseDir, "pandoc.exe"),
-            Path.Combine(baseDir, "pandoc", "pandoc.exe"),
-            Path.Combine(baseDir, "tools", "pandoc.exe"),
+            Path.Combine(baseDir, PandocExe),
+            Path.Combine(baseDir, "pandoc", PandocExe),
+            Path.Combine(baseDir, "tools", PandocExe),
         };
         foreach (var candidate in candidates)
         {
@@ -132,7 +137,7 @@ public static class PandocExporter
                 // Split already drops empty entries; this also skips entries that are only
                 // whitespace.
                 if (string.IsNullOrWhiteSpace(dir)) { continue; }
-                var candidate = Path.Combine(dir, "pandoc.exe");
+                var candidate = Path.Combine(dir, PandocExe);
                 if (File.Exists(candidate)) { return candidate; }
             }
             catch { }
@@ -152,7 +157,7 @@ public static class PandocExporter
             if (string.IsNullOrWhiteSpace(dir)) { continue; }
             foreach (var engine in engines)
             {
-                try { if (File.Exists(Path.Combine(dir, engine))) { return true; } }
+                try { if (File.Exists(Path.Combine(dir, OperatingSystem.IsWindows() ? engine : engine[..^4]))) { return true; } }
                 catch { }
             }
         }

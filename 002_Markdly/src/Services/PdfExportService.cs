@@ -183,7 +183,7 @@ public static class PdfExportService
         try
         {
             string? found = null;
-            Gtk.Functions.EnumeratePrinters(destination =>
+            global::Gtk.Functions.EnumeratePrinters(destination =>
             {
                 if (!destination.GetIsVirtual() || !destination.GetAcceptsPdf())
                     return false;

@@ -1,5 +1,6 @@
 using Gtk;
 using WebKit;
+using PrintOperation = WebKit.PrintOperation;
 
 namespace Markdly.Services;
 

@@ -74,6 +74,10 @@ public static class QuickOpenIndex
         return entries.OrderByDescending(e => e.LastWriteUtc).ToList();
     }
 
+    /// <summary>The folder's index built off the calling thread.</summary>
+    public static Task<List<QuickOpenEntry>> BuildAsync(string? root, CancellationToken ct) =>
+        Task.Run(() => Build(root, null, ct), ct);
+
     public static List<QuickOpenEntry> Filter(IReadOnlyList<QuickOpenEntry> entries, string? query)
     {
         if (entries is null) return [];

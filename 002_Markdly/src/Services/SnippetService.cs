@@ -17,7 +17,11 @@ public sealed class SnippetService
     private readonly object _gate = new();
     private List<Snippet> _snippets = new();
 
-    public SnippetService() => Load();
+    public SnippetService()
+    {
+        Load();
+        LoadVariables();
+    }
 
     public IReadOnlyList<Snippet> GetAll()
     {
@@ -61,6 +65,79 @@ public sealed class SnippetService
     public void ResetToDefaults()
     {
         lock (_gate) { _snippets = Starters(); Save(); }
+    }
+
+    /// <summary>Replaces the whole library with the editor's list.</summary>
+    public void ReplaceAll(IEnumerable<Snippet> snippets)
+    {
+        lock (_gate) { _snippets = snippets.ToList(); Save(); }
+    }
+
+    /// <summary>The user's own {{name}} variables, kept beside the library.</summary>
+    public IReadOnlyDictionary<string, string> GetVariables()
+    {
+        lock (_gate) return new Dictionary<string, string>(_variables, StringComparer.Ordinal);
+    }
+
+    /// <summary>Replaces every variable; with a name given twice the last value wins.</summary>
+    public void ReplaceVariables(IEnumerable<KeyValuePair<string, string>> variables)
+    {
+        lock (_gate)
+        {
+            _variables = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (var (name, value) in variables) _variables[name] = value;
+            SaveVariables();
+        }
+    }
+
+    /// <summary>
+    /// The snippet's text with the built-in placeholders and the user's variables filled in, and
+    /// where the caret goes ({{cursor}}, else the end).
+    /// </summary>
+    public (string Text, int CursorOffset) Expand(Snippet snippet, DateTime? now = null)
+    {
+        var (text, caret) = snippet.Expand(now);
+        foreach (var (name, value) in GetVariables())
+        {
+            var token = "{{" + name + "}}";
+            for (int at = text.IndexOf(token, StringComparison.Ordinal); at >= 0; at = text.IndexOf(token, at + value.Length, StringComparison.Ordinal))
+            {
+                text = text.Remove(at, token.Length).Insert(at, value);
+                if (at < caret) caret += value.Length - token.Length;
+            }
+        }
+        return (text, caret);
+    }
+
+    private string VariablesPath => Path.ChangeExtension(_storePath, ".variables.json");
+
+    private Dictionary<string, string> _variables = new(StringComparer.Ordinal);
+
+    private void LoadVariables()
+    {
+        try
+        {
+            if (File.Exists(VariablesPath)
+                && JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(VariablesPath)) is { } loaded)
+                _variables = new Dictionary<string, string>(loaded, StringComparer.Ordinal);
+        }
+        catch (Exception ex)
+        {
+            MarkdlyDiagnosticLog.Warn("save", "SnippetService: snippet variables unreadable; starting without them.", ex);
+        }
+    }
+
+    private void SaveVariables()
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(VariablesPath)!);
+            File.WriteAllText(VariablesPath, JsonSerializer.Serialize(_variables, JsonOptions));
+        }
+        catch (Exception ex)
+        {
+            MarkdlyDiagnosticLog.Warn("save", "SnippetService: snippet variables not persisted.", ex);
+        }
     }
 
     // ---------- persistence ----------

@@ -120,10 +120,10 @@ public sealed class TaldaToObserver : IAsyncDisposable
         {
             if (!string.IsNullOrWhiteSpace(legacyInstallId))
             {
-                var stored = await _storage.ReadSecretAsync("install_id.v1", ct).ConfigureAwait(false);
+                var stored = await _storage.GetSecretAsync("install_id.v1", ct).ConfigureAwait(false);
                 // Only NotFound seeds the legacy id. Any other status, including an unreadable
                 // store, leaves the stored value untouched.
-                if (stored.Status == StorageReadStatus.NotFound)
+                if (stored is null)
                 {
                     await _storage.SetSecretAsync("install_id.v1", Encoding.UTF8.GetBytes(legacyInstallId), ct)
                         .ConfigureAwait(false);

@@ -180,7 +180,7 @@ private const string TaldaToLibVersion = "0.13.6";
     /// <summary>
     /// Reads the access state through the manager.
     /// </summary>
-    public Task<AccessState> ReadAccessStateAsync(
+    public Task<TaldaTo.Onboarding.AccessState> ReadAccessStateAsync(
         LanvabexEntitlementReadKind kind = LanvabexEntitlementReadKind.Auto,
         CancellationToken ct = default)
         => manager.GetAccessStateAsync(kind, ct);
@@ -353,7 +353,7 @@ private const string TaldaToLibVersion = "0.13.6";
                 .SignInAsync(ct, MapProvider(provider))
                 .ConfigureAwait(false);
             DiagnosticLogBuffer.Shared.Add(
-                "info", "auth", $"Sign-in succeeded (provider_hint={providerHint}).", ex: null);
+                "info", "auth", $"Sign-in succeeded (provider_hint={providerHint}).", exception: null);
             // Entitlements are read from the manager after sign-in returns and are copied inside
             // AuthResult.Success.
             return AuthResult.Success(account.TaldaToId, account.Email, manager.Entitlements);
@@ -619,7 +619,7 @@ private const string TaldaToLibVersion = "0.13.6";
                     "warn", "checkout",
                     $"Checkout failed: step=open_url plan={plan} endpoint={CheckoutEndpointPath} " +
                     "could not launch system browser.",
-                    ex: null);
+                    exception: null);
                 return CheckoutResult.Fail("Couldn't open your browser. Please try again.");
             }
 
@@ -627,14 +627,14 @@ private const string TaldaToLibVersion = "0.13.6";
                 "warn", "checkout",
                 $"Checkout failed: step=session_create plan={plan} endpoint={CheckoutEndpointPath} " +
                 $"no checkout URL returned.",
-                ex: null);
+                exception: null);
             return CheckoutResult.Fail("Checkout is unavailable right now. Please try again.");
         }
         catch (OperationCanceledException)
         {
             // Cancelled by the user — silent, no toast.
             DiagnosticLogBuffer.Shared.Add(
-                "info", "checkout", $"Checkout cancelled: plan={plan} endpoint={CheckoutEndpointPath}.", ex: null);
+                "info", "checkout", $"Checkout cancelled: plan={plan} endpoint={CheckoutEndpointPath}.", exception: null);
             return CheckoutResult.Cancelled();
         }
         catch (LanvabexApiException ex)

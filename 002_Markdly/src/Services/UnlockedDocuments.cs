@@ -95,6 +95,13 @@ public static class UnlockedDocuments
                "on them.";
     }
 
+    /// <summary>
+    /// An update restart goes ahead once the recovery snapshot is written, unless unlocked
+    /// documents hold changes the user hasn't agreed to lose (Restart Anyway).
+    /// </summary>
+    public static bool MayRestartForUpdate(bool snapshotWritten, int unlockedWithChanges, bool restartAnywayChosen) =>
+        snapshotWritten && (unlockedWithChanges == 0 || restartAnywayChosen);
+
     public static ExportRoute RouteFor(PandocFormat format, bool encryptedSource, bool converterInstalled)
     {
         // HTML and PDF are exported by the built-in renderer.

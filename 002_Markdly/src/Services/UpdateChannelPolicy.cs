@@ -65,13 +65,13 @@ public static class UpdateChannelPolicy
 
         // Remove reports true only when the key was present, so a file that lacks it does not
         // count as changed.
-        bool changed = root.Remove(nameof(ApplicationSettingsData.BetaUpdatesDecided));
+        bool changed = root.Remove(nameof(Models.AppSettings.BetaUpdatesDecided));
 
         // A stored `true` is reset to `false`.
-        if (root[nameof(ApplicationSettingsData.BetaUpdatesEnabled)] is JsonValue value
+        if (root[nameof(Models.AppSettings.BetaUpdatesEnabled)] is JsonValue value
             && value.TryGetValue(out bool enabled) && enabled)
         {
-            root[nameof(ApplicationSettingsData.BetaUpdatesEnabled)] = false;
+            root[nameof(Models.AppSettings.BetaUpdatesEnabled)] = false;
             changed = true;
         }
 

@@ -1,6 +1,6 @@
-using System.Media;
-using System.Windows.Input;
-using Markdly.Controls;
+using Markdly.Services.Editor;
+using Markdly.Views.Editor;
+using ModifierKeys = Markdly.Services.Editor.KeyModifiers;
 
 namespace Markdly.Services;
 
@@ -12,7 +12,7 @@ namespace Markdly.Services;
 /// Edits go through the editor's Undo/Redo helpers or direct caret/selection arithmetic with
 /// <c>SelectedText = x</c> selection-replacement. Inert unless <see cref="IsEnabled"/> is true.
 /// </summary>
-public sealed class VimModeController {
+internal sealed class VimModeController {
     public enum VimMode { Normal, Insert, Visual, CommandLine }
 
     private readonly MarkdownSourceEditor _editor;
@@ -270,8 +270,7 @@ public sealed class VimModeController {
             case 'v':
                 // The anchor is fixed here, and every visual motion is measured against it.
                 _visualAnchor = _editor.CaretIndex;
-                _editor.SelectionStart = _visualAnchor;
-                _editor.SelectionLength = 0;
+                _editor.Select(_visualAnchor, _visualAnchor);
                 SetMode(VimMode.Visual);
                 break;
             case 'd' or 'c' or 'y':
@@ -357,11 +356,11 @@ public sealed class VimModeController {
                 _yankIsLinewise = false;
                 // Yanking collapses the selection to its start, clamped to the text length.
                 _editor.CaretIndex = Math.Min(_editor.SelectionStart, _editor.Text.Length);
-                _editor.SelectionLength = 0;
+                _editor.Select(_editor.CaretIndex, _editor.CaretIndex);
                 SetMode(VimMode.Normal);
                 break;
             case 'v':
-                _editor.SelectionLength = 0;
+                _editor.Select(_editor.SelectionStart, _editor.SelectionStart);
                 SetMode(VimMode.Normal);
                 break;
             default:
@@ -431,7 +430,7 @@ public sealed class VimModeController {
                 _closeDocumentOrWindow();
                 break;
             default:
-                SystemSounds.Beep.Play();
+                global::Gdk.Display.GetDefault()?.Beep();
                 break;
         }
     }
@@ -673,14 +672,14 @@ public sealed class VimModeController {
             return;
         }
 
-        SystemSounds.Beep.Play(); // char not found after the caret
+        global::Gdk.Display.GetDefault()?.Beep(); // char not found after the caret
     }
 
     private int _visualAnchor;
 
     private int VisualCaret() {
         int anchor = _editor.SelectionStart;
-        int end = anchor + _editor.SelectionLength;
+        int end = _editor.SelectionEnd;
         // The caret is whichever end of the selection is not the visual anchor.
         return end != _visualAnchor ? end : anchor;
     }
@@ -690,8 +689,7 @@ public sealed class VimModeController {
         // changes.
         int start = Math.Max(0, Math.Min(_visualAnchor, caret));
         int end = Math.Min(_editor.Text.Length, Math.Max(_visualAnchor, caret));
-        _editor.SelectionStart = start;
-        _editor.SelectionLength = end - start;
+        _editor.Select(start, end);
     }
 
     private void ExtendSelection(int delta) {
@@ -739,7 +737,7 @@ public sealed class VimModeController {
 
     private void DeleteSelection() {
         int start = _editor.SelectionStart;
-        int len = _editor.SelectionLength;
+        int len = _editor.SelectionEnd - start;
         if (len <= 0) return;
         ReplaceRange(start, len, "");
         _editor.CaretIndex = Math.Min(start, _editor.Text.Length);
@@ -830,11 +828,10 @@ public sealed class VimModeController {
         // (vs. Text = x which drops it). length == 0 with replacement != "" is pure insertion.
         start = Math.Max(0, Math.Min(start, _editor.Text.Length));
         length = Math.Max(0, Math.Min(length, _editor.Text.Length - start));
-        _editor.Select(start, length);
-        _editor.SelectedText = replacement;
+        _editor.ReplaceRange(start, length, replacement);
         // The selection collapses to just after the replacement, so callers only need to set the
         // caret if they want it elsewhere.
-        _editor.Select(start + replacement.Length, 0);
+        _editor.Select(start + replacement.Length, start + replacement.Length);
     }
 
     private void SetMode(VimMode mode) {
@@ -854,7 +851,7 @@ public sealed class VimModeController {
         ResetPending();
         _commandBuffer = "";
         // The selection collapses at its start, so the caret does not jump to the far end.
-        if (_editor.SelectionLength > 0) _editor.Select(_editor.SelectionStart, 0);
+        if (_editor.SelectionEnd > _editor.SelectionStart) _editor.Select(_editor.SelectionStart, _editor.SelectionStart);
         SetMode(VimMode.Normal);
     }
 }

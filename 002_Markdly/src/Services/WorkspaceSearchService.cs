@@ -23,6 +23,23 @@ public sealed class WorkspaceSearchService
         ".md", ".markdown", ".mdx", ".txt",
     };
 
+    /// <summary>The folder searched: the one holding the document last handed to <see cref="UpdateRoot"/>.</summary>
+    public string RootDir { get; private set; } = "";
+
+    /// <summary>Follows the active document; a document without a file keeps the previous folder.</summary>
+    public void UpdateRoot(string? documentPath)
+    {
+        if (string.IsNullOrEmpty(documentPath)) return;
+        RootDir = Path.GetDirectoryName(Path.GetFullPath(documentPath)) ?? RootDir;
+    }
+
+    /// <summary>Searches <see cref="RootDir"/> off the calling thread.</summary>
+    public Task<WorkspaceSearchResults> SearchAsync(string query, bool caseSensitive, CancellationToken ct)
+    {
+        var root = RootDir;
+        return Task.Run(() => Search(root, query, caseSensitive, ct), ct);
+    }
+
     public WorkspaceSearchResults Search(string root, string query, bool caseSensitive, CancellationToken ct)
     {
         var files = new List<WorkspaceFileSummary>();

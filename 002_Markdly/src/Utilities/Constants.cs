@@ -40,7 +40,27 @@ public static class Constants
     public const string UrlScheme = "markdly";
     public const string UpdateUrl = "https://publisher.example/appcast/markdly-win/";
     public const string PostHogApiKey = "YOUR_POSTHOG_API_KEY";
+    /// <summary>RevenueCat public key of the entitlement memo; the placeholder leaves it off.</summary>
+    public const string RevenueCatApiKey = "YOUR_REVENUECAT_API_KEY";
     public const string PostHogHost = "https://us.i.posthog.com";
+
+    /// <summary>$XDG_CONFIG_HOME/markdly (~/.config/markdly): settings the app writes for itself.</summary>
+    public static string ConfigDir => Path.Combine(XdgDir("XDG_CONFIG_HOME", ".config"), AppSlug);
+
+    /// <summary>$XDG_DATA_HOME/markdly (~/.local/share/markdly): crash log and other kept data.</summary>
+    public static string DataDir => Path.Combine(XdgDir("XDG_DATA_HOME", Path.Combine(".local", "share")), AppSlug);
+
+    /// <summary>The single-instance lock file and socket, per user, in $XDG_RUNTIME_DIR (else the config folder).</summary>
+    public static string SingleInstanceLockPath => Path.Combine(RuntimeDir, "markdly.lock");
+    public static string SingleInstanceSocketPath => Path.Combine(RuntimeDir, "markdly.sock");
+
+    private static string RuntimeDir =>
+        Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR") is { Length: > 0 } run && Directory.Exists(run) ? run : ConfigDir;
+
+    private static string XdgDir(string variable, string homeRelative) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } dir
+            ? dir
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), homeRelative);
 
     /// <summary>Display version without SignPath's source-hash metadata.</summary>
     public static string Version

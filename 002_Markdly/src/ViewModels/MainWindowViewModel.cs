@@ -332,7 +332,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         _settings = AppSettings.Load();
         // Either flag being set means the settings came from an install that ran before, so it
         // counts as installed before v2. This is read before anything below changes those flags.
-        _installedBeforeV2 = _settings.HasSeenWelcome || _settings.HasFiredFirstOpen;
+        _installedBeforeV2 = _settings.HasSeenWelcome || _settings.HasFiredAppFirstOpened;
         _settings.Save();
 
         // Verbose diagnostics last 24 hours from when they were turned on. For example, turned on
@@ -384,7 +384,7 @@ public sealed class MainWindowViewModel : ViewModelBase
 
         // This is read before the flag is set below. The first-open event then fires only on the
         // first run that the account also confirms as its first open.
-        bool firedFirstOpenBefore = _settings.HasFiredFirstOpen;
+        bool firedFirstOpenBefore = _settings.HasFiredAppFirstOpened;
         bool markedFirstOpen = false;
         if (_account != null)
         {
@@ -412,7 +412,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         // is tried on one run only.
         if (!firedFirstOpenBefore)
         {
-            _settings.HasFiredFirstOpen = true;
+            _settings.HasFiredAppFirstOpened = true;
             _settings.Save();
         }
 
@@ -458,10 +458,10 @@ public sealed class MainWindowViewModel : ViewModelBase
         if (_account != null)
         {
             var account = _account;
-            _diagnostics = new DiagnosticUploader(ct => account.GetSessionTokenAsync(ct), AnalyticsOn, null, null, null, null, null, null, Track);
+            _diagnostics = new DiagnosticUploader(() => account.GetSessionTokenAsync(), () => null, AnalyticsOn, analyticsTrack: (e, p) => Track(e, p as IDictionary<string, object?>));
             OnPropertyChanged(nameof(Diagnostics));
             _cloud = new CloudLibraryService(ct => account.GetSessionTokenAsync(ct), null, null);
-            _cloudIndex = CloudLibraryIndex.Load(null);
+            _cloudIndex = CloudLibraryIndex.Shared;
             OnPropertyChanged(nameof(CloudLibrary));
             OnPropertyChanged(nameof(CloudIndex));
             var manager = account.Manager;
@@ -475,9 +475,9 @@ public sealed class MainWindowViewModel : ViewModelBase
             _entitlements.EntitlementChanged += NoteAccessSettled;
         }
 
-        _subscription = new SubscriptionService(access);
+        _subscription = new SubscriptionService(_settings);
         _snippets = new SnippetService();
-        _theme = new ThemeService();
+        _theme = new ThemeService(_settings);
         _search = new WorkspaceSearchService();
         OnPropertyChanged(nameof(Subscription));
         OnPropertyChanged(nameof(Snippets));
@@ -593,7 +593,7 @@ public sealed class MainWindowViewModel : ViewModelBase
 
     private static string AnalyticsApiKey() => "<posthog-project-api-key>";
 
-    private static string AnalyticsHost() => "https://us.i.posthog.com";
+    private static string AnalyticsHost() => Environment.GetEnvironmentVariable("MARKDLY_ANALYTICS_HOST") ?? "https://us.i.posthog.com";
 
     internal static PostAuthRouteKind ClassifyPostAuthRoute(bool hadPendingPurchase, bool isFreshAuth, int? inlineEntitlementCount, bool inlineHasPro)
     {
@@ -636,7 +636,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                     ["offer_slot"] = claims.PendingOfferSlot ?? string.Empty,
                 });
                 await TalviDex.UiDispatcher.InvokeAsync(() => StatusBanner = "Activating your purchase…");
-                if (await new ActivationPoller(_account, _entitlements, _analytics).PollAsync(ct) == ActivationOutcome.Activated)
+                if (await new ActivationPoller(_account, _entitlements, _analytics).PollAsync(ct) == ActivationOutcome.Active)
                 {
                     _analytics.Track("subscription_activated", new Dictionary<string, object?>
                     {
@@ -1028,7 +1028,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 var outcome = await new ActivationPoller(account, entitlements, analytics).PollAsync(ct).ConfigureAwait(false);
                 // A cancelled watch leaves access as it was and tracks no event.
                 if (ct.IsCancellationRequested) return;
-                if (outcome != ActivationOutcome.Activated) return;
+                if (outcome != ActivationOutcome.Active) return;
                 await access!.RefreshAsync("checkout", ct, true, TaldaTo.LanvabexEntitlementReadKind.Authoritative).ConfigureAwait(false);
             }
             else if (!await access!.WatchForPurchaseAsync(ct).ConfigureAwait(false))
@@ -1587,7 +1587,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     {
         // A saved document is always looked up in the index by its path. The session binding is
         // used only when there is no path.
-        if (!string.IsNullOrEmpty(path)) return _cloudIndex?.Get(path);
+        if (!string.IsNullOrEmpty(path)) return _cloudIndex?.TryGet(path);
         return ReadSessionBinding(documentKey);
     }
 
@@ -1621,7 +1621,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         DocId = document.Id,
         Version = document.Version,
         ContentSha256 = document.ContentSha256 ?? CloudLibraryService.Sha256Hex(text),
-        SyncedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+        SyncedAt = DateTime.UtcNow,
     };
 
     private string TitleFor(string? path)

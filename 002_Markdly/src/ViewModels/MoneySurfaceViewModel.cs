@@ -545,7 +545,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
             // A poll that returns normally after cancellation is still treated as superseded, so
             // it never raises ProActivated.
             if (ct.IsCancellationRequested) return;
-            if (outcome == ActivationOutcome.Unlocked)
+            if (outcome == ActivationOutcome.Active)
             {
                 await access.RefreshAsync("checkout", default, false, LanvabexEntitlementReadKind.Checkout).ConfigureAwait(false);
                 analytics.Track("subscription_activated",
@@ -670,7 +670,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
 
             // Restore forces a read even from a terminal state, so a purchase made after expiry
             // can still be found.
-            await access.RefreshAsync(source: "restore", forceReadDespiteTerminal: true).ConfigureAwait(false);
+            await access.RefreshAsync("restore", default, false, LanvabexEntitlementReadKind.ForceRefresh).ConfigureAwait(false);
             await UiDispatcher.InvokeAsync(() =>
             {
                 RaiseAccessProps();

@@ -18,7 +18,7 @@ public sealed class QuickOpenViewModel : ViewModelBase
 {
     private const int MaxResults = 30;
     private readonly Action<string> _openFile;
-    private IReadOnlyList<QuickOpenIndex.Item> _index = Array.Empty<QuickOpenIndex.Item>();
+    private IReadOnlyList<QuickOpenEntry> _index = Array.Empty<QuickOpenEntry>();
 
     public ObservableCollection<QuickOpenRow> Results { get; } = new();
 
@@ -62,7 +62,7 @@ public sealed class QuickOpenViewModel : ViewModelBase
         var terms = _searchText.Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
 
-        IEnumerable<QuickOpenIndex.Item> matches = _index;
+        IEnumerable<QuickOpenEntry> matches = _index;
         if (terms.Length > 0)
         {
             matches = _index.Where(item =>

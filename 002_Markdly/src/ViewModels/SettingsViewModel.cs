@@ -111,9 +111,10 @@ public sealed class SettingsViewModel : ViewModelBase
         // The opt-in check reads the live field on each upload rather than a copy, so toggling
         // DiagnosticsEnabled takes effect without rebuilding the uploader.
         diagnostics = new DiagnosticUploader(
-            ct => account.GetSessionTokenAsync(ct),
-            isOptedIn: () => _diagnosticsEnabled,
-            onAnalytics: analytics.Track);
+            () => account.GetSessionTokenAsync(),
+            () => null,
+            () => _diagnosticsEnabled,
+            analyticsTrack: (e, p) => analytics.Track(e, p as IDictionary<string, object?>));
         // Sync, manage, sign-out and reset all gate on _isBusy. IsBusy's setter re-queries exactly
         // these four commands, so a new busy-gated command must be added there too.
         SyncPurchasesCommand = new RelayCommand(SyncPurchasesAsync, () => !_isBusy);
@@ -208,7 +209,7 @@ public sealed class SettingsViewModel : ViewModelBase
                 return;
             }
 
-            settings.OpenNewDocumentsIn = NewDocumentPlacements.RawValue(value);
+            settings.OpenNewDocumentsIn = value.StoredValue();
             settings.Save();
             OnPropertyChanged(nameof(NewDocumentPlacement));
         }
@@ -497,7 +498,7 @@ public sealed class SettingsViewModel : ViewModelBase
         {
             // A fresh provider is created for each check so that it picks up the channel just
             // saved.
-            var result = await recreateUpdateProvider().CheckInteractiveAsync(allowUpdateSoon: true, prepareForRestart: SnapshotForRestartAsync, confirmInstall: confirmUpdateInstall);
+            var result = await recreateUpdateProvider().CheckInteractiveAsync(restartWhenFound: true, beforeRestartAsync: SnapshotForRestartAsync, confirmInstallAsync: confirmUpdateInstall);
             // The check may resume off the UI thread, so the status message is marshalled back.
             await UiDispatcher.InvokeAsync(() => StatusMessage = result.Message);
         }
@@ -844,7 +845,7 @@ public sealed class SettingsViewModel : ViewModelBase
         try
         {
             // allowUpdateSoon: the user explicitly pressed the Settings row, not a passive launch check.
-            var result = await recreateUpdateProvider().CheckInteractiveAsync(allowUpdateSoon: true, prepareForRestart: SnapshotForRestartAsync, confirmInstall: confirmUpdateInstall);
+            var result = await recreateUpdateProvider().CheckInteractiveAsync(restartWhenFound: true, beforeRestartAsync: SnapshotForRestartAsync, confirmInstallAsync: confirmUpdateInstall);
             await UiDispatcher.InvokeAsync(() =>
             {
                 StatusMessage = result.Message;

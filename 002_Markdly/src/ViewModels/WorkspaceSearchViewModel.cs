@@ -111,7 +111,7 @@ public sealed class WorkspaceSearchViewModel : ViewModelBase
         }
 
         IsSearching = true;
-        WorkspaceSearchService.SearchResults results;
+        WorkspaceSearchResults results;
         try
         {
             results = await _service.SearchAsync(query, _caseSensitive, cts.Token);
@@ -130,9 +130,9 @@ public sealed class WorkspaceSearchViewModel : ViewModelBase
             Rows.Clear();
             foreach (var file in results.Files)
             {
-                Rows.Add(SearchRow.Header(file.FilePath, file.FileName, file.MatchCount));
+                Rows.Add(SearchRow.Header(file.Path, System.IO.Path.GetFileName(file.Path), file.MatchCount));
                 foreach (var snippet in file.Snippets)
-                    Rows.Add(SearchRow.MatchRow(snippet.FilePath, snippet.LineNumber, snippet.LineText));
+                    Rows.Add(SearchRow.MatchRow(snippet.Path, snippet.LineNumber, snippet.LineText));
             }
 
             // Pluralises both parts, e.g. "1 match in 1 file." or "7 matches in 3 files."

@@ -12,7 +12,7 @@ public partial class ExportFormatDialog : Window
     public ExportFormatDialog()
     {
         InitializeComponent();
-        LanvabexWindowChrome.Apply(this, darkTitleBar: !AppTheme.IsLight);
+        LanvabexWindowChrome.Apply(this, isDark: !AppTheme.IsLight);
 
         // Items are added in AllFormats order, so a combo index maps straight back to the same
         // array position.

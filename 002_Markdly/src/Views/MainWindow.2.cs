@@ -52,15 +52,15 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         _tabStrip = new DocumentTabStrip
         {
             SelectRequested = SwitchTo,
-            CloseRequested = session => _ = CloseDocumentAsync(session),
-            CloseOthersRequested = keep => _ = CloseOtherDocumentsAsync(keep),
+            CloseRequested = session => _ = CloseSessionAsync(session),
+            CloseOthersRequested = keep => _ = CloseOtherSessionsAsync(keep),
             NewRequested = () => FileNew(),
-            CommitRename = TryRename,
+            CommitRename = CommitTabRename,
             RenameFinished = () =>
             {
                 _editor.GrabFocus();
                 SyncTabStrip();
-                RefreshTitle();
+                UpdateTitle();
             }
         };
         _tabStrip.SetName("markdly.tabs");
@@ -77,9 +77,10 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         Box viewSwitcher = GtkUi.Box(Orientation.Horizontal);
         viewSwitcher.AddCssClass("linked");
         viewSwitcher.Valign = Align.Center;
+        ToolbarActions actions = new() { owner = this };
         foreach (string mode in ViewModeNames.Order)
         {
-            Button btn = ViewModeButton(ViewModeNames.Label(mode), ViewModeNames.Tooltip(mode), mode);
+            Button btn = actions.CreateViewModeButton(ViewModeNames.Label(mode), ViewModeNames.Tooltip(mode), mode);
             switch (mode)
             {
                 case "preview": _viewPreviewBtn = btn; break;
@@ -96,9 +97,9 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         OverflowToolbar bar = new OverflowToolbar();
         formatCluster = bar.Widget;
         _undoButton = ToolbarButton("↶", "Undo (Ctrl+Z)");
-        _undoButton.OnClicked += (_, _) => _editor.Undo();
+        _undoButton.OnClicked += actions.OnUndoClicked;
         _redoButton = ToolbarButton("↷", "Redo (Ctrl+Shift+Z)");
-        _redoButton.OnClicked += (_, _) => _editor.Redo();
+        _redoButton.OnClicked += actions.OnRedoClicked;
         Box undoRedo = GtkUi.Box(Orientation.Horizontal, 2);
         undoRedo.Valign = Align.Center;
         undoRedo.Append(_undoButton);
@@ -111,56 +112,56 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         // from the matching button's sensitivity, so disabling a button also disables its menu
         // entry.
         bar.AddItem(undoRedo, "undo_redo",
-            OverflowEntry("Undo (Ctrl+Z)", () => _editor.Undo(), () => undoButton.GetSensitive()),
-            OverflowEntry("Redo (Ctrl+Shift+Z)", () => _editor.Redo(), () => redoButton.GetSensitive()));
+            MenuItem("Undo (Ctrl+Z)", actions.Undo, () => undoButton.GetSensitive()),
+            MenuItem("Redo (Ctrl+Shift+Z)", actions.Redo, () => redoButton.GetSensitive()));
         bar.AddSeparator(VerticalSeparator());
 
         // Local helper that builds a format button and registers it with the toolbar together with
         // an overflow entry running the same formatter action. Each item is passed an id, and the
         // order of the calls below is the order the items appear in.
-        Button FormatItem(string id, string label, string tooltip, MarkdownFormatter.Action action, bool markup)
+        Button FormatItem(string id, string label, string tooltip, MarkdownFormatAction action, bool markup)
         {
             Button button = FormatButton(label, tooltip, action, markup);
-            bar.AddItem(button, id, OverflowEntry(tooltip, () => ApplyFormat(action), null));
+            bar.AddItem(button, id, MenuItem(tooltip, () => ApplyFormat(action), null));
             return button;
         }
 
         // Bold is registered with an empty id, unlike every other item here.
         _boldButton = FormatItem(
-            string.Empty, "<b>B</b>", "Bold (Ctrl+B)", MarkdownFormatter.Action.Bold, true);
+            string.Empty, "<b>B</b>", "Bold (Ctrl+B)", MarkdownFormatAction.Bold, true);
         _boldButton.AddCssClass("md-bold-button");
         FormatItem(
-            "italic", "<i>I</i>", "Italic (Ctrl+I)", MarkdownFormatter.Action.Italic, true);
+            "italic", "<i>I</i>", "Italic (Ctrl+I)", MarkdownFormatAction.Italic, true);
         FormatItem(
-            "inline_code", "</>", "Inline code", MarkdownFormatter.Action.Code, false);
+            "inline_code", "</>", "Inline code", MarkdownFormatAction.Code, false);
         FormatItem(
-            "code_block", "▤", "Code block", MarkdownFormatter.Action.CodeBlock, false);
+            "code_block", "▤", "Code block", MarkdownFormatAction.CodeBlock, false);
         FormatItem(
-            "link", "🔗", "Link (Ctrl+K)", MarkdownFormatter.Action.Link, false);
+            "link", "🔗", "Link (Ctrl+K)", MarkdownFormatAction.Link, false);
         FormatItem(
-            "table", "▦", "Table", MarkdownFormatter.Action.Table, false);
+            "table", "▦", "Table", MarkdownFormatAction.Table, false);
         FormatItem(
-            "quote", "❝", "Blockquote", MarkdownFormatter.Action.Blockquote, false);
+            "quote", "❝", "Blockquote", MarkdownFormatAction.Blockquote, false);
         FormatItem(
-            "bullet_list", "•", "Bullet list", MarkdownFormatter.Action.BulletList, false);
+            "bullet_list", "•", "Bullet list", MarkdownFormatAction.BulletList, false);
         FormatItem(
-            "numbered_list", "1.", "Numbered list", MarkdownFormatter.Action.NumberedList, false);
+            "numbered_list", "1.", "Numbered list", MarkdownFormatAction.NumberedList, false);
         FormatItem(
-            "task_list", "☑", "Task list", MarkdownFormatter.Action.TaskList, false);
+            "task_list", "☑", "Task list", MarkdownFormatAction.TaskList, false);
         FormatItem(
-            "rule", "―", "Horizontal rule", MarkdownFormatter.Action.HorizontalRule, false);
+            "rule", "―", "Horizontal rule", MarkdownFormatAction.HorizontalRule, false);
 
         // The page-break button is built outside FormatItem because its label is replaced by a
         // drawn glyph. The accessible name stands in for the missing text label.
         Button pageBreakButton = FormatButton(
-            string.Empty, "Page break", MarkdownFormatter.Action.PageBreak);
+            string.Empty, "Page break", MarkdownFormatAction.PageBreak);
         pageBreakButton.SetChild(new PageBreakGlyph());
         AccessibleName.Set(pageBreakButton, "Insert page break");
-        bar.AddItem(pageBreakButton, "page_break", OverflowEntry("Page break", () => ApplyFormat(MarkdownFormatter.Action.PageBreak), null));
+        bar.AddItem(pageBreakButton, "page_break", MenuItem("Page break", () => ApplyFormat(MarkdownFormatAction.PageBreak), null));
 
-        FormatItem("h1", "H1", "Heading 1", MarkdownFormatter.Action.Heading1, false);
-        FormatItem("h2", "H2", "Heading 2", MarkdownFormatter.Action.Heading2, false);
-        FormatItem("h3", "H3", "Heading 3", MarkdownFormatter.Action.Heading3, false);
+        FormatItem("h1", "H1", "Heading 1", MarkdownFormatAction.Heading1, false);
+        FormatItem("h2", "H2", "Heading 2", MarkdownFormatAction.Heading2, false);
+        FormatItem("h3", "H3", "Heading 3", MarkdownFormatAction.Heading3, false);
 
         // The overflow menu is placed after the last formatting item, so only the items added
         // before this call can be folded into it. Items added after it are handled separately.
@@ -177,31 +178,31 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         copyButton.OnClicked += async (_, _) => await CopyRichAsync();
         // The toolbar button awaits the copy, while the overflow entry starts it and discards the
         // task because the entry takes a synchronous callback.
-        bar.AddItem(copyButton, "copy_formatted", OverflowEntry("Copy formatted (rich text)", () => _ = CopyRichAsync(), null));
+        bar.AddItem(copyButton, "copy_formatted", MenuItem("Copy formatted (rich text)", () => _ = CopyRichAsync(), null));
 
         bar.AddSeparator(VerticalSeparator());
 
         Button smallerButton = ToolbarButton("A−", "Smaller text");
-        smallerButton.OnClicked += (_, _) => StepFontSize(-1);
+        smallerButton.OnClicked += (_, _) => StepFont(-1);
         fontReadout = Label.New("14");
         fontReadout.AddCssClass("muted");
         fontReadout.WidthRequest = 20;
         fontReadout.Valign = Align.Center;
         Button largerButton = ToolbarButton("A+", "Larger text");
-        largerButton.OnClicked += (_, _) => StepFontSize(1);
+        largerButton.OnClicked += (_, _) => StepFont(1);
         Box textSize = GtkUi.Box(Orientation.Horizontal, 2);
         textSize.Valign = Align.Center;
         textSize.Append(smallerButton);
         textSize.Append(fontReadout);
         textSize.Append(largerButton);
         // One toolbar item yields two overflow entries, one for each direction of the size step.
-        bar.AddItem(textSize, "text_size", OverflowEntry("Smaller text", () => StepFontSize(-1), null), OverflowEntry("Larger text", () => StepFontSize(1), null));
+        bar.AddItem(textSize, "text_size", MenuItem("Smaller text", () => StepFont(-1), null), MenuItem("Larger text", () => StepFont(1), null));
         bar.AddSeparator(VerticalSeparator());
         appearanceButton = ToolbarButton("◐ Auto", "Appearance: Auto / Light / Dark");
         appearanceButton.OnClicked += (_, _) => CycleAppearance();
         // The appearance item expands into three overflow entries, one per mode, while the button
         // itself cycles through the modes on click.
-        bar.AddItem(appearanceButton, "appearance", AppearanceEntry("Auto"), AppearanceEntry("Light"), AppearanceEntry("Dark"));
+        bar.AddItem(appearanceButton, "appearance", actions.AppearanceEntry("Auto"), actions.AppearanceEntry("Light"), actions.AppearanceEntry("Dark"));
 
         wordCountText = Label.New("0 words");
         wordCountText.AddCssClass("muted");
@@ -219,7 +220,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         // Cloud library: a plain button until the document is added, then a menu.
         _cloudButton = ToolbarButton("☁ Add to Cloud", "Add this document to your cloud library");
         _cloudButton.AddCssClass("md-cloud-button");
-        _cloudButton.OnClicked += async (_, _) => await ShowCloudPaneAsync();
+        _cloudButton.OnClicked += actions.OnAddToCloudClicked;
         _cloudMenuButton = new MenuButton();
         _cloudMenuButton.SetLabel("☁ In Cloud");
         _cloudMenuButton.TooltipText = "This document is in your cloud library";
@@ -235,18 +236,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         // The cloud group is compacting: the toolbar tells it whether there is room for words, up
         // to CloudWordsWidth. Only the label of the relevant control is refreshed on each change;
         // the other control keeps the label it already has.
-        bar.AddCompacting(cloudGroup, "cloud", CloudWordsWidth,
-            hasText =>
-            {
-                if (hasText)
-                {
-                    _cloudButton.SetLabel(CloudLabel(hasText));
-                }
-                else
-                {
-                    _cloudMenuButton.SetLabel(CloudLabel(hasText));
-                }
-            });
+        bar.AddCompacting(cloudGroup, "cloud", CloudWordsWidth, hasText => actions.SetCloudCompact(!hasText));
 
         appBarRow.Append(bar.Widget);
 
@@ -444,7 +434,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
     /// Markup labels such as bold or italic glyphs need a child Label with markup enabled; plain
     /// text goes straight on the button.
     /// </summary>
-    private Button FormatButton(string label, string tooltip, MarkdownFormatter.Action action, bool markup = false)
+    private Button FormatButton(string label, string tooltip, MarkdownFormatAction action, bool markup = false)
     {
         Button button = Button.New();
         if (markup)
@@ -493,7 +483,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         // buttons call the editor directly and have no such check.
         AddMoreAction("undo", () => { if (Shell?.IsHardBlocked != true) { _editor.Undo(); } });
         AddMoreAction("redo", () => { if (Shell?.IsHardBlocked != true) { _editor.Redo(); } });
-        AddMoreAction("print", async () => await RunPrintAsync());
+        AddMoreAction("print", async () => await PrintDocumentAsync());
         AddMoreAction("quick_open", async () => await OpenQuickOpenAsync());
         AddMoreAction("find_in_folder", async () => await OpenWorkspaceSearchAsync());
         AddMoreAction("cloud_library", OpenCloudLibrary);

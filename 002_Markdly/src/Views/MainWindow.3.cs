@@ -116,7 +116,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
 
     // Switches to a document already open here, or — unless the active tab is a pristine
     // Untitled, which the opened file replaces — opens the new document in a tab of its own.
-    private void PrepareSessionForOpen(string? path)
+    private void PrepareSessionForOpen(string? path = null)
     {
         if (!string.IsNullOrEmpty(path))
         {
@@ -296,7 +296,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
         var outcome = DocumentRename.Sanitize(typed, session.DisplayName, SiblingNames(session), null);
         switch (outcome.Status)
         {
-            case RenameStatus.Renamed:
+            case RenameStatus.Ok:
                 break;
             case RenameStatus.Invalid:
                 SetStatus(outcome.Message ?? "That name can't be used.", StatusKind.Notice);
@@ -337,7 +337,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
             // Recents and the last-document setting follow the new name.
             if (Settings is { } settings)
             {
-                settings.RenameRecentFile(oldPath, newPath);
+                settings.RenameRecentFile(oldPath, newPath, newName);
                 // LastFilePath is only rewritten when it named this exact file.
                 if (string.Equals(settings.LastFilePath, oldPath, StringComparison.Ordinal))
                 {
@@ -801,6 +801,8 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
         }
         _editorSeeded = true;
         var settings = Settings;
+        // The first window comes back at the size it was last left at.
+        if (IsFirstWindow && settings is { WindowWidth: > 0, WindowHeight: > 0 }) SetDefaultSize(settings.WindowWidth, settings.WindowHeight);
 
         // Seeding only happens into an empty editor, so existing text is never overwritten.
         if (string.IsNullOrEmpty(_editor.Text))
@@ -928,7 +930,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
         SyncTabStrip();
         PublishMcpDocument();
         _vm.NoteWelcomeDocumentShown();
-        if (string.Equals(_guidedStepOnScreen, "bold_word", StringComparison.Ordinal))
+        if (string.Equals(_guidedStepOnScreen, MarkdlyExperience.BoldStepId, StringComparison.Ordinal))
         {
             SelectBoldDemoWord();
         }
@@ -1229,13 +1231,13 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
 
         var markdown = global::Gtk.FileFilter.New();
         markdown.Name = "Markdown";
-        foreach (var pattern in new[] { "*.md", "*.markdown", "*.mdown", "*.mkd", "*.mkdn", "*.txt", "*.md.enc", "*.enc" })
+        foreach (var pattern in new[] { "*.md", "*.markdown", "*.mdown", "*.mkd", "*.mkdn", "*.txt", "*.mrkds", "*.enc" })
             markdown.AddPattern(pattern);
         store.Append(markdown);
 
         var encrypted = global::Gtk.FileFilter.New();
         encrypted.Name = "Encrypted Markdly";
-        encrypted.AddPattern("*.md.enc");
+        encrypted.AddPattern("*.mrkds");
         encrypted.AddPattern("*.enc"); // compatibility only
         store.Append(encrypted);
 

@@ -6,9 +6,6 @@ using System.Net.Http;
 using TaldaTo;
 using TalviDex;
 using Gtk;
-using Gdk = Gdk;
-using Glib = GLib;
-using GObject = GObject;
 using WebKit;
 using Markdly.Services;
 using System.Runtime.InteropServices;
@@ -16,10 +13,7 @@ using System.Threading.Tasks;
 using Markdly.Models;
 using Markdly.Onboarding;
 using Markdly.Services.Editor;
-using Markdly.Theme;
-using Markdly.Updates;
 using Markdly.ViewModels;
-using Markdly.Views.Panels;
 using Markdly.Views.Editor;
 using Markdly.Gtk;
 
@@ -319,9 +313,13 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         // falls through to Save As.
         if (!BufferFromEncryptedSource && !string.IsNullOrEmpty(CurrentFilePath))
         {
+            // The visual editor's pending edits reach the buffer before it is written.
+            if (VisualShowing) await _visual.FlushAsync();
             try
             {
                 await File.WriteAllTextAsync(CurrentFilePath!, _editor.Text ?? string.Empty);
+                Recovery?.ClearDocument(_active.Id);
+                _vm.NoteDocumentSaved(CurrentFilePath, _active.Id);
                 IsDirty = false;
                 UpdateTitle();
                 SetStatus("Saved " + System.IO.Path.GetFileName(CurrentFilePath!), StatusKind.Notice);
@@ -337,12 +335,28 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         await FileSaveAsAsync();
     }
 
+    /// <summary>Writes the text encrypted, under a passphrase asked for (twice) first.</summary>
+    private async Task WriteEncryptedAsync(string path, string content)
+    {
+        var passphrase = await PassphraseDialog.Prompt(
+            this,
+            "Save Encrypted Document",
+            "Choose the passphrase for this encrypted copy.",
+            requireConfirmation: true);
+        if (string.IsNullOrEmpty(passphrase)) throw new OperationCanceledException("No passphrase was entered.");
+        await File.WriteAllBytesAsync(path, EncryptionService.Encrypt(content, passphrase));
+    }
+
     private async Task FileSaveAsAsync()
     {
         // True only when both the buffer came from an encrypted source and a path is set.
         // PlaceUnlockedDocument sets the path to null, so decrypted buffers usually take the plain
         // branch.
         var wantEncrypted = BufferFromEncryptedSource && !string.IsNullOrEmpty(CurrentFilePath);
+        // Captured before any await so the save lands on the tab that started it; the visual
+        // editor's pending edits are flushed into the buffer first.
+        var session = _active;
+        if (VisualShowing) await _visual.FlushAsync();
         try
         {
             var dialog = FileDialog.New();
@@ -406,6 +420,9 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
                 BufferFromEncryptedSource = false;
             }
             OpenCloudTitle = null;
+            // A file path now names the document, so the assigned title no longer competes with it.
+            session.AssignedTitle = null;
+            Recovery?.ClearDocument(session.Id);
             if (Settings is { } s)
             {
                 s.LastFilePath = path;
@@ -414,8 +431,9 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
                 RefreshEveryRecentMenu();
             }
             Shell?.Search?.UpdateRoot(path);
-            _vm.NotePathChanged();
+            _vm.NoteDocumentSaved(path, session.Id);
             SyncTabStrip();
+            PersistSessionDocuments();
             // The dirty flag is cleared only after the write succeeds. Any exception goes to the
             // catch and leaves the document marked unsaved.
             IsDirty = false;
@@ -428,41 +446,6 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         catch (Exception ex)
         {
             SetStatus("Save failed: " + ex.Message, StatusKind.Notice);
-        }
-    }
-
-    private async Task ExportHtmlAsync()
-    {
-        try
-        {
-            var dialog = FileDialog.New();
-            dialog.SetTitle("Export HTML");
-            dialog.SetInitialName("document.html");
-
-            var filter = FileFilter.New();
-            filter.SetName("HTML");
-            filter.AddPattern("*.html");
-            filter.AddPattern("*.htm");
-
-            var filters = Gio.ListStore.New(FileFilter.GetGType());
-            filters.Append(filter);
-            dialog.SetFilters(filters);
-            dialog.SetDefaultFilter(filter);
-
-            var file = await dialog.SaveAsync(this);
-            if (file is null || string.IsNullOrEmpty(file.GetPath()))
-            {
-                return;
-            }
-            var path = file.GetPath()!;
-            var html = DocumentHtml.Wrap(_editor.Text ?? string.Empty);
-            await File.WriteAllTextAsync(path, html);
-            SetStatus("Exported " + System.IO.Path.GetFileName(path), StatusKind.Notice);
-            Analytics?.Track("export_completed", new Dictionary<string, object> { ["format"] = "Html" });
-        }
-        catch (Exception ex)
-        {
-            SetStatus("Export failed: " + ex.Message, StatusKind.Notice);
         }
     }
 
@@ -488,140 +471,13 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
 
         if (f == PandocFormat.Pdf)
         {
-            await RunPdfExportAsync();
+            await ExportPdfAsync();
             return;
         }
 
-        await RunPandocExportAsync(f);
+        await ExportPandocAsync(f);
     }
 
-    private async Task RunPdfExportAsync()
-    {
-        var content = _editor.Text ?? string.Empty;
-        var suggested = SuggestedDocumentFilename.ForHtmlExport(CurrentFilePath, content);
-
-        try
-        {
-            var dialog = FileDialog.New();
-            dialog.SetTitle("Export PDF");
-            dialog.SetInitialName(suggested);
-
-            var filter = FileFilter.New();
-            filter.SetName("PDF");
-            filter.AddPattern("*.pdf");
-
-            var filters = Gio.ListStore.New(FileFilter.GetGType());
-            filters.Append(filter);
-            dialog.SetFilters(filters);
-            dialog.SetDefaultFilter(filter);
-
-            var file = await dialog.SaveAsync(this);
-            if (file is null || string.IsNullOrEmpty(file.GetPath()))
-            {
-                return;
-            }
-
-            var path = file.GetPath()!;
-            SetStatus("Exporting PDF…", StatusKind.Notice);
-            if (await PdfExporter.ExportAsync(this, content, path))
-            {
-                SetStatus("Exported " + System.IO.Path.GetFileName(path), StatusKind.Notice);
-                Analytics?.Track("export_completed", new Dictionary<string, object> { ["format"] = "Pdf" });
-            }
-            else
-            {
-                SetStatus("PDF export failed.", StatusKind.Notice);
-                Analytics?.Track("export_failed", new Dictionary<string, object> { ["format"] = "Pdf" });
-            }
-        }
-        catch (Exception ex)
-        {
-            SetStatus("Export failed: " + ex.Message, StatusKind.Notice);
-        }
-    }
-
-    private async Task RunPrintAsync()
-    {
-        try
-        {
-            SetStatus("Preparing print…", StatusKind.Notice);
-            var op = await DocumentPrinter.BuildOperationAsync(
-                this,
-                _editor.Text ?? string.Empty,
-                CurrentFilePath,
-                _vm.PrintUsesCustomCss);
-            // A null operation means printing was abandoned during setup, so the "Preparing
-            // print…" status is cleared rather than reporting an error.
-            if (op == null)
-            {
-                SetStatus(string.Empty, StatusKind.Notice);
-                return;
-            }
-
-            await DocumentPrinter.RunAsync(this, op);
-            SetStatus(string.Empty, StatusKind.Notice);
-        }
-        catch (Exception ex)
-        {
-            SetStatus("Print failed: " + ex.Message, StatusKind.Notice);
-        }
-    }
-
-    private async Task RunPandocExportAsync(PandocFormat format)
-    {
-        var content = _editor.Text ?? string.Empty;
-        var suggested = SuggestedDocumentFilename.ForPandocExport(format, CurrentFilePath, content);
-
-        try
-        {
-            var dialog = FileDialog.New();
-            dialog.SetTitle("Export " + PandocFormatInfo.DisplayName(format));
-            dialog.SetInitialName(suggested);
-
-            var filter = FileFilter.New();
-            filter.SetName(PandocFormatInfo.DisplayName(format));
-            filter.AddPattern("*." + format.FileExtension());
-
-            var filters = Gio.ListStore.New(FileFilter.GetGType());
-            filters.Append(filter);
-            dialog.SetFilters(filters);
-            dialog.SetDefaultFilter(filter);
-
-            var file = await dialog.SaveAsync(this);
-            if (file is null || string.IsNullOrEmpty(file.GetPath()))
-            {
-                return;
-            }
-
-            var path = file.GetPath()!;
-            SetStatus($"Exporting {PandocFormatInfo.DisplayName(format)}…", StatusKind.Notice);
-
-            if (await PandocExporter.ExportAsync(
-                this, content, format, path, CurrentFilePath,
-                _vm.HtmlUsesCustomCss, _vm.PrintUsesCustomCss, _vm.PrintMarginInches))
-            {
-                SetStatus("Exported " + Path.GetFileName(path), StatusKind.Notice);
-                Analytics?.Track("export_completed", new Dictionary<string, object> { ["format"] = PandocFormatInfo.PandocTo(format) });
-            }
-            else
-            {
-                // For formats in PandocInputFormats the failure message adds the reinstall hint.
-                // Other formats get a bare failure message.
-                SetStatus(PandocExporter.PandocInputFormats.Contains(format)
-                        ? $"{PandocFormatInfo.DisplayName(format)} export failed. If it keeps failing, reinstall Markdly."
-                        : $"{PandocFormatInfo.DisplayName(format)} export failed.", StatusKind.Notice);
-                Analytics?.Track("export_failed", new Dictionary<string, object> { ["format"] = PandocFormatInfo.PandocTo(format) });
-            }
-        }
-        catch (Exception ex)
-        {
-            SetStatus("Export failed: " + ex.Message, StatusKind.Notice);
-        }
-    }
-
-    /// <summary>
-    /// Shows or hides the two panes of the split. Any unknown or null mode becomes "split".
-    /// </summary>
     private void ApplyViewMode(string? mode) 
     {
         mode = (mode ?? "split").ToLowerInvariant();
@@ -718,7 +574,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
 
         // This tour step needs the demo word selected. If the word is not in the text, nothing is
         // selected.
-        if (string.Equals(stepId, "bold_word", StringComparison.Ordinal))
+        if (string.Equals(stepId, MarkdlyExperience.BoldStepId, StringComparison.Ordinal))
         {
             SelectBoldDemoWord();
         }
@@ -731,7 +587,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             return;
         }
 
-        _editor.Select(range.Start, range.End);
+        _editor.Select(range.Start, range.Start + range.Length);
         _editor.Focus();
     }
 
@@ -1071,7 +927,8 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         var passphrase = await PassphraseDialog.Prompt(
             this,
             "Encrypt Document",
-            "Encrypt this document with a passphrase. You will need it to open and save the file.");
+            "Encrypt this document with a passphrase. You will need it to open and save the file.",
+            requireConfirmation: true);
         if (string.IsNullOrEmpty(passphrase))
         {
             return;
@@ -1126,7 +983,9 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
                 RefreshEveryRecentMenu();
             }
             Shell?.Search?.UpdateRoot(path);
-            _vm.NotePathChanged();
+            _vm.NoteDocumentSaved(path, _active.Id);
+            Recovery?.ClearDocument(_active.Id);
+            _vm.RefreshCloudState();
             SyncTabStrip();
             PersistSessionDocuments();
             UpdateTitle();

@@ -138,9 +138,9 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
             return true;
         }
         if (sym == 'h') { ShowFind(true); return true; }
-        if (sym == 'b') { ApplyFormat(MarkdownFormatter.Action.Bold); return true; }
-        if (sym == 'i') { ApplyFormat(MarkdownFormatter.Action.Italic); return true; }
-        if (sym == 'k') { ApplyFormat(MarkdownFormatter.Action.Link); return true; }
+        if (sym == 'b') { ApplyFormat(MarkdownFormatAction.Bold); return true; }
+        if (sym == 'i') { ApplyFormat(MarkdownFormatAction.Italic); return true; }
+        if (sym == 'k') { ApplyFormat(MarkdownFormatAction.Link); return true; }
         // Compared against the raw keyval because backslash has no case to lower.
         if (key == '\\') { ApplyViewMode("split"); return true; }
 
@@ -266,7 +266,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
         {
             // With dirty documents left and no answer given, a final snapshot is taken instead of
             // clearing, so the next launch can offer them.
-            if (FirstWindowClose.Recovery(AllSessions.Any(s => s.IsDirty), _unsavedAnswered) == RecoveryCloseAction.Clear)
+            if (FirstWindowClose.Recovery(AllSessions.Any(s => s.IsDirty), _unsavedAnswered) == RecoveryOnQuit.Clear)
                 recovery.Clear();
             else if (recovery.IsStarted)
                 recovery.SnapshotForQuit();
@@ -370,28 +370,28 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
         if (_redoButton != null) _redoButton.Sensitive = visualIsTarget ? _visual.CanRedo : _editor.CanRedo;
     }
 
-    private void ApplyFormat(MarkdownFormatter.Action action)
+    private void ApplyFormat(MarkdownFormatAction action)
     {
         if (Shell?.IsHardBlocked ?? false) return;
         if (VisualIsTarget)
         {
             _visual.Format(action);
             _visual.Focus();
-            if (action == MarkdownFormatter.Action.Bold) _vm.NoteBoldApplied();
+            if (action == MarkdownFormatAction.Bold) _vm.NoteBoldApplied();
             return;
         }
         var text = _editor.Text ?? string.Empty;
         int start = Math.Min(_editor.SelectionStart, _editor.SelectionEnd);
         int length = Math.Max(_editor.SelectionStart, _editor.SelectionEnd) - start;
-        var result = MarkdownFormatter.Apply(action, text, start, length);
+        var result = MarkdownFormatter.Apply(text, start, length, action);
         // The formatter's selection is clamped to the new text, and the end is kept at or after
         // the start, so a bad range never reaches the editor.
-        int len = result.Text.Length;
-        int s = Math.Clamp(result.SelectionStart, 0, len);
-        int e = Math.Clamp(result.SelectionStart + result.SelectionLength, s, len);
-        _editor.ReplaceDocument(result.Text, s, e);
+        int len = result.NewText.Length;
+        int s = Math.Clamp(result.NewSelectionStart, 0, len);
+        int e = Math.Clamp(result.NewSelectionStart + result.NewSelectionLength, s, len);
+        _editor.ReplaceDocument(result.NewText, s, e);
         _editor.Focus();
-        if (action == MarkdownFormatter.Action.Bold) _vm.NoteBoldApplied();
+        if (action == MarkdownFormatAction.Bold) _vm.NoteBoldApplied();
     }
 
     // ── Outline sidebar ─────────────────────────────────────────────────────────
@@ -541,12 +541,12 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
             var text = _editor.Text ?? string.Empty;
             var result = SelectionFontSize.Step(text, a, b - a, delta);
             // When the step changes nothing, the remembered range is left as it was.
-            if (!string.Equals(result.Text, text, StringComparison.Ordinal))
+            if (!string.Equals(result.NewText, text, StringComparison.Ordinal))
             {
-                var len = result.Text.Length;
-                int s = Math.Clamp(result.SelectionStart, 0, len);
-                int e = Math.Clamp(result.SelectionStart + result.SelectionLength, s, len);
-                _editor.ReplaceDocument(result.Text, s, e);
+                var len = result.NewText.Length;
+                int s = Math.Clamp(result.NewSelectionStart, 0, len);
+                int e = Math.Clamp(result.NewSelectionStart + result.NewSelectionLength, s, len);
+                _editor.ReplaceDocument(result.NewText, s, e);
                 // The range is remembered so the next step can reach it after the selection
                 // collapses.
                 _lastSizedText = _editor.Text; _lastSizedStart = s; _lastSizedEnd = e;
@@ -696,7 +696,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
         var filters = Gio.ListStore.New(global::Gtk.FileFilter.GetGType());
         var encrypted = global::Gtk.FileFilter.New();
         encrypted.Name = "Encrypted Markdly";
-        encrypted.AddPattern("*.md.enc");
+        encrypted.AddPattern("*.mrkds");
         encrypted.AddPattern("*.enc");
         filters.Append(encrypted);
         var anyFile = global::Gtk.FileFilter.New();

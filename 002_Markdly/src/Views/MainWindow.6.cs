@@ -15,9 +15,8 @@ using Markdly.ViewModels;
 
 namespace Markdly.Views;
 
-using Gtk = global::Gtk;
 
-public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentWindow
+public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewDocumentWindow
 {
     /// <summary>
     /// Every document window in creation order. The first window added is the one FirstWindow
@@ -82,10 +81,10 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
         }
     }
 
-    private Gtk.Button CreateReviewButton()
+    private global::Gtk.Button CreateReviewButton()
     {
-        Gtk.Button button = ReviewModeGtk.CreateButton(this);
-        button.Valign = Gtk.Align.Center;
+        global::Gtk.Button button = ReviewModeGtk.CreateButton(this);
+        button.Valign = global::Gtk.Align.Center;
         ReviewButton = button;
         return button;
     }
@@ -148,7 +147,7 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
         }
     }
 
-    private void SizeLike(Gtk.Window? like)
+    private void SizeLike(global::Gtk.Window? like)
     {
         int width = 0;
         int height = 0;
@@ -668,6 +667,27 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
         }
     }
 
+    /// <summary>
+    /// Remembers the first window's size for the next launch; a resize settles for half a second
+    /// before it is written, and full screen or maximized sizes are not kept.
+    /// </summary>
+    private void SaveWindowFrame()
+    {
+        if (!IsFirstWindow || _frameSavePending || _isFullScreen || IsMaximized()) return;
+        _frameSavePending = true;
+        UiTimer.PostAfter(TimeSpan.FromMilliseconds(500), () =>
+        {
+            _frameSavePending = false;
+            GetDefaultSize(out var width, out var height);
+            if (Settings is not { } s || width <= 0 || height <= 0 || (s.WindowWidth == width && s.WindowHeight == height)) return;
+            s.WindowWidth = width;
+            s.WindowHeight = height;
+            s.Save();
+        });
+    }
+
+    private bool _frameSavePending;
+
     private bool CanRestartForUpdate()
     {
         RecoveryService? recovery = _recovery;
@@ -699,7 +719,7 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             == ConfirmResult.Primary;
     }
 
-    private void OnFocusEntered(Gtk.EventControllerFocus sender, EventArgs args)
+    private void OnFocusEntered(global::Gtk.EventControllerFocus sender, EventArgs args)
     {
         (_vm.OverlayViewModel as MoneySurfaceViewModel)?.ReArmActivationPoll();
     }
@@ -722,7 +742,7 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
         }
     }
 
-    private void RegisterOnboardingAnchor(string id, Gtk.Widget? widget)
+    private void RegisterOnboardingAnchor(string id, global::Gtk.Widget? widget)
     {
         if (widget == null)
         {
@@ -756,7 +776,7 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
         return new Markdly.Gtk.OverflowToolbar.MenuEntry(() => label, run, enabled, null, null);
     }
 
-    private static void MarkViewModeButton(Gtk.Button? button, string buttonMode, string activeMode)
+    private static void MarkViewModeButton(global::Gtk.Button? button, string buttonMode, string activeMode)
     {
         if (button == null)
         {
@@ -778,10 +798,10 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
     private sealed partial class ToolbarActions
     {
         public MainWindow owner;
-        public Gtk.Button undoButton;
-        public Gtk.Button redoButton;
+        public global::Gtk.Button undoButton;
+        public global::Gtk.Button redoButton;
         public Markdly.Gtk.OverflowToolbar bar;
-        public Gtk.Label wordCount;
+        public global::Gtk.Label wordCount;
 
         internal void OnTrialChipClicked(object? sender, EventArgs args)
         {
@@ -813,14 +833,14 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             owner.FocusDocument();
         }
 
-        internal Gtk.Button CreateViewModeButton(string label, string tooltip, string mode)
+        internal global::Gtk.Button CreateViewModeButton(string label, string tooltip, string mode)
         {
             var click = new ViewModeButtonClick();
             click.actions = this;
             click.mode = mode;
-            Gtk.Button button = Gtk.Button.NewWithLabel(label);
+            global::Gtk.Button button = global::Gtk.Button.NewWithLabel(label);
             button.TooltipText = tooltip;
-            button.Valign = Gtk.Align.Center;
+            button.Valign = global::Gtk.Align.Center;
             button.AddCssClass("md-view-mode-button");
             button.OnClicked += click.OnClicked;
             return button;
@@ -854,12 +874,12 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             owner._editor.Redo();
         }
 
-        internal void OnUndoClicked(Gtk.Button sender, EventArgs args)
+        internal void OnUndoClicked(global::Gtk.Button sender, EventArgs args)
         {
             Undo();
         }
 
-        internal void OnRedoClicked(Gtk.Button sender, EventArgs args)
+        internal void OnRedoClicked(global::Gtk.Button sender, EventArgs args)
         {
             Redo();
         }
@@ -874,9 +894,9 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             return redoButton.GetSensitive();
         }
 
-        internal Gtk.Button AddFormatButton(string id, string label, string tooltip, MarkdownFormatter.Action action, bool markup = false)
+        internal global::Gtk.Button AddFormatButton(string id, string label, string tooltip, MarkdownFormatAction action, bool markup = false)
         {
-            Gtk.Button button = owner.FormatButton(label, tooltip, action, markup);
+            global::Gtk.Button button = owner.FormatButton(label, tooltip, action, markup);
             // An empty id pins the button to the fixed slot rather than the overflow, so it never
             // collapses into a menu.
             if (id.Length == 0)
@@ -892,10 +912,10 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
 
         internal void InsertPageBreak()
         {
-            owner.ApplyFormat(MarkdownFormatter.Action.PageBreak);
+            owner.ApplyFormat(MarkdownFormatAction.PageBreak);
         }
 
-        internal void OnOutlineClicked(Gtk.Button sender, EventArgs args)
+        internal void OnOutlineClicked(global::Gtk.Button sender, EventArgs args)
         {
             owner.ToggleOutline();
         }
@@ -905,12 +925,12 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             owner.CopyRichAsync();
         }
 
-        internal void OnFontSmallerClicked(Gtk.Button sender, EventArgs args)
+        internal void OnFontSmallerClicked(global::Gtk.Button sender, EventArgs args)
         {
             owner.StepFont(-1);
         }
 
-        internal void OnFontLargerClicked(Gtk.Button sender, EventArgs args)
+        internal void OnFontLargerClicked(global::Gtk.Button sender, EventArgs args)
         {
             owner.StepFont(1);
         }
@@ -925,7 +945,7 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             owner.StepFont(1);
         }
 
-        internal void OnAppearanceClicked(Gtk.Button sender, EventArgs args)
+        internal void OnAppearanceClicked(global::Gtk.Button sender, EventArgs args)
         {
             owner.CycleAppearance();
         }
@@ -938,12 +958,38 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             return new Markdly.Gtk.OverflowToolbar.MenuEntry(choice.Label, choice.Apply, null, choice.IsSelected, "Appearance");
         }
 
+        /// <summary>A view-mode tab's click: the window takes the mode, and the guided run hears of it.</summary>
+        private sealed class ViewModeButtonClick
+        {
+            public ToolbarActions actions;
+            public string mode;
+
+            internal void OnClicked(global::Gtk.Button sender, EventArgs args)
+            {
+                actions.owner.ApplyViewMode(mode);
+                actions.owner._vm.NoteViewModeChosen(mode);
+            }
+        }
+
+        /// <summary>One appearance in the overflow menu's Appearance submenu.</summary>
+        private sealed class AppearanceChoice
+        {
+            public ToolbarActions actions;
+            public string mode;
+
+            internal string Label() => mode;
+
+            internal void Apply() => actions.owner.SetAppearance(mode);
+
+            internal bool IsSelected() => actions.owner._appearance == mode;
+        }
+
         internal string WordCountText()
         {
             return wordCount.GetText();
         }
 
-        internal void OnAddToCloudClicked(Gtk.Button sender, EventArgs args)
+        internal void OnAddToCloudClicked(global::Gtk.Button sender, EventArgs args)
         {
             owner.BecomeFront();
             if (owner._vm.AddToCloudCommand?.CanExecute(null) == true)
@@ -958,12 +1004,12 @@ public sealed partial class MainWindow : Gtk.ApplicationWindow, IReviewDocumentW
             owner.SyncCloudControl();
         }
 
-        internal void OnSidebarClicked(Gtk.Button sender, EventArgs args)
+        internal void OnSidebarClicked(global::Gtk.Button sender, EventArgs args)
         {
             owner.ToggleSidebar();
         }
 
-        internal void OnSettingsClicked(Gtk.Button sender, EventArgs args)
+        internal void OnSettingsClicked(global::Gtk.Button sender, EventArgs args)
         {
             if (owner._vm.Screen == ShellScreen.Editor
                 && owner._vm.OpenSettingsCommand?.CanExecute(null) == true)

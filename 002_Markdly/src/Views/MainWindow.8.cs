@@ -15,7 +15,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
     /// </summary>
     private async Task ExportPdfAsync()
     {
-        var dialog = Gtk.FileDialog.New();
+        var dialog = global::Gtk.FileDialog.New();
         dialog.SetTitle("Export to PDF");
         dialog.SetInitialName(DefaultExportName(".pdf"));
         dialog.SetFilters(BuildSaveFilters("PDF", new[] { "*.pdf" }));
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
                 Analytics?.Track("export_failed", new Dictionary<string, object> { ["format"] = "pdf" });
                 // The diagnostics upload is not awaited, so the failure message appears without
                 // waiting for it.
-                _ = Shell?.Diagnostics?.UploadAutoAsync("export_failed", CancellationToken.None);
+                _ = Shell?.Diagnostics?.UploadAutoAsync("export_failed");
                 SetStatus("Export didn't finish: " + failed.Detail, StatusKind.Notice);
                 break;
         }

@@ -13,9 +13,7 @@ using Markdly.Models;
 using Markdly.Services;
 using Markdly.ViewModels;
 using Markdly.Views.Editor;
-using GApplication = Gio.Application;
 using GtkApplication = Gtk.Application;
-using Application = Gtk.Application;
 using TaldaTo.Offer;
 using Markdly.Gtk;
 using Markdly.Onboarding;
@@ -195,8 +193,8 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         if (!IsFirstWindow) SizeLike(like);
         // Only the first window answers the view model's update-restart and install-confirm
         // callbacks, so a second window never replaces the first one's handlers.
-        if (IsFirstWindow) _vm.PrepareForUpdateRestart = QuitForRestart;
-        if (IsFirstWindow) _vm.ConfirmUpdateInstall = AskConfirmUpdateInstall;
+        if (IsFirstWindow) _vm.PrepareForUpdateRestart = CanRestartForUpdate;
+        if (IsFirstWindow) _vm.ConfirmUpdateInstall = ConfirmUpdateRestartAsync;
         MarkdlyChromeTheme.Apply(MarkdlyChromeTheme.IsLight(Settings?.AppearanceMode ?? "Auto"));
 
         EventControllerFocus autosaveFocus = EventControllerFocus.New();
@@ -206,10 +204,10 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             // Vim setting into the active session, and marks an untitled session dirty when that
             // setting changed.
             if (!IsFirstWindow) return;
-            if (Active.VimModeEnabled != VimMode) { Active.VimModeEnabled = VimMode; if (Active.FilePath is null) MarkDirty(); }
+            if (_active.VimModeEnabled != (Settings?.VimModeEnabled == true)) { _active.VimModeEnabled = Settings?.VimModeEnabled == true; if (_active.FilePath is null) IsDirty = true; }
             // Only sessions with a file path are saved on focus. Untitled dirty sessions stay
             // dirty until the user saves them.
-            if (Active.IsDirty && Active.FilePath is not null) _ = SaveAsync();
+            if (_active.IsDirty && _active.FilePath is not null) _ = FileSaveAsync();
         };
         AddController(autosaveFocus);
 
@@ -271,16 +269,16 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
 
         if (IsFirstWindow)
         {
-            SetAccessibleName("bold_button", _boldButton);
-            SetAccessibleName("preview_tab", _viewPreviewBtn);
-            SetAccessibleName("split_tab", _viewSplitBtn);
-            SetAccessibleName("add_to_cloud", _cloudButton);
+            RegisterOnboardingAnchor(MarkdlyExperience.BoldAnchorId, _boldButton);
+            RegisterOnboardingAnchor(MarkdlyExperience.PreviewAnchorId, _viewPreviewBtn);
+            RegisterOnboardingAnchor(MarkdlyExperience.SplitAnchorId, _viewSplitBtn);
+            RegisterOnboardingAnchor(MarkdlyExperience.CloudAnchorId, _cloudButton);
         }
 
         _onboardingHost.StepPresenting = PrepareForGuidedStep;
         _onboardingHost.ContinueRequested = _vm.AdvanceGuidedStep;
 
-        _editor.TextEdited += (_, _) => ScheduleVisualSync();
+        _editor.TextEdited += (_, _) => QueueVisualSync();
         OnNotify += (_, args) =>
         {
             // Only default-width and default-height changes are saved as the window frame. Other
@@ -526,7 +524,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
     /// The offer, error and return steps use the choosing size; every other step uses the
     /// payment-details size.
     private static OfferWindowSize MoneySize(double waW, double waH, MoneyStep? step) => LanvabexOfferWindowSizer.Preferred(waW, waH,
-        step is MoneyStep.Offers or MoneyStep.Error or MoneyStep.Returned
+        step is MoneyStep.Offers
             ? OfferWindowStep.MoneyChoosing
             : OfferWindowStep.MoneyPaymentDetails);
 
@@ -555,7 +553,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             var monitors = GetDisplay()?.GetMonitors();
             // An empty monitor list gives null here, so the choice falls through to the window's
             // own width and height.
-            Rectangle? geometry = monitors is not null && monitors.GetNItems() > 0u ? (monitors.GetObject(0U) as Monitor)?.Geometry : null;
+            Rectangle? geometry = monitors is not null && monitors.GetNItems() > 0u ? (monitors.GetObject(0U) as Gdk.Monitor)?.Geometry : null;
             return geometry is null ? null : (geometry.Width, geometry.Height);
         },
         () => (GetWidth(), GetHeight()));

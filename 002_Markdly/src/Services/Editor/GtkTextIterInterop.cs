@@ -68,7 +68,7 @@ internal static class GtkTextIterInterop
     /// handler gets the buffer pointer and whether the inserted chunk contains a line break.
     /// </summary>
     public static void ConnectBeforeInsertText(
-        Gtk.TextBuffer buffer, Action<nint, bool> handler)
+        global::Gtk.TextBuffer buffer, Action<nint, bool> handler)
     {
         InsertTextNative native = (bufferPtr, _, text, length, _) =>
         {
@@ -128,7 +128,7 @@ internal static class GtkTextIterInterop
     /// The handler receives the buffer pointer and whether the deleted range spans more
     /// than one line.
     /// </summary>
-    public static void ConnectBeforeDeleteRange(Gtk.TextBuffer buffer, Action<nint, bool> handler)
+    public static void ConnectBeforeDeleteRange(global::Gtk.TextBuffer buffer, Action<nint, bool> handler)
     {
         DeleteRangeNative native = (bufferPtr, start, end, _) =>
         {
@@ -158,22 +158,22 @@ internal static class GtkTextIterInterop
     // ---- Caller-owned fills ------------------------------------------------------
     // These go straight to GTK and wrap the filled block in an owned handle.
 
-    public static Gtk.TextIter GetStartIter(Gtk.TextBuffer buffer)
+    public static global::Gtk.TextIter GetStartIter(global::Gtk.TextBuffer buffer)
         => Fill(buffer, (b, p) => gtk_text_buffer_get_start_iter(b, p));
 
-    public static Gtk.TextIter GetEndIter(Gtk.TextBuffer buffer)
+    public static global::Gtk.TextIter GetEndIter(global::Gtk.TextBuffer buffer)
         => Fill(buffer, (b, p) => gtk_text_buffer_get_end_iter(b, p));
 
-    public static Gtk.TextIter GetIterAtLine(Gtk.TextBuffer buffer, int line)
+    public static global::Gtk.TextIter GetIterAtLine(global::Gtk.TextBuffer buffer, int line)
         => Fill(buffer, (b, p) => gtk_text_buffer_get_iter_at_line(b, p, line));
 
-    public static Gtk.TextIter GetIterAtOffset(Gtk.TextBuffer buffer, int charOffset)
+    public static global::Gtk.TextIter GetIterAtOffset(global::Gtk.TextBuffer buffer, int charOffset)
         => Fill(buffer, (b, p) => gtk_text_buffer_get_iter_at_offset(b, p, charOffset));
 
-    public static Gtk.TextIter GetIterAtLineOffset(Gtk.TextBuffer buffer, int line, int charOffset)
+    public static global::Gtk.TextIter GetIterAtLineOffset(global::Gtk.TextBuffer buffer, int line, int charOffset)
         => Fill(buffer, (b, p) => gtk_text_buffer_get_iter_at_line_offset(b, p, line, charOffset));
 
-    public static Gtk.TextIter GetIterAtMark(Gtk.TextBuffer buffer, Gtk.TextMark mark)
+    public static global::Gtk.TextIter GetIterAtMark(global::Gtk.TextBuffer buffer, global::Gtk.TextMark mark)
     {
         // The mark pointer is read once here, before the fill lambda runs.
         var markPtr = mark.Handle.DangerousGetHandle();
@@ -184,7 +184,7 @@ internal static class GtkTextIterInterop
     /// The iterator at the given buffer location of <paramref name="view"/>, filled into
     /// memory the caller owns.
     /// </summary>
-    public static Gtk.TextIter GetIterAtLocation(Gtk.TextView view, int x, int y)
+    public static global::Gtk.TextIter GetIterAtLocation(global::Gtk.TextView view, int x, int y)
     {
         var viewPtr = view.Handle.DangerousGetHandle();
         // The block starts zeroed so fields the GTK call leaves unset read as zero, not as
@@ -198,7 +198,7 @@ internal static class GtkTextIterInterop
     /// Every fill allocates a fresh block, so two iterators never share memory; freeing it is left
     /// to the owned handle built by Wrap.
     /// </summary>
-    private static Gtk.TextIter Fill(Gtk.TextBuffer buffer, Action<IntPtr, IntPtr> native)
+    private static global::Gtk.TextIter Fill(global::Gtk.TextBuffer buffer, Action<IntPtr, IntPtr> native)
     {
         var bufferPtr = buffer.Handle.DangerousGetHandle();
         var block = g_malloc0((nuint)TextIterSize);
@@ -209,8 +209,8 @@ internal static class GtkTextIterInterop
     /// <summary>
     /// The owned handle takes over the block, so the caller must not free it separately.
     /// </summary>
-    private static Gtk.TextIter Wrap(IntPtr block)
-        => new(new Gtk.Internal.TextIterOwnedHandle(block));
+    private static global::Gtk.TextIter Wrap(IntPtr block)
+        => new(new global::Gtk.Internal.TextIterOwnedHandle(block));
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void DeleteRangeNative(IntPtr buffer, IntPtr start, IntPtr end, IntPtr userData);

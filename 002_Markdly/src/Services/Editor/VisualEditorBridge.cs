@@ -108,24 +108,24 @@ internal static class VisualEditorBridge
         ? $"window.markdly.find({Js(query)})"
         : "window.markdly.find()";
 
-    /// <summary>The bridge's wire name for a formatting action — it is not MarkdownFormatter.Action's ToString.</summary>
-    public static string FormatActionName(MarkdownFormatter.Action action) => action switch
+    /// <summary>The bridge's wire name for a formatting action — it is not MarkdownFormatAction's ToString.</summary>
+    public static string FormatActionName(MarkdownFormatAction action) => action switch
     {
-        MarkdownFormatter.Action.Bold => "bold",
-        MarkdownFormatter.Action.Italic => "italic",
-        MarkdownFormatter.Action.Code => "code",
-        MarkdownFormatter.Action.Link => "link",
-        MarkdownFormatter.Action.Heading1 => "heading1",
-        MarkdownFormatter.Action.Heading2 => "heading2",
-        MarkdownFormatter.Action.Heading3 => "heading3",
-        MarkdownFormatter.Action.Table => "table",
-        MarkdownFormatter.Action.CodeBlock => "codeBlock",
-        MarkdownFormatter.Action.Blockquote => "blockquote",
-        MarkdownFormatter.Action.BulletList => "bulletList",
-        MarkdownFormatter.Action.NumberedList => "numberedList",
-        MarkdownFormatter.Action.TaskList => "taskList",
-        MarkdownFormatter.Action.HorizontalRule => "horizontalRule",
-        MarkdownFormatter.Action.PageBreak => "pageBreak",
+        MarkdownFormatAction.Bold => "bold",
+        MarkdownFormatAction.Italic => "italic",
+        MarkdownFormatAction.Code => "code",
+        MarkdownFormatAction.Link => "link",
+        MarkdownFormatAction.Heading1 => "heading1",
+        MarkdownFormatAction.Heading2 => "heading2",
+        MarkdownFormatAction.Heading3 => "heading3",
+        MarkdownFormatAction.Table => "table",
+        MarkdownFormatAction.CodeBlock => "codeBlock",
+        MarkdownFormatAction.Blockquote => "blockquote",
+        MarkdownFormatAction.BulletList => "bulletList",
+        MarkdownFormatAction.NumberedList => "numberedList",
+        MarkdownFormatAction.TaskList => "taskList",
+        MarkdownFormatAction.HorizontalRule => "horizontalRule",
+        MarkdownFormatAction.PageBreak => "pageBreak",
         _ => throw new ArgumentOutOfRangeException(nameof(action), action, "no bridge name")
     };
 

@@ -11,7 +11,8 @@ namespace Markdly.Services.PayFirst;
 
 public sealed class PayFirstCheckout
 {
-    private const string ClaimsConsumeUrl = "https://identity.example/api/payfirst/claims/consume";
+    private static readonly string ClaimsConsumeUrl =
+        (Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL")?.TrimEnd('/') ?? "https://identity.example") + "/api/payfirst/claims/consume";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private static readonly JsonSerializerOptions JsonOptions = new()
     {

@@ -493,22 +493,29 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
         // While an input-method composition is in progress, Enter belongs to the composition.
         if (!_textView.Editable || _preeditActive) return false;
         var source = _buffer.Text ?? string.Empty;
-        if (MarkdownListEditing.Enter(source, SelectionStart, SelectionEnd) is not { } result)
+        // The list rules work on the caret's line; a selection gets a plain newline.
+        int line = LineOf(source, SelectionStart), lineStart = LineStart(source, line);
+        if (SelectionStart != SelectionEnd
+            || MarkdownListEditing.Enter(new StringLines(source), line, SelectionStart - lineStart) is not { } result)
             return false;
-        if (TextSplice.Between(source, result.Text) is { } splice)
+        // One user action, with no renumbering over the continuation's own output.
+        using (WithoutListRenumbering())
         {
-            // One user action, with no renumbering over the continuation's own output.
-            using (WithoutListRenumbering())
-            {
-                ReplaceRange(splice.Start, splice.RemovedLength, splice.Inserted);
-            }
+            ReplaceRange(lineStart + result.Column, result.RemoveLength, result.Insert);
         }
-        // The caret is set even when the splice is null, because Enter can move the caret without
-        // changing the text.
-        CaretIndex = result.Caret;
+        CaretIndex = lineStart + result.CaretColumn;
         // Keep the moved caret on screen.
         _textView.ScrollMarkOnscreen(_buffer.GetInsert());
         return true;
+    }
+
+    private static int LineOf(string text, int offset) => text.AsSpan(0, Math.Clamp(offset, 0, text.Length)).Count('\n');
+
+    private static int LineStart(string text, int line)
+    {
+        int start = 0;
+        for (int i = 0; i < line && start <= text.Length; i++) start = text.IndexOf('\n', start) + 1;
+        return start;
     }
 
     /// <summary>Bracket a programmatic structural rewrite so the list renumbering does not
@@ -524,7 +531,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
     private void RenumberListsAfter(string before)
     {
         var source = _buffer.Text ?? string.Empty;
-        var edits = MarkdownListEditing.Renumber(before, source);
+        var edits = MarkdownListEditing.Renumber(new StringLines(source), LineOf(source, CaretIndex));
         if (edits.Count == 0) return;
         // Makes WantsRenumberSnapshot false, so the deletes and inserts below cannot arm another
         // renumber.
@@ -533,7 +540,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
         {
             // Back to front, so earlier offsets stay valid.
             for (var i = edits.Count - 1; i >= 0; i--)
-                SpliceInPlace(edits[i].Start, edits[i].RemovedLength, edits[i].Inserted);
+                SpliceInPlace(LineStart(source, edits[i].Line) + edits[i].Column, edits[i].Length, edits[i].Number);
         }
         finally
         {

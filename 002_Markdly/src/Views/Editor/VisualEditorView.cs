@@ -10,6 +10,9 @@ using Markdly.Services;
 using Markdly.Services.Editor;
 using WebKit;
 using WebSettings = WebKit.Settings;
+using VisualEditorBridge = Markdly.Services.Editor.VisualEditorBridge;
+using VisualEditorMessage = Markdly.Services.Editor.VisualEditorMessage;
+using VisualEditorConfig = Markdly.Services.Editor.VisualEditorConfig;
 using File = System.IO.File;
 using Action = System.Action;
 using Task = System.Threading.Tasks.Task;
@@ -83,7 +86,7 @@ internal sealed class VisualEditorView
 
     public VisualEditorView(object theme, double? fontSize = null)
     {
-        _config = new VisualEditorConfig(string.Empty, theme, fontSize);
+        _config = new VisualEditorConfig(string.Empty, theme, fontSize, false);
         EnsureSchemes();
 
         _web = WebView.New();
@@ -209,7 +212,7 @@ internal sealed class VisualEditorView
         Call(VisualEditorBridge.SetReadOnlyScript(readOnly));
     }
 
-    public void Format(MarkdownFormatter.Action action)
+    public void Format(MarkdownFormatAction action)
     {
         Call(VisualEditorBridge.FormatScript(VisualEditorBridge.FormatActionName(action)));
     }
@@ -477,13 +480,13 @@ internal sealed class VisualEditorView
 
         var resource = VisualEditorBridge.AppResource(request.GetPath());
         // An unknown path and a missing resource both end as "not found".
-        byte[]? bytes = resource is { } r ? Resource(r.Suffix) : null;
+        byte[]? bytes = resource is { } r ? Resource(r.Resource) : null;
         if (resource is null || bytes is null)
         {
             Fail(request, "not found");
             return;
         }
-        Finish(request, bytes, resource.Value.ContentType);
+        Finish(request, bytes, resource.Value.MimeType);
     }
 
     /// A note's own image, by the folder the note is in. The 50 MB cap keeps a
@@ -515,7 +518,7 @@ internal sealed class VisualEditorView
         }
         try
         {
-            var info = new System.IO.FileInfo(asset.Path);
+            var info = new System.IO.FileInfo(asset.FilePath);
             // 50L keeps the product in long; a missing file and an oversized one both get "not
             // found".
             if (!info.Exists || info.Length > 50L * 1024 * 1024)
@@ -523,7 +526,7 @@ internal sealed class VisualEditorView
                 Fail(request, "not found");
                 return;
             }
-            Finish(request, File.ReadAllBytes(asset.Path), asset.ContentType);
+            Finish(request, File.ReadAllBytes(asset.FilePath), asset.MimeType);
         }
         catch (Exception)
         {
