@@ -5,6 +5,7 @@ using System.Text;
 using GObject;
 using Gtk;
 using SkiaSharp;
+using TaldaTo.Offer;
 
 namespace TalviDex;
 
@@ -12,7 +13,7 @@ namespace TalviDex;
 /// The small GTK helpers every screen of the family builds with: boxes, CSS, rows, textures and
 /// Skia colours.
 /// </summary>
-public static partial class GtkUi
+public static class GtkUi
 {
     /// <summary>GTK_STYLE_PROVIDER_PRIORITY_APPLICATION.</summary>
     private const uint ApplicationPriority = 600;
@@ -58,6 +59,48 @@ public static partial class GtkUi
         IsLightSurface = !prefersDark;
         var settings = Gtk.Settings.GetDefault();
         if (settings is not null) settings.GtkApplicationPreferDarkTheme = prefersDark;
+    }
+
+    /// <summary>Loads the shared app sheet for the theme and pins the matching window scheme.</summary>
+    public static void ApplyAppTheme(OfferTheme theme, bool isLight)
+    {
+        ApplyCssToDisplay(BuildAppCss(theme, isLight));
+        ApplyWindowScheme(!isLight);
+    }
+
+    /// <summary>
+    /// The shared sheet: the family's canvas, surface, text, muted and border tokens for the
+    /// appearance, with the app's accent on the stock widgets (switches, check buttons, entries,
+    /// selections) and on the .cta-default / .cta-loud / .cta-ghost classes.
+    /// </summary>
+    public static string BuildAppCss(OfferTheme theme, bool isLight)
+    {
+        string canvas = isLight ? "rgb(250,250,250)" : "rgb(24,24,27)";
+        string surface = isLight ? "rgb(241,241,244)" : "rgb(31,31,36)";
+        string text = isLight ? "rgb(31,26,20)" : "rgb(255,255,255)";
+        string muted = isLight ? "rgb(107,107,112)" : "rgba(255,255,255,0.68)";
+        string border = isLight ? "rgb(217,220,224)" : "rgba(255,255,255,0.14)";
+        string accent = theme.Accent;
+        string onAccent = OnAccent(accent);
+        return $$"""
+            window, dialog { background-color: {{canvas}}; color: {{text}}; }
+            .muted, label.muted { color: {{muted}}; }
+            .error, label.error { color: #FF3B30; }
+            separator { background-color: {{border}}; }
+            entry, textview text, spinbutton { background-color: {{surface}}; color: {{text}}; border: 1px solid {{border}}; border-radius: 6px; }
+            entry:focus-within { border-color: {{accent}}; }
+            selection, text selection { background-color: {{accent}}; color: {{onAccent}}; }
+            switch { background-color: {{border}}; }
+            switch:checked { background-color: {{accent}}; }
+            switch slider { background-color: #FFFFFF; }
+            checkbutton check:checked, checkbutton radio:checked { background-color: {{accent}}; color: {{onAccent}}; border-color: {{accent}}; }
+            notebook > header tab:checked { border-bottom: 2px solid {{accent}}; }
+            button { border-radius: 8px; }
+            .cta-default, .cta-loud, button.suggested-action { background-image: none; background-color: {{accent}}; border-color: {{accent}}; color: {{onAccent}}; font-weight: 600; }
+            .cta-ghost { background-image: none; background-color: transparent; border: 1px solid {{accent}}; color: {{accent}}; }
+            .accent, label.accent { color: {{accent}}; }
+            .card { background-color: {{surface}}; border: 1px solid {{border}}; border-radius: 10px; }
+            """;
     }
 
     /// <summary>The leading label of a settings row; it takes the row's spare width.</summary>
@@ -154,7 +197,7 @@ public static partial class GtkUi
     /// <summary>Fills a button with the app's accent and the ink that reads on it.</summary>
     internal static Button Accent(Button button, string accent)
     {
-        AddInlineCss(button, $"button {{ background-image: none; background-color: {accent}; border-color: {accent}; color: {OnAccent(accent)}; font-weight: 600; }}");
+        AddInlineCss(button, $"button {{ background-image: none; background-color: {accent}; border-color: {accent}; color: {OnAccent(accent)}; font-weight: 600; }} button:disabled {{ opacity: 0.55; }}");
         return button;
     }
 
@@ -183,5 +226,26 @@ public static partial class GtkUi
         static string Link(string? uri, string text) =>
             uri is null ? text : $"<a href=\"{System.Security.SecurityElement.Escape(uri)}\">{text}</a>";
         label.SetMarkup($"By continuing you agree to the {Link(termsUri, "Terms")} and {Link(privacyUri, "Privacy Policy")}.");
+    }
+
+    /// <summary>Runs the action the first time the widget is mapped (the screen is shown).</summary>
+    internal static void OnFirstMap(Widget widget, Action action)
+    {
+        bool shown = false;
+        widget.OnMap += (_, _) =>
+        {
+            if (shown) return;
+            shown = true;
+            action();
+        };
+    }
+
+    /// <summary>Time left in words: "3 days", "5 hours", "12 minutes" (rounded up, never below one minute).</summary>
+    internal static string Remaining(TimeSpan left)
+    {
+        static string Count(double n, string unit) => $"{n:0} {unit}{(n == 1 ? "" : "s")}";
+        if (left.TotalDays >= 1) return Count(Math.Ceiling(left.TotalDays), "day");
+        if (left.TotalHours >= 1) return Count(Math.Ceiling(left.TotalHours), "hour");
+        return Count(Math.Max(1, Math.Ceiling(left.TotalMinutes)), "minute");
     }
 }

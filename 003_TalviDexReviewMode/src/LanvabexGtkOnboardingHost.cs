@@ -48,7 +48,7 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
 
     public AnchorRect? AnchorFrame(AnchorRef anchor)
     {
-        if (anchor.Id is not { Length: > 0 } id || !anchors.TryGetValue(id, out var entry)) return null;
+        if (!anchor.HasValue || !anchors.TryGetValue(anchor.Id, out var entry)) return null;
         var widget = entry.Widget;
         if (!widget.GetMapped() || !widget.TranslateCoordinates(container, 0, 0, out double x, out double y)) return null;
         // That origin is the content box's; the frame is the allocated box around it, padding and border centred.
@@ -61,11 +61,14 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
         var done = new TaskCompletionSource<ExperienceStepOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
         var mark = await UiDispatcher.InvokeAsync(() =>
         {
-            var card = context.Step as CardExperienceStep;
-            var guided = context.Step as GuidedExperienceStep;
-            // A guided step is finished by doing what it asks; a card step by Continue.
-            var overlay = Show(context, guided?.Title ?? card?.Title ?? "", guided?.Ask ?? card?.Body ?? "",
-                guided is { Hotkey.HasValue: true } ? guided.Hotkey.Display : null, showContinue: guided is null);
+            // A guided step is finished by doing what it asks; the others by their Continue.
+            var overlay = context.Step switch
+            {
+                GuidedExperienceStep g => Show(context, g.Title, g.Ask, g.Hotkey.HasValue ? g.Hotkey.Display : null, null),
+                CardExperienceStep c => Show(context, c.Title, c.Body, null, c.ActionLabel ?? "Continue"),
+                PermissionExperienceStep p => Show(context, p.Headline, p.Body, null, "Continue"),
+                _ => Show(context, "", "", null, "Continue"),
+            };
             overlay.SkipRequested += (_, _) => done.TrySetResult(ExperienceStepOutcome.Skipped);
             overlay.ContinueRequested += (_, _) => done.TrySetResult(ExperienceStepOutcome.Completed);
             pending = done;
@@ -85,7 +88,7 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
     public async Task ShowSuccessBeatAsync(ExperienceStepContext context, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(context.SuccessMessage)) return;
-        var beat = await UiDispatcher.InvokeAsync(() => Show(context, "✓", context.SuccessMessage, null, false)).ConfigureAwait(false);
+        var beat = await UiDispatcher.InvokeAsync(() => Show(context, "✓", context.SuccessMessage, null, null)).ConfigureAwait(false);
         try
         {
             await Task.Delay(SuccessBeat, ct).ConfigureAwait(false);
@@ -106,11 +109,11 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
         if (current is not null) Remove(current);
     });
 
-    private LanvabexGuidedStepOverlay Show(ExperienceStepContext context, string title, string text, string? hotkey, bool showContinue)
+    private LanvabexGuidedStepOverlay Show(ExperienceStepContext context, string title, string text, string? hotkey, string? continueLabel)
     {
         if (current is not null) Remove(current);
         var palette = GuidedCardPalette.For(theme, HostIsLight ?? GtkUi.IsLightSurface);
-        current = new LanvabexGuidedStepOverlay(context.ProgressText, title, text, hotkey, context.Optional, showContinue, palette);
+        current = new LanvabexGuidedStepOverlay(context.ProgressText, title, text, hotkey, context.Optional, continueLabel, palette);
         container.AddOverlay(current);
         current.AnchorFrame = context.Anchor;
         return current;

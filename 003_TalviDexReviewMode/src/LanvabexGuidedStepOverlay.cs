@@ -17,7 +17,7 @@ public sealed class LanvabexGuidedStepOverlay : Box
     public event EventHandler? SkipRequested;
     public event EventHandler? ContinueRequested;
 
-    public LanvabexGuidedStepOverlay(string progress, string title, string text, string? hotkey, bool showSkip, bool showContinue, GuidedCardPalette palette) : base(GtkUi.NoArgs)
+    public LanvabexGuidedStepOverlay(string progress, string title, string text, string? hotkey, bool showSkip, string? continueLabel, GuidedCardPalette palette) : base(GtkUi.NoArgs)
     {
         GtkUi.ConfigureBox(this, Orientation.Vertical, 8);
         WidthRequest = 300;
@@ -39,16 +39,16 @@ public sealed class LanvabexGuidedStepOverlay : Box
         {
             var pill = Label.New(hotkey);
             pill.Halign = Align.Start;
-            GtkUi.AddInlineCss(pill, $"label {{ background-color: {palette.HotkeyFill}; color: {palette.Title}; border-radius: 6px; padding: 2px 8px; font-family: monospace; }}");
+            GtkUi.AddInlineCss(pill, LanvabexGuidedCardCss.Hotkey(palette));
             Append(pill);
         }
         var footer = GtkUi.Box(Orientation.Horizontal, 8);
         footer.Halign = Align.End;
         if (showSkip)
             footer.Append(GtkUi.Cta("Skip", "flat", () => SkipRequested?.Invoke(this, EventArgs.Empty)));
-        if (showContinue)
+        if (continueLabel is not null)
         {
-            var next = GtkUi.Cta("Continue", "cta-default", () => ContinueRequested?.Invoke(this, EventArgs.Empty));
+            var next = GtkUi.Cta(continueLabel, "cta-default", () => ContinueRequested?.Invoke(this, EventArgs.Empty));
             GtkUi.AddInlineCss(next, LanvabexGuidedCardCss.PrimaryButton(palette), 800);
             footer.Append(next);
         }

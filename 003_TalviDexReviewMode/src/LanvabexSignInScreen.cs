@@ -39,11 +39,7 @@ public sealed class LanvabexSignInScreen : Box
         Halign = Align.Center;
         WidthRequest = 340;
         providers = new LanvabexProviderButtons(style);
-        providers.ProviderTapped += (_, hint) =>
-        {
-            Journey?.Emit("sign_in_choice", ("choice", hint.ToString().ToLowerInvariant()));
-            ProviderTapped?.Invoke(this, hint);
-        };
+        providers.ProviderTapped += (_, hint) => ProviderTapped?.Invoke(this, hint);
 
         var spinner = Spinner.New();
         spinner.Start();
@@ -63,6 +59,7 @@ public sealed class LanvabexSignInScreen : Box
             Append(child);
         GtkUi.SetAppMark(icon, null);
         GtkUi.SetLegal(legal, null, null);
+        GtkUi.OnFirstMap(this, () => Journey?.EmitLoginScreenShown());
         Sync();
     }
 

@@ -26,15 +26,12 @@ public sealed class LanvabexWelcomeScreen : Box
         Valign = Align.Center;
         Halign = Align.Center;
         WidthRequest = 340;
-        var start = GtkUi.Accent(GtkUi.Cta("Get started", "cta-loud", () =>
-        {
-            Journey?.Emit("welcome_choice", ("choice", "get_started"));
-            GetStartedRequested?.Invoke(this, EventArgs.Empty);
-        }), theme.Accent);
+        var start = GtkUi.Accent(GtkUi.Cta("Get started", "cta-loud", () => GetStartedRequested?.Invoke(this, EventArgs.Empty)), theme.Accent);
         foreach (var child in new Widget[] { icon, title, promise, start, legal })
             Append(child);
         GtkUi.SetAppMark(icon, null);
         GtkUi.SetLegal(legal, null, null);
+        GtkUi.OnFirstMap(this, () => Journey?.Emit("welcome_shown", ("promise", Promise)));
     }
 
     public LanvabexJourney? Journey { get; set; }
