@@ -44,11 +44,13 @@ public static class LanvabexLaunchRouter
         });
     }
 
-    /// <summary>Right after signing in: the welcome is behind, a refused session signs in again.</summary>
+    /// <summary>Right after signing in: the welcome is behind; a refused session signs in again as the account it was.</summary>
     public static LaunchRoute RouteAfterAuth(AccessState access, OnboardingState state, bool hasExperienceSteps)
     {
         ArgumentNullException.ThrowIfNull(access);
         ArgumentNullException.ThrowIfNull(state);
+        if (access.Kind == AccessStateKind.ReconnectRequired)
+            return LaunchRoute.SignInAccountAware;
         return Route(new LaunchInputs(true, access.Kind != AccessStateKind.ReconnectRequired, access.IsUsable, false,
             state.OnboardingCompleted, hasExperienceSteps) { AccessResolved = access.Kind != AccessStateKind.Unknown });
     }

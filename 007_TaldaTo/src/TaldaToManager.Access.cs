@@ -154,7 +154,9 @@ public sealed partial class TaldaToManager
         }
         catch (LanvabexApiException e) when (e.StatusCode is >= 400 and < 500 and not 401)
         {
-            return new TrialGrantResult(false, null, e.ServerError);
+            var owned = e.ServerError == "already_entitled"
+                && (await GetAccessStateAsync(LanvabexEntitlementReadKind.ForceFreshAfterMutation, ct).ConfigureAwait(false)).IsUsable;
+            return new TrialGrantResult(false, null, e.ServerError) { AlreadyEntitled = owned };
         }
     }
 
@@ -467,7 +469,7 @@ public sealed partial class TaldaToManager
 
     private static (List<Entitlement> Entitlements, TrialStatus? Trial) ReadEntitlements(JsonElement answer)
         => (answer.TryGetProperty("entitlements", out var list) && list.ValueKind == JsonValueKind.Array
-                ? list.Deserialize<List<Entitlement>>(OAuthClient.Json) ?? []
+                ? list.Deserialize<List<Entitlement>>(LanvabexAuthClient.Json) ?? []
                 : [],
             ReadTrial(answer));
 

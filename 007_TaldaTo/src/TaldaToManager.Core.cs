@@ -35,7 +35,7 @@ public sealed partial class TaldaToManager
 
     private readonly LanvabexConfig config;
     private readonly StorageLane storage;
-    private readonly OAuthClient authClient;
+    private readonly LanvabexAuthClient authClient;
     private readonly bool ownsHttp;
     private readonly HttpClient? reviewHttp;
     private readonly ITaldaToLogger? logger;
@@ -63,7 +63,7 @@ public sealed partial class TaldaToManager
         ownsHttp = http is null;
         if (ownsHttp)
             reviewHttp = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        authClient = new OAuthClient(http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, config.BaseUrl, config.AppSlug)
+        authClient = new LanvabexAuthClient(http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, config.BaseUrl, config.AppSlug)
         {
             MinLibVersionSeen = OnMinLibVersion,
         };

@@ -69,7 +69,7 @@ public sealed class LaunchRoutingTests
     {
         var fresh = OnboardingState.Empty with { FirstRunCompleted = true };
         Assert.Equal(LaunchRoute.Experience, Launch(RestoreOutcome.SignedIn, AccessState.Entitled(null), fresh));
-        Assert.Equal(LaunchRoute.SignIn,
+        Assert.Equal(LaunchRoute.SignInAccountAware,
             LanvabexLaunchRouter.RouteAfterAuth(new AccessState(AccessStateKind.ReconnectRequired), Done, true));
     }
 }

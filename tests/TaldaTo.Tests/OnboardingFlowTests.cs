@@ -54,6 +54,34 @@ public sealed class OnboardingFlowTests
         Assert.False((await store.LoadAsync()).FirstRunCompleted);
     }
 
+    [Fact]
+    public async Task EndRunWithdrawsTheStepOnceAndTheRunAborts()
+    {
+        var store = new InMemoryOnboardingStateStore();
+        var flow = Flow(new FakeHost(), new OnboardingSignals(), store);
+        Assert.False(flow.EndRun(ExperienceStepOutcome.Aborted));
+
+        var running = flow.RunAsync();
+        while ((await store.LoadAsync()).CurrentStep is null)
+            await Task.Delay(10);
+
+        Assert.True(flow.EndRun(ExperienceStepOutcome.Aborted));
+        Assert.False(flow.EndRun(ExperienceStepOutcome.IncompleteNotCounted));
+        Assert.Equal(OnboardingRunOutcome.Aborted, await running);
+        Assert.False((await store.LoadAsync()).OnboardingCompleted);
+    }
+
+    [Fact]
+    public void DecideHoldsUnknownAccessAndNeverOpensTheAppUnpaid()
+    {
+        var fresh = OnboardingState.Empty;
+        var done = fresh with { OnboardingCompleted = true };
+        Assert.Equal(PostAuthDestination.Hold, OnboardingFlow.Decide(AccessState.Unknown, fresh, true));
+        Assert.Equal(PostAuthDestination.Experience, OnboardingFlow.Decide(AccessState.Unentitled, fresh, true));
+        Assert.Equal(PostAuthDestination.TrialChooser, OnboardingFlow.Decide(AccessState.Unentitled, done, true));
+        Assert.Equal(PostAuthDestination.App, OnboardingFlow.Decide(AccessState.Entitled(null), done, true));
+    }
+
     private sealed class FakeHost : IOnboardingHost
     {
         /// <summary>The answer to the step at an index; a step without one waits until the flow cancels it.</summary>

@@ -12,6 +12,16 @@ public static class LanvabexOfferWindowSizer
             ? new(Math.Max(640, Fit(1228, workAreaWidth)), Math.Max(480, Fit(960, workAreaHeight)))
             : new(Fit(520, workAreaWidth), Fit(620, workAreaHeight));
 
+    /// <summary>The step's preferred size, centred on the work area at (<paramref name="areaLeft"/>,
+    /// <paramref name="areaTop"/>) and never left of or above it.</summary>
+    public static (double Left, double Top, double Width, double Height) CenteredIn(double areaLeft, double areaTop,
+        double areaWidth, double areaHeight, OfferWindowStep step)
+    {
+        var size = Preferred(areaWidth, areaHeight, step);
+        return (areaLeft + Math.Max(0, (areaWidth - size.Width) / 2), areaTop + Math.Max(0, (areaHeight - size.Height) / 2),
+            size.Width, size.Height);
+    }
+
     public static OfferWindowStep ToWindowStep(Onboarding.OnboardingStepSize size) => size switch
     {
         Onboarding.OnboardingStepSize.Welcome => OfferWindowStep.Welcome,

@@ -14,7 +14,8 @@ public enum OfferProductIntro { Free, Paid, None }
 /// Default is declared last, so a zero-initialised value is Ghost, not Default.
 /// </summary>
 public enum OfferCtaVariant { Ghost, Loud, Default }
-public enum OfferInkRole { Accent, AccentStrong, Cyan }
+/// <summary>Default (the app accent as the host paints it) comes last, so the declared values keep theirs.</summary>
+public enum OfferInkRole { Accent, AccentStrong, Cyan, Default }
 public enum OfferPriceEmphasis { Trial, Billed }
 
 public enum OfferPurchaseFailure { StoreError, NotAvailable }

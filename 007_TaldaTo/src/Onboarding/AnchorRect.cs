@@ -9,4 +9,7 @@ public readonly record struct AnchorRect(double X, double Y, double Width, doubl
 
     /// <summary>No area: nothing to outline or cut a hole for.</summary>
     public bool IsEmpty => !(Width > 0) || !(Height > 0);
+
+    /// <summary>This frame grown by <paramref name="by"/> on every side (shrunk when negative), its radius kept.</summary>
+    public AnchorRect Inflated(double by) => this with { X = X - by, Y = Y - by, Width = Width + 2 * by, Height = Height + 2 * by };
 }

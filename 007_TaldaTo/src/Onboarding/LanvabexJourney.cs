@@ -1,5 +1,6 @@
 using System.Text;
 using TaldaTo.Internal;
+using TaldaTo.Offer;
 
 namespace TaldaTo.Onboarding;
 
@@ -46,6 +47,17 @@ public sealed class LanvabexJourney
     public void EmitLoginScreenShown() => Emit("login_screen_shown");
 
     public void EmitAppLanded(AccessState access) => Emit("app_landed", ("access", access.Kind.ToString()));
+
+    public void EmitSlotViewed(ResolvedOfferCard card) => EmitSlot("slot_viewed", card);
+
+    public void EmitSlotSelected(ResolvedOfferCard card) => EmitSlot("slot_selected", card);
+
+    private void EmitSlot(string step, ResolvedOfferCard card)
+    {
+        ArgumentNullException.ThrowIfNull(card);
+        Emit(step, ("slot", card.Slot.WireValue()), ("offer_slot", card.Slot.TelemetryValue()), ("card", card.Id),
+            ("plan", card.Product.StoreId));
+    }
 
     public void EmitTrialNudgeShown(TimeSpan trialAge, TimeSpan trialRemaining)
         => Emit("trial_nudge_shown", ("trial_age_s", (long)trialAge.TotalSeconds), ("trial_remaining_s", (long)trialRemaining.TotalSeconds));

@@ -27,14 +27,14 @@ public sealed class LanvabexOnboardingStateStore(ILanvabexStorage storage) : IOn
         var read = await lane.ReadSecretAsync(key, ct).ConfigureAwait(false);
         if (read is not { Status: StorageReadStatus.Found, Value: { } bytes })
             return OnboardingState.Empty;
-        try { return JsonSerializer.Deserialize<OnboardingState>(bytes, OAuthClient.Json) ?? OnboardingState.Empty; }
+        try { return JsonSerializer.Deserialize<OnboardingState>(bytes, LanvabexAuthClient.Json) ?? OnboardingState.Empty; }
         catch (JsonException) { return OnboardingState.Empty; }
     }
 
     public async Task SaveAsync(OnboardingState state, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(state);
-        if (!await lane.WriteSecretAsync(key, JsonSerializer.SerializeToUtf8Bytes(state, OAuthClient.Json), ct).ConfigureAwait(false))
+        if (!await lane.WriteSecretAsync(key, JsonSerializer.SerializeToUtf8Bytes(state, LanvabexAuthClient.Json), ct).ConfigureAwait(false))
             throw new LanvabexStorageUnavailableException("The onboarding state could not be saved.");
     }
 }

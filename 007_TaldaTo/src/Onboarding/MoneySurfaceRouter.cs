@@ -1,3 +1,5 @@
+using TaldaTo.Offer;
+
 namespace TaldaTo.Onboarding;
 
 /// <summary>Which money surface access calls for: none when it opens the app; the expiry chooser for an expired trial
@@ -12,6 +14,20 @@ public static class MoneySurfaceRouter
         if (access.Kind == AccessStateKind.TrialExpired)
             return access.ExtensionAvailable ? MoneySurface.ExpiryChooser : MoneySurface.FinalWall;
         return MoneySurface.TrialChooser;
+    }
+
+    /// <summary>Whether a chooser surface skips itself and opens the offers: its resolved screen offers no door but
+    /// See offers. The other surfaces always show themselves.</summary>
+    public static bool OpensOffersDirectly(MoneySurface surface, ResolvedOfferScreens screens)
+    {
+        ArgumentNullException.ThrowIfNull(screens);
+        var chooser = surface switch
+        {
+            MoneySurface.TrialChooser => screens.Chooser,
+            MoneySurface.ExpiryChooser => screens.Expiry,
+            _ => null,
+        };
+        return chooser is not null && chooser.Doors.All(d => d.Kind == ResolvedOfferScreens.DoorKind.SeeOffers);
     }
 
     /// <summary>Where the offers were opened from, for the journey.</summary>

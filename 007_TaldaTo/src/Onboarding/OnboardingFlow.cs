@@ -1,3 +1,6 @@
+using System.Text.Json;
+using TaldaTo.Offer;
+
 namespace TaldaTo.Onboarding;
 
 /// <summary>
@@ -12,6 +15,10 @@ public sealed class OnboardingFlow
     private readonly IOnboardingStateStore store;
     private readonly ILanvabexStorage storage;
     private Func<ExperienceStep, bool> optional = _ => false;
+    private Func<AccessState> access = () => AccessState.Unknown;
+    private readonly object runLock = new();
+    private CancellationTokenSource? run;
+    private bool runEnded, nudgeShownThisSession;
 
     public OnboardingFlow(OnboardingConfig config, IOnboardingHost host, OnboardingSignals signals, LanvabexJourney journey,
         IOnboardingStateStore store, ILanvabexStorage storage)
@@ -31,7 +38,7 @@ public sealed class OnboardingFlow
         ArgumentNullException.ThrowIfNull(manager);
         var store = new LanvabexOnboardingStateStore(storage);
         await store.SetAccountAsync(manager.Account?.TaldaToId, ct).ConfigureAwait(false);
-        return new OnboardingFlow(config, host, signals, manager.Journey, store, storage);
+        return new OnboardingFlow(config, host, signals, manager.Journey, store, storage) { access = () => manager.AccessState };
     }
 
     public OnboardingConfig Config { get; }
@@ -56,9 +63,68 @@ public sealed class OnboardingFlow
             await store.SaveAsync(state with { FirstRunCompleted = true }, ct).ConfigureAwait(false);
     }
 
+    /// <summary>Where sign-in leads for this flow's steps and its manager's access (Unknown, so a hold, for a flow
+    /// made without a manager).</summary>
+    public PostAuthDestination Decide(OnboardingState state) => Decide(access(), state, Config.Steps.Count > 0);
+
+    /// <summary>Where sign-in leads: hold while access is unknown, the experience while it is due, the app for access
+    /// that opens it, else the trial chooser.</summary>
+    public static PostAuthDestination Decide(AccessState access, OnboardingState state, bool hasExperienceSteps)
+    {
+        ArgumentNullException.ThrowIfNull(access);
+        ArgumentNullException.ThrowIfNull(state);
+        if (access.Kind == AccessStateKind.Unknown)
+            return PostAuthDestination.Hold;
+        if (hasExperienceSteps && !state.OnboardingCompleted)
+            return PostAuthDestination.Experience;
+        return access.IsUsable ? PostAuthDestination.App : PostAuthDestination.TrialChooser;
+    }
+
+    /// <summary>
+    /// Ends the running experience from outside (its window closed, a sign-out): the step on screen is withdrawn and
+    /// <see cref="RunAsync"/> returns Aborted, its progress saved. The end is sent to the journey unless it is
+    /// IncompleteNotCounted. True when this call ended a run; false when none was running or it had already ended.
+    /// </summary>
+    public bool EndRun(ExperienceStepOutcome outcome)
+    {
+        lock (runLock)
+        {
+            if (run is null || runEnded)
+                return false;
+            runEnded = true;
+            run.Cancel();
+        }
+        if (outcome != ExperienceStepOutcome.IncompleteNotCounted)
+            journey.Emit("experience_ended", ("outcome", Snake(outcome)));
+        return true;
+    }
+
     public async Task<OnboardingRunOutcome> RunAsync(CancellationToken ct = default)
     {
-        var state = await store.LoadAsync(ct).ConfigureAwait(false);
+        using var running = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        lock (runLock)
+        {
+            run = running;
+            runEnded = false;
+        }
+        try
+        {
+            return await RunStepsAsync(running.Token, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested && runEnded)
+        {
+            return OnboardingRunOutcome.Aborted;
+        }
+        finally
+        {
+            lock (runLock)
+                run = null;
+        }
+    }
+
+    private async Task<OnboardingRunOutcome> RunStepsAsync(CancellationToken ct, CancellationToken outer)
+    {
+        var state = await store.LoadAsync(outer).ConfigureAwait(false);
         var steps = Config.Steps;
         if (steps.Count == 0 || state.OnboardingCompleted)
             return OnboardingRunOutcome.Empty;
@@ -75,8 +141,10 @@ public sealed class OnboardingFlow
             var context = new ExperienceStepContext(step, guided is { Anchor.HasValue: true } ? host.AnchorFrame(guided.Anchor) : null,
                 [], index, steps.Count, optional(step), guided?.SuccessMessage);
             var outcome = await PresentAsync(context, guided?.CompletionSignal, ct).ConfigureAwait(false);
+            if (runEnded)
+                return OnboardingRunOutcome.Aborted;
             journey.Emit("experience_step", ("step", step.Id), ("outcome", outcome.ToString().ToLowerInvariant()));
-            if (outcome == ExperienceStepOutcome.Aborted)
+            if (outcome is ExperienceStepOutcome.Aborted or ExperienceStepOutcome.IncompleteNotCounted)
                 return OnboardingRunOutcome.Aborted;
             state = outcome == ExperienceStepOutcome.Completed
                 ? state with { CompletedStepIds = [.. state.CompletedStepIds, step.Id] }
@@ -121,7 +189,47 @@ public sealed class OnboardingFlow
         return true;
     }
 
+    /// <summary>Whether the trial nudge is due now (<see cref="NudgePolicy"/>, once a session for this flow); when it
+    /// is, the time is saved as the last nudge.</summary>
+    public async Task<bool> ShouldShowTrialNudgeAsync(DateTimeOffset? trialStartedAt, ResolvedOfferScreens.NudgeCadence cadence,
+        CancellationToken ct = default)
+    {
+        var state = await store.LoadAsync(ct).ConfigureAwait(false);
+        var now = DateTimeOffset.UtcNow;
+        if (!NudgePolicy.ShouldShow(now, trialStartedAt, state.LastNudgeAt, nudgeShownThisSession, cadence))
+            return false;
+        nudgeShownThisSession = true;
+        await store.SaveAsync(state with { LastNudgeAt = now }, ct).ConfigureAwait(false);
+        return true;
+    }
+
+    public void EmitAppLanded(AccessState access) => journey.EmitAppLanded(access);
+
     public void EmitWelcomeShown() => journey.Emit("welcome_shown", ("promise", Config.Promise));
+
+    public void EmitLoginScreenShown() => journey.EmitLoginScreenShown();
+
+    public void EmitSignInCompleted(string provider, TimeSpan? elapsed)
+        => journey.Emit("sign_in_completed", ("provider", provider), ("elapsed_ms", (long?)elapsed?.TotalMilliseconds));
+
+    public void EmitTrialChooserShown(bool tryNowShown) => journey.Emit("trial_chooser_shown", ("try_now_shown", tryNowShown));
+
+    public void EmitTrialExpiryChooserShown() => journey.Emit("trial_expiry_chooser_shown");
+
+    public void EmitTrialFinalWallShown() => journey.Emit("trial_final_wall_shown");
+
+    public void EmitTrialChooserChoice(TrialChooserChoice choice) => journey.Emit("trial_chooser_choice", ("choice", Snake(choice)));
+
+    public void EmitTrialExpiryChoice(TrialExpiryChoice choice) => journey.Emit("trial_expiry_choice", ("choice", Snake(choice)));
+
+    public void EmitTrialNudgeChoice(TrialNudgeChoice choice) => journey.Emit("trial_nudge_choice", ("choice", Snake(choice)));
+
+    public void EmitOffersShown(OffersOrigin origin) => journey.Emit("offers_shown", ("origin", Snake(origin)));
+
+    public void EmitOffersBack(OffersOrigin origin) => journey.Emit("offers_back", ("origin", Snake(origin)));
+
+    /// <summary>SeeOffers → see_offers, as the screens name their choices.</summary>
+    private static string Snake<T>(T value) where T : struct, Enum => JsonNamingPolicy.SnakeCaseLower.ConvertName(value.ToString());
 
     public void EmitTrialNudgeShown(TimeSpan trialAge, TimeSpan trialRemaining) => journey.EmitTrialNudgeShown(trialAge, trialRemaining);
 }

@@ -24,7 +24,11 @@ public enum DesktopPlatform { Unspecified, Mac, Windows, Linux }
 
 public enum ExperienceStepKind { Card, Guided, Permission, CrossDevice }
 
-public enum ExperienceStepOutcome { Completed, Skipped, Aborted }
+/// <summary>
+/// IncompleteNotCounted ends a run that was never really seen (its window closed unseen, a sign-out): it is not
+/// recorded as an abort.
+/// </summary>
+public enum ExperienceStepOutcome { Completed, Skipped, Aborted, IncompleteNotCounted }
 
 public enum MoneySurface { None, TrialChooser, ExpiryChooser, FinalWall }
 

@@ -1,17 +1,15 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TaldaTo.OAuthClient;
 using TaldaTo.ReviewMode;
 
 namespace TaldaTo;
 
 /// <summary>The account service's HTTP calls: sign-in (authorize page, code and refresh exchange), install
 /// tokens, the account's JSON endpoints and review mode. Paths resolve against the config's base URL.</summary>
-public sealed class OAuthClient
+public sealed class LanvabexAuthClient
 {
-    /// <summary>Which provider the sign-in page should start with.</summary>
-    public enum ProviderHint { Apple, Google, Email }
-
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
@@ -19,7 +17,7 @@ public sealed class OAuthClient
 
     private readonly string clientId;
 
-    internal OAuthClient(HttpClient http, Uri baseUri, string clientId)
+    internal LanvabexAuthClient(HttpClient http, Uri baseUri, string clientId)
     {
         SharedHttp = http;
         BaseUri = baseUri;

@@ -1,0 +1,4 @@
+namespace TaldaTo.OAuthClient;
+
+/// <summary>Which provider the sign-in page should start with.</summary>
+public enum ProviderHint { Apple, Google, Email }
