@@ -13,7 +13,7 @@ static class Program
     /// The app's single long-lived error forwarder, kept reachable from a
     /// static field for the whole process.
     /// </summary>
-    private static Services.ErrorFirehoseService? _firehose;
+    private static TalviDex.Diagnostics.ErrorFirehoseService? _firehose;
 
     [STAThread]
     public static int Main(string[] args)
@@ -98,9 +98,9 @@ static class Program
         {
             // Assigned to the static field so the service stays reachable for as long as the
             // process runs.
-            _firehose = new Services.ErrorFirehoseService(
-                Services.LinuxFileStorage.ForAppSlug(
-                    Diskaroo.Constants.Identity.AppSlug));
+            _firehose = new TalviDex.Diagnostics.ErrorFirehoseService(
+                TalviDex.LinuxFileStorage.ForAppSlug(
+                    Diskaroo.Constants.Identity.AppSlug), Diskaroo.Constants.Identity.AppSlug, Diskaroo.Constants.Version);
             await _firehose.InitAsync().ConfigureAwait(false);
         }
         catch

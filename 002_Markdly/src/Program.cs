@@ -16,7 +16,7 @@ namespace Markdly;
 /// </summary>
 internal static class Program
 {
-	private static Services.ErrorFirehoseService? _firehose;
+	private static TalviDex.Diagnostics.ErrorFirehoseService? _firehose;
 
   public static IReadOnlyList<string> LaunchArgs { get; private set; } = [];
 
@@ -117,7 +117,7 @@ internal static class Program
  {
   try
   {
-   _firehose = new Services.ErrorFirehoseService(new Services.LinuxFileStorage("markdly"));
+   _firehose = new TalviDex.Diagnostics.ErrorFirehoseService(new Services.LinuxFileStorage("markdly"), "markdly", Utilities.Constants.Version);
    await _firehose.InitAsync().ConfigureAwait(false);
   }
   catch

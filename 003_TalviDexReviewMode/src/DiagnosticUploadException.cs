@@ -1,4 +1,4 @@
-namespace Stickily.Services;
+namespace TalviDex.Diagnostics;
 
 /// <summary>
 /// Server rejected the upload; <see cref="ServerError"/> is the error code the server returned.

@@ -1,9 +1,8 @@
 using System.Net.Http;
 using TaldaTo;
 using TaldaTo.Diagnostics;
-using Stickily.Utilities;
 
-namespace Stickily.Services;
+namespace TalviDex.Diagnostics;
 
 /// <summary>
 /// Owns the shared <see cref="ErrorFirehoseClient"/> exception reporter for this app.
@@ -13,12 +12,16 @@ public sealed class ErrorFirehoseService : IAsyncDisposable
     private static readonly HttpClient Http = new HttpClient();
 
     private readonly ILanvabexStorage storage;
+    private readonly string appSlug;
+    private readonly string appVersion;
     private bool initialized;
 
-    public ErrorFirehoseService(ILanvabexStorage storage)
+    public ErrorFirehoseService(ILanvabexStorage storage, string appSlug, string appVersion)
     {
         ArgumentNullException.ThrowIfNull(storage);
         this.storage = storage;
+        this.appSlug = appSlug;
+        this.appVersion = appVersion;
     }
 
     /// <summary>
@@ -47,9 +50,9 @@ public sealed class ErrorFirehoseService : IAsyncDisposable
             await ErrorFirehoseClient.InitializeSharedAsync(
                 sharedStorage,
                 installId,
-                "stickily",
+                appSlug,
                 "linux",
-                Constants.Version,
+                appVersion,
                 GetOsVersion(),
                 Http,
                 ct).ConfigureAwait(false);

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using TaldaTo;
 
-namespace Stickily.Services;
+namespace TalviDex;
 
 /// <summary>
 /// <see cref="ILanvabexStorage"/> backed by a per-user directory tree
@@ -26,6 +26,8 @@ public sealed class LinuxFileStorage : ILanvabexStorage, ILanvabexStoreIdentity
         : this(appSlug, baseDirectory: null)
     {
     }
+
+    public static LinuxFileStorage ForAppSlug(string appSlug) => new(appSlug);
 
     internal LinuxFileStorage(string appSlug, string? baseDirectory)
     {
@@ -131,7 +133,7 @@ public sealed class LinuxFileStorage : ILanvabexStorage, ILanvabexStoreIdentity
         string operation, string key, Exception inner)
     {
         return new LanvabexStorageUnavailableException(
-            $"Sticki.ly secret storage refused a {operation} of '{key}'.",
+            $"Secret storage refused a {operation} of '{key}'.",
             inner);
     }
 

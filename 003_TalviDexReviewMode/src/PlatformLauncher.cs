@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 
-namespace Markdly.Services;
+namespace TalviDex;
 
 /// <summary>
 /// Launches the desktop's own application for a URL or a folder via

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Input;
 using System.Threading.Tasks;
 
-namespace Stickily.ViewModels;
+namespace TalviDex;
 
 public sealed class RelayCommand : ICommand
 {
@@ -17,6 +17,9 @@ public sealed class RelayCommand : ICommand
 
     public RelayCommand(Action execute, Func<bool>? canExecute = null)
         : this(_ => execute(), canExecute is null ? null : _ => canExecute()) { }
+
+    public RelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+        : this(async _ => await execute(), canExecute is null ? null : _ => canExecute()) { }
 
     public event EventHandler? CanExecuteChanged;
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;

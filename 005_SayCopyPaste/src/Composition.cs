@@ -50,7 +50,7 @@ public sealed class Composition : IDisposable
     /// Slice 7A — purchase/refund auto-detection.
     /// </summary>
     private readonly PurchaseWatchService _purchaseWatch =
-        new(CentralAuthService.Instance, http: null);
+        new(CentralAuthService.Instance);
 
     public UpdateService Updates { get; }
 
@@ -100,8 +100,8 @@ public sealed class Composition : IDisposable
         // v2 Slice 7B (Linux) — diagnostic uploads for the orchestrator.
         var diagUploader = new DiagnosticUploader(
             ct => CentralAuthService.Instance.GetSessionTokenAsync(ct),
-            diagnosticsEnabledSnapshot: () => Settings.Current.DiagnosticsEnabled,
-            track: (evt, props) =>
+            diagnosticsEnabled: () => Settings.Current.DiagnosticsEnabled,
+            analyticsTrack: (evt, props) =>
             {
                 // Properties with null values are dropped and a null property bag yields an empty
                 // dictionary, so Analytics.Track never receives a null value.
@@ -380,15 +380,15 @@ public sealed class Composition : IDisposable
         catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "onboarding", "onboarding_state_load_failed", ex); }
         var state = OnboardingStateMigration.Apply(
             loadedState,
-            settings: Settings.Current.HasCompletedOnboarding,
-            hasCompletedRecordOnce: Settings.Current.HasCompletedRecordOnceDemo);
+            legacyOnboardingCompleted: Settings.Current.HasCompletedOnboarding,
+            legacyDemoCompleted: Settings.Current.HasCompletedRecordOnceDemo);
 
         var facts = auth.LaunchFacts;
         var route = LaunchRouter.Route(
-            firstRunCompleted: state.FirstRunCompleted,
-            signedIn: facts.SignedIn, entitled: facts.Entitled,
-            onboardingCompleted: state.OnboardingCompleted,
-            accessResolved: facts.AccessResolved, sessionHeld: facts.SessionHeld);
+            welcomeAcknowledged: state.FirstRunCompleted,
+            isSignedIn: facts.SignedIn, entitled: facts.Entitled,
+            experienceCompleted: state.OnboardingCompleted,
+            accessResolved: facts.AccessResolved, sessionStorageUnavailable: facts.SessionUnreadable);
         // A cold-boot non-answer holds the route instead of routing to sign-in (plan D8).
         return LaunchRouter.HoldOnANonAnswer(route, facts.ResolvedAccess);
     }

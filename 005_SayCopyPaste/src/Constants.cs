@@ -37,6 +37,10 @@ public static class Constants
             AppName,
             "logs");
 
+    /// <summary>The LANVABEX_SERVER_URL setting (no trailing slash) when set, else the code's own base URL.</summary>
+    public static string ServerUrl(string fallback) =>
+        Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") is { Length: > 0 } url ? url.TrimEnd('/') : fallback;
+
     public static class RevenueCat
     {
         public const string ApiKey = "REVENUECAT_API_KEY";
@@ -76,16 +80,18 @@ public static class Constants
     {
         public const string AppSlug = "saycopypaste";
         public const string Platform = "linux";
-        public const string EntitlementsUrl = "https://identity.publisher.example/api/entitlements";
-        public const string CheckoutSessionsUrl = "https://identity.publisher.example/api/checkout/sessions";
-        public const string WhoamiUrl = "https://identity.publisher.example/api/whoami";
-        public const string DiagnosticsUrl = "https://identity.publisher.example/diagnostics";
+        /// <summary>LANVABEX_SERVER_URL, when set, replaces the account service's base URL.</summary>
+        public static readonly string BaseUrl = ServerUrl("https://identity.publisher.example");
+        public static readonly string EntitlementsUrl = BaseUrl + "/api/entitlements";
+        public static readonly string CheckoutSessionsUrl = BaseUrl + "/api/checkout/sessions";
+        public static readonly string WhoamiUrl = BaseUrl + "/api/whoami";
+        public static readonly string DiagnosticsUrl = BaseUrl + "/diagnostics";
     }
 
     public static class Server
     {
-        public const string TranscribeUrl = "https://publisher.example/api/saycopypaste/transcribe";
-        public const string DictationsUrl = "https://publisher.example/api/saycopypaste/dictations";
+        public static readonly string TranscribeUrl = ServerUrl("https://publisher.example") + "/api/saycopypaste/transcribe";
+        public static readonly string DictationsUrl = ServerUrl("https://publisher.example") + "/api/saycopypaste/dictations";
         /// <summary>
         /// 25 MiB is 26,214,400 bytes; at 32,000 bytes per second of the Audio format that is about
         /// 819 seconds of audio, less the WAV header.

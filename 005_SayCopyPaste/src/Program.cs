@@ -78,7 +78,7 @@ internal static class Program
                 composition.PresentCurrent();
             }
         };
-        return app.RunWithSynchronizationContext();
+        return app.RunWithSynchronizationContext(args);
     }
 
     /// Start-mode launcher clicks can activate the existing process instead of calling Main again

@@ -33,6 +33,8 @@ public static class AccountApi
             : Store.Error(403, "offer_unavailable", "This offer is not available for this account."));
         app.MapPost("/api/payfirst/claims/consume", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized")
             : Store.Error(404, "claim_not_found", "No pay-first claim matches this token."));
+        app.MapGet("/api/offers/setup", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized")
+            : Store.Error(404, "no_offer_setup", "No offer setup is published for this app; the built-in offers apply."));
         app.MapPost("/api/onboarding/pass", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized")
             : Store.Error(403, "pass_unavailable", "No onboarding pass is available for this account."));
 

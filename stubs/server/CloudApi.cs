@@ -1,5 +1,6 @@
-// Stands in for the apps' Pro-only cloud services: Markdly's document library, Stickily's Auto Sticki clipboard and
-// NorlaTo's screenshot library, share links and clipboard. Accounts not paid for the app get 402.
+// Stands in for the apps' cloud services: Markdly's document library, Stickily's Auto Sticki clipboard and NorlaTo's
+// screenshot library, share links and clipboard (Pro-only: accounts not paid for the app get 402), and Stickily's
+// Sticki sync and share links (any signed-in account).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -96,6 +97,59 @@ public static class CloudApi
             return id != null && n == 0 ? Store.Error(404, "Item not found.") : Results.NoContent();
         });
 
+        // Stickily: /api/stickily/stickis (sync for any signed-in account; the client keeps the free-tier caps)
+        const string Notes = "stickily-stickis";
+        Kept? Note(Account a, string id) => Find(Notes, a, id);
+        app.MapGet("/api/stickily/stickis", (HttpRequest r) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            return Results.Json(new { stickis = Rows(Notes, a).Select(k => View(k, "_attachment", "_share")).ToList() });
+        });
+        app.MapPut("/api/stickily/stickis/{id}", async (HttpRequest r, string id) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            if ((await Store.Body(r))["sticki"] is not JsonObject sticki) return Store.Error(400, "sticki is required.");
+            return Results.Json(store.Do(() =>
+            {
+                var k = Note(a, id);
+                if (k == null) store.Of(Notes).Add(k = new Kept { Id = id, AccountId = a.Id, At = DateTimeOffset.UtcNow });
+                foreach (var keep in new[] { "_attachment", "_share" })
+                    if (k.Data[keep] is JsonNode n) sticki[keep] = n.DeepClone();
+                k.Data = (JsonObject)sticki.DeepClone();
+                k.Number = store.Of(Notes).Max(x => x.Number) + 1;
+                return View(k, "_attachment", "_share");
+            }));
+        });
+        app.MapDelete("/api/stickily/stickis/{id}", (HttpRequest r, string id) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            return store.Do(() => store.Of(Notes).RemoveAll(k => k.AccountId == a.Id && k.Id == id)) == 0 ? Store.Error(404, "not_found") : Results.NoContent();
+        });
+        app.MapMethods("/api/stickily/stickis/{id}/attachment", new[] { "GET", "PUT" }, async (HttpRequest r, string id) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            if (Note(a, id) is not { } k) return Store.Error(404, "not_found");
+            if (r.Method == "GET")
+                return k.Data["_attachment"] is JsonNode n ? Results.Bytes(Convert.FromBase64String(n.GetValue<string>()), "application/octet-stream") : Store.Error(404, "not_found");
+            using var ms = new MemoryStream();
+            await r.Body.CopyToAsync(ms);
+            store.Do(() => k.Data["_attachment"] = Convert.ToBase64String(ms.ToArray()));
+            return Results.Json(new { id, attachmentSizeBytes = ms.Length });
+        });
+        app.MapMethods("/api/stickily/stickis/{id}/share", new[] { "GET", "PUT", "DELETE" }, async (HttpRequest r, string id) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            if (Note(a, id) is not { } k) return Store.Error(404, "not_found");
+            var allowEdit = r.Method == "PUT" && (await Store.Body(r))["allowEdit"]?.ToJsonString() == "true";
+            return Results.Json(store.Do(() =>
+            {
+                if (r.Method == "DELETE") k.Data.Remove("_share");
+                if (r.Method == "PUT")
+                    k.Data["_share"] = new JsonObject { ["shared"] = true, ["url"] = $"{r.Scheme}://{r.Host}/sticki/{Store.NewToken("")}", ["allowEdit"] = allowEdit, ["createdAt"] = (k.Data["_share"]?["createdAt"] ?? DateTimeOffset.UtcNow).DeepClone() };
+                return k.Data["_share"]?.DeepClone() ?? new JsonObject { ["shared"] = false };
+            }));
+        });
+
         // NorlaTo: /api/norlato/screenshots, /share-links, /clipboard
         const string Shots = "norlato-screenshots", Shares = "norlato-shares", PhoneClip = "norlato-clipboard";
         app.MapPost("/api/norlato/screenshots", async (HttpRequest r) =>
@@ -105,10 +159,22 @@ public static class CloudApi
             var form = await r.ReadFormAsync();
             if (form.Files.Count == 0) return Store.Error(400, "An image is required.");
             var f = form.Files.GetFile("image") ?? form.Files[0];
+            var captureId = form["captureId"].ToString();
+            lock (store)
+                if (captureId.Length > 0 && store.Of(Shots).FirstOrDefault(k => k.AccountId == a.Id && k.Data["captureId"]?.GetValue<string>() == captureId) is { } same)
+                    return Results.Json(View(same, "bytes"));
             using var ms = new MemoryStream();
             await f.CopyToAsync(ms);
-            var o = new JsonObject { ["fileName"] = form["fileName"].ToString() is { Length: > 0 } n ? n : f.FileName, ["contentType"] = f.ContentType, ["capturedAt"] = long.TryParse(form["capturedAt"], out var c) ? c : Now, ["updatedAt"] = Now, ["bytes"] = Convert.ToBase64String(ms.ToArray()) };
+            var o = new JsonObject { ["captureId"] = captureId, ["fileName"] = form["fileName"].ToString() is { Length: > 0 } n ? n : f.FileName, ["contentType"] = f.ContentType, ["capturedAt"] = long.TryParse(form["capturedAt"], out var c) ? c : Now, ["updatedAt"] = Now, ["bytes"] = Convert.ToBase64String(ms.ToArray()) };
             return Results.Json(View(store.Keep(Shots, a.Id, o), "bytes"), statusCode: 201);
+        });
+        app.MapPost("/api/norlato/devices", async (HttpRequest r) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            var b = await Store.Body(r);
+            if (string.IsNullOrEmpty(Store.Str(b, "deviceId"))) return Store.Error(400, "deviceId is required.");
+            store.Do(() => store.Of("norlato-devices").RemoveAll(k => k.AccountId == a.Id && k.Data["deviceId"]?.GetValue<string>() == Store.Str(b, "deviceId")));
+            return Results.Json(View(store.Keep("norlato-devices", a.Id, b)));
         });
         app.MapGet("/api/norlato/screenshots", (HttpRequest r) =>
         {

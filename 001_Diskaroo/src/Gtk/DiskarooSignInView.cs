@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using static TaldaTo.OAuthClient;
+using TaldaTo.OAuthClient;
 using TalviDex;
 using Diskaroo.Services;
 using Diskaroo.ViewModels;

@@ -4,6 +4,7 @@ using System.Text;
 using TaldaTo;
 using TaldaTo.Onboarding;
 using Diskaroo.Onboarding;
+using TalviDex;
 
 namespace Diskaroo.Services;
 

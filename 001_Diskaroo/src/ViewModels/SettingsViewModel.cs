@@ -12,6 +12,7 @@ using TaldaTo.Diagnostics;
 using TalviDex;
 using Diskaroo.Services.Updates;
 using Diskaroo.Services;
+using TalviDex.Diagnostics;
 using DiagnosticLogBuffer = Diskaroo.Services.DiagnosticLogBuffer;
 
 namespace Diskaroo.ViewModels;

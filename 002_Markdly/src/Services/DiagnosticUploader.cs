@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Markdly.Utilities;
+using TalviDex.Diagnostics;
 
 namespace Markdly.Services;
 

@@ -10,6 +10,7 @@ using TaldaTo.Offer;
 using Markdly.Onboarding;
 using Markdly.Services.PayFirst;
 using Markdly.Utilities;
+using TalviDex;
 namespace Markdly.Services;
 /// <summary>
 /// TaldaTo integration for Markdly — production paths.

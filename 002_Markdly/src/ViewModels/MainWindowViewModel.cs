@@ -9,6 +9,7 @@ using Markdly.Models;
 using Markdly.Services;
 using Markdly.Services.PayFirst;
 using Markdly.Services.Updates;
+using TalviDex;
 
 namespace Markdly.ViewModels;
 

@@ -7,6 +7,7 @@ using Markdly.Services;
 using Markdly.Services.PayFirst;
 using Markdly.Utilities;
 using TalviDex;
+using TalviDex.Diagnostics;
 
 namespace Markdly.ViewModels;
 

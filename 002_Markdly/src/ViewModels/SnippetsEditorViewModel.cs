@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Markdly.Services;
+using TalviDex;
 
 namespace Markdly.ViewModels;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using Markdly.Services;
+using TalviDex;
 
 namespace Markdly.ViewModels;
 

@@ -10,6 +10,7 @@ using Markdly.Onboarding;
 using Markdly.Services;
 using Markdly.ViewModels;
 using Markdly.Views.Editor;
+using TalviDex;
 
 public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewDocumentWindow
 {

@@ -657,7 +657,7 @@ public sealed class SettingsView : Box
         var response = await ConfirmDialog.ResetLocalDataPrompt(parent);
         // The reset runs only on an explicit Confirm. Any other response leaves local data
         // untouched.
-        if (response == TalviDex.ConfirmDialogResponse.Confirm) await _vm.PerformResetAsync();
+        if (response == ConfirmResult.Primary) await _vm.PerformResetAsync();
     }
 
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using TaldaTo;
-using static TaldaTo.OAuthClient;
+using TaldaTo.OAuthClient;
 using TalviDex;
 using Gtk;
 using Pango;

@@ -25,7 +25,7 @@ sealed class StickilyApp
     Stickily.Services.SyncService _syncService;
     Stickily.Services.StickiStore _store;
     Stickily.Services.IUpdateProvider _updateProvider;
-    Stickily.Services.ErrorFirehoseService _firehose;
+    TalviDex.Diagnostics.ErrorFirehoseService _firehose;
 
     MainWindow _mainWindow;
     Stickily.ViewModels.MainWindowViewModel _mainViewModel;
@@ -42,7 +42,7 @@ sealed class StickilyApp
     Stickily.Services.AutoStickiService? _autoStickiService;
     AutoStickiWindow? _autoStickiWindow;
 
-    readonly Stickily.Services.LinuxFileStorage _secretStorage = new("stickily");
+    readonly LinuxFileStorage _secretStorage = new("stickily");
     OnboardingState _onboardingState = OnboardingState.Empty;
     bool _trayAvailable;
     volatile bool _mainWindowVisible;
@@ -423,7 +423,7 @@ sealed class StickilyApp
     {
         try
         {
-            _firehose = new Stickily.Services.ErrorFirehoseService(_secretStorage);
+            _firehose = new TalviDex.Diagnostics.ErrorFirehoseService(_secretStorage, "stickily", Stickily.Utilities.Constants.Version);
             await _firehose.InitAsync().ConfigureAwait(false);
         }
         catch

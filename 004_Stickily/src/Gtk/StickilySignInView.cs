@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using static TaldaTo.OAuthClient;
+using TaldaTo.OAuthClient;
 using TalviDex;
 using Stickily.Services;
 using Stickily.ViewModels;

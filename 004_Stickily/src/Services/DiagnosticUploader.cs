@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Stickily.Utilities;
+using TalviDex.Diagnostics;
 
 namespace Stickily.Services;
 

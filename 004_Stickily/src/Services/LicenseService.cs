@@ -6,6 +6,7 @@ using TaldaTo.Onboarding;
 using Stickily.Models;
 using Stickily.Onboarding;
 using Stickily.Utilities;
+using TalviDex;
 
 namespace Stickily.Services;
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Stickily.Services;
 using Stickily.Services.Api;
+using TalviDex;
 
 namespace Stickily.ViewModels;
 

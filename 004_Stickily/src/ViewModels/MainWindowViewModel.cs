@@ -9,6 +9,7 @@ using TaldaTo.Onboarding;
 using Stickily.Models;
 using Stickily.Services;
 using Stickily.Utilities;
+using TalviDex;
 
 namespace Stickily.ViewModels;
 

@@ -2,6 +2,8 @@ using System.Windows.Input;
 using Stickily.Models;
 using Stickily.Services;
 using Stickily.Utilities;
+using TalviDex;
+using TalviDex.Diagnostics;
 
 namespace Stickily.ViewModels;
 

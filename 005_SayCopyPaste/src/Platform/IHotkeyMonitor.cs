@@ -2,16 +2,6 @@ using System;
 
 namespace SayCopyPaste.Platform;
 
-public enum HotkeyChoice
-{
-    RightAlt,
-    RightControl,
-    RightShift,
-    RightSuper,
-    Pause,
-    ScrollLock,
-}
-
 public interface IHotkeyMonitor : IDisposable
 {
     event EventHandler<HotkeyDownEventArgs> HotkeyDown;

@@ -14,8 +14,8 @@ public static class Analytics
     /// <summary>
     /// The trailing slash is trimmed so that "/capture/" joins the host with exactly one slash.
     /// </summary>
-    private static readonly string CaptureEndpoint = $"{"https://us.i.posthog.com".TrimEnd('/')}/capture/";
-    private const string AppEventsEndpoint = "https://identity.example/api/app-events";
+    private static readonly string CaptureEndpoint = $"{(Environment.GetEnvironmentVariable("POSTHOG_HOST") is { Length: > 0 } h ? h : "https://us.i.posthog.com").TrimEnd('/')}/capture/";
+    private static readonly string AppEventsEndpoint = Constants.ServerUrl("https://identity.example") + "/api/app-events";
     /// <summary>
     /// Matched ordinally against the logical name with the prefix removed, so
     /// "saycopypaste_auth_started" is mirrored the same as "auth_started". Case must match exactly.

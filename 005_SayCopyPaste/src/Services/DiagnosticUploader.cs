@@ -25,7 +25,7 @@ namespace SayCopyPaste.Services;
 /// </summary>
 public sealed class DiagnosticUploader
 {
-    public const string DiagnosticsUrl = "https://identity.diagnostics-host.example/diagnostics";
+    public static readonly string DiagnosticsUrl = Constants.ServerUrl("https://identity.diagnostics-host.example") + "/diagnostics";
     public static readonly string HealthUrl = DeriveHealthUrl(DiagnosticsUrl);
 
     /// <summary>

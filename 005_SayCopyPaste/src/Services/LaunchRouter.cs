@@ -22,8 +22,8 @@ public static class LaunchRouter
         bool sessionStorageUnavailable = false)
         => Destination(LanvabexLaunchRouter.Route(new LaunchInputs(
             welcomeAcknowledged, isSignedIn, entitled,
-            signInCompleted: false, experienceCompleted: experienceCompleted,
-            propertiesReady: true)
+            ConsentPending: false, OnboardingCompleted: experienceCompleted,
+            HasExperienceSteps: true)
         { AccessResolved = accessResolved, SessionStorageUnavailable = sessionStorageUnavailable }));
 
     /// <summary>
@@ -37,7 +37,7 @@ public static class LaunchRouter
         // route holds.
         LaunchRoute.SignInAccountAware => LaunchDestination.SignInAccountAware,
         LaunchRoute.Recovery => LaunchDestination.SignInAccountAware,
-        LaunchRoute.ExperienceChecklist => LaunchDestination.Experience,
+        LaunchRoute.Experience => LaunchDestination.Experience,
         LaunchRoute.App => LaunchDestination.App,
         _ => LaunchDestination.Hold,
     };

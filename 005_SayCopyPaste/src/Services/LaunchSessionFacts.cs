@@ -35,7 +35,7 @@ public readonly record struct LaunchSessionFacts(
         // Held means a session exists without a usable account: locked on e-mail, or offline with
         // no account loaded.
         var held = state is TaldaToManager.State.LockedEmail
-            || (state is TaldaToManager.State.Offline && manager.Account is null);
+            || (state is TaldaToManager.State.SignedInOffline && manager.Account is null);
         var signedIn = manager.IsSignedInOrOffline;
         var held2 = held;
         // Unreadable is only ever true for a held session, so an unavailable store alone does not

@@ -109,7 +109,7 @@ public sealed class SettingsService
         /// An empty value means "not assigned yet". Load fills it and saves.
         /// </summary>
         public string DeviceId { get; set; } = "";
-        public HotkeyChoice? Hotkey { get; set; }
+        public HotkeyChoice Hotkey { get; set; } = HotkeyChoice.RightAlt;
         public string? PreferredInputDevice { get; set; }
         public bool SaveDictationsEnabled { get; set; } = true;
         public bool DiagnosticsEnabled { get; set; } = true;
@@ -142,10 +142,10 @@ public sealed class SettingsService
             // The three results are copied back onto this object. Recorded tells the caller
             // whether a save is needed.
             var settled = UpdateChannelPolicy.Settle(BetaUpdatesEnabled, BetaUpdatesDecided, installedIsPrerelease);
-            value = settled.Value;
-            BetaUpdatesEnabled = settled.Enabled;
-            BetaUpdatesDecided = settled.Decided;
-            return settled.Recorded;
+            value = settled.Enabled;
+            BetaUpdatesEnabled = settled.ChoiceEnabled;
+            BetaUpdatesDecided = settled.ChoiceDecided;
+            return settled.Persist;
         }
         // §8 pay-first recovery: a capture waiting for an account, persisted so a
         // restart in that window cannot lose it. Separate from TaldaTo's own

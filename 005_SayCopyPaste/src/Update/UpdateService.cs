@@ -190,7 +190,7 @@ public sealed class UpdateService
             try
             {
                 await _updateManager.DownloadUpdatesAsync(
-                    feedResult, progress: null, cancellationToken: cancellationToken).ConfigureAwait(false);
+                    feedResult, progress: null, cancelToken: cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -594,8 +594,8 @@ public sealed class UpdateService
         SayCopyPaste.Services.DiagnosticLogBuffer.Shared.Add(
             level: "info",
             category: "update",
-            message: message,
-            ex: ex);
+            msg: message,
+            exception: ex);
 
         try
         {

@@ -2,7 +2,7 @@ namespace SayCopyPaste.ViewModels;
 
 
 /// <summary>Presentation flags for v0.10 Account cards.</summary>
-public readonly record struct AccountCardsState(
+public sealed record AccountCardsState(
     bool ShowCrossApp,
     string CrossAppHeadline,
     bool ShowPortfolio,

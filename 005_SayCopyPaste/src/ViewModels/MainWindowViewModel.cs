@@ -408,7 +408,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         var result = await _composition.Updates.CheckInteractiveAsync();
         // Available and Ready both turn the button into a restart, but only when a non-empty
         // version came back. Otherwise only the message changes.
-        if (result.Status is UpdateCheckStatus.Available or UpdateCheckStatus.Ready)
+        if (result.Status is UpdateCheckStatus.UpdateStaged or UpdateCheckStatus.AlreadyPending)
         {
             if (result.Version is { Length: > 0 } v)
             {

@@ -369,7 +369,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         try
         {
             // The response body is ignored; any reply, whatever its status, counts as online.
-            using var response = await ConnectivityHttp.GetAsync("https://identity.example/api/whoami").ConfigureAwait(false);
+            using var response = await ConnectivityHttp.GetAsync(Constants.ServerUrl("https://identity.example") + "/api/whoami").ConfigureAwait(false);
             await UiDispatcher.InvokeAsync(() => IsOffline = false).ConfigureAwait(false);
         }
         // A failure to reach the server or a timeout shows the offline banner.

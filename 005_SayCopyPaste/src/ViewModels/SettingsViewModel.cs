@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using TaldaTo.Diagnostics;
 using TalviDex;
 using SayCopyPaste.Services;
+using DiagnosticLogBuffer = SayCopyPaste.Services.DiagnosticLogBuffer;
 
 namespace SayCopyPaste.ViewModels;
 

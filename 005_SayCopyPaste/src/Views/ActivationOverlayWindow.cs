@@ -41,7 +41,7 @@ internal sealed class ActivationOverlayWindow : ApplicationWindow
     private bool _isTrialLane;
     private bool _external;
 
-    public ActivationOverlayWindow(Gtk.Application app)
+    public ActivationOverlayWindow(global::Gtk.Application app)
         : base(System.Array.Empty<GObject.ConstructArgument>())
     {
         Application = app;
@@ -231,6 +231,6 @@ internal sealed class ActivationOverlayWindow : ApplicationWindow
     private void ApplyAppCss()
     {
         var theme = TaldaTo.Offer.OfferTheme.For("saycopypaste");
-        TalviDex.GtkUi.ApplyCssToDisplay(TalviDex.GtkUi.BuildAppCss(theme, dark: false));
+        TalviDex.GtkUi.ApplyCssToDisplay(TalviDex.GtkUi.BuildAppCss(theme, isLight: true));
     }
 }

@@ -4,6 +4,7 @@ using TalviDex;
 using Gtk;
 using SayCopyPaste.Platform;
 using SayCopyPaste.Services;
+using SayCopyPaste.UI;
 
 namespace SayCopyPaste.Views;
 

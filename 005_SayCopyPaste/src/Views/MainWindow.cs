@@ -227,7 +227,7 @@ internal sealed class MainWindow : ApplicationWindow
     private void RefreshTrialChip()
     {
         var state = CentralAuthService.Instance.Access;
-        var show = state.Kind == AccessStateKind.Trial;
+        var show = state.Kind == AccessStateKind.TrialActive;
         _trialChip.Visible = show;
         if (!show) return;
         var desired = CentralAuthService.Instance.OfferScreensNow();

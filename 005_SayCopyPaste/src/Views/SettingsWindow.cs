@@ -9,7 +9,7 @@ using SayCopyPaste.ViewModels;
 
 namespace SayCopyPaste.Views;
 
-public class SettingsWindow : Window
+public partial class SettingsWindow : Window
 {
     // Currently-bound VM, if any. Used to unsubscribe in OnDataContextChanged
     // / OnClosed so the handler isn't stuck on a dead VM.

@@ -34,7 +34,7 @@ internal sealed class NorlaToOfferView : Box
             // Picks made while the view model is busy are dropped, so only one purchase starts at
             // a time.
             if (!_vm.IsBusy)
-                _vm.RequestPurchase(e.Slot);
+                _vm.RequestPurchase(e.Copy);
         };
         _offer.SyncPurchasesRequested += (_, _) => _vm.SyncPurchasesCommand.Execute(null);
         // Re-raised for the host to handle.

@@ -1,6 +1,5 @@
 using Gdk;
 using Gtk;
-using TalviDex.Theming;
 using static TalviDex.GtkUi;
 
 namespace NorlaTo.Views.Markup;
