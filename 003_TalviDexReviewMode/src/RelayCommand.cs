@@ -19,7 +19,12 @@ public sealed class RelayCommand : ICommand
         : this(_ => execute(), canExecute is null ? null : _ => canExecute()) { }
 
     public RelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
-        : this(async _ => await execute(), canExecute is null ? null : _ => canExecute()) { }
+        : this(async _ =>
+        {
+            // Reported, not rethrown: a throw out of this async void run would end the process.
+            try { await execute(); }
+            catch (Exception ex) { Console.Error.WriteLine($"Command failed: {ex}"); }
+        }, canExecute is null ? null : _ => canExecute()) { }
 
     public event EventHandler? CanExecuteChanged;
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
