@@ -408,7 +408,7 @@ sealed class MainWindow : ApplicationWindow
                     size = LanvabexOfferWindowSizer.Preferred(workWidth, workHeight, OfferWindowStep.SignIn);
                     break;
                 case ShellScreen.Gift:
-                    size = LanvabexOfferWindowSizer.Preferred(workWidth, workHeight, OfferWindowStep.CloudSync);
+                    size = LanvabexOfferWindowSizer.Preferred(workWidth, workHeight, OfferWindowStep.Chooser);
                     break;
                 default:
                     // The user's saved main window size from last time, the natural size when unknown.

@@ -13,7 +13,7 @@ public static class DiskarooAccess
 {
     /// Diskaroo has exactly one paid plan; every other access state renders
     /// the hold.
-    public static bool Owns(AccessState access) => access.Kind == AccessStateKind.PaidOnly;
+    public static bool Owns(AccessState access) => access.Kind == AccessStateKind.Entitled;
 
     /// <summary>
     /// Any moment not listed falls back to a cached read.
@@ -68,7 +68,7 @@ internal static class DiskarooExperience
         AppSlug = "diskaroo",
         AppName = "Diskaroo",
         Promise = Promise,
-        ValueType = TaldaTo.Offer.AppValueType.Sheen,
+        ValueType = TaldaTo.Offer.AppValueType.Iva,
         Lockup = lockup,
         Steps = Steps(preflight),
     };

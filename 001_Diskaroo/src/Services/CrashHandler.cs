@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using TaldaTo.Diagnostics;
+using TalviDex.Diagnostics;
 
 namespace Diskaroo.Services;
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using TaldaTo.Diagnostics;
+using TalviDex.Diagnostics;
 
 namespace Diskaroo.Services;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using TaldaTo;
 using TaldaTo.Diagnostics;
+using TalviDex.Diagnostics;
 
 namespace Diskaroo.Services;
 

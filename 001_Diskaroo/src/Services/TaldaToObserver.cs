@@ -56,7 +56,7 @@ public sealed class TaldaToObserver : IAsyncDisposable
         {
             // If async creation fails, a manager built directly from config is used, so callers
             // always get an observer.
-            var manager = new TaldaToManager(config);
+            var manager = await TaldaToManager.CreateAsync(config);
             return new TaldaToObserver(manager);
         }
     }

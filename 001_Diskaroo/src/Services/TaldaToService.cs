@@ -32,7 +32,7 @@ public sealed class TaldaToService : IAsyncDisposable
         var storage = LinuxFileStorage.ForAppSlug(AppSlug);
         var config = LanvabexConfig.Production(AppSlug, Constants.Version, TaldaToLibVersion);
         var manager = await TaldaToManager
-            .CreateAsync(config, storage, ct: ct)
+            .CreateAsync(config, storage, cancellationToken: ct)
             .ConfigureAwait(false);
 
         // Seed install_id.v1 from our legacy analytics_device_id
@@ -66,7 +66,7 @@ public sealed class TaldaToService : IAsyncDisposable
     }
 
     public bool IsSignedIn =>
-        manager.CurrentState == TaldaToManager.State.Authenticated
+        manager.CurrentState == TaldaToManager.State.SignedIn
         && manager.Account is not null;
 
     public bool IsSignedInOrOffline => manager.IsSignedInOrOffline;

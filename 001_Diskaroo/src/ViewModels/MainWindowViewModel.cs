@@ -514,7 +514,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 DiagnosticLogBuffer.Shared.Warn("entitlement", "post_auth_entitlements_refresh_failed", ex);
             }
 
-            if (access.Kind != AccessStateKind.Hold) return access;
+            if (access.Kind != AccessStateKind.Unknown) return access;
         }
         // After all five reads are held, the Hold state is returned and LandOnAsync starts its own
         // retry schedule.

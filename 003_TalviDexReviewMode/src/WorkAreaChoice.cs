@@ -1,4 +1,4 @@
-namespace SayCopyPaste.Onboarding;
+namespace TalviDex.Onboarding;
 
 /// <summary>
 /// Chooses the pixel size of the work area a first-run window centers over.

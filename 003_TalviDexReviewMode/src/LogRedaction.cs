@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace Markdly.Services;
+namespace TalviDex.Diagnostics;
 
 /// <summary>
 /// Belt-and-suspenders pass that scrubs known leak shapes from every line

@@ -1,4 +1,4 @@
-namespace Diskaroo.Services;
+namespace TalviDex.Diagnostics;
 
 /// <summary>
 /// One captured log entry in the in-process ring, produced by <see cref="DiagnosticLogBuffer"/>.
