@@ -984,7 +984,7 @@ internal sealed partial class NorlaToApp
 
         // An expired account always gets the control window, even with a tray, because the capture
         // bar would have nothing to offer.
-        if (Account!.Manager.AccessState.Kind == AccessStateKind.Expired)
+        if (Account!.Manager.AccessState.Kind == AccessStateKind.TrialExpired)
         {
             // No door out of V4.2 (issue #1387): land on a solid window.
             ShowControlWindow();
@@ -2786,7 +2786,7 @@ internal sealed partial class NorlaToApp
     {
         var access = Account!.Manager.AccessState;
         // Only an expired access state can be nudged; any other state never is.
-        if (access.Kind != AccessStateKind.Expired) return false;
+        if (access.Kind != AccessStateKind.TrialExpired) return false;
 
         var frequency = NorlaTo.Onboarding.NorlaToOffers.NudgeCadence(
             Account.Manager.OfferSetup.ScreensNow(NorlaTo.Onboarding.NorlaToOffers.Builtin));

@@ -533,7 +533,7 @@ internal sealed class StatusNotifierTray : IDisposable
     /// every other access state returns null.
     /// </summary>
     internal static string? TrialRowText(TaldaTo.Onboarding.AccessState access, DateTimeOffset now) =>
-        access.Kind == TaldaTo.Onboarding.AccessStateKind.Trial
+        access.Kind == TaldaTo.Onboarding.AccessStateKind.TrialActive
             ? TaldaTo.Onboarding.OnboardingCopy.TrialTooltip(access.Remaining(now))
             : null;
 

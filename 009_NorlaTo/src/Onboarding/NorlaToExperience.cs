@@ -38,7 +38,7 @@ internal static class NorlaToExperience
         AppSlug = "norlato",
         AppName = "NorlaTo",
         Promise = Promise,
-        ValueType = AppValueType.Frame,
+        ValueType = AppValueType.Rva,
         OfferSetupsOnDesktop = NorlaToOffers.OfferSetupsOnDesktop,
         Lockup = lockup,
         Steps = Steps(settings, preflight)
@@ -66,11 +66,11 @@ internal static class NorlaToExperience
 
         TaldaTo.Onboarding.ExperienceStep.Guided(
             id: FirstCaptureStepId,
-            headline: "Take your first screenshot",
+            title: "Take your first screenshot",
             ask: GuidedAsk(settings),
-            targetAnchorId: new TaldaTo.Onboarding.AnchorRef(CaptureAnchorId),
-            dismissOnPrefix: FirstCaptureStepId,
-            preferredHotkey: new TaldaTo.Onboarding.HotkeyRef(settings.HotkeyMain)),
+            anchor: new TaldaTo.Onboarding.AnchorRef(CaptureAnchorId),
+            completionSignal: FirstCaptureStepId,
+            hotkey: new TaldaTo.Onboarding.HotkeyRef(settings.HotkeyMain)),
     ];
 
     /// <summary>

@@ -21,25 +21,25 @@ public static class NorlaToOffers
     /// wording the desktop chooser ships with is exactly what the package resolves
     /// to by default.
     public static ResolvedOfferScreens BuiltinScreens()
-        => OfferScreens.Resolve(Builtin, terms: null);
+        => OfferScreens.Resolve(Builtin, setup: null);
 
     /// The built-in desktop offer screens for this app.
     public static OfferScreensBuiltin Builtin { get; } = OfferScreensBuiltin.Desktop(
-        productName: "NorlaTo",
-        rootFolder: "norlato",
-        valueType: AppValueType.Frame,
-        wholeBundleAccessLabel: true,
+        appName: "NorlaTo",
+        appSlug: "norlato",
+        valueType: AppValueType.Rva,
+        showGuarantee: true,
         prices: null,
         intro: null,
         rejectionReason: _ => null,
-        evaluateEntitlementStatus: true);
+        offerSetupsOnDesktop: true);
 
     /// <summary>
     /// Whether the app should open offer screens instead of showing the day chooser, resolved
     /// through the package's shared money-decision router (via MoneySurfaceRouter).
     /// </summary>
     public static bool OpensOffersDirectly(ResolvedOfferScreens screens)
-        => MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.Chooser, screens);
+        => MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.TrialChooser, screens);
 
     /// <summary>
     /// Reads the cadence from the resolved screens, so it follows whatever terms were resolved in

@@ -35,10 +35,10 @@ internal static class PostExperienceRoute
         // due than the offer screens do about what it offers.
         return MoneySurfaceRouter.For(access) switch
         {
-            MoneySurface.Chooser => LoginFirstViewModel.FlowStep.TrialChooser,
-            MoneySurface.ExpiryFallback => LoginFirstViewModel.FlowStep.TrialExpiry,
-            MoneySurface.FinalPaywall => LoginFirstViewModel.FlowStep.FinalPaywall,
-            _ => route == LaunchRoute.None
+            MoneySurface.TrialChooser => LoginFirstViewModel.FlowStep.TrialChooser,
+            MoneySurface.ExpiryChooser => LoginFirstViewModel.FlowStep.TrialExpiry,
+            MoneySurface.FinalWall => LoginFirstViewModel.FlowStep.FinalPaywall,
+            _ => route == LaunchRoute.App
                 ? (LoginFirstViewModel.FlowStep?)null
                 : LoginFirstViewModel.FlowStep.Hold
         };

@@ -36,9 +36,8 @@ public static class LaunchRouter
         return r switch
         {
             TaldaTo.LaunchRoute.SignIn => LaunchDestination.SignIn,
-            TaldaTo.LaunchRoute.SignInWithNoInternet => LaunchDestination.SignInAccountAware,
-            TaldaTo.LaunchRoute.CheckCurrentLapse => LaunchDestination.SignInAccountAware,
-            TaldaTo.LaunchRoute.TimelineAllowsApp => experienceCompleted ? LaunchDestination.App : LaunchDestination.Experience,
+            TaldaTo.LaunchRoute.SignInAccountAware => LaunchDestination.SignInAccountAware,
+            TaldaTo.LaunchRoute.App => experienceCompleted ? LaunchDestination.App : LaunchDestination.Experience,
             _ => LaunchDestination.Hold,
         };
     }

@@ -62,7 +62,7 @@ public sealed class TaldaToObserver : IAsyncDisposable
         {
             // Any failure while creating the manager falls back to a manager built straight from
             // the config, so callers never get null or an exception.
-            return new TaldaToObserver(new TaldaToManager(config));
+            return new TaldaToObserver(await TaldaToManager.CreateAsync(config));
         }
     }
 

@@ -633,18 +633,18 @@ public sealed class LoginFirstViewModel : ViewModelBase
     public void ChooseSeeOffers()
     {
         _flow?.EmitTrialChooserChoice(TrialChooserChoice.SeeOffers);
-        ShowOffers(OffersOrigin.TrialChooser);
+        ShowOffers(OffersOrigin.Chooser);
     }
 
     public void ChooseExpirySeeOffers()
     {
         _flow?.EmitTrialExpiryChoice(TrialExpiryChoice.SeeOffers);
-        ShowOffers(OffersOrigin.TrialExpiry);
+        ShowOffers(OffersOrigin.Expiry);
     }
 
     public void ChooseNudgePlans()
     {
-        _flow?.EmitTrialNudgeChoice(TrialNudgeChoice.SeePlans);
+        _flow?.EmitTrialNudgeChoice(TrialNudgeChoice.Plans);
     }
 
     public void KeepTryingForFree()
@@ -671,7 +671,7 @@ public sealed class LoginFirstViewModel : ViewModelBase
         _flow?.EmitOffersBack(_offersOrigin);
         switch (_offersOrigin)
         {
-            case OffersOrigin.TrialExpiry:
+            case OffersOrigin.Expiry:
                 EnterStep(FlowStep.TrialExpiry);
                 return;
             case OffersOrigin.Nudge:

@@ -9,6 +9,7 @@ using TaldaTo;
 using TaldaTo.Offer;
 using TaldaTo.Onboarding;
 using TalviDex;
+using TalviDex.Onboarding;
 
 namespace NorlaTo.Views;
 
@@ -214,7 +215,7 @@ internal sealed class LoginFirstWindow : ApplicationWindow
         // End the run: a never-shown window's end is not counted, any other is an
         // abandon. If that ended the run, cancel once it has wound down;
         // otherwise cancel at once.
-        var outcome = _neverSeen ? ExperienceStepOutcome.IncompleteNotCounted : ExperienceStepOutcome.AbandonedMidFunnel;
+        var outcome = _neverSeen ? ExperienceStepOutcome.IncompleteNotCounted : ExperienceStepOutcome.Aborted;
         // EndRun returning true means this call ended the run, so the run gets time to record its
         // outcome before the token cancels it.
         if (_flow is not null && _flow.EndRun(outcome))
@@ -623,7 +624,7 @@ internal sealed class LoginFirstWindow : ApplicationWindow
             LoginFirstViewModel.FlowStep.TrialExpiry => OfferWindowStep.Offer,
             LoginFirstViewModel.FlowStep.Offers or LoginFirstViewModel.FlowStep.FinalPaywall
                 or LoginFirstViewModel.FlowStep.Nudge =>
-                OfferWindowStep.QuickWin,
+                OfferWindowStep.Offer,
             _ => _appliedSizeStep.HasValue ? default(OfferWindowStep?) : OfferWindowStep.SignIn,
         };
         // Activating keeps the previous step's size; on a first open it falls through and takes

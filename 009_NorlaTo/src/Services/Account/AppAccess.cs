@@ -9,7 +9,7 @@ internal static class AppAccess
     /// Only trial and subscription states grant access; every other kind denies.
     /// </summary>
     public static bool Grants(AccessState access) =>
-        access.Kind is AccessStateKind.Trial or AccessStateKind.Subscription;
+        access.Kind is AccessStateKind.TrialActive or AccessStateKind.Entitled;
 
     /// <summary>
     /// Capture is allowed when the access state grants it or when an experience is already running.
@@ -18,5 +18,5 @@ internal static class AppAccess
         Grants(access) || experienceRunning;
 
     /// <summary>Whether a subscription is active.</summary>
-    public static bool Owns(AccessState access) => access.Kind == AccessStateKind.Subscription;
+    public static bool Owns(AccessState access) => access.Kind == AccessStateKind.Entitled;
 }

@@ -137,7 +137,7 @@ public sealed class TaldaToService
     }
 
     /// <summary>Session blob unavailable at construction -- sign-in disabled.</summary>
-    public bool IsSessionStorageHold => _manager.CurrentState == TaldaToManager.State.StorageHold;
+    public bool IsSessionStorageHold => _manager.CurrentState == TaldaToManager.State.SessionStorageUnavailable;
 
     /// <summary>StorageHold proven present-but-unreadable (startup prompt).</summary>
     public bool SessionStorageUnreadable =>
@@ -150,7 +150,7 @@ public sealed class TaldaToService
     /// </summary>
     public bool AccessResolved =>
         Access.Kind is not (TaldaTo.Onboarding.AccessStateKind.Unknown
-                            or TaldaTo.Onboarding.AccessStateKind.LocalValidation);
+                            or TaldaTo.Onboarding.AccessStateKind.Unknown);
 
     /// <summary>Signed-in account uuid when known.</summary>
     public string? TaldaToId => _manager.Account?.TaldaToId;
