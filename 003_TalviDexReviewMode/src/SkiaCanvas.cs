@@ -19,6 +19,8 @@ public class SkiaCanvas : DrawingArea
     public SkiaCanvas()
     {
         SetDrawFunc(Draw);
+        // A canvas fills the space it is given unless its caller says otherwise (005's HUD icon does).
+        Hexpand = Vexpand = true;
     }
 
     /// <summary>Asks GTK for a new frame.</summary>

@@ -313,7 +313,7 @@ public sealed class Composition : IDisposable
         // Cheap synchronous gates first: an open flow window means a flow is already on screen, so
         // no nudge is stacked on it.
         var auth = CentralAuthService.Instance;
-        if (auth.Access.Kind != AccessStateKind.AppPresentable) return false;
+        if (auth.Access.Kind != AccessStateKind.TrialActive) return false;
         if (Orchestrator.State != OrchestratorState.Idle) return false;
         if (_loginWindow != null) return false;
 
@@ -686,7 +686,7 @@ public sealed class Composition : IDisposable
 
         var access = CentralAuthService.Instance.Access;
         // The chip shows only for an app-presentable access state; null clears it.
-        TimeSpan? remaining = access.Kind == AccessStateKind.AppPresentable
+        TimeSpan? remaining = access.Kind == AccessStateKind.TrialActive
             ? access.Remaining(DateTimeOffset.UtcNow)
             : null;
         Tray.SetTrialChip(remaining);

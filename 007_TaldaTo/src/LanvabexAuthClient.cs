@@ -28,8 +28,8 @@ public sealed class LanvabexAuthClient
 
     internal Uri BaseUri { get; }
 
-    /// <summary>Told the lowest library version the service still wants, when an answer names one.</summary>
-    internal Action<string>? MinLibVersionSeen { get; init; }
+    /// <summary>Told the lowest library version the service still wants, and its sunset, when an answer names one.</summary>
+    internal Action<string, DateTimeOffset?>? MinLibVersionSeen { get; init; }
 
     /// <summary>The sign-in page, answering to <paramref name="redirectUri"/> with a code.</summary>
     internal Uri AuthorizeUri(string redirectUri, string state, string challenge, ProviderHint? provider)
@@ -135,7 +135,9 @@ public sealed class LanvabexAuthClient
         using (response)
         {
             if (response.Headers.TryGetValues("X-Lanvabex-Min-Lib-Version", out var minimum))
-                MinLibVersionSeen?.Invoke(minimum.First());
+                MinLibVersionSeen?.Invoke(minimum.First(), response.Headers.TryGetValues("Sunset", out var sunset)
+                    && DateTimeOffset.TryParse(sunset.First(), System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? at : null);
             var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             JsonElement parsed = default;
             if (text.Length > 0)

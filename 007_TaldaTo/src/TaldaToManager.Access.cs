@@ -500,10 +500,10 @@ public sealed partial class TaldaToManager
             : null;
 
     /// <summary>The service's lowest wanted library version, seen on an answer.</summary>
-    private void OnMinLibVersion(string minVersion)
+    private void OnMinLibVersion(string minVersion, DateTimeOffset? sunset)
     {
         if (Version.TryParse(minVersion, out var min) && Version.TryParse(config.LibVersion, out var mine) && mine < min
             && Interlocked.Exchange(ref deprecationNoticed, 1) == 0)
-            DeprecationNoticeReceived?.Invoke(this, new LibVersionPolicy(minVersion, null));
+            DeprecationNoticeReceived?.Invoke(this, new LibVersionPolicy(minVersion, sunset));
     }
 }

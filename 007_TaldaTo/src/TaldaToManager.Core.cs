@@ -69,6 +69,12 @@ public sealed partial class TaldaToManager
         };
     }
 
+    /// <summary>A manager for <paramref name="config"/> with its own HTTP client and in-memory session secrets.</summary>
+    public TaldaToManager(LanvabexConfig config)
+        : this(config ?? throw new ArgumentNullException(nameof(config)), null, null, null)
+    {
+    }
+
     /// <summary>A manager for <paramref name="config"/>. Session secrets go through <paramref name="storage"/>; without
     /// one they live in memory only. Without <paramref name="http"/> the manager makes and owns its own client.</summary>
     public static Task<TaldaToManager> CreateAsync(

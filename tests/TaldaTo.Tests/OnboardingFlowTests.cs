@@ -72,6 +72,24 @@ public sealed class OnboardingFlowTests
     }
 
     [Fact]
+    public async Task AdvanceCompletesTheGuidedStepOnScreenWithoutItsSignal()
+    {
+        var store = new InMemoryOnboardingStateStore();
+        OnboardingFlow? flow = null;
+        var advanced = false;
+        var host = new FakeHost { OnPresent = context => { if (context.Index == 0) advanced = flow!.Advance(); } };
+        host.Answers[1] = ExperienceStepOutcome.Skipped;
+        flow = Flow(host, new OnboardingSignals(), store);
+        Assert.False(flow.Advance());
+
+        Assert.Equal(OnboardingRunOutcome.Completed, await flow.RunAsync());
+
+        Assert.True(advanced);
+        Assert.Equal(["bold"], (await store.LoadAsync()).CompletedStepIds);
+        Assert.False(flow.Advance());
+    }
+
+    [Fact]
     public void DecideHoldsUnknownAccessAndNeverOpensTheAppUnpaid()
     {
         var fresh = OnboardingState.Empty;

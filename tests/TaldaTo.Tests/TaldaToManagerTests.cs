@@ -237,6 +237,21 @@ public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<St
         Assert.Equal(AccessStateKind.Unknown, (await manager.GetAccessStateAsync()).Kind);
     }
 
+    [Fact]
+    public async Task StoredSessionIsReadWithoutAManager()
+    {
+        var storage = new MemoryStorage();
+        await using var manager = await SignedInAsync(NewEmail(), storage);
+
+        var read = await SessionTokenReader.ReadAsync(storage);
+        Assert.Equal(DiagnosticsSessionStatus.Present, read.Status);
+        Assert.Equal((await manager.ReadDiagnosticsSessionAsync()).Token, read.Token);
+
+        await manager.SignOutAsync();
+        Assert.Equal(DiagnosticsSessionStatus.SignedOut, (await SessionTokenReader.ReadAsync(storage)).Status);
+        Assert.Equal(DiagnosticsSessionStatus.Unavailable, (await SessionTokenReader.ReadAsync(new LockedStorage())).Status);
+    }
+
     private sealed class LockedStorage : ILanvabexStorage
     {
         public Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default) => throw new LanvabexStorageUnavailableException();
@@ -257,5 +272,41 @@ public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<St
         Assert.False(TaldaToManager.IsTrialActiveAt(running with { KindValue = LanvabexTrialKind.None }, now));
         Assert.False(TaldaToManager.IsTrialActiveAt(running with { Active = false }, now));
         Assert.False(TaldaToManager.IsTrialActiveAt(running with { ExpiresAt = null }, now));
+    }
+
+    [Fact]
+    public async Task DeprecationNoticeCarriesTheSunsetOnceAndOnlyForAnOlderLibrary()
+    {
+        var notices = new List<LibVersionPolicy>();
+        var config = new LanvabexConfig("markdly", "1.0.0", "0.1.6", new Uri("http://127.0.0.1:9/"));
+        await using var manager = await TaldaToManager.CreateAsync(config, null, new HttpClient(new DeprecatingHandler("0.2.0")));
+        manager.DeprecationNoticeReceived += (_, policy) => notices.Add(policy);
+
+        for (var i = 0; i < 2; i++)
+            await Assert.ThrowsAsync<LanvabexInstallTokenRejectedException>(() => manager.SignInWithInstallTokenAsync("tok"));
+
+        var notice = Assert.Single(notices);
+        Assert.Equal("0.2.0", notice.MinVersion);
+        Assert.Equal(new DateTimeOffset(2027, 7, 1, 0, 0, 0, TimeSpan.Zero), notice.Sunset);
+
+        await using var current = await TaldaToManager.CreateAsync(config with { LibVersion = "0.2.0" }, null,
+            new HttpClient(new DeprecatingHandler("0.2.0")));
+        current.DeprecationNoticeReceived += (_, policy) => notices.Add(policy);
+        await Assert.ThrowsAsync<LanvabexInstallTokenRejectedException>(() => current.SignInWithInstallTokenAsync("tok"));
+        Assert.Single(notices);
+    }
+
+    private sealed class DeprecatingHandler(string minVersion) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var answer = new HttpResponseMessage(HttpStatusCode.BadRequest)
+            {
+                Content = new StringContent("{\"error\":\"invalid_install_token\"}", Encoding.UTF8, "application/json"),
+            };
+            answer.Headers.Add("X-Lanvabex-Min-Lib-Version", minVersion);
+            answer.Headers.Add("Sunset", "Thu, 01 Jul 2027 00:00:00 GMT");
+            return Task.FromResult(answer);
+        }
     }
 }

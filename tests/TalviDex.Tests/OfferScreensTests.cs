@@ -112,7 +112,9 @@ public sealed class OfferScreensTests
         var window = GtkSession.Open(expiry);
         Assert.False(GtkSession.FindButton(expiry, "Extend my trial")!.Visible);
         expiry.ExtensionAvailable = true;
-        GtkSession.Click(GtkSession.FindButton(expiry, "Extend my trial"));
+        var extend = GtkSession.FindButton(expiry, "Extend my trial")!;
+        GtkSession.Pump(() => extend.GetMapped());
+        GtkSession.Click(extend);
         Assert.Equal(1, extends);
         window.Destroy();
     }

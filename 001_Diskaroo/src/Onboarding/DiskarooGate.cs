@@ -45,7 +45,7 @@ public static class DiskarooAccess
         return route switch
         {
             LaunchRoute.App => DiskarooSurface.App,
-            LaunchRoute.Offer => DiskarooSurface.Gift,
+            LaunchRoute.TrialChooser => DiskarooSurface.Gift,
             _ => DiskarooSurface.Hold,
         };
     }

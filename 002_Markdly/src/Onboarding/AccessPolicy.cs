@@ -11,21 +11,21 @@ internal static class AccessPolicy
 	/// Only a paid subscription or a running trial opens the editor on its own.
 	/// </summary>
 	internal static bool OpensTheApp(AccessState access) => access.Kind is
-		AccessStateKind.Subscribed or AccessStateKind.TrialRunning;
+		AccessStateKind.Entitled or AccessStateKind.TrialActive;
 
 	/// <summary>
 	/// An account still being offered a trial unlocks gated features only while the experience is
 	/// running.
 	/// </summary>
 	internal static bool UnlocksGatedFeatures(AccessState access, bool experienceRunning) =>
-		OpensTheApp(access) || (experienceRunning && access.Kind == AccessStateKind.InTrialOffer);
+		OpensTheApp(access) || (experienceRunning && access.Kind == AccessStateKind.OnboardingPass);
 
 	/// <summary>
 	/// The &amp;&amp; binds tighter than the or, so this holds only when the access kind matches
 	/// one of the two trial states and the step is also deliberate.
 	/// </summary>
 	internal static bool PreservesMoneySurface(AccessStateKind access, MoneyStep step, OffersOrigin origin) =>
-		access is AccessStateKind.TrialRunning or AccessStateKind.InTrialOffer &&
+		access is AccessStateKind.TrialActive or AccessStateKind.OnboardingPass &&
 		IsDeliberate(step, origin);
 
 	/// <summary>
@@ -33,12 +33,12 @@ internal static class AccessPolicy
 	/// onboarding main flow or the shell menu.
 	/// </summary>
 	internal static bool IsDeliberate(MoneyStep step, OffersOrigin origin) => step == MoneyStep.Nudge ||
-		step == MoneyStep.Offers && origin is OffersOrigin.OnboardingMain or OffersOrigin.ShellMenu;
+		step == MoneyStep.Offers && origin is OffersOrigin.Chooser or OffersOrigin.InApp;
 
 	internal static ShellDestination Destination(LaunchRoute route, AccessState access)
 	{
 		// The onboarding route always lands in the app, whatever the access state.
-		if (route == LaunchRoute.Onboarding) return ShellDestination.App;
+		if (route == LaunchRoute.Experience) return ShellDestination.App;
 		if (LanvabexLaunchRouter.IsHold(route)) return ShellDestination.Hold;
 		// Any money surface that maps to a step takes precedence over opening the app, even for a
 		// subscribed user.
@@ -50,8 +50,8 @@ internal static class AccessPolicy
 	internal static MoneyStep? StepFor(MoneySurface surface) => surface switch
 	{
 		MoneySurface.TrialChooser => MoneyStep.TrialChooser,
-		MoneySurface.TrialExpiry => MoneyStep.TrialExpiry,
-		MoneySurface.FinalPaywall => MoneyStep.FinalPaywall,
+		MoneySurface.ExpiryChooser => MoneyStep.TrialExpiry,
+		MoneySurface.FinalWall => MoneyStep.FinalPaywall,
 		_ => null
 	};
 }
@@ -85,7 +85,7 @@ internal static class EditorWindowSize
 	/// its own: only the embedded choosesPlan screens the editor hosts.
 	/// </summary>
 	public static bool IsShownOnEditor(OnboardingStepSize size) =>
-		size == OnboardingStepSize.ChoosesPlanWindow;
+		size == OnboardingStepSize.Chooser;
 
 	/// <summary>
 	/// Where an onboarding screen's window opens: the editor's default for screens
@@ -142,7 +142,7 @@ public static class MarkdlyOffers
 		OfferScreensBuiltin.Desktop(
 			"Markdly",
 			"markdly",
-			AppValueType.Editing,
+			AppValueType.Rva,
 			ShowGuarantee,
 			null,
 			null,

@@ -17,8 +17,8 @@ internal static class MarkdlyAccess
     internal static (bool onboarding, bool lapsed) Gate(AccessState access) =>
         access.Kind switch
         {
-            AccessStateKind.Onboarding => (true, false),
-            AccessStateKind.Lapsed => (false, true),
+            AccessStateKind.Unentitled => (true, false),
+            AccessStateKind.TrialExpired => (false, true),
             _ => (false, false)
         };
 

@@ -36,7 +36,7 @@ public static class MarkdlyLaunch
         }
 
         // No restore answer yet: the hold state.
-        return LaunchRoute.AccountSet;
+        return LaunchRoute.Hold;
     }
 
     // ── The raw form the launch asks through (v1.14.3) ────────────────
@@ -62,25 +62,24 @@ public static class MarkdlyLaunch
         {
             // The hold is returned before any access check, so a cached FreePlan or Entitled never
             // opens the editor while the restore is unanswered.
-            return LaunchRoute.AccountSet;
+            return LaunchRoute.Hold;
         }
 
         // Only SignedOut and AccessRejected count as an ended session; SessionStorageUnavailable
         // is routed through its own flag below instead.
-        var sessionEnded = facts.SessionState is TaldaToManager.State.SignedOut
-            or TaldaToManager.State.AccessRejected;
+        var sessionEnded = facts.SessionState is TaldaToManager.State.SignedOut;
 
         // Positional order must match LaunchInputs. The fourth argument is fixed at false here
         // too, as in the restore overload.
         var inputs = new LaunchInputs(
             state.FirstRunCompleted,
             sessionEnded,
-            facts.Access is AccessStateKind.FreePlan or AccessStateKind.Entitled,
+            facts.Access is AccessStateKind.TrialActive or AccessStateKind.Entitled,
             false,
             state.OnboardingCompleted,
             hasExperienceSteps)
         {
-            AccessResolved = facts.Access is not (AccessStateKind.Loading or AccessStateKind.Unknown),
+            AccessResolved = facts.Access is not AccessStateKind.Unknown,
             // A session store that could not be read is this device's own
             // trouble and travels separately from the identity server's
             // (v1.13.4), never as a signed-out answer to the account question.

@@ -15,7 +15,7 @@ internal static class MoneySurfacePresentation
     internal static bool IsDeliberate(OnboardingSurfaceKind surface, OffersOrigin origin)
         => surface == OnboardingSurfaceKind.Nudge
             || (surface == OnboardingSurfaceKind.Offers
-                && origin is OffersOrigin.Settings or OffersOrigin.Nudge);
+                && origin is OffersOrigin.InApp or OffersOrigin.Nudge);
 
     /// <summary>
     /// Whether an open screen should outlive the editor stepping aside:
@@ -23,7 +23,7 @@ internal static class MoneySurfacePresentation
     /// is in one of the money states.
     /// </summary>
     internal static bool Preserves(AccessStateKind access, OnboardingSurfaceKind surface, OffersOrigin origin)
-        => access is AccessStateKind.Entitled or AccessStateKind.OffersEntitled
+        => access is AccessStateKind.Entitled or AccessStateKind.TrialActive
             && IsDeliberate(surface, origin);
 
     /// <summary>
@@ -65,6 +65,6 @@ internal static class MoneySurfacePresentation
     internal static bool EditorStepsAside(bool opensOnSignIn, bool accountAnswered, TaldaTo.TaldaToManager.State session)
         => opensOnSignIn
             || (accountAnswered
-                && session is TaldaTo.TaldaToManager.State.Unknown
+                && session is TaldaTo.TaldaToManager.State.SessionStorageUnavailable
                    or TaldaTo.TaldaToManager.State.SignedIn);
 }

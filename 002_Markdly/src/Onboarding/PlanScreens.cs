@@ -16,7 +16,7 @@ internal static class PlanScreens
 
     /// <summary>The built-in desktop set every screen rests on.</summary>
     internal static OfferScreensBuiltin Builtin { get; } =
-        OfferScreensBuiltin.Desktop("Markdly", "markdly", AppValueType.Marker, ShowGuarantee, null, null, null, OfferSetupsOnDesktop);
+        OfferScreensBuiltin.Desktop("Markdly", "markdly", AppValueType.Rva, ShowGuarantee, null, null, null, OfferSetupsOnDesktop);
 
     /// <summary>The built-in set, overlaid with the setup the most recent live resolve produced - exactly the built-in set when there is
     /// no manager or the lookup fails.</summary>
@@ -42,7 +42,7 @@ internal static class PlanScreens
 
     /// <summary>Whether the Offers surface opens the offers directly for these screens.</summary>
     internal static bool OpensOffersDirectly(ResolvedOfferScreens screens)
-        => MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.Offers, screens);
+        => MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.TrialChooser, screens);
 
     /// <summary>The nudge cadence of the resolved screens.</summary>
     internal static ResolvedOfferScreens.NudgeCadence NudgeCadence(ResolvedOfferScreens screens)

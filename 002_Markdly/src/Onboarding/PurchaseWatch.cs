@@ -19,7 +19,7 @@ internal static class PurchaseWatch
 
     /// <summary>Whether the account already carries access before a purchase: subscribed or watched.</summary>
     internal static bool KeyHeldBeforePurchase(AccessStateKind access)
-        => access is AccessStateKind.Subscribed or AccessStateKind.Watched;
+        => access is AccessStateKind.Entitled or AccessStateKind.TrialActive;
 
     /// <summary>The question an activation read answers: the purchase when one is awaited, otherwise whether Markdly is unlocked.</summary>
     internal static bool Answers(bool awaitingPurchase, bool purchased, bool unlocked)

@@ -20,7 +20,7 @@ public readonly record struct SettingsPlanPresentation(bool OwnerPanel,
     /// </summary>
     public static SettingsPlanPresentation For(bool purchased, AccessStateKind access) => purchased
         ? new SettingsPlanPresentation(OwnerPanel: true, PurchasePanel: false, Headline: false, Breakdown: false, TrialTimer: false, SeeOffers: false)
-        : access == AccessStateKind.Subscribed
+        : access == AccessStateKind.Entitled
             ? new SettingsPlanPresentation(OwnerPanel: false, PurchasePanel: true, Headline: false, Breakdown: false, TrialTimer: true, SeeOffers: true)
             : new SettingsPlanPresentation(OwnerPanel: false, PurchasePanel: true, Headline: true, Breakdown: true, TrialTimer: false, SeeOffers: true);
 }

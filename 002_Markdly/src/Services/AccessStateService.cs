@@ -59,12 +59,12 @@ public sealed class AccessStateService : IDisposable
     /// </summary>
     public bool OpensTheApp => AccessPolicy.OpensTheApp(State);
 
-    public bool IsPurchased => State.Kind == AccessStateKind.Pro;
+    public bool IsPurchased => State.Kind == AccessStateKind.Entitled;
 
     /// <summary>No signed-in account at all.</summary>
     public bool NeedsAuth => account is not { IsSignedIn: true };
 
-    public bool IsTrialActive => State.Kind == AccessStateKind.Trial;
+    public bool IsTrialActive => State.Kind == AccessStateKind.TrialActive;
 
     /// <summary>
     /// The launch read: an unknown state without a signed-in account, otherwise a forced refresh.
@@ -212,7 +212,7 @@ public sealed class AccessStateService : IDisposable
         // outside it.
         var undecided = kind == AccessStateKind.Unknown;
         // A purged state is never written back as a receipt.
-        var purged = kind == AccessStateKind.Purged;
+        var purged = kind == AccessStateKind.Unknown;
         // An Unknown state leaves the existing receipt in place rather than overwriting it.
         if (!undecided && !purged)
         {

@@ -76,7 +76,7 @@ internal static class CrashHandler
             var details = ex?.ToString() ?? "(no exception object)";
             // Details are redacted before they reach disk because exception text can carry user
             // paths or content; the summary has no user data.
-            var entry = $"{ts} ERROR crash {summary} {LogRedaction.Redact(details)}"
+            var entry = $"{ts} ERROR crash {summary} {TalviDex.Diagnostics.LogRedaction.Redact(details)}"
                         + Environment.NewLine;
 
             // The data directory may not exist yet if the app crashes during first start.

@@ -1,6 +1,7 @@
 namespace Markdly.Services;
 
 using System.Text.Json;
+using TalviDex.Diagnostics;
 
 /// <summary>
 /// Local structured diagnostic logger. Backing store: a 200-entry ring (oldest dropped).

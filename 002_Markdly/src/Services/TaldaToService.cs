@@ -332,11 +332,11 @@ private const string TaldaToLibVersion = "0.13.6";
     /// <summary>TaldaTo id for the signed-in account (null if not signed in).</summary>
     public string? TaldaToId => manager.Account?.TaldaToId;
 
-    public static OAuthClient.ProviderHint? MapProvider(AuthProvider provider) => provider switch
+    public static TaldaTo.OAuthClient.ProviderHint? MapProvider(AuthProvider provider) => provider switch
     {
-        AuthProvider.Apple => OAuthClient.ProviderHint.Apple,
-        AuthProvider.Google => OAuthClient.ProviderHint.Google,
-        AuthProvider.Email => OAuthClient.ProviderHint.Email,
+        AuthProvider.Apple => TaldaTo.OAuthClient.ProviderHint.Apple,
+        AuthProvider.Google => TaldaTo.OAuthClient.ProviderHint.Google,
+        AuthProvider.Email => TaldaTo.OAuthClient.ProviderHint.Email,
         _ => null,
     };
 
@@ -472,7 +472,7 @@ private const string TaldaToLibVersion = "0.13.6";
             ["reason"] = reason,
             ["status_code"] = statusCode,
             ["server_error"] = serverError,
-            ["error_description"] = LogRedaction.Redact(errorDescription),
+            ["error_description"] = TalviDex.Diagnostics.LogRedaction.Redact(errorDescription),
             ["exception_type"] = exceptionType,
             ["source"] = source,
             ["provider_hint"] = providerHint,
@@ -486,7 +486,7 @@ private const string TaldaToLibVersion = "0.13.6";
             // still be logged.
             Directory.CreateDirectory(Constants.ConfigDir);
             var path = Path.Combine(Constants.ConfigDir, "auth-failures.jsonl");
-            var line = LogRedaction.Redact(JsonSerializer.Serialize(entry));
+            var line = TalviDex.Diagnostics.LogRedaction.Redact(JsonSerializer.Serialize(entry));
             // One JSON object per line; JsonSerializer escapes newlines inside values, so each
             // record stays on one line.
             File.AppendAllText(path, line + Environment.NewLine);

@@ -14,7 +14,7 @@ internal static class AppPaths
     /// Only the folder is used; the second argument does not affect the result.
     /// </summary>
     private static string SystemRoot(SpecialFolder folder, string e2eName) =>
-        Environment.GetFolderPath(folder);
+        Environment.GetFolderPath(folder, SpecialFolderOption.DoNotVerify);
 
     private static readonly string AppDataRoot =
         NormalizeRoot(SystemRoot(SpecialFolder.ApplicationData, "Roaming"), nameof(SpecialFolder.ApplicationData));

@@ -891,7 +891,7 @@ public sealed class MainWindowViewModel : ViewModelBase
 
             var state = _access?.State ?? TaldaTo.Onboarding.AccessState.Unknown;
             // Unknown and Checking are passing states. Routing waits for a settled state.
-            if (state.Kind is TaldaTo.Onboarding.AccessStateKind.Unknown or TaldaTo.Onboarding.AccessStateKind.Checking) return;
+            if (state.Kind is TaldaTo.Onboarding.AccessStateKind.Unknown) return;
 
             var account = _account;
             if (account == null || !account.IsSignedIn)
@@ -1253,9 +1253,9 @@ public sealed class MainWindowViewModel : ViewModelBase
         WatchForPurchase("resume");
     }
 
-    public void OpenOffersFromChip() => ShowMoney(MoneyStep.Offers, TaldaTo.Onboarding.OffersOrigin.TrialChip);
+    public void OpenOffersFromChip() => ShowMoney(MoneyStep.Offers, TaldaTo.Onboarding.OffersOrigin.Chip);
 
-    public void OpenOffersFromApp() => ShowMoney(MoneyStep.Offers, TaldaTo.Onboarding.OffersOrigin.App);
+    public void OpenOffersFromApp() => ShowMoney(MoneyStep.Offers, TaldaTo.Onboarding.OffersOrigin.InApp);
 
     private void ShowSettings()
     {
@@ -1797,7 +1797,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     {
         OverlayViewModel = null;
         // The banner reads unlocked only for Purchased. A trial or pass gets the neutral prompt.
-        StatusBanner = _access?.State.Kind == TaldaTo.Onboarding.AccessStateKind.Purchased
+        StatusBanner = _access?.State.Kind == TaldaTo.Onboarding.AccessStateKind.Entitled
             ? "Markdly is unlocked."
             : "Open a file or start typing.";
         Screen = ShellScreen.Editor;

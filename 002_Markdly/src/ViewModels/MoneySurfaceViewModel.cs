@@ -61,7 +61,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
         _step = initialStep;
         // The first step sets where Back from offers leads. A nudge start returns to the nudge,
         // and any other start returns to the trial chooser.
-        _offersOrigin = initialStep == MoneyStep.Nudge ? OffersOrigin.TrialNudge : OffersOrigin.FirstOpen;
+        _offersOrigin = initialStep == MoneyStep.Nudge ? OffersOrigin.Nudge : OffersOrigin.Chooser;
 
         // Cards are built at once from the screens known now, so the view never binds empty.
         // ResolveOfferScreensAsync swaps them later if a newer source arrives.
@@ -180,9 +180,9 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
     /// </summary>
     private bool HatchesBlocked => _isBusy && !_activating;
 
-    public void ChooseSeeOffers() => ShowOffers(OffersOrigin.FirstOpen);
+    public void ChooseSeeOffers() => ShowOffers(OffersOrigin.Chooser);
 
-    public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.TrialExpiry);
+    public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.Expiry);
 
     public void ShowOffers(OffersOrigin origin)
     {
@@ -203,14 +203,13 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
     {
         switch (_offersOrigin)
         {
-            case OffersOrigin.TrialExpiry:
+            case OffersOrigin.Expiry:
                 Step = MoneyStep.TrialExpiry;
                 break;
-            case OffersOrigin.TrialNudge:
+            case OffersOrigin.Nudge:
                 Step = MoneyStep.Nudge;
                 break;
-            case OffersOrigin.LineInTheSandChoice:
-            case OffersOrigin.OfferExpiry:
+            case OffersOrigin.Final:
                 // These origins have no money screen to go back to, so Back leaves the surface and
                 // goes into the app.
                 ContinueToApp?.Invoke();
@@ -329,12 +328,12 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
         {
             // Avoids emitting slot-viewed events again when the offer-only view is already
             // showing.
-            if (Step != MoneyStep.Offers || _offersOrigin != OffersOrigin.OfferOnlyChoice)
-                ShowOffers(OffersOrigin.OfferOnlyChoice);
+            if (Step != MoneyStep.Offers || _offersOrigin != OffersOrigin.Direct)
+                ShowOffers(OffersOrigin.Direct);
         }
         else
         {
-            _offersOrigin = OffersOrigin.FirstOpen;
+            _offersOrigin = OffersOrigin.Chooser;
             Step = MoneyStep.TrialChooser;
         }
     }
@@ -645,7 +644,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
             {
                 access.Reobserve();
                 RaiseAccessProps();
-                if (state.Kind == AccessStateKind.Pro)
+                if (state.Kind == AccessStateKind.Entitled)
                     ProActivated?.Invoke();
             }).ConfigureAwait(false);
         }
@@ -674,7 +673,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
             await UiDispatcher.InvokeAsync(() =>
             {
                 RaiseAccessProps();
-                if (access.State.Kind == AccessStateKind.Pro)
+                if (access.State.Kind == AccessStateKind.Entitled)
                 {
                     StatusMessage = "Purchases synced.";
                     analytics.Track("subscription_restored");

@@ -317,8 +317,8 @@ public sealed class SettingsViewModel : ViewModelBase
     /// "Locked" from the shared three-state access gate.</summary>
     public string ProStatusLabel => access.State.Kind switch
     {
-        AccessStateKind.Unlocked => "Unlocked",
-        AccessStateKind.Trial => "24-Hour Trial",
+        AccessStateKind.Entitled => "Unlocked",
+        AccessStateKind.TrialActive => "24-Hour Trial",
         _ => account.IsSignedIn ? "Locked" : "Not signed in",
     };
 

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             MarginTop = 5,
             MarginBottom = 5
         };
-        _trialChip.SeeOffersRequested += (_, _) => NavigateToOffers();
+        _trialChip.SeeOffersRequested += (_, _) => _vm.OpenOffersFromChip();
         _trialBanner.Append(_trialChip);
         _trialBanner.SetVisible(false);
         shell.Append(_trialBanner);

@@ -233,13 +233,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             _vm.GuidedRunEnded = EndGuidedViewMode;
             _vm.Lockup = MarkdlyUi.LoadDisplayLogo();
             _vm.QuitRequested += () => Application!.Quit();
-            _vm.AccountManagerReady = manager =>
-            {
-                // Vault unlock can fire off the UI thread, so the handler posts to the dispatcher
-                // before touching the window.
-                manager.VaultUnlocked += (key, meta, leaveLocked) =>
-                    TalviDex.UiDispatcher.Post(() => OnVaultReady(key, leaveLocked));
-            };
+            _vm.AccountManagerReady = OnAccountManagerReady;
         }
         _stack.SetVisibleChildName("loading");
         SetChild(_stack);
@@ -471,7 +465,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             switch (sizeClass)
             {
                 case ShellScreen.Welcome:
-                    size = LanvabexOfferWindowSizer.Preferred(waW, waH, OfferWindowStep.Start);
+                    size = LanvabexOfferWindowSizer.Preferred(waW, waH, OfferWindowStep.Welcome);
                     break;
                 case ShellScreen.SignIn:
                     size = LanvabexOfferWindowSizer.Preferred(waW, waH, OfferWindowStep.SignIn);
@@ -525,8 +519,8 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
     /// payment-details size.
     private static OfferWindowSize MoneySize(double waW, double waH, MoneyStep? step) => LanvabexOfferWindowSizer.Preferred(waW, waH,
         step is MoneyStep.Offers
-            ? OfferWindowStep.MoneyChoosing
-            : OfferWindowStep.MoneyPaymentDetails);
+            ? OfferWindowStep.Offer
+            : OfferWindowStep.Chooser);
 
     private void ApplyMoneyStepSize(MoneyStep step)
     {

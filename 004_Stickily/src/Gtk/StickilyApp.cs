@@ -529,7 +529,8 @@ sealed class StickilyApp
             _flowWindow = null;
             if (!_trayAvailable && _mainWindow is null)
             {
-                Quit();
+                // Checked after the close: a completed flow lands the app (notes window or gate) right after it.
+                UiDispatcher.Post(() => { if (_mainWindow is null && _flowWindow is null) Quit(); });
             }
             return false;
         };

@@ -42,7 +42,7 @@ internal static class StickilyExperience
         AppSlug = "stickily",
         AppName = "Sticki.ly",
         Promise = Promise,
-        ValueType = AppValueType.Utility,
+        ValueType = AppValueType.Rva,
         OfferSetupsOnDesktop = true,
         Lockup = lockup,
         Steps = Steps()
@@ -73,7 +73,6 @@ internal static class StickilyExperience
             FirstStickiStepId,
             default(HotkeyRef),
             true,
-            null,
             null),
         ExperienceStep.Card(TrayPointerStepId, TrayPointerTitle, TrayPointerBody, null, true)
     ];

@@ -23,7 +23,7 @@ public static class StickilyOffers
     /// opens the offers themselves.
     /// </summary>
     public static bool OpensOffersDirectly(ResolvedOfferScreens screens)
-        => MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.Poke, screens);
+        => MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.TrialChooser, screens);
 
     /// <summary>How often the resolved nudge may appear.</summary>
     public static ResolvedOfferScreens.NudgeCadence NudgeCadence(ResolvedOfferScreens screens)
@@ -40,10 +40,10 @@ public static class StickilyOffers
     public static OfferScreensBuiltin Builtin { get; } = OfferScreensBuiltin.Desktop(
         appName: "Sticki.ly",
         appSlug: "stickily",
-        valueType: AppValueType.Utility,
-        offerSetupsOnDesktop: OfferSetupsOnDesktop,
+        valueType: AppValueType.Rva,
+        showGuarantee: ShowGuarantee,
         null,
         null,
         null,
-        true);
+        OfferSetupsOnDesktop);
 }

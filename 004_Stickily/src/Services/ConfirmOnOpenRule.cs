@@ -10,7 +10,7 @@ internal static class ConfirmOnOpenRule
     /// </summary>
     internal static bool DismissesIntoTheApp(AccessState access, bool deliberatePresentation)
     {
-        if (MoneySurfaceRouter.For(access) != MoneySurface.Paywall)
+        if (MoneySurfaceRouter.For(access) != MoneySurface.None)
         {
             return false;
         }

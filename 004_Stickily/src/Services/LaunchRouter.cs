@@ -36,7 +36,6 @@ public static class LaunchRouter
             LaunchRoute.Welcome => LaunchDestination.Welcome,
             LaunchRoute.SignIn => LaunchDestination.SignIn,
             LaunchRoute.SignInAccountAware => LaunchDestination.SignInAccountAware,
-            LaunchRoute.ForceSignIn => LaunchDestination.SignInAccountAware,
             LaunchRoute.Experience => LaunchDestination.Experience,
             LaunchRoute.App => LaunchDestination.App,
             LaunchRoute.Hold => LaunchDestination.Hold,

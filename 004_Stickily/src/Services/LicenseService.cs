@@ -171,7 +171,7 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
 
     /// <summary>Browser sign-in through the loopback listener; failures come back as results, never thrown.</summary>
     public async Task<AccountActionResult> SignInAsync(
-        string source, CancellationToken ct = default, OAuthClient.ProviderHint? provider = null)
+        string source, CancellationToken ct = default, TaldaTo.OAuthClient.ProviderHint? provider = null)
     {
         var started = DateTimeOffset.UtcNow;
         var hint = provider?.ToString().ToLowerInvariant();

@@ -340,7 +340,7 @@ namespace Stickily.ViewModels
             // The flow arrived in time; the router now decides from the access state and the
             // stored onboarding state.
             var route = await DecideAfterAuthAsync(flow).ConfigureAwait(false);
-            if (route == LaunchRoute.ResumeExperience)
+            if (route == LaunchRoute.Experience)
             {
                 // W.7a forward-landing: a pre-experience flow still owes its
                 // experience step (it was paused under auth, or runs its own);
@@ -416,7 +416,7 @@ namespace Stickily.ViewModels
             var surface = MoneySurfaceRouter.For(_access);
             // A running trial on a non-fresh entry (Welcome Continue, or Hold resumed without a
             // fresh sign-in) goes back to sign-in instead of showing the chooser.
-            if (!freshSignIn && surface == MoneySurface.TrialActive)
+            if (!freshSignIn && surface == MoneySurface.TrialChooser)
             {
                 EnterStep(FlowStep.SignIn);
                 return;
@@ -809,7 +809,7 @@ namespace Stickily.ViewModels
             // change and confirm run are not raised again.
             if (step == FlowStep.TrialChooser && StickilyOffers.OpensOffersDirectly(_offerScreens)) // v6.7 (flag off)
             {
-                if (Step != FlowStep.Offers || _offersOrigin != OffersOrigin.Static) ShowOffers(OffersOrigin.Static);
+                if (Step != FlowStep.Offers || _offersOrigin != OffersOrigin.Direct) ShowOffers(OffersOrigin.Direct);
                 return;
             }
             // A stale chooser error is cleared only on a real step change. Re-entering the same
@@ -993,7 +993,7 @@ namespace Stickily.ViewModels
                         var fresh = _holdResumeFreshSignIn;
                         await UiDispatcher.InvokeAsync(() =>
                         {
-                            if (route == LaunchRoute.ResumeExperience) _ = EnterExperienceAsync();
+                            if (route == LaunchRoute.Experience) _ = EnterExperienceAsync();
                             else RouteAfterExperience(fresh);
                         }).ConfigureAwait(false);
                         return true;

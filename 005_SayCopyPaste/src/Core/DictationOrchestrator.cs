@@ -61,6 +61,13 @@ public sealed class DictationOrchestrator : IDisposable
         _hotkey.Start();
     }
 
+    /// <summary>The first-run Record/Stop button: a press that latches like a tap, so the next press stops.</summary>
+    public void ToggleRecording()
+    {
+        OnHotkeyDown(this, new HotkeyDownEventArgs(false));
+        lock (_sync) if (State == OrchestratorState.Recording) _latched = true;
+    }
+
     private void OnHotkeyDown(object? sender, HotkeyDownEventArgs e)
     {
         lock (_sync)

@@ -40,7 +40,7 @@ internal static class SayCopyPasteExperience
         AppSlug = "saycopypaste",
         AppName = "SayCopyPaste",
         Promise = Promise,
-        ValueType = AppValueType.ApproachUnlock,
+        ValueType = AppValueType.Rva,
         OfferSetupsOnDesktop = SayCopyPasteOffers.OfferSetupsOnDesktop,
         Lockup = lockup,
         Steps = Steps(hotkey, preflight),

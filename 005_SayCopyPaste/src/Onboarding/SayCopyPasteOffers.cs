@@ -20,14 +20,14 @@ public static class SayCopyPasteOffers
     /// screens and the onboarding config describe the same app.
     /// </summary>
     public static OfferScreensBuiltin Builtin { get; } = OfferScreensBuiltin.Desktop(
-        "SayCopyPaste", "saycopypaste", AppValueType.ApproachUnlock,
+        "SayCopyPaste", "saycopypaste", AppValueType.Rva,
         true, null, null, null,
         true);
 
     /// <summary>Whether this app's value type opens offers directly or behind a nudge.</summary>
     public static bool OpensOffersDirectly(ResolvedOfferScreens screens) =>
         TaldaTo.Onboarding.MoneySurfaceRouter.OpensOffersDirectly(
-            TaldaTo.Onboarding.MoneySurface.CrossPromo,
+            TaldaTo.Onboarding.MoneySurface.TrialChooser,
             screens);
 
     /// <summary>The nudge cadence this app's resolved screens carry.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using TalviDex.Diagnostics;
 
 namespace SayCopyPaste.Services;
 

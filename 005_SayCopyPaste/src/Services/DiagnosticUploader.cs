@@ -12,6 +12,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.Http;
+using TalviDex.Diagnostics;
 
 namespace SayCopyPaste.Services;
 

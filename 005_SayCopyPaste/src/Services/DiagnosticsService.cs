@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using TaldaTo;
 using TaldaTo.Diagnostics;
+using TalviDex.Diagnostics;
 
 namespace SayCopyPaste.Services;
 

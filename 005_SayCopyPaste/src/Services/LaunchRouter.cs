@@ -36,7 +36,6 @@ public static class LaunchRouter
         // Recovery is shown through the account-aware sign-in page; any other
         // route holds.
         LaunchRoute.SignInAccountAware => LaunchDestination.SignInAccountAware,
-        LaunchRoute.Recovery => LaunchDestination.SignInAccountAware,
         LaunchRoute.Experience => LaunchDestination.Experience,
         LaunchRoute.App => LaunchDestination.App,
         _ => LaunchDestination.Hold,

@@ -23,7 +23,7 @@ public readonly record struct LaunchSessionFacts(
     /// Convenience for single-surface apps (where app UI implies entitlement). A
     /// multi-surface app computes core access per surface instead.
     /// </summary>
-    public bool Entitled => ResolvedAccess is { Kind: AccessStateKind.Entitled or AccessStateKind.LicensingInvalidated };
+    public bool Entitled => ResolvedAccess is { Kind: AccessStateKind.Entitled or AccessStateKind.TrialActive };
 
     /// <summary>
     /// Snapshot of manager state at call time; it does not track later changes.
@@ -34,7 +34,7 @@ public readonly record struct LaunchSessionFacts(
         var state = manager.CurrentState;
         // Held means a session exists without a usable account: locked on e-mail, or offline with
         // no account loaded.
-        var held = state is TaldaToManager.State.LockedEmail
+        var held = state is TaldaToManager.State.SessionStorageUnavailable
             || (state is TaldaToManager.State.SignedInOffline && manager.Account is null);
         var signedIn = manager.IsSignedInOrOffline;
         var held2 = held;

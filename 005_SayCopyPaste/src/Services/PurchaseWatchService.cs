@@ -98,7 +98,7 @@ internal sealed class PurchaseWatchService : IDisposable
     /// account is billed.
     /// </summary>
     internal static bool ShouldWatch(bool isSignedIn, AccessStateKind kind)
-        => isSignedIn && kind != AccessStateKind.PaidProActive;
+        => isSignedIn && kind != AccessStateKind.Entitled;
 
     /// <summary>
     /// True while the watcher is in its fast cadence: checkout was opened no later than now and
@@ -123,7 +123,7 @@ internal sealed class PurchaseWatchService : IDisposable
     /// background cannot toast "Purchase detected" every few minutes.
     /// </summary>
     internal static bool IsNewPurchase(AccessStateKind before, AccessStateKind after)
-        => before != AccessStateKind.PaidProActive && after == AccessStateKind.PaidProActive;
+        => before != AccessStateKind.Entitled && after == AccessStateKind.Entitled;
 
     private async Task RunAsync(CancellationToken ct)
     {

@@ -11,7 +11,7 @@ public sealed class SubscriptionService
 
     public event Action? Changed;
 
-    public DateTimeOffset? TrialExpiresAt => CentralAuthService.Instance.Access.ExpiresAt;
+    public DateTimeOffset? TrialExpiresAt => CentralAuthService.Instance.Access.Trial?.ExpiresAt;
     public bool TrialActive => CentralAuthService.Instance.Access.Kind == AccessStateKind.TrialActive;
     /// <summary>
     /// Computed against the current time on every read.

@@ -92,7 +92,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
     private OnboardingFlow? _flow;
     private AccessState _access = AccessState.Unknown;
     /// <summary>Where the offers sheet was opened from, so Back can return there.</summary>
-    private OffersOrigin _offersOrigin = OffersOrigin.TrialChooser;
+    private OffersOrigin _offersOrigin = OffersOrigin.Chooser;
     private FlowStep _step = FlowStep.Loading;
     private bool _isBusy;
     private bool _isOffline;
@@ -216,7 +216,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
     /// is a read that could still succeed.
     /// </summary>
     public static string HoldLineFor(AccessStateKind kind) =>
-        kind == AccessStateKind.RefreshFailed ? HoldReconnectLine : HoldUnknownLine;
+        kind == AccessStateKind.ReconnectRequired ? HoldReconnectLine : HoldUnknownLine;
     /// <summary>
     /// Whether the Hold window offers Retry. The window starts with this off and turns it on when
     /// its automatic retries run out; the user retries at any time after that.
@@ -276,8 +276,8 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         if (_entry is FlowEntry.OffersFromChip or FlowEntry.OffersFromApp)
         {
             var origin = _entry == FlowEntry.OffersFromChip
-                ? OffersOrigin.SubscriptionManagement
-                : OffersOrigin.SeeOffers;
+                ? OffersOrigin.Chip
+                : OffersOrigin.InApp;
             await UiDispatcher.InvokeAsync(() => ShowOffers(origin)).ConfigureAwait(false);
             return;
         }
@@ -527,13 +527,13 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         if (surface == MoneySurface.None) return null;
         // A paywall that needs an authenticated user is not shown to a session that did not sign
         // in during this flow; it asks for sign in first.
-        if (!freshSignIn && surface == MoneySurface.AuthenticatedPaywall)
+        if (!freshSignIn && surface == MoneySurface.TrialChooser)
             return FlowStep.SignIn;
 
         return surface switch
         {
-            MoneySurface.ExpiryWithPrimaryOffer => FlowStep.TrialExpiry,
-            MoneySurface.FinalPaywall => FlowStep.FinalPaywall,
+            MoneySurface.ExpiryChooser => FlowStep.TrialExpiry,
+            MoneySurface.FinalWall => FlowStep.FinalPaywall,
             _ => FlowStep.TrialChooser,
         };
     }
@@ -559,7 +559,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         EnterStep(step);
     }
 
-    public void ChooseSeeOffers() => ShowOffers(OffersOrigin.TrialChooser);
+    public void ChooseSeeOffers() => ShowOffers(OffersOrigin.Chooser);
 
     public void ChooseExpirySeeOffers() => ShowOffers(OffersOrigin.Expiry);
     public void KeepTryingForFree() => Complete();
@@ -582,8 +582,8 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
             case OffersOrigin.Nudge:
                 EnterStep(FlowStep.Nudge);
                 break;
-            case OffersOrigin.SubscriptionManagement:
-            case OffersOrigin.SeeOffers:
+            case OffersOrigin.Chip:
+            case OffersOrigin.InApp:
                 Complete();
                 break;
             default:
@@ -791,7 +791,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
             await UiDispatcher.InvokeAsync(() =>
             {
                 // Only an active access state completes onboarding.
-                if (_access.Kind == AccessStateKind.Active)
+                if (_access.Kind == AccessStateKind.Entitled)
                 {
                     Analytics.Track("subscription_activated", new Dictionary<string, object>
                     {
@@ -819,7 +819,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         // Offer copy is for an actionable offer moment, or while a lapsed account is
         // inside its recovery window, never for a launch that is going elsewhere.
         if (!force && MoneySurfaceRouter.For(_access) == MoneySurface.None &&
-            _access.Kind != AccessStateKind.InRecoveryWindow) return;
+            _access.Kind != AccessStateKind.TrialExpired) return;
 
         await ResolveOfferScreensAsync().ConfigureAwait(false);
     }
@@ -991,8 +991,8 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         // When the offers open directly, the trial chooser is replaced by the offers sheet.
         if (step == FlowStep.TrialChooser && SayCopyPasteOffers.OpensOffersDirectly(_offerScreens))
         {
-            if (Step != FlowStep.Offers || _offersOrigin != OffersOrigin.OpenOffers)
-                ShowOffers(OffersOrigin.OpenOffers);
+            if (Step != FlowStep.Offers || _offersOrigin != OffersOrigin.Direct)
+                ShowOffers(OffersOrigin.Direct);
             return;
         }
         ChooserError = null;
@@ -1040,7 +1040,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         {
             ApplyAccess(access);
             // Active access leaves the surface for the app.
-            if (access.Kind == AccessStateKind.Active) Complete();
+            if (access.Kind == AccessStateKind.Entitled) Complete();
         }).ConfigureAwait(false);
     }
 

@@ -21,6 +21,9 @@ public sealed record AccessState(AccessStateKind Kind, Entitlement? Entitlement 
     public TimeSpan Remaining(DateTimeOffset now)
         => IsTrialActive && Trial?.ExpiresAt is { } end && end > now ? end - now : TimeSpan.Zero;
 
+    /// <summary>The kind as events name it: unknown, trial_active, reconnect_required...</summary>
+    public string WireValue => System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(Kind.ToString());
+
     /// <summary>The app opens: paid, a running trial, or an onboarding pass.</summary>
     public bool IsUsable => Kind is AccessStateKind.Entitled or AccessStateKind.TrialActive or AccessStateKind.OnboardingPass;
 }

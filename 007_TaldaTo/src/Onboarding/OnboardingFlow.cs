@@ -18,6 +18,7 @@ public sealed class OnboardingFlow
     private Func<AccessState> access = () => AccessState.Unknown;
     private readonly object runLock = new();
     private CancellationTokenSource? run;
+    private TaskCompletionSource? advance;
     private bool runEnded, nudgeShownThisSession;
 
     public OnboardingFlow(OnboardingConfig config, IOnboardingHost host, OnboardingSignals signals, LanvabexJourney journey,
@@ -158,26 +159,44 @@ public sealed class OnboardingFlow
         return OnboardingRunOutcome.Completed;
     }
 
-    /// <summary>The host's answer, or Completed as soon as the step's signal fires (the presentation is then cancelled).</summary>
+    /// <summary>Completes the step on screen, as its signal would (the host's Continue). False when none is waiting.</summary>
+    public bool Advance()
+    {
+        lock (runLock)
+            return advance?.TrySetResult() ?? false;
+    }
+
+    /// <summary>The host's answer, or Completed as soon as the step's signal fires or <see cref="Advance"/> is called
+    /// (the presentation is then cancelled).</summary>
     private async Task<ExperienceStepOutcome> PresentAsync(ExperienceStepContext context, string? signal, CancellationToken ct)
     {
         if (signal is not null && Signals.HasFired(signal))
             return ExperienceStepOutcome.Completed;
         using var presenting = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var shown = host.PresentAsync(context, presenting.Token);
-        if (signal is null)
-            return await shown.ConfigureAwait(false);
-        var fired = Signals.WaitAsync(signal, presenting.Token);
-        if (await Task.WhenAny(shown, fired).ConfigureAwait(false) == shown && !Signals.HasFired(signal))
+        var advanced = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (runLock)
+            advance = advanced;
+        try
         {
+            var shown = host.PresentAsync(context, presenting.Token);
+            var fired = signal is null ? advanced.Task : Task.WhenAny(Signals.WaitAsync(signal, presenting.Token), advanced.Task);
+            if (await Task.WhenAny(shown, fired).ConfigureAwait(false) == shown && !advanced.Task.IsCompleted
+                && (signal is null || !Signals.HasFired(signal)))
+            {
+                presenting.Cancel();
+                return await shown.ConfigureAwait(false);
+            }
+            ct.ThrowIfCancellationRequested();
             presenting.Cancel();
-            return await shown.ConfigureAwait(false);
+            try { await shown.ConfigureAwait(false); }
+            catch (OperationCanceledException) { }
+            return ExperienceStepOutcome.Completed;
         }
-        ct.ThrowIfCancellationRequested();
-        presenting.Cancel();
-        try { await shown.ConfigureAwait(false); }
-        catch (OperationCanceledException) { }
-        return ExperienceStepOutcome.Completed;
+        finally
+        {
+            lock (runLock)
+                advance = null;
+        }
     }
 
     /// <summary>Sends app_landed once per install.</summary>

@@ -149,5 +149,5 @@ public sealed class ActivationPoller
     /// (Premium) entitlement.
     /// </summary>
     internal static bool PurchaseLanded(TaldaTo.Onboarding.AccessState access) =>
-        access.Kind == TaldaTo.Onboarding.AccessStateKind.Premium;
+        access.Kind == TaldaTo.Onboarding.AccessStateKind.Entitled;
 }

@@ -13,9 +13,9 @@ public static class CanonicalPlanTokens
     public static string CanonicalPlanToken(this OfferSlot slot) =>
         slot switch
         {
-            OfferSlot.OneTime => "onetime",
-            OfferSlot.PremiumAnnual => "premium_annual",
-            OfferSlot.PremiumLifetime => "premium_lifetime",
+            OfferSlot.Hook => "onetime",
+            OfferSlot.Gso => "premium_annual",
+            OfferSlot.FrontLtv => "premium_lifetime",
             _ => "onetime",
         };
 }

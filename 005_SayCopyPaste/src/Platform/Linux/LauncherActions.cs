@@ -29,7 +29,7 @@ internal static partial class LauncherActions
 	public static OnboardingFlowViewModel.FlowEntry OffersEntryFor(AccessStateKind kind)
 		=> kind switch
 		{
-			AccessStateKind.Free => OnboardingFlowViewModel.FlowEntry.OffersFromChip,
+			AccessStateKind.Unentitled => OnboardingFlowViewModel.FlowEntry.OffersFromChip,
 			_ => OnboardingFlowViewModel.FlowEntry.OffersFromApp
 		};
 }

@@ -1,0 +1,46 @@
+using Stickily.Models;
+using Stickily.Services;
+
+namespace Stickily.Tests;
+
+/// <summary>The notes store over the licence service as StickilyApp joins them, against the unpaid stand-in.</summary>
+[Collection("stickily")]
+public sealed class StickiStoreTests
+{
+    private async Task<(LicenseService License, string Folder)> OpenAsync()
+    {
+        var settings = AppSettings.Load();
+        var license = await LicenseService.CreateAsync(settings, new DeviceService(settings), new TalviDex.LinuxFileStorage("stickily"));
+        return (license, Directory.CreateTempSubdirectory("store-").FullName);
+    }
+
+    [Fact]
+    public async Task Free_tier_holds_one_sticki_and_refuses_the_next()
+    {
+        var (license, folder) = await OpenAsync();
+        Assert.False(license.IsPro);
+        var store = new StickiStore(license, folder);
+        store.CreateSticki("first");
+
+        var refused = Assert.Throws<StickiStoreException>(() => store.CreateSticki("second"));
+
+        Assert.Equal(StickiStoreErrorKind.StickiLimitReached, refused.Kind);
+        Assert.Single(store.Stickis);
+    }
+
+    [Fact]
+    public async Task A_note_comes_back_from_disk_as_it_was_left()
+    {
+        var (license, folder) = await OpenAsync();
+        var store = new StickiStore(license, folder);
+        var sticki = store.CreateSticki();
+        store.UpdateTitle(sticki.Id, "Groceries");
+        store.UpdateText(sticki.Id, "milk, eggs");
+        store.UpdateColor(sticki.Id, StickiTheme.Name(StickiTheme.Paper.Mint));
+        store.SetPinned(sticki.Id, true);
+
+        var back = Assert.Single(new StickiStore(license, folder).Stickis);
+
+        Assert.Equal((sticki.Id, "Groceries", "milk, eggs", "mint", true), (back.Id, back.Title, back.Text, back.Color, back.Pinned));
+    }
+}
