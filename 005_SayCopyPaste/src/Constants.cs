@@ -23,7 +23,7 @@ public static class Constants
         Path.Combine(
             Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is var x && !string.IsNullOrWhiteSpace(x)
                 ? x
-                : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             AppName);
 
     /// <summary>

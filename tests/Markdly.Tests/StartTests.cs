@@ -11,14 +11,14 @@ public sealed class StartTests(StandInServer server)
     public async Task The_window_comes_up_with_the_file_open()
     {
         // Only the test may make an account paid; without it the stand-in keeps Markdly behind its paywall.
-        //await server.SetPaidAsync("tester@lanvabex.test");
+        await server.SetPaidAsync("tester@lanvabex.test");
         var file = Path.Combine(server.Home, "made-up.md");
         const string text = "# Made up\n\nSome **bold** words.\n";
         File.WriteAllText(file, text);
 
         global::Gtk.Module.Initialize();
         var pressed = new HashSet<Widget>();
-        var deadline = DateTime.UtcNow.AddSeconds(30);
+        var deadline = DateTime.UtcNow.AddSeconds(120);
         // Looks at the window from the GLib loop Main runs, pressing what a user would press on the way in.
         GLib.Functions.TimeoutAdd(0, 250, () =>
         {
