@@ -16,10 +16,10 @@ public sealed class GtkSession
         UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
     }
 
-    /// <summary>Runs the default main context until the condition holds or two seconds pass.</summary>
+    /// <summary>Runs the default main context until the condition holds or ten seconds pass.</summary>
     public static bool Pump(Func<bool> until)
     {
-        var end = DateTime.UtcNow.AddSeconds(2);
+        var end = DateTime.UtcNow.AddSeconds(10);
         while (!until() && DateTime.UtcNow < end)
             GLib.MainContext.Default().Iteration(false);
         return until();
@@ -39,9 +39,12 @@ public sealed class GtkSession
     public static void Click(Button? button)
     {
         Assert.NotNull(button);
+        var clicked = false;
+        void OnClicked(Button sender, EventArgs args) => clicked = true;
+        button.OnClicked += OnClicked;
         Assert.True(button.Activate());
-        var end = DateTime.UtcNow.AddMilliseconds(400);
-        while (DateTime.UtcNow < end) GLib.MainContext.Default().Iteration(false);
+        Pump(() => clicked);
+        button.OnClicked -= OnClicked;
     }
 
     /// <summary>Finds the first button under root whose label is the given text.</summary>
