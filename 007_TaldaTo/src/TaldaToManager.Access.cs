@@ -56,8 +56,18 @@ public sealed partial class TaldaToManager
 
     public string? InstallId { get; set; }
 
-    /// <summary>Where the last checkout's activation stands.</summary>
-    public ActivationPollOutcome ActivationState { get; private set; } = ActivationPollOutcome.Unavailable;
+    /// <summary>Where the last checkout's activation stands; a change is raised through PropertyChanged.</summary>
+    public ActivationPollOutcome ActivationState
+    {
+        get => activationState;
+        private set
+        {
+            if (Interlocked.Exchange(ref activationState, value) != value)
+                RaisePropertyChanged(nameof(ActivationState));
+        }
+    }
+
+    private ActivationPollOutcome activationState = ActivationPollOutcome.Unavailable;
 
     public event EventHandler<EntitlementsChangedEventArgs>? EntitlementsChanged;
 
@@ -389,8 +399,10 @@ public sealed partial class TaldaToManager
         }
         if (accessChanged)
             RaisePropertyChanged(nameof(AccessState));
-        if (entitlementsChanged)
-            EntitlementsChanged?.Invoke(this, new EntitlementsChangedEventArgs(read, next.IsPurchased));
+        if (!entitlementsChanged)
+            return;
+        RaisePropertyChanged(nameof(Entitlements));
+        EntitlementsChanged?.Invoke(this, new EntitlementsChangedEventArgs(read, next.IsPurchased));
     }
 
     /// <summary>Forgets the previous session's access; true when it changed.</summary>

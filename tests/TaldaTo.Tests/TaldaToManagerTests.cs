@@ -40,6 +40,8 @@ public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<St
         await using var manager = await SignedInAsync(email);
         var changes = 0;
         manager.EntitlementsChanged += (_, e) => changes += e.IsPremiumActive ? 1 : 0;
+        var named = new List<string?>();
+        manager.PropertyChanged += (_, e) => named.Add(e.PropertyName);
         Assert.Equal(AccessStateKind.Unentitled, (await manager.GetAccessStateAsync()).Kind);
 
         await server.SetPaidAsync(email, "markdly", true);
@@ -48,6 +50,7 @@ public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<St
         Assert.True(access.IsPurchased);
         Assert.Equal("markdly_pro", access.Entitlement!.LookupKey);
         Assert.Equal(1, changes);
+        Assert.Contains(nameof(TaldaToManager.Entitlements), named);
         Assert.True(await manager.WaitForActivationAsync("markdly_pro", new CancellationTokenSource(5000).Token));
     }
 
@@ -55,9 +58,12 @@ public sealed class TaldaToManagerTests(StandInServer server) : IClassFixture<St
     public async Task CheckoutGivesAUrlAndLeavesTheAccountUnpaid()
     {
         await using var manager = await SignedInAsync(NewEmail());
+        var changes = new List<string?>();
+        manager.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
 
         var url = await manager.OpenCheckoutAsync(new PaddlePlan { Plan = "monthly" });
         var poll = await manager.ReadForActivationPollAsync();
+        Assert.Single(changes, nameof(TaldaToManager.ActivationState));
 
         Assert.StartsWith(new Uri(server.BaseUrl, "/checkout/").ToString(), url);
         Assert.Equal(ActivationPollOutcome.Pending, poll.Outcome);
