@@ -29,6 +29,9 @@ public sealed class StandInServer : IAsyncLifetime
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         BaseUrl = new Uri($"http://127.0.0.1:{port}");
+        // As stubs/start does: the browser stand-in (stubs/bin/xdg-open) first on PATH, so sign-in reaches the loopback.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("LANVABEX_XDG_OPEN_LOG", Path.Combine(Path.GetTempPath(), $"diskaroo-xdg-open-{port}.log"));
         process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", BaseUrl.ToString()])
         {
             RedirectStandardOutput = true,

@@ -827,8 +827,9 @@ internal sealed class ScanView : Box
         popover.SetPosition(PositionType.Bottom);
         popover.SetHasArrow(false);
         // Unparent on close so the popover is detached from the anchor. Without this, each
-        // right-click would leave another child attached to the tile widget.
-        popover.OnClosed += (_, _) => popover.Unparent();
+        // right-click would leave another child attached to the tile widget. Deferred to the next idle:
+        // GTK closes the menu before it activates the clicked item, which looks its action up through the parent.
+        popover.OnClosed += (_, _) => UiDispatcher.Post(popover.Unparent);
         popover.Popup();
     }
 
