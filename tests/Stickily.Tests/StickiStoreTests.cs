@@ -43,4 +43,23 @@ public sealed class StickiStoreTests
 
         Assert.Equal((sticki.Id, "Groceries", "milk, eggs", "mint", true), (back.Id, back.Title, back.Text, back.Color, back.Pinned));
     }
+
+    [Fact]
+    public async Task Free_tier_refuses_a_file_over_its_size_and_one_that_would_overrun_the_storage()
+    {
+        var (license, folder) = await OpenAsync();
+        var store = new StickiStore(license, folder);
+        var sticki = store.CreateSticki();
+        var big = Path.Combine(folder, "big.bin");
+        File.WriteAllBytes(big, new byte[StickiStore.FreeMaxFileBytes + 1]);
+        var fits = Path.Combine(folder, "fits.bin");
+        File.WriteAllBytes(fits, new byte[StickiStore.FreeMaxFileBytes]);
+        store.UpdateText(sticki.Id, new string('x', (int)(StickiStore.FreeStorageLimitBytes - StickiStore.FreeMaxFileBytes + 1)));
+
+        var tooLarge = Assert.Throws<StickiStoreException>(() => store.AttachFile(sticki.Id, big));
+        var overQuota = Assert.Throws<StickiStoreException>(() => store.AttachFile(sticki.Id, fits));
+
+        Assert.Equal((StickiStoreErrorKind.FileTooLarge, StickiStoreErrorKind.StorageQuotaExceeded), (tooLarge.Kind, overQuota.Kind));
+        Assert.Null(store.FindById(sticki.Id)!.Attachment);
+    }
 }

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Stickily.Models;
+using Stickily.Services;
 
 namespace Stickily.Tests;
 
@@ -27,6 +29,8 @@ public sealed class StickilyFixture : IDisposable
         probe.Stop();
         foreach (var name in new[] { "LANVABEX_SERVER_URL", "STICKILY_SYNC_URL", "LANVABEX_POSTHOG_URL", "STICKILY_REVENUECAT_URL" })
             Environment.SetEnvironmentVariable(name, url);
+        // The xdg-open stand-in carries the sign-in page's redirect back to the app's loopback listener.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         server = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", url]) { RedirectStandardOutput = true })!;
         server.OutputDataReceived += (_, _) => { };
         server.BeginOutputReadLine();
@@ -47,6 +51,33 @@ public sealed class StickilyFixture : IDisposable
     {
         if (!server.HasExited) server.Kill(entireProcessTree: true);
         server.Dispose();
+    }
+}
+
+/// <summary>The services as StickilyApp.BootstrapCoreAsync joins them, signed in through the stand-in's browser flow.</summary>
+public static class SignedIn
+{
+    public static async Task<(AppSettings Settings, LicenseService License, SyncService Sync, StickiStore Store)> OpenAsync()
+    {
+        TalviDex.UiDispatcher.Initialize(action => action());   // no GTK loop runs in these tests
+        var settings = AppSettings.Load();
+        var device = new DeviceService(settings);
+        var license = await LicenseService.CreateAsync(settings, device, new TalviDex.LinuxFileStorage("stickily"));
+        if (!license.IsAuthenticated)
+            Assert.Equal(AccountActionResultType.Success, (await license.SignInAsync("tests")).Type);
+        var sync = new SyncService(settings, device, license);
+        var store = new StickiStore(license, Directory.CreateTempSubdirectory("store-").FullName);
+        sync.StickiStore = store;
+        license.SyncService = sync;
+        return (settings, license, sync, store);
+    }
+
+    /// <summary>The stand-in's test-only call: the only way an account becomes paid.</summary>
+    public static async Task SetPaidAsync(bool paid)
+    {
+        using var http = new HttpClient();
+        var body = new StringContent($"{{\"email\":\"tester@lanvabex.test\",\"app\":\"stickily\",\"paid\":{(paid ? "true" : "false")}}}", System.Text.Encoding.UTF8, "application/json");
+        (await http.PostAsync(Environment.GetEnvironmentVariable("LANVABEX_SERVER_URL") + "/test/entitlements", body)).EnsureSuccessStatusCode();
     }
 }
 

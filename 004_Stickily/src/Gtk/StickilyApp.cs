@@ -159,6 +159,9 @@ sealed class StickilyApp
         ConfigureAnalytics();
 
         _licenseService = await CreateLicenseServiceAsync().ConfigureAwait(true);
+        // Routing must see the stored onboarding state, so it is awaited before anything can route
+        // (RouteOnLaunch, and the gate the launch refresh and entitlement changes post).
+        await ReloadOnboardingStateAsync().ConfigureAwait(true);
 
         try
         {
@@ -326,8 +329,6 @@ sealed class StickilyApp
         // routing creates; ApplyMenuBarModeIfReady runs from both sides and whichever comes second
         // applies the hints.
         TrySetupTray();
-        // Routing must see the stored onboarding state, so it is awaited before RouteOnLaunch.
-        await ReloadOnboardingStateAsync().ConfigureAwait(true);
         RouteOnLaunch();
     }
 
