@@ -16,6 +16,7 @@ public sealed class OnboardingFlow
     private readonly ILanvabexStorage storage;
     private Func<ExperienceStep, bool> optional = _ => false;
     private Func<AccessState> access = () => AccessState.Unknown;
+    private Func<CancellationToken, Task> bindAccount = _ => Task.CompletedTask;
     private readonly object runLock = new();
     private CancellationTokenSource? run;
     private TaskCompletionSource? advance;
@@ -39,7 +40,12 @@ public sealed class OnboardingFlow
         ArgumentNullException.ThrowIfNull(manager);
         var store = new LanvabexOnboardingStateStore(storage);
         await store.SetAccountAsync(manager.Account?.TaldaToId, ct).ConfigureAwait(false);
-        return new OnboardingFlow(config, host, signals, manager.Journey, store, storage) { access = () => manager.AccessState };
+        // The state is read and saved under the account signed in when a run starts, not the one at creation.
+        return new OnboardingFlow(config, host, signals, manager.Journey, store, storage)
+        {
+            access = () => manager.AccessState,
+            bindAccount = token => store.SetAccountAsync(manager.Account?.TaldaToId, token),
+        };
     }
 
     public OnboardingConfig Config { get; }
@@ -125,6 +131,7 @@ public sealed class OnboardingFlow
 
     private async Task<OnboardingRunOutcome> RunStepsAsync(CancellationToken ct, CancellationToken outer)
     {
+        await bindAccount(outer).ConfigureAwait(false);
         var state = await store.LoadAsync(outer).ConfigureAwait(false);
         var steps = Config.Steps;
         if (steps.Count == 0 || state.OnboardingCompleted)
