@@ -72,6 +72,23 @@ public sealed class StandInServer : IAsyncLifetime
         (await http.PostAsync(new Uri(BaseUrl, "/test/entitlements"), body)).EnsureSuccessStatusCode();
     }
 
+    /// <summary>The stand-in's browser sign-in done by hand (PKCE, no redirect followed): the session token of <paramref name="email"/>.</summary>
+    public async Task<string> SignInAsync(string email)
+    {
+        var verifier = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        var challenge = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var redirect = "http://127.0.0.1:9/cb";
+        var authorize = await http.GetAsync(new Uri(BaseUrl, $"/auth/authorize?client_id=markdly&state=s&code_challenge_method=S256&code_challenge={challenge}"
+            + $"&redirect_uri={Uri.EscapeDataString(redirect)}&login_hint={Uri.EscapeDataString(email)}"));
+        var code = System.Web.HttpUtility.ParseQueryString(authorize.Headers.Location!.Query)["code"];
+        var token = await http.PostAsync(new Uri(BaseUrl, "/auth/token"), new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["grant_type"] = "authorization_code", ["code"] = code!, ["code_verifier"] = verifier, ["redirect_uri"] = redirect }));
+        using var json = System.Text.Json.JsonDocument.Parse(await token.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+        return json.RootElement.GetProperty("access_token").GetString()!;
+    }
+
     public Task DisposeAsync()
     {
         if (process is { HasExited: false })

@@ -3,17 +3,18 @@ using Gtk;
 namespace Markdly.Tests;
 
 /// <summary>Program.Main as a user starts it with a file (under Xvfb), against the stand-in account server: the
-/// first start goes welcome → sign-in (browser stand-in) → guided first run, then the editor opens the file.</summary>
+/// first start goes welcome → sign-in (browser stand-in) → guided first run, then the editor opens the file;
+/// an edit saved through the More menu's save action is what the file then holds.</summary>
 [Collection("app")]
 public sealed class StartTests(StandInServer server)
 {
     [Fact]
-    public async Task The_window_comes_up_with_the_file_open()
+    public async Task The_window_comes_up_with_the_file_open_and_saves_an_edit()
     {
         // Only the test may make an account paid; without it the stand-in keeps Markdly behind its paywall.
         await server.SetPaidAsync("tester@lanvabex.test");
         var file = Path.Combine(server.Home, "made-up.md");
-        const string text = "# Made up\n\nSome **bold** words.\n";
+        const string text = "# Made up\n\nSome **bold** words.\n", edited = "# Made up\n\nSaved words.\n";
         File.WriteAllText(file, text);
 
         global::Gtk.Module.Initialize();
@@ -26,11 +27,16 @@ public sealed class StartTests(StandInServer server)
             if (window is not null && !documentShown)
             {
                 documentShown = Shows(window, "made-up.md") && ShowsText(window, text);
+                if (documentShown)
+                {
+                    Mapped(window).OfType<TextView>().First(t => t.GetBuffer().Text == text).GetBuffer().SetText(edited, -1);
+                    ((Widget)window).ActivateAction("more.save", null);
+                }
                 foreach (var label in new[] { "Get started", "Continue with Email", "Skip" })
                     if (!documentShown && FindButton(window, label) is { } button && pressed.Add(button))
                         button.Activate();
             }
-            if (!documentShown && DateTime.UtcNow < deadline) return true;
+            if ((!documentShown || File.ReadAllText(file) != edited) && DateTime.UtcNow < deadline) return true;
             Gio.Application.GetDefault()?.Quit();
             return false;
         });
@@ -39,6 +45,7 @@ public sealed class StartTests(StandInServer server)
 
         Assert.Equal(0, code);
         Assert.True(documentShown);
+        Assert.Equal(edited, File.ReadAllText(file));
     }
 
     private bool documentShown;

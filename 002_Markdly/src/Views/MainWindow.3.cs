@@ -281,7 +281,8 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
             return;
         }
 
-        _tabStrip?.BeginRename(_active);
+        // After the menu has closed and handed focus back, so the rename editor keeps it.
+        Later(() => _tabStrip?.BeginRename(_active));
     }
 
     // The shared rename rules — sanitize plus a collision check against the folder's other

@@ -242,7 +242,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
             out _editor, out _visual, out _statusText, out _versionText, out _vimModeText,
             out _findBar, out _wordCountText, out _fontReadout, out _appearanceButton, out _formatCluster,
             out _splitPaned, out _appBarRow, out _statusRow, out _outlineButton, out _outlineColumn, out _outlineList, out _moreButton);
-        _status = new StatusLine(m => SetTitle(m), (t, run) => UiTimer.PostAfter(t, run));
+        _status = new StatusLine(ShowStatusText, (t, run) => UiTimer.PostAfter(t, run));
         // There is always one active session. It is created here, added to the session list, and
         // its buffer attached before the tab strip syncs, because SyncTabStrip reads the sessions.
         _active = NewSession(null);

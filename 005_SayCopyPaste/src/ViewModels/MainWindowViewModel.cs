@@ -124,7 +124,12 @@ public sealed class MainWindowViewModel : ViewModelBase
         }
     }
 
-    public IReadOnlyList<AudioInputDevice> MicrophoneDevices() => _composition.Audio.EnumerateInputDevices();
+    /// <summary>Empty (only "System default") when no sound server answers the device listing.</summary>
+    public IReadOnlyList<AudioInputDevice> MicrophoneDevices()
+    {
+        try { return _composition.Audio.EnumerateInputDevices(); }
+        catch (InvalidOperationException) { return []; }
+    }
 
     public string? SelectedMicrophoneId
     {

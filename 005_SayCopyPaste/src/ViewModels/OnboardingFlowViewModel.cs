@@ -353,7 +353,9 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
 
     private async Task CompleteWelcomeAsync()
     {
-        if (_flow is { } flow) await flow.MarkFirstRunCompletedAsync().ConfigureAwait(false);
+        // A store that can't be written (no Secret Service answering) must not hold the user on the welcome.
+        try { if (_flow is { } flow) await flow.MarkFirstRunCompletedAsync().ConfigureAwait(false); }
+        catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "onboarding", "first_run_mark_failed", ex); }
         await UiDispatcher.InvokeAsync(() =>
         {
             // Already signed in: route onward; otherwise ask for sign-in.

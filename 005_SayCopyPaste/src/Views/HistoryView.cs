@@ -53,7 +53,7 @@ internal sealed class HistoryView : IDisposable
 
         Box toolbar = Box.New(Orientation.Horizontal, 8);
         _search = SearchEntry.New();
-        _search.SetPlaceholderText("Search transcripts");
+        _search.PlaceholderText = "Search transcripts"; // the property: gtk_search_entry_set_placeholder_text is GTK 4.10+
         _search.Hexpand = true;
         // The query is trimmed, so a search of only spaces behaves as no search.
         _search.OnSearchChanged += (_, _) => { _query = (_search.GetText() ?? "").Trim(); Rebuild(); };

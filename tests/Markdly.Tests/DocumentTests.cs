@@ -1,0 +1,76 @@
+using Markdly.Services;
+
+namespace Markdly.Tests;
+
+/// <summary>The editor's document jobs through the services MainWindow calls for them.</summary>
+[Collection("app")]
+public sealed class DocumentTests(StandInServer server)
+{
+    [Fact]
+    public void Encrypted_text_comes_back_only_with_its_passphrase()
+    {
+        var path = EncryptionService.SuggestedEncryptedPath(Path.Combine(server.Home, "secret.md"));
+        File.WriteAllBytes(path, EncryptionService.Encrypt("# Secret\n\nplans", "correct horse"));
+        var data = File.ReadAllBytes(path);
+
+        Assert.EndsWith(".md.mrkds", path);
+        Assert.True(EncryptionService.IsEncrypted(data));
+        Assert.Equal("# Secret\n\nplans", EncryptionService.Decrypt(data, "correct horse"));
+        Assert.Throws<EncryptionException>(() => EncryptionService.Decrypt(data, "wrong horse"));
+    }
+
+    [Fact]
+    public void A_plain_file_is_refused_as_encrypted()
+        => Assert.Throws<EncryptionException>(() => EncryptionService.Decrypt("# plain"u8.ToArray(), "x"));
+
+    [Theory]
+    [InlineData(MarkdownFormatAction.Bold, 4, 4, "The **word** here")]
+    [InlineData(MarkdownFormatAction.BulletList, 0, 0, "- The word here")]
+    [InlineData(MarkdownFormatAction.Heading2, 5, 0, "## The word here")]
+    public void Formatting_actions_rewrite_the_markdown(MarkdownFormatAction action, int start, int length, string expected)
+        => Assert.Equal(expected, MarkdownFormatter.Apply("The word here", start, length, action).NewText);
+
+    [Fact]
+    public void Bold_on_a_bold_selection_takes_the_markers_off()
+        => Assert.Equal("The word here", MarkdownFormatter.Apply("The **word** here", 6, 4, MarkdownFormatAction.Bold).NewText);
+
+    [Fact]
+    public void A_snippet_trigger_expands_with_variables_and_caret()
+    {
+        var snippets = new SnippetService();
+        snippets.ReplaceAll([new Snippet { Name = "Sig", Trigger = ";sig", Body = "Regards, {{who}}{{cursor}} on {{date}}" }]);
+        snippets.ReplaceVariables([new("who", "Ada")]);
+
+        var (text, caret) = snippets.Expand(new SnippetService().Find(";sig")!, new DateTime(2026, 1, 5));
+
+        Assert.Equal("Regards, Ada on 2026-01-05", text);
+        Assert.Equal("Regards, Ada".Length, caret);
+        Assert.Null(snippets.Find(";SIG"));
+    }
+
+    [Fact]
+    public void Quick_open_lists_the_folders_markdown_newest_first_and_filters()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(server.Home, "notes")).FullName;
+        Directory.CreateDirectory(Path.Combine(root, "docs"));
+        Directory.CreateDirectory(Path.Combine(root, ".git"));
+        Directory.CreateDirectory(Path.Combine(root, "node_modules"));
+        string Write(string rel, int minutesAgo)
+        {
+            var p = Path.Combine(root, rel);
+            File.WriteAllText(p, "x");
+            File.SetLastWriteTimeUtc(p, DateTime.UtcNow.AddMinutes(-minutesAgo));
+            return p;
+        }
+        var old = Write("old.md", 30);
+        var fresh = Write("docs/fresh.markdown", 1);
+        Write("image.png", 0);
+        Write(".git/hidden.md", 0);
+        Write("node_modules/dep.md", 0);
+
+        var entries = QuickOpenIndex.Build(root, [old, Path.Combine(root, "gone.md")], CancellationToken.None);
+
+        Assert.Equal([fresh, old], entries.Select(e => e.Path));
+        Assert.Equal([fresh], QuickOpenIndex.Filter(entries, "FRESH docs").Select(e => e.Path));
+    }
+}
