@@ -72,6 +72,10 @@ internal static class Program
             {
                 shell.OnLaunchedAgain(cli);
             }
+            // The launch that handed this command line over waits until GLib frees it: drop our wrapper now and
+            // collect the signal's other wrappers once the handler has returned.
+            e.CommandLine.Dispose();
+            Later(() => { GC.Collect(); GC.WaitForPendingFinalizers(); });
             return 0;
         };
         app.OnActivate += (_, _) => shell?.OnReactivated();

@@ -70,6 +70,7 @@ public sealed class JobTests(StandInServer server)
         Assert.False(File.Exists(big.Path));
         Assert.True(File.Exists(Path.Combine(Trash, "big.iso")));
         Assert.Equal(1_000, vm.ScanRoot!.SizeBytes);
+        Assert.StartsWith("1 files · 1 folders", vm.StatusText);
         Assert.Equal(400_000UL, AppSettings.Load().TotalBytesFreed);
     }
 

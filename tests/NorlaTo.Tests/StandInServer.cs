@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 
 namespace NorlaTo.Tests;
@@ -8,6 +9,9 @@ namespace NorlaTo.Tests;
 /// 127.0.0.1 port for the tests of one class (the pattern of tests/TaldaTo.Tests/StandInServer.cs).</summary>
 public sealed class StandInServer : IAsyncLifetime
 {
+    /// <summary>One server for every class that talks to it: the app reads its base URL once per process.</summary>
+    public const string Collection = "stand-in server";
+
     private Process? process;
 
     public Uri BaseUrl { get; private set; } = null!;
@@ -37,12 +41,38 @@ public sealed class StandInServer : IAsyncLifetime
             try
             {
                 if ((await http.GetAsync(new Uri(BaseUrl, "/health"))).IsSuccessStatusCode)
+                {
+                    Environment.SetEnvironmentVariable("LANVABEX_SERVER_URL", BaseUrl.ToString().TrimEnd('/'));
+                    // As stubs/start does: the browser stand-in first on PATH, so sign-in reaches the loopback.
+                    Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
                     return;
+                }
             }
             catch (HttpRequestException) { }
             await Task.Delay(100);
         }
         throw new InvalidOperationException("the stand-in server did not start");
+    }
+
+    /// <summary>Signs <paramref name="email"/> in through the stand-in's browser flow (PKCE) and returns the access token.</summary>
+    public async Task<string> SignInAsync(string email)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = BaseUrl };
+        var verifier = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var challenge = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var redirect = await http.GetAsync($"/auth/authorize?client_id=norlato&redirect_uri=http://127.0.0.1:9/cb&state=s" +
+            $"&code_challenge={challenge}&code_challenge_method=S256&login_hint={Uri.EscapeDataString(email)}");
+        var code = System.Web.HttpUtility.ParseQueryString(redirect.Headers.Location!.Query)["code"];
+        var token = await http.PostAsJsonAsync("/auth/token", new { grant_type = "authorization_code", code, code_verifier = verifier });
+        return (await token.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("access_token").GetString()!;
+    }
+
+    /// <summary>The test-only call that makes an account paid for NorlaTo (the only way one becomes paid).</summary>
+    public async Task SetPaidAsync(string email, bool paid)
+    {
+        using var http = new HttpClient { BaseAddress = BaseUrl };
+        (await http.PostAsJsonAsync("/test/entitlements", new { email, app = "norlato", paid })).EnsureSuccessStatusCode();
     }
 
     public Task DisposeAsync()
@@ -53,3 +83,6 @@ public sealed class StandInServer : IAsyncLifetime
         return Task.CompletedTask;
     }
 }
+
+[CollectionDefinition(StandInServer.Collection)]
+public sealed class StandInServerCollection : ICollectionFixture<StandInServer>;

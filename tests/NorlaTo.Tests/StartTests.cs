@@ -5,7 +5,8 @@ using NorlaTo.Views;
 namespace NorlaTo.Tests;
 
 /// <summary>Program.Main as a user starts it (under Xvfb), against the stand-in account server, on a fresh home.</summary>
-public sealed class StartTests(StandInServer server) : IClassFixture<StandInServer>
+[Collection(StandInServer.Collection)]
+public sealed class StartTests(StandInServer server)
 {
     [Fact]
     public void A_fresh_install_starts_on_the_onboarding_welcome()

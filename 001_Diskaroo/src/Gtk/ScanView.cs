@@ -79,6 +79,7 @@ internal sealed class ScanView : Box
             if (root is not null) _ = _vm.ScanPathAsync(root.Path);
         };
         _folderTree.HideSystemRootChanged += hide => _treemap.SetHideSystemRoot(hide);
+        _treemap.SetHideSystemRoot(_vm.Settings.HideSystemRootFolders);
         _folderTree.NodeSelected += node =>
         {
             _treemap.SelectExternally(node);

@@ -97,7 +97,7 @@ public class ScannerRouter
     /// Bytes comes from the root's own size, not a sum. Nodes of other kinds count as neither file
     /// nor folder.
     /// </summary>
-    private static (long files, long folders, long bytes) SummarizeTree(FileNode root)
+    internal static (long files, long folders, long bytes) SummarizeTree(FileNode root)
     {
         long files = 0, folders = 0;
         foreach (var node in root.WalkDepthFirst())

@@ -243,7 +243,7 @@ public sealed class TaldaToService : IAsyncDisposable
             var account = await manager.SignInAsync(ct, MapProvider(provider)).ConfigureAwait(false);
             return AuthResult.Success(account.TaldaToId, account.Email);
         }
-        catch (LanvabexApiException bex)
+        catch (LanvabexApiException bex) when (!IsTransportFailure(bex))
         {
             // A 408 from the API is logged as a loopback timeout instead of a plain API error.
             // Customers see the same wording either way, because it comes from

@@ -308,6 +308,11 @@ public sealed class ScanViewModel : ViewModelBase
                 var mutated = false;
                 foreach (var item in items.Where(i => removed.Contains(i.Path)))
                     mutated |= Detach(item.Node);
+                if (mutated && ScanRoot is { } r)
+                {
+                    var (files, folders, _) = ScannerRouter.SummarizeTree(r);
+                    SetSummary($"{files:N0} files · {folders:N0} folders · {r.FormattedSize}");
+                }
                 if (mutated) TreeMutated?.Invoke();
                 CollectorRemovalCompleted?.Invoke(outcome, mode);
             });

@@ -312,7 +312,8 @@ public sealed class LinuxCaptureService : ICaptureService
         string tmp = Path.Combine(Path.GetTempPath(), $"norlato-{Guid.NewGuid():N}.png");
         var (exe, args) = _backend switch
         {
-            "maim" => ((string?)"maim", $"-i {captureId} {Quote(tmp)}"),
+            // maim reads the id as a decimal number (a 0x id reads as 0).
+            "maim" => ((string?)"maim", $"-i {Convert.ToUInt64(captureId, 16)} {Quote(tmp)}"),
             "imagemagick" => ((string?)"import", $"-window {captureId} {Quote(tmp)}"),
             _ => ((string?)null, ""),
         };
