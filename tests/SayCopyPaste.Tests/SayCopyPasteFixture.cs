@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
+using Lanvabex.TestSupport;
 using SayCopyPaste.Platform.Linux;
 using SayCopyPaste.Services;
 using TaldaTo;
@@ -14,7 +12,7 @@ namespace SayCopyPaste.Tests;
 /// install without a keyring: reads are empty, a session lives in memory only.</summary>
 public sealed class SayCopyPasteFixture : IDisposable
 {
-    private readonly Process server;
+    private readonly StandInProcess server;
     public string Url { get; }
     public string Email { get; } = $"scp-{Guid.NewGuid():N}@lanvabex.test";
     public HttpClient Http { get; } = new();
@@ -27,30 +25,9 @@ public sealed class SayCopyPasteFixture : IDisposable
         Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", $"unix:path={home}/no-session-bus");
         Environment.SetEnvironmentVariable("LANVABEX_SIGNIN_EMAIL", Email);
         Environment.SetEnvironmentVariable("LANVABEX_XDG_OPEN_LOG", Path.Combine(home, "xdg-open.log"));
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Lanvabex.slnx")))
-            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("repository root not found");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "server", "bin"), "StandInServer.dll", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
+        server = new StandInProcess();
+        Url = server.Url;
         Environment.SetEnvironmentVariable("LANVABEX_SERVER_URL", Url);
-        server = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", Url]) { RedirectStandardOutput = true })!;
-        server.OutputDataReceived += (_, _) => { };
-        server.BeginOutputReadLine();
-        for (var i = 0; i < 300; i++)
-        {
-            try
-            {
-                if (Http.GetAsync(Url + "/health").Result.IsSuccessStatusCode) return;
-            }
-            catch (AggregateException) { }
-            Thread.Sleep(100);
-        }
-        throw new InvalidOperationException("the stand-in server did not start");
     }
 
     /// <summary>Signs the app's account in through its own browser/loopback flow (once), marks it paid or unpaid with
@@ -60,7 +37,7 @@ public sealed class SayCopyPasteFixture : IDisposable
         var auth = CentralAuthService.Instance;
         auth.Init(new SecretServiceStore(existingInstall: false));
         Assert.True((await auth.EnsureSignedInAsync("tests")).IsSuccess);
-        (await Http.PostAsJsonAsync(Url + "/test/entitlements", new { email = Email, app = "saycopypaste", paid })).EnsureSuccessStatusCode();
+        await server.SetPaidAsync(Email, "saycopypaste", paid);
         await auth.ReadAccessAsync(LanvabexEntitlementReadKind.ForceFreshAfterMutation);
         Assert.Equal(paid, SubscriptionService.Instance.CanDictate());
     }
@@ -81,11 +58,7 @@ public sealed class SayCopyPasteFixture : IDisposable
         Assert.True(p.ExitCode == 0, $"{file} failed: {p.StandardError.ReadToEnd()}");
     }
 
-    public void Dispose()
-    {
-        if (!server.HasExited) server.Kill(entireProcessTree: true);
-        server.Dispose();
-    }
+    public void Dispose() => server.Dispose();
 }
 
 [CollectionDefinition("saycopypaste", DisableParallelization = true)]

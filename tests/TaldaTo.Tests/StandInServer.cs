@@ -1,67 +1,33 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
+using Lanvabex.TestSupport;
 
 namespace TaldaTo.Tests;
 
-/// <summary>Runs the account service's stand-in (stubs/server, built through the project reference) on a free
-/// 127.0.0.1 port for the tests of one class.</summary>
+/// <summary>The account service's stand-in (<see cref="StandInProcess"/>) for the tests of one class.</summary>
 public sealed class StandInServer : IAsyncLifetime
 {
-    private Process? process;
+    private StandInProcess server = null!;
 
     public Uri BaseUrl { get; private set; } = null!;
 
     public HttpClient Http { get; } = new();
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Lanvabex.slnx")))
-            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("repository root not found");
-        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "server", "bin"), "StandInServer.dll", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = new Uri($"http://127.0.0.1:{port}");
-        process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", BaseUrl.ToString()])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        for (var i = 0; i < 300; i++)
-        {
-            try
-            {
-                if ((await Http.GetAsync(new Uri(BaseUrl, "/health"))).IsSuccessStatusCode)
-                    return;
-            }
-            catch (HttpRequestException) { }
-            await Task.Delay(100);
-        }
-        throw new InvalidOperationException("the stand-in server did not start");
+        server = new StandInProcess();
+        BaseUrl = server.BaseUrl;
+        return Task.CompletedTask;
     }
 
     public Task DisposeAsync()
     {
-        if (process is { HasExited: false })
-            process.Kill(entireProcessTree: true);
-        process?.Dispose();
+        server.Dispose();
         Http.Dispose();
         return Task.CompletedTask;
     }
 
     /// <summary>The test-only call that marks an account paid for an app.</summary>
-    public async Task SetPaidAsync(string email, string app, bool paid)
-        => (await Http.PostAsJsonAsync(new Uri(BaseUrl, "/test/entitlements"), new { email, app, paid })).EnsureSuccessStatusCode();
+    public Task SetPaidAsync(string email, string app, bool paid) => server.SetPaidAsync(email, app, paid);
 
     /// <summary>A config for this server whose "browser" follows the sign-in page's redirect to the loopback
     /// listener, choosing <paramref name="email"/> on the way.</summary>
