@@ -18,14 +18,14 @@ public static class AccountApi
             ? Results.Json(new { taldato_id = a.Id, email = a.Email, created_at = a.CreatedAt }) : Store.Error(401, "unauthorized"));
 
         app.MapGet("/api/entitlements", (HttpRequest r) => store.Caller(r) is { } a
-            ? Results.Json(new { app = App(r), entitlements = Store.Entitlements(a, App(r)), trial = (object?)null, paid = store.Paid(a, App(r)) })
+            ? Results.Json(new { app = App(r), entitlements = Store.Entitlements(a, App(r)), trial = store.TrialJson(a, App(r)), paid = store.Paid(a, App(r)) })
             : Store.Error(401, "unauthorized"));
 
         app.MapGet("/api/access-state", (HttpRequest r) => store.Caller(r) is { } a
-            ? Results.Json(new { app = App(r), state = store.Paid(a, App(r)) ? "paid" : "unpaid", entitled = store.Paid(a, App(r)), trial = (object?)null, taldato_id = a.Id, email = a.Email })
+            ? Results.Json(new { app = App(r), state = store.Paid(a, App(r)) ? "paid" : "unpaid", entitled = store.Paid(a, App(r)), trial = store.TrialJson(a, App(r)), taldato_id = a.Id, email = a.Email })
             : Store.Error(401, "unauthorized"));
 
-        app.MapGet("/api/trials", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized") : Results.Json(new { trial = (object?)null }));
+        app.MapGet("/api/trials", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized") : Results.Json(new { trial = store.TrialJson(store.Caller(r)!, App(r)) }));
         foreach (var path in new[] { "/api/trials", "/api/trials/extend" })
             app.MapPost(path, (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized")
                 : Store.Error(403, "trial_unavailable", "Trials are not available for this account."));
@@ -157,6 +157,19 @@ public static class AccountApi
             var paid = Store.Str(b, "paid") != "false";
             store.Do(() => paid ? a.PaidApps.Add(slug) : a.PaidApps.Remove(slug));
             return Results.Json(new { taldato_id = a.Id, app = slug, paid });
+        });
+        app.MapPost("/test/trial", async (HttpRequest r) =>
+        {
+            var b = await Store.Body(r);
+            var slug = (Store.Str(b, "app") ?? Store.Str(b, "slug"))?.ToLowerInvariant();
+            var email = Store.Str(b, "email");
+            if (slug == null || email == null || !DateTimeOffset.TryParse(Store.Str(b, "expires_at"), out var ends))
+                return Store.Error(400, "bad_request", "app, email and expires_at are required.");
+            var a = store.AccountFor(email);
+            var t = new Trial { Kind = Store.Str(b, "kind") ?? "active", ExpiresAt = ends,
+                StartedAt = DateTimeOffset.TryParse(Store.Str(b, "started_at"), out var from) ? from : DateTimeOffset.UtcNow };
+            store.Do(() => a.Trials[slug] = t);
+            return Results.Json(new { taldato_id = a.Id, app = slug, trial = store.TrialJson(a, slug) });
         });
         app.MapPost("/test/reset", () => store.Do(() =>
         {

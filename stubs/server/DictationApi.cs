@@ -1,5 +1,5 @@
 // Stands in for SayCopyPaste's transcription service: transcribes the uploaded WAV with Debian's pocketsphinx
-// (pocketsphinx_continuous -infile) for paid accounts, answers 402 to unpaid ones, and keeps dictation history.
+// (pocketsphinx_continuous -infile) for paid accounts (or an active trial a test call set), answers 402 to unpaid ones, and keeps dictation history.
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 
@@ -15,7 +15,7 @@ public static class DictationApi
         app.MapPost("/api/saycopypaste/transcribe", async (HttpRequest r) =>
         {
             if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
-            if (!store.Paid(a, Slug))
+            if (!store.Paid(a, Slug) && store.TrialOf(a, Slug) is not { Active: true })
                 return Results.Json(new { error = "A SayCopyPaste Pro subscription is required to transcribe.", code = "subscription_required" }, statusCode: 402);
             var ms = new MemoryStream();
             if (r.HasFormContentType)
@@ -30,7 +30,7 @@ public static class DictationApi
                 return Results.Json(new { error = "The upload is not a WAV file.", code = "bad_audio" }, statusCode: 400);
             var text = await TranscribeAsync(wav);
             return text == null ? Results.Json(new { error = "Transcription is unavailable right now.", code = "service_unavailable" }, statusCode: 503)
-                : Results.Json(new { text, isPro = true, isPaidPro = true, trialActive = false, trialExpiresAt = (DateTimeOffset?)null });
+                : Results.Json(new { text, isPro = true, isPaidPro = store.Paid(a, Slug), trialActive = store.TrialOf(a, Slug)?.Active == true, trialExpiresAt = store.TrialOf(a, Slug)?.ExpiresAt });
         });
 
         app.MapGet("/api/saycopypaste/dictations", (HttpRequest r) =>
