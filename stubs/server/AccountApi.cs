@@ -166,7 +166,7 @@ public static class AccountApi
             if (slug == null || email == null || !DateTimeOffset.TryParse(Store.Str(b, "expires_at"), out var ends))
                 return Store.Error(400, "bad_request", "app, email and expires_at are required.");
             var a = store.AccountFor(email);
-            var t = new Trial { Kind = Store.Str(b, "kind") ?? "active", ExpiresAt = ends,
+            var t = new Trial { Kind = Store.Str(b, "kind") ?? "active", ExpiresAt = ends, ExtensionAvailable = Store.Str(b, "extension_available") == "true",
                 StartedAt = DateTimeOffset.TryParse(Store.Str(b, "started_at"), out var from) ? from : DateTimeOffset.UtcNow };
             store.Do(() => a.Trials[slug] = t);
             return Results.Json(new { taldato_id = a.Id, app = slug, trial = store.TrialJson(a, slug) });

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace StandIn;
 
 public sealed class Account { public string Id = ""; public string Email = ""; public DateTimeOffset CreatedAt; public HashSet<string> PaidApps = new(); public Dictionary<string, Trial> Trials = new(); }
-public sealed class Trial { public string Kind = "active"; public DateTimeOffset StartedAt, ExpiresAt; public bool Active => DateTimeOffset.UtcNow < ExpiresAt; }
+public sealed class Trial { public string Kind = "active"; public DateTimeOffset StartedAt, ExpiresAt; public bool ExtensionAvailable; public bool Active => DateTimeOffset.UtcNow < ExpiresAt; }
 public sealed class Session { public string AccountId = ""; public string Access = ""; public string Refresh = ""; public DateTimeOffset AccessExpires; public bool Revoked; }
 public sealed class AuthCode { public string AccountId = ""; public string Challenge = ""; public string? RedirectUri; public DateTimeOffset Expires; }
 public sealed class InstallToken { public string Id = ""; public string Token = ""; public string AccountId = ""; public string? Label; public DateTimeOffset CreatedAt, ExpiresAt; public int MaxUses, Uses; public bool Revoked; }
@@ -97,7 +97,7 @@ public sealed class Store
 
     /// <summary>The <c>trial</c> object as TaldaTo reads it, or null when no test call set one.</summary>
     public object? TrialJson(Account a, string? app) => TrialOf(a, app) is { } t
-        ? new { active = t.Active, kind = t.Kind, started_at = t.StartedAt, expires_at = t.ExpiresAt, extension_available = false } : null;
+        ? new { active = t.Active, kind = t.Kind, started_at = t.StartedAt, expires_at = t.ExpiresAt, extension_available = t.ExtensionAvailable } : null;
 
     public static object Entitlements(Account a, string? app) => a.PaidApps.Where(p => app == null || p == app.ToLowerInvariant())
         .Select(p => new { lookup_key = p + "_pro", app = p, store = "paddle", active = true, product_id = p + "_pro", granted_at = a.CreatedAt, expires_at = (DateTimeOffset?)null }).ToList();
