@@ -654,6 +654,9 @@ sealed class StickilyApp
         // The session flag is set before the flow opens, so the policy never shows a second nudge
         // this session.
         _nudgeShownThisSession = true;
+        // Kept as the last nudge, so the policy's cadence holds across launches too.
+        _onboardingState = _onboardingState with { LastNudgeAt = DateTimeOffset.UtcNow };
+        _ = _licenseService.Onboarding.UpdateAsync(s => s with { LastNudgeAt = _onboardingState.LastNudgeAt });
         ShowFlow(Stickily.ViewModels.StickilyFlowViewModel.FlowEntry.Nudge);
         return true;
     }

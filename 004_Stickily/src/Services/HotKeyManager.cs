@@ -14,7 +14,7 @@ public sealed class HotKeyManager : IDisposable
     public enum HotKeyAction { AltCopy, AltPaste, OpenPanel }
 
     private const string Lib = "libX11.so.6";
-    private const int KeyPress = 2;
+    private const int KeyPress = 2, KeyRelease = 3;
     private const uint ShiftMask = 1, LockMask = 2, ControlMask = 4, Mod1Mask = 8, Mod2Mask = 16, Mod4Mask = 64;
     private const uint RelevantMask = ShiftMask | ControlMask | Mod1Mask | Mod4Mask;
     private const int GrabModeAsync = 1;
@@ -38,6 +38,7 @@ public sealed class HotKeyManager : IDisposable
     private readonly object _x = new();
     private readonly List<(HotKeyAction Action, int Keycode, uint Modifiers)> _grabs = new();
     private readonly Dictionary<HotKeyAction, DateTime> _lastPress = new();
+    private readonly Dictionary<int, HotKeyAction> _held = new();
     private IntPtr _display;
     private IntPtr _root;
     private Thread? _pump;
@@ -183,12 +184,16 @@ public sealed class HotKeyManager : IDisposable
                     while (XPending(_display) > 0)
                     {
                         XNextEvent(_display, ev);
-                        if (Marshal.ReadInt32(ev) != KeyPress) continue;
+                        var type = Marshal.ReadInt32(ev);
                         var state = (uint)Marshal.ReadInt32(ev, 80) & RelevantMask;
                         var keycode = Marshal.ReadInt32(ev, 84);
+                        // The action runs when the key is let go: until then the grab holds the keyboard,
+                        // so the Ctrl+C / Ctrl+V the action sends would come back here, not to the focused app.
+                        if (type == KeyRelease && _held.Remove(keycode, out var released)) pressed.Add(released);
+                        if (type != KeyPress) continue;
                         foreach (var grab in _grabs)
                         {
-                            if (grab.Keycode == keycode && grab.Modifiers == state && NotRepeat(grab.Action)) pressed.Add(grab.Action);
+                            if (grab.Keycode == keycode && grab.Modifiers == state && NotRepeat(grab.Action)) _held[keycode] = grab.Action;
                         }
                     }
                 }

@@ -58,6 +58,8 @@ namespace Stickily.ViewModels
                 FlowEntry.OffersFromChip or FlowEntry.OffersFromApp => FlowStep.Offers,
                 _ => StepFor(initialDestination)
             };
+            // Known from the start, so a confirm-on-open that lands before StartAsync keeps the deliberate Offers open.
+            if (entry is FlowEntry.OffersFromChip or FlowEntry.OffersFromApp) _offersOrigin = entry == FlowEntry.OffersFromChip ? OffersOrigin.Chip : OffersOrigin.InApp;
             _holdResume = HoldResume.Launch;
         }
 
