@@ -220,9 +220,14 @@ public static class GtkUi
         image.Visible = texture is not null;
     }
 
-    /// <summary>Puts the terms / privacy line on a label; links open through GTK's URI handler.</summary>
+    /// <summary>Puts the terms / privacy line on a label; links open through the desktop's launcher (xdg-open).</summary>
     internal static void SetLegal(Label label, string? termsUri, string? privacyUri)
     {
+        if (!label.HasCssClass("legal"))
+        {
+            label.AddCssClass("legal");
+            label.OnActivateLink += (_, e) => PlatformLauncher.OpenUrl(e.Uri);
+        }
         static string Link(string? uri, string text) =>
             uri is null ? text : $"<a href=\"{System.Security.SecurityElement.Escape(uri)}\">{text}</a>";
         label.SetMarkup($"By continuing you agree to the {Link(termsUri, "Terms")} and {Link(privacyUri, "Privacy Policy")}.");

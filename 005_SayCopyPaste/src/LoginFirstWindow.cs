@@ -204,6 +204,8 @@ internal sealed class LoginFirstWindow : ApplicationWindow
         _holdLine.MaxWidthChars = 44;
         _holdLine.Justify = Justification.Center;
         panel.Append(_holdLine);
+        _holdRetry.AddCssClass("cta-default");
+        _holdSignIn.AddCssClass("cta-default");
         _holdRetry.OnClicked += (_, _) => _vm.RetryHold();
         _holdSignIn.OnClicked += (_, _) => _vm.SignInFromHold();
         var quit = Button.NewWithLabel("Quit");

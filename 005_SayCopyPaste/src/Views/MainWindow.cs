@@ -367,6 +367,7 @@ internal sealed class MainWindow : ApplicationWindow
         _popDynamicBox = Box.New(Orientation.Vertical, 6);
         var scroll = ScrolledWindow.New();
         scroll.SetChild(_popDynamicBox);
+        scroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         scroll.SetPropagateNaturalHeight(true);
         scroll.SetMaxContentHeight(360);
         scroll.SetHasFrame(false);
