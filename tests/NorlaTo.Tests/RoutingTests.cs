@@ -16,7 +16,7 @@ public sealed class RoutingTests(StandInServer server)
 
         Assert.False(account.HasActivePro);
         Assert.False(AppAccess.AllowsCapture(account.Access, experienceRunning: false));
-        Assert.NotEqual(LaunchDestination.App, Route(account));
+        Assert.Equal(LaunchDestination.Experience, Route(account)); // then the flow's money surfaces, never a lasting hold
 
         await server.SetPaidAsync(account.Email!, true);
         await account.RefreshEntitlementsAsync();

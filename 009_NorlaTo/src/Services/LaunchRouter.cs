@@ -38,6 +38,8 @@ public static class LaunchRouter
             TaldaTo.LaunchRoute.SignIn => LaunchDestination.SignIn,
             TaldaTo.LaunchRoute.SignInAccountAware => LaunchDestination.SignInAccountAware,
             TaldaTo.LaunchRoute.App => experienceCompleted ? LaunchDestination.App : LaunchDestination.Experience,
+            // Unentitled: the experience (when not done) and then the flow's money surfaces.
+            TaldaTo.LaunchRoute.TrialChooser => LaunchDestination.Experience,
             _ => LaunchDestination.Hold,
         };
     }

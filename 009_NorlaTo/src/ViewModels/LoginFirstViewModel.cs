@@ -528,6 +528,10 @@ public sealed class LoginFirstViewModel : ViewModelBase
             try
             {
                 state = await _account.LoadOnboardingStateAsync(default).ConfigureAwait(false);
+                // Past sign-in the welcome is behind (it was latched before any account): kept under this account too,
+                // which the next launch's router reads.
+                if (!state.FirstRunCompleted)
+                    await _account.OnboardingStore.SaveAsync(state = state with { FirstRunCompleted = true }).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -183,7 +183,7 @@ internal sealed class MarkupEditorWindow : ApplicationWindow, IEditorShareHost
             button.TooltipText = tip;
             if (group is null) group = button; else button.SetGroup(group);
             button.Active = glyph == _tool;
-            button.OnToggled += (_, _) => { if (button.Active) _tool = glyph; };
+            button.OnToggled += (_, _) => { if (button.Active) { _tool = glyph; Render(); } }; // a crop shows whole only while cropping
             bar.Append(button);
         }
 
