@@ -231,6 +231,6 @@ internal sealed class ActivationOverlayWindow : ApplicationWindow
     private void ApplyAppCss()
     {
         var theme = TaldaTo.Offer.OfferTheme.For("saycopypaste");
-        TalviDex.GtkUi.ApplyCssToDisplay(TalviDex.GtkUi.BuildAppCss(theme, isLight: true));
+        TalviDex.GtkUi.ApplyCssToDisplay(TalviDex.GtkUi.BuildAppCss(theme, isLight: false));
     }
 }
