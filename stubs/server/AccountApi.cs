@@ -1,5 +1,5 @@
 // Stands in for the account service's account, billing and telemetry calls: whoami, entitlements and access state
-// (unpaid unless the test-only call says otherwise), refused trials/gifts/pay-first claims, checkout and portal pages
+// (unpaid unless the test-only call says otherwise), refused trials/gifts/pay-first claims/onboarding passes (unless a test-only call set one), checkout and portal pages
 // that take no money, RevenueCat's subscriber read (never active), activation poll, review-mode filing, diagnostics upload, app events, error firehose and PostHog capture.
 using System.Text.Json.Nodes;
 
@@ -35,8 +35,14 @@ public static class AccountApi
             : Store.Error(404, "claim_not_found", "No pay-first claim matches this token."));
         app.MapGet("/api/offers/setup", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized")
             : Store.Error(404, "no_offer_setup", "No offer setup is published for this app; the built-in offers apply."));
-        app.MapPost("/api/onboarding/pass", (HttpRequest r) => store.Caller(r) is null ? Store.Error(401, "unauthorized")
-            : Store.Error(403, "pass_unavailable", "No onboarding pass is available for this account."));
+        app.MapPost("/api/onboarding/pass", async (HttpRequest r) =>
+        {
+            if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
+            var slug = Store.Str(await Store.Body(r), "app")?.ToLowerInvariant() ?? "";
+            return a.Passes.TryGetValue(slug, out var until)
+                ? Results.Json(new { app = slug, active = DateTimeOffset.UtcNow < until, expires_at = until })
+                : Store.Error(403, "pass_unavailable", "No onboarding pass is available for this account.");
+        });
 
         app.MapGet("/api/app-data-token", (HttpRequest r) =>
         {
@@ -170,6 +176,17 @@ public static class AccountApi
                 StartedAt = DateTimeOffset.TryParse(Store.Str(b, "started_at"), out var from) ? from : DateTimeOffset.UtcNow };
             store.Do(() => a.Trials[slug] = t);
             return Results.Json(new { taldato_id = a.Id, app = slug, trial = store.TrialJson(a, slug) });
+        });
+        app.MapPost("/test/onboarding-pass", async (HttpRequest r) =>
+        {
+            var b = await Store.Body(r);
+            var slug = (Store.Str(b, "app") ?? Store.Str(b, "slug"))?.ToLowerInvariant();
+            var email = Store.Str(b, "email");
+            if (slug == null || email == null) return Store.Error(400, "bad_request", "app and email are required.");
+            var a = store.AccountFor(email);
+            var until = DateTimeOffset.UtcNow.AddMinutes(int.TryParse(Store.Str(b, "minutes"), out var m) ? m : 30);
+            store.Do(() => a.Passes[slug] = until);
+            return Results.Json(new { taldato_id = a.Id, app = slug, expires_at = until });
         });
         app.MapPost("/test/reset", () => store.Do(() =>
         {

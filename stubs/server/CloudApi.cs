@@ -13,10 +13,10 @@ public static class CloudApi
 
     public static void Map(WebApplication app, Store store)
     {
-        // The signed-in, paid account behind the request, or the error answer.
+        // The signed-in, paid (or trial / onboarding-pass) account behind the request, or the error answer.
         (Account? A, IResult? Error) Gate(HttpRequest r, string slug) => store.Caller(r) is not { } a
             ? (null, Results.Json(new { error = "Sign in to use the cloud library.", code = "unauthorized" }, statusCode: 401))
-            : store.Paid(a, slug) ? (a, null) : (null, Results.Json(new { error = "A Pro subscription is required for this.", code = "payment_required" }, statusCode: 402));
+            : store.Usable(a, slug) ? (a, null) : (null, Results.Json(new { error = "A Pro subscription is required for this.", code = "payment_required" }, statusCode: 402));
         Kept? Find(string kind, Account a, string id) { lock (store) return store.Of(kind).FirstOrDefault(k => k.Id == id && k.AccountId == a.Id); }
         JsonObject View(Kept k, params string[] drop)
         {

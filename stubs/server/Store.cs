@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace StandIn;
 
-public sealed class Account { public string Id = ""; public string Email = ""; public DateTimeOffset CreatedAt; public HashSet<string> PaidApps = new(); public Dictionary<string, Trial> Trials = new(); }
+public sealed class Account { public string Id = ""; public string Email = ""; public DateTimeOffset CreatedAt; public HashSet<string> PaidApps = new(); public Dictionary<string, Trial> Trials = new(); public Dictionary<string, DateTimeOffset> Passes = new(); }
 public sealed class Trial { public string Kind = "active"; public DateTimeOffset StartedAt, ExpiresAt; public bool ExtensionAvailable; public bool Active => DateTimeOffset.UtcNow < ExpiresAt; }
 public sealed class Session { public string AccountId = ""; public string Access = ""; public string Refresh = ""; public DateTimeOffset AccessExpires; public bool Revoked; }
 public sealed class AuthCode { public string AccountId = ""; public string Challenge = ""; public string? RedirectUri; public DateTimeOffset Expires; }
@@ -94,6 +94,10 @@ public sealed class Store
     public bool Paid(Account a, string? app) => app != null && a.PaidApps.Contains(app.ToLowerInvariant());
 
     public Trial? TrialOf(Account a, string? app) => app != null && a.Trials.TryGetValue(app.ToLowerInvariant(), out var t) ? t : null;
+
+    /// <summary>Paid, or in an active trial or onboarding pass that a test call set: what the Pro-only services let in.</summary>
+    public bool Usable(Account a, string app) => Paid(a, app) || TrialOf(a, app) is { Active: true }
+        || (a.Passes.TryGetValue(app.ToLowerInvariant(), out var until) && DateTimeOffset.UtcNow < until);
 
     /// <summary>The <c>trial</c> object as TaldaTo reads it, or null when no test call set one.</summary>
     public object? TrialJson(Account a, string? app) => TrialOf(a, app) is { } t
