@@ -446,6 +446,27 @@ internal sealed class TrayController : IDisposable
         return (1, 1, new byte[4]);
     }
 
+    private int _menuRevision = 1;
+
+    /// <summary>
+    /// Hosts built on libdbusmenu keep the layout they fetched and ignore AboutToShow's answer, so
+    /// a menu about to open announces a new revision and the host fetches the current labels.
+    /// </summary>
+    private void EmitLayoutUpdated()
+    {
+        var connection = _connection;
+        if (connection == null || _quitting)
+        {
+            return;
+        }
+
+        using var writer = connection.GetMessageWriter();
+        writer.WriteSignalHeader(null, MenuPath, MenuIface, "LayoutUpdated", "ui");
+        writer.WriteUInt32((uint)Interlocked.Increment(ref _menuRevision));
+        writer.WriteInt32(0);
+        connection.TrySendMessage(writer.CreateMessage());
+    }
+
     private static Tmds.DBus.Protocol.MessageBuffer CreateGetOwnerMessage(Tmds.DBus.Protocol.Connection connection)
     {
         using var writer = connection.GetMessageWriter();
@@ -816,6 +837,7 @@ internal sealed class TrayController : IDisposable
                     break;
                 case "AboutToShow":
                     ReplyAboutToShow(context);
+                    owner.EmitLayoutUpdated();
                     break;
                 case "GetGroupProperties":
                     ReplyGroupProperties(context);
@@ -840,9 +862,9 @@ internal sealed class TrayController : IDisposable
             var writer = context.CreateReplyWriter("u(ia{sv}av)");
             try
             {
-                // The revision is always 1, since the layout is rebuilt from the providers on
-                // every call.
-                writer.WriteUInt32(1);      // revision
+                // The layout is rebuilt from the providers on every call; the revision is the one
+                // last announced by LayoutUpdated.
+                writer.WriteUInt32((uint)Volatile.Read(ref owner._menuRevision));      // revision
                 writer.WriteStructureStart(); // root (i a{sv} av)
                 writer.WriteInt32(0);       // root id
                 WriteRootProps(ref writer);
