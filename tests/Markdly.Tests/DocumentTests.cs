@@ -73,4 +73,22 @@ public sealed class DocumentTests(StandInServer server)
         Assert.Equal([fresh, old], entries.Select(e => e.Path));
         Assert.Equal([fresh], QuickOpenIndex.Filter(entries, "FRESH docs").Select(e => e.Path));
     }
+
+    [Fact]
+    public void Source_editor_iterators_are_freed_by_gtk_after_collection()
+    {
+        // The editor's caret and selection reads hand GTK-filled iterators to owned handles; their
+        // finalizers free them with gtk_text_iter_free, which aborted on memory GTK did not allocate.
+        global::Gtk.Module.Initialize();
+        var buffer = global::Gtk.TextBuffer.New(null);
+        buffer.SetText("# Notes\n\nline two", -1);
+        for (var round = 0; round < 3; round++)
+        {
+            for (var i = 0; i < 200; i++)
+                Assert.Equal(i % 18, Services.Editor.GtkTextIterInterop.GetIterAtOffset(buffer, i % 18).GetOffset());
+            Assert.Equal(2, Services.Editor.GtkTextIterInterop.GetEndIter(buffer).GetLine());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+    }
 }

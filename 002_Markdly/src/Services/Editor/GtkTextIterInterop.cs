@@ -29,6 +29,12 @@ internal static class GtkTextIterInterop
     [DllImport(GLib, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr g_malloc0(nuint nBytes);
 
+    [DllImport(GLib, CallingConvention = CallingConvention.Cdecl)]
+    private static extern void g_free(IntPtr mem);
+
+    [DllImport(GtkLib, CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr gtk_text_iter_copy(IntPtr iter);
+
     [DllImport(GtkLib, CallingConvention = CallingConvention.Cdecl)]
     private static extern void gtk_text_buffer_get_start_iter(IntPtr buffer, IntPtr iter);
 
@@ -210,7 +216,13 @@ internal static class GtkTextIterInterop
     /// The owned handle takes over the block, so the caller must not free it separately.
     /// </summary>
     private static global::Gtk.TextIter Wrap(IntPtr block)
-        => new(new global::Gtk.Internal.TextIterOwnedHandle(block));
+    {
+        // The handle frees with gtk_text_iter_free (GSlice before GLib 2.76), so it takes GTK's
+        // own copy and the malloc'd block goes back here.
+        var copy = gtk_text_iter_copy(block);
+        g_free(block);
+        return new(new global::Gtk.Internal.TextIterOwnedHandle(copy));
+    }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void DeleteRangeNative(IntPtr buffer, IntPtr start, IntPtr end, IntPtr userData);

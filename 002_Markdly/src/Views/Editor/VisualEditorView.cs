@@ -421,8 +421,15 @@ internal sealed class VisualEditorView
                 && t.TryGetValue("background", out object? bg)
                 && bg is string css)
             {
-                var rgba = new Gdk.RGBA();
-                if (rgba.Parse(css)) _web.SetBackgroundColor(rgba);
+                // GirCore's new Gdk.RGBA() is g_malloc'd yet freed with gdk_rgba_free (GSlice before
+                // GLib 2.76), so the colour is parsed here and GDK's own copy is handed on.
+                var block = System.Runtime.InteropServices.Marshal.AllocHGlobal(16);
+                try
+                {
+                    if (gdk_rgba_parse(block, css))
+                        _web.SetBackgroundColor(new Gdk.RGBA(Gdk.Internal.RGBAOwnedHandle.FromUnowned(block)));
+                }
+                finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(block); }
             }
         }
         catch (Exception e)
@@ -430,6 +437,10 @@ internal sealed class VisualEditorView
             Log?.Invoke("warn", "editor background: " + e.GetType().Name);
         }
     }
+
+    [System.Runtime.InteropServices.DllImport("libgtk-4.so.1")]
+    private static extern bool gdk_rgba_parse(IntPtr rgba,
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] string spec);
 
     private static void EnsureSchemes()
     {
