@@ -40,4 +40,17 @@ public sealed class AccessTests
         Assert.Equal(state, settings.ComputeAccessState());
         Assert.Equal(blocked, settings.IsHardBlocked);
     }
+
+    [Fact]
+    public void An_onboarding_pass_opens_only_the_guided_run_then_the_trial_chooser()
+    {
+        var pass = new TaldaTo.Onboarding.AccessState(TaldaTo.Onboarding.AccessStateKind.OnboardingPass);
+        var trial = new TaldaTo.Onboarding.AccessState(TaldaTo.Onboarding.AccessStateKind.TrialActive);
+        Assert.Equal(Onboarding.ShellDestination.App, Onboarding.AccessPolicy.Destination(TaldaTo.LaunchRoute.Experience, pass));
+        Assert.Equal(Onboarding.ShellDestination.Money,
+            Onboarding.AccessPolicy.Destination(TaldaTo.LanvabexLaunchRouter.RouteAfterExperience(pass), pass));
+        Assert.Equal(ViewModels.MoneyStep.TrialChooser, Onboarding.AccessPolicy.StepFor(pass));
+        Assert.Equal(Onboarding.ShellDestination.App,
+            Onboarding.AccessPolicy.Destination(TaldaTo.LanvabexLaunchRouter.RouteAfterExperience(trial), trial));
+    }
 }

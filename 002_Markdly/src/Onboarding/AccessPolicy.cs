@@ -42,10 +42,17 @@ internal static class AccessPolicy
 		if (LanvabexLaunchRouter.IsHold(route)) return ShellDestination.Hold;
 		// Any money surface that maps to a step takes precedence over opening the app, even for a
 		// subscribed user.
-		if (StepFor(MoneySurfaceRouter.For(access)) is not null) return ShellDestination.Money;
+		if (StepFor(access) is not null) return ShellDestination.Money;
 		// Without a money step, any access that cannot open the app is sent to Hold.
 		return OpensTheApp(access) ? ShellDestination.App : ShellDestination.Hold;
 	}
+
+	/// <summary>
+	/// The money step access calls for outside the experience: a pass opens only the run, so its
+	/// account is still offered a trial.
+	/// </summary>
+	internal static MoneyStep? StepFor(AccessState access) => access.Kind == AccessStateKind.OnboardingPass
+		? MoneyStep.TrialChooser : StepFor(MoneySurfaceRouter.For(access));
 
 	internal static MoneyStep? StepFor(MoneySurface surface) => surface switch
 	{

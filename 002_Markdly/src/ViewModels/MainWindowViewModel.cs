@@ -726,7 +726,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 ShowHold();
                 break;
             default:
-                MoneyStep? step = Onboarding.AccessPolicy.StepFor(TaldaTo.Onboarding.MoneySurfaceRouter.For(state));
+                MoneyStep? step = Onboarding.AccessPolicy.StepFor(state);
                 // At launch a due trial chooser is shown as a sign-in screen that knows the
                 // account. From there the user can continue to plans or switch accounts.
                 if (isLaunch && step == MoneyStep.TrialChooser)
@@ -762,7 +762,7 @@ public sealed class MainWindowViewModel : ViewModelBase
             default:
                 // As in RouteFromAccessState, a destination other than App or Hold is taken to
                 // mean a money step exists.
-                ShowMoney(Onboarding.AccessPolicy.StepFor(TaldaTo.Onboarding.MoneySurfaceRouter.For(state))!.Value);
+                ShowMoney(Onboarding.AccessPolicy.StepFor(state)!.Value);
                 return;
         }
     }

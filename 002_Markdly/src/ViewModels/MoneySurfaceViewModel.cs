@@ -305,7 +305,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
     public void RouteToDueSurface()
     {
         var surface = MoneySurfaceRouter.For(access.State);
-        if (AccessPolicy.StepFor(surface) is { } step)
+        if (AccessPolicy.StepFor(access.State) is { } step)
         {
             // The trial chooser step goes through ShowTrialOptions, because some offer setups skip
             // the chooser and open the offers directly.
