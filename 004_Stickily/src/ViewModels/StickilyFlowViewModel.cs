@@ -363,7 +363,14 @@ namespace Stickily.ViewModels
         private async Task<LaunchRoute> DecideAfterAuthAsync(TaldaTo.Onboarding.OnboardingFlow flow)
         {
             OnboardingState state;
-            try { state = await _license.LoadOnboardingStateAsync().ConfigureAwait(false); }
+            try
+            {
+                state = await _license.LoadOnboardingStateAsync().ConfigureAwait(false);
+                // Past sign-in the welcome is behind (it was marked before any account): kept under this account too,
+                // which the next launch's router reads.
+                if (!state.FirstRunCompleted)
+                    state = await _license.Onboarding.UpdateAsync(s => s with { FirstRunCompleted = true }).ConfigureAwait(false);
+            }
             catch (Exception ex)
             {
                 DiagnosticFailureLog.Persist("onboarding_state_read", ex);
