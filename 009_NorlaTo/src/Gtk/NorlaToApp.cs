@@ -1042,6 +1042,11 @@ internal sealed partial class NorlaToApp
         if (destination == LaunchDestination.App && ShouldNudge())
         {
             _nudgeShownThisSession = true;
+            // Kept as the last nudge, so the policy's gap between nudges holds across launches too.
+            var at = DateTimeOffset.UtcNow;
+            _onboardingState = _onboardingState with { LastNudgeAt = at };
+            var store = Account!.OnboardingStore;
+            _ = Task.Run(async () => await store.SaveAsync(await store.LoadAsync() with { LastNudgeAt = at }));
             ShowFlow(LoginFirstViewModel.FlowEntry.Nudge);
             return;
         }
@@ -2785,8 +2790,8 @@ internal sealed partial class NorlaToApp
     private bool ShouldNudge()
     {
         var access = Account!.Manager.AccessState;
-        // Only an expired access state can be nudged; any other state never is.
-        if (access.Kind != AccessStateKind.TrialExpired) return false;
+        // Only an active trial can be nudged (the in-trial nudge); any other state never is.
+        if (access.Kind != AccessStateKind.TrialActive) return false;
 
         var frequency = NorlaTo.Onboarding.NorlaToOffers.NudgeCadence(
             Account.Manager.OfferSetup.ScreensNow(NorlaTo.Onboarding.NorlaToOffers.Builtin));
