@@ -160,12 +160,12 @@ public static class MarkdlyExperience
     };
 
     /// <summary>
-    /// The view a step starts from: the Markdown source, where Bold works and where the Visual and
-    /// Split tabs are still there to be clicked. Null leaves the view as it is.
+    /// The view a step starts from: the Markdown source, where Bold works and where the Visual tab
+    /// is there to be clicked. Null leaves the view as it is (the Split step keeps the Visual view just chosen).
     /// </summary>
     public static string? ViewModeFor(string? stepId) => stepId switch
     {
-        BoldStepId or PreviewStepId or SplitStepId => Utilities.ViewModeNames.Markdown,
+        BoldStepId or PreviewStepId => Utilities.ViewModeNames.Markdown,
         _ => null,
     };
 
