@@ -391,6 +391,16 @@ public sealed class MainWindowViewModel : ViewModelBase
         await UiDispatcher.InvokeAsync(() => IsPro = DiskarooAccess.Owns(access));
 
         var state = await LoadOnboardingStateAsync();
+        // Past sign-in the welcome is behind (it was marked before any account): kept under this account too,
+        // which the next launch's router reads.
+        try
+        {
+            var mine = new LanvabexOnboardingStateStore(account!.SecretStore);
+            await mine.SetAccountAsync(account.TaldaToId);
+            var kept = await mine.LoadAsync();
+            if (!kept.FirstRunCompleted) await mine.SaveAsync(kept with { FirstRunCompleted = true });
+        }
+        catch (Exception ex) { DiagnosticLogBuffer.Shared.Warn("onboarding", "first-run mark failed", ex); }
         // The experience runs on the Scan page, so Main must be shown and the surface awaited
         // first. Landing still follows, whether the run finished, was cancelled or failed.
         if (flow is { } engine && engine.Decide(state) == PostAuthDestination.Experience)

@@ -479,6 +479,10 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
         if (flow is not null)
         {
             var onboarding = await _auth.OnboardingStateStore.LoadAsync().ConfigureAwait(false);
+            // Past sign-in the welcome is behind (it was marked before any account): kept under this account too,
+            // which the next launch's router reads.
+            try { if (!onboarding.FirstRunCompleted) await _auth.OnboardingStateStore.SaveAsync(onboarding = onboarding with { FirstRunCompleted = true }).ConfigureAwait(false); }
+            catch (Exception ex) { DiagnosticLogBuffer.Shared.Add("warn", "onboarding", "first_run_mark_failed", ex); }
             // The last argument tells the router whether the flow has any experience steps to
             // show.
             var route = LanvabexLaunchRouter.RouteAfterAuth(_access, onboarding, flow.Config.Steps.Count > 0);
