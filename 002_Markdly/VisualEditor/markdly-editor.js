@@ -138,7 +138,7 @@
   }
 
   function block(template) {
-    var o = offsets(), pre = o.from > 0 && text[o.from - 1] !== '\n' ? '\n\n' : '';
+    var o = offsets(), pre = o.from > 0 && text[o.from - 1] !== '\n' ? '\n\n' : o.from > 1 && text[o.from - 2] !== '\n' ? '\n' : '';
     replace(o.from, o.to, pre + template + '\n', o.from + pre.length + template.length + 1, o.from + pre.length + template.length + 1);
   }
 
@@ -147,7 +147,7 @@
     italic: function () { wrap('*', '*', 'italic text'); },
     code: function () { wrap('`', '`', 'code'); },
     link: function () { wrap('[', '](url)', 'link text'); },
-    codeBlock: function () { wrap('```\n', '\n```', 'code'); },
+    codeBlock: function () { var o = offsets(); wrap((o.from > 0 && text[o.from - 1] !== '\n' ? '\n' : '') + '```\n', '\n```' + (o.to < text.length && text[o.to] !== '\n' ? '\n' : ''), 'code'); },
     heading1: function () { linePrefix('# '); },
     heading2: function () { linePrefix('## '); },
     heading3: function () { linePrefix('### '); },

@@ -191,6 +191,9 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         {
             var drop = DropTarget.New(GObject.Type.String, Gdk.DragAction.Copy);
             drop.OnDrop += OnFileDropped;
+            // Taken before the editor or preview (which would insert the path as text), but only for file drags.
+            drop.SetPropagationPhase(PropagationPhase.Capture);
+            drop.OnAccept += (_, a) => a.Drop.GetFormats().ContainMimeType("text/uri-list");
             AddController(drop);
         }
         catch
