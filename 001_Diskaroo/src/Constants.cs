@@ -32,7 +32,7 @@ public static class Constants
             // Whitespace-only values count as unset, so a blank XDG_CONFIG_HOME still falls back
             // to the application data folder.
             var root = string.IsNullOrWhiteSpace(xdg)
-                ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData)
+                ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify)
                 : xdg;
             return System.IO.Path.Combine(root, AppName);
         }
