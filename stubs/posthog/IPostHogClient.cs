@@ -3,5 +3,5 @@ namespace PostHog;
 
 public interface IPostHogClient : IDisposable
 {
-    void Capture(string distinctId, string eventName, Dictionary<string, object?>? properties = null);
+    bool Capture(string distinctId, string eventName, Dictionary<string, object?>? properties = null);
 }

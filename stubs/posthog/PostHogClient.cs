@@ -1,6 +1,7 @@
 // Stands in for PostHog.PostHogClient of the PostHog .NET client (not served): each Capture is POSTed
 // to {HostUrl}/capture/ in PostHog's capture format; Dispose waits briefly for the sends in flight.
 using System.Net.Http.Json;
+using Microsoft.Extensions.Options;
 
 namespace PostHog;
 
@@ -10,6 +11,8 @@ public sealed class PostHogClient : IPostHogClient
     readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
     readonly List<Task> _pending = new();
 
+    public PostHogClient(IOptions<PostHogOptions> options) : this(options.Value) { }
+
     public PostHogClient(PostHogOptions options)
     {
         if (string.IsNullOrWhiteSpace(options.ProjectApiKey))
@@ -17,7 +20,7 @@ public sealed class PostHogClient : IPostHogClient
         _options = options;
     }
 
-    public void Capture(string distinctId, string eventName, Dictionary<string, object?>? properties = null)
+    public bool Capture(string distinctId, string eventName, Dictionary<string, object?>? properties = null)
     {
         var body = new Dictionary<string, object?>
         {
@@ -33,6 +36,7 @@ public sealed class PostHogClient : IPostHogClient
             _pending.RemoveAll(t => t.IsCompleted);
             _pending.Add(send);
         }
+        return true;
     }
 
     async Task SendAsync(Dictionary<string, object?> body)
