@@ -131,7 +131,7 @@ internal sealed class WgcCapture : IDisposable
             _d3d.WinRTDevice,
             Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized,
             numberOfBuffers: 2,
-            sizeInPixels: _item.Size);
+            size: _item.Size);
 
         // Attached before StartCapture so the first frame reaches the handler.
         _framePool.FrameArrived += OnFrameArrived;
@@ -189,7 +189,7 @@ internal sealed class WgcCapture : IDisposable
                     _d3d.WinRTDevice,
                     Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized,
                     numberOfBuffers: 2,
-                    sizeInPixels: frame.ContentSize);
+                    size: frame.ContentSize);
                 return;
             }
             catch

@@ -21,6 +21,7 @@ public sealed class SyncService
     private readonly TaldaToService _account;
     private SyncState _state;
     private bool _deviceRegistered;
+    private CloudLibraryService? _cloud;
 
     public SyncService(AppSettings settings, TaldaToService account)
     {
@@ -181,6 +182,38 @@ public sealed class SyncService
             return PhoneClipboardResponse.NoAnswer;
         }
     }
+
+    // ---- The account's cloud screenshots (the Windows library window): the same screenshots
+    // endpoints, the rest through CloudLibraryService. Each answers null/false on failure.
+
+    private CloudLibraryService Cloud => _cloud ??= new CloudLibraryService(_account);
+
+    /// <summary>One page of the cloud library, from <paramref name="cursor"/> (null: the first page).</summary>
+    public async Task<ScreenshotList?> ListScreenshotsAsync(string? cursor, int limit)
+    {
+        try
+        {
+            var query = $"?limit={limit}" + (string.IsNullOrEmpty(cursor) ? "" : $"&cursor={Uri.EscapeDataString(cursor)}");
+            using var request = new HttpRequestMessage(HttpMethod.Get, CloudRequests.Base + query);
+            using var response = await SendAuthorizedAsync(request, CancellationToken.None).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode) return null;
+            return ScreenshotList.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            return null;
+        }
+    }
+
+    public Task<byte[]?> FetchThumbnailAsync(string id) => Cloud.ThumbnailAsync(id);
+
+    public async Task<byte[]?> FetchImageAsync(string id) => (await Cloud.ImageAsync(id).ConfigureAwait(false)).Value;
+
+    public async Task<bool> DeleteScreenshotAsync(string id) => (await Cloud.DeleteAsync(id).ConfigureAwait(false)).Ok;
+
+    /// <summary>A share link for the screenshot, lasting the default time; null when none could be made.</summary>
+    public async Task<string?> CreateShareLinkAsync(string id) =>
+        (await Cloud.CreateShareLinkAsync(id, ShareLinkPolicy.Default).ConfigureAwait(false)).Value?.Url;
 
     /// <summary>
     /// Adds a form part whose name (and file name) are quoted in the Content-Disposition, the
