@@ -214,6 +214,11 @@ public sealed class LoginFirstViewModel : ViewModelBase
 
     public ResolvedOfferScreens Screens => _offerScreens;
 
+    /// <summary>The offers screen's headline and body, as resolved for this app.</summary>
+    public string PayHeadline => _offerScreens.Offers.Headline;
+
+    public string PaySubhead => _offerScreens.Offers.Body;
+
     public OfferCardSet Cards => _offerCards;
 
     public IReadOnlyList<OfferSlotCopy> OfferSlots => OfferCardSet.Copies(_offerCards.Offers);
