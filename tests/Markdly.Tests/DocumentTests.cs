@@ -1,4 +1,5 @@
 using Markdly.Services;
+using Markdly.Services.Editor;
 
 namespace Markdly.Tests;
 
@@ -72,6 +73,24 @@ public sealed class DocumentTests(StandInServer server)
 
         Assert.Equal([fresh, old], entries.Select(e => e.Path));
         Assert.Equal([fresh], QuickOpenIndex.Filter(entries, "FRESH docs").Select(e => e.Path));
+    }
+
+    [Fact]
+    public void Vim_gg_and_f_wait_for_their_second_key()
+    {
+        global::Gtk.Module.Initialize();
+        var editor = new Views.Editor.MarkdownSourceEditor { Text = "line one\nline two" };
+        editor.CaretIndex = editor.Text.Length;
+        var vim = new VimModeController(editor, () => { }, () => { }) { IsEnabled = true };
+        void Type(params Key[] keys)
+        {
+            foreach (var key in keys) vim.HandleKey(key, KeyModifiers.None);
+        }
+
+        Type(Key.G, Key.G, Key.D, Key.D);
+        Assert.Equal("line two", editor.Text);
+        Type(Key.F, Key.O, Key.X);
+        Assert.Equal("line tw", editor.Text);
     }
 
     [Fact]

@@ -217,16 +217,16 @@ internal sealed class VimModeController {
                 break;
             case 'g':
                 _awaitingG = true;
-                break;
+                return true;
             case 'G':
                 MoveToEndOfDocument();
                 break;
             case 'f':
                 _pendingCharMotion = 'f';
-                break;
+                return true;
             case 't':
                 _pendingCharMotion = 't';
-                break;
+                return true;
             case 'i':
                 SetMode(VimMode.Insert);
                 break;
