@@ -1198,8 +1198,8 @@ public sealed class MainWindowViewModel : ViewModelBase
         if (_account == null || _entitlements == null || _analytics == null || _access == null) return;
         var account = _account;
         bool openOffers = step == MoneyStep.Offers;
-        // The offers step is built as a trial chooser and then opened on offers, so backing out of
-        // offers lands on the chooser.
+        // The offers step is built as a trial chooser and then opened on offers; Back from offers
+        // opened in the app goes back into the app.
         var vm = new MoneySurfaceViewModel(account, _entitlements, _analytics, _access, _flow, openOffers ? MoneyStep.TrialChooser : step);
         // When the resolved screens say so, a due trial chooser skips straight to offers, with the
         // origin marked Direct.

@@ -209,7 +209,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
             case OffersOrigin.Nudge:
                 Step = MoneyStep.Nudge;
                 break;
-            case OffersOrigin.Final:
+            case OffersOrigin.Chip or OffersOrigin.InApp or OffersOrigin.Final:
                 // These origins have no money screen to go back to, so Back leaves the surface and
                 // goes into the app.
                 ContinueToApp?.Invoke();
