@@ -11,6 +11,7 @@ using Diskaroo.Models;
 using Diskaroo.Services;
 using Diskaroo.Services.Scanning;
 using Diskaroo.Utilities;
+using Diskaroo.ViewModels;
 using Diskaroo.Views;
 using MessageBox = System.Windows.MessageBox;
 
@@ -44,7 +45,7 @@ public partial class MainWindow : Window
     private readonly Stack<FileNode> _drillStack = new();
     private string _filter = "";
     private string? _viewingPath;
-    private ViewMode _viewMode = ViewMode.Map;
+    private ViewMode _viewMode = ViewMode.Treemap;
 
     private AppSettings Settings => ((App)System.Windows.Application.Current).Settings;
     private IPaywallProvider Subscription => ((App)System.Windows.Application.Current).PaywallProvider;
@@ -123,9 +124,9 @@ public partial class MainWindow : Window
     {
         // The services are created here rather than in the constructor, so the null! fields are
         // unset until Loaded runs. The auto-resume below depends on this having run first.
-        _scanService = new ScanService(Settings);
-        _turboScanService = new TurboScanService(Settings);
-        _scannerRouter = new ScannerRouter(Settings, Subscription, _scanService, _turboScanService);
+        _scanService = new ScanService();
+        _turboScanService = new TurboScanService();
+        _scannerRouter = new ScannerRouter(Settings, () => Subscription.IsPro, _scanService, _turboScanService);
         _elevationService = new ElevationService(Settings);
 
         WireToolbar();
@@ -139,13 +140,13 @@ public partial class MainWindow : Window
         // Hydrate the chrome without re-tripping the empty-state path; the
         // Map view is the default landing surface and starts selected.
         Toolbar.SetViewMode(_viewMode);
-        Toolbar.SetColorMode(Settings.ColorMode);
+        Toolbar.SetColorMode(Settings.ColorMode.ToString());
         Toolbar.SetAppearance(Settings.Appearance);
         Toolbar.SetRescanEnabled(false);
         StatusBar.SetTotals(0, 0, 0);
         StatusBar.SetScanState(ScanPhase.Ready, null);
         StatusBar.SetProBadge(Subscription.IsPro);
-        StatusBar.SetVersion($"Diskaroo v{Constants.AppVersion}");
+        StatusBar.SetVersion($"Diskaroo v{Constants.Version}");
 
         // The appearance is pushed once here. Later changes arrive through OnAppearanceChanged.
         var initialIsDark = ResolveIsDark(Settings.Appearance);
@@ -519,7 +520,7 @@ public partial class MainWindow : Window
         {
             var options = new ScanOptions(
                 MaxDepth: Settings.MaxScanDepth,
-                IncludeHidden: Settings.HiddenFilesVisible,
+                IncludeHidden: Settings.ShowHiddenFiles,
                 SnapshotIntervalMs: 250);
             // ConfigureAwait(true) keeps the continuation on the UI thread, which everything after
             // it needs because it writes to controls.
@@ -600,11 +601,11 @@ public partial class MainWindow : Window
         LargestFiles.SetRoot(root);
         Duplicates.SetPro(Subscription.IsPro);
         Duplicates.SetRoot(root);
-        Breadcrumb.SetPath(new List<FileNode> { root }, showBack: false);
+        Breadcrumb.SetPath(new List<FileNode> { root }, canGoBack: false);
 
         var (files, folders, bytes) = SummarizeTree(root);
         StatusBar.SetTotals(files, folders, bytes);
-        StatusBar.SetScanState(ScanPhase.Done, $"{SizeFormatter.Format(bytes)} in {sw.Elapsed.TotalSeconds:F1}s");
+        StatusBar.SetScanState(ScanPhase.Completed, $"{SizeFormatter.Format(bytes)} in {sw.Elapsed.TotalSeconds:F1}s");
 
         // Recents are updated even when the user is viewing another target, which is how a
         // background scan merges in.
@@ -629,10 +630,8 @@ public partial class MainWindow : Window
             completeProps["file_count"] = scanTelemetry.FileCount;
             completeProps["folder_count"] = scanTelemetry.FolderCount;
             completeProps["bytes_scanned"] = scanTelemetry.Bytes;
-            completeProps["ntfs"] = scanTelemetry.Ntfs;
-            completeProps["elevated"] = scanTelemetry.Elevated;
-            completeProps["nvme"] = scanTelemetry.Nvme;
-            if (scanTelemetry.FallbackReason != ScannerFallbackReason.None)
+            completeProps["ssd"] = scanTelemetry.Ssd;
+            if (scanTelemetry.FallbackReason != TurboFallbackReason.None)
                 completeProps["fallback_reason"] = scanTelemetry.FallbackReason.ToString();
         }
         AnalyticsService.Track(AnalyticsId(), "scan_completed", completeProps);
@@ -671,7 +670,7 @@ public partial class MainWindow : Window
 
     private void DrillInto(FileNode node)
     {
-        if (node == null || node.Kind != FileKind.Folder) return;
+        if (node == null || node.Kind != FileKind.Directory) return;
         // Re-entering the current folder is a no-op so the stack does not gain a duplicate entry.
         if (ReferenceEquals(_currentDrillNode, node)) return;
         if (_currentDrillNode != null) _drillStack.Push(_currentDrillNode);
@@ -718,7 +717,7 @@ public partial class MainWindow : Window
 
         var path = BuildBreadcrumbPath(node);
         // Back is offered only while there is something to pop.
-        Breadcrumb.SetPath(path, showBack: _drillStack.Count > 0);
+        Breadcrumb.SetPath(path, canGoBack: _drillStack.Count > 0);
     }
 
     private List<FileNode> BuildBreadcrumbPath(FileNode current)
@@ -765,16 +764,16 @@ public partial class MainWindow : Window
         }
 
         EmptyState.Visibility = System.Windows.Visibility.Collapsed;
-        Treemap.Visibility = _viewMode == ViewMode.Map ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        Treemap.Visibility = _viewMode == ViewMode.Treemap ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         LargestFiles.Visibility = _viewMode == ViewMode.List ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         Duplicates.Visibility = _viewMode == ViewMode.Duplicates ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
     }
 
     private void OnColorModeChanged(string mode)
     {
-        Settings.ColorMode = mode;
+        Settings.ColorMode = string.Equals(mode, "Folder", StringComparison.OrdinalIgnoreCase) ? TreemapColorMode.Folder : TreemapColorMode.Category;
         Settings.Save();
-        Treemap.SetColorMode(mode);
+        Treemap.SetColorMode(Settings.ColorMode);
         AnalyticsService.Track(AnalyticsId(), "color_mode_changed", new Dictionary<string, object?> { ["mode"] = mode });
     }
 
@@ -884,7 +883,7 @@ public partial class MainWindow : Window
         long files = 0, folders = 0;
         foreach (var node in root.WalkDepthFirst())
         {
-            if (node.Kind == FileKind.Folder) folders++;
+            if (node.Kind == FileKind.Directory) folders++;
             else if (node.Kind == FileKind.File) files++;
         }
         // The byte total comes from the root's own SizeBytes rather than being summed. Nodes that

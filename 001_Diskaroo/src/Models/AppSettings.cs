@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Diskaroo.Models;
 
@@ -39,6 +40,21 @@ public sealed class AppSettings
     public string? LastScanPath { get; set; }
     /// <summary>Newest first.</summary>
     public List<RecentScan> RecentScans { get; set; } = new();
+    // The Windows version's own preferences (onboarding, account flows in progress, Turbo upsell snooze, elevation,
+    // tray hint); the Linux app does not read them.
+    public bool HasCompletedOnboarding { get; set; }
+    public string? PendingAuthState { get; set; }
+    public DateTime? PendingAuthStartedAt { get; set; }
+    public string? PendingCheckoutState { get; set; }
+    /// <summary>The last ownership read, never stored: each launch reads it from the account service.</summary>
+    [JsonIgnore] public bool IsPro { get; set; }
+    public DateTime? DismissedTurboUpsellAt { get; set; }
+    public int ScansSinceTurboUpsellDismiss { get; set; }
+    public bool RunAsAdministrator { get; set; }
+    public bool WatcharooBackgroundHintShown { get; set; }
+
+    /// <summary>Raised by <see cref="ApplyAppearance"/> with the new theme.</summary>
+    public static event EventHandler<AppAppearance>? AppearanceChanged;
 
     public static AppSettings Load()
     {
@@ -68,6 +84,14 @@ public sealed class AppSettings
                 // persistence is best-effort
             }
         }
+    }
+
+    /// <summary>Stores <paramref name="appearance"/> and tells every open window.</summary>
+    public void ApplyAppearance(AppAppearance appearance)
+    {
+        Appearance = appearance;
+        Save();
+        AppearanceChanged?.Invoke(this, appearance);
     }
 
     /// <summary>Puts <paramref name="path"/> first in <see cref="RecentScans"/>, once, keeping the newest ten.</summary>

@@ -27,6 +27,8 @@ public sealed class FileNode
     public FileKind Kind { get; }
     public FileCategory Category { get; }
     public long SizeBytes { get; set; }
+    /// <summary>Last write time (UTC) of a file or link, read by the scan; null for folders.</summary>
+    public DateTime? ModifiedAt { get; init; }
     public FileNode? Parent { get; internal set; }
     public List<FileNode> Children { get; } = new();
 

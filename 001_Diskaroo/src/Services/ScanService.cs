@@ -74,7 +74,7 @@ public class ScanService
                 {
                     var isLink = info.LinkTarget is not null;
                     var size = !isLink && info is FileInfo file ? file.Length : 0;
-                    node.Children.Add(new FileNode(info.Name, info.FullName, isLink ? FileKind.Symlink : FileKind.File, size, node));
+                    node.Children.Add(new FileNode(info.Name, info.FullName, isLink ? FileKind.Symlink : FileKind.File, size, node) { ModifiedAt = info.LastWriteTimeUtc });
                     if (!isLink) counters.AddFile(size);
                 }
             }

@@ -39,6 +39,12 @@ public class TurboScanService
                 Bytes: root?.SizeBytes ?? 0);
         }, ct);
 
+    /// <summary>Turbo walks any folder that can be read.</summary>
+    public static bool IsEligibleVolume(string path) => Directory.Exists(path);
+
+    /// <summary>As the scan decides: only a known rotational disk is slow.</summary>
+    public static bool IsLikelyFastVolume(string path) => LinuxDiskInfo.IsSsd(path) != false;
+
     /// <summary>Reads the root's own entries, then walks each subfolder on the thread pool.</summary>
     private static void WalkParallel(FileNode root, ScanOptions options, ScanCounters counters, CancellationToken ct)
     {

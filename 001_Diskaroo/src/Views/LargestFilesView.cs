@@ -182,7 +182,8 @@ public partial class LargestFilesView : UserControl
             // The extension is stored without its dot; files with no extension show a dash.
             TypeLabel = string.IsNullOrEmpty(node.Extension) ? "—" : "." + node.Extension;
             CategoryLabel = node.Category.ToString();
-            CategoryBrush = new SolidColorBrush(TreemapColorPalette.ColorForCategory(node.Category, isDark));
+            var category = TreemapColorPalette.ColorForCategory(node.Category, isDark);
+            CategoryBrush = new SolidColorBrush(Color.FromArgb(category.A, category.R, category.G, category.B));
             // A missing modified time shows a dash; a present one is shown in local time.
             ModifiedLabel = node.ModifiedAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? "—";
 

@@ -237,8 +237,8 @@ public partial class OnboardingWindow : Window
             var result = await action();
             // A result without its own message gets a generic text, where None counts as success.
             var text = result.Message ?? (result.Type == AccountFlowResultType.None ? "Done." : "That did not complete. Try again.");
-            var error = result.Type is AccountFlowResultType.Failed or AccountFlowResultType.TimedOut or
-                AccountFlowResultType.MissingConfiguration or AccountFlowResultType.MissingSubscriptionClient;
+            var error = result.Type is AccountFlowResultType.Failure or AccountFlowResultType.TimedOut or
+                AccountFlowResultType.ConfigurationFailed;
             ShowAccountMessage(text, error);
             return result;
         }

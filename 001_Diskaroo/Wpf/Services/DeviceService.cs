@@ -1,0 +1,175 @@
+using Diskaroo.Models;
+using Diskaroo.Onboarding;
+using TaldaTo;
+using TaldaTo.OAuthClient;
+
+namespace Diskaroo.Services;
+
+/// <summary>
+/// The account side of the Windows screens, over the TaldaTo account (<see cref="TaldaToService"/> and its
+/// TaldaToManager): sign-in, checkout with activation polling, the trial, entitlement refresh and the analytics
+/// id. Pro is only what the account service reports (<see cref="DiskarooAccess.Owns"/>).
+/// </summary>
+public sealed class DeviceService : IPaywallProvider
+{
+    /// <summary>The key the Linux analytics keeps the install's "dev_…" id under.</summary>
+    private const string DeviceIdKey = "analyticsDeviceId";
+    private static readonly TimeSpan ActivationPollInterval = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan ActivationCeiling = TimeSpan.FromSeconds(120);
+
+    private readonly TaldaToService _account;
+    private readonly AppSettings _settings;
+
+    public DeviceService(TaldaToService account, AppSettings settings)
+    {
+        _account = account;
+        _settings = settings;
+        _settings.IsPro = IsPro;
+    }
+
+    /// <summary>Raised while a checkout opened here is being activated.</summary>
+    public event Action<CheckoutActivationState>? CheckoutActivationStateChanged;
+
+    public bool IsSignedIn => _account.IsSignedIn;
+
+    public bool IsPro => _account.IsOwned;
+
+    /// <summary>This install's anonymous id ("dev_…"), shared with the Linux analytics; the account id wins in the events.</summary>
+    public string AnalyticsDistinctId
+    {
+        get
+        {
+            var id = SettingsStore.GetString(DeviceIdKey);
+            if (string.IsNullOrWhiteSpace(id) || !id.StartsWith("dev_", StringComparison.Ordinal))
+            {
+                id = "dev_" + Guid.NewGuid().ToString("N");
+                SettingsStore.SetString(DeviceIdKey, id);
+            }
+            return id;
+        }
+    }
+
+    /// <summary>Browser sign-in. Success is <see cref="AccountFlowResultType.None"/>: nothing more is needed.</summary>
+    public async Task<AccountFlowResult> SignInAsync(string source, CancellationToken ct = default, ProviderHint? providerHint = null)
+    {
+        _settings.PendingAuthState = source;
+        _settings.PendingAuthStartedAt = DateTime.UtcNow;
+        _settings.Save();
+        var provider = providerHint switch
+        {
+            ProviderHint.Apple => AuthProvider.Apple,
+            ProviderHint.Email => AuthProvider.Email,
+            _ => AuthProvider.Google,
+        };
+        var auth = await _account.SignInAsync(provider, ct);
+        _settings.PendingAuthState = null;
+        _settings.PendingAuthStartedAt = null;
+        _settings.Save();
+        if (auth.Succeeded)
+        {
+            await RefreshVendorSnapshotAsync();
+            return new AccountFlowResult { Type = AccountFlowResultType.None, IsPro = IsPro };
+        }
+        return new AccountFlowResult
+        {
+            Type = auth.WasCancelled ? AccountFlowResultType.Cancelled : AccountFlowResultType.Failure,
+            Message = auth.WasCancelled ? "Sign-in was cancelled." : auth.ErrorMessage,
+        };
+    }
+
+    /// <summary>
+    /// Opens Pro checkout in the browser, then polls the account until the purchase is active (Success, Pro)
+    /// or two minutes pass (Pending: the purchase may still land).
+    /// </summary>
+    public async Task<AccountFlowResult> StartCheckoutAsync(string source, CancellationToken ct = default)
+    {
+        var checkout = await _account.StartCheckoutAsync(Constants.RevenueCat.ProEntitlement, ct);
+        if (!checkout.DidOpen)
+        {
+            return new AccountFlowResult
+            {
+                Type = checkout.WasCancelled ? AccountFlowResultType.Cancelled : AccountFlowResultType.Failure,
+                Message = checkout.ErrorMessage,
+            };
+        }
+
+        _settings.PendingCheckoutState = source;
+        _settings.Save();
+        CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.Activating);
+        var started = DateTime.UtcNow;
+        while (DateTime.UtcNow - started < ActivationCeiling)
+        {
+            try
+            {
+                await Task.Delay(ActivationPollInterval, ct);
+                if (await _account.RefreshOwnershipAsync(DiskarooAccess.ReadKindFor(DiskarooRead.ActivationPoll), ct))
+                {
+                    _settings.PendingCheckoutState = null;
+                    _settings.IsPro = true;
+                    _settings.Save();
+                    CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.Activated);
+                    return new AccountFlowResult { Type = AccountFlowResultType.Success, IsPro = true, Message = "Pro access activated." };
+                }
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception) { } // a failed read is retried on the next tick
+        }
+
+        CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.StillPending);
+        return new AccountFlowResult
+        {
+            Type = AccountFlowResultType.Pending,
+            Message = "Checkout is open in your browser. Pro turns on once the purchase completes.",
+        };
+    }
+
+    /// <summary>Starts the account's no-card Pro trial (one per account: the marker makes a retry the same trial).</summary>
+    public async Task<AccountFlowResult> StartTrialAsync(string source, CancellationToken ct = default)
+    {
+        try
+        {
+            var marker = $"trial-diskaroo-{_account.TaldaToId ?? _account.InstallId}";
+            var trial = await _account.Manager.StartTrialAsync(LanvabexTrialKind.NoCardActiveUse, marker, "windows", _account.InstallId, ct);
+            await RefreshVendorSnapshotAsync();
+            if (trial.Granted)
+                return new AccountFlowResult { Type = AccountFlowResultType.Success, IsPro = IsPro, Message = "Your Pro trial has started." };
+            if (trial.AlreadyEntitled)
+                return new AccountFlowResult { Type = AccountFlowResultType.None, IsPro = IsPro, Message = "Pro access is already active." };
+            return new AccountFlowResult { Type = AccountFlowResultType.Failure, Message = "A trial isn't available for this account." };
+        }
+        catch (OperationCanceledException)
+        {
+            return new AccountFlowResult { Type = AccountFlowResultType.Cancelled };
+        }
+        catch (Exception)
+        {
+            return new AccountFlowResult { Type = AccountFlowResultType.Failure, Message = "The trial couldn't be started. Please try again." };
+        }
+    }
+
+    /// <summary>Re-reads the account's purchases (restore); IsPro carries the answer.</summary>
+    public async Task<AccountFlowResult> RefreshEntitlementsAsync(CancellationToken ct = default)
+    {
+        try
+        {
+            var owned = await _account.RefreshOwnershipAsync(ct: ct);
+            _settings.IsPro = owned;
+            return new AccountFlowResult
+            {
+                Type = AccountFlowResultType.None,
+                IsPro = owned,
+                Message = owned ? "Pro access is active." : "No Diskaroo Pro purchase was found on this account.",
+            };
+        }
+        catch (Exception)
+        {
+            return new AccountFlowResult { Type = AccountFlowResultType.Failure, Message = "Couldn't reach your account. Please try again." };
+        }
+    }
+
+    public async Task RefreshVendorSnapshotAsync()
+    {
+        await _account.GetAccessStateAsync();
+        _settings.IsPro = IsPro;
+    }
+}
