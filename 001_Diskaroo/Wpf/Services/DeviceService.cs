@@ -49,32 +49,38 @@ public sealed class DeviceService : IPaywallProvider
         }
     }
 
-    /// <summary>Browser sign-in. Success is <see cref="AccountFlowResultType.None"/>: nothing more is needed.</summary>
+    /// <summary>
+    /// Browser sign-in (the account site's chooser, or the hinted provider). Success is
+    /// <see cref="AccountFlowResultType.None"/>: nothing more is needed.
+    /// </summary>
     public async Task<AccountFlowResult> SignInAsync(string source, CancellationToken ct = default, ProviderHint? providerHint = null)
     {
         _settings.PendingAuthState = source;
         _settings.PendingAuthStartedAt = DateTime.UtcNow;
         _settings.Save();
-        var provider = providerHint switch
+        try
         {
-            ProviderHint.Apple => AuthProvider.Apple,
-            ProviderHint.Email => AuthProvider.Email,
-            _ => AuthProvider.Google,
-        };
-        var auth = await _account.SignInAsync(provider, ct);
-        _settings.PendingAuthState = null;
-        _settings.PendingAuthStartedAt = null;
-        _settings.Save();
-        if (auth.Succeeded)
-        {
-            await RefreshVendorSnapshotAsync();
-            return new AccountFlowResult { Type = AccountFlowResultType.None, IsPro = IsPro };
+            await _account.Manager.SignInAsync(ct, providerHint);
         }
-        return new AccountFlowResult
+        catch (OperationCanceledException)
         {
-            Type = auth.WasCancelled ? AccountFlowResultType.Cancelled : AccountFlowResultType.Failure,
-            Message = auth.WasCancelled ? "Sign-in was cancelled." : auth.ErrorMessage,
-        };
+            return new AccountFlowResult { Type = AccountFlowResultType.Cancelled, Message = "Sign-in was cancelled." };
+        }
+        catch (Exception)
+        {
+            return new AccountFlowResult { Type = AccountFlowResultType.Failure, Message = "Sign-in didn't complete. Please try again." };
+        }
+        finally
+        {
+            _settings.PendingAuthState = null;
+            _settings.PendingAuthStartedAt = null;
+            _settings.Save();
+        }
+
+        // Sign-in finished; an access read that fails here leaves the last known Pro status.
+        try { await RefreshVendorSnapshotAsync(); }
+        catch (Exception) { }
+        return new AccountFlowResult { Type = AccountFlowResultType.None, IsPro = IsPro };
     }
 
     /// <summary>
@@ -129,8 +135,9 @@ public sealed class DeviceService : IPaywallProvider
         try
         {
             var marker = $"trial-diskaroo-{_account.TaldaToId ?? _account.InstallId}";
+            // The manager re-reads access once a trial is granted.
             var trial = await _account.Manager.StartTrialAsync(LanvabexTrialKind.NoCardActiveUse, marker, "windows", _account.InstallId, ct);
-            await RefreshVendorSnapshotAsync();
+            _settings.IsPro = IsPro;
             if (trial.Granted)
                 return new AccountFlowResult { Type = AccountFlowResultType.Success, IsPro = IsPro, Message = "Your Pro trial has started." };
             if (trial.AlreadyEntitled)
