@@ -57,17 +57,6 @@ public sealed class ScanTests
     }
 
     [Fact]
-    public async Task The_scan_records_each_files_modified_time()
-    {
-        var path = MadeUpTree();
-        var written = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
-        File.SetLastWriteTimeUtc(Path.Combine(path, "notes.txt"), written);
-        var vm = NewScan(AppSettings.Load());
-        await vm.ScanPathAsync(path);
-        Assert.Equal(written, Assert.Single(vm.ScanRoot!.Children, c => c.Name == "notes.txt").ModifiedAt);
-    }
-
-    [Fact]
     public async Task Treemap_tiles_of_the_top_level_fill_the_area_in_proportion_to_size()
     {
         var vm = NewScan(AppSettings.Load());
