@@ -1,3 +1,5 @@
+using Gtk;
+using Stickily.Gtk;
 using Stickily.Models;
 using Stickily.Services;
 using Stickily.Utilities;
@@ -30,5 +32,57 @@ public sealed class SettingsTests
         Assert.Equal((false, true, true, true), (next.CloudSyncEnabled, next.AnalyticsOptOut, next.BetaUpdatesEnabled, next.VerboseDiagnosticsEnabled));
         Assert.Contains("Exec=", autostart);
         Assert.False(File.Exists(AppPaths.AutostartDesktopFile));
+    }
+
+    /// <summary>"Reset shortcuts to defaults" clicked in the open settings window: its three shortcut rows read the
+    /// defaults at once.</summary>
+    [Fact]
+    public async Task Resetting_the_shortcuts_shows_the_defaults_in_the_open_window()
+    {
+        var (settings, license, sync, store) = await SignedIn.OpenAsync();
+        var diagnostics = new DiagnosticUploader(license.GetBasAsync, () => settings.DiagnosticsEnabled,
+            () => new Dictionary<string, object?>(), new DiagnosticThrottle(settings), (_, _) => { });
+        var vm = new SettingsWindowViewModel(settings, license, sync, store, new VelopackUpdateProvider(settings), diagnostics);
+        settings.AutoStickiEnabled = true;
+        settings.AutoStickiCopyHotKey = HotKeyBinding.Parse("Ctrl+Alt+K")!;
+        global::Gtk.Module.Initialize();
+        var app = global::Gtk.Application.New("dev.lanvabex.stickily.tests", Gio.ApplicationFlags.NonUnique);
+        app.Register(null);
+        var window = new SettingsWindow(app, vm);
+
+        window.Present();
+        Pump(window.GetMapped);
+
+        var before = Texts(window);
+        // A keyboard activation: GTK emits clicked once the press animation ends.
+        Descendants(window).OfType<Button>().First(b => b.GetLabel() == "Reset shortcuts to defaults").Activate();
+        Pump(() => Texts(window).Contains("Ctrl+Alt+C"));
+        var after = Texts(window);
+        window.Destroy();
+        settings.AutoStickiEnabled = false;
+        settings.Save();
+
+        Assert.Contains("Ctrl+Alt+K", before);
+        Assert.DoesNotContain("Ctrl+Alt+K", after);
+        Assert.Contains("Ctrl+Alt+C", after);
+    }
+
+    /// <summary>Runs the default main context until the condition holds or five seconds pass.</summary>
+    private static void Pump(Func<bool> until)
+    {
+        var end = DateTime.UtcNow.AddSeconds(5);
+        while (!until() && DateTime.UtcNow < end)
+            GLib.MainContext.Default().Iteration(false);
+    }
+
+    private static List<string> Texts(Widget root) => Descendants(root).OfType<Label>().Select(l => l.GetText()).ToList();
+
+    private static IEnumerable<Widget> Descendants(Widget root)
+    {
+        for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
+        {
+            yield return child;
+            foreach (var inner in Descendants(child)) yield return inner;
+        }
     }
 }

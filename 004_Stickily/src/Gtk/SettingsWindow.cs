@@ -797,6 +797,10 @@ internal sealed class SettingsWindow : ApplicationWindow
                 // section is rebuilt even when auth and pro state are unchanged.
                 RebuildAccountSection();
             }
+            else if (e.PropertyName is "AutoStickiCopyHotKeyLabel" or "AutoStickiPasteHotKeyLabel" or "AutoStickiOpenHotKeyLabel")
+            {
+                RebuildAutoStickiSection();
+            }
 
             // Runs after any rebuild so the freshly created label and button handles get current
             // text, sensitivity and spinner state.
