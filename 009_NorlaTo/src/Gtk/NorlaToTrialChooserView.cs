@@ -55,6 +55,6 @@ internal sealed class NorlaToTrialChooserView : global::Gtk.Box
         _chooser.IsBusy = _vm.IsBusy;
         _chooser.SignedInEmail = _vm.SignedInEmail;
         _chooser.TryNowAvailable = _vm.TryNowAvailable;
-        _chooser.ErrorMessage = _vm.ChooserError;
+        _chooser.ErrorMessage = _vm.ChooserError ?? _vm.StatusMessage;
     }
 }

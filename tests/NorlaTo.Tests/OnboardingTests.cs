@@ -1,0 +1,67 @@
+using Gtk;
+using NorlaTo.Gtk;
+using NorlaTo.Models;
+using NorlaTo.Services;
+using NorlaTo.Services.Account;
+using NorlaTo.ViewModels;
+using TaldaTo.OAuthClient;
+
+namespace NorlaTo.Tests;
+
+/// <summary>The onboarding's trial chooser as LoginFirstWindow builds it, for a signed-in unpaid account.</summary>
+[Collection(StandInServer.Collection)]
+public sealed class OnboardingTests(StandInServer server)
+{
+    [Fact]
+    public async Task Restore_purchases_with_nothing_bought_says_so_on_the_trial_chooser()
+    {
+        var account = await TaldaToService.CreateAsync(new LinuxFileStorage("norlato-onboarding-test"), null, default);
+        Assert.True(await account.SignInInteractiveAsync(ProviderHint.Email));
+        await server.SetPaidAsync(account.Email!, false);   // the stand-in's one account may be left paid by another test
+        global::Gtk.Module.Initialize();
+        global::Gtk.Functions.Init();
+        // As Program does: posted work runs as a one-shot GLib idle source.
+        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+        var vm = new LoginFirstViewModel(account, AppSettings.Load(), LaunchDestination.Experience,
+            LoginFirstViewModel.FlowEntry.Route, _ => { });
+        var window = Window.New();
+        window.SetChild(new NorlaToTrialChooserView(vm));
+        window.Present();
+        Pump(window.GetMapped);
+
+        // A keyboard activation: GTK emits clicked once the press animation ends.
+        Assert.True(FindButton(window, "Restore purchases")!.Activate());
+        const string answer = "We couldn't confirm a purchase on this account yet. If you just bought, give it a moment and try again.";
+        var shown = Pump(() => !vm.IsBusy && Shows(window, answer));
+        window.Destroy();
+
+        Assert.True(shown);
+    }
+
+    /// <summary>Runs the default main context until the condition holds or ten seconds pass.</summary>
+    private static bool Pump(Func<bool> until)
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (!until() && DateTime.UtcNow < end)
+            GLib.MainContext.Default().Iteration(false);
+        return until();
+    }
+
+    private static Button? FindButton(Widget root, string label)
+    {
+        if (root is Button b && b.GetLabel() == label) return b;
+        for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
+            if (FindButton(child, label) is { } found) return found;
+        return null;
+    }
+
+    /// <summary>Whether a label with the text is shown (itself and all its ancestors visible).</summary>
+    private static bool Shows(Widget root, string text)
+    {
+        if (!root.Visible) return false;
+        if (root is Label l && l.GetText() == text) return true;
+        for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
+            if (Shows(child, text)) return true;
+        return false;
+    }
+}
