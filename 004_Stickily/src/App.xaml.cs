@@ -57,7 +57,7 @@ public partial class App : Application
         // MUST run before Application.OnStartup — Velopack restarts the process
         // for first-run + post-update, and the SDK initializer needs to see the
         // hook args before WPF kicks off any UI work.
-        UpdateProviderRegistry.HandleStartup();
+        VelopackUpdateProvider.HandleStartup(e.Args);
 
         base.OnStartup(e);
         InstallCrashHandlers();
@@ -105,7 +105,7 @@ public partial class App : Application
 
         // Load settings + device identity before analytics / diagnostics init.
         _settings = AppSettings.Load();
-        Stickily.Services.StickilyLog.SetVerboseMode(_settings.VerboseDiagnosticsEnabled, _settings.VerboseDiagnosticsEnabledAt);
+        Stickily.Services.StickilyLog.SetVerboseMode(_settings.VerboseDiagnosticsEnabled, _settings.VerboseEnabledAt);
         // Any one persisted marker (a device id, completed onboarding, or a remembered version)
         // counts as an existing install. An empty settings file counts as a fresh install.
         var isExistingInstall = !string.IsNullOrEmpty(_settings.DeviceId)
@@ -116,8 +116,8 @@ public partial class App : Application
 
         // Bind analytics identity providers BEFORE InitializePostHog.
         Stickily.Services.Analytics.ConfigureAppEvents(
-            bearerTokenProvider: () => _licenseService.BearerToken,
-            identityProvider: BuildAnalyticsDefaults
+            bearer: () => _licenseService.BearerToken,
+            baseProperties: BuildAnalyticsDefaults
         );
 
         // This first call opts out or creates the PostHog client before the paywall provider
@@ -146,7 +146,7 @@ public partial class App : Application
 
         // Construct the per-app DiagnosticUploader AFTER SyncService + LicenseService init.
         Diagnostics = new DiagnosticUploader(
-            basGetter: () => DiagnosticUploader.GetBasAsync(),
+            basGetter: () => _licenseService.GetBasAsync(default),
             stickilyStatsGetter: () => new DiagnosticStickilyStats(_stickiStore.Stickis.Count, _licenseService.IsPro, _syncService.Enabled),
             optInGetter: () => _settings.DiagnosticsEnabled,
             analyticsTracker: (name, props) =>
@@ -183,9 +183,10 @@ public partial class App : Application
         RefreshAnalyticsState();
         // This runs after the second analytics refresh, so the event is attributed with the
         // license-based id when one exists.
-        UpdateProviderRegistry.TrackInstalledUpdateIfNeeded(AnalyticsDistinctId());
+        var velopack = new VelopackUpdateProvider(_settings);
+        velopack.TrackInstalledUpdateIfNeeded(_settings);
 
-        _updateProvider = UpdateProviderRegistry.Create(_settings.BetaUpdatesEnabled);
+        _updateProvider = velopack;
         _trayIcon = new TrayIcon(
             _settings,
             _stickiStore,
@@ -292,8 +293,8 @@ public partial class App : Application
             return;
         }
 
-        var route = LanvabexLaunchRouter.Route(_licenseService.IsAuthenticated, _licenseService.IsPro);
-        if (route == TaldaTo.LaunchRoute.AppReady)
+        var route = LanvabexLaunchRouter.Route(new LaunchInputs(true, _licenseService.IsAuthenticated, _licenseService.IsPro, false, true, false));
+        if (route == TaldaTo.LaunchRoute.App)
         {
             // App ready — run onboarding-complete cleanup and leave the user in the app.
             Dispatcher.BeginInvoke(CompleteOnboardingIfNeeded);
@@ -581,7 +582,7 @@ public partial class App : Application
         ProviderHint? provider = null;
         if (!_licenseService.IsAuthenticated)
         {
-            var login = new SignInWindow(_settings, _licenseService, _deviceService, source, allowLaterButton: true) { Owner = owner };
+            var login = new SignInWindow(_settings, _licenseService, _deviceService, source, dialogMode: true) { Owner = owner };
             // Counting as signed in needs both a true dialog result and an authenticated license
             // afterwards. Dismissing with "later" leaves it false.
             signedInThisTurn = login.ShowDialog() == true && _licenseService.IsAuthenticated;
@@ -625,7 +626,7 @@ public partial class App : Application
             }
             try
             {
-                await _licenseService.RefreshAccountEntitlementsAsync();
+                await _licenseService.GetAccountEntitlementsAsync();
             }
             catch (Exception ex)
             {
@@ -694,7 +695,7 @@ public partial class App : Application
 
     private void OnStickisChanged()
     {
-        _ = _syncService.SyncAllAsync();
+        _ = _syncService.ListStickisAsync();
     }
 
     private void OnPaywallProviderChanged()
@@ -757,7 +758,7 @@ public partial class App : Application
     {
         // The old loop is stopped first so two providers never poll at the same time.
         _updateProvider?.StopPeriodicChecks();
-        _updateProvider = new VelopackUpdateProvider(_settings.BetaUpdatesEnabled);
+        _updateProvider = new VelopackUpdateProvider(_settings);
         _updateProvider.StartPeriodicChecks();
         return _updateProvider;
     }
@@ -816,7 +817,7 @@ public partial class App : Application
     /// The license-based id is preferred. Before the license service exists, the device analytics
     /// id is used.
     /// </summary>
-    private string AnalyticsDistinctId() => _licenseService?.AnalyticsId() ?? _deviceService.AnalyticsDeviceId;
+    private string AnalyticsDistinctId() => _licenseService?.AnalyticsId() ?? _deviceService.CurrentDeviceId;
 
     private Dictionary<string, object?> BuildAnalyticsDefaults()
     {
@@ -953,7 +954,6 @@ public partial class App : Application
         _autoStickiService?.Dispose();
         _syncService?.Dispose();
         _licenseService?.Dispose();
-        _deviceService?.Dispose();
         // The gate is released last, so a new launch cannot acquire it while this process is still
         // tearing down.
         _gate?.ReleaseAndDispose();

@@ -16,7 +16,11 @@ public sealed class AppSettings
     public string? DeviceId { get; set; }
     public bool HasCompletedOnboarding { get; set; }
     public bool HasSeenFirstStickiDemo { get; set; }
+    /// <summary>The Windows screens' once-only welcome (the GTK welcome is kept under the account).</summary>
+    public bool HasSeenWelcomeScreen { get; set; }
     public string? PayFirstPendingClaimToken { get; set; }
+    /// <summary>The wire name of the slot a pay-first purchase bought (GSO, FRONT_LTV…).</summary>
+    public string? PayFirstPendingOfferSlot { get; set; }
     public string? LastKnownVersion { get; set; }
 
     public bool CloudSyncEnabled { get; set; }

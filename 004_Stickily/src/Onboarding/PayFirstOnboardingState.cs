@@ -17,7 +17,12 @@ public sealed class PayFirstOnboardingState
         this.settings = settings;
     }
 
+    /// <summary>The state over the settings on disk.</summary>
+    public static PayFirstOnboardingState Load() => new(AppSettings.Load());
+
     public string? PendingClaimToken => settings.PayFirstPendingClaimToken;
+
+    public string? PendingOfferSlot => settings.PayFirstPendingOfferSlot;
     /// <summary>
     /// A whitespace-only token counts as no pending purchase.
     /// </summary>

@@ -44,6 +44,18 @@ public sealed class DiagnosticUploader
         _track = track;
     }
 
+    /// <summary>The Windows app's shape: the session reader, the note stats, the opt-in and the tracker.</summary>
+    public DiagnosticUploader(
+        Func<Task<string?>> basGetter,
+        Func<DiagnosticStickilyStats> stickilyStatsGetter,
+        Func<bool> optInGetter,
+        Action<string, IDictionary<string, object?>?> analyticsTracker)
+    {
+        _authorizationProvider = _ => basGetter();
+        _contextProvider = () => stickilyStatsGetter().ToContext();
+        _track = analyticsTracker;
+    }
+
     /// <summary>
     /// Manual "Send Diagnostic Report". Returns the short code, or null when a report is already
     /// being sent; throws <see cref="InvalidOperationException"/> when signed out and

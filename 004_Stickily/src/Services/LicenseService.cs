@@ -49,6 +49,22 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
     }
 
     /// <summary>
+    /// The Windows app's start: a manager over the library's own store (the one its account
+    /// observer restores into), with the stored session read in the background.
+    /// </summary>
+    public LicenseService(AppSettings settings, DeviceService device)
+        : this(settings, device, LanvabexStorageFactory.CreateDefault(AppSlug))
+    {
+        OnManagerEntitlementsChanged();
+    }
+
+    private LicenseService(AppSettings settings, DeviceService device, ILanvabexStorage storage)
+        : this(settings, device, storage, TaldaToManager.CreateAsync(
+            LanvabexConfig.Production(AppSlug, Constants.Version, TaldaToLibVersion), storage).GetAwaiter().GetResult())
+    {
+    }
+
+    /// <summary>
     /// Creates the manager against the account service, carries the device id forward as the
     /// install id on a fresh store, and restores any stored session before returning.
     /// </summary>
@@ -152,6 +168,21 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
         await RefreshBearerAsync().ConfigureAwait(false);
     }
 
+    /// <summary>The account observer's manager changed the stored session or access: both are read again here.</summary>
+    public void OnManagerEntitlementsChanged() => _ = ReadSessionAgainAsync();
+
+    private async Task ReadSessionAgainAsync()
+    {
+        try
+        {
+            await RetrySessionAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            DiagnosticLogBuffer.Shared.Add("warn", "auth", "Reading the session again failed; the last state stays.", ex);
+        }
+    }
+
     /// <summary>The session token for a diagnostic report; null when signed out or unreadable.</summary>
     public Task<string?> GetBasAsync(CancellationToken ct) => RefreshBearerAsync(ct);
 
@@ -239,6 +270,53 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
     /// <summary>The one extension of an expired no-card trial; failures reach the caller, which words them.</summary>
     public Task<TrialExtensionResult> ExtendNoCardTrialAsync() =>
         _manager.ExtendTrialAsync($"extend-{AppSlug}-{TrialKey()}");
+
+    /// <summary>The Windows screens' trial button: the no-card trial, then access read again. Signed out, nothing starts.</summary>
+    public async Task<AccountActionResult> StartTrialAsync(string source)
+    {
+        if (!IsAuthenticated) return AccountActionResult.AuthRequired("Sign in to start your trial.");
+        var grant = await StartNoCardTrialAsync().ConfigureAwait(false);
+        if (grant is null || !(grant.Granted || grant.AlreadyEntitled))
+        {
+            DiagnosticLogBuffer.Shared.Add("info", "commerce", $"Trial not started: source={source} reason={grant?.RefusedReason ?? "failed"}");
+            return AccountActionResult.Failed("We couldn't start your trial just now. Please try again.");
+        }
+        await ValidateAsync().ConfigureAwait(false);
+        return AccountActionResult.Success("Your trial has started.", isPro: IsPro);
+    }
+
+    /// <summary>
+    /// Opens the checkout for the slot's card (the first card without one) in the browser. Pro
+    /// comes only once the service confirms the purchase; the caller polls for it.
+    /// </summary>
+    public async Task<AccountActionResult> StartCheckoutAsync(string source, OfferSlot? slot = null)
+    {
+        if (!IsAuthenticated) return AccountActionResult.AuthRequired("Sign in to buy Pro.");
+        if (IsPro) return AccountActionResult.Success("Pro is already active.", isPro: true);
+        var card = OfferScreensNow().Cards.FirstOrDefault(c => slot is null || c.Slot == slot);
+        if (card is null) return AccountActionResult.Failed("That plan isn't available here.");
+        try
+        {
+            var url = await _manager.OpenCheckoutAsync(new PaddlePlan { Plan = card.Product.StoreId }).ConfigureAwait(false);
+            if (url is null || !ShellActions.TryOpenUrl(url, "checkout"))
+            {
+                NotePlanScreenCheckoutProblem(source, "open", "no_checkout_url");
+                return AccountActionResult.Failed("We couldn't open checkout. Please try again.");
+            }
+            DiagnosticLogBuffer.Shared.Add("info", "checkout", $"Checkout started: source={source} plan={card.Slot.PlanToken()} card={card.Id}");
+            return AccountActionResult.Success("Checkout opened in your browser. Return to Sticki.ly after payment finishes.", url: url);
+        }
+        catch (Exception ex) when (ex is LanvabexApiException or InvalidOperationException)
+        {
+            NotePlanScreenCheckoutProblem(source, "session", ex is LanvabexApiException api ? $"http_{api.StatusCode}" : "store_error");
+            return AccountActionResult.Failed("We couldn't start your purchase. Please try again.");
+        }
+    }
+
+    /// <summary>The other apps this account holds active purchases for (display only, never a gate).</summary>
+    public IReadOnlyList<string> CrossAppEntitlements() => _manager.Entitlements
+        .Where(e => e.Active && e.Store is not null && e.App is { Length: > 0 } app && app != AppSlug)
+        .Select(e => e.App!).Distinct().ToList();
 
     private string TrialKey() => string.IsNullOrEmpty(TaldaToId) ? InstallId ?? _device.CurrentDeviceId : TaldaToId;
 

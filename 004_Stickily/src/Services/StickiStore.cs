@@ -54,6 +54,9 @@ public sealed class StickiStore
     /// <summary>Called with the id of a deleted Sticki that the server holds too.</summary>
     public Action<string>? OnDeleteRemote { get; set; }
 
+    /// <summary>Called with the id of a Sticki whose uploaded attachment was removed.</summary>
+    public Action<string>? OnDeleteRemoteAttachment { get; set; }
+
     public long TotalUsedBytes => Stickis.Sum(s => s.UsedBytes);
 
     public long CurrentStorageLimitBytes => _account.IsPro ? ProStorageLimitBytes : FreeStorageLimitBytes;
@@ -160,6 +163,21 @@ public sealed class StickiStore
         Save();
         StickisChanged?.Invoke();
         OnEditDebounced?.Invoke();
+    }
+
+    /// <summary>Detaches the Sticki's file and deletes its copy on this device.</summary>
+    public void RemoveAttachment(string id)
+    {
+        var sticki = Require(id);
+        if (sticki.Attachment is null) return;
+        var uploaded = sticki.Attachment.Uploaded;
+        if (ResolveLocalAttachmentPath(sticki) is { } local) TryDelete(local);
+        sticki.Attachment = null;
+        Touch(sticki);
+        Save();
+        StickisChanged?.Invoke();
+        OnEditDebounced?.Invoke();
+        if (uploaded) OnDeleteRemoteAttachment?.Invoke(id);
     }
 
     /// <summary>The attachment's file on this device, or null when it has not been downloaded.</summary>

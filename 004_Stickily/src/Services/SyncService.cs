@@ -204,6 +204,12 @@ public sealed class SyncService : IDisposable
     }
 
     /// <summary>
+    /// Takes a removed attachment off the service: the service keeps a Sticki's attachment under
+    /// the Sticki, so pushing the Sticki as it now stands (without one) removes it there.
+    /// </summary>
+    public Task DeleteRemoteAttachmentAsync(string id) => ListStickisAsync();
+
+    /// <summary>
     /// Downloads a Sticki's attachment into the account's attachments folder and returns its
     /// path. Throws <see cref="InvalidOperationException"/> when signed out, and the HTTP or IO
     /// failure otherwise.

@@ -16,6 +16,9 @@ public static class Constants
     /// <summary>The analytics host; <c>LANVABEX_POSTHOG_URL</c> points it elsewhere.</summary>
     public static string PostHogHost { get; } = ServerUrl("LANVABEX_POSTHOG_URL", "https://us.i.posthog.com");
 
+    /// <summary>The lookup keys that make an account Pro; the first is the one a checkout activates.</summary>
+    public static IReadOnlyList<string> ProEntitlementIds { get; } = ["stickily_pro"];
+
     private static string ServerUrl(string variable, string fallback)
         => (Environment.GetEnvironmentVariable(variable) is { Length: > 0 } configured ? configured : fallback).TrimEnd('/');
 

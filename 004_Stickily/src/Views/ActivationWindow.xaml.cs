@@ -64,7 +64,7 @@ namespace Stickily.Views
             });
         }
 
-        private async void ProviderButtons_ProviderTapped(object? sender, OAuthClient.ProviderHint provider)
+        private async void ProviderButtons_ProviderTapped(object? sender, TaldaTo.OAuthClient.ProviderHint provider)
         {
             await RunBusyAsync("Opening browser...", "Sync purchases", async () =>
             {

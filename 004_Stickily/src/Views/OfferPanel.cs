@@ -84,10 +84,7 @@ public sealed class OfferPanel : UserControl
     Background = Cream;
     AutomationProperties.SetAutomationId(this, "OfferPanel");
 
-    _slots = LanvabexOffer.Slots(
-        appDisplayName: "Sticki.ly",
-        appSlug: "stickily",
-        appValueType: AppValueType.PerpetualUnlock);
+    _slots = OfferCardSet.Copies(StickilyOffers.BuiltinScreens().Cards);
 
     _offerGrid = new LanvabexOfferGrid
     {
@@ -626,14 +623,14 @@ public sealed class OfferPanel : UserControl
 
   private OfferSlot ResolvePendingSlot()
   {
-    // Null or blank input, and any unknown token, falls back to Launch. Matching ignores case and
+    // Null or blank input, and any unknown token, falls back to Hook. Matching ignores case and
     // surrounding spaces.
     var pending = (_state.PendingOfferSlot ?? "").Trim();
     return pending.ToUpperInvariant() switch
     {
-      "GSO" => OfferSlot.GroupsStudio,
-      "FRONT_LTV" => OfferSlot.Lifetime,
-      _ => OfferSlot.Launch,
+      "GSO" => OfferSlot.Gso,
+      "FRONT_LTV" => OfferSlot.FrontLtv,
+      _ => OfferSlot.Hook,
     };
   }
 

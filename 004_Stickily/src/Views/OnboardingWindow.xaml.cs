@@ -81,11 +81,11 @@ public partial class OnboardingWindow : Window
     private async Task RunSignInAsync(ProviderHint? providerHint)
         => await RunBusyAsync("Opening browser...", async () =>
         {
-            var result = await _licenseService.SignInAsync("onboarding", providerHint: providerHint);
+            var result = await _licenseService.SignInAsync("onboarding", provider: providerHint);
             ShowResult(result, "Signed in.");
             // Only a successful sign-in closes the window. Any other result stays on screen with
             // its message.
-            if (result.Type == AccountResultType.Success)
+            if (result.Type == AccountActionResultType.Success)
             {
                 // A successful sign-in into a non-Pro account is tracked as choosing the free
                 // tier.
@@ -169,7 +169,7 @@ public partial class OnboardingWindow : Window
                 ShowResult(signIn, "Signed in.");
                 // A failed or cancelled sign-in leaves the window open with the error shown, and
                 // the requested action never runs.
-                if (signIn.Type != AccountResultType.Success)
+                if (signIn.Type != AccountActionResultType.Success)
                 {
                     return;
                 }
@@ -189,7 +189,7 @@ public partial class OnboardingWindow : Window
         {
             var result = await action();
             ShowResult(result, "Done.");
-            if (result.Type == AccountResultType.Success)
+            if (result.Type == AccountActionResultType.Success)
             {
                 // For Buy Pro, a success that still leaves the account free keeps the window open
                 // with its status message, so the user can pick another option.
@@ -280,7 +280,7 @@ public partial class OnboardingWindow : Window
         // A null message falls back to the given text. Any non-success type is colored as an
         // error.
         var text = result.Message ?? successFallback;
-        var isError = result.Type != AccountResultType.Success;
+        var isError = result.Type != AccountActionResultType.Success;
         ApplyStatus(text, isError);
     }
 

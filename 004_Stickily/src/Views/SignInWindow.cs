@@ -22,7 +22,7 @@ public sealed class SignInWindow : Window
 
         Title = "Sticki.ly";
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = Utilities.StickiTheme.CreamBrush;
+        Background = StickiTheme.CreamBrush;
         ResizeMode = ResizeMode.CanResize;
         AutomationProperties.SetAutomationId(this, "SignInWindow");
 
@@ -39,7 +39,7 @@ public sealed class SignInWindow : Window
         var size = TaldaTo.Offer.LanvabexOfferWindowSizer.Preferred(
             SystemParameters.WorkArea.Width,
             SystemParameters.WorkArea.Height,
-            TaldaTo.Offer.OfferWindowStep.Step1);
+            TaldaTo.Offer.OfferWindowStep.SignIn);
         Width = size.Width;
         Height = size.Height;
         // The minimum matches the preferred size, so the user can enlarge the window but never

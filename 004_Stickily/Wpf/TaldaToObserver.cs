@@ -1,0 +1,75 @@
+using System.ComponentModel;
+using System.Text;
+using Stickily.Utilities;
+using TaldaTo;
+
+namespace Stickily.Services;
+
+/// <summary>
+/// Creates the account manager over the app's secret store, carries the device id forward as the
+/// install id, restores any saved session, and keeps event handlers attached until it is disposed.
+/// </summary>
+public sealed class TaldaToObserver : IAsyncDisposable
+{
+    private const string AppSlug = "stickily";
+    private const string InstallIdKey = "install_id.v1";
+
+    /// <summary>The TaldaTo library this build links, reported on the wire.</summary>
+    private static readonly string TaldaToLibVersion =
+        typeof(TaldaToManager).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    private readonly TaldaToManager _manager;
+
+    private TaldaToObserver(TaldaToManager manager)
+    {
+        _manager = manager;
+        _manager.PropertyChanged += OnManagerPropertyChanged;
+        _manager.DeprecationNoticeReceived += OnDeprecationNoticeReceived;
+    }
+
+    public TaldaToManager Manager => _manager;
+
+    /// <summary>
+    /// An existing install has its first open marked before the install metrics could count it as
+    /// a new one. A failed restore still returns a working, signed-out observer.
+    /// </summary>
+    public static async Task<TaldaToObserver> CreateAsync(string deviceId, bool isExistingInstall, CancellationToken ct = default)
+    {
+        var storage = LanvabexStorageFactory.CreateDefault(AppSlug);
+        var manager = await TaldaToManager.CreateAsync(
+            LanvabexConfig.Production(AppSlug, Constants.Version, TaldaToLibVersion), storage, null, ct).ConfigureAwait(false);
+        if (!string.IsNullOrEmpty(deviceId) && await storage.GetSecretAsync(InstallIdKey).ConfigureAwait(false) is not { Length: > 0 })
+            await storage.SetSecretAsync(InstallIdKey, Encoding.UTF8.GetBytes(deviceId)).ConfigureAwait(false);
+        manager.InstallId = await LanvabexInstallMetrics.GetOrCreateInstallIdAsync(storage, ct).ConfigureAwait(false);
+        if (isExistingInstall)
+            await LanvabexInstallMetrics.TryMarkFirstOpenAsync(storage, ct).ConfigureAwait(false);
+
+        var observer = new TaldaToObserver(manager);
+        try
+        {
+            await manager.RestoreAsync(ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            StickilyLog.Warn("auth", "Session restore failed; starting signed out.", ex);
+        }
+        return observer;
+    }
+
+    private static void OnManagerPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+    }
+
+    private static void OnDeprecationNoticeReceived(object? sender, LibVersionPolicy policy)
+    {
+        StickilyLog.Warn("auth", $"The account service asks for a newer TaldaTo than {TaldaToLibVersion}.");
+    }
+
+    /// <summary>Handlers are removed before the manager is disposed, so no events reach them during teardown.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        _manager.PropertyChanged -= OnManagerPropertyChanged;
+        _manager.DeprecationNoticeReceived -= OnDeprecationNoticeReceived;
+        await _manager.DisposeAsync().ConfigureAwait(false);
+    }
+}
