@@ -55,7 +55,7 @@ public sealed class SettingsWindow : Window
         {
             AutoSticki = _autoSticki,
         };
-        _vm.SeePlansRequested = () => _ = ((App)WpfApplication.Current).ShowAccountGateDialogAsync(this, "settings_plans");
+        _vm.SeePlansRequested = () => _ = ((App)Application.Current).ShowAccountGateDialogAsync(this, "settings_plans");
         _vm.DiagnosticResultReady += outcome => Dispatcher.BeginInvoke(() => MessageBox.Show(this,
             outcome.Succeeded ? $"Report sent. Reference: {outcome.ShortCode}" : outcome.ServerError ?? "The report couldn't be sent.", "Sticki.ly"));
         DataContext = _vm;

@@ -1,22 +1,16 @@
 using System.ComponentModel;
 using System.Text;
-using Stickily.Utilities;
 using TaldaTo;
 
 namespace Stickily.Services;
 
 /// <summary>
-/// Creates the account manager over the app's secret store, carries the device id forward as the
-/// install id, restores any saved session, and keeps event handlers attached until it is disposed.
+/// Watches the licence service's account manager: carries the device id forward as the install id,
+/// restores any saved session, and keeps event handlers attached until it is disposed.
 /// </summary>
 public sealed class TaldaToObserver : IAsyncDisposable
 {
-    private const string AppSlug = "stickily";
     private const string InstallIdKey = "install_id.v1";
-
-    /// <summary>The TaldaTo library this build links, reported on the wire.</summary>
-    private static readonly string TaldaToLibVersion =
-        typeof(TaldaToManager).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     private readonly TaldaToManager _manager;
 
@@ -33,11 +27,10 @@ public sealed class TaldaToObserver : IAsyncDisposable
     /// An existing install has its first open marked before the install metrics could count it as
     /// a new one. A failed restore still returns a working, signed-out observer.
     /// </summary>
-    public static async Task<TaldaToObserver> CreateAsync(string deviceId, bool isExistingInstall, CancellationToken ct = default)
+    public static async Task<TaldaToObserver> CreateAsync(LicenseService licenseService, string deviceId, bool isExistingInstall, CancellationToken ct = default)
     {
-        var storage = LanvabexStorageFactory.CreateDefault(AppSlug);
-        var manager = await TaldaToManager.CreateAsync(
-            LanvabexConfig.Production(AppSlug, Constants.Version, TaldaToLibVersion), storage, null, ct).ConfigureAwait(false);
+        var storage = licenseService.SecretStore;
+        var manager = licenseService.Manager;
         if (!string.IsNullOrEmpty(deviceId) && await storage.GetSecretAsync(InstallIdKey).ConfigureAwait(false) is not { Length: > 0 })
             await storage.SetSecretAsync(InstallIdKey, Encoding.UTF8.GetBytes(deviceId)).ConfigureAwait(false);
         manager.InstallId = await LanvabexInstallMetrics.GetOrCreateInstallIdAsync(storage, ct).ConfigureAwait(false);
@@ -62,7 +55,7 @@ public sealed class TaldaToObserver : IAsyncDisposable
 
     private static void OnDeprecationNoticeReceived(object? sender, LibVersionPolicy policy)
     {
-        StickilyLog.Warn("auth", $"The account service asks for a newer TaldaTo than {TaldaToLibVersion}.");
+        StickilyLog.Warn("auth", $"The account service asks for TaldaTo {policy.MinVersion} or newer.");
     }
 
     /// <summary>Handlers are removed before the manager is disposed, so no events reach them during teardown.</summary>

@@ -713,6 +713,7 @@ public partial class App : Application
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             _taldaToObserver = TaldaToObserver.CreateAsync(
+                _licenseService,
                 _deviceService.CurrentDeviceId,
                 isExistingInstall,
                 cts.Token

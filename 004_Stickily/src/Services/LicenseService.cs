@@ -49,13 +49,12 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
     }
 
     /// <summary>
-    /// The Windows app's start: a manager over the library's own store (the one its account
-    /// observer restores into), with the stored session read in the background.
+    /// The Windows app's start: a manager over the library's own store. Its account observer
+    /// seeds the install id and restores the stored session on this same manager.
     /// </summary>
     public LicenseService(AppSettings settings, DeviceService device)
         : this(settings, device, LanvabexStorageFactory.CreateDefault(AppSlug))
     {
-        OnManagerEntitlementsChanged();
     }
 
     private LicenseService(AppSettings settings, DeviceService device, ILanvabexStorage storage)
@@ -168,19 +167,11 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
         await RefreshBearerAsync().ConfigureAwait(false);
     }
 
-    /// <summary>The account observer's manager changed the stored session or access: both are read again here.</summary>
-    public void OnManagerEntitlementsChanged() => _ = ReadSessionAgainAsync();
-
-    private async Task ReadSessionAgainAsync()
+    /// <summary>The account observer saw the manager's account or entitlements change: the session and access are read again.</summary>
+    public void OnManagerEntitlementsChanged()
     {
-        try
-        {
-            await RetrySessionAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            DiagnosticLogBuffer.Shared.Add("warn", "auth", "Reading the session again failed; the last state stays.", ex);
-        }
+        _ = RefreshBearerAsync();
+        EntitlementChanged?.Invoke();
     }
 
     /// <summary>The session token for a diagnostic report; null when signed out or unreadable.</summary>

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Stickily.Services;
 using Stickily.Utilities;
+using WpfApplication = System.Windows.Application;
 
 namespace Stickily.Views
 {
