@@ -181,8 +181,8 @@ public partial class App : Application
 
         // Final PostHog reconfigure now that License/Device services exist.
         RefreshAnalyticsState();
-        // This runs after the second analytics refresh, so the event is attributed with the
-        // license-based id when one exists.
+        // This runs after the second analytics refresh, so the update_installed event is sent by a
+        // configured client.
         var velopack = new VelopackUpdateProvider(_settings);
         velopack.TrackInstalledUpdateIfNeeded(_settings);
 
