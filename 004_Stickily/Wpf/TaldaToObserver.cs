@@ -1,0 +1,68 @@
+using System.ComponentModel;
+using System.Text;
+using TaldaTo;
+
+namespace Stickily.Services;
+
+/// <summary>
+/// Watches the licence service's account manager: carries the device id forward as the install id,
+/// restores any saved session, and keeps event handlers attached until it is disposed.
+/// </summary>
+public sealed class TaldaToObserver : IAsyncDisposable
+{
+    private const string InstallIdKey = "install_id.v1";
+
+    private readonly TaldaToManager _manager;
+
+    private TaldaToObserver(TaldaToManager manager)
+    {
+        _manager = manager;
+        _manager.PropertyChanged += OnManagerPropertyChanged;
+        _manager.DeprecationNoticeReceived += OnDeprecationNoticeReceived;
+    }
+
+    public TaldaToManager Manager => _manager;
+
+    /// <summary>
+    /// An existing install has its first open marked before the install metrics could count it as
+    /// a new one. A failed restore still returns a working, signed-out observer.
+    /// </summary>
+    public static async Task<TaldaToObserver> CreateAsync(LicenseService licenseService, string deviceId, bool isExistingInstall, CancellationToken ct = default)
+    {
+        var storage = licenseService.SecretStore;
+        var manager = licenseService.Manager;
+        if (!string.IsNullOrEmpty(deviceId) && await storage.GetSecretAsync(InstallIdKey).ConfigureAwait(false) is not { Length: > 0 })
+            await storage.SetSecretAsync(InstallIdKey, Encoding.UTF8.GetBytes(deviceId)).ConfigureAwait(false);
+        manager.InstallId = await LanvabexInstallMetrics.GetOrCreateInstallIdAsync(storage, ct).ConfigureAwait(false);
+        if (isExistingInstall)
+            await LanvabexInstallMetrics.TryMarkFirstOpenAsync(storage, ct).ConfigureAwait(false);
+
+        var observer = new TaldaToObserver(manager);
+        try
+        {
+            await manager.RestoreAsync(ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            StickilyLog.Warn("auth", "Session restore failed; starting signed out.", ex);
+        }
+        return observer;
+    }
+
+    private static void OnManagerPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+    }
+
+    private static void OnDeprecationNoticeReceived(object? sender, LibVersionPolicy policy)
+    {
+        StickilyLog.Warn("auth", $"The account service asks for TaldaTo {policy.MinVersion} or newer.");
+    }
+
+    /// <summary>Handlers are removed before the manager is disposed, so no events reach them during teardown.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        _manager.PropertyChanged -= OnManagerPropertyChanged;
+        _manager.DeprecationNoticeReceived -= OnDeprecationNoticeReceived;
+        await _manager.DisposeAsync().ConfigureAwait(false);
+    }
+}
