@@ -31,7 +31,7 @@ public static class LaunchSequence
         public required Func<CancellationToken, Task<AccountStart>> StartAccountAsync { get; init; }
         public required Func<AccountStart, CancellationToken, Task> InitializeInstallAsync { get; init; }
         public required Func<string, CancellationToken, Task<OnboardingState>> BindOnboardingAccountAsync { get; init; }
-        public required Func<AccessState> ReadAccess { get; init; }
+        public required Func<TaldaTo.Onboarding.AccessState> ReadAccess { get; init; }
     }
 
     /// <returns>The launch decision, or <c>null</c> when another live instance owns this user
