@@ -144,7 +144,7 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
             catch (OperationCanceledException)
             {
                 // Cancellation while preparing ends the step as Cancelled and presents no callout.
-                return ExperienceStepOutcome.Cancelled;
+                return ExperienceStepOutcome.Aborted;
             }
             catch
             {
@@ -172,7 +172,7 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
 
         // Cancelling the token resolves the step as Cancelled; TrySetResult lets it race a Skip
         // harmlessly, and the first result wins.
-        var registration = ct.Register(() => completion.TrySetResult(ExperienceStepOutcome.Cancelled));
+        var registration = ct.Register(() => completion.TrySetResult(ExperienceStepOutcome.Aborted));
         try
         {
             return await completion.Task.ConfigureAwait(true);

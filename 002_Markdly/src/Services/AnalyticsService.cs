@@ -7,7 +7,6 @@ using Markdly.Models;
 using Markdly.Utilities;
 using Microsoft.Extensions.Options;
 using PostHog;
-using PostHog.Library;
 
 namespace Markdly.Services;
 

@@ -81,6 +81,17 @@ public static class CloudLibraryService
     {
         protected Result() { }
 
+        /// <summary>The message of a case that carries one; null for Success.</summary>
+        public string? Message => this switch
+        {
+            NotSignedIn r => r.Message,
+            NeedsPurchase r => r.Message,
+            NotFound r => r.Message,
+            Conflict r => r.Message,
+            Failed r => r.Message,
+            _ => null,
+        };
+
         /// <summary>
         /// Exactly one case per call; the protected constructor keeps other derivations out of this
         /// set.
@@ -217,7 +228,7 @@ public static class CloudLibraryService
         // The session is read before anything else: an unreadable store is a retryable failure,
         // distinct from a readable but empty token, which means signed out.
         var read = await DiagnosticUploaderFactory.ReadSessionAsync(ct).ConfigureAwait(false);
-        if (read.Status == SessionTokenStatus.Unavailable)
+        if (read.Status == TaldaTo.DiagnosticsSessionStatus.Unavailable)
         {
             return new Result<T>.Failed(
                 "We couldn't check your account just now. Please try again.", Retryable: true);

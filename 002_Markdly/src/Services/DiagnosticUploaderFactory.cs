@@ -33,10 +33,10 @@ public static class DiagnosticUploaderFactory
 
     /// <summary>
     /// Reads the active session without ever reporting a transient storage failure as
-    /// "signed out". Callers must use <see cref="SessionTokenRead.Status"/> before clearing
+    /// "signed out". Callers must use <see cref="DiagnosticsSessionRead.Status"/> before clearing
     /// account UI or showing sign-in copy.
     /// </summary>
-    public static async Task<SessionTokenRead> ReadSessionAsync(CancellationToken ct = default)
+    public static async Task<DiagnosticsSessionRead> ReadSessionAsync(CancellationToken ct = default)
     {
         try
         {
@@ -49,7 +49,7 @@ public static class DiagnosticUploaderFactory
         {
             MarkdlyDiagnosticLog.Warn("auth",
                 "Reading the stored session failed; treating it as unknown, never as signed out.", ex);
-            return SessionTokenRead.Unavailable;
+            return DiagnosticsSessionRead.Unavailable;
         }
     }
 
@@ -122,10 +122,10 @@ public static class DiagnosticUploaderFactory
         }
 
         return new MarkdlyDiagnosticStats(
-            openDocumentCount: openCount,
-            recentSaveFailures: saveFailures,
-            pandocAvailable: IsPandocAvailable(),
-            mcpWriteAccessEnabled: mcpWriteEnabled);
+            OpenDocumentCount: openCount,
+            RecentSaveFailures: saveFailures,
+            PandocAvailable: IsPandocAvailable(),
+            McpWriteAccessEnabled: mcpWriteEnabled);
     }
 
     /// <summary>

@@ -25,8 +25,8 @@ public partial class OnboardingWindow : Window
 
     private void OnboardingWindow_Loaded(object? sender, RoutedEventArgs e)
     {
-        AnalyticsService.Track("onboarding_started", new() { ["surface"] = "v3_onboarding" });
-        AnalyticsService.Track("onboarding_page_viewed", new()
+        AnalyticsService.Track("onboarding_started", new Dictionary<string, object>() { ["surface"] = "v3_onboarding" });
+        AnalyticsService.Track("onboarding_page_viewed", new Dictionary<string, object>()
         {
             ["surface"] = "v3_onboarding",
             ["page"] = "pro_lanes"
@@ -59,12 +59,12 @@ public partial class OnboardingWindow : Window
     private void ContinueFree_Click(object sender, RoutedEventArgs e)
     {
         MarkOnboardingSeen();
-        AnalyticsService.Track("continue_with_free", new()
+        AnalyticsService.Track("continue_with_free", new Dictionary<string, object>()
         {
             ["surface"] = "v3_onboarding",
             ["method"] = "explicit"
         });
-        AnalyticsService.Track("onboarding_completed", new()
+        AnalyticsService.Track("onboarding_completed", new Dictionary<string, object>()
         {
             ["surface"] = "v3_onboarding",
             ["path"] = "free"
@@ -179,8 +179,8 @@ public partial class OnboardingWindow : Window
     {
         // Returns early once the flag is set, so repeated calls from several buttons and from
         // Closed write settings at most once per run.
-        if (Settings.HasSeenV3Onboarding) return;
-        Settings.HasSeenV3Onboarding = true;
+        if (Settings.HasSeenOnboarding) return;
+        Settings.HasSeenOnboarding = true;
         Settings.Save();
     }
 }

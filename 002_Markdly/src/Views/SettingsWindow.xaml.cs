@@ -443,7 +443,7 @@ public partial class SettingsWindow
 
     private void ApplyEditorPreferences()
     {
-        if (Owner is MainWindow main) main.ApplyEditorPreferences();
+        if (Owner is global::Markdly.MainWindow main) main.ApplyEditorPreferences();
     }
 
     private void FlashSavedStatus()
@@ -470,9 +470,9 @@ public partial class SettingsWindow
     {
         // The offers sheet lives on the main window. Only when there is no main window does
         // checkout start directly from here.
-        if (System.Windows.Application.Current.MainWindow is MainWindow main)
+        if (System.Windows.Application.Current.MainWindow is global::Markdly.MainWindow main)
         {
-            main.ShowOffersSheet(TaldaTo.Onboarding.OffersOrigin.SettingsLocked);
+            main.ShowOffersSheet(TaldaTo.Onboarding.OffersOrigin.InApp);
             return;
         }
 
@@ -492,7 +492,7 @@ public partial class SettingsWindow
 
         AnalyticsService.Track("restore_started", new Dictionary<string, object?> { ["source"] = "settings" });
         var result = await RunAccountActionAsync("Restoring...", () => Entitlement.RefreshEntitlementAsync("restore"), "Purchases restored.");
-        AnalyticsService.Track(result.Type == AccountFlowResultType.Succeeded ? "restore_completed" : "restore_failed", new Dictionary<string, object?> { ["source"] = "settings" });
+        AnalyticsService.Track(result.Type == AccountFlowResultType.Success ? "restore_completed" : "restore_failed", new Dictionary<string, object?> { ["source"] = "settings" });
     }
 
     private async void SignOut_Click(object sender, RoutedEventArgs e)
@@ -581,7 +581,7 @@ public partial class SettingsWindow
             SetAccountButtonsEnabled(true);
         }
 
-        if (result.Type is AccountFlowResultType.Succeeded or AccountFlowResultType.Pending)
+        if (result.Type is AccountFlowResultType.Success or AccountFlowResultType.Pending)
             ShowAccountMessage(result.Message ?? successMessage);
         else if (result.Type != AccountFlowResultType.Cancelled)
             ShowAccountMessage(result.Message ?? "The account action failed. Please try again.", error: true);
@@ -819,12 +819,12 @@ public partial class SettingsWindow
 
     private void RefreshPreview()
     {
-        if (Owner is MainWindow main) main.RefreshPreviewExternally();
+        if (Owner is global::Markdly.MainWindow main) main.RefreshPreviewExternally();
     }
 
     private void StatusFlash(string message)
     {
-        if (Owner is MainWindow main) main.SetStatus(message);
+        if (Owner is global::Markdly.MainWindow main) main.SetStatus(message);
     }
 
     // ---------------- About tab ----------------
@@ -843,10 +843,10 @@ public partial class SettingsWindow
     /// </summary>
     private DiagnosticUploader GetDiagnosticUploader() =>
         _diagnosticUploader ??= new DiagnosticUploader(
-            basProvider: () => DiagnosticUploaderFactory.ResolveBasAsync(),
+            basAccessor: () => DiagnosticUploaderFactory.ResolveBasAsync(),
             statsProvider: DiagnosticUploaderFactory.CurrentStats,
             diagnosticsEnabled: () => Settings.DiagnosticsEnabled,
-            track: (name, props) =>
+            analyticsTrack: (name, props) =>
             {
                 if (props is IDictionary<string, object?> dict)
                 {
@@ -947,7 +947,7 @@ public partial class SettingsWindow
                 // Pending means the opt-out still needs a confirmation. The checkbox goes back on
                 // and the Keep on / Turn off note is shown. ErrorTelemetryKeep_Click or
                 // ErrorTelemetryTurnOff_Click settle it and then re-read the stored choice.
-                if (result == TaldaTo.Diagnostics.ConsentToggleResult.Pending)
+                if (result == TaldaTo.Diagnostics.ConsentToggleResult.ConfirmationRequired)
                 {
                     ErrorTelemetryToggle.IsChecked = true;
                     ErrorTelemetryOptOutNote.Visibility = Visibility.Visible;
