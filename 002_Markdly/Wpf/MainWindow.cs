@@ -18,11 +18,14 @@ public partial class MainWindow : Window
     /// <summary>The offers sheet was asked for from this origin.</summary>
     public event Action<TaldaTo.Onboarding.OffersOrigin>? OffersSheetRequested;
 
+    /// <summary>A status line was asked for.</summary>
+    public event Action<string>? StatusRequested;
+
     public void ApplyEditorPreferences() => EditorPreferencesChanged?.Invoke();
 
     public void RefreshPreviewExternally() => PreviewRefreshRequested?.Invoke();
 
     public void ShowOffersSheet(TaldaTo.Onboarding.OffersOrigin origin) => OffersSheetRequested?.Invoke(origin);
 
-    public void SetStatus(string message) => Title = message;
+    public void SetStatus(string message) => StatusRequested?.Invoke(message);
 }

@@ -188,11 +188,11 @@ public partial class LoginFirstOnboardingWindow :
     {
         switch (route)
         {
-            case LaunchRoute.WelcomePanel:
+            case LaunchRoute.Welcome:
                 ShowStep(Step.Welcome);
                 break;
 
-            case LaunchRoute.SignInPorch:
+            case LaunchRoute.SignIn:
                 ShowStep(Step.SignIn);
                 break;
 
@@ -200,11 +200,11 @@ public partial class LoginFirstOnboardingWindow :
                 ShowHold();
                 break;
 
-            case LaunchRoute.AppAccess:
+            case LaunchRoute.App:
                 EnterAppFromLaunch(FlowOutcome.EnterApp);
                 break;
 
-            case LaunchRoute.RunExperience:
+            case LaunchRoute.Experience:
                 EnterAppFromLaunch(FlowOutcome.RunExperience);
                 break;
 
@@ -270,7 +270,7 @@ public partial class LoginFirstOnboardingWindow :
         if (!_entitlement.IsUnlocked)
         {
             var manager = _manager;
-            if (manager is not null && manager.CurrentState == TaldaToManager.State.Entitled)
+            if (manager is not null && manager.AccessState.Kind == AccessStateKind.Entitled)
             {
                 try
                 {
@@ -295,7 +295,7 @@ public partial class LoginFirstOnboardingWindow :
         if (_resolved || _dismissedByHost) return;
 
         // A money surface is about to open: prepare its plan screens first.
-        if (MoneySurfaceRouter.For(access) != MoneySurface.App)
+        if (MoneySurfaceRouter.For(access) != MoneySurface.None)
         {
             await global::Markdly.Onboarding.PlanScreens.PrepareAsync(_manager).ConfigureAwait(true);
             if (_resolved || _dismissedByHost) return;
@@ -304,8 +304,8 @@ public partial class LoginFirstOnboardingWindow :
         // The account-aware sign-in is offered only to a signed-out account, and only when the
         // caller asked for it.
         if (accountAwareIfUnentitled &&
-            LanvabexLaunchRouter.RouteAfterAuth(access, state, true) == LaunchRoute.AccountAwareSignIn &&
-            access.Kind == AccessStateKind.SignedOut)
+            LanvabexLaunchRouter.RouteAfterAuth(access, state, true) == LaunchRoute.SignInAccountAware &&
+            access.Kind == AccessStateKind.ReconnectRequired)
         {
             ShowAccountAwareSignIn();
             return;
@@ -318,9 +318,9 @@ public partial class LoginFirstOnboardingWindow :
     /// entitled person enters, an expired trial answers its question, anyone else lands on offers.
     private void RouteFrom(TaldaTo.Onboarding.AccessState access, TaldaTo.Onboarding.OnboardingState state)
     {
-        var route = LanvabexLaunchRouter.RouteAfterAuth(access, state, accountAwareIfUnentitled: true);
+        var route = LanvabexLaunchRouter.RouteAfterAuth(access, state, true);
         // RunExperience wins over any gate destination.
-        if (route == LaunchRoute.RunExperience)
+        if (route == LaunchRoute.Experience)
         {
             Resolve(FlowOutcome.RunExperience);
             return;
@@ -486,7 +486,7 @@ public partial class LoginFirstOnboardingWindow :
             // Without an account service, without an answered restore, or with an unverified
             // session, a second read cannot do better. The hold stays without reading access.
             if (!facts.HasAccountService || !facts.RestoreAnswered ||
-                facts.SessionState == TaldaToManager.State.Unverified)
+                facts.SessionState == TaldaToManager.State.SignedInOffline)
                 return false;
 
             var access = await ReadAccessAsync(LanvabexEntitlementReadKind.PostAuth).ConfigureAwait(true);
@@ -679,10 +679,10 @@ public partial class LoginFirstOnboardingWindow :
     {
         var cls = step switch
         {
-            Step.Welcome => OfferWindowStep.Callout,
-            Step.SignIn or Step.AccountAwareSignIn or Step.Hold => OfferWindowStep.Provider,
-            Step.TrialChooser or Step.ExpiryChooser => OfferWindowStep.OwnedChooser,
-            _ => OfferWindowStep.StableOffer,
+            Step.Welcome => OfferWindowStep.Welcome,
+            Step.SignIn or Step.AccountAwareSignIn or Step.Hold => OfferWindowStep.SignIn,
+            Step.TrialChooser or Step.ExpiryChooser => OfferWindowStep.Chooser,
+            _ => OfferWindowStep.Offer,
         };
         // The first call always applies, since _appliedSizeClass starts null. After that, moving
         // between steps of one class never resizes or recenters.
@@ -694,7 +694,7 @@ public partial class LoginFirstOnboardingWindow :
         {
             var area = LanvabexMonitorWorkArea.ForWindow(this);
             var p = global::TaldaTo.Offer.LanvabexOfferWindowSizer.CenteredIn(area.Left, area.Top, area.Width, area.Height, cls);
-            var isCompact = cls == OfferWindowStep.Callout;
+            var isCompact = cls == OfferWindowStep.Welcome;
             // Only the Callout class may shrink below the sizer's size, and its minimum is capped
             // at 640 by 480. Every other class pins its minimum to the full size.
             MinWidth = isCompact ? Math.Min(640, p.Width) : p.Width;
@@ -913,7 +913,7 @@ public partial class LoginFirstOnboardingWindow :
             Journey = _runtime.Journey,
             Screens = OfferScreensNow(),
         };
-        chooser.SeeOffersRequested += (_, _) => ShowOffers(OffersOrigin.TrialChooser);
+        chooser.SeeOffersRequested += (_, _) => ShowOffers(OffersOrigin.Chooser);
         chooser.TryNowRequested += (_, _) => _ = StartNoCardTrialAsync();
         chooser.RestorePurchasesRequested += (_, _) => _ = SyncPurchasesAsync();
         chooser.UseDifferentAccountRequested += (_, _) => _ = SignOutAsync();
@@ -984,7 +984,7 @@ public partial class LoginFirstOnboardingWindow :
             Journey = _runtime.Journey,
             Screens = OfferScreensNow(),
         };
-        chooser.SeeOffersRequested += (_, _) => ShowOffers(OffersOrigin.ExpiryChooser);
+        chooser.SeeOffersRequested += (_, _) => ShowOffers(OffersOrigin.Expiry);
         chooser.ExtendHandler = ExtendTrialAsync;
         chooser.ExtendCompleted += (_, result) => OnExtendCompleted(result);
         chooser.QuitRequested += (_, _) => QuitFromMoneySurface();
@@ -1114,12 +1114,12 @@ public partial class LoginFirstOnboardingWindow :
     {
         switch (_offersOrigin)
         {
-            case OffersOrigin.ExpiryChooser:
+            case OffersOrigin.Expiry:
                 ShowStep(Step.ExpiryChooser);
                 break;
 
-            case OffersOrigin.ActivationContinue:
-            case OffersOrigin.Settings:
+            case OffersOrigin.Chip:
+            case OffersOrigin.InApp:
                 Resolve(FlowOutcome.EnterApp);
                 break;
 
@@ -1182,10 +1182,9 @@ public partial class LoginFirstOnboardingWindow :
                     ["sku"] = slot.WireValue(),
                     ["trigger"] = "login_first_offer",
                 });
-            // Checkout needs an account. Unknown and SignedOut sign in first. A cancelled sign-in
+            // Checkout needs an account. SignedOut signs in first. A cancelled sign-in
             // leaves the surface unchanged with no status message.
-            if (manager.CurrentState is TaldaToManager.State.Unknown
-                or TaldaToManager.State.SignedOut)
+            if (manager.CurrentState is TaldaToManager.State.SignedOut)
             {
                 var signIn = await _entitlement.SignInAsync("checkout", cts.Token).ConfigureAwait(true);
                 if (signIn.Type != AccountFlowResultType.Success)
@@ -1297,7 +1296,7 @@ public partial class LoginFirstOnboardingWindow :
         {
             // No account manager means no trial can be started, so the offers page is shown
             // instead.
-            ShowOffers(OffersOrigin.TrialChooser);
+            ShowOffers(OffersOrigin.Chooser);
             return;
         }
 
@@ -1367,7 +1366,7 @@ public partial class LoginFirstOnboardingWindow :
         if (_manager is { } manager) return manager.AccessState;
         // Without a manager, unlocked means Entitled with no detail, and anything else means
         // Unentitled.
-        return _entitlement.IsUnlocked ? AccessState.Entitled(null) : AccessState.Unentitled;
+        return _entitlement.IsUnlocked ? TaldaTo.Onboarding.AccessState.Entitled(null) : TaldaTo.Onboarding.AccessState.Unentitled;
     }
 
     private async Task<TaldaTo.Onboarding.AccessState> ReadAccessAsync(LanvabexEntitlementReadKind kind)
@@ -1415,7 +1414,7 @@ public partial class LoginFirstOnboardingWindow :
             // The manager watch is used only for an Entitled account whose access kind did not
             // already hold the key before purchase. Every other case, including no manager, uses
             // the paywall's activation poll.
-            if (_manager is not { CurrentState: TaldaToManager.State.Entitled } || PurchaseWatch.KeyHeldBeforePurchase(_manager.AccessState.Kind))
+            if (_manager is not { AccessState.Kind: AccessStateKind.Entitled } || PurchaseWatch.KeyHeldBeforePurchase(_manager.AccessState.Kind))
                 return await _entitlement.PollActivationAsync(cts.Token);
 
             var activated = await _manager.WaitForActivationAsync(
@@ -1538,7 +1537,7 @@ public partial class LoginFirstOnboardingWindow :
         if (!_settings.HasPendingPayFirstPurchase) return;
         // A claim is consumed only when the account is already Entitled. Otherwise it stays
         // pending for a later entry.
-        if (_manager is not { CurrentState: TaldaToManager.State.Entitled } manager) return;
+        if (_manager is not { AccessState.Kind: AccessStateKind.Entitled } manager) return;
 
         // An empty pending slot is reported as HOOK, which PlanTokenFor maps to onetime.
         var pendingSlot = string.IsNullOrWhiteSpace(_settings.PayFirstPendingOfferSlot)
@@ -1577,7 +1576,7 @@ public partial class LoginFirstOnboardingWindow :
 
     #region Gate mechanics
 
-    private void OnEntitlementsChanged(object? sender, EntitlementsChangedEventArgs e)
+    private void OnEntitlementsChanged(object? sender, Lanvabex.Paywall.EntitlementsChangedEventArgs e)
     {
         _ = Dispatcher.InvokeAsync(async () =>
         {
@@ -1742,7 +1741,7 @@ public partial class LoginFirstOnboardingWindow :
         // Unknown and Unentitled never move the person off the surface they opened.
         if (access.Kind is AccessStateKind.Unknown or AccessStateKind.Unentitled) return;
         var surface = MoneySurfaceRouter.For(access);
-        if (surface == MoneySurface.App)
+        if (surface == MoneySurface.None)
         {
             if (PreservesPresentation(access)) return;
             var recheckedState = await _runtime.ReloadAsync().ConfigureAwait(true);
