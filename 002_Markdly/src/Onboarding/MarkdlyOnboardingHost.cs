@@ -143,7 +143,7 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
             }
             catch (OperationCanceledException)
             {
-                // Cancellation while preparing ends the step as Cancelled and presents no callout.
+                // Cancellation while preparing ends the step as Aborted and presents no callout.
                 return ExperienceStepOutcome.Aborted;
             }
             catch
@@ -170,7 +170,7 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
         // window rather than just the instructions panel.
         _container.Children.Add(mark);
 
-        // Cancelling the token resolves the step as Cancelled; TrySetResult lets it race a Skip
+        // Cancelling the token resolves the step as Aborted; TrySetResult lets it race a Skip
         // harmlessly, and the first result wins.
         var registration = ct.Register(() => completion.TrySetResult(ExperienceStepOutcome.Aborted));
         try

@@ -944,7 +944,7 @@ public partial class SettingsWindow
             else
             {
                 var result = await firehose.Consent.TryRequestOptOutAsync(CancellationToken.None);
-                // Pending means the opt-out still needs a confirmation. The checkbox goes back on
+                // ConfirmationRequired means the opt-out still needs a confirmation. The checkbox goes back on
                 // and the Keep on / Turn off note is shown. ErrorTelemetryKeep_Click or
                 // ErrorTelemetryTurnOff_Click settle it and then re-read the stored choice.
                 if (result == TaldaTo.Diagnostics.ConsentToggleResult.ConfirmationRequired)
