@@ -66,7 +66,7 @@ public sealed class Store
     {
         var found = Accounts.Values.FirstOrDefault(a => a.Email.Equals(email, StringComparison.OrdinalIgnoreCase));
         if (found != null) return found;
-        var a = new Account { Id = NewId("tld"), Email = email, CreatedAt = DateTimeOffset.UtcNow };
+        var a = new Account { Id = NewId("ba"), Email = email, CreatedAt = DateTimeOffset.UtcNow };
         Accounts[a.Id] = a;
         return a;
     });
