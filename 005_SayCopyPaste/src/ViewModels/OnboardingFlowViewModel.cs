@@ -521,11 +521,13 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The step to show for the given access: Hold when the router holds, the due money surface
-    /// otherwise, or null when none is due and the app opens.
+    /// The step to show for the given access: sign in when signed out (as the launch route asks),
+    /// Hold when the router holds, the due money surface otherwise, or null when none is due and the app opens.
     /// </summary>
-    internal static FlowStep? StepAfterExperience(AccessState access, bool freshSignIn)
+    internal static FlowStep? StepAfterExperience(AccessState access, bool freshSignIn, bool signedIn = true)
     {
+        if (!signedIn)
+            return FlowStep.SignIn;
         if (LanvabexLaunchRouter.IsHold(LanvabexLaunchRouter.RouteAfterExperience(access)))
             return FlowStep.Hold;
 
@@ -546,7 +548,7 @@ internal sealed class OnboardingFlowViewModel : ViewModelBase
 
     private void RouteAfterExperience(bool freshSignIn)
     {
-        if (StepAfterExperience(_access, freshSignIn) is not { } step)
+        if (StepAfterExperience(_access, freshSignIn, _auth.IsSignedIn) is not { } step)
         {
             Complete();
             return;
