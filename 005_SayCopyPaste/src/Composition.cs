@@ -328,8 +328,12 @@ public sealed class Composition : IDisposable
                 alreadyShownThisSession: _nudgeShownThisSession,
                 cadence: cadence);
             // Set only when a nudge is actually chosen, so the session limit counts shown nudges,
-            // not checks.
-            if (show) _nudgeShownThisSession = true;
+            // not checks; its time is kept, so the pacing holds across launches too.
+            if (show)
+            {
+                _nudgeShownThisSession = true;
+                _ = auth.OnboardingStateStore.SaveAsync(state with { LastNudgeAt = DateTimeOffset.UtcNow });
+            }
             return show;
         }
         catch (Exception ex)
