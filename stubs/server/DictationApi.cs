@@ -30,7 +30,7 @@ public static class DictationApi
                 return Results.Json(new { error = "The upload is not a WAV file.", code = "bad_audio" }, statusCode: 400);
             var text = await TranscribeAsync(wav);
             return text == null ? Results.Json(new { error = "Transcription is unavailable right now.", code = "service_unavailable" }, statusCode: 503)
-                : Results.Json(new { text, isPro = true, isPaidPro = store.Paid(a, Slug), trialActive = store.TrialOf(a, Slug)?.Active == true, trialExpiresAt = store.TrialOf(a, Slug)?.ExpiresAt });
+                : Results.Json(new { text, isPro = store.Paid(a, Slug) || store.TrialOf(a, Slug)?.Active == true, isPaidPro = store.Paid(a, Slug), trialActive = store.TrialOf(a, Slug)?.Active == true, trialExpiresAt = store.TrialOf(a, Slug)?.ExpiresAt });
         });
 
         app.MapGet("/api/saycopypaste/dictations", (HttpRequest r) =>

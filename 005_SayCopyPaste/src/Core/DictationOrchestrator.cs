@@ -147,7 +147,7 @@ public sealed class DictationOrchestrator : IDisposable
                 return;
             }
             var result = await _transcription.TranscribeAsync(capture.Wav, cts.Token).ConfigureAwait(false);
-            SubscriptionService.Instance.ApplyServerState(result.IsPro);
+            SubscriptionService.Instance.ApplyServerState(result.IsPaidPro);
             var text = VocabularyStore.Instance.Apply((result.Text ?? "").Trim());
             if (text.Length == 0)
             {
