@@ -182,7 +182,7 @@ public sealed class DictationOrchestrator : IDisposable
         }
         catch (SubscriptionRequiredException ex)
         {
-            Fail(ex.Message, null);
+            Fail(ex.Message, null, "dictation_requires_pro");
             UpsellRequested?.Invoke(ex.Message);
         }
         catch (ServiceUnavailableException ex)
@@ -197,10 +197,10 @@ public sealed class DictationOrchestrator : IDisposable
     }
 
     /// <summary>Failed, then straight back to Idle (the HUD holds the failure sign itself).</summary>
-    private void Fail(string message, string? diagnosticReason)
+    private void Fail(string message, string? diagnosticReason, string reason = "no_speech")
     {
         LastError = message;
-        Analytics.Track(Analytics.Event.DictationFailed, new() { ["reason"] = diagnosticReason ?? "no_speech" });
+        Analytics.Track(Analytics.Event.DictationFailed, new() { ["reason"] = diagnosticReason ?? reason });
         if (diagnosticReason is not null) _ = _diagnosticUploader?.UploadAutoAsync(diagnosticReason);
         SetState(OrchestratorState.Failed);
         SetState(OrchestratorState.Idle);
