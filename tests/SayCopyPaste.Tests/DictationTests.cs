@@ -56,6 +56,30 @@ public sealed class DictationTests(SayCopyPasteFixture fixture) : IAsyncLifetime
         await Assert.ThrowsAsync<SubscriptionRequiredException>(() => new TranscriptionService().TranscribeAsync(Numbers));
     }
 
+    /// <summary>A refusal the service gives mid-dictation (402: the account's purchase ended after access was read)
+    /// opens the upsell and goes out under the refusal's reason, not as no speech.</summary>
+    [Fact]
+    public async Task A_refusal_during_dictation_opens_the_upsell_and_is_reported_as_one()
+    {
+        await fixture.SignInAsync(paid: true);
+        (await fixture.Http.PostAsJsonAsync(fixture.Url + "/test/entitlements", new { email = fixture.Email, app = "saycopypaste", paid = false })).EnsureSuccessStatusCode();
+        string? upsell = null;
+        orchestrator.UpsellRequested += reason => upsell = reason;
+        var failed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        orchestrator.StateChanged += s => { if (s == OrchestratorState.Failed) failed.TrySetResult(); };
+
+        keys.Press(ctrl: false);
+        await Task.Delay(300);
+        keys.Release();
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.NotNull(upsell);
+        const string refused = "\"reason\":\"dictation_requires_pro\"";
+        for (var i = 0; i < 50 && !(await fixture.Http.GetStringAsync(fixture.Url + "/test/log/capture")).Contains(refused); i++)
+            await Task.Delay(100);
+        Assert.Contains(refused, await fixture.Http.GetStringAsync(fixture.Url + "/test/log/capture"));
+    }
+
     [Fact]
     public async Task Ctrl_appends_to_the_chain_esc_cancels_and_a_plain_dictation_files_the_chain()
     {

@@ -1,4 +1,6 @@
 using SayCopyPaste.Services;
+using SayCopyPaste.ViewModels;
+using TalviDex;
 
 namespace SayCopyPaste.Tests;
 
@@ -20,5 +22,20 @@ public sealed class RoutingTests(SayCopyPasteFixture fixture)
         Assert.Equal(paid, route == LaunchDestination.App);
         Assert.Equal(LaunchDestination.Welcome, LaunchRouter.Route(welcomeAcknowledged: false, isSignedIn: facts.SignedIn,
             entitled: facts.Entitled, experienceCompleted: true, accessResolved: facts.AccessResolved));
+    }
+
+    /// <summary>The hotkey's paywall entry (Composition's OnUpsellRequested) for an account that signed out asks it to
+    /// sign in, as the launch route does, instead of holding on access that no retry can read.</summary>
+    [Fact]
+    public async Task The_paywall_entry_asks_a_signed_out_account_to_sign_in()
+    {
+        await fixture.SignInAsync(paid: false);
+        await CentralAuthService.Instance.SignOutAsync();
+        UiDispatcher.Initialize(action => action());
+        var flow = new OnboardingFlowViewModel(LaunchDestination.App, OnboardingFlowViewModel.FlowEntry.MoneySurface);
+
+        await flow.StartAsync(null!);
+
+        Assert.Equal(OnboardingFlowViewModel.FlowStep.SignIn, flow.Step);
     }
 }

@@ -28,6 +28,7 @@ public sealed class SayCopyPasteFixture : IDisposable
         server = new StandInProcess();
         Url = server.Url;
         Environment.SetEnvironmentVariable("LANVABEX_SERVER_URL", Url);
+        Environment.SetEnvironmentVariable("POSTHOG_HOST", Url);
     }
 
     /// <summary>Signs the app's account in through its own browser/loopback flow (once), marks it paid or unpaid with
