@@ -57,6 +57,20 @@ public sealed class ScanTests
     }
 
     [Fact]
+    public async Task A_link_to_a_folder_below_the_depth_limit_counts_as_the_link()
+    {
+        var settings = AppSettings.Load();
+        settings.MaxScanDepth = 1;
+        var root = Directory.CreateTempSubdirectory("diskaroo-loop").FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(root, "a")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "big.bin"), new byte[1_000_000]);
+        Directory.CreateSymbolicLink(Path.Combine(folder, "self"), ".");
+        var vm = NewScan(settings);
+        await vm.ScanPathAsync(root);
+        Assert.Equal(1_000_000, vm.ScanRoot!.SizeBytes);
+    }
+
+    [Fact]
     public async Task Treemap_tiles_of_the_top_level_fill_the_area_in_proportion_to_size()
     {
         var vm = NewScan(AppSettings.Load());

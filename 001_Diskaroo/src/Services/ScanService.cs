@@ -91,7 +91,7 @@ public class ScanService
     private static long SizeOfContents(string path, ScanOptions options, ScanCounters counters, CancellationToken ct)
     {
         long total = 0;
-        foreach (var info in Entries(path, options, recurse: true))
+        foreach (var info in Entries(path, options, recurse: true, ct))
         {
             ct.ThrowIfCancellationRequested();
             if (info is FileInfo file && info.LinkTarget is null)
@@ -103,7 +103,7 @@ public class ScanService
         return total;
     }
 
-    private static IEnumerable<FileSystemInfo> Entries(string path, ScanOptions options, bool recurse)
+    private static IEnumerable<FileSystemInfo> Entries(string path, ScanOptions options, bool recurse, CancellationToken ct = default)
     {
         var enumeration = new EnumerationOptions
         {
@@ -111,11 +111,13 @@ public class ScanService
             RecurseSubdirectories = recurse,
             ReturnSpecialDirectories = false,
             // .NET marks dot-files as Hidden on Linux.
-            AttributesToSkip = options.IncludeHidden ? 0 : FileAttributes.Hidden,
+            // A link is counted as the link (nothing), never followed, so a loop of links cannot grow the list.
+            AttributesToSkip = (options.IncludeHidden ? 0 : FileAttributes.Hidden) | (recurse ? FileAttributes.ReparsePoint : 0),
         };
         try
         {
-            return new DirectoryInfo(path).EnumerateFileSystemInfos("*", enumeration).ToList();
+            // Cancel stops the list growing; the caller's loop then throws.
+            return new DirectoryInfo(path).EnumerateFileSystemInfos("*", enumeration).TakeWhile(_ => !ct.IsCancellationRequested).ToList();
         }
         catch (Exception) { return Array.Empty<FileSystemInfo>(); }
     }
