@@ -53,6 +53,27 @@ public sealed class JobTests(StandInServer server)
     }
 
     [Fact]
+    public async Task Trashing_one_set_under_different_names_only_keeps_the_other_sets()
+    {
+        server.UseFreshHome();
+        var settings = AppSettings.Load();
+        var scan = await ScannedAsync(settings, root =>
+        {
+            Directory.CreateDirectory(Path.Combine(root, "backup"));
+            File.WriteAllBytes(Path.Combine(root, "a.jpg"), Photo);
+            File.WriteAllBytes(Path.Combine(root, "backup", "a-copy.jpg"), Photo);
+            File.WriteAllBytes(Path.Combine(root, "b.jpg"), Photo.Reverse().ToArray());
+            File.WriteAllBytes(Path.Combine(root, "backup", "b-copy.jpg"), Photo.Reverse().ToArray());
+        });
+        var vm = new DuplicatesViewModel(scan.ScanRoot!, settings) { DifferentNameOnly = true };
+        await vm.RunAsync();
+        Assert.Equal(2, vm.Groups.Count);
+
+        await vm.TrashGroupExtrasAsync(vm.Groups[0]);
+        Assert.Single(vm.Groups);
+    }
+
+    [Fact]
     public async Task Collector_removal_moves_the_items_to_the_trash_and_counts_the_bytes_saved()
     {
         server.UseFreshHome();

@@ -411,7 +411,7 @@ public sealed class DuplicatesViewModel : ViewModelBase
                 reclaimed += (group.Files.Count - remaining.Count) * group.SizeBytes;
                 // A set left with fewer than two files is no longer a duplicate and is dropped.
                 if (remaining.Count >= 2)
-                    survivors.Add(new DuplicateGroup(group.Id, group.SizeBytes, remaining));
+                    survivors.Add(group with { Files = remaining });
             }
 
             _allGroups = survivors;
