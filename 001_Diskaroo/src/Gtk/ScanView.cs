@@ -175,6 +175,7 @@ internal sealed class ScanView : Box
             var text = _filterEntry.GetText() ?? "";
             _treemap.SetFilter(text);
             _sunburst.SetFilter(text);
+            _largestFiles.SetFilter(text);
         };
         toolbar.Append(_filterEntry);
 
