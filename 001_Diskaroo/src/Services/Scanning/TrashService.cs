@@ -297,6 +297,10 @@ public static class TrashService
         p.ErrorDataReceived += (_, _) => { };
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
-        return p.WaitForExit(timeoutMs);
+        bool exited = p.WaitForExit(timeoutMs);
+        // The timed wait returns before the redirected output is read to its end; the untimed one
+        // waits for it, so the streams are not disposed under their readers.
+        if (exited) p.WaitForExit();
+        return exited;
     }
 }
