@@ -21,6 +21,7 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
     private readonly Window? window;
     private readonly OfferTheme theme;
     private readonly Dictionary<string, (Widget Widget, double CornerRadius)> anchors = new(StringComparer.Ordinal);
+    private readonly int gtkThread = Environment.CurrentManagedThreadId;
     private LanvabexGuidedStepOverlay? current;
     private TaskCompletionSource<ExperienceStepOutcome>? pending;
 
@@ -49,6 +50,8 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
     public AnchorRect? AnchorFrame(AnchorRef anchor)
     {
         if (!anchor.HasValue || !anchors.TryGetValue(anchor.Id, out var entry)) return null;
+        // The widget is read on the GTK thread, where the host was made.
+        if (Environment.CurrentManagedThreadId != gtkThread) return UiDispatcher.InvokeAsync(() => AnchorFrame(anchor)).GetAwaiter().GetResult();
         var widget = entry.Widget;
         if (!widget.GetMapped() || !widget.TranslateCoordinates(container, 0, 0, out double x, out double y)) return null;
         // That origin is the content box's; the frame is the allocated box around it, padding and border centred.
@@ -116,6 +119,20 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
         current = new LanvabexGuidedStepOverlay(context.ProgressText, title, text, hotkey, context.Optional, continueLabel, palette);
         container.AddOverlay(current);
         current.AnchorFrame = context.Anchor;
+        // The step's frame may be read while the window still grows into this screen: each frame the card is placed
+        // again from its anchor as laid out, whenever the anchor or the container's height has changed.
+        if (context.Step is GuidedExperienceStep { Anchor.HasValue: true } guided)
+        {
+            var card = current;
+            (AnchorRect?, int) placed = (context.Anchor, 0);
+            card.AddTickCallback((_, _) =>
+            {
+                if (card.GetParent() is null) return false;
+                var now = (AnchorFrame(guided.Anchor), container.GetHeight());
+                if (now.Item1 is { } frame && now != placed) (placed, card.AnchorFrame) = (now, frame);
+                return true;
+            });
+        }
         return current;
     }
 
