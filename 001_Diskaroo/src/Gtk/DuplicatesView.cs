@@ -429,9 +429,10 @@ internal sealed class DuplicatesView : Box
             // this group.
             var n = group.Extras.Count();
             groupTrash.SetLabel(n == 1 ? "Trash 1" : $"Trash {n}");
-            // Disabled when nothing is marked for trashing or while the view-model is busy. It is
-            // only re-evaluated when a checkbox in the card changes.
-            groupTrash.Sensitive = n > 0 && (_vm is null || !_vm.IsBusy);
+            // Disabled when nothing is marked for trashing. It is only re-evaluated when a checkbox
+            // in the card changes, and the cards are rebuilt while a trash is still busy, so a busy
+            // view-model is left to ignore the click itself.
+            groupTrash.Sensitive = n > 0;
         }
         headerRow.Append(groupTrash);
         content.Append(headerRow);
