@@ -120,16 +120,22 @@ public sealed class LanvabexGtkOnboardingHost : IOnboardingHost
         container.AddOverlay(current);
         current.AnchorFrame = context.Anchor;
         // The step's frame may be read while the window still grows into this screen: each frame the card is placed
-        // again from its anchor as laid out, whenever the anchor or the container's height has changed.
+        // again from its anchor as laid out, whenever the anchor or the container's height has changed. It stops when
+        // the card is gone or another follower (an app's own host) has moved it.
         if (context.Step is GuidedExperienceStep { Anchor.HasValue: true } guided)
         {
             var card = current;
             (AnchorRect?, int) placed = (context.Anchor, 0);
+            var margins = (card.MarginStart, card.MarginTop);
             card.AddTickCallback((_, _) =>
             {
-                if (card.GetParent() is null) return false;
+                if (card.GetParent() is null || (card.MarginStart, card.MarginTop) != margins) return false;
                 var now = (AnchorFrame(guided.Anchor), container.GetHeight());
-                if (now.Item1 is { } frame && now != placed) (placed, card.AnchorFrame) = (now, frame);
+                if (now.Item1 is { } frame && now != placed)
+                {
+                    (placed, card.AnchorFrame) = (now, frame);
+                    margins = (card.MarginStart, card.MarginTop);
+                }
                 return true;
             });
         }
