@@ -97,7 +97,10 @@ public sealed class LanvabexSignInScreen : UserControl
         error.Visibility = Shown(!string.IsNullOrEmpty(errorMessage));
     }
 
-    private void SyncLegal()
+    private void SyncLegal() => FillLegal(legal, termsUri, privacyUri);
+
+    /// <summary>The legal line under a screen's buttons: links to whichever of the two pages is known.</summary>
+    internal static void FillLegal(TextBlock legal, Uri? termsUri, Uri? privacyUri)
     {
         legal.Inlines.Clear();
         if (termsUri is null && privacyUri is null) return;

@@ -72,26 +72,5 @@ public sealed class LanvabexWelcomeScreen : UserControl
 
     public Uri? PrivacyUri { get => privacyUri; set { privacyUri = value; SyncLegal(); } }
 
-    private void SyncLegal()
-    {
-        legal.Inlines.Clear();
-        if (termsUri is null && privacyUri is null) return;
-        legal.Inlines.Add("By continuing you agree to the ");
-        if (termsUri is not null) legal.Inlines.Add(Web("Terms", termsUri));
-        if (termsUri is not null && privacyUri is not null) legal.Inlines.Add(" and ");
-        if (privacyUri is not null) legal.Inlines.Add(Web("Privacy Policy", privacyUri));
-        legal.Inlines.Add(".");
-    }
-
-    private static Hyperlink Web(string text, Uri uri)
-    {
-        var link = new Hyperlink(new Run(text)) { NavigateUri = uri };
-        // Only the page's own https or http address is handed to the shell.
-        link.RequestNavigate += (_, e) =>
-        {
-            if (e.Uri.Scheme is "https" or "http")
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
-        };
-        return link;
-    }
+    private void SyncLegal() => LanvabexSignInScreen.FillLegal(legal, termsUri, privacyUri);
 }

@@ -32,7 +32,7 @@ public sealed class OnboardingTests(StandInServer server)
         // A keyboard activation: GTK emits clicked once the press animation ends.
         Assert.True(FindButton(window, "Restore purchases")!.Activate());
         const string answer = "We couldn't confirm a purchase on this account yet. If you just bought, give it a moment and try again.";
-        var shown = Pump(() => !vm.IsBusy && Shows(window, answer));
+        var shown = Pump(() => !vm.IsBusy && StartTests.Shows(window, answer));
         window.Destroy();
 
         Assert.True(shown);
@@ -53,15 +53,5 @@ public sealed class OnboardingTests(StandInServer server)
         for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
             if (FindButton(child, label) is { } found) return found;
         return null;
-    }
-
-    /// <summary>Whether a label with the text is shown (itself and all its ancestors visible).</summary>
-    private static bool Shows(Widget root, string text)
-    {
-        if (!root.Visible) return false;
-        if (root is Label l && l.GetText() == text) return true;
-        for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
-            if (Shows(child, text)) return true;
-        return false;
     }
 }

@@ -46,7 +46,7 @@ public sealed class StartTests(StandInServer server)
     private bool welcomeShown;
 
     /// <summary>Whether a label with the text is shown (itself and all its ancestors visible).</summary>
-    private static bool Shows(Widget root, string text)
+    internal static bool Shows(Widget root, string text)
     {
         if (!root.Visible) return false;
         if (root is Label l && l.GetText() == text) return true;
