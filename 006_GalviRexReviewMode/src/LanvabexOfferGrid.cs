@@ -20,7 +20,6 @@ public sealed class LanvabexOfferGrid : UserControl
     private readonly UniformGrid cards = new() { Rows = 1, Margin = new Thickness(0, 18, 0, 0), HorizontalAlignment = HorizontalAlignment.Center };
     private readonly List<(OfferSlot Slot, Button Cta, ProgressBar Busy)> ctas = new();
     private OfferTheme? theme;
-    private LanvabexSurfaceTheme? surfaceTheme;
     private IReadOnlyList<OfferSlotCopy> slots = Array.Empty<OfferSlotCopy>();
     private OfferSlot? busySlot;
 
@@ -35,9 +34,6 @@ public sealed class LanvabexOfferGrid : UserControl
 
     /// <summary>The app's offer theme; its accent fills the card buttons.</summary>
     public OfferTheme? Theme { get => theme; set { theme = value; Build(); } }
-
-    /// <summary>The card and text brushes; without one the text takes the host's and the cards are white.</summary>
-    public LanvabexSurfaceTheme? SurfaceTheme { get => surfaceTheme; set { surfaceTheme = value; Build(); } }
 
     public string? Eyebrow
     {
@@ -62,11 +58,6 @@ public sealed class LanvabexOfferGrid : UserControl
     {
         cards.Children.Clear();
         ctas.Clear();
-        if (surfaceTheme is not null)
-        {
-            eyebrow.Foreground = subhead.Foreground = surfaceTheme.Muted;
-            headline.Foreground = surfaceTheme.Foreground;
-        }
         foreach (var copy in slots) cards.Children.Add(Card(copy));
         Sync();
     }
@@ -74,21 +65,19 @@ public sealed class LanvabexOfferGrid : UserControl
     private Border Card(OfferSlotCopy copy)
     {
         var column = new StackPanel();
-        void Line(string? text, double size, FontWeight weight, Brush? brush)
+        void Line(string? text, double size, FontWeight weight, Brush? brush = null)
         {
             if (string.IsNullOrEmpty(text)) return;
             var line = new TextBlock { Text = text, FontSize = size, FontWeight = weight, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
             if (brush is not null) line.Foreground = brush;
             column.Children.Add(line);
         }
-        var card = surfaceTheme?.CardSurface ?? Brushes.White;
-        var ground = card is SolidColorBrush solid ? solid.Color : Colors.White;
-        var accent = theme is null ? surfaceTheme?.Foreground : LanvabexMoneyInk.StrokeOn((Color)ColorConverter.ConvertFromString(theme.Accent), ground);
-        Line(copy.Badge, 12, FontWeights.Bold, accent);
-        Line(copy.Title, 17, FontWeights.SemiBold, surfaceTheme?.Foreground);
-        Line(copy.Tagline, 13, FontWeights.Normal, surfaceTheme?.Muted);
-        Line(string.IsNullOrEmpty(copy.PriceUnit) ? copy.Price : $"{copy.Price} {copy.PriceUnit}", 22, FontWeights.Bold, surfaceTheme?.Foreground);
-        foreach (var bullet in copy.Bullets) Line($"• {bullet}", 13, FontWeights.Normal, surfaceTheme?.Foreground);
+        // The cards are white and their text takes the host's; the badge is the accent, inked to read on white.
+        Line(copy.Badge, 12, FontWeights.Bold, theme is null ? null : LanvabexMoneyInk.StrokeOn((Color)ColorConverter.ConvertFromString(theme.Accent), Colors.White));
+        Line(copy.Title, 17, FontWeights.SemiBold);
+        Line(copy.Tagline, 13, FontWeights.Normal);
+        Line(string.IsNullOrEmpty(copy.PriceUnit) ? copy.Price : $"{copy.Price} {copy.PriceUnit}", 22, FontWeights.Bold);
+        foreach (var bullet in copy.Bullets) Line($"• {bullet}", 13, FontWeights.Normal);
         var busy = new ProgressBar { IsIndeterminate = true, Height = 3, Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
         var cta = new Button { Content = copy.Cta, Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(0, 10, 0, 0), FontWeight = FontWeights.SemiBold };
         if (theme is not null) cta.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(theme.Accent));
@@ -103,7 +92,7 @@ public sealed class LanvabexOfferGrid : UserControl
             Margin = new Thickness(6),
             Padding = new Thickness(16),
             CornerRadius = new CornerRadius(12),
-            Background = card,
+            Background = Brushes.White,
         };
     }
 
