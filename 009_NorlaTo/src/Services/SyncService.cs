@@ -183,26 +183,20 @@ public sealed class SyncService
         }
     }
 
-    // ---- The account's cloud screenshots (the Windows library window): the same screenshots
-    // endpoints, the rest through CloudLibraryService. Each answers null/false on failure.
+    // ---- The account's cloud screenshots (the Windows library window), through
+    // CloudLibraryService. Each answers null/false on failure.
 
     private CloudLibraryService Cloud => _cloud ??= new CloudLibraryService(_account);
 
-    /// <summary>One page of the cloud library, from <paramref name="cursor"/> (null: the first page).</summary>
+    /// <summary>
+    /// The newest <paramref name="limit"/> screenshots of the cloud library; null when it could not be read.
+    /// The list call has no cursor, so one answer is the whole list: <see cref="ScreenshotList.NextCursor"/> stays
+    /// null and the caller's <paramref name="cursor"/> never asks for a further page.
+    /// </summary>
     public async Task<ScreenshotList?> ListScreenshotsAsync(string? cursor, int limit)
     {
-        try
-        {
-            var query = $"?limit={limit}" + (string.IsNullOrEmpty(cursor) ? "" : $"&cursor={Uri.EscapeDataString(cursor)}");
-            using var request = new HttpRequestMessage(HttpMethod.Get, CloudRequests.Base + query);
-            using var response = await SendAuthorizedAsync(request, CancellationToken.None).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode) return null;
-            return ScreenshotList.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
-        {
-            return null;
-        }
+        var list = await Cloud.ListAsync(limit).ConfigureAwait(false);
+        return list.Ok ? new ScreenshotList(list.Items!.Select(i => new ScreenshotSummary(i.Id, i.FileName, 0, 0)).ToList(), null) : null;
     }
 
     public Task<byte[]?> FetchThumbnailAsync(string id) => Cloud.ThumbnailAsync(id);
