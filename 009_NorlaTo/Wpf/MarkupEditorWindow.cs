@@ -7,6 +7,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using NorlaTo.Models;
 using NorlaTo.Services;
+using NorlaTo.Utilities;
 
 namespace NorlaTo.Views.Markup;
 
@@ -14,13 +15,17 @@ namespace NorlaTo.Views.Markup;
 /// The Windows markup editor the library window opens on a cloud screenshot: the image under an ink
 /// layer driven by the <see cref="ToolPalette"/>. Pen, highlighter and eraser work on ink; arrow,
 /// rectangle, ellipse, blur (redacted, as the GTK editor's redact) and crop are dragged; text goes
-/// where the user clicks. Save (button or Ctrl+S) writes the marked-up image to the file path it was
-/// opened with and records that file as the cloud screenshot's local copy.
+/// where the user clicks. Save (button or Ctrl+S) does what the GTK editor's Save does: it writes the marked-up image over
+/// the file path it was opened with (PNG or JPEG; any other format as an annotated PNG copy in the settings' save folder),
+/// records that file as the cloud screenshot's local copy, and queues the saved file for upload through the sync service.
 /// </summary>
 public sealed class MarkupEditorWindow : Window
 {
     private readonly BitmapSource _source;
     private readonly string _filePath;
+    private readonly AppSettings _settings;
+    private readonly FileService _fileService;
+    private readonly SyncService? _syncService;
     private readonly CloudMappingStore? _cloudMappingStore;
     private readonly string? _screenshotId;
     private readonly ToolPalette _palette;
@@ -47,6 +52,9 @@ public sealed class MarkupEditorWindow : Window
     {
         _source = source;
         _filePath = filePath;
+        _settings = settings;
+        _fileService = fileService;
+        _syncService = syncService;
         _cloudMappingStore = cloudMappingStore;
         _screenshotId = screenshotId;
         Title = System.IO.Path.GetFileName(filePath);
@@ -213,7 +221,20 @@ public sealed class MarkupEditorWindow : Window
         return group;
     }
 
-    /// <summary>Renders image and marks at the image's pixel size (cropped when a crop is set) and writes them to the file.</summary>
+    private static bool IsJpeg(string path) =>
+        System.IO.Path.GetExtension(path).ToLowerInvariant() is ".jpg" or ".jpeg";
+
+    /// <summary>Where Save writes, as the GTK editor saves: over the file for PNG and JPEG, else an annotated PNG copy in the save folder.</summary>
+    private string SaveTarget() =>
+        IsJpeg(_filePath) || System.IO.Path.GetExtension(_filePath).Equals(".png", StringComparison.OrdinalIgnoreCase)
+            ? _filePath
+            : StoragePath.CombineUnderDirectory(StoragePath.NormalizeUserSaveDirectoryOrDefault(_settings.SavePath),
+                System.IO.Path.GetFileNameWithoutExtension(_filePath) + "-annotated.png", "Screenshot-annotated.png");
+
+    /// <summary>
+    /// Renders image and marks at the image's pixel size (cropped when a crop is set), writes them to the file and queues it
+    /// for upload, as the GTK editor's Save does.
+    /// </summary>
     private void Save()
     {
         _cropMark.Visibility = Visibility.Collapsed;
@@ -226,17 +247,17 @@ public sealed class MarkupEditorWindow : Window
             if (!area.IsEmpty && area.Width >= 1 && area.Height >= 1)
                 output = new CroppedBitmap(rendered, new Int32Rect((int)area.X, (int)area.Y, (int)area.Width, (int)area.Height));
         }
-        var ext = System.IO.Path.GetExtension(_filePath);
-        BitmapEncoder encoder = ext.Equals(".jpg", StringComparison.OrdinalIgnoreCase) || ext.Equals(".jpeg", StringComparison.OrdinalIgnoreCase)
-            ? new JpegBitmapEncoder()
-            : new PngBitmapEncoder();
+        var target = SaveTarget();
+        BitmapEncoder encoder = IsJpeg(target) ? new JpegBitmapEncoder { QualityLevel = 92 } : new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(output));
         try
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_filePath)!);
-            using (var file = File.Create(_filePath)) encoder.Save(file);
-            if (_screenshotId is not null) _cloudMappingStore?.SetCloudId(_filePath, _screenshotId);
-            Title = System.IO.Path.GetFileName(_filePath) + " — saved";
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+            using (var file = File.Create(target)) encoder.Save(file);
+            if (_screenshotId is not null && target == _filePath) _cloudMappingStore?.SetCloudId(_filePath, _screenshotId);
+            // The GTK editor's saves are uploaded the same way: queued in the sync outbox when sync can run for the account.
+            _fileService.QueueForSync(target, IsJpeg(target) ? "jpeg" : "png", "markup", _syncService);
+            Title = System.IO.Path.GetFileName(target) + " — saved";
         }
         catch (Exception ex)
         {

@@ -105,10 +105,13 @@ public sealed class FileService
             }
         });
 
-    /// <summary>Queues a file in the save folder for upload, when sync can run for the signed-in account.</summary>
-    public void QueueForSync(string path, string format, string mode)
+    /// <summary>
+    /// Queues a file in the save folder for upload, when sync can run for the signed-in account: through
+    /// <paramref name="sync"/> when a window was handed the app's sync service, else through <see cref="SyncService"/>.
+    /// </summary>
+    public void QueueForSync(string path, string format, string mode, SyncService? sync = null)
     {
-        var sync = SyncService;
+        sync ??= SyncService;
         if (sync?.Outbox is not { } outbox || !sync.CanUploadNow || sync.CurrentAccountId is not { } account) return;
         var (width, height) = SyncService.ImageSize(File.ReadAllBytes(path));
         outbox.Enqueue(new SyncOutboxRecord
