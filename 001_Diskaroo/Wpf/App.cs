@@ -25,6 +25,12 @@ public class App : Application
     /// <summary>Watcharoo (keep watching after the window closes) is a Pro feature.</summary>
     public bool CanRunWatcharoo() => PaywallProvider.IsPro;
 
+    public App()
+    {
+        // The brushes the screens read by key; FindResource throws for a key no dictionary holds.
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/Diskaroo.Wpf;component/AppResources.xaml", UriKind.Relative) });
+    }
+
     /// <summary>Lets the elevated instance that replaces this one take the single-instance lock.</summary>
     public void ReleaseSingleInstanceMutexForElevationHandover()
     {
@@ -39,6 +45,9 @@ public class App : Application
         _singleInstance = new Mutex(true, Constants.BundleId, out var first);
         if (!first)
         {
+            // Another instance owns the mutex: this one holds no lock for OnExit to release.
+            _singleInstance.Dispose();
+            _singleInstance = null;
             Shutdown();
             return;
         }
