@@ -19,8 +19,8 @@ public class App : Application
 
     public IPaywallProvider PaywallProvider => DeviceService;
 
-    /// <summary>The Watcharoo tray icon; this version shows none, so closing the main window quits.</summary>
-    public FrameworkElement? TrayIcon { get; private set; }
+    /// <summary>The Watcharoo tray icon: while it shows, a Pro user's closed main window keeps Diskaroo running.</summary>
+    public TrayIcon? TrayIcon { get; private set; }
 
     /// <summary>Watcharoo (keep watching after the window closes) is a Pro feature.</summary>
     public bool CanRunWatcharoo() => PaywallProvider.IsPro;
@@ -66,10 +66,13 @@ public class App : Application
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow = new MainWindow();
         MainWindow.Show();
+        TrayIcon = new TrayIcon(Settings);
+        TrayIcon.InitializeTray();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        TrayIcon?.Dispose();
         AnalyticsService.Dispose();
         ReleaseSingleInstanceMutexForElevationHandover();
         base.OnExit(e);
