@@ -1,7 +1,11 @@
+extern alias Linux;
 using Diskaroo.Models;
 using Diskaroo.Onboarding;
 using TaldaTo;
 using TaldaTo.OAuthClient;
+// The GTK project's instance AnalyticsService, which ActivationPoller and EntitlementService report to; in this
+// project the name AnalyticsService is the static one of the Windows callers.
+using LinuxAnalyticsService = Linux::Diskaroo.Services.AnalyticsService;
 
 namespace Diskaroo.Services;
 
@@ -12,18 +16,17 @@ namespace Diskaroo.Services;
 /// </summary>
 public sealed class DeviceService : IPaywallProvider
 {
-    /// <summary>The key the Linux analytics keeps the install's "dev_…" id under.</summary>
-    private const string DeviceIdKey = "analyticsDeviceId";
-    private static readonly TimeSpan ActivationPollInterval = TimeSpan.FromSeconds(2);
-    private static readonly TimeSpan ActivationCeiling = TimeSpan.FromSeconds(120);
-
     private readonly TaldaToService _account;
     private readonly AppSettings _settings;
+    private readonly LinuxAnalyticsService _analytics;
+    private readonly EntitlementService _entitlements;
 
     public DeviceService(TaldaToService account, AppSettings settings)
     {
         _account = account;
         _settings = settings;
+        _analytics = new LinuxAnalyticsService(Constants.Analytics.PostHogApiKey, Constants.Analytics.PostHogHost);
+        _entitlements = new EntitlementService(_analytics);
         _settings.IsPro = IsPro;
     }
 
@@ -34,20 +37,8 @@ public sealed class DeviceService : IPaywallProvider
 
     public bool IsPro => _account.IsOwned;
 
-    /// <summary>This install's anonymous id ("dev_…"), shared with the Linux analytics; the account id wins in the events.</summary>
-    public string AnalyticsDistinctId
-    {
-        get
-        {
-            var id = SettingsStore.GetString(DeviceIdKey);
-            if (string.IsNullOrWhiteSpace(id) || !id.StartsWith("dev_", StringComparison.Ordinal))
-            {
-                id = "dev_" + Guid.NewGuid().ToString("N");
-                SettingsStore.SetString(DeviceIdKey, id);
-            }
-            return id;
-        }
-    }
+    /// <summary>This install's anonymous id ("dev_…"), the Linux analytics' own; the account id wins in the events.</summary>
+    public string AnalyticsDistinctId => _analytics.DeviceId;
 
     /// <summary>
     /// Browser sign-in (the account site's chooser, or the hinted provider). Success is
@@ -84,8 +75,8 @@ public sealed class DeviceService : IPaywallProvider
     }
 
     /// <summary>
-    /// Opens Pro checkout in the browser, then polls the account until the purchase is active (Success, Pro)
-    /// or two minutes pass (Pending: the purchase may still land).
+    /// Opens Pro checkout in the browser, then polls the account (<see cref="ActivationPoller"/>) until the purchase
+    /// is active (Success, Pro) or the poll gives up (Pending: the purchase may still land).
     /// </summary>
     public async Task<AccountFlowResult> StartCheckoutAsync(string source, CancellationToken ct = default)
     {
@@ -102,23 +93,15 @@ public sealed class DeviceService : IPaywallProvider
         _settings.PendingCheckoutState = source;
         _settings.Save();
         CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.Activating);
-        var started = DateTime.UtcNow;
-        while (DateTime.UtcNow - started < ActivationCeiling)
+        // The poll refreshes the account's entitlements on each attempt.
+        if (_account.TaldaToId is { } taldaToId) await _entitlements.LogInAsync(taldaToId);
+        if (await new ActivationPoller(_account, _entitlements, _analytics).PollAsync(ct) == ActivationOutcome.Active)
         {
-            try
-            {
-                await Task.Delay(ActivationPollInterval, ct);
-                if (await _account.RefreshOwnershipAsync(DiskarooAccess.ReadKindFor(DiskarooRead.ActivationPoll), ct))
-                {
-                    _settings.PendingCheckoutState = null;
-                    _settings.IsPro = true;
-                    _settings.Save();
-                    CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.Activated);
-                    return new AccountFlowResult { Type = AccountFlowResultType.Success, IsPro = true, Message = "Pro access activated." };
-                }
-            }
-            catch (OperationCanceledException) { break; }
-            catch (Exception) { } // a failed read is retried on the next tick
+            _settings.PendingCheckoutState = null;
+            _settings.IsPro = true;
+            _settings.Save();
+            CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.Activated);
+            return new AccountFlowResult { Type = AccountFlowResultType.Success, IsPro = true, Message = "Pro access activated." };
         }
 
         CheckoutActivationStateChanged?.Invoke(CheckoutActivationState.StillPending);
