@@ -22,6 +22,9 @@ public static class Constants
         }
     }
 
+    /// <summary>The same <see cref="Version"/>, under the name the Windows version's files read.</summary>
+    public static string AppVersion => Version;
+
     /// Linux config root: $XDG_CONFIG_HOME (or the application data
     /// folder) combined with the app name.
     public static string ConfigDir

@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         StatusBar.SetTotals(0, 0, 0);
         StatusBar.SetScanState(ScanPhase.Ready, null);
         StatusBar.SetProBadge(Subscription.IsPro);
-        StatusBar.SetVersion($"Diskaroo v{Constants.Version}");
+        StatusBar.SetVersion($"Diskaroo v{Constants.AppVersion}");
 
         // The appearance is pushed once here. Later changes arrive through OnAppearanceChanged.
         var initialIsDark = ResolveIsDark(Settings.Appearance);
@@ -630,7 +630,9 @@ public partial class MainWindow : Window
             completeProps["file_count"] = scanTelemetry.FileCount;
             completeProps["folder_count"] = scanTelemetry.FolderCount;
             completeProps["bytes_scanned"] = scanTelemetry.Bytes;
-            completeProps["ssd"] = scanTelemetry.Ssd;
+            completeProps["ntfs"] = scanTelemetry.Ntfs;
+            completeProps["elevated"] = scanTelemetry.Elevated;
+            completeProps["nvme"] = scanTelemetry.Nvme;
             if (scanTelemetry.FallbackReason != TurboFallbackReason.None)
                 completeProps["fallback_reason"] = scanTelemetry.FallbackReason.ToString();
         }

@@ -291,14 +291,14 @@ public static class AnalyticsService
         // any caller values with the same names.
         resolved["app_slug"] = AppSlug;
         resolved["platform"] = Platform;
-        resolved["version"] = AppConstants.Version;
-        resolved["app_version"] = AppConstants.Version;
+        resolved["version"] = AppConstants.AppVersion;
+        resolved["app_version"] = AppConstants.AppVersion;
         resolved["install_channel"] = InstallChannel;
         resolved["distinct_id"] = distinctId;
         resolved["$os"] = "Windows";
-        resolved["$app_version"] = AppConstants.Version;
+        resolved["$app_version"] = AppConstants.AppVersion;
         resolved["$lib"] = $"{AppSlug}-windows";
-        resolved["$lib_version"] = AppConstants.Version;
+        resolved["$lib_version"] = AppConstants.AppVersion;
 
         if (IsSafeTaldaToId(context?.TaldaToId))
         {
@@ -332,8 +332,8 @@ public static class AnalyticsService
                 ["distinct_id"] = distinctId,
                 ["app_slug"] = AppSlug,
                 ["platform"] = Platform,
-                ["version"] = AppConstants.Version,
-                ["app_version"] = AppConstants.Version,
+                ["version"] = AppConstants.AppVersion,
+                ["app_version"] = AppConstants.AppVersion,
                 ["install_channel"] = InstallChannel,
                 ["properties"] = properties,
             };
@@ -350,7 +350,7 @@ public static class AnalyticsService
             };
             request.Headers.TryAddWithoutValidation("X-Lanvabex-App-Slug", AppSlug);
             request.Headers.TryAddWithoutValidation("X-Lanvabex-Platform", Platform);
-            request.Headers.TryAddWithoutValidation("X-Lanvabex-App-Version", AppConstants.Version);
+            request.Headers.TryAddWithoutValidation("X-Lanvabex-App-Version", AppConstants.AppVersion);
             // The session token is sent twice, once as a Bearer header and once as
             // X-Lanvabex-App-Session, and only when it is not blank.
             if (!string.IsNullOrWhiteSpace(sessionToken))

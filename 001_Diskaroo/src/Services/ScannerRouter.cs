@@ -5,6 +5,7 @@ namespace Diskaroo.Services;
 
 /// <summary>
 /// Mode is "turbo_parallel" or "classic". A classic mode can still carry a FallbackReason.
+/// The disk facts (Ssd, Ntfs, Elevated, Nvme) come from the Turbo scan; a classic scan leaves them false.
 /// </summary>
 public record ScannerTelemetry(
     string Mode,
@@ -13,7 +14,10 @@ public record ScannerTelemetry(
     long FolderCount,
     long Bytes,
     bool Ssd,
-    TurboFallbackReason FallbackReason);
+    TurboFallbackReason FallbackReason,
+    bool Ntfs = false,
+    bool Elevated = false,
+    bool Nvme = false);
 
 public record ScannerResult(FileNode Root, ScannerTelemetry Telemetry);
 
@@ -68,7 +72,10 @@ public class ScannerRouter
                 FolderCount: tr.FolderCount,
                 Bytes: tr.Bytes,
                 Ssd: tr.IsSsd,
-                FallbackReason: tr.FallbackReason));
+                FallbackReason: tr.FallbackReason,
+                Ntfs: tr.IsNtfs,
+                Elevated: tr.IsElevated,
+                Nvme: tr.IsNvme));
         }
 
         var root = await _classic.ScanAsync(rootPath, options, ct);

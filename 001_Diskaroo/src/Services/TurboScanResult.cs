@@ -11,6 +11,7 @@ public record TurboScanResult(
     TurboFallbackReason FallbackReason,
     bool IsNtfs,
     bool IsElevated,
+    bool IsNvme,
     bool IsSsd,
     long FileCount,
     long FolderCount,

@@ -33,6 +33,7 @@ public class TurboScanService
                 parallel ? TurboFallbackReason.None : TurboFallbackReason.RotationalDisk,
                 IsNtfs: IsNtfs(path),
                 IsElevated: Environment.IsPrivilegedProcess,
+                IsNvme: LinuxDiskInfo.IsNvme(path),
                 IsSsd: ssd == true,
                 FileCount: counters.Files,
                 FolderCount: counters.Folders,

@@ -32,6 +32,16 @@ public static class LinuxDiskInfo
         return null;
     }
 
+    /// <summary>True when the disk under the path is an NVMe drive; false when it is another disk or unknown.</summary>
+    public static bool IsNvme(string mountPath)
+    {
+        try
+        {
+            return DeviceForMount(mountPath) is { } dev && BaseBlockDevice(dev) is { } disk && disk.StartsWith("nvme", StringComparison.Ordinal);
+        }
+        catch { return false; }
+    }
+
     /// <summary>
     /// Picks the longest mount target that contains the path, so "/home/a" maps to a "/home" mount
     /// rather than "/". Only /dev-backed entries are considered.
