@@ -19,11 +19,17 @@ public class App : Application
 
     public IPaywallProvider PaywallProvider => DeviceService;
 
-    /// <summary>The Watcharoo tray icon; this version shows none, so closing the main window quits.</summary>
-    public FrameworkElement? TrayIcon { get; private set; }
+    /// <summary>The Watcharoo tray icon: while it shows, a Pro user's closed main window keeps Diskaroo running.</summary>
+    public TrayIcon? TrayIcon { get; private set; }
 
     /// <summary>Watcharoo (keep watching after the window closes) is a Pro feature.</summary>
     public bool CanRunWatcharoo() => PaywallProvider.IsPro;
+
+    public App()
+    {
+        // The brushes the screens read by key; FindResource throws for a key no dictionary holds.
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/Diskaroo.Wpf;component/AppResources.xaml", UriKind.Relative) });
+    }
 
     /// <summary>Lets the elevated instance that replaces this one take the single-instance lock.</summary>
     public void ReleaseSingleInstanceMutexForElevationHandover()
@@ -39,6 +45,9 @@ public class App : Application
         _singleInstance = new Mutex(true, Constants.BundleId, out var first);
         if (!first)
         {
+            // Another instance owns the mutex: this one holds no lock for OnExit to release.
+            _singleInstance.Dispose();
+            _singleInstance = null;
             Shutdown();
             return;
         }
@@ -57,10 +66,13 @@ public class App : Application
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow = new MainWindow();
         MainWindow.Show();
+        TrayIcon = new TrayIcon(Settings);
+        TrayIcon.InitializeTray();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        TrayIcon?.Dispose();
         AnalyticsService.Dispose();
         ReleaseSingleInstanceMutexForElevationHandover();
         base.OnExit(e);
