@@ -125,12 +125,14 @@ public static class CloudApi
             if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
             return store.Do(() => store.Of(Notes).RemoveAll(k => k.AccountId == a.Id && k.Id == id)) == 0 ? Store.Error(404, "not_found") : Results.NoContent();
         });
-        app.MapMethods("/api/stickily/stickis/{id}/attachment", new[] { "GET", "PUT" }, async (HttpRequest r, string id) =>
+        app.MapMethods("/api/stickily/stickis/{id}/attachment", new[] { "GET", "PUT", "DELETE" }, async (HttpRequest r, string id) =>
         {
             if (store.Caller(r) is not { } a) return Store.Error(401, "unauthorized");
             if (Note(a, id) is not { } k) return Store.Error(404, "not_found");
             if (r.Method == "GET")
                 return k.Data["_attachment"] is JsonNode n ? Results.Bytes(Convert.FromBase64String(n.GetValue<string>()), "application/octet-stream") : Store.Error(404, "not_found");
+            if (r.Method == "DELETE")
+                return store.Do(() => k.Data.Remove("_attachment")) ? Results.NoContent() : Store.Error(404, "not_found");
             using var ms = new MemoryStream();
             await r.Body.CopyToAsync(ms);
             store.Do(() => k.Data["_attachment"] = Convert.ToBase64String(ms.ToArray()));

@@ -203,11 +203,24 @@ public sealed class SyncService : IDisposable
         }
     }
 
-    /// <summary>
-    /// Takes a removed attachment off the service: the service keeps a Sticki's attachment under
-    /// the Sticki, so pushing the Sticki as it now stands (without one) removes it there.
-    /// </summary>
-    public Task DeleteRemoteAttachmentAsync(string id) => ListStickisAsync();
+    /// <summary>Removes a Sticki's attachment from the service; an unknown one is already gone.</summary>
+    public async Task DeleteRemoteAttachmentAsync(string id)
+    {
+        if (!_license.IsAuthenticated || string.IsNullOrEmpty(_license.BearerToken)) return;
+        try
+        {
+            using var request = Authed(HttpMethod.Delete, $"{_stickisUrl}/{Uri.EscapeDataString(id)}/attachment");
+            using var response = await _http.SendAsync(request).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.NotFound)
+            {
+                DiagnosticFailureLog.Sync("attachment_delete", 1, (int)response.StatusCode, "/api/stickily/stickis/{id}/attachment");
+            }
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            DiagnosticFailureLog.Sync("attachment_delete_network", 1, endpointPath: "/api/stickily/stickis/{id}/attachment");
+        }
+    }
 
     /// <summary>
     /// Downloads a Sticki's attachment into the account's attachments folder and returns its
