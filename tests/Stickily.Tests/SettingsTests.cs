@@ -34,6 +34,21 @@ public sealed class SettingsTests
         Assert.False(File.Exists(AppPaths.AutostartDesktopFile));
     }
 
+    /// <summary>The WPF App's pay-first state (PayFirstOnboardingState.Load) clears the claim on the settings the App
+    /// holds, so the App's next save keeps it cleared.</summary>
+    [Fact]
+    public void A_cleared_pay_first_claim_stays_cleared_after_the_apps_next_save()
+    {
+        var settings = AppSettings.Load();
+        settings.PayFirstPendingClaimToken = "claim-token";
+        settings.Save();
+
+        Onboarding.PayFirstOnboardingState.Load().ClearPendingPurchase();
+        settings.Save();
+
+        Assert.Null(AppSettings.Load().PayFirstPendingClaimToken);
+    }
+
     /// <summary>"Reset shortcuts to defaults" clicked in the open settings window: its three shortcut rows read the
     /// defaults at once.</summary>
     [Fact]

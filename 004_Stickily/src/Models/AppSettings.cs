@@ -53,7 +53,10 @@ public sealed class AppSettings
     /// <summary>The open note's height scale (1 = the base height).</summary>
     public double NoteHeightScale { get; set; } = 1.0;
 
-    public static AppSettings Load() => Load(AppPaths.SettingsFile);
+    /// <summary>The settings the running app last loaded from its file: the copy it holds and saves.</summary>
+    internal static AppSettings? Loaded { get; private set; }
+
+    public static AppSettings Load() => Loaded = Load(AppPaths.SettingsFile);
 
     internal static AppSettings Load(string path)
     {

@@ -17,8 +17,8 @@ public sealed class PayFirstOnboardingState
         this.settings = settings;
     }
 
-    /// <summary>The state over the settings on disk.</summary>
-    public static PayFirstOnboardingState Load() => new(AppSettings.Load());
+    /// <summary>The state over the settings the app holds (read from disk when none were loaded yet).</summary>
+    public static PayFirstOnboardingState Load() => new(AppSettings.Loaded ?? AppSettings.Load());
 
     public string? PendingClaimToken => settings.PayFirstPendingClaimToken;
 
