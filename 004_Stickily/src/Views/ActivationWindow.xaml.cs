@@ -18,6 +18,9 @@ namespace Stickily.Views
         private readonly string _source;
         private bool _busy;
         private string? _lastOrderId;
+        /// <summary>How long a checkout's activation is polled for, as the GTK checkout waits.</summary>
+        private static readonly TimeSpan ActivationWait = TimeSpan.FromMinutes(2);
+        private readonly CancellationTokenSource _closing = new();
 
         public ActivationWindow(AppSettings settings, LicenseService licenseService, DeviceService deviceService, string source = "tray")
         {
@@ -32,6 +35,8 @@ namespace Stickily.Views
             // The band's Sync purchases button reuses the window's restore path, including its
             // sign-in step and busy guard. The returned task is not awaited.
             ActivationBand.OnSyncPurchases = () => _ = Restore_ClickAsync();
+            // Closing the window leaves a running activation poll.
+            Closed += (_, _) => _closing.Cancel();
             RefreshState();
 
             MouseLeftButtonDown += (_, e) =>
@@ -137,7 +142,34 @@ namespace Stickily.Views
                 ShowResult(result, "Done.");
                 _lastOrderId = result.Url;
                 RefreshState();
+                if (manager is not null)
+                {
+                    ActivationBand.Finish(await PollActivationAsync(manager, mode, result));
+                    RefreshState();
+                }
             });
+        }
+
+        /// <summary>
+        /// Where the action's activation ends. A trial or a sync has already read access again, so its own result
+        /// decides: Pro is Entitled, anything else Failed. A checkout opened in the browser is polled until the
+        /// service activates Pro (Entitled) or the wait runs out (Failed); closing the window leaves it (Abandoned).
+        /// </summary>
+        private async Task<ActivationState> PollActivationAsync(TaldaToManager manager, ActivationBand.BandMode mode, AccountActionResult result)
+        {
+            if (result.Type == AccountActionResultType.Cancelled) return ActivationState.Abandoned;
+            if (result.Type == AccountActionResultType.Success && result.IsPro) return ActivationState.Entitled;
+            if (result.Type != AccountActionResultType.Success || mode != ActivationBand.BandMode.Purchase || result.Url is null)
+            {
+                return ActivationState.Failed;
+            }
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
+            wait.CancelAfter(ActivationWait);
+            if (await manager.WaitForActivationAsync(Constants.ProEntitlementIds[0], wait.Token))
+            {
+                return ActivationState.Entitled;
+            }
+            return _closing.IsCancellationRequested ? ActivationState.Abandoned : ActivationState.Failed;
         }
 
         /// <summary>
