@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Text;
 using TaldaTo;
 
@@ -6,7 +5,8 @@ namespace Stickily.Services;
 
 /// <summary>
 /// Watches the licence service's account manager: carries the device id forward as the install id,
-/// restores any saved session, and keeps event handlers attached until it is disposed.
+/// restores any saved session, and logs the service's deprecation notice until it is disposed. The
+/// App hooks the manager's account and entitlement changes itself.
 /// </summary>
 public sealed class TaldaToObserver : IAsyncDisposable
 {
@@ -17,7 +17,6 @@ public sealed class TaldaToObserver : IAsyncDisposable
     private TaldaToObserver(TaldaToManager manager)
     {
         _manager = manager;
-        _manager.PropertyChanged += OnManagerPropertyChanged;
         _manager.DeprecationNoticeReceived += OnDeprecationNoticeReceived;
     }
 
@@ -49,19 +48,14 @@ public sealed class TaldaToObserver : IAsyncDisposable
         return observer;
     }
 
-    private static void OnManagerPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-    }
-
     private static void OnDeprecationNoticeReceived(object? sender, LibVersionPolicy policy)
     {
         StickilyLog.Warn("auth", $"The account service asks for TaldaTo {policy.MinVersion} or newer.");
     }
 
-    /// <summary>Handlers are removed before the manager is disposed, so no events reach them during teardown.</summary>
+    /// <summary>The handler is removed before the manager is disposed, so no event reaches it during teardown.</summary>
     public async ValueTask DisposeAsync()
     {
-        _manager.PropertyChanged -= OnManagerPropertyChanged;
         _manager.DeprecationNoticeReceived -= OnDeprecationNoticeReceived;
         await _manager.DisposeAsync().ConfigureAwait(false);
     }
