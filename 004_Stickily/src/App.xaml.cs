@@ -57,7 +57,7 @@ public partial class App : Application
         // MUST run before Application.OnStartup — Velopack restarts the process
         // for first-run + post-update, and the SDK initializer needs to see the
         // hook args before WPF kicks off any UI work.
-        VelopackUpdateProvider.HandleStartup(e.Args);
+        UpdateProviderRegistry.HandleStartup();
 
         base.OnStartup(e);
         InstallCrashHandlers();
@@ -116,8 +116,8 @@ public partial class App : Application
 
         // Bind analytics identity providers BEFORE InitializePostHog.
         Stickily.Services.Analytics.ConfigureAppEvents(
-            bearer: () => _licenseService.BearerToken,
-            baseProperties: BuildAnalyticsDefaults
+            bearerTokenProvider: () => _licenseService.BearerToken,
+            identityProvider: BuildAnalyticsDefaults
         );
 
         // This first call opts out or creates the PostHog client before the paywall provider
@@ -181,12 +181,11 @@ public partial class App : Application
 
         // Final PostHog reconfigure now that License/Device services exist.
         RefreshAnalyticsState();
-        // This runs after the second analytics refresh, so the update_installed event is sent by a
-        // configured client.
-        var velopack = new VelopackUpdateProvider(_settings);
-        velopack.TrackInstalledUpdateIfNeeded(_settings);
+        // This runs after the second analytics refresh, so the event is attributed with the
+        // license-based id when one exists.
+        UpdateProviderRegistry.TrackInstalledUpdateIfNeeded(AnalyticsDistinctId());
 
-        _updateProvider = velopack;
+        _updateProvider = UpdateProviderRegistry.Create(_settings.BetaUpdatesEnabled);
         _trayIcon = new TrayIcon(
             _settings,
             _stickiStore,
@@ -626,7 +625,7 @@ public partial class App : Application
             }
             try
             {
-                await _licenseService.GetAccountEntitlementsAsync();
+                await _licenseService.RefreshAccountEntitlementsAsync();
             }
             catch (Exception ex)
             {
@@ -759,7 +758,7 @@ public partial class App : Application
     {
         // The old loop is stopped first so two providers never poll at the same time.
         _updateProvider?.StopPeriodicChecks();
-        _updateProvider = new VelopackUpdateProvider(_settings);
+        _updateProvider = new VelopackUpdateProvider(_settings.BetaUpdatesEnabled);
         _updateProvider.StartPeriodicChecks();
         return _updateProvider;
     }
@@ -955,6 +954,7 @@ public partial class App : Application
         _autoStickiService?.Dispose();
         _syncService?.Dispose();
         _licenseService?.Dispose();
+        _deviceService?.Dispose();
         // The gate is released last, so a new launch cannot acquire it while this process is still
         // tearing down.
         _gate?.ReleaseAndDispose();

@@ -1028,6 +1028,7 @@ sealed class StickilyApp
             _syncService?.Dispose();
             _licenseService?.Dispose();
             PaywallProvider?.Dispose();
+            _deviceService?.Dispose();
             Stickily.Services.Analytics.Dispose();
             _verboseExpiryTimer?.Dispose();
             // The firehose dispose is started but not awaited, so quitting does not wait on it.

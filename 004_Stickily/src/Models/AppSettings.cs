@@ -54,7 +54,7 @@ public sealed class AppSettings
     public double NoteHeightScale { get; set; } = 1.0;
 
     /// <summary>The settings the running app last loaded from its file: the copy it holds and saves.</summary>
-    internal static AppSettings? Loaded { get; private set; }
+    public static AppSettings? Loaded { get; private set; }
 
     public static AppSettings Load() => Loaded = Load(AppPaths.SettingsFile);
 

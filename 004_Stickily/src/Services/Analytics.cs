@@ -33,10 +33,10 @@ public static class Analytics
         if (optedOut) DisposeQuietly(Interlocked.Exchange(ref _client, null));
     }
 
-    public static void ConfigureAppEvents(Func<string?> bearer, Func<Dictionary<string, object?>> baseProperties)
+    public static void ConfigureAppEvents(Func<string?> bearerTokenProvider, Func<Dictionary<string, object?>> identityProvider)
     {
-        _bearer = bearer;
-        _baseProperties = baseProperties;
+        _bearer = bearerTokenProvider;
+        _baseProperties = identityProvider;
     }
 
     public static void Track(string distinctId, string eventName, Dictionary<string, object?>? properties = null)

@@ -3,7 +3,7 @@ using Stickily.Models;
 namespace Stickily.Services;
 
 /// <summary>This device's identity: an id created once and kept in the settings, and a name worked out at each start.</summary>
-public sealed class DeviceService
+public sealed class DeviceService : IDisposable
 {
     public string CurrentDeviceId { get; }
     public string CurrentDeviceName { get; }
@@ -20,6 +20,14 @@ public sealed class DeviceService
         CurrentDeviceId = settings.DeviceId;
         // Never saved, so renaming the machine changes the name but not the id.
         CurrentDeviceName = DetermineDeviceName();
+    }
+
+    /// <summary>
+    /// The apps' quit path releases the service. The id lives in the settings and the name is read
+    /// once at start, so nothing stays open to close.
+    /// </summary>
+    public void Dispose()
+    {
     }
 
     /// <summary>The machine name, then the DNS host name, then a fixed label; blank results are skipped.</summary>

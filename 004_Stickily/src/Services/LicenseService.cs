@@ -32,6 +32,7 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
     private readonly ILanvabexStorage _storage;
     private readonly TaldaToManager _manager;
     private readonly OnboardingAccountBinding _onboarding;
+    private IReadOnlyList<string> _accountEntitlements = [];
 
     /// <summary>Fires after the account or its access changed, on whichever thread the change landed.</summary>
     public event Action? EntitlementChanged;
@@ -304,10 +305,21 @@ public sealed class LicenseService : IStickiAccountContext, IDisposable
         }
     }
 
-    /// <summary>The other apps this account holds active purchases for (display only, never a gate).</summary>
-    public IReadOnlyList<string> CrossAppEntitlements() => _manager.Entitlements
-        .Where(e => e.Active && e.Store is not null && e.App is { Length: > 0 } app && app != AppSlug)
-        .Select(e => e.App!).Distinct().ToList();
+    /// <summary>
+    /// The account's active entitlements other than this app's Pro and the bundle, as last refreshed
+    /// (display only, never a gate); none while signed out.
+    /// </summary>
+    public IReadOnlyList<string> CrossAppEntitlements() => !IsAuthenticated ? [] : _accountEntitlements
+        .Where(k => !string.Equals(k, Constants.ProEntitlementIds[0], StringComparison.OrdinalIgnoreCase)
+                 && !string.Equals(k, "lanvabex_premium", StringComparison.OrdinalIgnoreCase))
+        .ToList();
+
+    /// <summary>Reads the account-wide entitlements again for <see cref="CrossAppEntitlements"/>; a failed read keeps the last ones.</summary>
+    public async Task RefreshAccountEntitlementsAsync()
+    {
+        if (await GetAccountEntitlementsAsync().ConfigureAwait(false) is { } account)
+            _accountEntitlements = account.ActiveEntitlements;
+    }
 
     private string TrialKey() => string.IsNullOrEmpty(TaldaToId) ? InstallId ?? _device.CurrentDeviceId : TaldaToId;
 

@@ -23,18 +23,34 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
     private Timer? _timer;
 
     public VelopackUpdateProvider(AppSettings settings)
+        : this(settings, ResolvedBeta(settings))
+    {
+    }
+
+    /// <summary>The Windows App's form: the channel its caller read, over the settings the app holds.</summary>
+    public VelopackUpdateProvider(bool betaUpdatesEnabled)
+        : this(AppSettings.Loaded ?? AppSettings.Load(), betaUpdatesEnabled)
+    {
+    }
+
+    private VelopackUpdateProvider(AppSettings settings, bool betaUpdatesEnabled)
     {
         _settings = settings;
-        // The installed build's own channel seeds an undecided beta choice; the channel is stated
-        // on every run and a downgrade is never allowed.
-        settings.ResolveBetaUpdates(InstalledIsPrerelease());
-        var channel = settings.BetaUpdatesEnabled ? "linux-beta" : "linux";
+        // The channel is stated on every run and a downgrade is never allowed.
+        var channel = betaUpdatesEnabled ? "linux-beta" : "linux";
         _updateManager = new UpdateManager(FeedUrl, new UpdateOptions
         {
             ExplicitChannel = channel,
             AllowVersionDowngrade = UpdateChannelPolicy.AllowVersionDowngrade,
         });
         Log("info", "Update channel = " + channel);
+    }
+
+    /// <summary>The installed build's own channel seeds an undecided beta choice.</summary>
+    private static bool ResolvedBeta(AppSettings settings)
+    {
+        settings.ResolveBetaUpdates(InstalledIsPrerelease());
+        return settings.BetaUpdatesEnabled;
     }
 
     /// <summary>Velopack's install/update hooks; a failure is logged and startup goes on.</summary>
@@ -65,17 +81,20 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
         }
     }
 
+    /// <summary>Reports a staged update's install under this device's id.</summary>
+    public void TrackInstalledUpdateIfNeeded(AppSettings settings) => TrackInstalledUpdateIfNeeded(settings, settings.DeviceId ?? "");
+
     /// <summary>
-    /// Reports the update staged before this start once the running build is it; a marker the
-    /// running build has moved past without reaching is dropped.
+    /// Reports the update staged before this start once the running build is it, attributed to
+    /// <paramref name="distinctId"/>; a marker the running build has moved past without reaching is dropped.
     /// </summary>
-    public void TrackInstalledUpdateIfNeeded(AppSettings settings)
+    public static void TrackInstalledUpdateIfNeeded(AppSettings settings, string distinctId)
     {
         if (settings.StagedUpdateToVersion is not { } to) return;
         var from = settings.StagedUpdateFromVersion ?? "";
         if (UpdateVersions.IsSameBuild(Constants.Version, to))
         {
-            Analytics.Track(settings.DeviceId ?? "", "update_installed", new Dictionary<string, object?>
+            Analytics.Track(distinctId, "update_installed", new Dictionary<string, object?>
             {
                 ["from_version"] = from,
                 ["to_version"] = to,
