@@ -1,14 +1,18 @@
 using System.Windows;
 using System.Windows.Automation;
-using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using GalviRex;
 using Stickily.Models;
 using Stickily.Services;
+using TaldaTo.Offer;
 
 namespace Stickily.Views;
 
 /// <summary>
-/// The once-only welcome a newly signed-in account sees: the promise, the account it is signed in
-/// as and Get started, which closes it. The caller records that it was seen when it closes.
+/// The once-only welcome a newly signed-in account sees: the shared <see cref="LanvabexWelcomeScreen"/> with
+/// Sticki.ly's name, promise, mark and accent; Get started closes it. The caller records that it was seen when it
+/// closes.
 /// </summary>
 public sealed class WelcomeWindow : Window
 {
@@ -22,16 +26,26 @@ public sealed class WelcomeWindow : Window
         Background = StickiTheme.CreamBrush;
         AutomationProperties.SetAutomationId(this, "WelcomeWindow");
 
-        var column = new StackPanel { Margin = new Thickness(28) };
-        column.Children.Add(new TextBlock { Text = "Welcome to Sticki.ly", FontFamily = StickiTheme.SansFont, FontSize = 22, FontWeight = FontWeights.Bold, Foreground = StickiTheme.InkBrush });
-        column.Children.Add(new TextBlock { Text = "Sticky notes that follow you to every device.", FontFamily = StickiTheme.SansFont, FontSize = 14, Foreground = StickiTheme.InkBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });
-        if (licenseService.AccountEmail is { Length: > 0 } email)
-            column.Children.Add(new TextBlock { Text = $"Signed in as {email}", FontFamily = StickiTheme.SansFont, FontSize = 12, Foreground = StickiTheme.InkBrush, Opacity = 0.65, Margin = new Thickness(0, 12, 0, 0) });
-        var getStarted = new Button { Content = "Get started", IsDefault = true, Padding = new Thickness(18, 8, 18, 8), Margin = new Thickness(0, 20, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
-        getStarted.Click += (_, _) => Close();
-        column.Children.Add(getStarted);
-        Content = column;
+        var screen = new LanvabexWelcomeScreen
+        {
+            AppName = "Sticki.ly",
+            Promise = "Sticky notes that follow you to every device.",
+            AppIcon = LoadAppIcon(),
+            AppTheme = OfferTheme.For("stickily"),
+            PrivacyUri = new Uri("https://legal.example/privacy/stickily"),
+            TermsUri = new Uri("https://legal.example/terms/stickily"),
+            Margin = new Thickness(28),
+        };
+        screen.GetStartedRequested += (_, _) => Close();
+        Content = screen;
 
         Analytics.Track(licenseService.AnalyticsId(), "welcome_viewed", new Dictionary<string, object?> { ["app_slug"] = "stickily" });
+    }
+
+    /// <summary>The app mark the GTK project embeds; no mark when it cannot be read.</summary>
+    private static ImageSource? LoadAppIcon()
+    {
+        using var stream = typeof(StickiTheme).Assembly.GetManifestResourceStream("Stickily.Assets.stickily-icon-256.png");
+        return stream is null ? null : BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
     }
 }
