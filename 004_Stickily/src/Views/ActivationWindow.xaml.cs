@@ -165,9 +165,17 @@ namespace Stickily.Views
             }
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
             wait.CancelAfter(ActivationWait);
-            if (await manager.WaitForActivationAsync(Constants.ProEntitlementIds[0], wait.Token))
+            try
             {
-                return ActivationState.Entitled;
+                if (await manager.WaitForActivationAsync(Constants.ProEntitlementIds[0], wait.Token))
+                {
+                    return ActivationState.Entitled;
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                StickilyLog.Warn("activation", "WaitForActivationAsync failed; the band offers Sync purchases", ex);
+                return ActivationState.Failed;
             }
             return _closing.IsCancellationRequested ? ActivationState.Abandoned : ActivationState.Failed;
         }
