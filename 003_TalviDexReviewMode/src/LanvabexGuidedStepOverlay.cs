@@ -74,7 +74,9 @@ public sealed class LanvabexGuidedStepOverlay : Box
             }
             var parent = GetParent();
             double height = parent?.GetHeight() ?? 0;
-            Measure(Orientation.Vertical, WidthRequest, out _, out int cardHeight, out _, out _);
+            Measure(Orientation.Vertical, WidthRequest, out _, out int measured, out _, out _);
+            // The measure counts the margins, which hold the card's last place: they are not its height.
+            int cardHeight = measured - MarginTop - MarginBottom;
             bool below = height <= 0 || a.Bottom + Gap + cardHeight <= height;
             MarginStart = (int)Math.Max(Gap, a.X);
             MarginTop = (int)Math.Max(Gap, below ? a.Bottom + Gap : a.Y - Gap - cardHeight);

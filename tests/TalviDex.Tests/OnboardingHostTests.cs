@@ -43,6 +43,25 @@ public sealed class OnboardingHostTests
     }
 
     [Fact]
+    public void A_guided_card_placed_again_each_frame_stays_just_below_its_anchor()
+    {
+        var (host, container, window, button) = Open();
+        button.MarginTop = 150;
+        host.RegisterAnchor("scan_home", button);
+        GtkSession.Pump(() => host.AnchorFrame(new AnchorRef("scan_home")) is { Y: 150 });
+        var frame = host.AnchorFrame(new AnchorRef("scan_home"))!.Value;
+        var step = new GuidedExperienceStep("scan", "Scan your first folder", "Start with your Home folder.", new AnchorRef("scan_home"), "scan_started", default, false, null);
+        _ = host.PresentAsync(new ExperienceStepContext(step, frame, Array.Empty<AnchorRect>(), 0, 2, false, null), CancellationToken.None);
+        Assert.True(GtkSession.Pump(() => Card(container) is { } shown && shown.GetMapped()));
+        var card = Card(container)!;
+        // The host places the card again on the frames after it is shown; each time it is put in the same place.
+        var end = DateTime.UtcNow.AddMilliseconds(500);
+        GtkSession.Pump(() => DateTime.UtcNow > end);
+        Assert.Equal((int)frame.Bottom + 12, card.MarginTop);
+        window.Destroy();
+    }
+
+    [Fact]
     public async Task Skip_on_an_optional_step_ends_it_as_skipped_and_takes_the_card_down()
     {
         var (host, container, window, _) = Open();
