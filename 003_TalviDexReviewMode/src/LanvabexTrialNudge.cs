@@ -19,6 +19,8 @@ public sealed class LanvabexTrialNudge : LanvabexOfferView
     public LanvabexTrialNudge(OfferTheme theme) : base(theme)
     {
         Content.InsertChildAfter(remainingLabel, Content.GetFirstChild());
+        // The footer (Restore purchases, Sign out) is the column's last row; no nudge caller answers it, so it is not shown.
+        Content.GetLastChild()!.Visible = false;
         Content.Append(GtkUi.Cta("Keep trying for free", "flat", () =>
         {
             Journey?.Emit("trial_nudge_choice", ("choice", "keep_trying"));

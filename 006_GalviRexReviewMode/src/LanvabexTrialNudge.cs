@@ -20,6 +20,8 @@ public sealed class LanvabexTrialNudge : LanvabexOfferView
     public LanvabexTrialNudge()
     {
         Column.Children.Insert(1, remainingLabel);
+        // The footer (Restore purchases, Sign out) is the column's last row; no nudge caller answers it, so it is not shown.
+        Column.Children[Column.Children.Count - 1].Visibility = Visibility.Collapsed;
         Column.Children.Add(Link("Keep trying for free", () =>
         {
             Journey?.Emit("trial_nudge_choice", ("choice", "keep_trying"));

@@ -66,6 +66,7 @@ public sealed class OfferScreensTests
         var window = GtkSession.Open(nudge);
         Assert.Equal(1, shown);
         Assert.True(GtkSession.Shows(nudge, "3 days left in your trial"));
+        Assert.False(GtkSession.FindButton(nudge, "Restore purchases")!.GetMapped() || GtkSession.FindButton(nudge, "Sign out")!.GetMapped());
         GtkSession.Click(GtkSession.FindButton(nudge, "Keep trying for free"));
         Assert.Equal(1, kept);
         window.Destroy();
