@@ -175,8 +175,6 @@ internal sealed class LoginFirstWindow : ApplicationWindow
         if (_shownStep == OnboardingFlowViewModel.FlowStep.Experience && _vm.Step != _shownStep)
             _flow?.EndRun(ExperienceStepOutcome.Aborted);
         _shownStep = _vm.Step;
-        if (_vm.Step == OnboardingFlowViewModel.FlowStep.Welcome) _flow?.EmitWelcomeShown();
-        if (_vm.Step == OnboardingFlowViewModel.FlowStep.SignIn) _flow?.EmitLoginScreenShown();
         SyncHold();
     }
 
