@@ -94,6 +94,19 @@ public sealed class DocumentTests(StandInServer server)
     }
 
     [Fact]
+    public void Vim_dollar_from_gtk_moves_to_the_line_end()
+    {
+        // GTK sends the dollar keyval for Shift+4; the editor's key map hands it to vim as Shift+D4.
+        global::Gtk.Module.Initialize();
+        var editor = new Views.Editor.MarkdownSourceEditor { Text = "line one\nline two", CaretIndex = 0 };
+        var vim = new VimModeController(editor, () => { }, () => { }) { IsEnabled = true };
+
+        Assert.True(vim.HandleKey(Views.Editor.GdkKeyMap.MapKey(0x24), Views.Editor.GdkKeyMap.MapModifiers(Gdk.ModifierType.ShiftMask)));
+        Assert.Equal("line one\nline two", editor.Text);
+        Assert.Equal("line one".Length, editor.CaretIndex);
+    }
+
+    [Fact]
     public void Source_editor_iterators_are_freed_by_gtk_after_collection()
     {
         // The editor's caret and selection reads hand GTK-filled iterators to owned handles; their

@@ -17,6 +17,7 @@ internal static class GdkKeyMap
     private const uint GdkKeyPeriod = 0x002e;
     private const uint GdkKeySemicolon = 0x003b;
     private const uint GdkKeyColon = 0x003a;
+    private const uint GdkKeyDollar = 0x0024;
     private const uint GdkKeyLowerA = 0x0061;
     private const uint GdkKeyLowerZ = 0x007a;
     private const uint GdkKey0 = 0x0030;
@@ -58,6 +59,8 @@ internal static class GdkKeyMap
             case GdkKeySemicolon:
             case GdkKeyColon:
                 return Services.Editor.Key.OemSemicolon;
+            case GdkKeyDollar:
+                return Services.Editor.Key.D4;
         }
 
         // Keypad digits are checked before the main row; both ranges assume the Key enum keeps its
