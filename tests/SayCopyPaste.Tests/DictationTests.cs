@@ -57,11 +57,13 @@ public sealed class DictationTests(SayCopyPasteFixture fixture) : IAsyncLifetime
     }
 
     /// <summary>A refusal the service gives mid-dictation (402: the account's purchase ended after access was read)
-    /// opens the upsell and goes out under the refusal's reason, not as no speech.</summary>
+    /// opens the upsell, goes out under the refusal's reason, not as no speech, and leaves Settings → Account reading
+    /// what the account has, not the Pro an earlier dictation's answer recorded.</summary>
     [Fact]
-    public async Task A_refusal_during_dictation_opens_the_upsell_and_is_reported_as_one()
+    public async Task A_refusal_during_dictation_opens_the_upsell_is_reported_and_ends_the_pro_reading()
     {
         await fixture.SignInAsync(paid: true);
+        await DictateAsync(ctrl: false);
         (await fixture.Http.PostAsJsonAsync(fixture.Url + "/test/entitlements", new { email = fixture.Email, app = "saycopypaste", paid = false })).EnsureSuccessStatusCode();
         string? upsell = null;
         orchestrator.UpsellRequested += reason => upsell = reason;
@@ -78,6 +80,12 @@ public sealed class DictationTests(SayCopyPasteFixture fixture) : IAsyncLifetime
         for (var i = 0; i < 50 && !(await fixture.Http.GetStringAsync(fixture.Url + "/test/log/capture")).Contains(refused); i++)
             await Task.Delay(100);
         Assert.Contains(refused, await fixture.Http.GetStringAsync(fixture.Url + "/test/log/capture"));
+        // The upsell re-reads access; the Account pane then derives its line as MainWindowViewModel does.
+        var auth = CentralAuthService.Instance;
+        await auth.ReadAccessAsync(TaldaTo.LanvabexEntitlementReadKind.ForceFreshAfterMutation);
+        var pane = ViewModels.MainWindowViewModel.DeriveAccountPane(auth.IsSignedIn, auth.Email, auth.HasActiveEntitlement, SubscriptionService.Instance.ServerReportedPro, SubscriptionService.Instance.TrialActive);
+        Assert.EndsWith("· Not subscribed", pane.StatusLine);
+        Assert.True(pane.ShowUpgrade);
     }
 
     [Fact]

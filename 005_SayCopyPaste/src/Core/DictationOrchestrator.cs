@@ -182,6 +182,8 @@ public sealed class DictationOrchestrator : IDisposable
         }
         catch (SubscriptionRequiredException ex)
         {
+            // The refusal is the server's word that the account is not paid Pro, as a success's IsPaidPro is.
+            SubscriptionService.Instance.ApplyServerState(false);
             Fail(ex.Message, null, "dictation_requires_pro");
             UpsellRequested?.Invoke(ex.Message);
         }
