@@ -2,6 +2,7 @@
 // to {HostUrl}/capture/ in PostHog's capture format; Dispose waits briefly for the sends in flight.
 using System.Net.Http.Json;
 using Microsoft.Extensions.Options;
+using PostHog.Library;
 
 namespace PostHog;
 
@@ -22,15 +23,7 @@ public sealed class PostHogClient : IPostHogClient
 
     public bool Capture(string distinctId, string eventName, Dictionary<string, object?>? properties = null)
     {
-        var body = new Dictionary<string, object?>
-        {
-            ["api_key"] = _options.ProjectApiKey,
-            ["event"] = eventName,
-            ["distinct_id"] = distinctId,
-            ["properties"] = properties ?? new Dictionary<string, object?>(),
-            ["timestamp"] = DateTimeOffset.UtcNow.ToString("O"),
-        };
-        var send = SendAsync(body);
+        var send = SendAsync(CapturePayload.For(_options.ProjectApiKey, distinctId, eventName, properties));
         lock (_pending)
         {
             _pending.RemoveAll(t => t.IsCompleted);

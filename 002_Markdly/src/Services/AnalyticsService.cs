@@ -7,6 +7,7 @@ using Markdly.Models;
 using Markdly.Utilities;
 using Microsoft.Extensions.Options;
 using PostHog;
+using PostHog.Library;
 
 namespace Markdly.Services;
 
