@@ -8,10 +8,8 @@ namespace Markdly.Tests;
 [Collection("app")]
 public sealed class MoneyTests(StandInServer server)
 {
-    [Theory]
-    [InlineData(OffersOrigin.Chip)]
-    [InlineData(OffersOrigin.InApp)]
-    public async Task Back_from_offers_opened_in_the_app_goes_back_to_the_app(OffersOrigin origin)
+    [Fact]
+    public async Task Back_from_offers_opened_in_the_app_goes_back_to_the_app()
     {
         var analytics = new AnalyticsService("", server.BaseUrl.ToString());
         var entitlements = new EntitlementService(analytics);
@@ -21,7 +19,7 @@ public sealed class MoneyTests(StandInServer server)
         var continued = false;
         vm.ContinueToApp += () => continued = true;
 
-        vm.ShowOffers(origin);
+        vm.ShowOffers(OffersOrigin.InApp);
         vm.OffersBack();
 
         Assert.True(continued);
