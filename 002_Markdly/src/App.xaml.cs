@@ -92,11 +92,11 @@ public partial class App : Application
     internal AccountFacts AccountFactsNow() {
         var manager = _taldaToObserver?.Manager;
         return new AccountFacts(
-            ManagerResolved: manager is not null,
-            LaunchRestoreObserved: _taldaToObserver?.LaunchRestore is not null,
-            SessionState: manager?.CurrentState ?? TaldaToManager.State.Uninitialized,
-            SessionStorageStatus: manager?.SessionStorageStatus ?? TaldaTo.StorageReadStatus.Missing,
-            AccessState: manager != null ? manager.AccessState.Kind : TaldaTo.Onboarding.AccessStateKind.Unknown);
+            HasAccountService: manager is not null,
+            RestoreAnswered: _taldaToObserver?.LaunchRestore is not null,
+            SessionState: manager?.CurrentState ?? TaldaToManager.State.SignedOut,
+            SessionStorage: manager?.SessionStorageStatus ?? TaldaTo.StorageReadStatus.Missing,
+            Access: manager != null ? manager.AccessState.Kind : TaldaTo.Onboarding.AccessStateKind.Unknown);
     }
 
     /// <summary>The Retry button of the account stage: a restore that has not resolved is run
@@ -104,7 +104,7 @@ public partial class App : Application
     internal async System.Threading.Tasks.Task<AccountFacts> RetryAccountAsync() {
         var observer = await EnsureAccountAsync();
         if (observer is null) return AccountFactsNow();
-        if (observer.LaunchRestore is null || observer.Manager.CurrentState == TaldaToManager.State.ResolveFailed)
+        if (observer.LaunchRestore is null || observer.Manager.CurrentState == TaldaToManager.State.SessionStorageUnavailable)
             await observer.RetryRestoreAsync(HoldRestoreBudget, default);   // HoldRestoreBudget
         if (_onboarding is null || _onboarding.Storage is null && observer.Storage is not null)
             _onboarding = OnboardingRuntime.Create(_settings!, observer);
@@ -162,12 +162,12 @@ public partial class App : Application
 
     private void CheckForPurchaseOnResume() {
         var now = DateTime.UtcNow;
-        var action = Markdly.Onboarding.PurchaseWatch.OnResume(TrialActive: true,
-            WindowElapsed: _paywall!.LastCheckoutOpenedUtc is { } opened ? now - opened : null,
-            Polling: _paywall.IsActivationPollRunning || Volatile.Read(ref _activationInFlight) != 0);
-        if (action == Markdly.Onboarding.PurchaseCheck.Passive) {
+        var action = Markdly.Onboarding.PurchaseWatch.OnResume(trialRunning: true,
+            sinceCheckoutOpened: _paywall!.LastCheckoutOpenedUtc is { } opened ? now - opened : null,
+            pollRunning: _paywall.IsActivationPollRunning || Volatile.Read(ref _activationInFlight) != 0);
+        if (action == Markdly.ViewModels.PurchaseWatchKind.Passive) {
             _ = CheckForPurchaseAsync();
-        } else if (action == Markdly.Onboarding.PurchaseCheck.Activation) {
+        } else if (action == Markdly.ViewModels.PurchaseWatchKind.Activation) {
             // This uses the same 45-second throttle and in-flight flag as the not-unlocked path,
             // so both paths share one poll.
             if (now - _lastFocusRearmUtc < FocusRefreshMinInterval) return;
@@ -356,13 +356,13 @@ public partial class App : Application
     /// <summary>Performs the one window the launch decision produced, on the resolved state only.</summary>
     private void RouteFirstWindow(LaunchSequence.Plan plan) {
         switch (plan.Route) {
-        case LaunchRoute.EnterApp:
+        case LaunchRoute.App:
             // The manager's entitlement snapshot is applied before the main window opens, so the
             // window starts with resolved access.
             _paywall!.ApplyManagerEntitlementSnapshot();
             ShowMainWindow(runExperience: false);
             break;
-        case LaunchRoute.RunExperience:
+        case LaunchRoute.Experience:
             _paywall!.ApplyManagerEntitlementSnapshot();
             ShowMainWindow(runExperience: true);
             break;
@@ -774,7 +774,7 @@ public partial class App : Application
         NoteEntitlementResult(result);
     }
 
-    private void OnPaywallEntitlementsChanged(object? sender, EntitlementsChangedEventArgs e) {
+    private void OnPaywallEntitlementsChanged(object? sender, Lanvabex.Paywall.EntitlementsChangedEventArgs e) {
         MarkdlyDiagnosticLog.Info("activation", $"Paywall.EntitlementsChanged: IsPro={e.IsPro}");
     }
 

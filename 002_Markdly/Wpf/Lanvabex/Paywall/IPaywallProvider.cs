@@ -14,6 +14,11 @@ public interface IPaywallProvider
 
     bool IsHardBlocked { get; }
 
+    /// <summary>When a checkout was last opened in the browser; null before any.</summary>
+    DateTime? LastCheckoutOpenedUtc { get; }
+
+    bool IsActivationPollRunning { get; }
+
     Task<AccountFlowResult> SignInAsync(string source, ProviderHint? provider = null, CancellationToken ct = default);
 
     Task<AccountFlowResult> SignInAsync(string source, CancellationToken ct);
@@ -37,4 +42,19 @@ public interface IPaywallProvider
 
     /// <summary>Waits for a purchase to activate; true once it has.</summary>
     Task<bool> PollActivationAsync(CancellationToken ct);
+
+    /// <summary>One passive read for a purchase made outside Markdly.</summary>
+    Task CheckForPurchaseAsync(CancellationToken ct);
+
+    /// <summary>The store subscriber's entitlements read again (never an access decision).</summary>
+    Task RefreshSecondaryEntitlementAsync(string reason);
+
+    /// <summary>Maps the store's customer to the signed-in account.</summary>
+    Task SyncCustomerIdentityAsync(string taldaToId);
+
+    /// <summary>Picks up a browser sign-in or checkout an earlier run left pending.</summary>
+    void ResumePendingBrowserAuthIfPossible();
+
+    /// <summary>The in-memory Pro flags follow the cached entitlement list.</summary>
+    void SyncLocalProReceipt();
 }

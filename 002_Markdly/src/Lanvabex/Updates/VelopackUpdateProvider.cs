@@ -24,6 +24,7 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
     private Timer? _periodicTimer;
     private static int s_interactiveActive;
     private static Markdly.Views.UpdateProgressWindow? s_progressWindow;
+    private static bool s_updateLaunch;
 
     static void Log(string message)
     {
@@ -388,6 +389,7 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
                 .OnAfterUpdateFastCallback(_ => Markdly.Services.FileAssociations.RegisterForCurrentUser(
                     System.Environment.ProcessPath))
                 .OnBeforeUninstallFastCallback(_ => Markdly.Services.FileAssociations.UnregisterForCurrentUser())
+                .OnRestarted(_ => s_updateLaunch = true)
                 .SetAutoApplyOnStartup(!AnotherCopyIsRunning())
                 .Run();
         }
@@ -396,6 +398,9 @@ public sealed class VelopackUpdateProvider : IUpdateProvider
             Log($"Auto-updater startup hook failed: {ex.Message}");
         }
     }
+
+    /// <summary>Whether Velopack restarted this process after installing an update (read after <see cref="HandleStartup"/>).</summary>
+    internal static bool IsUpdateLaunch() => s_updateLaunch;
 
     static void ForgetChannelOnFreshInstall()
     {
