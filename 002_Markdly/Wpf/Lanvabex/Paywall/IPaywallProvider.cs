@@ -55,6 +55,6 @@ public interface IPaywallProvider
     /// <summary>Picks up a browser sign-in or checkout an earlier run left pending.</summary>
     void ResumePendingBrowserAuthIfPossible();
 
-    /// <summary>The in-memory Pro flags follow the cached entitlement list.</summary>
+    /// <summary>The Pro receipt the MCP server reads follows the decided access state.</summary>
     void SyncLocalProReceipt();
 }

@@ -218,26 +218,40 @@ public sealed class RevenueCatPaywallProvider : IPaywallProvider
         _settings.IsPurchased = pro;
         _settings.SubscriptionActive = pro;
         if (pro) _settings.LastEntitlementValidation = DateTime.UtcNow;
+        if (pro && _settings.PendingCheckoutStartedAt is not null)
+        {
+            _settings.ClearPendingCheckout();
+            _settings.Save();
+        }
         var trial = manager?.Trial;
         _settings.TrialActive = trial?.Active == true;
         _settings.TrialExpiresAt = trial?.ExpiresAt?.UtcDateTime;
+        SyncLocalProReceipt();
         RaiseEntitlementsChanged();
     }
 
-    /// <summary>The in-memory Pro flags follow the cached entitlement list.</summary>
+    /// <summary>
+    /// The Pro receipt the MCP server reads follows the settings' access state once it is decided; while it
+    /// is still resolving the receipt is left as it is.
+    /// </summary>
     public void SyncLocalProReceipt()
     {
-        var pro = _settings.HasCachedProEntitlement;
-        _settings.IsPro = pro;
-        _settings.IsPurchased = pro;
-        _settings.SubscriptionActive = pro;
+        if (_settings.ComputeAccessState() == AccessState.Resolving) return;
+        McpIntegrationService.WriteProReceipt(_settings.IsUnlocked);
     }
 
-    public void NoteCheckoutOpened() => LastCheckoutOpenedUtc = DateTime.UtcNow;
+    /// <summary>Kept in the settings too, so a return after a relaunch is still watched as a checkout return.</summary>
+    public void NoteCheckoutOpened()
+    {
+        LastCheckoutOpenedUtc = DateTime.UtcNow;
+        _settings.PendingCheckoutStartedAt = LastCheckoutOpenedUtc;
+        _settings.Save();
+    }
 
     /// <summary>
-    /// A sign-in left pending by an earlier run cannot be resumed (its loopback listener ended with that
-    /// run), so it is cleared; a checkout opened within the hand-off window is watched again on resume.
+    /// A sign-in left pending by an earlier run cannot be resumed (the account manager's loopback listener
+    /// ended with that run), so it is cleared; a checkout an earlier run opened within the hand-off window
+    /// is watched again on resume, an older one is forgotten.
     /// </summary>
     public void ResumePendingBrowserAuthIfPossible()
     {
