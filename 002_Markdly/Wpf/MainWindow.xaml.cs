@@ -221,15 +221,9 @@ public partial class MainWindow : Window
             SetStatus($"Couldn't open {Path.GetFileName(path)}.");
             return;
         }
-        var session = new DocumentSession(new TextDocument(text), path)
-        {
-            LastKnownWriteTime = File.GetLastWriteTimeUtc(path),
-            CloudBinding = CloudLibraryIndex.Shared.TryGet(path),
-        };
+        var session = new DocumentSession(new TextDocument(text), path) { CloudBinding = CloudLibraryIndex.Shared.TryGet(path) };
         _sessions.Add(session);
         SelectSession(session);
-        Settings.AddRecentFile(path);
-        Settings.Save();
     }
 
     /// <summary>Makes <paramref name="session"/> the one the editor, title, word count and cloud status show.</summary>
