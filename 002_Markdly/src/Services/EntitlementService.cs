@@ -15,16 +15,16 @@ public sealed class EntitlementService
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
+    private static string ApiUrl => (Environment.GetEnvironmentVariable("MARKDLY_REVENUECAT_URL") is { Length: > 0 } url
+        ? url : "https://api.revenuecat.com/v1").TrimEnd('/');
+
     private readonly AnalyticsService _analytics;
-    private readonly string _apiUrl;
     private string? _appUserId;
     private IReadOnlyList<string> _active = [];
 
     public EntitlementService(AnalyticsService analytics)
     {
         _analytics = analytics;
-        _apiUrl = (Environment.GetEnvironmentVariable("MARKDLY_REVENUECAT_URL") is { Length: > 0 } url
-            ? url : "https://api.revenuecat.com/v1").TrimEnd('/');
     }
 
     /// <summary>Raised after a read whose active entitlements differ from the last one.</summary>
@@ -65,23 +65,7 @@ public sealed class EntitlementService
         if (!IsKeyConfigured || _appUserId is not { } user) return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, $"{_apiUrl}/subscribers/{Uri.EscapeDataString(user)}");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Constants.RevenueCatApiKey);
-            using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
-            response.EnsureSuccessStatusCode();
-            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
-            var active = new List<string>();
-            if (doc.RootElement.TryGetProperty("subscriber", out var sub) && sub.TryGetProperty("entitlements", out var ents))
-            {
-                foreach (var e in ents.EnumerateObject())
-                {
-                    // A null expiry is a lifetime entitlement.
-                    var expires = e.Value.TryGetProperty("expires_date", out var x) && x.ValueKind == JsonValueKind.String
-                        ? DateTime.Parse(x.GetString()!, null, System.Globalization.DateTimeStyles.RoundtripKind)
-                        : (DateTime?)null;
-                    if (expires is null || expires > DateTime.UtcNow) active.Add(e.Name);
-                }
-            }
+            var active = await ReadActiveAsync(user, ct).ConfigureAwait(false);
             _analytics.Track("entitlement_refreshed", new Dictionary<string, object>
             {
                 ["pro"] = active.Contains(Constants.ProEntitlement) || active.Contains(Constants.BundleEntitlement),
@@ -97,5 +81,28 @@ public sealed class EntitlementService
             RefreshFailed?.Invoke(stage);
             throw;
         }
+    }
+
+    /// <summary>The subscriber's active entitlements, read from RevenueCat; throws when the read fails.</summary>
+    internal static async Task<List<string>> ReadActiveAsync(string appUserId, CancellationToken ct)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"{ApiUrl}/subscribers/{Uri.EscapeDataString(appUserId)}");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Constants.RevenueCatApiKey);
+        using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
+        var active = new List<string>();
+        if (doc.RootElement.TryGetProperty("subscriber", out var sub) && sub.TryGetProperty("entitlements", out var ents))
+        {
+            foreach (var e in ents.EnumerateObject())
+            {
+                // A null expiry is a lifetime entitlement.
+                var expires = e.Value.TryGetProperty("expires_date", out var x) && x.ValueKind == JsonValueKind.String
+                    ? DateTime.Parse(x.GetString()!, null, System.Globalization.DateTimeStyles.RoundtripKind)
+                    : (DateTime?)null;
+                if (expires is null || expires > DateTime.UtcNow) active.Add(e.Name);
+            }
+        }
+        return active;
     }
 }

@@ -185,40 +185,27 @@ public sealed class SyncService : IDisposable
     }
 
     /// <summary>Removes a deleted Sticki from the service; an unknown one is already gone.</summary>
-    public async Task DeleteRemoteAsync(string id)
-    {
-        if (!_license.IsAuthenticated || string.IsNullOrEmpty(_license.BearerToken)) return;
-        try
-        {
-            using var request = Authed(HttpMethod.Delete, $"{_stickisUrl}/{Uri.EscapeDataString(id)}");
-            using var response = await _http.SendAsync(request).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.NotFound)
-            {
-                DiagnosticFailureLog.Sync("sticki_delete", 1, (int)response.StatusCode, "/api/stickily/stickis/{id}");
-            }
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            DiagnosticFailureLog.Sync("sticki_delete_network", 1, endpointPath: "/api/stickily/stickis/{id}");
-        }
-    }
+    public Task DeleteRemoteAsync(string id) => DeleteAsync($"/{Uri.EscapeDataString(id)}", "sticki_delete", "/api/stickily/stickis/{id}");
 
     /// <summary>Removes a Sticki's attachment from the service; an unknown one is already gone.</summary>
-    public async Task DeleteRemoteAttachmentAsync(string id)
+    public Task DeleteRemoteAttachmentAsync(string id) =>
+        DeleteAsync($"/{Uri.EscapeDataString(id)}/attachment", "attachment_delete", "/api/stickily/stickis/{id}/attachment");
+
+    private async Task DeleteAsync(string path, string stage, string endpoint)
     {
         if (!_license.IsAuthenticated || string.IsNullOrEmpty(_license.BearerToken)) return;
         try
         {
-            using var request = Authed(HttpMethod.Delete, $"{_stickisUrl}/{Uri.EscapeDataString(id)}/attachment");
+            using var request = Authed(HttpMethod.Delete, _stickisUrl + path);
             using var response = await _http.SendAsync(request).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.NotFound)
             {
-                DiagnosticFailureLog.Sync("attachment_delete", 1, (int)response.StatusCode, "/api/stickily/stickis/{id}/attachment");
+                DiagnosticFailureLog.Sync(stage, 1, (int)response.StatusCode, endpoint);
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            DiagnosticFailureLog.Sync("attachment_delete_network", 1, endpointPath: "/api/stickily/stickis/{id}/attachment");
+            DiagnosticFailureLog.Sync(stage + "_network", 1, endpointPath: endpoint);
         }
     }
 

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Windows;
 using Markdly;
 using Markdly.Models;
@@ -21,14 +19,10 @@ namespace Lanvabex.Paywall;
 /// </summary>
 public sealed class RevenueCatPaywallProvider : IPaywallProvider
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
-
     /// <summary>How long one activation poll waits for a purchase before it gives up.</summary>
     private static readonly TimeSpan ActivationCeiling = TimeSpan.FromSeconds(120);
 
     private readonly AppSettings _settings;
-    private readonly string _revenueCatUrl = (Environment.GetEnvironmentVariable("MARKDLY_REVENUECAT_URL") is { Length: > 0 } url
-        ? url : "https://api.revenuecat.com/v1").TrimEnd('/');
     private string? _customerId;
     private IReadOnlyList<string> _secondaryActive = [];
     private int _pollsRunning;
@@ -315,23 +309,7 @@ public sealed class RevenueCatPaywallProvider : IPaywallProvider
             return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, $"{_revenueCatUrl}/subscribers/{Uri.EscapeDataString(customer)}");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
-            using var response = await Http.SendAsync(request).ConfigureAwait(false);
-            response.EnsureSuccessStatusCode();
-            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-            var active = new List<string>();
-            if (doc.RootElement.TryGetProperty("subscriber", out var sub) && sub.TryGetProperty("entitlements", out var ents))
-            {
-                foreach (var e in ents.EnumerateObject())
-                {
-                    // A null expiry is a lifetime entitlement.
-                    var expires = e.Value.TryGetProperty("expires_date", out var x) && x.ValueKind == JsonValueKind.String
-                        ? DateTime.Parse(x.GetString()!, null, System.Globalization.DateTimeStyles.RoundtripKind)
-                        : (DateTime?)null;
-                    if (expires is null || expires > DateTime.UtcNow) active.Add(e.Name);
-                }
-            }
+            var active = await EntitlementService.ReadActiveAsync(customer, default).ConfigureAwait(false);
             AnalyticsService.Track("entitlement_refreshed", new Dictionary<string, object>
             {
                 ["reason"] = reason,
