@@ -52,75 +52,53 @@ public sealed class RevenueCatPaywallProvider : IPaywallProvider
     public Task<AccountFlowResult> SignInAsync(string source, CancellationToken ct)
         => SignInAsync(source, null, ct);
 
-    public async Task<AccountFlowResult> SignInAsync(string source, ProviderHint? provider = null, CancellationToken ct = default)
-    {
-        AccountFlowResult result;
-        var observer = CurrentApp is { } app ? await app.EnsureAccountAsync().ConfigureAwait(true) : null;
-        if (observer is null)
+    public Task<AccountFlowResult> SignInAsync(string source, ProviderHint? provider = null, CancellationToken ct = default)
+        => RunFlowAsync(async () =>
         {
-            result = Failed(Markdly.Onboarding.MarkdlyLaunch.AccountServiceUnavailableText);
-        }
-        else
-        {
-            try
-            {
-                await observer.Manager.SignInAsync(ct, provider).ConfigureAwait(true);
-                ApplyManagerEntitlementSnapshot();
-                result = new AccountFlowResult { Type = AccountFlowResultType.Success };
-                MarkdlyDiagnosticLog.Info("auth", $"Sign-in succeeded (source={source}).");
-            }
-            catch (OperationCanceledException)
-            {
-                result = new AccountFlowResult { Type = AccountFlowResultType.Cancelled };
-            }
-            catch (Exception ex)
-            {
-                MarkdlyDiagnosticLog.Warn("auth", $"Sign-in failed (source={source}).", ex);
-                result = Failed("Sign-in didn't complete. Please try again.");
-            }
-        }
-        AccountFlowCompleted?.Invoke(this, result);
-        return result;
-    }
+            var observer = CurrentApp is { } app ? await app.EnsureAccountAsync().ConfigureAwait(true) : null;
+            if (observer is null) return Failed(Markdly.Onboarding.MarkdlyLaunch.AccountServiceUnavailableText);
+            await observer.Manager.SignInAsync(ct, provider).ConfigureAwait(true);
+            ApplyManagerEntitlementSnapshot();
+            MarkdlyDiagnosticLog.Info("auth", $"Sign-in succeeded (source={source}).");
+            return new AccountFlowResult { Type = AccountFlowResultType.Success };
+        }, "auth", $"Sign-in failed (source={source}).", "Sign-in didn't complete. Please try again.");
 
     /// <summary>The one-time purchase: the hook slot's plan.</summary>
     public Task<AccountFlowResult> StartCheckoutAsync()
         => StartSlotCheckoutAsync(OfferSlot.Hook.CanonicalPlanToken(), "settings");
 
-    public async Task<AccountFlowResult> StartSlotCheckoutAsync(string slot, string source)
+    public Task<AccountFlowResult> StartSlotCheckoutAsync(string slot, string source)
+        => RunFlowAsync(async () =>
+        {
+            var manager = Manager;
+            if (manager is null || !manager.IsSignedInOrOffline) return Failed("Please sign in first.");
+            var url = await manager.OpenCheckoutAsync(new PaddlePlan { Plan = slot }).ConfigureAwait(true);
+            if (string.IsNullOrWhiteSpace(url)) return Failed("Checkout is unavailable right now. Please try again.");
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            NoteCheckoutOpened();
+            AnalyticsService.Track("checkout_opened", new Dictionary<string, object> { ["plan"] = slot, ["source"] = source });
+            return new AccountFlowResult { Type = AccountFlowResultType.Pending };
+        }, "checkout", $"Checkout failed: plan={slot} source={source}.", "Checkout is unavailable right now. Please try again.");
+
+    /// <summary>
+    /// Runs one account action and announces its result: a cancel is Cancelled, a failure is logged under
+    /// <paramref name="area"/> and answered with <paramref name="failText"/>.
+    /// </summary>
+    private async Task<AccountFlowResult> RunFlowAsync(Func<Task<AccountFlowResult>> action, string area, string failLog, string failText)
     {
         AccountFlowResult result;
-        var manager = Manager;
-        if (manager is null || !manager.IsSignedInOrOffline)
+        try
         {
-            result = Failed("Please sign in first.");
+            result = await action().ConfigureAwait(true);
         }
-        else
+        catch (OperationCanceledException)
         {
-            try
-            {
-                var url = await manager.OpenCheckoutAsync(new PaddlePlan { Plan = slot }).ConfigureAwait(true);
-                if (string.IsNullOrWhiteSpace(url))
-                {
-                    result = Failed("Checkout is unavailable right now. Please try again.");
-                }
-                else
-                {
-                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                    NoteCheckoutOpened();
-                    AnalyticsService.Track("checkout_opened", new Dictionary<string, object> { ["plan"] = slot, ["source"] = source });
-                    result = new AccountFlowResult { Type = AccountFlowResultType.Pending };
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                result = new AccountFlowResult { Type = AccountFlowResultType.Cancelled };
-            }
-            catch (Exception ex)
-            {
-                MarkdlyDiagnosticLog.Warn("checkout", $"Checkout failed: plan={slot} source={source}.", ex);
-                result = Failed("Checkout is unavailable right now. Please try again.");
-            }
+            result = new AccountFlowResult { Type = AccountFlowResultType.Cancelled };
+        }
+        catch (Exception ex)
+        {
+            MarkdlyDiagnosticLog.Warn(area, failLog, ex);
+            result = Failed(failText);
         }
         AccountFlowCompleted?.Invoke(this, result);
         return result;
