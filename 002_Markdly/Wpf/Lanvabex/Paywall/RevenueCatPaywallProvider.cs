@@ -76,7 +76,6 @@ public sealed class RevenueCatPaywallProvider : IPaywallProvider
             if (string.IsNullOrWhiteSpace(url)) return Failed("Checkout is unavailable right now. Please try again.");
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             NoteCheckoutOpened();
-            AnalyticsService.Track("checkout_opened", new Dictionary<string, object> { ["plan"] = slot, ["source"] = source });
             return new AccountFlowResult { Type = AccountFlowResultType.Pending };
         }, "checkout", $"Checkout failed: plan={slot} source={source}.", "Checkout is unavailable right now. Please try again.");
 
