@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -99,6 +100,7 @@ internal sealed class DuplicatesView : Box
         var root = _scanRoot;
         if (root is null)
         {
+            _builtRoot = null;
             ShowPlaceholder("Scan a volume or folder, then switch here to find duplicates.");
             return;
         }
@@ -107,16 +109,22 @@ internal sealed class DuplicatesView : Box
         if (_vm is not null && ReferenceEquals(_builtRoot, root)) return;
 
         _builtRoot = root;
-        // The old view-model's handlers are not removed. Its widgets are cleared below, but its
-        // events can still post RefreshState, which reads only the current _vm.
+        // The old view-model's handlers are removed and its running work is cancelled; its
+        // widgets are cleared below.
+        if (_vm is not null)
+        {
+            _vm.PropertyChanged -= OnVmPropertyChanged;
+            _vm.Groups.CollectionChanged -= OnGroupsChanged;
+            _vm.TrashCompleted -= OnTrashCompleted;
+            if (_vm.IsBusy) _vm.CancelCommand.Execute(null);
+        }
         _vm = new DuplicatesViewModel(root, _settings);
         BuildContent(_vm);
         _vm.PropertyChanged += OnVmPropertyChanged;
         // Collection changes arrive in bursts while the scan fills groups, so they are queued
         // rather than rebuilt one by one.
-        _vm.Groups.CollectionChanged += (_, _) => QueueGroupsRebuild();
-        _vm.TrashCompleted += (message, isError) =>
-            UiDispatcher.Post(() => ShowTrashResult(message, isError));
+        _vm.Groups.CollectionChanged += OnGroupsChanged;
+        _vm.TrashCompleted += OnTrashCompleted;
         RefreshState();
         RebuildGroups();
         // Started without awaiting; progress and results reach the UI through the property and
@@ -279,6 +287,11 @@ internal sealed class DuplicatesView : Box
             return false;
         });
     }
+
+    private void OnGroupsChanged(object? sender, NotifyCollectionChangedEventArgs e) => QueueGroupsRebuild();
+
+    private void OnTrashCompleted(string message, bool isError) =>
+        UiDispatcher.Post(() => ShowTrashResult(message, isError));
 
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
