@@ -375,11 +375,11 @@ internal sealed class SunburstView : Box
         var midY = (float)(_geometry.CenterY + seg.MidRadius * Math.Sin(mid - Math.PI / 2));
         // Radial (not tangential): along the ray from the sunburst center through mid.
         // Normalize to (-pi, pi] and keep glyphs upright by flipping rays pointing left.
-        var norm = mid;
+        var norm = mid - Math.PI / 2;
         while (norm > Math.PI) norm -= Math.PI * 2;
         while (norm < -Math.PI) norm += Math.PI * 2;
         // Rays with a normalized angle beyond ±90° point into the left half, so their text is
-        // turned a further 180° to stay upright. For example, mid = 3π/4 normalizes to 3π/4 and
+        // turned a further 180° to stay upright. For example, mid = 5π/4 normalizes to 3π/4 and
         // becomes 7π/4, giving a rotation of 315°.
         var textAngleDeg = (float)((norm is > (Math.PI / 2) or < (-Math.PI / 2) ? norm + Math.PI : norm)
             * 180 / Math.PI);
