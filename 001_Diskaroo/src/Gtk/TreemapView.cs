@@ -167,6 +167,7 @@ internal sealed class TreemapView : Box
         // state.
         if (_root is null || width <= 0 || height <= 0)
         {
+            _layoutGeneration++;
             _tiles = new List<TreemapRect>();
             _nodeIndex = new Dictionary<string, FileNode>();
             _canvas.QueueRender();
@@ -504,12 +505,11 @@ internal sealed class TreemapView : Box
         var crumbX = rect.Left + 4;
         var textColor = new SKColor(255, 255, 255, (byte)(255 * 0.95));
 
-        // At depth 0 the crumb strip has zero height, so the crumb needs only 24 pixels of height
-        // and its baseline sits 4 pixels above the tile top.
+        // At depth 0 the crumb strip has zero height, so depth-0 tiles use the single label.
         var crumbOccupies = tile.Depth == 0 ? 0f : 14f;
         // Only containers at least 80 wide get the crumb layout. Leaves always use the size-scaled
         // single label.
-        var showCrumb = !isLeaf && rect.Width >= 80 && rect.Height >= crumbOccupies + 24;
+        var showCrumb = !isLeaf && crumbOccupies > 0 && rect.Width >= 80 && rect.Height >= crumbOccupies + 24;
         float fontSize;
         if (showCrumb)
         {
