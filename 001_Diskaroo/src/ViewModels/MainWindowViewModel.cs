@@ -584,7 +584,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         }
 
         var auth = new SignInViewModel(account!, entitlements!, analytics!);
-        auth.SignedIn += () => _ = RouteAfterAuthAsync();
+        auth.SignedIn += () => _ = RouteAfterSignInAsync();
         // The one way out of a held read: ask again. There is no other control here.
         auth.RetryStorageRequested += () => _ = OnRetryStorageRequestedAsync();
 
@@ -594,6 +594,16 @@ public sealed class MainWindowViewModel : ViewModelBase
         CurrentViewModel = auth;
         Screen = ShellScreen.SignIn;
         auth.OnViewed();
+    }
+
+    private async Task RouteAfterSignInAsync()
+    {
+        try { await RouteAfterAuthAsync(); }
+        catch (Exception ex)
+        {
+            DiagnosticLogBuffer.Shared.Warn("onboarding", "post-sign-in routing failed", ex);
+            await UiDispatcher.InvokeAsync(() => ShowSignIn(true));
+        }
     }
 
     private void ShowGift()
