@@ -673,7 +673,7 @@ public sealed class MarkdownSourceEditor : UserControl
         set
         {
             int start = Clamp(value);
-            int end = SelectionEnd;
+            int end = Math.Max(start, SelectionEnd);
             SetSelection(start, end);
         }
     }
