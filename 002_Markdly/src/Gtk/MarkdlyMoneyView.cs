@@ -82,6 +82,7 @@ internal sealed class MarkdlyMoneyView : global::Gtk.Box
     if (_chooser is not null && ReferenceEquals(_current, _chooser))
     {
       _chooser.Screens = _vm.Screens;
+      WrapDoorTagsIntoButtons(_chooser);
     }
     if (_offers is not null && ReferenceEquals(_current, _offers))
     {
@@ -90,6 +91,7 @@ internal sealed class MarkdlyMoneyView : global::Gtk.Box
     if (_expiry is not null && ReferenceEquals(_current, _expiry))
     {
       _expiry.Screens = _vm.Screens;
+      WrapDoorTagsIntoButtons(_expiry);
     }
     if (_wall is not null && ReferenceEquals(_current, _wall))
     {
