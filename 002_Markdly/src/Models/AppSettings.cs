@@ -256,6 +256,7 @@ namespace Markdly.Models
         public static AppSettings Load()
         {
             AppSettings s;
+            var readFailed = false;
             try
             {
                 if (File.Exists(SettingsPath))
@@ -272,6 +273,7 @@ namespace Markdly.Models
             {
                 MarkdlyDiagnosticLog.Warn("auth", "AppSettings.Load failed; using default settings before account session restore.", ex);
                 s = new AppSettings();
+                readFailed = true;
             }
 
             // A device id without the "dev_" prefix is replaced, so any id loaded from the file
@@ -296,8 +298,10 @@ namespace Markdly.Models
             }
 
             // Writes back the repaired device id, the normalized appearance and the merged state;
-            // the skip flag set above stops this save from writing the session store.
-            s.Save();
+            // the skip flag set above stops this save from writing the session store. After a failed
+            // read the existing file is left untouched.
+            if (!readFailed)
+                s.Save();
             return s;
         }
 
