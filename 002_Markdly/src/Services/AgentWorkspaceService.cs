@@ -317,7 +317,7 @@ public sealed class AgentWorkspaceService
     {
         var root = RootPath;
         // Root is copied to a local before the scan starts, so a later SetRoot or ClearRoot can't
-        // change which folder this walk reads. Its result is still applied when it finishes.
+        // change which folder this walk reads. Its result is dropped if the root has changed by then.
         if (string.IsNullOrEmpty(root)) return;
 
         IsScanning = true;
@@ -331,6 +331,11 @@ public sealed class AgentWorkspaceService
             // apply finishes.
             _dispatcher.Invoke(() =>
             {
+                if (!string.Equals(RootPath, root, StringComparison.Ordinal))
+                {
+                    if (RootPath is null) { IsScanning = false; RaiseChanged(); }
+                    return;
+                }
                 Tree = result.Nodes;
                 FileCount = result.FileCount;
                 Truncated = result.Truncated;
