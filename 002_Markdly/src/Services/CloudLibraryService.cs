@@ -121,7 +121,7 @@ public static class CloudLibraryService
             HttpMethod.Get,
             url,
             payload: null,
-            parse: body => Deserialize<ListBody>(body)?.Documents ?? new List<CloudDocument>(),
+            parse: body => Deserialize<ListBody>(body) is { } listBody ? (listBody.Documents ?? new List<CloudDocument>()) : null,
             ct).ConfigureAwait(false);
     }
 
