@@ -27,7 +27,7 @@ public static partial class LogRedaction
     // Each pattern matching a known secret shape; the reject-list semantics
     // are documented in the class summary.
 
-    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*\S+")]
+    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*(?:(?:bearer|basic|digest|negotiate|token)\s+)?\S+")]
     private static partial Regex KeyedSecretRegex();
 
     /// <summary>
