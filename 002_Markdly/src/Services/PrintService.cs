@@ -78,9 +78,12 @@ public static class PrintService
 
         try
         {
-            // A false result from OnFailed still reports Success, because the awaited bool is
-            // never inspected.
-            await done.Task.WaitAsync(JobTimeout);
+            // A false result from OnFailed is reported as Failed.
+            bool finished = await done.Task.WaitAsync(JobTimeout);
+            if (!finished)
+            {
+                return new Result.Failed("The print operation failed.");
+            }
             return new Result.Success();
         }
         catch (TimeoutException)
