@@ -54,7 +54,7 @@ public static class SelectionFontSize
 
     // A styled span whose OPEN tag ends exactly at the selection start.
     private static readonly Regex OpenTagAtEndRegex = new Regex(
-        OpenTagPattern + "$",
+        OpenTagPattern + @"\z",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Used by EdgeInsideATag: a selection edge that falls inside any tag
