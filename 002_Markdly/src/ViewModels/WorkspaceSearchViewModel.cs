@@ -88,8 +88,8 @@ public sealed class WorkspaceSearchViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// async void so property setters can fire it; any exception other than cancellation escapes
-    /// unobserved.
+    /// async void so property setters can fire it; a failed scan is caught and ends the searching
+    /// state.
     /// </summary>
     private async void RunSearch()
     {
@@ -118,6 +118,12 @@ public sealed class WorkspaceSearchViewModel : ViewModelBase
         }
         catch (OperationCanceledException)
         {
+            return;
+        }
+        catch (Exception)
+        {
+            if (!cts.Token.IsCancellationRequested)
+                await UiDispatcher.InvokeAsync(() => { IsSearching = false; });
             return;
         }
         // A newer search may have cancelled this one after the scan returned, so its stale results
