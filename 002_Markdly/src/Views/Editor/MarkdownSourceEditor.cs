@@ -728,7 +728,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
 
     private void ApplyFontCss()
     {
-        var css = $".md-editor, .md-editor text {{ font-family: {_fontFamily}; font-size: {_fontSize:0.#}pt; }}";
+        var css = FormattableString.Invariant($".md-editor, .md-editor text {{ font-family: {_fontFamily}; font-size: {_fontSize:0.#}pt; }}");
         _fontCss.LoadFromData(css, -1);
         // Priority 600 is above the application priority of 600 minus one, so this font overrides
         // theme rules at that level. AddProvider is repeated on each change with the same
