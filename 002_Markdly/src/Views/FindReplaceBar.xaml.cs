@@ -19,6 +19,10 @@ public partial class FindReplaceBar : UserControl
     // event doesn't re-run RunSearch partway through the sequence and reset _currentIndex
     // (which kills ReplaceAllMatches' "Replaced N" count).
     private bool _suppressSearch;
+    // Set while ResetMatches re-runs the search, so the editor's selection is left where the user has it.
+    private bool _keepSelection;
+    // Start of the hit that BuildReplacement is expanding, within the editor's current text.
+    private int _replaceStart;
     /// <summary>
     /// Hits are kept in ascending start order, which the caret lookups via FindIndex rely on.
     /// </summary>
@@ -77,7 +81,11 @@ public partial class FindReplaceBar : UserControl
         // When the bar is closed, no search runs. The count is only blanked, so reopening searches
         // again.
         if (IsOpen)
+        {
+            _keepSelection = true;
             RunSearch(moveToFirst: false);
+            _keepSelection = false;
+        }
         else if (MatchCountText != null)
             MatchCountText.Text = "";
     }
@@ -178,7 +186,8 @@ public partial class FindReplaceBar : UserControl
             _currentIndex = Math.Clamp(_currentIndex, 0, _matches.Count - 1);
         }
 
-        SelectCurrentMatch();
+        if (!_keepSelection)
+            SelectCurrentMatch();
         UpdateMatchCount();
     }
 
@@ -270,6 +279,7 @@ public partial class FindReplaceBar : UserControl
 
         // A regex find box supports capture-group references ($1, $2) in the replacement,
         // applied to just this match.
+        _replaceStart = start;
         string replacement = BuildReplacement(matchedText);
 
         // Edit the text, then re-search before moving the caret + selecting the next match —
@@ -322,6 +332,7 @@ public partial class FindReplaceBar : UserControl
                 continue;
 
             string matchedText = text.Substring(start, length);
+            _replaceStart = start;
             string replacement = BuildReplacement(matchedText);
             text = text.Remove(start, length).Insert(start, replacement);
         }
@@ -351,10 +362,13 @@ public partial class FindReplaceBar : UserControl
             return replaceWith;
         try
         {
-            RegexOptions options = _matchCase ? RegexOptions.None : RegexOptions.IgnoreCase;
+            RegexOptions options = _matchCase ? RegexOptions.Multiline : RegexOptions.Multiline | RegexOptions.IgnoreCase;
             Regex regex = new(FindBox.Text, options);
-            // The pattern is re-applied to the matched text alone, with a count of 1, so $1, $&
-            // and similar references expand for just this one hit.
+            // The pattern is re-applied at this hit's position in the full text, so lookarounds see
+            // their context and $1, $& and similar references expand for just this one hit.
+            Match match = _editor != null ? regex.Match(_editor.Text, _replaceStart) : Match.Empty;
+            if (match.Success && match.Index == _replaceStart && match.Length == matchedText.Length)
+                return match.Result(replaceWith);
             return regex.Replace(matchedText, replaceWith, 1);
         }
         catch (ArgumentException)
