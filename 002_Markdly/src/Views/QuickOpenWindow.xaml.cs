@@ -18,6 +18,7 @@ public partial class QuickOpenWindow : Window
 {
     private readonly List<QuickOpenEntry> _allEntries = new();
     private readonly Action<string, int> _onOpen;
+    private bool _closing;
 
     public QuickOpenWindow(string root, IEnumerable<string> recentPaths, Action<string, int> onOpen)
     {
@@ -43,7 +44,8 @@ public partial class QuickOpenWindow : Window
 
         Loaded += (_, _) => QueryBox.Focus();
         // Losing activation dismisses the picker, like a popup.
-        Deactivated += (_, _) => Close();
+        Closing += (_, _) => _closing = true;
+        Deactivated += (_, _) => { if (!_closing) Close(); };
     }
 
     private void ApplyFilter()
