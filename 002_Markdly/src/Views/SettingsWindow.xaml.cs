@@ -540,6 +540,12 @@ public partial class SettingsWindow
         {
             await Entitlement.ResetAndClearLocalDataAsync();
         }
+        catch (Exception ex)
+        {
+            MarkdlyDiagnosticLog.Warn("auth", "Resetting local data from Settings failed.", ex);
+            ShowAccountMessage("Local data could not be cleared. Please try again.", error: true);
+            return;
+        }
         finally
         {
             ResetLocalDataButton.IsEnabled = true;
@@ -555,6 +561,11 @@ public partial class SettingsWindow
         try
         {
             OpenUrl(await Entitlement.GetSubscriptionPortalUrlAsync(), "ManageReceipt");
+        }
+        catch (Exception ex)
+        {
+            MarkdlyDiagnosticLog.Warn("checkout", "Opening the subscription portal failed.", ex);
+            ShowAccountMessage("The subscription page could not be opened. Please try again.", error: true);
         }
         finally
         {
