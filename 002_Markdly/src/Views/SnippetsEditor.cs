@@ -211,14 +211,23 @@ public sealed class SnippetsEditorView : Box
 
     private void RebuildSnippetList()
     {
-        // The next sibling is read before Remove because a removed child has no sibling to step
-        // to.
-        Widget? child = _snippetList.GetFirstChild();
-        while (child != null)
+        // Removing the selected row raises OnRowSelected with null, so _suppress is raised here.
+        _suppress = true;
+        try
         {
-            Widget? next = child.GetNextSibling();
-            _snippetList.Remove(child);
-            child = next;
+            // The next sibling is read before Remove because a removed child has no sibling to step
+            // to.
+            Widget? child = _snippetList.GetFirstChild();
+            while (child != null)
+            {
+                Widget? next = child.GetNextSibling();
+                _snippetList.Remove(child);
+                child = next;
+            }
+        }
+        finally
+        {
+            _suppress = false;
         }
 
         foreach (SnippetRow snip in _vm.Snippets)
