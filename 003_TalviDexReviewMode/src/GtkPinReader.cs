@@ -30,7 +30,7 @@ public static class GtkPinReader
     /// <summary>Accessible roles that make a widget the pin's target.</summary>
     private static readonly HashSet<string> Controls = new(StringComparer.Ordinal)
     {
-        "Button", "CheckBox", "Radio", "Switch", "ToggleButton", "Link", "MenuItem", "MenuItemCheckbox", "MenuItemRadio", "Tab", "ComboBox", "TextBox", "SearchBox", "SpinButton", "ListItem", "Row", "Cell", "GridCell", "TreeItem", "Slider", "Document"
+        "Button", "Checkbox", "Radio", "Switch", "ToggleButton", "Link", "MenuItem", "MenuItemCheckbox", "MenuItemRadio", "Tab", "ComboBox", "TextBox", "SearchBox", "SpinButton", "ListItem", "Row", "Cell", "GridCell", "TreeItem", "Slider", "Document"
     };
 
     public static ReviewPinTarget Describe(Window window, double x, double y, ReviewPinRules rules, IEnumerable<Widget>? layers = null)
