@@ -920,7 +920,7 @@ public partial class App : Application
         // The crash handlers come off first, so exceptions raised during teardown are not reported
         // as crashes.
         UninstallCrashHandlers();
-        _stickiStore.StickisChanged -= OnStickisChanged;
+        if (_stickiStore is not null) _stickiStore.StickisChanged -= OnStickisChanged;
         _trayIcon?.Dispose();
         _updateProvider?.StopPeriodicChecks();
         if (_paywallProvider is not null)
