@@ -527,6 +527,10 @@ sealed class StickilyApp
         // running, so it quits. Returning false lets the window close.
         flow.OnCloseRequest += (_, _) =>
         {
+            if (!ReferenceEquals(_flowWindow, flow))
+            {
+                return false;
+            }
             _flowWindow = null;
             if (!_trayAvailable && _mainWindow is null)
             {
@@ -538,7 +542,10 @@ sealed class StickilyApp
 
         // Destroy also clears the reference, for windows that are torn down without a close
         // request.
-        flow.OnDestroy += (_, _) => _flowWindow = null;
+        flow.OnDestroy += (_, _) =>
+        {
+            if (ReferenceEquals(_flowWindow, flow)) _flowWindow = null;
+        };
         flow.Present();
     }
 
@@ -965,11 +972,11 @@ sealed class StickilyApp
         }
         // The flag is set before the hints are applied, so a focus change raised while applying
         // them cannot re-enter and apply them twice. Focus dismissal stays suppressed until the
-        // 200 ms idle callback clears it.
+        // 200 ms timeout callback clears it.
         _menuBarModeApplied = true;
         _suppressFocusDismiss = true;
         MenuBarWindowHints.Apply(_mainWindow);
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.TimeoutAdd(0, 200, () =>
         {
             _suppressFocusDismiss = false;
             return false;
