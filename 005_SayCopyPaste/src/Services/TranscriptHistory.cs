@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace SayCopyPaste.Services;
@@ -18,6 +19,10 @@ public sealed class TranscriptHistory
     public event Action? Changed;
 
     private static string FileUrl => Path.Combine(Constants.ConfigDir, "history.json");
+
+    private readonly object _persistLock = new();
+    private long _persistSeq;
+    private long _writtenSeq;
 
     private TranscriptHistory() => Load();
 
@@ -55,7 +60,7 @@ public sealed class TranscriptHistory
     }
 
     /// Merge a row pulled from the synced library:
-    ///   - a tombstoned remote (text missing/blank) removes a blank row with
+    ///   - a tombstoned remote (text missing/blank) removes the local row with
     ///     the same RemoteId;
     ///   - an existing RemoteId match updates only FAVOURITE in place;
     ///   - otherwise the dedup heuristic folds in a local row not yet synced
@@ -69,9 +74,8 @@ public sealed class TranscriptHistory
 
         if (string.IsNullOrWhiteSpace(remote.Text))
         {
-            // Only a blank local row is removed. A row with the same RemoteId that still has text
-            // stays.
-            var removed = Items.FirstOrDefault(i => i.RemoteId == remote.RemoteId && string.IsNullOrWhiteSpace(i.Text));
+            // The local row with the same RemoteId is removed.
+            var removed = Items.FirstOrDefault(i => i.RemoteId == remote.RemoteId);
             if (removed is not null)
             {
                 Items.Remove(removed);
@@ -229,19 +233,25 @@ public sealed class TranscriptHistory
         // The list is copied on the calling thread because Items can change while the background
         // write runs.
         var snapshot = Items.ToList();
+        var seq = Interlocked.Increment(ref _persistSeq);
         _ = Task.Run(() =>
         {
-            try
+            lock (_persistLock)
             {
-                EnsureConfigDir();
-                var json = JsonSerializer.Serialize(snapshot, Json);
-                File.WriteAllText(FileUrl, json);
-            }
-            catch (Exception ex)
-            {
-                // Keep history best-effort and silent while making repeated write
-                // failures observable without transcript substance.
-                DiagnosticLogBuffer.Shared.Add("warn", "persist", "transcript_history_save_failed", ex);
+                if (seq < _writtenSeq) return;
+                try
+                {
+                    EnsureConfigDir();
+                    var json = JsonSerializer.Serialize(snapshot, Json);
+                    File.WriteAllText(FileUrl, json);
+                    _writtenSeq = seq;
+                }
+                catch (Exception ex)
+                {
+                    // Keep history best-effort and silent while making repeated write
+                    // failures observable without transcript substance.
+                    DiagnosticLogBuffer.Shared.Add("warn", "persist", "transcript_history_save_failed", ex);
+                }
             }
         });
     }
