@@ -176,9 +176,12 @@ public sealed class SettingsViewModel : ViewModelBase
 
         // Sets the field directly instead of using the property setter, so loading the state never
         // calls Choose or Apply.
-        _errorTelemetryEnabled = enabled;
-        OnPropertyChanged(nameof(ErrorTelemetryEnabled));
-        ErrorTelemetryNeedsChoice = needsChoice;
+        await UiDispatcher.InvokeAsync(() =>
+        {
+            _errorTelemetryEnabled = enabled;
+            OnPropertyChanged(nameof(ErrorTelemetryEnabled));
+            ErrorTelemetryNeedsChoice = needsChoice;
+        });
     }
 
     private async Task ApplyErrorTelemetryConsentAsync(bool enabled)
@@ -208,8 +211,11 @@ public sealed class SettingsViewModel : ViewModelBase
                 });
             }
         }
-        catch
+        catch (Exception ex)
         {
+            DiagnosticLogBuffer.Shared.Add("warn", "diagnostics",
+                "error_telemetry_apply_failed", ex);
+            await LoadErrorTelemetryConsentAsync().ConfigureAwait(false);
         }
     }
 
