@@ -70,13 +70,15 @@ internal static class ScreenMonitors
         if (!PointerKnown) return;
         // A single monitor leaves nowhere else to go, so no map handler is attached.
         if (UnderPointer() is not { } monitor || All().Count < 2) return;
+        bool placed = false;
         window.OnMap += delegate
         {
+            if (placed) return;
             try
             {
                 // The monitor it actually got: where it belongs is not where it lands, and without this GTK keeps
                 // appearing on whichever display it met last.
-                if (Of(window) is { } actual && actual.X == monitor.X && actual.Y == monitor.Y) return;
+                if (Of(window) is { } actual && actual.X == monitor.X && actual.Y == monitor.Y) { placed = true; return; }
                 ulong xid = TryGetXid(window);
                 if (xid == 0) return;
                 // An undecorated window is measured by its content rather than by its own size before a frame
@@ -91,7 +93,7 @@ internal static class ScreenMonitors
                 // 400 wide, gives (1920 + 440) * 2 = 4720.
                 int x = (monitor.X + Math.Max(0, (monitor.Width - width) / 2)) * monitor.Scale;
                 int y = (monitor.Y + fromTop) * monitor.Scale;
-                Services.Capture.X11WindowQuery.TryMoveWindow(xid, x, y);
+                placed = Services.Capture.X11WindowQuery.TryMoveWindow(xid, x, y);
                 if (remaximize) window.Maximize();
             }
             catch (Exception e)
