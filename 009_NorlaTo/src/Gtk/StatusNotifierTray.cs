@@ -1034,8 +1034,10 @@ internal sealed class StatusNotifierTray : IDisposable
                         ReplyGroupProperties(context);
                         break;
                     case "Event":
-                    case "EventGroup":
                         HandleEvent(context);
+                        break;
+                    case "EventGroup":
+                        HandleEventGroup(context);
                         break;
                     case "AboutToShow":
                         ReplyAboutToShow(context);
@@ -1254,6 +1256,48 @@ internal sealed class StatusNotifierTray : IDisposable
 
             // Answered even when parsing failed, so the caller is not left waiting for a reply.
             ReplyEmpty(context);
+        }
+
+        private void HandleEventGroup(MethodContext context)
+        {
+            try
+            {
+                var body = context.Request.GetBodyReader();
+                // a(isvu): each (id, event id, data, timestamp); only "clicked" dispatches.
+                var events = body.ReadArrayStart(DBusType.Struct);
+                while (body.HasNext(events))
+                {
+                    body.AlignStruct();
+                    var id = body.ReadInt32();
+                    var eventId = body.ReadString();
+                    _ = body.ReadVariantValue();
+                    _ = body.ReadUInt32();
+                    if (eventId == "clicked")
+                    {
+                        _owner.Dispatch(id);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("Menu event parse failed: " + ex.GetType().Name, category: "tray");
+            }
+
+            if (context.NoReplyExpected)
+                return;
+
+            // Answered with an empty list of failed ids.
+            var writer = context.CreateReplyWriter("ai");
+            try
+            {
+                var arr = writer.WriteArrayStart(DBusType.Int32);
+                writer.WriteArrayEnd(arr);
+                context.Reply(writer.CreateMessage());
+            }
+            finally
+            {
+                writer.Dispose();
+            }
         }
 
         // The menu is built eagerly, so AboutToShow always answers true.
