@@ -467,6 +467,8 @@ public sealed class LinuxCaptureService : ICaptureService
         };
         using var proc = new Process { StartInfo = startInfo };
         proc.Start();
+        // A cancelled capture ends the tool and anything it started, so no overlay stays open.
+        using var killOnCancel = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { /* already exited */ } });
         // Both pipes are read before waiting for exit. A child that fills a redirected pipe nobody
         // drains would block and never exit.
         var stderrTask = proc.StandardError.ReadToEndAsync(ct);
