@@ -26,8 +26,9 @@ public class CaptureService
             // DPI scale factor for this monitor - needed because physical pixel dims
             // differ from DIP dims on monitors with Windows display scaling > 100%.
             Win32.GetCursorPos(out var scalePt);
-            // Scale is read from the cursor's monitor even when primaryOnly is set, so with mixed
-            // DPI the primary capture can be sized by another monitor's factor. 2 is passed as the
+            if (primaryOnly) scalePt = default; // (0,0) always lies on the primary monitor
+            // Scale is read from the monitor being captured: the cursor's monitor, or the primary
+            // one when primaryOnly is set. 2 is passed as the
             // MonitorFromPoint flag.
             var hMon = Win32.MonitorFromPoint(scalePt, 2);
             var scale = Win32.GetScaleFactorForMonitor(hMon); // e.g. 1.25 for 125% DPI
