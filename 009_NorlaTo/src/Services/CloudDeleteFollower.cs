@@ -176,9 +176,10 @@ public sealed class CloudDeleteFollower
                     mark = Math.Max(mark, row.DeletedAt);
                     continue;
                 }
-                // Never act on half a row: if its files do not fit in this run, stop and leave the
-                // watermark just in front of it so the next run looks at it again.
-                if (acted + files.Count > MaxFilesPerRun) {
+                // Never act on half a row: if its files do not fit beside those already acted on in
+                // this run, stop and leave the watermark just in front of it so the next run looks at
+                // it again. A row larger than the cap is acted on whole when it comes first.
+                if (acted > 0 && acted + files.Count > MaxFilesPerRun) {
                     // Leaving the watermark one millisecond before this row keeps it and every
                     // later row newer than the mark, so the next run fetches them again. Example:
                     // row at 5000 gives a mark of 4999. The Max stops the mark moving back past
