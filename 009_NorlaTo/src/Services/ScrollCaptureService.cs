@@ -23,6 +23,7 @@ namespace NorlaTo.Services
 
         // Captured frames storage
         private List<Bitmap> _frames = new List<Bitmap>();
+        private readonly object _framesLock = new object();
         private const int MaxFrames = 100;  // Safety limit
 
         public ScrollCaptureService(CaptureService captureService)
@@ -62,7 +63,11 @@ namespace NorlaTo.Services
                     
                     if (frame != null)
                     {
-                        _frames.Add(frame);
+                        lock (_framesLock)
+                        {
+                            if (token.IsCancellationRequested) frame.Dispose();
+                            else _frames.Add(frame);
+                        }
                     }
                     
                     // Safety limit: auto-Done if too many frames captured
@@ -97,29 +102,32 @@ namespace NorlaTo.Services
             _cts?.Cancel();
             _isCapturing = false;
 
-            if (_frames.Count == 0)
+            lock (_framesLock)
             {
-                // Subscribers receive null when no frame was captured or stitching failed.
-                CaptureCompleted?.Invoke(null);
-                return;
-            }
+                if (_frames.Count == 0)
+                {
+                    // Subscribers receive null when no frame was captured or stitching failed.
+                    CaptureCompleted?.Invoke(null);
+                    return;
+                }
 
-            // Stitch
-            try
-            {
-                var finalImage = StitchFrames(_frames);
-                CaptureCompleted?.Invoke(finalImage);
-            }
-            catch (Exception)
-            {
-                CaptureCompleted?.Invoke(null);
-            }
-            finally
-            {
-                // Frames are always released after stitching, whether it succeeded or not. The
-                // result bitmap is built separately, so it stays valid.
-                foreach (var f in _frames) f.Dispose();
-                _frames.Clear();
+                // Stitch
+                try
+                {
+                    var finalImage = StitchFrames(_frames);
+                    CaptureCompleted?.Invoke(finalImage);
+                }
+                catch (Exception)
+                {
+                    CaptureCompleted?.Invoke(null);
+                }
+                finally
+                {
+                    // Frames are always released after stitching, whether it succeeded or not. The
+                    // result bitmap is built separately, so it stays valid.
+                    foreach (var f in _frames) f.Dispose();
+                    _frames.Clear();
+                }
             }
         }
 
@@ -128,8 +136,11 @@ namespace NorlaTo.Services
             _cts?.Cancel();
             _isCapturing = false;
             // Frames are disposed without stitching, so cancelling never raises CaptureCompleted.
-            foreach (var f in _frames) f.Dispose();
-            _frames.Clear();
+            lock (_framesLock)
+            {
+                foreach (var f in _frames) f.Dispose();
+                _frames.Clear();
+            }
             CaptureCancelled?.Invoke();
         }
 
