@@ -37,6 +37,7 @@ public partial class LibraryWindow : Window
     private readonly List<ScreenshotSummary> _screenshots = new();
     private string? _nextCursor;
     private bool _loading;
+    private int _generation;
 
     public LibraryWindow(
         AppSettings settings,
@@ -105,6 +106,8 @@ public partial class LibraryWindow : Window
         Tiles.Items.Clear();
         LoadMoreButton.Visibility = Visibility.Collapsed;
         _nextCursor = null;
+        _generation++;
+        _loading = false;
 
         ShowPanel(LoadingPanel);
         await FetchPageAsync();
@@ -112,16 +115,18 @@ public partial class LibraryWindow : Window
 
     private async Task FetchPageAsync()
     {
-        // Drops the call while a page is still in flight, so a double-clicked Load more or Refresh
-        // during a fetch can't append the same page twice.
+        // Drops the call while a page is still in flight, so a double-clicked Load more can't
+        // append the same page twice.
         if (_syncService is null || _loading) return;
         _loading = true;
+        var generation = _generation;
         StatusLabel.Text = "Loading…";
 
         try
         {
             // Pages are requested 50 at a time, continuing from the saved cursor.
             var result = await _syncService.ListScreenshotsAsync(_nextCursor, 50);
+            if (generation != _generation) return;
             if (result is null)
             {
                 StatusLabel.Text = "Couldn't load library. Check your connection and try Refresh.";
@@ -166,7 +171,7 @@ public partial class LibraryWindow : Window
         }
         finally
         {
-            _loading = false;
+            if (generation == _generation) _loading = false;
         }
     }
 
@@ -376,6 +381,14 @@ public partial class LibraryWindow : Window
             };
             editor.Show();
             editor.Activate();
+        }
+        catch (Exception)
+        {
+            MessageBox.Show(
+                "Couldn't open that screenshot. Try again in a moment.",
+                "Library",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
         }
         finally
         {
