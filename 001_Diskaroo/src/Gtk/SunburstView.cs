@@ -110,11 +110,11 @@ internal sealed class SunburstView : Box
         var w = _canvas.GetWidth();
         var h = _canvas.GetHeight();
         var root = _root;
-        // With no root or a zero-sized canvas, the layout is cleared synchronously. This pass has
-        // no generation bump, so a pass still running for an earlier root is not dropped and can
-        // later overwrite the cleared state.
+        // With no root or a zero-sized canvas, the layout is cleared synchronously. The generation
+        // bump drops a pass still running for an earlier root.
         if (root == null || w <= 0 || h <= 0)
         {
+            _layoutGeneration++;
             _segments = new List<SunburstSegment>();
             _segmentByNodeId = new Dictionary<string, SunburstSegment>();
             _nodeIndex = new Dictionary<string, FileNode>();
