@@ -225,7 +225,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         {
             analytics.Identify(account.TaldaToId);
             await entitlements.LogInAsync(account.TaldaToId!);
-            await RouteAfterAuthAsync();
+            await RouteAfterSignInAsync();
         }
         else
         {
