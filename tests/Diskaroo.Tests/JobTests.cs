@@ -74,6 +74,30 @@ public sealed class JobTests(StandInServer server)
     }
 
     [Fact]
+    public async Task The_duplicates_tab_leaves_its_placeholder_when_the_cleared_root_comes_back()
+    {
+        server.UseFreshHome();
+        var settings = AppSettings.Load();
+        var scan = await ScannedAsync(settings, root => File.WriteAllBytes(Path.Combine(root, "a.jpg"), Photo));
+        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
+        var app = global::Gtk.Application.New("dev.lanvabex.diskaroo", Gio.ApplicationFlags.NonUnique);
+        string? shown = null;
+        app.OnActivate += (_, _) =>
+        {
+            var view = new Diskaroo.Gtk.DuplicatesView(settings);
+            view.SetActive(true);
+            view.SetScanRoot(scan.ScanRoot);
+            view.SetScanRoot(null);
+            view.SetScanRoot(scan.ScanRoot);
+            shown = (view.GetFirstChild()?.GetFirstChild() as global::Gtk.Label)?.GetText();
+            app.Quit();
+        };
+        app.RunWithSynchronizationContext(null);
+
+        Assert.NotEqual("Scan a volume or folder, then switch here to find duplicates.", shown);
+    }
+
+    [Fact]
     public async Task Collector_removal_moves_the_items_to_the_trash_and_counts_the_bytes_saved()
     {
         server.UseFreshHome();
