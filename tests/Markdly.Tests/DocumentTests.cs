@@ -36,6 +36,16 @@ public sealed class DocumentTests(StandInServer server)
         => Assert.Equal("The word here", MarkdownFormatter.Apply("The **word** here", 6, 4, MarkdownFormatAction.Bold).NewText);
 
     [Fact]
+    public void Font_size_on_a_span_whose_text_starts_on_the_next_line_keeps_the_markup_whole()
+    {
+        const string text = "<span style=\"font-size:1.15em\">\nword</span>";
+        var result = SelectionFontSize.Step(text, text.IndexOf("word"), 4, 1);
+        Assert.StartsWith("<span style=\"font-size:1.15em\">\n", result.NewText);
+        Assert.Equal(result.NewText.Split("<span").Length, result.NewText.Split("</span>").Length);
+        Assert.Equal("word", result.NewText.Substring(result.NewSelectionStart, result.NewSelectionLength));
+    }
+
+    [Fact]
     public void A_snippet_trigger_expands_with_variables_and_caret()
     {
         var snippets = new SnippetService();
