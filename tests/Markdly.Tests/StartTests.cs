@@ -48,6 +48,26 @@ public sealed class StartTests(StandInServer server)
         Assert.Equal(edited, File.ReadAllText(file));
     }
 
+    [Fact]
+    public void A_settings_file_that_does_not_read_is_left_as_it_is()
+    {
+        var path = Utilities.AppPaths.SettingsFile;
+        Assert.StartsWith(server.Home, path);
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        const string cut = "{\"RecentFiles\":[{\"Path\":\"/home/ada/notes.md\"";
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, cut);
+        try
+        {
+            Models.AppSettings.Load();
+            Assert.Equal(cut, File.ReadAllText(path));
+        }
+        finally
+        {
+            if (before is null) File.Delete(path); else File.WriteAllText(path, before);
+        }
+    }
+
     private bool documentShown;
 
     private static Views.MainWindow? MainWindow()
