@@ -161,7 +161,7 @@ public sealed class FindReplaceBar : Box
         var m = _matches[_currentIndex];
         string text = GetText();
         if (m.Start + m.Length > text.Length) return;
-        string replacement = BuildReplacement(text.Substring(m.Start, m.Length));
+        string replacement = BuildReplacement(text, m);
         _suppressSearch = true;
         SetText(text.Remove(m.Start, m.Length).Insert(m.Start, replacement));
         _suppressSearch = false;
@@ -186,15 +186,20 @@ public sealed class FindReplaceBar : Box
         _matchCount.SetText($"Replaced {count}");
     }
 
-    /// <summary>With a regular expression, the replacement may use groups of the matched text.</summary>
-    private string BuildReplacement(string matchedText)
+    /// <summary>With a regular expression, the replacement may use groups of the matched text;
+    /// the pattern is matched at the hit's place in the whole text, so lookarounds see their context.</summary>
+    private string BuildReplacement(string text, FindEngine.Match m)
     {
         string replaceWith = _replaceBox.GetText();
         if (!_useRegex.GetActive()) return replaceWith;
         try
         {
-            var options = _matchCase.GetActive() ? RegexOptions.None : RegexOptions.IgnoreCase;
-            return new Regex(_findBox.GetText(), options).Replace(matchedText, replaceWith, 1);
+            var options = RegexOptions.Multiline | (_matchCase.GetActive() ? RegexOptions.None : RegexOptions.IgnoreCase);
+            var regex = new Regex(_findBox.GetText(), options);
+            var match = regex.Match(text, m.Start);
+            return match.Success && match.Index == m.Start && match.Length == m.Length
+                ? match.Result(replaceWith)
+                : regex.Replace(text.Substring(m.Start, m.Length), replaceWith, 1);
         }
         catch (ArgumentException)
         {
