@@ -86,6 +86,59 @@ public sealed class DocumentTests(StandInServer server)
     }
 
     [Fact]
+    public void Regex_replace_sees_the_text_around_the_match()
+    {
+        global::Gtk.Module.Initialize();
+        var text = "price: 10\ncost: 20";
+        var bar = new Views.FindReplaceBar { GetText = () => text, SetText = t => text = t };
+        var window = new global::Gtk.Window { Child = bar };
+        window.Present();
+        Widgets(bar).OfType<global::Gtk.CheckButton>().First(b => b.GetLabel() == ".*").SetActive(true);
+        bar.Show(replace: true, selected: @"(?<=cost: )\d+");
+        Widgets(bar).OfType<global::Gtk.Entry>().First().SetText("25");
+
+        // An activated button clicks on a short GLib timeout, once it is shown.
+        Widgets(bar).OfType<global::Gtk.Button>().First(b => b.GetLabel() == "Replace").Activate();
+        for (var deadline = DateTime.UtcNow.AddSeconds(2); text.EndsWith("20") && DateTime.UtcNow < deadline; Thread.Sleep(10))
+            GLib.MainContext.Default().Iteration(false);
+        window.Destroy();
+
+        Assert.Equal("price: 10\ncost: 25", text);
+    }
+
+    [Fact]
+    public void A_snippet_added_in_the_editor_stays_selected()
+    {
+        // The editor's list rebuilds are posted to the GTK loop, as in the app.
+        global::Gtk.Module.Initialize();
+        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
+        try
+        {
+            var vm = new ViewModels.SnippetsEditorViewModel(new SnippetService());
+            _ = new Views.SnippetsEditorView(vm);
+            // The second add runs with the first one's row selected in the list.
+            for (var i = 0; i < 2; i++)
+            {
+                vm.AddSnippetCommand.Execute(null);
+                for (var n = 0; n < 1000 && GLib.MainContext.Default().Iteration(false); n++) { }
+                Assert.Same(vm.Snippets[^1], vm.Selected);
+            }
+        }
+        finally
+        {
+            TalviDex.UiDispatcher.Initialize(action => action());
+        }
+    }
+
+    private static IEnumerable<global::Gtk.Widget> Widgets(global::Gtk.Widget root)
+    {
+        yield return root;
+        for (var child = root.GetFirstChild(); child is not null; child = child.GetNextSibling())
+            foreach (var w in Widgets(child))
+                yield return w;
+    }
+
+    [Fact]
     public void Vim_gg_and_f_wait_for_their_second_key()
     {
         global::Gtk.Module.Initialize();
