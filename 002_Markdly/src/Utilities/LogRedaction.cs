@@ -9,10 +9,10 @@ namespace Markdly.Utilities;
 public static partial class LogRedaction
 {
     /// <summary>
-    /// Keeps the key name and drops everything up to the next whitespace, e.g. "token=abc" becomes
-    /// "token=&lt;redacted&gt;".
+    /// Keeps the key name and drops everything up to the next whitespace, past a scheme word such as
+    /// Bearer, e.g. "token=abc" becomes "token=&lt;redacted&gt;".
     /// </summary>
-    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*\S+")]
+    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*(?:(?:bearer|basic|digest|negotiate|token)\s+)?\S+")]
     private static partial Regex KeyedSecretRegex();
 
     [GeneratedRegex(@"\b[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\b")]
