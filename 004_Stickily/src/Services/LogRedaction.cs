@@ -9,7 +9,7 @@ namespace Stickily.Services;
 /// </summary>
 public static partial class LogRedaction
 {
-    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|code_verifier|code)\b(\s*[:=]\s*|\s+)(?!\[redacted\])[^\s&""',;]+")]
+    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|code_verifier|code)\b(\s*[:=]\s*|\s+)(?!\[redacted\])(?:(?:bearer|basic|digest|negotiate|token)\s+)?[^\s&""',;]+")]
     private static partial Regex KeyedSecretRegex();
 
     [GeneratedRegex(@"\b[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\b")]
