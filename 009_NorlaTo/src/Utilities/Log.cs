@@ -12,7 +12,7 @@ namespace NorlaTo.Utilities;
 public static partial class LogRedaction
 {
     // Keyed secrets: a known key name, then ':' or '=', then the value.
-    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*\S+")]
+    [GeneratedRegex(@"(?i)\b(bearer|authorization|token|cookie|secret|password|apikey|api_key|refresh_token|access_token|set-cookie)\b\s*[:=]\s*(?:(?:bearer|basic|digest|negotiate|token)\s+)?\S+")]
     private static partial Regex KeyedSecretRegex();
     // A compact JWT: three base64url segments.
     [GeneratedRegex(@"\b[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\b")]
