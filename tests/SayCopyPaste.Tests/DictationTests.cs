@@ -139,6 +139,19 @@ public sealed class DictationTests(SayCopyPasteFixture fixture) : IAsyncLifetime
         Assert.Contains(TranscriptHistory.Instance.Items, i => i.RemoteId == item.RemoteId && i.Text == text);
     }
 
+    [Fact]
+    public void A_dictation_deleted_in_the_library_leaves_history()
+    {
+        var history = TranscriptHistory.Instance;
+        var remoteId = Guid.NewGuid().ToString("N");
+        history.MergeRemote(new TranscriptHistory.Item { RemoteId = remoteId, Text = "deleted on another device", DurationSeconds = 2 });
+        Assert.Contains(history.Items, i => i.RemoteId == remoteId);
+
+        history.MergeRemote(new TranscriptHistory.Item { RemoteId = remoteId, Text = "" });
+
+        Assert.DoesNotContain(history.Items, i => i.RemoteId == remoteId);
+    }
+
     /// <summary>Holds the hotkey past the tap threshold, releases it and waits for the clipboard write.</summary>
     private async Task<string> DictateAsync(bool ctrl)
     {
