@@ -32,6 +32,17 @@ public sealed class CaptureTests
     }
 
     [Fact]
+    public async Task A_cancelled_region_capture_ends_its_selection_tool()
+    {
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        var shot = await new LinuxCaptureService().CaptureAsync(CaptureMode.Region, cancel.Token);
+
+        Assert.True(shot.Cancelled, shot.Error);
+        await Task.Delay(500);
+        Assert.Equal("", Run("pgrep", $"-P {Environment.ProcessId} maim"));
+    }
+
+    [Fact]
     public async Task A_taken_name_gets_a_number_and_no_name_gets_the_dated_one()
     {
         var first = await Files.SaveCaptureAsync(TempPng(), "Shot", "region");
