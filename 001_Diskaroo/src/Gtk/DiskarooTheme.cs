@@ -160,13 +160,13 @@ internal static class DiskarooTheme
             padding: 2px 12px;
         }}
 
-        /* GTK4 Adwaita-fallback contrast fix (#598, the family GTK4 contrast root).
+        /* GTK4 Adwaita-fallback contrast fix (the family's GTK4 contrast root).
            GirCore GTK4 ships NO libadwaita, so any node the app CSS doesn't style
            falls back to the ambient (usually LIGHT) Adwaita theme. The shared sheet
            styles switches / checkbuttons / tabs / entries but NOT plain buttons, so
            segmented ToggleButtons (Treemap/Sunburst/List/Duplicates, Folder/Type, the
            System/Light/Dark theme picker), the sidebar Scan MenuButton, and icon-only
-           buttons kept Adwaita's LIGHT button GRADIENT background. The earlier #598
+           buttons kept Adwaita's LIGHT button GRADIENT background. The earlier
            pass set a white foreground but no background, so those unchecked buttons
            then read white-on-light — still unreadable (the Scan + header buttons Dana
            re-reported). Fix: give EVERY default button an explicit coal fill + border
@@ -174,7 +174,7 @@ internal static class DiskarooTheme
            nothing inherits the system theme. These rules load at APPLICATION priority
            (600), which beats Adwaita's THEME priority (200) REGARDLESS of selector
            specificity. Mirrors the sibling gtk-dark-chrome.css button block
-           (asapdf #557 / saycopypaste #505). Class-selected buttons keep their fills
+           (as in asapdf and saycopypaste). Class-selected buttons keep their fills
            via higher class specificity; their :hover / :checked:hover variants are
            re-asserted below because a bare button:hover (0,1,1) would otherwise
            outrank a plain .cta-* / .filter-chip (0,1,0) and clobber it on hover. */
