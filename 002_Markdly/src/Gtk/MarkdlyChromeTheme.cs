@@ -3,7 +3,7 @@ using Gtk;
 namespace Markdly.Gtk;
 
 /// <summary>
-/// Applies Markdly's appearance-driven chrome (#410 Phase 4b). The visual
+/// Applies Markdly's appearance-driven chrome. The visual
 /// identity is colours + status styles only — per
 /// <c>Docs/DesignSystem/FAMILY_UI_CHROME_PORTING_REFERENCE.md</c> (no gradients,
 /// no decorative lifts). Two layers, both family-canonical, installed on the
@@ -37,7 +37,7 @@ internal static class MarkdlyChromeTheme
   /// <summary>
   /// Whether a persisted <c>Appearance</c> string names Light. Exposed so
   /// callers share THIS comparison; a local copy elsewhere compared against
-  /// "Dark" and read every non-Light value (System included) as Dark (#750).
+  /// "Dark" and read every non-Light value (System included) as Dark.
   /// </summary>
   public static bool IsLight(string? mode)
     => string.Equals(mode, "Light", StringComparison.OrdinalIgnoreCase);
@@ -81,7 +81,7 @@ internal static class MarkdlyChromeTheme
       // one sheet every smoke build and the real app both load.
       InstallOrReload(display, ref _trialBannerProvider, BuildTrialBannerTextCss(), priority: 601);
 
-      // Native titlebar controls (#927): dark variant only while Dark.
+      // Native titlebar controls: dark variant only while Dark.
       TalviDex.GtkUi.ApplyWindowScheme(prefersDark: !isLight);
       // Recorded only after every layer and the window scheme have been applied; an exception
       // earlier leaves the previous value, so the next call retries in full.
@@ -126,7 +126,7 @@ internal static class MarkdlyChromeTheme
     // Token block (@define-color) — apply-flippable tokens first; the shared
     // rules append below. The canonical family token values are the
     // single-source constant TalviDex.GtkUi.CanonicalTokens (no local
-    // second spelling — #864). These four must agree with the APPLICATION-1
+    // second spelling). These four must agree with the APPLICATION-1
     // sheet's own table — the same two-spot duplication the web harness's
     // SyncTokenColours test guards (DesignTokens.CanonicalCss vs
     // gtk-chrome.css); the row is shape-specific (@define-color) so it stays
@@ -163,7 +163,7 @@ internal static class MarkdlyChromeTheme
     // and otherwise wins EVERY var(--x) reference in the shared rules
     // (FAMILY_UI_CHROME_PORTING_REFERENCE §2026-06-18). An app that ships its
     // MoneySurfacePresentation locally can still show the renderer its own pane
-    // fills through the BraveUiService contract (W3 DetailBackgroundHex, #863);
+    // fills through the BraveUiService contract (DetailBackgroundHex);
     // what has no contract path is the chrome vocabulary — buttons, strips,
     // rows, separators, inputs. APPLICATION-1 registration puts the
     // app-priority copies of these names above the user file (§"If a hand-
@@ -173,8 +173,8 @@ internal static class MarkdlyChromeTheme
     // the canvases mirror canvas/surface, which is what the family paints
     // them. PARITY: the two tables would live as string constants on
     // TalviDex.GtkUi beside CanonicalTokens; this convention predates
-    // it and that extraction is a family call, not App.Gtk's (verified against
-    // #864 — it touched none of this file's chrome table).
+    // it and that extraction is a family call, not App.Gtk's (verified: the
+    // single-source token change touched none of this file's chrome table).
     if (isLight)
     {
       // Every token defined here needs a matching name in the dark branch, or rules that use it
@@ -195,7 +195,7 @@ internal static class MarkdlyChromeTheme
       // substitute would tighten on the green text (18th-hour verification:
       // a 4.7-6.5% black sweep could not clear the row-text + hover gates on
       // every light surface). Do NOT darken further; the readable
-      // hover-highlight value for light is a METADATA.json proposal (see #983)
+      // hover-highlight value for light is a METADATA.json proposal
       // for a later family pick.
       css.AppendLine("@define-color wshover rgba(0,0,0,0.06);");
       // Light status, find and editor tokens are fixed hex values rather than alpha washes, so
@@ -212,7 +212,7 @@ internal static class MarkdlyChromeTheme
       css.AppendLine("@define-color editorbg #FFFFFF;");
       css.AppendLine("@define-color editorfg #1F1A14;");
       css.AppendLine("@define-color previewbg #FFFFFF;");
-      // Document tab strip (#1188): a hover/resting wash per appearance, same
+      // Document tab strip: a hover/resting wash per appearance, same
       // reasoning as wshover above — a flat 25%-black wash on a near-white tab
       // strip would crush the muted title text, so light lifts barely at all.
       css.AppendLine("@define-color tabstripbg #F1F1F4;");
@@ -369,8 +369,8 @@ internal static class MarkdlyChromeTheme
         }
         .find-bar label.frcount { color: @findcountfg; }
 
-        /* Editor + preview CONTENT canvases. These now FLIP with the appearance
-           (#750): light mode used to re-theme only the chrome AROUND them, which
+        /* Editor + preview CONTENT canvases. These now FLIP with the appearance:
+           light mode used to re-theme only the chrome AROUND them, which
            left a black slab framed by a light window, the single most visible
            thing wrong with Light mode. Both halves of the content had to follow
            for that to work: the source editor's syntax palette gets a light-tuned
@@ -446,7 +446,7 @@ internal static class MarkdlyChromeTheme
           color: #FFFFFF;
         }
 
-        /* 24-hour trial banner (#1388): the running trial's line is a header band of
+        /* 24-hour trial banner: the running trial's line is a header band of
            its own across the top of the window, not one more item among the editing
            controls. Accent fill, meant to read with FULL white foregrounds (the same
            4.58:1 pairing as the account card) in both appearances — but the text
@@ -455,8 +455,8 @@ internal static class MarkdlyChromeTheme
            the class remarks), so that label falls through to whichever rule wins for
            a bare 'label' here. The countdown label is worse: it carries the shared
            library's own '.muted' class, a real APPLICATION-priority rule this
-           APPLICATION-1 sheet can never outrank regardless of selector (#1388 was
-           exactly this: the countdown rendered in muted ink, 1.16:1 on this fill).
+           APPLICATION-1 sheet can never outrank regardless of selector (the fault
+           was exactly this: the countdown rendered in muted ink, 1.16:1 on this fill).
            BuildTrialBannerTextCss() carries the winning white for both, at
            APPLICATION + 1. */
         .md-trial-banner {
@@ -475,7 +475,7 @@ internal static class MarkdlyChromeTheme
         .md-trial-banner button label { text-decoration: underline; }
         .md-trial-banner button:hover { background-color: rgba(0,0,0,0.20); }
 
-        /* Document tab strip (#1188). These rules HAVE to live here: the strip
+        /* Document tab strip. These rules HAVE to live here: the strip
            declared them on its own widget provider, which GTK consults for the
            strip node alone, so no tab ever saw the padding or the active
            underline — the tabs rendered as a run of bare words with no edges,

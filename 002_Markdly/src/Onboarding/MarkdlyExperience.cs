@@ -3,7 +3,7 @@ using TaldaTo.Onboarding;
 namespace Markdly.Onboarding;
 
 /// <summary>
-/// Markdly's teaching steps, ordered around the document editor (MARKDLYAPP-007).
+/// Markdly's teaching steps, ordered around the document editor.
 /// </summary>
 /// <remarks>
 /// These are opinions about teaching markdown, so they live in Markdly
@@ -82,8 +82,8 @@ public static class MarkdlyExperience
     public const string WelcomeDocSha256 = "2554fa257bb4513f1be0076900942e3dd19a4c1c7d5ace9deacfe7c59581c760";
 
     /// <summary>
-    /// The highlight's corner radius around Markdly's own anchors
-    /// (MARKDLYIOS-006), chosen alongside the ids above.
+    /// The highlight's corner radius around Markdly's own anchors,
+    /// chosen alongside the ids above.
     /// </summary>
     public const double HighlightCornerRadius = 8;
 
@@ -171,7 +171,7 @@ public static class MarkdlyExperience
 
     /// <summary>
     /// Steps whose task needs no further action from the writer, so they
-    /// hold a Continue open instead (MARKDLYAPP-013). Switching to the
+    /// hold a Continue open instead. Switching to the
     /// view is itself the task — waiting for a later edit that a writer
     /// who opened the view without touching it may never make is what
     /// stranded them there.
@@ -182,15 +182,15 @@ public static class MarkdlyExperience
 
     /// <summary>
     /// How long the welcome document may be on its way from the bundle
-    /// while the document surface holds back from arming its tour
-    /// (MARKDLYIOS-101). If the seed never surfaces, onboarding is not
+    /// while the document surface holds back from arming its tour.
+    /// If the seed never surfaces, onboarding is not
     /// held hostage: after this the tour carries on regardless.
     /// </summary>
     public static readonly TimeSpan WelcomeDocReadTimeout = TimeSpan.FromSeconds(20);
 
     /// <summary>
-    /// How long the seed must sit unchanged before editing begins
-    /// (MARKDLYIOS-020). The first document edit ends the welcome
+    /// How long the seed must sit unchanged before editing begins.
+    /// The first document edit ends the welcome
     /// takeover, which would otherwise rip the windows away under the
     /// tour's very first shortcut tap.
     /// </summary>

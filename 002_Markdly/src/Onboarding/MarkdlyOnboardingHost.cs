@@ -7,8 +7,8 @@ using GalviRex;
 namespace Markdly.Onboarding;
 
 /// <summary>
-/// The WPF presentation for Markdly's tour
-/// (MARKDLYAPP-007): the library's <see cref="LanvabexWpfOnboardingHost"/>
+/// The WPF presentation for Markdly's tour:
+/// the library's <see cref="LanvabexWpfOnboardingHost"/>
 /// surface with Markdly's callouts.
 /// </summary>
 /// <remarks>
@@ -45,8 +45,8 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
     public Func<bool>? HostIsLight { get; init; }
 
     /// <summary>
-    /// Whether a step's Continue is on at the moment it is presented
-    /// (MARKDLYAPP-013). A step whose task was already met before it is
+    /// Whether a step's Continue is on at the moment it is presented.
+    /// A step whose task was already met before it is
     /// presented opens with Continue ready rather than waiting for a
     /// signal that already arrived. Null leaves Continue off.
     /// </summary>
@@ -137,7 +137,7 @@ internal sealed class MarkdlyOnboardingHost : IOnboardingHost
             try
             {
                 // Stage the step's prerequisite — seed word, focus — before
-                // the callout's anchor is read (MARKDLYAPP-009). A slow
+                // the callout's anchor is read. A slow
                 // prepare is the prepare callback's own business to bound.
                 await prepare(context, ct).ConfigureAwait(true);
             }

@@ -4,13 +4,13 @@ namespace Markdly.Onboarding;
 
 /// <summary>
 /// Decides how the editor's shared surface fronts money screens
-/// (MARKDLYAPP-016; model v1.13.14).
+/// (model v1.13.14).
 /// </summary>
 internal static class MoneySurfacePresentation
 {
     /// <summary>
     /// A purchase or loading window the editor opened on the writer's own
-    /// ask — nudge taps and the app menu's Subscribe (MARKDLYAPP-019).
+    /// ask — nudge taps and the app menu's Subscribe.
     /// </summary>
     internal static bool IsDeliberate(OnboardingSurfaceKind surface, OffersOrigin origin)
         => surface == OnboardingSurfaceKind.Nudge
@@ -27,7 +27,7 @@ internal static class MoneySurfacePresentation
             && IsDeliberate(surface, origin);
 
     /// <summary>
-    /// SHUTDOWN-011: whether a closing window means quitting. Only a
+    /// Whether a closing window means quitting. Only a
     /// person closing a stand-alone, hard-blocked money surface that the
     /// app does not own, that has not settled, and whose shutdown is not
     /// already explicit ends the app (<c>ShutdownIsExplicit</c>, v1.14.2).
@@ -44,20 +44,20 @@ internal static class MoneySurfacePresentation
 
     /// <summary>
     /// The surface runs on its own only for a declared blocker the person
-    /// did not close (MARKDLYAPP-016).
+    /// did not close.
     /// </summary>
     internal static bool FrontsOnItsOwn(bool hardBlocked, bool closedByPerson)
         => hardBlocked && !closedByPerson;
 
     /// <summary>
     /// The shared window may front once it is open — but never while the
-    /// first run's welcome is still underway (MARKDLYAPP-019).
+    /// first run's welcome is still underway.
     /// </summary>
     internal static bool WindowMayFront(bool windowOpened, bool firstRunUnderway)
         => windowOpened && !firstRunUnderway;
 
     /// <summary>
-    /// Where the editor's step-aside rule stands (MARKDLYAPP-017): on the
+    /// Where the editor's step-aside rule stands: on the
     /// sign-in route the editor always steps aside. Off that route it
     /// steps aside once the account has answered into one of the session
     /// states the library has not ruled on.

@@ -5,7 +5,7 @@ namespace Markdly.Onboarding;
 /// <summary>
 /// Couples the state store to whichever identity is currently signed in,
 /// so every step its value has to be read is also a step that says who is
-/// asking (MARKDLYAPP-011).
+/// asking.
 /// </summary>
 /// <remarks>
 /// The binding works out which account the state store is scoped to, and
@@ -127,7 +127,7 @@ public sealed class OnboardingAccountBinding
         {
             // The identity service could not be asked (not up yet, or
             // faulted). State is per-account: file the unknown question
-            // under no account at all (MARKDLYAPP-010).
+            // under no account at all.
             return _bound ? Task.CompletedTask : SetAccountAsync(null, ct);
         }
 

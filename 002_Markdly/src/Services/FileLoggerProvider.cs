@@ -453,7 +453,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
                 line += Environment.NewLine + exception.ToString();
             }
 
-            // Single redaction pass at the sink (security review #6) —
+            // Single redaction pass at the sink —
             // catches every callsite without retrofitting them. Safe to
             // call here on the caller's thread because LogRedaction.Redact is
             // stateless.
