@@ -5,7 +5,7 @@ using NorlaTo.Views;
 namespace NorlaTo.Gtk;
 
 /// <summary>
-/// The resident control surface when no tray carries the app (#650): one button per capture
+/// The resident control surface when no tray carries the app: one button per capture
 /// mode, text capture, recording start/stop, the library, the save folder and settings. Its
 /// close button only hides it (the app wires that); every action goes through the app, so the
 /// licence gate there applies.

@@ -59,7 +59,7 @@ internal sealed partial class NorlaToApp
     // raw flags rather than a resolved entry because the nudge rule needs
     // trial_started_at, which only exists after the bootstrap restore.
     private OnboardingState _onboardingState = OnboardingState.Empty;
-    // Set when the launch-route read failed (#1480). Routing otherwise reads the
+    // Set when the launch-route read failed. Routing otherwise reads the
     // EMPTY state above as a brand-new install and would show Welcome or trial
     // onboarding to someone who onboarded before, exactly the damage the read-
     // failure rule exists to prevent. Every later read runs behind this bootstrap
@@ -81,7 +81,7 @@ internal sealed partial class NorlaToApp
     public HotkeyService? Hotkeys { get; private set; }
     public ShortcutService? Shortcuts { get; private set; }
     public AutostartService? Autostart { get; private set; }
-    // #379, cut 2: opt-in diagnostic upload. Null until InitializeServices has run.
+    // Opt-in diagnostic upload. Null until InitializeServices has run.
     public DiagnosticUploader? Diagnostics { get; private set; }
 
     // Consecutive failed captures; three in a row sends an automatic diagnostic.
@@ -128,7 +128,7 @@ internal sealed partial class NorlaToApp
     /// react to an edit (a video trim, T33) without summoning a window the user closed.</summary>
     public LibraryWindow? LibraryWindowIfOpen => _libraryWindow;
 
-    // Onboarding experience unlock (issue #1168): only the demo-capture onboarding and the
+    // Onboarding experience unlock: only the demo-capture onboarding and the
     // re-do demo unlock the app experience. It is a counter, not a flag, so a re-do that opens
     // over S3 and closes cannot land capture-enabled while the demo window still stands.
     private int _experienceUnlock;
@@ -138,7 +138,7 @@ internal sealed partial class NorlaToApp
 
     /// <summary>
     /// Whether the current launch came from a login autostart entry. Read once at
-    /// Start (argv). When true, the launch does not pop the capture bar up on its own (#650).
+    /// Start (argv). When true, the launch does not pop the capture bar up on its own.
     /// </summary>
     private bool _isAutostartLaunch;
 
@@ -153,19 +153,19 @@ internal sealed partial class NorlaToApp
     // Whether Application.Hold() is in effect; released in Quit().
     private bool _holdTaken;
     // Set when Main already handled a CLI launch (--capture) itself, so RouteOnLaunch
-    // doesn't pop a second foreground window on top of it. UI-thread only. (#612/#614)
+    // doesn't pop a second foreground window on top of it. UI-thread only.
     private bool _cliHandled;
     // Selection surfaces (capture / text-copy overlays) currently open, not just
     // visible. A minimized overlay keeps its widget state, so a visibility check
-    // would read it as absent and let a second one open beside it (#1103, #1429).
+    // would read it as absent and let a second one open beside it.
     private int _selectionsOpen;
     private int _textCaptureSelecting;
     private PosixSignalRegistration? _sigTerm;
     private PosixSignalRegistration? _sigInt;
 
     // Pause between closing the control chrome and the virtual capture
-    // frames, so the compositor repaints their space before the grab
-    // (issue #1330): a hide only unmaps, and the repaint lands a frame later.
+    // frames, so the compositor repaints their space before the grab:
+    // a hide only unmaps, and the repaint lands a frame later.
     private const int ChromeSettleMs = 180;
 
     // Pause after the countdown overlay closes, so its teardown is done before the grab.
@@ -225,7 +225,7 @@ internal sealed partial class NorlaToApp
         }
 
         // Nothing is open. Route by setup state: a finished, signed-in setup goes
-        // straight to the control surface (#1177); anything not confirmed finished
+        // straight to the control surface; anything not confirmed finished
         // surfaces the first-run flow instead.
         if (_startupResolved.Task.IsCompleted && ResolveDestination() == LaunchDestination.App)
         {
@@ -240,7 +240,7 @@ internal sealed partial class NorlaToApp
     /// Called when the application is launched again (a second process started). The new
     /// activation arrives over the GApplication command line, so our argument vector rides
     /// along — this is how an Open With "Edit in NorlaTo" action lands a second launch
-    /// with the picked file to open in the markup editor (#324). Bare launches carry no file
+    /// with the picked file to open in the markup editor. Bare launches carry no file
     /// and just re-open the main UI as before.
     /// </summary>
     public void OnLaunchedAgain(string[] args)
@@ -249,7 +249,7 @@ internal sealed partial class NorlaToApp
         // args, so a file or capture flag is still honoured once services land.
         if (!AccountServicesReady)
         {
-            // #625 hotfix B: ShowAccountHold() creates an ActionHud overlay
+            // ShowAccountHold() creates an ActionHud overlay
             // layer-shell window that takes keyboard grab from the
             // --capture-text picker and silently cancels the capture. CLI
             // launches shouldn't surface chrome — the existing instance
@@ -292,8 +292,8 @@ internal sealed partial class NorlaToApp
         // Hold the application alive even while no window is open (the tray picker
         // lives in the tray, not a window). Without this, swapping windows — e.g.
         // the region picker open→close — momentarily empties the window list, and
-        // the application ends, silently dropping the queued capture
-        // (issue #705). Released in Quit() so an explicit quit, a signal, and an
+        // the application ends, silently dropping the queued capture.
+        // Released in Quit() so an explicit quit, a signal, and an
         // invalid session all actually exit.
         TakeHold();
 
@@ -306,7 +306,7 @@ internal sealed partial class NorlaToApp
         // posts StartupAsync depends on.
         _ = StartupAsync(args);
 
-        // A GUI launch surfaces the hold only when services are slow (#1102);
+        // A GUI launch surfaces the hold only when services are slow;
         // autostart and CLI launches never do.
         if (!_isAutostartLaunch && !IsCliLaunch(args))
         {
@@ -331,8 +331,8 @@ internal sealed partial class NorlaToApp
                 InitializeAccountServices(service);
                 CloseAccountHold();
                 // Handle a CLI capture HERE, before RouteOnLaunch, so ShowFlow
-                // isn't called and the flow window never opens (#612/#614,
-                // rework). RouteOnLaunch then sees the flag and does nothing;
+                // isn't called and the flow window never opens.
+                // RouteOnLaunch then sees the flag and does nothing;
                 // the CLI capture owns the session.
                 _cliHandled = HandleCliCapture(args);
             }).ConfigureAwait(false);
@@ -351,7 +351,7 @@ internal sealed partial class NorlaToApp
         {
             // Mint the install KID + fire the once-per-install
             // `app_first_opened` milestone BEFORE the restore so the first PostHog
-            // event already carries the correct distinct_id (issue #621). Network
+            // event already carries the correct distinct_id. Network
             // or restore failures don't unwind the install-id mint or the
             // first-opened fire; both are best-effort startup actions.
             await BootstrapInstallMetricsAsync().ConfigureAwait(false);
@@ -393,7 +393,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Ensures the install id and fires the once-per-install first-opened event (#621).
+    /// Ensures the install id and fires the once-per-install first-opened event.
     /// Best-effort: a failure is logged and startup continues.
     /// </summary>
     private async Task BootstrapInstallMetricsAsync()
@@ -443,7 +443,7 @@ internal sealed partial class NorlaToApp
     /// NorlaTo" with the image as its argument). Used to skip the
     /// account hold for this invocation, because the existing instance will
     /// be the one doing the actual work; spawning a hold here would steal
-    /// keyboard focus and cancel the capture (#625).
+    /// keyboard focus and cancel the capture.
     /// </summary>
     private static bool IsCliLaunch(string[] args) =>
         Array.IndexOf(args, "--capture") >= 0 ||
@@ -451,7 +451,7 @@ internal sealed partial class NorlaToApp
         OpenWith.FilesToOpen(args, File.Exists).Count > 0;
 
     /// <summary>
-    /// (issue #1102) Waits for account services, but only surfaces the hold if
+    /// Waits for account services, but only surfaces the hold if
     /// they're STILL not up after a short grace. Whoever finishes first (this
     /// timer or InitializeAccountServices) closes the hold.
     /// </summary>
@@ -462,7 +462,7 @@ internal sealed partial class NorlaToApp
             _accountServicesReady.Task,
             Task.Delay(AccountHoldGrace)).ConfigureAwait(false);
 
-        // Fast path (the normal warm boot, #1102): services are already up and
+        // Fast path (the normal warm boot): services are already up and
         // nobody showed a hold.
         if (AccountServicesReady) return;
 
@@ -532,7 +532,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Holds the application alive for the whole session (issue #705). Idempotent.
+    /// Holds the application alive for the whole session. Idempotent.
     /// A failure here is loud-and-continue: a transient hold failure must not block
     /// app launch, it just risks the window-swap race the hold guards against.
     /// </summary>
@@ -556,7 +556,7 @@ internal sealed partial class NorlaToApp
 
     /// <summary>
     /// Maps SIGTERM/SIGINT (pkill, logout-without-IPC, container shutdown) to the quit path,
-    /// so the foreground instance stops cleanly instead of lingering (issue #706).
+    /// so the foreground instance stops cleanly instead of lingering.
     /// A forced stop (SIGKILL) can't be caught.
     /// </summary>
     private void RegisterPosixSignals()
@@ -610,8 +610,8 @@ internal sealed partial class NorlaToApp
         // event stream with the device id and any persisted opt-out.
         Services.Analytics.Setup(Settings.DeviceId, Settings.AnalyticsOptOut);
         // If a previous launch already resolved the TaldaTo id, wire it now so the
-        // very first event of this session carries the distinct_id PostHog expects
-        // (#556). A pre-1.0.x `scr_…` id is rejected (#643), so only call
+        // very first event of this session carries the distinct_id PostHog expects.
+        // A pre-1.0.x `scr_…` id is rejected, so only call
         // through when the value looks like a real `ba_…`.
         if (!string.IsNullOrEmpty(Settings.TaldaToId) &&
             Settings.TaldaToId.StartsWith("ba_", StringComparison.Ordinal))
@@ -661,8 +661,8 @@ internal sealed partial class NorlaToApp
         Autostart = new AutostartService();
         // Reconcile the Startup setting with reality once: a preinstalled AppImage
         // (bazzite/pop-os) or a manual setting change may have left the two out of
-        // step, and the entry follows the updated path after an in-place upgrade
-        // (#671). Best-effort; a rewrite failure must not block startup.
+        // step, and the entry follows the updated path after an in-place upgrade.
+        // Best-effort; a rewrite failure must not block startup.
         try
         {
             // Rewrites whenever startup is enabled, even when already in step, so the entry points
@@ -697,7 +697,7 @@ internal sealed partial class NorlaToApp
             // Runs on the GTK thread from StartupAsync. Every service built here depends on the
             // account host.
             Account = account;
-        // Wire the install id minted in the early bootstrap (issue #621) into
+        // Wire the install id minted in the early bootstrap into
         // the manager so its `account_created`, `trial_started`, and
         // `trial_converted` payloads carry it from the very first event.
         Account.Manager.InstallId = Services.Analytics.CurrentInstallId;
@@ -720,22 +720,22 @@ internal sealed partial class NorlaToApp
             (record, bytes) => Sync.UploadForOutboxAsync(record, bytes),
             () => Sync.CanUploadNow,
             () => Account.TaldaToId);
-        // Receive clipboard images pushed from the phone (issue #907).
+        // Receive clipboard images pushed from the phone.
         StartPhoneClipboardReceive();
-        // Sync the gallery's deletes back to disk (issue #922).
+        // Sync the gallery's deletes back to disk.
         StartCloudDeleteFollower();
 
         // Realign whenever the signed-in account changes (sign-in or sign-out —
         // both fire the host's StateChanged).
         Account.StateChanged += () =>
         {
-            // Let the phone clipboard receiver (re)open its connection (#580).
+            // Let the phone clipboard receiver (re)open its connection.
             PhoneClipboard?.SessionChanged();
             if (Account.IsSignedIn)
             {
                 _ = Sync.RegisterDeviceAsync();
-                // A new account is a new universe: sweep its whole library (#965)
-                // and let the follower diff it (#922), rather than trusting
+                // A new account is a new universe: sweep its whole library
+                // and let the follower diff it, rather than trusting
                 // whatever the previous account left behind.
                 SyncOutbox.RequestSweep(trigger: "sign_in");
                 CloudDeleteFollower?.RunSoon("sign_in");
@@ -753,7 +753,7 @@ internal sealed partial class NorlaToApp
             if (Entitlements.HasActivePro)
             {
                 // A resolved active entitlement (reinstall, paid-elsewhere
-                // restore): auto-enable sync for paid users (#675).
+                // restore): auto-enable sync for paid users.
                 Sync.AutoEnableOnProActivation();
             }
 
@@ -860,7 +860,7 @@ internal sealed partial class NorlaToApp
                 LeftClick: () => UiDispatcher.Post(ShowModePickerBar),
                 SeeOffers: ShowOffersFromChip,
                 IsRecording: () => Recording?.IsRecording == true,
-                // The chip watches the same signal the library banner does (#1400),
+                // The chip watches the same signal the library banner does,
                 // so the two surfaces turn on the edge and the cause together.
                 StorageFullActive: () => Sync?.State == SyncState.StorageFull,
                 ShowSharedLinks: () => UiDispatcher.Post(ShowSharedLinks));
@@ -901,7 +901,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Builds the opt-in diagnostic uploader (#379, cut 2), with its throttle
+    /// Builds the opt-in diagnostic uploader, with its throttle
     /// persisted in the settings.
     /// </summary>
     internal DiagnosticUploader BuildDiagnosticUploader()
@@ -924,7 +924,7 @@ internal sealed partial class NorlaToApp
             track: (evt, props) => Services.Analytics.Track(evt, props));
     }
 
-    /// <summary>The sync state the failure events were not dimensioned on (#379).</summary>
+    /// <summary>The sync state the failure events were not dimensioned on.</summary>
     private System.Collections.Generic.IReadOnlyDictionary<string, object> BuildDiagnosticExtra()
         => new Dictionary<string, object> { ["cloud_sync_enabled"] = Sync!.IsSyncEnabled };
 
@@ -986,7 +986,7 @@ internal sealed partial class NorlaToApp
         // bar would have nothing to offer.
         if (Account!.Manager.AccessState.Kind == AccessStateKind.TrialExpired)
         {
-            // No door out of V4.2 (issue #1387): land on a solid window.
+            // No door out of V4.2: land on a solid window.
             ShowControlWindow();
             return;
         }
@@ -1012,7 +1012,7 @@ internal sealed partial class NorlaToApp
 
     private bool ExperienceUnlocked => System.Threading.Volatile.Read(ref _experienceUnlock) > 0;
 
-    // ----- Launch continuity (issue #1166)
+    // ----- Launch continuity
     //
     // Launch is "resume or first run": a relaunch makes the window reappear in whatever
     // onboarding state the app was left in. The per-launch entries are RECOMPUTED from state
@@ -1032,7 +1032,7 @@ internal sealed partial class NorlaToApp
     private void RouteOnLaunch()
     {
         // A CLI capture is already handling the session (HandleCliCapture). Don't pop
-        // the foreground flow window on top of it (#612/#614). _cliHandled is set
+        // the foreground flow window on top of it. _cliHandled is set
         // synchronously before this runs, so it's reliably visible here.
         if (_cliHandled) return;
 
@@ -1135,7 +1135,7 @@ internal sealed partial class NorlaToApp
             // below also falls back to region for any value it does not know.
             Log.Info($"Launch asks to capture: {ArgValue(args, "--capture") ?? "region"}.", "capture");
             // The mode belongs to whoever launched us: the tray's menu items and a
-            // `gnome-screenshot -w` shortcut both arrive as --capture (#924).
+            // `gnome-screenshot -w` shortcut both arrive as --capture.
             if (ArgValue(args, "--capture") == "text")
             {
                 UiDispatcher.Post(async () => await RunTextCaptureAsync());
@@ -1143,7 +1143,7 @@ internal sealed partial class NorlaToApp
             }
             if (ArgValue(args, "--capture") == "bar")
             {
-                // Habit-identity (#1186): "--capture bar" means "summon NorlaTo";
+                // Habit-identity: "--capture bar" means "summon NorlaTo";
                 // the bar's buttons and keyboard pick the mode per use.
                 UiDispatcher.Post(ShowModePickerBar);
                 return true;
@@ -1154,7 +1154,7 @@ internal sealed partial class NorlaToApp
         }
 
         // Open With ▸ "Edit in NorlaTo" enqueues the picked image as a file
-        // argument on a second activation (#324). Skipped under a capture flag above,
+        // argument on a second activation. Skipped under a capture flag above,
         // so a path handed over while a capture is running can never reopen the editor.
         var filesToOpen = OpenWith.FilesToOpen(args, File.Exists);
         // Existing paths only: files that no longer exist were filtered out by File.Exists.
@@ -1255,7 +1255,7 @@ internal sealed partial class NorlaToApp
         SessionTrail.Mark("capture", $"start {mode.ToString().ToLowerInvariant()}");
 
         // Close the app's own windows before the engine runs. Restored after, so the
-        // work in hand is still there (issue #75).
+        // work in hand is still there.
         var restoreChrome = mode == CaptureMode.Scroll
             ? null
             : await HideOwnCaptureChromeAsync();
@@ -1271,11 +1271,11 @@ internal sealed partial class NorlaToApp
                 : mode == CaptureMode.Window
                     ? await RunWindowCaptureAsync(preChosenWindow)
                     // The combined desktop becomes the surface the dragged area is cut
-                    // from, on whichever display it was dragged over (#261).
+                    // from, on whichever display it was dragged over.
                     : mode == CaptureMode.Region && Capture!.NeedsRegionOverlay
                         ? await RunRegionOverlayCaptureAsync()
                         // A full-screen capture belongs to the display the pointer is
-                        // on, not everything stitched together (#1127).
+                        // on, not everything stitched together.
                         : mode == CaptureMode.Fullscreen
                             ? CropToPointerMonitor(await Capture!.CaptureAsync(mode))
                             : await Capture!.CaptureAsync(mode);
@@ -1320,7 +1320,7 @@ internal sealed partial class NorlaToApp
         // request for the next one.
         var suppressEditor = ConsumeMarkupEditorSuppression();
 
-        // Optional per-shot name (issue #493; the Windows v3.6.0 twin). Cancel keeps
+        // Optional per-shot name (the Windows v3.6.0 twin). Cancel keeps
         // the silent default name.
         string? askedName = null;
         if (Settings.PromptForFileName)
@@ -1364,7 +1364,7 @@ internal sealed partial class NorlaToApp
     /// <summary>
     /// Hides this app's own windows (the control window and the capture bar) for the
     /// length of a capture grab, and gives the compositor a beat to repaint from under
-    /// them before the grab (issue #75).
+    /// them before the grab.
     /// <para>
     /// Returns a restore action that Presents exactly what was hidden, or null when
     /// nothing was.
@@ -1425,7 +1425,7 @@ internal sealed partial class NorlaToApp
 
         if (!probe.IsSupported)
         {
-            // Name every tool Scrolling capture needs, once each, with a Retry (#1099).
+            // Name every tool Scrolling capture needs, once each, with a Retry.
             var wayland = RecordingService.IsWaylandSession;
             DependencyGuide.Show(_app,
                 "Scrolling capture needs a tool or two",
@@ -1476,7 +1476,7 @@ internal sealed partial class NorlaToApp
 
             // A failed stitch ruins the capture, and burying that under a success
             // notification is the same kind of lie captures must not tell. A whole
-            // result is saved even when some joins were dropped: the notice says so (#1086).
+            // result is saved even when some joins were dropped: the notice says so.
             if (runStats?.StitchFailed == true)
             {
                 // The field is cleared before the stitch-failure view, so the finally does not
@@ -1543,7 +1543,7 @@ internal sealed partial class NorlaToApp
         // not be recorded on top of.
         if (Recording!.IsRecording) return;
 
-        // Recording needs an X11 screen-grab path; refuse up front on Wayland (#39).
+        // Recording needs an X11 screen-grab path; refuse up front on Wayland.
         if (RecordingService.IsWaylandSession)
         {
             await UiDispatcher.InvokeAsync(() => ShowRecordingProblem(
@@ -1556,7 +1556,7 @@ internal sealed partial class NorlaToApp
 
         if (!RecordingService.FfmpegAvailable)
         {
-            // The named gate (#1099): the guide names ffmpeg and recording starts
+            // The named gate: the guide names ffmpeg and recording starts
             // by itself once it is on disk.
             DependencyGuide.Show(_app,
                 "Screen recording needs FFmpeg",
@@ -1567,7 +1567,7 @@ internal sealed partial class NorlaToApp
             return;
         }
 
-        // On a multi-monitor desktop record the display the pointer is on (#258).
+        // On a multi-monitor desktop record the display the pointer is on.
         // Read before the indicator takes over the screen.
         ScreenRegion? display = null;
         await UiDispatcher.InvokeAsync(() =>
@@ -1587,7 +1587,7 @@ internal sealed partial class NorlaToApp
         var result = await Recording!.StartAsync(display).ConfigureAwait(false);
 
         // Resolve the start on the GTK thread (UiDispatcher), never on a ThreadPool
-        // thread (issue #617).
+        // thread.
             await UiDispatcher.InvokeAsync(() => OnRecordStartResolved(result, "fullscreen"));
         }
         finally
@@ -1632,7 +1632,7 @@ internal sealed partial class NorlaToApp
         if (!await EnsureEntitledAsync()) return;
 
         // FFmpeg x11grab can't open a Wayland session; say so up front
-        // instead of letting the user pick and fail (#39).
+        // instead of letting the user pick and fail.
         if (RecordingService.IsWaylandSession)
         {
             await UiDispatcher.InvokeAsync(() => ShowRecordingProblem(
@@ -1675,7 +1675,7 @@ internal sealed partial class NorlaToApp
 
         var result = await Recording!.StartAsync(region).ConfigureAwait(false);
 
-        // UI-thread continuation (issue #617, as for ToggleRecording).
+        // UI-thread continuation (as for ToggleRecording).
             await UiDispatcher.InvokeAsync(() => OnRecordStartResolved(result, "region"));
         }
         finally
@@ -1690,7 +1690,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Replaces the HUD with a fresh one in its Starting state (#656) and marks the
+    /// Replaces the HUD with a fresh one in its Starting state and marks the
     /// session as starting, so an end that arrives before the start resolves waits
     /// to be claimed.
     /// </summary>
@@ -1734,7 +1734,7 @@ internal sealed partial class NorlaToApp
 
     /// <summary>
     /// UI-thread continuation after the recorder start resolves, shared by the
-    /// fullscreen and region gated paths. issue #507: the HUD flips to the
+    /// fullscreen and region gated paths. The HUD flips to the
     /// legible Recording state.
     /// </summary>
     private void OnRecordStartResolved(RecordingService.StartResult result, string mode)
@@ -1746,7 +1746,7 @@ internal sealed partial class NorlaToApp
         // as stale and leaves the flag as it is.
         _recordStartInFlight = false;
 
-        // #1212: a recording can be started while a previous one's trace is
+        // A recording can be started while a previous one's trace is
         // still on screen. Detach first so an in-place Failed/MarkRecording
         // does not surface the prior recording's File/Open actions mid-flight.
         var hudRaw = _recordingIndicator;
@@ -1761,7 +1761,7 @@ internal sealed partial class NorlaToApp
         bool claimedByCurrentSession = false;
         if (result.Success)
         {
-            // Cut 2 AnyEvent (#1198): the historical PostHog `RecordingStarted` event.
+            // AnyEvent: the historical PostHog `RecordingStarted` event.
             // Fires once at the success seam for each start.
             Services.Analytics.Track("recording_started",
                 new Dictionary<string, object>
@@ -1771,7 +1771,7 @@ internal sealed partial class NorlaToApp
                 });
 
             // The recording's end can arrive before its start resolves. Match the
-            // id: only an end for THIS start settles it here (#1033).
+            // id: only an end for THIS start settles it here.
             if (unclaimed is { } early && early.SessionId == result.SessionId)
             {
                 claimedByCurrentSession = true;
@@ -1838,7 +1838,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Cut 2 AnyEvent (#1198): the historical PostHog <c>RecordingStopped</c>
+    /// AnyEvent: the historical PostHog <c>RecordingStopped</c>
     /// event. Fires once per recording completion.
     /// </summary>
     private void TrackRecordingStopped(RecordingService.RecordingEndResult result) =>
@@ -1864,7 +1864,7 @@ internal sealed partial class NorlaToApp
         _controlWindow?.RefreshRecordingState();
             _tray?.NotifyMenuChanged();
 
-        // #1100: the start is still resolving. The end can beat the start's own
+        // The start is still resolving. The end can beat the start's own
         // resolution here; it waits to be claimed behind the start.
         if (_indicatorSessionId == -2)
         {
@@ -1874,7 +1874,7 @@ internal sealed partial class NorlaToApp
 
         // Detach the session only when this confirmation is for IT. Matching by id
         // is what keeps a late confirmation of an earlier recording from detaching
-        // the session a newer one now owns (#1212).
+        // the session a newer one now owns.
         var owned = _indicatorSessionId == result.SessionId;
         if (owned) _indicatorSessionId = -1;
         TrackRecordingStopped(result);
@@ -1890,7 +1890,7 @@ internal sealed partial class NorlaToApp
 
         if (result.Saved && result.FilePath is { } saved)
         {
-            // Saved: a calm, confident confirmation (issue #357 Finding 2).
+            // Saved: a calm, confident confirmation.
             NotifyInfo("Recording saved",
                 $"{Path.GetFileName(saved)} — in {Settings.RecordingSavePath}");
         }
@@ -1908,7 +1908,7 @@ internal sealed partial class NorlaToApp
         if (WindowPickIsADrag)
             return await RunRegionOverlayCaptureAsync(RegionPickerWindow.Purpose.Window);
 
-        // Tray entry point (issue #551): the user picked the mode, so they pick
+        // Tray entry point: the user picked the mode, so they pick
         // the window before the engine fires.
         WindowCandidate? chosen;
         if (preChosen is { } already) chosen = already;
@@ -2010,7 +2010,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Full-screen countdown (#1207): an overlay that releases the caller to go
+    /// Full-screen countdown: an overlay that releases the caller to go
     /// capture when the count ends. Every exit path releases the caller, so the
     /// overlay can never leave a capture hung.
     /// </summary>
@@ -2085,7 +2085,7 @@ internal sealed partial class NorlaToApp
         {
             var win = new WindowPickerWindow(_app, candidates, backdropImagePath);
             // A minimized overlay keeps its widget state, so a visibility check reads it
-            // as absent and a second overlay opens beside it (#1103).
+            // as absent and a second overlay opens beside it.
             var close = TrackSelectionOpen();
             win.Picked += c =>
             {
@@ -2132,7 +2132,7 @@ internal sealed partial class NorlaToApp
     public async Task RunTextCaptureAsync()
     {
         // Never a second text-copy surface over one already open or still selecting: a minimized
-        // overlay keeps its state, so a visibility check reads it as gone (#1103, #1429).
+        // overlay keeps its state, so a visibility check reads it as gone.
         if (Volatile.Read(ref _selectionsOpen) > 0) return;
         // Only one caller moves the flag from 0 to 1; a concurrent press sees 1 and returns.
         if (Interlocked.CompareExchange(ref _textCaptureSelecting, 1, 0) != 0) return;
@@ -2141,7 +2141,7 @@ internal sealed partial class NorlaToApp
         {
             if (!await EnsureEntitledAsync())
             {
-                // No active plan, so no picker opens; the plans are shown instead (#1181).
+                // No active plan, so no picker opens; the plans are shown instead.
                 Log.Info("Copy Text from Screen: no active plan, showing the plans.", "capture");
                 return;
             }
@@ -2152,7 +2152,7 @@ internal sealed partial class NorlaToApp
             SessionTrail.Mark("capture", "start text");
 
             // The overlay must be the only thing on screen: the app's own windows
-            // step aside for the capture (issue #80).
+            // step aside for the capture.
             var restoreChrome = await HideOwnCaptureChromeAsync();
             try
             {
@@ -2188,7 +2188,7 @@ internal sealed partial class NorlaToApp
 
         try
         {
-            // Runs the OCR engine and returns a typed outcome (issue #473): success,
+            // Runs the OCR engine and returns a typed outcome: success,
             // nothing readable, engine not installed, or a real problem with its own message.
             var result = await OcrService.RunAsync(shot.FilePath, OcrTrigger.Hotkey);
 
@@ -2210,7 +2210,7 @@ internal sealed partial class NorlaToApp
                     break;
 
                 case OcrStatus.NotInstalled:
-                    // Reactive prompt (issue #1099): re-check the named tool and retry on our
+                    // Reactive prompt: re-check the named tool and retry on our
                     // own when it lands.
                     DependencyGuide.Show(_app,
                         "Copy Text from Screen needs an OCR engine",
@@ -2329,7 +2329,7 @@ internal sealed partial class NorlaToApp
 
     /// <summary>
     /// Cuts a fullscreen result down to the display the pointer is on, so capture
-    /// and record both work on the display you're actually looking at (#1127).
+    /// and record both work on the display you're actually looking at.
     /// A desktop with one monitor (or no pointer reading) keeps the shot as taken.
     /// </summary>
     private static CaptureResult CropToPointerMonitor(CaptureResult result)
@@ -2543,7 +2543,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Shows (or re-presents) the app's control surface (#650). Its close button
+    /// Shows (or re-presents) the app's control surface. Its close button
     /// hides it rather than destroying it.
     /// </summary>
     private void ShowControlWindow()
@@ -2575,7 +2575,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Launch-only bar raise (#702): a fresh launch shows the capture bar. When the
+    /// Launch-only bar raise: a fresh launch shows the capture bar. When the
     /// launch came from autostart the bar is NOT raised: a boot-time pop-up is
     /// intrusive when the user wanted the app running but isn't asking to capture.
     /// </summary>
@@ -2742,7 +2742,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>Opens Settings on the Account tab: the troubleshooting
-    /// card's manage-subscription button (issue #241).</summary>
+    /// card's manage-subscription button.</summary>
     public void ShowSettingsAccountTab() => ShowSettings(SettingsTab.Account);
 
     /// <summary>Opens (or re-presents) the library window.</summary>
@@ -2808,7 +2808,7 @@ internal sealed partial class NorlaToApp
 
     /// <summary>Puts the user back into the onboarding flow: creates (or
     /// <see cref="LoginFirstWindow.Open"/>s) the window at the state's entry step and activates
-    /// it (issue #1166).</summary>
+    /// it.</summary>
     public void ShowFlow()
     {
         ShowFlow(LoginFirstViewModel.FlowEntry.Route);
@@ -2843,7 +2843,7 @@ internal sealed partial class NorlaToApp
                 }
 
                 // A plain reopen of a finished setup lands on the app rather than
-                // bringing a hidden flow back (#1445).
+                // bringing a hidden flow back.
                 if (entry == LoginFirstViewModel.FlowEntry.Route
                     && _startupResolved.Task.IsCompleted
                     && ResolveDestination() == LaunchDestination.App)
@@ -2891,7 +2891,7 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Keeps watch on the flow window until it demonstrably draws. On X11 (#1435) a
+    /// Keeps watch on the flow window until it demonstrably draws. On X11 a
     /// window can come into being without ever rendering; such a window is replaced
     /// with a fresh one, unless its current step is busy.
     /// </summary>
@@ -2994,7 +2994,7 @@ internal sealed partial class NorlaToApp
 
     /// <summary>
     /// Whether the kept flow window, watched by its own watch and not busy, never
-    /// proved it drew (nor was kept) and has been left too long to present again (#1435).
+    /// proved it drew (nor was kept) and has been left too long to present again.
     /// </summary>
     private bool IsGhost(LoginFirstWindow win)
     {
@@ -3129,8 +3129,8 @@ internal sealed partial class NorlaToApp
     }
 
     /// <summary>
-    /// Builds and presents the markup editor over a screenshot (issue #188). Gated on
-    /// the entitlement like every capture entry point (#1061); a refused click
+    /// Builds and presents the markup editor over a screenshot. Gated on
+    /// the entitlement like every capture entry point; a refused click
     /// surfaces the flow instead.
     /// </summary>
     public void ShowMarkupEditor(string imagePath)
@@ -3239,7 +3239,7 @@ internal sealed partial class NorlaToApp
         // state is checked upfront.
         if (!await EnsureEntitledAsync()) return;
 
-        // The delayed Window mode keeps the picker (issue #551): the user picks the
+        // The delayed Window mode keeps the picker: the user picks the
         // window first, so the countdown runs on their own selection.
         WindowCandidate? chosen = null;
         if (mode == CaptureMode.Window)
@@ -3368,7 +3368,7 @@ internal sealed partial class NorlaToApp
         }}
         .section {{ font-size: 13px; font-weight: 700; }}
 
-        /* Onboarding doors (#1335): the S3 capture button and the S4/S5 chooser doors
+        /* Onboarding doors: the S3 capture button and the S4/S5 chooser doors
            take the Windows/Mac door shape: a 13px corner, a 48px-tall button and bold
            text on both doors, so the filled and outlined doors read as a matched pair.
            min-height is the content box; the shared 10px vertical padding and the
@@ -3379,7 +3379,7 @@ internal sealed partial class NorlaToApp
             font-weight: 700;
         }}
 
-        /* Library source segmented control (#939). Unstyled, GTK paints ':checked'
+        /* Library source segmented control. Unstyled, GTK paints ':checked'
            as a PRESSED button — recessed and darker than its neighbour on a dark
            canvas — so the UNSELECTED half read as the selected one. Selected is
            now the accent-filled half: nothing else in this window carries a solid
@@ -3423,15 +3423,15 @@ internal sealed partial class NorlaToApp
             outline: 2px solid {accent};
             outline-offset: 2px;
         }}
-        /* Recording HUD (#519): the live red record dot. */
+        /* Recording HUD: the live red record dot. */
         .recording-dot {{ color: #EF4444; font-size: 15px; }}
-        /* Paused (#664): the dot dims while capture is suspended. */
+        /* Paused: the dot dims while capture is suspended. */
         .recording-dot-paused {{ color: #6B7280; }}
-        /* Single-row control bar readouts (#664): monospace elapsed so the width
+        /* Single-row control bar readouts: monospace elapsed so the width
            doesn't jitter as digits change, muted size to its right. */
         .hud-elapsed {{ font-family: monospace; font-size: 14px; font-weight: 700; color: #F3F4F6; }}
         .hud-size {{ font-size: 12px; color: #9CA3AF; }}
-        /* Pause / stop icon buttons (#664): compact, square, flat — the Mac bar's
+        /* Pause / stop icon buttons: compact, square, flat — the Mac bar's
            icon controls. Stop carries the coral accent; pause a subtle fill. */
         .hud-icon {{
             min-width: 30px; min-height: 26px; padding: 2px 6px;
@@ -3467,7 +3467,7 @@ internal sealed partial class NorlaToApp
             padding: 8px 16px;
         }}
 
-        /* Settings notebook (W3): the GTK default paints a light system-theme tab
+        /* Settings notebook: the GTK default paints a light system-theme tab
            strip on our dark coal window — a jarring, un-family break. Style the tab
            strip coal with a muted→bright text ramp and an ACCENT underline on the
            selected tab, so Settings matches the Mac/Windows tabbed chrome. Scoped to
@@ -3525,7 +3525,7 @@ internal sealed partial class NorlaToApp
     /// One flow window's first-frame watch: its own frame-clock baseline, its own
     /// stopwatch, and its own verdict, so a later open that moves the field can
     /// never leave the poll watching the wrong window. <see cref="AskedAt"/> starts
-    /// unset rather than at the first reading (#1435).
+    /// unset rather than at the first reading.
     /// </summary>
     private sealed class FlowWindowWatch
     {

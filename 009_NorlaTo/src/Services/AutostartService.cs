@@ -117,7 +117,7 @@ public sealed class AutostartService
         }
         // AppImage at-login launches execute APPIMAGE (see AppImageRuntimeService), never
         // the squashfs-internal binary a relative exec entry could resolve to; portable
-        // and FHS-tree installs keep the binary itself (issue 32).
+        // and FHS-tree installs keep the binary itself.
         var appImage = Environment.GetEnvironmentVariable("APPIMAGE");
         if (!string.IsNullOrWhiteSpace(appImage) && File.Exists(appImage))
         {

@@ -20,7 +20,7 @@ namespace NorlaTo.Services;
 /// <summary>
 /// Clues about a crash the .NET crash report never sees: the fatal messages printed to stderr before the process died
 /// (kept inside the state dir), the kernel journal line naming the thread and library, and the "GSK_RENDERER=cairo for
-/// the rest of this version" fallback for a death inside the GPU editor (#2043).
+/// the rest of this version" fallback for a death inside the GPU editor.
 /// </summary>
 internal static class NativeCrashClues
 {

@@ -54,7 +54,7 @@ public sealed class SyncService
 
     public bool ShouldSendCapturesToPhone => _settings.SendCapturesToPhone && CanUploadNow;
 
-    /// <summary>Paid users get sync turned on, unless they turned it off themselves (#675).</summary>
+    /// <summary>Paid users get sync turned on, unless they turned it off themselves.</summary>
     public void AutoEnableOnProActivation()
     {
         if (_settings.CloudSyncEnabled || _settings.CloudSyncEnabledExplicitlySet) return;
