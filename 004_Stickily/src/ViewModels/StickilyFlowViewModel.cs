@@ -69,21 +69,21 @@ namespace Stickily.ViewModels
 
         public enum FlowStep
         {
-            /// <summary>First-launch welcome (v5.2 W.5).</summary>
+            /// <summary>First-launch welcome.</summary>
             Welcome,
             SignIn,
-            /// <summary>The real app over Lanvabex chrome (pivot 1) — where the trial
+            /// <summary>The real app over Lanvabex chrome — where the trial
             /// chooser fires (first run directly; otherwise via the launch fetch).</summary>
             Experience,
             TrialChooser,
             Offers,
-            /// <summary>Time's-Up (v6): the honest reveal — what you made and the time
+            /// <summary>Time's-Up: the honest reveal — what you made and the time
             /// it saved, with the compact Pro grid in one click.</summary>
             TrialExpiry,
-            /// <summary>Never-tried (v6): the no-card danger triangle, a press pops the
+            /// <summary>Never-tried: the no-card danger triangle, a press pops the
             /// hook's 12-hour card in front of the full grid.</summary>
             FinalPaywall,
-            /// <summary>v6.9 Diagnosis + prescribed Pro: the found-it reveal, then one
+            /// <summary>Diagnosis + prescribed Pro: the found-it reveal, then one
             /// stamped slot card — a deliberate presentation, not a gate.</summary>
             Nudge,
             /// <summary>A non-confirmation past the trusted-deadline window: a cheap
@@ -122,7 +122,7 @@ namespace Stickily.ViewModels
         public ResolvedOfferScreens Screens => _offerScreens;
         public OfferCardSet Cards => _offerCards;
         public IReadOnlyList<OfferSlotCopy> OfferSlots => OfferCardSet.Copies(_offerCards.Offers);
-        /// <summary>The partner's feeling (v6.11c Part II): the welcome/trial-chooser
+        /// <summary>The partner's feeling: the welcome/trial-chooser
         /// italics read in the bright/warmed voice on Stickily's warm page.</summary>
         public OfferTheme AppTheme { get; }
         public LanvabexJourney Journey => _license.Manager.Journey;
@@ -237,7 +237,7 @@ namespace Stickily.ViewModels
         private async Task CompleteWelcomeAsync()
         {
             // The welcome's Continue marks first-run completion — through Lanvabex's
-            // server authority under v5.2 (W.7). The flow is awaited (bounded) so
+            // server authority. The flow is awaited (bounded) so
             // the value the user just set lands server-side; with no flow there
             // is nothing to wait for, and the local state stands.
             var flow = await WaitForFlowAsync(FlowPatience).ConfigureAwait(false);
@@ -319,7 +319,7 @@ namespace Stickily.ViewModels
         private static readonly TimeSpan FlowPatience = TimeSpan.FromSeconds(10);
 
         /// <summary>
-        /// v6.11 brief §6.5 step 4, per-app (pivot 1): never anchor to
+        /// Per app: never anchor to
         /// <c>FirstTrialStartedAt</c>. A fresh sign-in with a usable trial and an
         /// untouched Experience runs the trial now — so activation happens with the
         /// real app beneath the chooser (straight into Hold when the trial runs).
@@ -344,7 +344,7 @@ namespace Stickily.ViewModels
             var route = await DecideAfterAuthAsync(flow).ConfigureAwait(false);
             if (route == LaunchRoute.Experience)
             {
-                // W.7a forward-landing: a pre-experience flow still owes its
+                // Forward-landing: a pre-experience flow still owes its
                 // experience step (it was paused under auth, or runs its own);
                 // the answer for THIS user is decided after it, on the executor.
                 await UiDispatcher.InvokeAsync(() => EnterExperienceAsync()).ConfigureAwait(false);
@@ -398,7 +398,7 @@ namespace Stickily.ViewModels
             try { await ExperienceRequested().ConfigureAwait(false); }
             catch (Exception ex) { DiagnosticFailureLog.Persist("onboarding_experience", ex); }
             // A completed experience step is a fresh look at the trial — it may just
-            // have started it (refetched per pivot 4: the flow consented first).
+            // have started it (refetched: the flow consented first).
             await RefreshAccessAsync(true).ConfigureAwait(false);
             await ResolveOfferScreensIfDueAsync().ConfigureAwait(false);
             await UiDispatcher.InvokeAsync(() => RouteAfterExperience(freshSignIn: true)).ConfigureAwait(false);
@@ -416,7 +416,7 @@ namespace Stickily.ViewModels
                     Complete();
                     return;
                 case AppDestination.Hold:
-                    // Honouring + usable trial, non-confirming server (v6.11 W.4a):
+                    // Honouring + usable trial, non-confirming server:
                     // installed entitlements do the rest while the confirmation
                     // works through.
                     EnterHold(HoldResume.AfterExperience, freshSignIn);
@@ -433,7 +433,7 @@ namespace Stickily.ViewModels
             RouteToMoneySurface();
         }
 
-        /// <summary>v6.9 (W.3): the standalone Nudge surface is retired. Surface 1
+        /// <summary>The standalone Nudge surface is retired. Surface 1
         /// ("Found it") rides inside the trial card's Upgrade action → Surface 2
         /// (<see cref="OffersOrigin.Nudge"/>), and with no live trial the user lands
         /// directly on the hook-led Offers screen — never a blank window.</summary>
@@ -506,7 +506,7 @@ namespace Stickily.ViewModels
                         return;
                     }
                     // Success — or it was already ours (the server is the authority
-                    // on the account's one trial, W.15). A race that granted nothing
+                    // on the account's one trial). A race that granted nothing
                     // routes on the refreshed access; anything else is done.
                     if (result.AlreadyEntitled || _access.IsUsable) Complete();
                     else RouteAfterExperience(freshSignIn: true);
@@ -571,10 +571,10 @@ namespace Stickily.ViewModels
                 .Where(c => copy.OfferProduct is { Length: > 0 } want && c.Product.StoreId == want)
                 .OrderByDescending(c => c.Id == copy.CardId).FirstOrDefault();
 
-        /// <summary>Checkout via <see cref="OfferPurchaseRunner"/> (v6.11): the
+        /// <summary>Checkout via <see cref="OfferPurchaseRunner"/>: the
         /// in-flow session when the OS supports it, the committed browser checkout
-        /// when it doesn't — never a dead or blank purchase window (locked decision
-        /// 6). Activation is entitlement-driven — a check only once the purchase
+        /// when it doesn't — never a dead or blank purchase window.
+        /// Activation is entitlement-driven — a check only once the purchase
         /// posted (the reveal stays honest; no 150s holding-stage spinner).</summary>
         private async Task RequestPurchaseAsync(OfferSlotCopy copy)
         {
@@ -584,9 +584,9 @@ namespace Stickily.ViewModels
             var slot = card.Slot;
             // The store id is sent as the plan token; the enum below is only the local bookkeeping
             // category.
-            var planToken = card.Product.StoreId; // the server resolves the Store's commercial plan (v6.11c)
+            var planToken = card.Product.StoreId; // the server resolves the Store's commercial plan
             // The build's own grammar folded onto the two polite-checkout plans
-            // (hook → Annual; v6.5 friction closure).
+            // (hook → Annual; friction closure).
             var plan = slot switch
             {
                 OfferSlot.Gso => LicenseService.OfferPlan.Annual,
@@ -696,7 +696,7 @@ namespace Stickily.ViewModels
         }
 
         /// <summary>
-        /// The one re-arming trigger (v6.11 item 8): window foreground / Continue. A
+        /// The one re-arming trigger: window foreground / Continue. A
         /// late-webhook account must never be a dead-end setup window — either the
         /// entitlements arrived (finish) or the user retries here.
         /// </summary>
@@ -704,7 +704,7 @@ namespace Stickily.ViewModels
         {
             // Does nothing while another operation is busy or when no account is signed in.
             if (IsBusy || !_license.IsAuthenticated) return;
-            // v6.10 confirm-on-open (pivot 2): a money surface that opens over a
+            // Confirm-on-open: a money surface that opens over a
             // usable trial confirms in the background — the confirmed word wins,
             // anything else dismisses it into the app.
             if (IsMoneySurface(Step)) { _ = ConfirmOnOpenAsync(); return; }
@@ -790,7 +790,7 @@ namespace Stickily.ViewModels
         public void SignOut() => SignOutRequested?.Invoke();
 
         /// <summary>A signed-out account on this device deserves the sign-in step, never a
-        /// spinner (v6.11): clears in-memory access so sign-in is not a phantom-Paid exit.</summary>
+        /// spinner: clears in-memory access so sign-in is not a phantom-Paid exit.</summary>
         public void ResetToSignIn()
         {
             // Access drops to Unentitled in memory, so a later Complete or confirm check cannot
@@ -816,7 +816,7 @@ namespace Stickily.ViewModels
             // With direct offers on, the trial chooser is replaced by Offers from Static. The
             // guard skips a repeat when Offers from Static is already showing, so a property
             // change and confirm run are not raised again.
-            if (step == FlowStep.TrialChooser && StickilyOffers.OpensOffersDirectly(_offerScreens)) // v6.7 (flag off)
+            if (step == FlowStep.TrialChooser && StickilyOffers.OpensOffersDirectly(_offerScreens)) // flag off
             {
                 if (Step != FlowStep.Offers || _offersOrigin != OffersOrigin.Direct) ShowOffers(OffersOrigin.Direct);
                 return;
@@ -836,7 +836,7 @@ namespace Stickily.ViewModels
         private static bool IsMoneySurface(FlowStep step) =>
             step is FlowStep.TrialChooser or FlowStep.Offers or FlowStep.TrialExpiry or FlowStep.FinalPaywall or FlowStep.Nudge;
 
-        /// <summary>The bounded honouring window (v6.11): resolves the waiting state
+        /// <summary>The bounded honouring window: resolves the waiting state
         /// the instant the flow's confirmation or a confirming token lands — the
         /// token is the faster common manifestation, and the executor is the single
         /// source of the decision.</summary>
@@ -863,7 +863,7 @@ namespace Stickily.ViewModels
             _flowReady.TrySetResult(null);
         }
 
-        // --- v6.11 Hold (pivot 1): three continuations, one executor commit ---
+        // --- Hold: three continuations, one executor commit ---
 
         private void EnterHold(HoldResume resume, bool freshSignIn)
         {
@@ -879,7 +879,7 @@ namespace Stickily.ViewModels
             EnterStep(FlowStep.Hold);
         }
 
-        /// <summary>The step's copy input (v6.11 Slice 4) — derived, so the
+        /// <summary>The step's copy input — derived, so the
         /// retry-attempt counter renders through one place.</summary>
         internal HoldPresentation Hold => HoldPresentation.For(
             _license.SessionStorageUnreadable,
@@ -1028,7 +1028,7 @@ namespace Stickily.ViewModels
         }
 
         /// <summary>Best-effort refresh; failure leaves the cached projection standing.
-        /// v6.11 Slice 2: <paramref name="kind"/> is the explicit per-call read
+        /// <paramref name="kind"/> is the explicit per-call read
         /// (ordinary reads are cache-first).</summary>
         private async Task RefreshAccessAsync(bool force, LanvabexEntitlementReadKind kind = LanvabexEntitlementReadKind.CacheFirst)
         {
@@ -1046,7 +1046,7 @@ namespace Stickily.ViewModels
             catch (Exception ex) { DiagnosticFailureLog.Persist("access_read", ex); }
         }
 
-        // --- confirm-on-open (v6.10 pivot 2) ---
+        // --- confirm-on-open ---
 
         /// <summary>On open of a money surface: usable-trial cache → confirm and
         /// dismiss on the confirmed word; anything else stands as the surface.</summary>
