@@ -32,7 +32,7 @@ public sealed class Composition : IDisposable
     // Set while ReturnToSignIn closes the main window; its close handler must then pass that
     // close through to GTK rather than hiding the window.
     private bool _tearingDownWindow;
-    // At most one win-back nudge per app run (plan D10).
+    // At most one win-back nudge per app run.
     private bool _nudgeShownThisSession;
     // Re-checks the tray chip once a minute while the app is open, without relaunching.
     private UiTimer? _trayTrialTimer;
@@ -47,7 +47,7 @@ public sealed class Composition : IDisposable
     public TranscriptionService Transcription { get; }
     public DictationOrchestrator Orchestrator { get; }
     /// <summary>
-    /// Slice 7A — purchase/refund auto-detection.
+    /// Purchase/refund auto-detection.
     /// </summary>
     private readonly PurchaseWatchService _purchaseWatch =
         new(CentralAuthService.Instance);
@@ -87,7 +87,7 @@ public sealed class Composition : IDisposable
         DiagnosticLogBuffer.Shared.SetVerbose(verboseApplies);
 
         SecretStore = new SecretServiceStore(Settings.Current.HasFiredAppFirstOpened);
-        // v2 Slice 6B (Linux) — error firehose.
+        // Error firehose (Linux).
         _ = InitFirehoseAsync(SecretStore);
         Hotkey = new SharpHookHotkeyMonitor();
         Audio = new AudioCaptureService();
@@ -97,7 +97,7 @@ public sealed class Composition : IDisposable
         Autostart = new XdgAutostart();
         Transcription = new TranscriptionService();
 
-        // v2 Slice 7B (Linux) — diagnostic uploads for the orchestrator.
+        // Diagnostic uploads for the orchestrator (Linux).
         var diagUploader = new DiagnosticUploader(
             ct => CentralAuthService.Instance.GetSessionTokenAsync(ct),
             diagnosticsEnabled: () => Settings.Current.DiagnosticsEnabled,
@@ -121,7 +121,7 @@ public sealed class Composition : IDisposable
         // While an applied update waits for restart, route its quit request to a clean Quit().
         Updates.QuitForUpdateRestart = () => UiDispatcher.Post(Quit);
 
-        // v2 Slice 7A — initialise CentralAuthService so the tray menu reflects the correct
+        // Initialise CentralAuthService so the tray menu reflects the correct
         // auth state from launch.
         CentralAuthService.Instance.Init(SecretStore);
 
@@ -153,13 +153,13 @@ public sealed class Composition : IDisposable
 
         CentralAuthService.Instance.Changed += OnAuthChanged;
 
-        // Slice 7A — purchase/refund auto-detection. Subscribes to the watch service's
+        // Purchase/refund auto-detection. Subscribes to the watch service's
         // detection event and starts the background poll. Arming happens when a checkout
         // URL actually opens.
         _purchaseWatch.PurchaseDetected += OnPurchaseDetected;
         _purchaseWatch.Start();
 
-        // v2 Slice 7A — register "See Offers" in the desktop launcher's actions.
+        // Register "See Offers" in the desktop launcher's actions.
         _ = LauncherActions.EnsureDockActionAsync();
 
         // Refresh the tray (and any open History window) when transcripts land, so "Last
@@ -287,7 +287,7 @@ public sealed class Composition : IDisposable
             return;
         }
 
-        // Win-back nudge (plan D10): the policy gates eligibility and pacing; the modal never
+        // Win-back nudge: the policy gates eligibility and pacing; the modal never
         // steals focus from an in-progress recording.
         if (await ShouldShowNudgeAsync().ConfigureAwait(true))
         {
@@ -356,7 +356,7 @@ public sealed class Composition : IDisposable
 
     /// <summary>
     /// App-driven re-entry to Account &amp; Plan. Signed-out users land on Sign in and demoted
-    /// users on Keep Pro (plan D8), the same way the on-launch resolver would route them.
+    /// users on Keep Pro, the same way the on-launch resolver would route them.
     /// </summary>
     public void ShowOffersFromLauncher() => _ = ShowOffersFromLauncherAsync();
 
@@ -393,7 +393,7 @@ public sealed class Composition : IDisposable
             isSignedIn: facts.SignedIn, entitled: facts.Entitled,
             experienceCompleted: state.OnboardingCompleted,
             accessResolved: facts.AccessResolved, sessionStorageUnavailable: facts.SessionUnreadable);
-        // A cold-boot non-answer holds the route instead of routing to sign-in (plan D8).
+        // A cold-boot non-answer holds the route instead of routing to sign-in.
         return LaunchRouter.HoldOnANonAnswer(route, facts.ResolvedAccess);
     }
 
@@ -651,7 +651,7 @@ public sealed class Composition : IDisposable
             _window = null;
         }
 
-        // v2 Slice 6B — close firehose SQLite handle on app teardown.
+        // Close firehose SQLite handle on app teardown.
         try { _firehoseService?.DisposeAsync().AsTask().GetAwaiter().GetResult(); }
         catch { /* best-effort */ }
 

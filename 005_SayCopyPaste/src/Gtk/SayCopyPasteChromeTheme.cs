@@ -122,7 +122,7 @@ internal static class SayCopyPasteChromeTheme
           border: 1px solid @accent;
         }
 
-        /* Onboarding chooser doors (#1367): the filled and outlined doors share the
+        /* Onboarding chooser doors: the filled and outlined doors share the
            Windows/Mac door shape, a 13px corner, a 48px-tall button and bold text, so
            they read as a matched pair. min-height is the content box; the shared 10px
            vertical padding and the 1px border make up the rest. The tag rides inside
