@@ -44,7 +44,7 @@ internal sealed class FolderTreeSidebar : Box
         _titleLabel.SetText("Diskaroo");
         _titleLabel.SetEllipsize(Pango.EllipsizeMode.Middle);
         var rescan = Button.NewFromIconName("view-refresh-symbolic");
-        ((Widget)rescan).TooltipText = "Rescan";
+        rescan.TooltipText = "Rescan";
         rescan.AddCssClass("flat");
         rescan.OnClicked += (_, _) => RescanRequested?.Invoke();
         titleRow.Append(_titleLabel);
@@ -63,7 +63,7 @@ internal sealed class FolderTreeSidebar : Box
         var scanButtonWrap = MenuButton.New();
         scanButtonWrap.SetLabel("Scan");
         scanButtonWrap.SetMenuModel(scanMenu);
-        ((Widget)scanButtonWrap).Halign = Align.Start;
+        scanButtonWrap.Halign = Align.Start;
         top.Append(scanButtonWrap);
 
         var actions = Gio.SimpleActionGroup.New();
@@ -253,8 +253,8 @@ internal sealed class FolderTreeSidebar : Box
         {
             var lockIcon = Image.NewFromIconName("changes-prevent-symbolic");
             lockIcon.SetPixelSize(10);
-            ((Widget)lockIcon).TooltipText = "Critical system folder — managed by the OS";
-            ((Widget)lockIcon).AddCssClass("muted");
+            lockIcon.TooltipText = "Critical system folder — managed by the OS";
+            lockIcon.AddCssClass("muted");
             row.Append(lockIcon);
         }
 
@@ -280,10 +280,10 @@ internal sealed class FolderTreeSidebar : Box
             _selected = node;
             NodeSelected?.Invoke(node);
         };
-        ((Widget)outer).AddController(click);
+        outer.AddController(click);
 
         var wrap = Box.New(Orientation.Vertical, 0);
-        if (selected) ((Widget)wrap).AddCssClass("tile-selected");
+        if (selected) wrap.AddCssClass("tile-selected");
         wrap.Append(outer);
         return wrap;
     }
