@@ -58,7 +58,7 @@ internal static class AccessibleName
         try
         {
             // The raw handle is only used for the calls below while the widget is alive.
-            var handle = ((GObject.Object)widget).Handle.DangerousGetHandle();
+            var handle = widget.Handle.DangerousGetHandle();
             if (widget is global::Gtk.Button)
                 gtk_accessible_reset_relation(handle, RelationLabelledBy);
             GValue value = default;

@@ -175,7 +175,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
     {
         UiDispatcher.Post(() =>
         {
-            ((global::Gtk.Window)FrontWindow).Present();
+            FrontWindow.Present();
             _pendingOpens.Add(args);
             _ = OpenPendingAsync();
         });

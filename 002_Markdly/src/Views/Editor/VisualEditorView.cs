@@ -237,7 +237,7 @@ internal sealed class VisualEditorView
 
     public void Focus()
     {
-        ((Widget)_web).GrabFocus();
+        _web.GrabFocus();
         Call("window.markdly.focus()");
     }
 
