@@ -487,8 +487,7 @@ public partial class App : Application
     /// <summary>Creates the onboarding runtime and binds it to the launch account.</summary>
     private async Task<OnboardingState> BindLaunchOnboardingAsync(string? accountId, System.Threading.CancellationToken ct) {
         _onboarding = OnboardingRuntime.Create(_settings!, _taldaToObserver);
-        var stateResult = await _onboarding.BindAsync(accountId);
-        return stateResult;
+        return await _onboarding.BindAsync(accountId);
     }
 
     /// <summary>Asks again for the error-report choice, once per session, when the stored
