@@ -61,7 +61,7 @@ public sealed class Composition : IDisposable
     {
         _app = app;
         // Keep the process alive while no app window is visible; the app stays resident in the tray.
-        ((Gio.Application)_app).Hold();
+        _app.Hold();
         // Apply the SayCopyPaste chrome theme once, before any window is presented so the
         // first owned window already reads in the app's colors.
         SayCopyPasteChromeTheme.Apply();
@@ -599,7 +599,7 @@ public sealed class Composition : IDisposable
         // Dispose first so services and windows are released before the GApplication quits; Quit
         // ends the run even with the Hold from the constructor still taken.
         Dispose();
-        ((Gio.Application)_app).Quit();
+        _app.Quit();
     }
 
     public static void OpenUrl(string url)
