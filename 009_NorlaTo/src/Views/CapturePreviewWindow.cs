@@ -320,7 +320,7 @@ internal sealed class CapturePreviewWindow : Window
         if (Services.RecordingService.IsWaylandSession) return;
         try
         {
-            var surface = gtk_native_get_surface(((GObject.Object)this).Handle.DangerousGetHandle());
+            var surface = gtk_native_get_surface(Handle.DangerousGetHandle());
             // User timestamp 0 so the window manager doesn't hand the
             // preview focus when it appears.
             if (surface != System.IntPtr.Zero) gdk_x11_surface_set_user_time(surface, 0);
@@ -379,7 +379,7 @@ internal sealed class CapturePreviewWindow : Window
         nint region = nint.Zero;
         try
         {
-            var surface = gtk_native_get_surface(((GObject.Object)this).Handle.DangerousGetHandle());
+            var surface = gtk_native_get_surface(Handle.DangerousGetHandle());
             if (surface == System.IntPtr.Zero) return;
             var rect = new CairoRectangleInt { X = x, Y = y, Width = Math.Max(0, width), Height = Math.Max(0, height) };
             region = width > 0 && height > 0
@@ -405,7 +405,7 @@ internal sealed class CapturePreviewWindow : Window
         if (Services.RecordingService.IsWaylandSession) return 0;
         try
         {
-            var surface = gtk_native_get_surface(((GObject.Object)this).Handle.DangerousGetHandle());
+            var surface = gtk_native_get_surface(Handle.DangerousGetHandle());
             return surface == System.IntPtr.Zero ? 0UL : gdk_x11_surface_get_xid(surface);
         }
         catch { return 0UL; }

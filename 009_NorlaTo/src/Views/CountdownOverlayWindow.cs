@@ -159,7 +159,7 @@ internal sealed class CountdownOverlayWindow : ApplicationWindow
         nint region = nint.Zero;
         try
         {
-            nint nativeHandle = ((GObject.Object)this).Handle.DangerousGetHandle();
+            nint nativeHandle = Handle.DangerousGetHandle();
             if (nativeHandle == System.IntPtr.Zero) return false;
             nint surface = gtk_native_get_surface(nativeHandle);
             if (surface == System.IntPtr.Zero) return false;
@@ -199,7 +199,7 @@ internal sealed class CountdownOverlayWindow : ApplicationWindow
         if (RecordingService.IsWaylandSession) return 0;
         try
         {
-            nint handle = ((GObject.Object)this).Handle.DangerousGetHandle();
+            nint handle = Handle.DangerousGetHandle();
             if (handle == System.IntPtr.Zero) return 0;
             nint surface = gtk_native_get_surface(handle);
             return surface == System.IntPtr.Zero ? 0 : gdk_x11_surface_get_xid(surface);

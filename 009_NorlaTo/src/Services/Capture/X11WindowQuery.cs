@@ -106,7 +106,7 @@ internal static class X11WindowQuery
                     var pid = ReadCardinal(client, "_NET_WM_PID");
                     // The PID is stored as a 32-bit CARDINAL, so it compares directly with this
                     // process id.
-                    if (pid == (ulong)own) continue; // our own windows
+                    if (pid == own) continue; // our own windows
                     var title = ReadTitle(client);
                     if (title.Length == 0) continue; // unnamed helper
 
