@@ -35,7 +35,7 @@ public sealed class HotKeyManager : IDisposable
     [DllImport(Lib)] private static extern int XNextEvent(IntPtr display, IntPtr eventReturn);
     [DllImport(Lib)] private static extern IntPtr XSetErrorHandler(IntPtr handler);
 
-    private readonly object _x = new();
+    private readonly object _lock = new();
     private readonly List<(HotKeyAction Action, int Keycode, uint Modifiers)> _grabs = new();
     private readonly Dictionary<HotKeyAction, DateTime> _lastPress = new();
     private readonly Dictionary<int, HotKeyAction> _held = new();
@@ -60,7 +60,7 @@ public sealed class HotKeyManager : IDisposable
     {
         var wanted = new[] { (HotKeyAction.AltCopy, copy), (HotKeyAction.AltPaste, paste), (HotKeyAction.OpenPanel, openPanel) };
         var failed = new List<HotKeyAction>();
-        lock (_x)
+        lock (_lock)
         {
             UngrabAllLocked();
             if (!EnsureDisplayLocked())
@@ -81,7 +81,7 @@ public sealed class HotKeyManager : IDisposable
 
     public void UnregisterAll()
     {
-        lock (_x) UngrabAllLocked();
+        lock (_lock) UngrabAllLocked();
     }
 
     private bool EnsureDisplayLocked()
@@ -178,7 +178,7 @@ public sealed class HotKeyManager : IDisposable
             while (!_stop)
             {
                 var pressed = new List<HotKeyAction>();
-                lock (_x)
+                lock (_lock)
                 {
                     if (_display == IntPtr.Zero) break;
                     while (XPending(_display) > 0)
@@ -223,7 +223,7 @@ public sealed class HotKeyManager : IDisposable
     {
         _stop = true;
         _pump?.Join(TimeSpan.FromSeconds(1));
-        lock (_x)
+        lock (_lock)
         {
             UngrabAllLocked();
             if (_display != IntPtr.Zero)
