@@ -119,8 +119,8 @@ public partial class MainWindow
                     await PushToCloudAsync(session, retried: true).ConfigureAwait(true);
                 break;
 
-            case CloudLibraryService.Result<CloudLibraryService.CloudDocument>.NeedsPurchase nei:
-                ReportCloud(session, nei.Message);
+            case CloudLibraryService.Result<CloudLibraryService.CloudDocument>.NeedsPurchase needsPurchase:
+                ReportCloud(session, needsPurchase.Message);
                 // Once per call, as above.
                 if (alive && !retried && OfferExistingAccountSurface())
                     await PushToCloudAsync(session, retried: true).ConfigureAwait(true);
