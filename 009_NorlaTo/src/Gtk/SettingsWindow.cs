@@ -18,7 +18,7 @@ namespace NorlaTo.Gtk;
 internal sealed class SettingsWindow : global::Gtk.Window
 {
     private readonly NorlaToApp _app;
-    private readonly AppSettings _s;
+    private readonly AppSettings _settings;
     private readonly Notebook _tabs;
     private readonly Label _accountLine = Label.New("");
     private readonly Button _signInOut = Button.NewWithLabel("");
@@ -26,7 +26,7 @@ internal sealed class SettingsWindow : global::Gtk.Window
     public SettingsWindow(NorlaToApp app, SettingsTab tab)
     {
         _app = app;
-        _s = app.Settings;
+        _settings = app.Settings;
         Application = app.GtkApplication;
         Title = "NorlaTo Settings";
         SetDefaultSize(520, 480);
@@ -57,34 +57,34 @@ internal sealed class SettingsWindow : global::Gtk.Window
     {
         var page = Page();
         page.Append(Heading("Screenshots"));
-        page.Append(FolderRow("Save to", () => _s.SavePath, v => _s.SavePath = StoragePath.NormalizeUserSaveDirectoryOrDefault(v)));
-        page.Append(Toggle("Play a sound", _s.PlaySound, v => _s.PlaySound = v));
-        page.Append(Toggle("Show a preview after each capture", _s.ShowPreview, v => _s.ShowPreview = v));
-        page.Append(Toggle("Open the markup editor after each capture", _s.ShowMarkupEditorAfterCapture, v => _s.ShowMarkupEditorAfterCapture = v));
-        page.Append(Toggle("Ask for a file name", _s.PromptForFileName, v => _s.PromptForFileName = v));
-        page.Append(Toggle("Include the pointer", _s.ScreenshotShowCursor, v => _s.ScreenshotShowCursor = v));
-        page.Append(Toggle("Start NorlaTo when I log in", _s.LaunchAtStartup, v =>
+        page.Append(FolderRow("Save to", () => _settings.SavePath, v => _settings.SavePath = StoragePath.NormalizeUserSaveDirectoryOrDefault(v)));
+        page.Append(Toggle("Play a sound", _settings.PlaySound, v => _settings.PlaySound = v));
+        page.Append(Toggle("Show a preview after each capture", _settings.ShowPreview, v => _settings.ShowPreview = v));
+        page.Append(Toggle("Open the markup editor after each capture", _settings.ShowMarkupEditorAfterCapture, v => _settings.ShowMarkupEditorAfterCapture = v));
+        page.Append(Toggle("Ask for a file name", _settings.PromptForFileName, v => _settings.PromptForFileName = v));
+        page.Append(Toggle("Include the pointer", _settings.ScreenshotShowCursor, v => _settings.ScreenshotShowCursor = v));
+        page.Append(Toggle("Start NorlaTo when I log in", _settings.LaunchAtStartup, v =>
         {
-            _s.LaunchAtStartup = v;
+            _settings.LaunchAtStartup = v;
             _app.Autostart?.SetEnabled(v);
         }));
 
         page.Append(Heading("Cloud"));
-        page.Append(Toggle("Sync captures to my cloud library", _s.CloudSyncEnabled, v =>
+        page.Append(Toggle("Sync captures to my cloud library", _settings.CloudSyncEnabled, v =>
         {
-            _s.CloudSyncEnabled = v;
-            _s.CloudSyncEnabledExplicitlySet = true;
+            _settings.CloudSyncEnabled = v;
+            _settings.CloudSyncEnabledExplicitlySet = true;
             Services.Analytics.Track(v ? "sync_enabled" : "sync_disabled");
             if (v) _app.SyncOutbox?.RequestSweep(trigger: "settings");
         }));
-        page.Append(Toggle("Send captures to my phone's clipboard", _s.SendCapturesToPhone, v => _s.SendCapturesToPhone = v));
-        page.Append(Toggle("Receive images copied on my phone", _s.ReceiveImagesFromPhone, v => _s.ReceiveImagesFromPhone = v));
+        page.Append(Toggle("Send captures to my phone's clipboard", _settings.SendCapturesToPhone, v => _settings.SendCapturesToPhone = v));
+        page.Append(Toggle("Receive images copied on my phone", _settings.ReceiveImagesFromPhone, v => _settings.ReceiveImagesFromPhone = v));
         page.Append(Toggle("When a shot is deleted on the web, move this computer's copy to the Trash",
-            _s.DeleteLocalOnCloudDelete, v =>
+            _settings.DeleteLocalOnCloudDelete, v =>
             {
-                _s.DeleteLocalOnCloudDelete = v;
+                _settings.DeleteLocalOnCloudDelete = v;
                 // Arming again starts a new epoch: a page read under the old one is dropped.
-                if (v) _s.DeleteLocalEpoch++;
+                if (v) _settings.DeleteLocalEpoch++;
             }));
         return page;
     }
@@ -93,8 +93,8 @@ internal sealed class SettingsWindow : global::Gtk.Window
     {
         var page = Page();
         page.Append(Heading("Recordings"));
-        page.Append(FolderRow("Save to", () => _s.RecordingSavePath, v => _s.RecordingSavePath = v));
-        page.Append(Toggle("Record the microphone", _s.RecordMicrophone, v => _s.RecordMicrophone = v));
+        page.Append(FolderRow("Save to", () => _settings.RecordingSavePath, v => _settings.RecordingSavePath = v));
+        page.Append(Toggle("Record the microphone", _settings.RecordMicrophone, v => _settings.RecordMicrophone = v));
         return page;
     }
 
@@ -102,10 +102,10 @@ internal sealed class SettingsWindow : global::Gtk.Window
     {
         var page = Page();
         page.Append(Heading("Keyboard shortcuts"));
-        page.Append(HotkeyRow(ShortcutAction.CaptureBar, () => _s.HotkeyMain, v => _s.HotkeyMain = v));
-        page.Append(HotkeyRow(ShortcutAction.CopyText, () => _s.HotkeyCaptureText, v => _s.HotkeyCaptureText = v));
-        page.Append(HotkeyRow(ShortcutAction.RecordRegion, () => _s.HotkeyRecordRegion, v => _s.HotkeyRecordRegion = v));
-        page.Append(HotkeyRow(ShortcutAction.RecordFullscreen, () => _s.HotkeyRecordFullscreen, v => _s.HotkeyRecordFullscreen = v));
+        page.Append(HotkeyRow(ShortcutAction.CaptureBar, () => _settings.HotkeyMain, v => _settings.HotkeyMain = v));
+        page.Append(HotkeyRow(ShortcutAction.CopyText, () => _settings.HotkeyCaptureText, v => _settings.HotkeyCaptureText = v));
+        page.Append(HotkeyRow(ShortcutAction.RecordRegion, () => _settings.HotkeyRecordRegion, v => _settings.HotkeyRecordRegion = v));
+        page.Append(HotkeyRow(ShortcutAction.RecordFullscreen, () => _settings.HotkeyRecordFullscreen, v => _settings.HotkeyRecordFullscreen = v));
         var hint = Label.New("Or bind this command in your desktop's keyboard settings: " +
                              (_app.Hotkeys ?? new HotkeyService()).SuggestedCaptureCommand);
         hint.Wrap = true;
@@ -154,12 +154,12 @@ internal sealed class SettingsWindow : global::Gtk.Window
         page.Append(manage);
 
         page.Append(Heading("Privacy"));
-        page.Append(Toggle("Share anonymous usage statistics", !_s.AnalyticsOptOut, v =>
+        page.Append(Toggle("Share anonymous usage statistics", !_settings.AnalyticsOptOut, v =>
         {
-            _s.AnalyticsOptOut = !v;
+            _settings.AnalyticsOptOut = !v;
             Services.Analytics.SetOptedOut(!v);
         }));
-        page.Append(Toggle("Send diagnostics when something goes wrong", _s.DiagnosticsEnabled, v => _s.DiagnosticsEnabled = v));
+        page.Append(Toggle("Send diagnostics when something goes wrong", _settings.DiagnosticsEnabled, v => _settings.DiagnosticsEnabled = v));
         return page;
     }
 
@@ -174,11 +174,11 @@ internal sealed class SettingsWindow : global::Gtk.Window
         check.Halign = Align.Start;
         check.OnClicked += (_, _) => _ = _app.CheckForUpdatesAsync();
         page.Append(check);
-        page.Append(Toggle("Get beta versions", _s.BetaUpdatesEnabled, v =>
+        page.Append(Toggle("Get beta versions", _settings.BetaUpdatesEnabled, v =>
         {
-            _s.BetaUpdatesEnabled = v;
-            _s.BetaUpdatesDecided = true;
-            _s.Save();
+            _settings.BetaUpdatesEnabled = v;
+            _settings.BetaUpdatesDecided = true;
+            _settings.Save();
             _app.RecreateUpdateProvider();
         }));
         foreach (var (text, url) in new[] { ("Privacy", Constants.PrivacyUrl), ("Terms", Constants.TermsUrl), ("Support", Constants.SupportUrl) })
@@ -223,7 +223,7 @@ internal sealed class SettingsWindow : global::Gtk.Window
             }
             problem.SetText("");
             set(combo.Display);
-            _s.Save();
+            _settings.Save();
             _app.Shortcuts?.ComboChanged();
         };
         row.Append(entry);
@@ -243,7 +243,7 @@ internal sealed class SettingsWindow : global::Gtk.Window
         entry.OnActivate += (_, _) =>
         {
             set(entry.GetText().Trim());
-            _s.Save();
+            _settings.Save();
             entry.SetText(get());
         };
         row.Append(entry);
@@ -260,7 +260,7 @@ internal sealed class SettingsWindow : global::Gtk.Window
         check.OnToggled += (_, _) =>
         {
             set(check.Active);
-            _s.Save();
+            _settings.Save();
         };
         return check;
     }

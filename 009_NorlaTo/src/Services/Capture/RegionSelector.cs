@@ -39,7 +39,7 @@ public static class RegionSelector
                 // height never carry a sign: "-1920,0 800x600" gives (-1920, 0, 800, 600).
                 var m = Regex.Match(stdout.Trim(), @"^(-?\d+),(-?\d+)\s+(\d+)x(\d+)$");
                 if (!m.Success) return Pick.Failed($"Couldn't read the selected region from {tool}.");
-                return Pick.Ok(new ScreenRegion(I(m, 1), I(m, 2), I(m, 3), I(m, 4)));
+                return Pick.Ok(new ScreenRegion(GroupInt(m, 1), GroupInt(m, 2), GroupInt(m, 3), GroupInt(m, 4)));
             }
             else
             {
@@ -119,7 +119,7 @@ public static class RegionSelector
     /// The regex admits only digits, but a value too large for int still throws, and SelectAsync's
     /// catch reports that as Failed.
     /// </summary>
-    internal static int I(Match m, int g) => int.Parse(m.Groups[g].Value, System.Globalization.CultureInfo.InvariantCulture);
+    internal static int GroupInt(Match m, int g) => int.Parse(m.Groups[g].Value, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>A selection result: chosen region, a clean cancel, or a failure to surface.</summary>
     public readonly record struct Pick(ScreenRegion? Region, string? Error)

@@ -250,10 +250,10 @@ internal sealed class DesktopShortcuts
         }
         // This is the lowest number not taken. For example, ['custom0', 'custom2', '__dummy__']
         // gives custom1, and an empty list gives custom0. 'custom01' counts as 1.
-        var n2 = 0;
-        while (taken.Contains(n2))
-            n2++;
-        return "custom" + n2.ToString();
+        var free = 0;
+        while (taken.Contains(free))
+            free++;
+        return "custom" + free.ToString();
     }
 
     // Adds our name when it is missing. When it is already listed, the
