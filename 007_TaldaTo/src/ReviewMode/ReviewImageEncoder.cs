@@ -24,7 +24,7 @@ public static class ReviewImageEncoder
     /// <remarks>Every round is one PNG and then one JPEG, so a picture that is small as a JPEG is sent as one
     /// rather than only once it has also been made smaller; when neither fits, the picture is scaled down by
     /// <see cref="ScaleStep"/> for the next round.</remarks>
-    public static (byte[] Data, string MimeType)? Encode(ReviewImage image, IReviewImageCodec codec, int limit = 8 * 1024 * 1024)
+    public static (byte[] Data, string MimeType)? Encode(ReviewImage image, IReviewImageCodec codec, int limit = ReviewModeLimit.MaxAttachmentBytes)
     {
         ArgumentNullException.ThrowIfNull(image);
         ArgumentNullException.ThrowIfNull(codec);

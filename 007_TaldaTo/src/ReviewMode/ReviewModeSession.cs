@@ -347,7 +347,7 @@ public sealed class ReviewModeSession
 
     public bool CanStartPinMode =>
         !IsSending
-        && Draft.Pins.Count < 20
+        && Draft.Pins.Count < ReviewModeLimit.MaxPins
         && Presentation.WindowId is { } id
         && (Host?.HasWindow(id) ?? false);
 
@@ -406,7 +406,7 @@ public sealed class ReviewModeSession
         if (PinningWindowId is not { } windowId || Host is not { } host)
             return;
         // Twenty pins is the same limit CanStartPinMode uses.
-        if (Draft.Pins.Count >= 20)
+        if (Draft.Pins.Count >= ReviewModeLimit.MaxPins)
         {
             host.FlashPinMode(ReviewModeLimit.TooManyPins.Message);
             return;
@@ -601,8 +601,8 @@ public sealed class ReviewModeSession
             var body = Draft.BodyForSending;
             // The body must have non-space text and be at most 20000 characters. The title may be
             // empty, but at most 200 characters.
-            return !string.IsNullOrWhiteSpace(body) && body.Length <= 20000
-                && !(Draft.Title.Length > 200);
+            return !string.IsNullOrWhiteSpace(body) && body.Length <= ReviewModeLimit.MaxBodyCharacters
+                && !(Draft.Title.Length > ReviewModeLimit.MaxTitleCharacters);
         }
     }
 
@@ -625,7 +625,7 @@ public sealed class ReviewModeSession
         var windowId = Presentation.WindowId;
 
         // Only the first five pictures are sent.
-        var images = sent.Images.Take(5).ToList();
+        var images = sent.Images.Take(ReviewModeLimit.MaxPastedImages).ToList();
         // The number of crops comes from both the picture count and the pin count, so both are
         // fixed here, before the send leaves the UI thread.
         var crops = ReviewAttachmentPlan.Crops(images.Count, sent.Pins.Count);
@@ -763,7 +763,7 @@ public sealed class ReviewModeSession
             // Never more than six attachments leave, whichever branch runs. Without a capture,
             // names follow their position in the list, so two readable files become pasted-1 and
             // pasted-2.
-            return result.Take(6).ToList();
+            return result.Take(ReviewModeLimit.MaxAttachments).ToList();
         }
 
         // Names count the entries already in the list. With the window image present, the first
@@ -789,7 +789,7 @@ public sealed class ReviewModeSession
         // The window image and pasted files come before the crops, so the cap of six drops crops
         // first. For example, a window image, three pasted files and four crops send only the
         // first two crops.
-        return result.Take(6).ToList();
+        return result.Take(ReviewModeLimit.MaxAttachments).ToList();
     }
 
     /// <summary>
@@ -799,7 +799,7 @@ public sealed class ReviewModeSession
         Host?.Codec is { } codec ? (image, name) => ReviewImageEncoder.Attachment(image, name, codec) : null;
 
     private Func<ReviewImage, (byte[] Bytes, string Mime)?>? DefaultPastedEncoder() =>
-        Host?.Codec is { } codec ? image => ReviewImageEncoder.Encode(image, codec, 8388608) : null;
+        Host?.Codec is { } codec ? image => ReviewImageEncoder.Encode(image, codec, ReviewModeLimit.MaxAttachmentBytes) : null;
 
     // MARK: - Saving
 

@@ -61,20 +61,20 @@ public static class ReviewRequestBuilder
         if (string.IsNullOrWhiteSpace(s.Body))
             throw ReviewModeError.Limit(ReviewModeLimit.EmptyBody);
         // Counts UTF-16 characters, not bytes or user-visible characters.
-        if (s.Body.Length > 20_000)
+        if (s.Body.Length > ReviewModeLimit.MaxBodyCharacters)
             throw ReviewModeError.Limit(ReviewModeLimit.BodyTooLong);
-        if (s.Title is { Length: > 200 })
+        if (s.Title is { Length: > ReviewModeLimit.MaxTitleCharacters })
             throw ReviewModeError.Limit(ReviewModeLimit.TitleTooLong);
-        if (s.Attachments.Count > 6)
+        if (s.Attachments.Count > ReviewModeLimit.MaxAttachments)
             throw ReviewModeError.Limit(ReviewModeLimit.TooManyAttachments);
         // Reports the first attachment over 8 MiB (8,388,608 bytes) by its filename.
-        if (s.Attachments.FirstOrDefault(a => a.Data.Length > 8 * 1024 * 1024) is { } big)
+        if (s.Attachments.FirstOrDefault(a => a.Data.Length > ReviewModeLimit.MaxAttachmentBytes) is { } big)
             throw ReviewModeError.Limit(ReviewModeLimit.AttachmentTooLarge(big.Filename));
-        if (s.Pins.Count > 20)
+        if (s.Pins.Count > ReviewModeLimit.MaxPins)
             throw ReviewModeError.Limit(ReviewModeLimit.TooManyPins);
         // Measured in bytes of the encoded JSON, unlike the body and title, which count
         // characters.
-        if (s.Context.Length > 16_384)
+        if (s.Context.Length > ReviewModeLimit.MaxContextBytes)
             throw ReviewModeError.Limit(ReviewModeLimit.ContextTooLarge);
     }
 
@@ -235,7 +235,7 @@ public static class ReviewAttachmentPlan
         if (pinCount <= 0) return ReviewCrops.None;
         // Pasted screenshots beyond five are clamped, so spare never goes negative: 7 pasted and 3
         // pins gives spare 0 and no crops.
-        var spare = 5 - Math.Min(pastedCount, 5);
+        var spare = ReviewModeLimit.MaxPastedImages - Math.Min(pastedCount, ReviewModeLimit.MaxPastedImages);
         // With 2 pasted, spare is 3: up to 3 pins get a crop each, and 4 or more pins share one
         // sheet.
         if (pinCount <= spare) return ReviewCrops.Separate;
