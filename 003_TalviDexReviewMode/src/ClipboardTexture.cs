@@ -94,8 +94,8 @@ internal static class ClipboardTexture {
 		// The size is computed in double, so large edges cannot overflow int before they are
 		// compared.
 		double bytes = (double)w * h * 4;
-		double shrink = Math.Pow(0.7, 6);
-		long longEdgeCap = (long)(8_388_608 / shrink);
+		double shrink = Math.Pow(ReviewImageEncoder.ScaleStep, 6);
+		long longEdgeCap = (long)(ReviewModeLimit.MaxAttachmentBytes / shrink);
 		// Example: 0.7^6 ≈ 0.1176, so the cap is about 71.3 MB. A 4000×4000 picture is 64 MB and
 		// passes, while 5000×4000 is 80 MB and gets null.
 		return bytes <= longEdgeCap && bytes <= 2_147_483_647 ? (int)bytes : null;

@@ -223,7 +223,7 @@ public sealed class GtkReviewPanel : Box {
 			TitleEntry.SetEditable(!locked);
 			Body.SetEditable(!locked);
 			// Past 20000 characters the limit line shows, while the text itself is kept as it is.
-			LimitLine.SetVisible(draft.Text.Length > 20000);
+			LimitLine.SetVisible(draft.Text.Length > ReviewModeLimit.MaxBodyCharacters);
 			foreach ((CheckButton button, ReviewKind kind) in Kinds.Zip(Enum.GetValues<ReviewKind>())) {
 				// Only the draft's kind is switched on; the group turns the others off.
 				if (kind == draft.Kind && !button.GetActive()) button.SetActive(true);
