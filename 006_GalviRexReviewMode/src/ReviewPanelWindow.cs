@@ -149,7 +149,7 @@ internal sealed class ReviewPanelWindow : Window
             if (titleBox.Text != draft.Title) titleBox.Text = draft.Title;
             if (body.Text != draft.Text) body.Text = draft.Text;
             titleBox.IsReadOnly = body.IsReadOnly = locked;
-            limitLine.Visibility = draft.Text.Length > 20000 ? Visibility.Visible : Visibility.Collapsed;
+            limitLine.Visibility = draft.Text.Length > ReviewModeLimit.MaxBodyCharacters ? Visibility.Visible : Visibility.Collapsed;
             foreach (var (button, kind) in kinds.Zip(Enum.GetValues<ReviewKind>()))
             {
                 if (kind == draft.Kind) button.IsChecked = true;
