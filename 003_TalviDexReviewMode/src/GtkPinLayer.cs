@@ -119,7 +119,7 @@ public sealed class GtkPinLayer : DrawingArea
         if (flashSource != 0) GLib.Functions.SourceRemove(flashSource);
         // One-shot timer: returning false removes the source, and the id is zeroed so it is never
         // removed twice.
-        flashSource = GLib.Functions.TimeoutAdd(0, 2000, () => { flashSource = 0; message = Hint; QueueDraw(); return false; });
+        flashSource = GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 2000, () => { flashSource = 0; message = Hint; QueueDraw(); return false; });
     }
 
     /// <summary>Stops picking. If the overlay still holds focus, focus goes

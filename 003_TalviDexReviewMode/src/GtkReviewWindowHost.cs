@@ -313,7 +313,7 @@ public sealed class GtkReviewWindowHost : IReviewWindowHost
         // Only one delayed start is pending at a time. A new request cancels the older one.
         if (pendingPins != 0) GLib.Functions.SourceRemove(pendingPins);
         // Pin mode starts 150 ms later. Returning false runs the callback only once.
-        pendingPins = GLib.Functions.TimeoutAdd(0, 150, () =>
+        pendingPins = GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 150, () =>
         {
             pendingPins = 0;
             // The session may have ended pin mode, or moved it to another window, before the timer

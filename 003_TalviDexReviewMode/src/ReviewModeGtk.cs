@@ -197,7 +197,7 @@ public static class ReviewModeGtk
 	private sealed class GLibContext : SynchronizationContext
 	{
 		public override void Post(SendOrPostCallback d, object? state) =>
-			GLib.Functions.IdleAdd(0, () =>
+			GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT, () =>
 			{
 				// Returning false removes the idle source, so each posted callback runs exactly
 				// once.

@@ -21,7 +21,7 @@ public sealed class UiTimer : IDisposable
         uint id = 0;
         // The source stays only while it is still the current one, so a Stop (or a restart) from
         // inside a tick ends it.
-        id = GLib.Functions.TimeoutAdd(0, Milliseconds(Interval), () =>
+        id = GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, Milliseconds(Interval), () =>
         {
             Tick?.Invoke();
             return source == id;
@@ -45,7 +45,7 @@ public sealed class UiTimer : IDisposable
 
     /// <summary>Runs the action once on the main loop after the delay.</summary>
     public static void PostAfter(TimeSpan delay, Action action) =>
-        GLib.Functions.TimeoutAdd(0, Milliseconds(delay), () => { action(); return false; });
+        GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, Milliseconds(delay), () => { action(); return false; });
 
     private static uint Milliseconds(TimeSpan t) => (uint)Math.Clamp(t.TotalMilliseconds, 0, uint.MaxValue);
 }

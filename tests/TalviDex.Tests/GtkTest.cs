@@ -13,7 +13,7 @@ public sealed class GtkSession
         Gtk.Module.Initialize();
         Gtk.Functions.Init();
         // As the apps' Program.cs do: posted work runs as a one-shot GLib idle source.
-        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
     }
 
     /// <summary>Runs the default main context until the condition holds or ten seconds pass.</summary>
