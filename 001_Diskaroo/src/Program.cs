@@ -58,7 +58,7 @@ static class Program
         {
             // The return value of false removes the idle source after one run, so each posted
             // action executes exactly once.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
             {
                 try
                 {

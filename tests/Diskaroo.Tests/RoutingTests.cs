@@ -15,7 +15,7 @@ public sealed class RoutingTests(StandInServer server)
     public void An_unpaid_account_lands_on_the_gift_screen_and_reaches_main_once_paid()
     {
         server.UseFreshHome();
-        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
         var app = global::Gtk.Application.New("dev.lanvabex.diskaroo", Gio.ApplicationFlags.NonUnique);
         MainWindowViewModel vm = null!;
         bool proInTour = true, proOnGift = true, proOnMain = false;

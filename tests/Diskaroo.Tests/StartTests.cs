@@ -13,7 +13,7 @@ public sealed class StartTests(StandInServer server)
     public void A_fresh_install_opens_on_the_welcome_screen()
     {
         server.UseFreshHome();
-        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+        UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
         var app = global::Gtk.Application.New("dev.lanvabex.diskaroo", Gio.ApplicationFlags.NonUnique);
         MainWindowViewModel? vm = null;
         var welcomeShown = false;
@@ -24,7 +24,7 @@ public sealed class StartTests(StandInServer server)
             var shell = new Diskaroo.Gtk.MainWindow(app, vm);
             shell.Present();
             _ = vm.InitializeAsync();
-            GLib.Functions.TimeoutAdd(0, 100, () =>
+            GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 100, () =>
             {
                 welcomeShown = vm.Screen == ShellScreen.Welcome && Shows(shell, "Welcome to Diskaroo");
                 if (!welcomeShown && DateTime.UtcNow < deadline) return true;
