@@ -83,7 +83,7 @@ internal static class Program
    // Work posted from background threads runs on the GTK main loop as a one-shot idle callback.
    // Returning false removes the source after a single run.
    TalviDex.UiDispatcher.Initialize(action =>
-   GLib.Functions.IdleAdd(200, new GLib.SourceFunc(() => { action(); return false; })));
+   GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, new GLib.SourceFunc(() => { action(); return false; })));
    Views.MainWindow? shell = null;
 	// Activate can fire again when the primary is re-launched. The shell check keeps it to one
 	// window and one view model.

@@ -21,7 +21,7 @@ public sealed class StartTests(StandInServer server)
         var pressed = new HashSet<Widget>();
         var deadline = DateTime.UtcNow.AddSeconds(120);
         // Looks at the window from the GLib loop Main runs, pressing what a user would press on the way in.
-        GLib.Functions.TimeoutAdd(0, 250, () =>
+        GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 250, () =>
         {
             var window = MainWindow();
             if (window is not null && !documentShown)

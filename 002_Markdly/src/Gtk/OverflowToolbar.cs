@@ -267,7 +267,7 @@ internal sealed class OverflowToolbar
         {
             _compactPending = true;
             // The 100 is the idle priority, not a delay. Returning false runs the callback once.
-            GLib.Functions.IdleAdd(100, () =>
+            GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_HIGH_IDLE, () =>
             {
                 _compactPending = false;
                 ApplyCompactSwaps();

@@ -253,7 +253,7 @@ internal sealed class DocumentTabStrip : ScrolledWindow
         // Scoped actions live in a group on the tab widget so accelerator hint strings in the
         // menu show — the "app"/"win" group property would detach them (see AppMenu.cs).
         var actions = SimpleActionGroup.New();
-        AddAction(actions, "rename", () => GLib.Functions.IdleAdd(200, () => { BeginEdit(tab); return false; })); // after the menu hands focus back
+        AddAction(actions, "rename", () => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { BeginEdit(tab); return false; })); // after the menu hands focus back
         AddAction(actions, "close", () => CloseRequested?.Invoke(tab.Session));
         AddAction(actions, "close_others", () => CloseOthersRequested?.Invoke(tab.Session));
         root.InsertActionGroup("tab", actions);

@@ -646,7 +646,7 @@ public sealed partial class MainWindow : ApplicationWindow, IReviewDocumentWindo
         var attempts = 0;
         // The check runs every 40 ms, up to 75 times, which is about 3 seconds, and then gives up.
         // The flag is reset on both exits so a later call can try again.
-        GLib.Functions.TimeoutAdd(200, 40, () =>
+        GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, 40, () =>
         {
             var width = _splitPaned.GetWidth();
             if (width > 1)

@@ -519,7 +519,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
     {
         // Both the idle priority of 200 and the timeout priority of 0 are GLib priority numbers.
         // The callback returns false, so it runs only once.
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             action();
             return false;
@@ -528,7 +528,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
 
     private static void RunAfter(TimeSpan delay, Action action)
     {
-        GLib.Functions.TimeoutAdd(0, (uint)delay.TotalMilliseconds, () =>
+        GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, (uint)delay.TotalMilliseconds, () =>
         {
             action();
             return false;
@@ -544,7 +544,7 @@ public sealed partial class MainWindow : global::Gtk.ApplicationWindow, IReviewD
             return;
         }
         _closeQueued = true;
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             try
             {
