@@ -21,7 +21,7 @@ internal static class Program
         var app = global::Gtk.Application.New("dev.lanvabex.stickily", global::Gio.ApplicationFlags.DefaultFlags);
         // Same idle-driven dispatcher the GLib main thread drains.
         TalviDex.UiDispatcher.Initialize(action =>
-            GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+            GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
 
         StickilyApp? shell = null;
         app.OnActivate += (_, _) =>
