@@ -45,7 +45,7 @@ internal static class Program
 
         // Work posted to the UI dispatcher runs as a GLib idle callback at priority 200. Returning
         // false removes the source, so each posted action runs exactly once.
-        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(priority: 200, () =>
+        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(priority: GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             action();
             return false;

@@ -11,7 +11,7 @@ public sealed class SettingsWindowTests
     public void The_composition_presents_the_settings_window_with_its_tabs()
     {
         global::Gtk.Module.Initialize();
-        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
         var app = global::Gtk.Application.New("dev.lanvabex.saycopypaste.tests", Gio.ApplicationFlags.NonUnique);
         Window? shown = null;
         Exception? error = null;
