@@ -18,7 +18,7 @@ internal static class Program
 
     /// <summary>Runs an action on the GLib main loop, at idle priority, timed by <see cref="MainLoop"/>.</summary>
     public static readonly Action<Action> Later = action =>
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             MainLoop?.Began(MainLoopWatchdog.WorkName(action));
             try { action(); }

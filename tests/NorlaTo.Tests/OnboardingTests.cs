@@ -21,7 +21,7 @@ public sealed class OnboardingTests(StandInServer server)
         global::Gtk.Module.Initialize();
         global::Gtk.Functions.Init();
         // As Program does: posted work runs as a one-shot GLib idle source.
-        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(200, () => { action(); return false; }));
+        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
         var vm = new LoginFirstViewModel(account, AppSettings.Load(), LaunchDestination.Experience,
             LoginFirstViewModel.FlowEntry.Route, _ => { });
         var window = Window.New();

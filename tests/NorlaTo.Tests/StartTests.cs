@@ -24,7 +24,7 @@ public sealed class StartTests(StandInServer server)
         Window? first = null;
         var deadline = DateTime.UtcNow.AddSeconds(60);
         // Looks at the open windows from the GLib loop Main runs; quits through the app once the first one is up.
-        GLib.Functions.TimeoutAdd(0, 200, () =>
+        GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 200, () =>
         {
             var toplevels = Window.GetToplevels();
             for (uint i = 0; i < toplevels.GetNItems() && first is null; i++)

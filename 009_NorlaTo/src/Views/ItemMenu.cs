@@ -91,7 +91,7 @@ internal static class ItemMenu
         pop.SetHasArrow(false);
 
         // Unparent one tick later — unparenting inside the closed signal is unreliable.
-        pop.OnClosed += (_, _) => GLib.Functions.IdleAdd(200, () =>
+        pop.OnClosed += (_, _) => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             try
             {
