@@ -59,7 +59,7 @@ public sealed class GtkPinLayer : DrawingArea
         click.OnPressed += (gesture, args) =>
         {
             if (!Active) return;
-            if (gesture.GetCurrentButton() == 3)
+            if (gesture.GetCurrentButton() == Gdk.Constants.BUTTON_SECONDARY)
             {
                 // A right click ends picking the same way Esc does.
                 OnEnd();
