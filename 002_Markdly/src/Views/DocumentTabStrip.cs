@@ -236,7 +236,7 @@ internal sealed class DocumentTabStrip : ScrolledWindow
         // Left click anywhere on the tab selects it; double-click renames it (Finder/VS Code
         // pattern — DESIGN.md §12.7); right click pops the tab menu (§3).
         var click = GestureClick.New();
-        click.SetButton(1);
+        click.SetButton(Gdk.Constants.BUTTON_PRIMARY);
         click.OnPressed += (_, args) =>
         {
             // Armed rename editor: a click is the editor's own gesture (caret placement, a click
@@ -270,7 +270,7 @@ internal sealed class DocumentTabStrip : ScrolledWindow
         tab.Menu = popover;
 
         var context = GestureClick.New();
-        context.SetButton(3);
+        context.SetButton(Gdk.Constants.BUTTON_SECONDARY);
         context.OnPressed += (_, _) =>
         {
             // The tab is selected first, so the window's notion of the active document matches the
