@@ -550,7 +550,7 @@ internal static class NoteResizeGrip
 
         var drag = new NoteGripDrag(model);
         var gesture = GestureDrag.New();
-        gesture.SetButton(1);
+        gesture.SetButton(Gdk.Constants.BUTTON_PRIMARY);
 
         var fromXServer = false;
         var startY = 0.0;
