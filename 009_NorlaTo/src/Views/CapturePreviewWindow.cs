@@ -169,7 +169,7 @@ internal sealed class CapturePreviewWindow : Window
         _card.Vexpand = true;
 
         var click = GestureClick.New();
-        click.SetButton(1);
+        click.SetButton(Gdk.Constants.BUTTON_PRIMARY);
         click.OnReleased += (_, _) => OpenAndClose();
         _card.AddController(click);
 

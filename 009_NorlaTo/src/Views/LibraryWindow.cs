@@ -828,7 +828,7 @@ internal sealed class LibraryWindow : ApplicationWindow
         var fileName = file.Name;
 
         var dbl = GestureClick.New();
-        dbl.SetButton(1);
+        dbl.SetButton(Gdk.Constants.BUTTON_PRIMARY);
         dbl.OnPressed += (_, e) =>
         {
             if (e.NPress >= 2)
@@ -855,7 +855,7 @@ internal sealed class LibraryWindow : ApplicationWindow
         var id = item.Id;
 
         var dbl = GestureClick.New();
-        dbl.SetButton(1);
+        dbl.SetButton(Gdk.Constants.BUTTON_PRIMARY);
         dbl.OnPressed += (_, e) =>
         {
             if (e.NPress >= 2)
@@ -887,7 +887,7 @@ internal sealed class LibraryWindow : ApplicationWindow
     private void AttachItemMenu(Widget cell, Action primary, Action<double, double> menu)
     {
         var secondary = GestureClick.New();
-        secondary.SetButton(3);
+        secondary.SetButton(Gdk.Constants.BUTTON_SECONDARY);
         secondary.OnPressed += (_, e) => menu(e.X, e.Y);
         cell.AddController(secondary);
 

@@ -141,7 +141,7 @@ internal static class ShareLinks
         {
             // Only Escape is handled here. Returning false for other keys lets Return reach the
             // focused button.
-            if (e.Keyval != 0xFF1B) return false; // Escape only; buttons keep Return.
+            if (e.Keyval != Gdk.Constants.KEY_Escape) return false; // Escape only; buttons keep Return.
             // Closing is posted rather than done inside the key handler. Any exception from an
             // already-closed window is swallowed.
             UiDispatcher.Post(() => { try { win.Close(); } catch { } });

@@ -101,7 +101,7 @@ internal sealed class WindowPickerWindow : ApplicationWindow
         _fixed.AddController(motion);
 
         var click = GestureClick.New();
-        click.SetButton(1);
+        click.SetButton(Gdk.Constants.BUTTON_PRIMARY);
         // The click handler is fire-and-forget; OnClickAsync reports every outcome through
         // Resolve, so nothing waits on the task.
         click.OnPressed += (_, _) => _ = OnClickAsync();
