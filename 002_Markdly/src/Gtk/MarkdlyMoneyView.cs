@@ -6,15 +6,15 @@ using Markdly.ViewModels;
 namespace Markdly.Gtk;
 
 /// <summary>
-/// The Markdly host surface for the headless <see cref="MoneySurfaceViewModel"/>
-/// (PORTING §0 item 6): one native, chrome-suppressed page that swaps between the
+/// The Markdly host surface for the headless <see cref="MoneySurfaceViewModel"/>:
+/// one native, chrome-suppressed page that swaps between the
 /// SHARED library pages, which render the canonical declarative art
 /// (<c>Docs/TaldaTo/ACCOUNT_OFFER_UX_ARTWORK_REFERENCE.md</c>) and own last
 /// mile presentation. The host owns the window chrome around it (Adw.ApplicationWindow
 /// in the real app, a bare window in the smoke rig — the page is the entire window
 /// content either way). Screens and priced slots are wired through from
 /// <c>OfferCatalog.GetAsync</c> as declarative snapshots; missing entitlements keep
-/// the frozen pages' labeled fallback (W1 #851). Account rows stay native and the
+/// the frozen pages' labeled fallback. Account rows stay native and the
 /// Nudge keeps its bespoke host layout — both by family scope call.
 /// </summary>
 internal sealed class MarkdlyMoneyView : global::Gtk.Box
@@ -74,7 +74,7 @@ internal sealed class MarkdlyMoneyView : global::Gtk.Box
     });
 
   // Screens arrive after first mount (the offer catalog load is async); the
-  // shared setters rebuild each page's affected widgets in place (W1 #851).
+  // shared setters rebuild each page's affected widgets in place.
   private void ApplyScreens()
   {
     // Each page is updated only while it is current; a detached page from an earlier step is left
@@ -289,14 +289,14 @@ internal sealed class MarkdlyMoneyView : global::Gtk.Box
   /// </summary>
   private global::Gtk.Widget BuildNudge()
   {
-    // Trial age (W-review-01 #860): the class-native surface's RecordedAt carries
+    // Trial age: the class-native surface's RecordedAt carries
     // it (StartExtraSlotForTrial stamps the journey start), so this matches the
     // Mac NSApp front door — which keys age off Store.trial — instead of the
     // anniversary count RemainingDays reports (the +24h anniversary honestly
     // reads 1 long hour after start).
     // OnShown fires when the shared ShowAsync first reveals the home screen — the
     // same moment the Mac app fires nudgeShown for Analytics — so the Nudge paywall
-    // analytics tile adopts both platforms' denominator (#846).
+    // analytics tile adopts both platforms' denominator.
     var nudge = new LanvabexTrialNudge(_vm.Theme)
     {
       Hexpand = true,

@@ -109,7 +109,7 @@ namespace Markdly.Models
         public List<SessionDocument> SessionDocuments { get; set; } = new();
         public string? SelectedSessionId { get; set; }
 
-        // ── Workspace (Phase 2 page/folder browser) ──
+        // ── Workspace (page/folder browser) ──
         public List<WorkspaceFavorite> WorkspaceFavorites { get; set; } = new();
 
         // Agent-doc paths already surfaced to the user via the "Agent docs detected" hint, so the
