@@ -4,7 +4,7 @@ namespace TalviDex.Diagnostics;
 
 /// <summary>
 /// Belt-and-suspenders pass that scrubs known leak shapes from every line
-/// written to the rolling log file. Security review #6 / #7: we never log
+/// written to the rolling log file. We never log
 /// the body of an encrypted API key, but a future bug could plausibly
 /// stringify an exception that contains one — redacting at the sink keeps
 /// that from leaking on a bug report.
