@@ -272,7 +272,7 @@ internal sealed class DuplicatesView : Box
         _groupsRebuildQueued = true;
         // The flag is cleared before the rebuild runs, so changes raised during the rebuild queue
         // one more pass instead of being lost.
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             _groupsRebuildQueued = false;
             try
@@ -372,7 +372,7 @@ internal sealed class DuplicatesView : Box
     private void ScheduleGroupChunk(Box box, List<DuplicateGroupRow> groups, int start, int epoch)
     {
         if (start >= groups.Count) return;
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             try
             {

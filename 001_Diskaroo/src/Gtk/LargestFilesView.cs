@@ -207,11 +207,10 @@ internal sealed class LargestFilesView : Box
         row.SetChild(box);
 
         var rightClick = GestureClick.New();
-        // Button 3 is the secondary mouse button; the coordinates are relative to the row's box,
-        // which is passed along as the anchor.
-        rightClick.SetButton(3);
+        // The coordinates are relative to the row's box, which is passed along as the anchor.
+        rightClick.SetButton(Gdk.Constants.BUTTON_SECONDARY);
         rightClick.OnPressed += (_, e) => ContextRequested?.Invoke(node, box, e.X, e.Y);
-        ((Widget)box).AddController(rightClick);
+        box.AddController(rightClick);
 
         return row;
     }
