@@ -431,7 +431,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
         // position when it runs, not when it was scheduled.
         if (_topLineReportPending || TopLineChanged is null) return;
         _topLineReportPending = true;
-        GLib.Functions.IdleAdd(100, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_HIGH_IDLE, () =>
         {
             _topLineReportPending = false;
             var (line, fraction) = TopLine;
@@ -457,7 +457,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
         SetScrollSilently(target);
         // The programmatic jump can land before this pane has laid out its own rows;
         // placement can shift afterwards, so retry once the layout has caught up.
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             var current = OffsetForTopLine(line, fraction);
             // A second set happens only if the line's layout moved by more than half a pixel, so a
@@ -676,7 +676,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
     {
         if (_scrollRecolorPending || _colorizer is null) return;
         _scrollRecolorPending = true;
-        GLib.Functions.IdleAdd(100, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_HIGH_IDLE, () =>
         {
             _scrollRecolorPending = false;
             RecolorViewport();
@@ -690,7 +690,7 @@ internal sealed class MarkdownSourceEditor : ScrolledWindow, IMarkdownSourceEdit
     {
         if (_layoutRecolorPending || _colorizer is null) return;
         _layoutRecolorPending = true;
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () =>
         {
             _layoutRecolorPending = false;
             if (_colorizer is null) return false;
