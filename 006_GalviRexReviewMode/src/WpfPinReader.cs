@@ -34,7 +34,7 @@ public static class WpfPinReader
     private const int ControlLevels = 8, NearLevels = 5;
 
     /// <summary>
-    /// Describe the element under a window-content point, given in device pixels.
+    /// Describe the element under a window-content point, given in device-independent units.
     /// </summary>
     public static ReviewPinTarget Describe(Window window, double x, double y, ReviewPinRules rules)
     {
@@ -132,7 +132,7 @@ public static class WpfPinReader
         for (DependencyObject? current = hit; current is not null && chain.Count < 256; current = Parent(current))
         {
             if (current is UIElement ui) chain.Add(ui);
-            if (current == (DependencyObject)window) break;
+            if (current == window) break;
         }
         return chain;
     }
