@@ -725,7 +725,7 @@ sealed class StickilyApp
             if (!_menuBarModeApplied || window.IsActive) return;
             // Focus moved elsewhere: dismiss like a popover after a short defer, unless
             // a dialog or one of the app's other windows is open.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.TimeoutAdd(0, 200, () =>
             {
                 // The callback runs 200 ms after focus was lost, so every condition is checked
                 // again: the notes window may have been replaced or destroyed, tray mode reset by
