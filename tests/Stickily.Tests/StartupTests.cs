@@ -28,6 +28,62 @@ public sealed class StartupTests
         Assert.True(Shows(first!, "Welcome to Sticki.ly"));
     }
 
+    /// <summary>A flow lands an unentitled user, so StickilyApp opens a new gate flow; the landed flow window then
+    /// closes. The gate stays the one flow window and the app keeps running.</summary>
+    [Fact]
+    public void Closing_the_landed_flow_after_the_gate_reopened_keeps_the_gate()
+    {
+        global::Gtk.Module.Initialize();
+        Stickily.Services.VelopackUpdateProvider.HandleStartup([]);
+        TalviDex.UiDispatcher.Initialize(action => GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { action(); return false; }));
+        var app = global::Gtk.Application.New("dev.lanvabex.stickily.tests.gate", Gio.ApplicationFlags.NonUnique);
+        StickilyApp? shell = null;
+        app.OnActivate += (_, _) => { shell = new StickilyApp(app); shell.Start(); };
+        StickilyFlowWindow? landed = null;
+        var flows = -1;
+        var pending = true;
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        var source = GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 200, () =>
+        {
+            if (landed is null)
+            {
+                landed = FirstShownWindow() as StickilyFlowWindow;
+                if (landed is null && DateTime.UtcNow < deadline) return true;
+                if (landed is null) { pending = false; app.Quit(); return false; }
+                shell!.LandInApp();
+                landed.Close();
+                return true;
+            }
+            // A relaunch brings the open gate forward rather than opening another.
+            shell!.PresentCurrent();
+            flows = ShownFlowWindows();
+            pending = false;
+            app.Quit();
+            return false;
+        });
+
+        app.RunWithSynchronizationContext(null);
+        if (pending) GLib.Functions.SourceRemove(source);
+        for (var window = FirstShownWindow(); window is not null; window = FirstShownWindow()) window.Destroy();
+        // Unset, so that the next start's Gio.Application.GetDefault() is its own application.
+        Gio.Internal.Application.SetDefault(IntPtr.Zero);
+        var settings = Stickily.Models.AppSettings.Load();
+        settings.HasCompletedOnboarding = false;
+        settings.Save();
+
+        Assert.NotNull(landed);
+        Assert.Equal(1, flows);
+    }
+
+    private static int ShownFlowWindows()
+    {
+        var toplevels = Window.GetToplevels();
+        var count = 0;
+        for (uint i = 0; i < toplevels.GetNItems(); i++)
+            if (toplevels.GetObject(i) is StickilyFlowWindow { Visible: true }) count++;
+        return count;
+    }
+
     private static Window? FirstShownWindow()
     {
         var toplevels = Window.GetToplevels();
