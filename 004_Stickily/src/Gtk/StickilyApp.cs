@@ -725,7 +725,7 @@ sealed class StickilyApp
             if (!_menuBarModeApplied || window.IsActive) return;
             // Focus moved elsewhere: dismiss like a popover after a short defer, unless
             // a dialog or one of the app's other windows is open.
-            GLib.Functions.TimeoutAdd(0, 200, () =>
+            GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 200, () =>
             {
                 // The callback runs 200 ms after focus was lost, so every condition is checked
                 // again: the notes window may have been replaced or destroyed, tray mode reset by
@@ -976,7 +976,7 @@ sealed class StickilyApp
         _menuBarModeApplied = true;
         _suppressFocusDismiss = true;
         MenuBarWindowHints.Apply(_mainWindow);
-        GLib.Functions.TimeoutAdd(0, 200, () =>
+        GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, 200, () =>
         {
             _suppressFocusDismiss = false;
             return false;
@@ -1076,7 +1076,7 @@ sealed class StickilyApp
             .stickily-badge {{ background-color: #FFD93D; color: #2A2825; }}
             .stickily-sep {{ background-color: #E3DDCE; min-height: 1px; min-width: 1px; }}
 
-            /* Account surfaces: M4 cross-app card + Pro-portfolio tile
+            /* Account surfaces: cross-app card + Pro-portfolio tile
                (brand-accent panel, ink text) — Windows AccountSurfacesControl. */
             .stickily-account-card {{
                 background-color: #FFD93D;
@@ -1124,7 +1124,7 @@ sealed class StickilyApp
                 color: #2A2825;
             }}
             button.stickily-cardbtn:hover {{ background-color: rgba(42,40,37,0.08); }}
-            /* Pinned-note star (#616): a warm gold fill so a pinned card reads at a
+            /* Pinned-note star: a warm gold fill so a pinned card reads at a
                glance on the cream paper. The outline (non-starred) star inherits the
                muted ink from .stickily-cardbtn. */
             image.stickily-star-on {{ color: #D9A400; }}
@@ -1206,7 +1206,7 @@ sealed class StickilyApp
                 border-radius: 8px; padding: 6px 14px; font-weight: 600;
             }}
 
-            /* Share this Sticki sheet (#2016): the confirm card's scrim + cream card, a
+            /* Share this Sticki sheet: the confirm card's scrim + cream card, a
                form inside. Text colours hold 4.5:1 on the cream. */
             .stickily-share-card {{ padding: 16px 18px; }}
             .stickily-share-name {{ font-size: 12px; }}
