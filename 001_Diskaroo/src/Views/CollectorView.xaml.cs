@@ -234,9 +234,9 @@ public partial class CollectorView : UserControl
         try
         {
             long total = 0;
-            // A single enumeration error ends the walk, and the outer catch then reports 0 for the
-            // whole folder.
-            foreach (var f in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+            // Unreadable subfolders are skipped, so one protected folder does not end the walk.
+            var options = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, AttributesToSkip = 0 };
+            foreach (var f in Directory.EnumerateFiles(path, "*", options))
             {
                 try { total += new FileInfo(f).Length; } catch { }
             }
