@@ -165,9 +165,10 @@ public static class TrashService
         long total = 0;
         try
         {
-            // The walk recurses into every subdirectory. Unreadable files are skipped, and an
-            // enumeration error ends the walk early but keeps the partial total.
-            foreach (var file in Directory.EnumerateFiles(path, "*", System.IO.SearchOption.AllDirectories))
+            // The walk recurses into every subdirectory. Unreadable files and subfolders are skipped;
+            // any other enumeration error ends the walk early but keeps the partial total.
+            var options = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, AttributesToSkip = 0 };
+            foreach (var file in Directory.EnumerateFiles(path, "*", options))
             {
                 try
                 {
