@@ -308,6 +308,8 @@ internal sealed class VimModeController {
     private bool HandleVisual(Key key, ModifierKeys modifiers) {
         char? maybeChar = CommandChar(key, modifiers);
 
+        // Ctrl combos pass through unhandled, as in Normal mode, so Ctrl+C copies the selection.
+        if ((modifiers & ModifierKeys.Control) == ModifierKeys.Control) return false;
         if (!maybeChar.HasValue) return false;
 
         char c = maybeChar.Value;
