@@ -310,7 +310,8 @@ internal sealed class VimModeController {
 
         // Ctrl combos pass through unhandled, as in Normal mode, so Ctrl+C copies the selection.
         if ((modifiers & ModifierKeys.Control) == ModifierKeys.Control) return false;
-        if (!maybeChar.HasValue) return false;
+        // A shifted digit other than Shift+4 has no command char but is swallowed, not typed.
+        if (!maybeChar.HasValue) return key >= Key.D0 && key <= Key.D9;
 
         char c = maybeChar.Value;
 
@@ -366,7 +367,8 @@ internal sealed class VimModeController {
                 SetMode(VimMode.Normal);
                 break;
             default:
-                return false;
+                // Unmapped letters and digits are swallowed, so they are not typed over the selection.
+                break;
         }
 
         return true;
