@@ -170,6 +170,26 @@ public sealed class DocumentTests(StandInServer server)
     }
 
     [Fact]
+    public void Vim_keys_without_a_command_do_not_reach_the_editor_and_ctrl_c_copies()
+    {
+        global::Gtk.Module.Initialize();
+        var editor = new Views.Editor.MarkdownSourceEditor { Text = "line one", CaretIndex = 0 };
+        var vim = new VimModeController(editor, () => { }, () => { }) { IsEnabled = true };
+
+        Assert.True(vim.HandleKey(Key.Q, KeyModifiers.None));
+        Assert.True(vim.HandleKey(Key.D1, KeyModifiers.Shift));
+        vim.HandleKey(Key.V, KeyModifiers.None);
+        vim.HandleKey(Key.L, KeyModifiers.None);
+        Assert.False(vim.HandleKey(Key.C, KeyModifiers.Control));
+        Assert.Equal(VimModeController.VimMode.Visual, vim.Mode);
+        Assert.True(vim.HandleKey(Key.Q, KeyModifiers.None));
+        Assert.True(vim.HandleKey(Key.D5, KeyModifiers.None));
+        Assert.True(vim.HandleKey(Key.D1, KeyModifiers.Shift));
+        Assert.Equal("line one", editor.Text);
+        Assert.Equal("l", editor.SelectedText);
+    }
+
+    [Fact]
     public void Source_editor_iterators_are_freed_by_gtk_after_collection()
     {
         // The editor's caret and selection reads hand GTK-filled iterators to owned handles; their

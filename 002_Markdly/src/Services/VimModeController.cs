@@ -139,8 +139,9 @@ internal sealed class VimModeController {
         bool ctrl = (modifiers & ModifierKeys.Control) == ModifierKeys.Control;
         char? ch = CommandChar(key, modifiers);
 
-        // Keys with no command char, such as arrows, pass through to the editor.
-        if (!ch.HasValue) return false;
+        // Keys with no command char, such as arrows, pass through to the editor. A shifted digit
+        // other than Shift+4 has none either, but is swallowed so it is not typed.
+        if (!ch.HasValue) return !ctrl && key >= Key.D0 && key <= Key.D9;
 
         char c = ch.Value;
 
@@ -298,7 +299,8 @@ internal sealed class VimModeController {
                 // '.' returns without ResetPending, so a typed count is not cleared here.
                 return true;
             default:
-                return false;
+                // Unmapped letters and ; are swallowed, so they are not typed into the document.
+                break;
         }
 
         ResetPending();
