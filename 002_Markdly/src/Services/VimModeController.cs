@@ -236,8 +236,8 @@ internal sealed class VimModeController {
                 SetMode(VimMode.Insert);
                 break;
             case 'a':
-                // 'a' moves past the caret char, clamped to the text end.
-                _editor.CaretIndex = Math.Min(_editor.CaretIndex + 1, _editor.Text.Length);
+                // 'a' moves past the caret char, clamped to the line end so an empty line keeps it.
+                _editor.CaretIndex = Math.Min(_editor.CaretIndex + 1, LineEndLocation(_editor.CaretIndex));
                 SetMode(VimMode.Insert);
                 break;
             case 'A':
