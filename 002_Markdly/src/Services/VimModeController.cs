@@ -751,11 +751,11 @@ internal sealed class VimModeController {
 
     private void DeleteCharForward(int n) {
         int pos = _editor.CaretIndex;
-        int total = _editor.Text.Length;
-        // At the end of the text there is no char to delete and nothing is recorded for repeat.
-        if (pos >= total) return;
-        // The count is capped at the chars remaining: 5x with 2 chars left deletes 2.
-        int count = Math.Min(n, total - pos);
+        int end = LineEndLocation(pos);
+        // At the end of the line there is no char to delete and nothing is recorded for repeat.
+        if (pos >= end) return;
+        // The count is capped at the chars remaining on the line: 5x with 2 chars left deletes 2.
+        int count = Math.Min(n, end - pos);
         _yankRegister = _editor.Text.Substring(pos, count);
         _yankIsLinewise = false;
         ReplaceRange(pos, count, "");
@@ -765,9 +765,10 @@ internal sealed class VimModeController {
 
     private void DeleteCharBackward(int n) {
         int pos = _editor.CaretIndex;
-        if (pos <= 0) return;
-        // X deletes at most as many chars as lie before the caret.
-        int count = Math.Min(n, pos);
+        int start = LineStartLocation(pos);
+        if (pos <= start) return;
+        // X deletes at most as many chars as lie before the caret on its line.
+        int count = Math.Min(n, pos - start);
         ReplaceRange(pos - count, count, "");
         _editor.CaretIndex = pos - count;
         _lastAction = () => DeleteCharBackward(n);
