@@ -443,7 +443,7 @@ internal sealed class VimModeController {
 
     /// <summary>
     /// <paramref name="motion"/> is either an implemented motion char (h j k l w b e 0 $), or a
-    /// repeated operator char (dd, cc, yy). doubled-operator is linewise.
+    /// repeated operator char (dd, cc, yy). doubled-operator is linewise; cc keeps the line's newline.
     /// </summary>
     private void ApplyOperatorMotion(char op, char motion) {
         string text = _editor.Text;
@@ -454,7 +454,7 @@ internal sealed class VimModeController {
             _yankRegister = text[s..e];
             _yankIsLinewise = true;
             if (op != 'y') {
-                ReplaceRange(s, e - s, "");
+                ReplaceRange(s, op == 'c' ? LineLengthNoNewline(s, e) : e - s, "");
                 _editor.CaretIndex = Math.Min(s, _editor.Text.Length);
                 if (op == 'c') SetMode(VimMode.Insert);
             }
