@@ -522,7 +522,8 @@ internal sealed class VimModeController {
         _yankRegister = text[rangeStart..rangeEnd];
         _yankIsLinewise = true;
         if (op != 'y') {
-            ReplaceRange(rangeStart, rangeEnd - rangeStart, "");
+            // cj/ck keep the last line's newline, so the typed text does not join the next line.
+            ReplaceRange(rangeStart, op == 'c' ? LineLengthNoNewline(rangeStart, rangeEnd) : rangeEnd - rangeStart, "");
             _editor.CaretIndex = Math.Min(rangeStart, _editor.Text.Length);
             if (op == 'c') SetMode(VimMode.Insert);
         }
