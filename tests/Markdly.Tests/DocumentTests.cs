@@ -190,6 +190,33 @@ public sealed class DocumentTests(StandInServer server)
     }
 
     [Fact]
+    public void Vim_line_edits_stay_within_their_line()
+    {
+        global::Gtk.Module.Initialize();
+        var editor = new Views.Editor.MarkdownSourceEditor { Text = "ab\n\ncd", CaretIndex = 1 };
+        var vim = new VimModeController(editor, () => { }, () => { }) { IsEnabled = true };
+        void Type(params Key[] keys)
+        {
+            foreach (var key in keys) vim.HandleKey(key, KeyModifiers.None);
+        }
+
+        Type(Key.D5, Key.X, Key.J, Key.X);
+        vim.HandleKey(Key.X, KeyModifiers.Shift);
+        Assert.Equal("a\n\ncd", editor.Text);
+        Type(Key.A);
+        Assert.Equal(2, editor.CaretIndex);
+        Type(Key.Escape, Key.K, Key.C, Key.C);
+        Assert.Equal("\n\ncd", editor.Text);
+        Type(Key.Escape);
+        vim.HandleKey(Key.G, KeyModifiers.Shift);
+        Type(Key.Y, Key.Y, Key.P);
+        Assert.Equal("\n\ncd\ncd", editor.Text);
+        Assert.Equal(5, editor.CaretIndex);
+        Type(Key.G, Key.G, Key.C, Key.J);
+        Assert.Equal("\ncd\ncd", editor.Text);
+    }
+
+    [Fact]
     public void Source_editor_iterators_are_freed_by_gtk_after_collection()
     {
         // The editor's caret and selection reads hand GTK-filled iterators to owned handles; their

@@ -816,10 +816,11 @@ internal sealed class VimModeController {
             // inserted before.
             string text = _yankRegister.EndsWith("\n") ? _yankRegister : _yankRegister + "\n";
             // 'p' inserts after the current line's newline; 'P' inserts at the current line's
-            // start.
+            // start. On a last line without a newline, 'p' puts one before the text instead.
             int insertionPoint = after ? endIncl : start;
-            ReplaceRange(insertionPoint, 0, text);
-            _editor.CaretIndex = Math.Min(insertionPoint, _editor.Text.Length);
+            bool newLine = after && (endIncl == start || _editor.Text[endIncl - 1] != '\n');
+            ReplaceRange(insertionPoint, 0, newLine ? "\n" + text[..^1] : text);
+            _editor.CaretIndex = Math.Min(insertionPoint + (newLine ? 1 : 0), _editor.Text.Length);
         }
         else {
             // Charwise 'p' inserts after the caret char, clamped so it works at the end of the
