@@ -546,7 +546,7 @@ public sealed class MoneySurfaceViewModel : ViewModelBase
             if (ct.IsCancellationRequested) return;
             if (outcome == ActivationOutcome.Active)
             {
-                await access.RefreshAsync("checkout", default, false, LanvabexEntitlementReadKind.Checkout).ConfigureAwait(false);
+                await access.RefreshAsync("checkout", default, false, LanvabexEntitlementReadKind.Checkout);
                 analytics.Track("subscription_activated",
                     new Dictionary<string, object?> { ["surface"] = "focus_rearm", ["app_slug"] = AppSlug });
                 await UiDispatcher.InvokeAsync(() => ProActivated?.Invoke());
