@@ -248,6 +248,24 @@ internal sealed class MfDirectMux : IDisposable
         var encoder = ActivateFirstMFT(category, outputInfo, EnumFlag.Syncmft | EnumFlag.Localmft | EnumFlag.Sortandfilter)
                       ?? throw new InvalidOperationException("No synchronous AAC encoder MFT is registered on this system.");
 
+        var inputCandidate = MediaFactory.MFCreateMediaType();
+        try
+        {
+            inputCandidate.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
+            inputCandidate.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
+            inputCandidate.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
+            inputCandidate.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48_000u);
+            inputCandidate.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
+            // 16-bit stereo is 4 bytes per frame; 48,000 frames * 4 = 192,000 bytes per second.
+            inputCandidate.Set(MediaTypeAttributeKeys.AudioBlockAlignment, 4u);
+            inputCandidate.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, 192_000u);
+            encoder.SetInputType(0, inputCandidate, 0);
+        }
+        finally
+        {
+            inputCandidate.Dispose();
+        }
+
         var outputCandidate = MediaFactory.MFCreateMediaType();
         try
         {
@@ -267,24 +285,6 @@ internal sealed class MfDirectMux : IDisposable
         finally
         {
             outputCandidate.Dispose();
-        }
-
-        var inputCandidate = MediaFactory.MFCreateMediaType();
-        try
-        {
-            inputCandidate.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
-            inputCandidate.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
-            inputCandidate.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
-            inputCandidate.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48_000u);
-            inputCandidate.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
-            // 16-bit stereo is 4 bytes per frame; 48,000 frames * 4 = 192,000 bytes per second.
-            inputCandidate.Set(MediaTypeAttributeKeys.AudioBlockAlignment, 4u);
-            inputCandidate.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, 192_000u);
-            encoder.SetInputType(0, inputCandidate, 0);
-        }
-        finally
-        {
-            inputCandidate.Dispose();
         }
 
         audioOutputCurrentType = encoder.GetOutputCurrentType(0)!;
