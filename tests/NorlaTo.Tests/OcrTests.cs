@@ -40,4 +40,13 @@ public sealed class OcrTests
 
         Assert.Equal(OcrStatus.NoText, (await OcrService.RunAsync(path, OcrTrigger.Library)).Status);
     }
+
+    [Fact]
+    public void A_prose_line_takes_the_text_of_its_overlapping_literal_line()
+    {
+        var box = OcrTextAssembler.Box.FromEdges(0, 0, 1, 0.1);
+        var result = OcrTextAssembler.Assemble([new("He1lo world", box)], [new("Hello world", box)]);
+
+        Assert.Equal("Hello world", result.Text);
+    }
 }

@@ -101,8 +101,8 @@ public static partial class OcrTextAssembler {
         var sb = new StringBuilder();
         for (var i = 0; i < lines.Count; i++) {
             // Only lines the plan marks as part of a link take the repaired text; every other line
-            // is emitted exactly as it came in, so space joining never touches prose.
-            sb.Append(plan.LinkLines.Contains(i) ? plan.Texts[i] : lines[i].Text);
+            // is emitted with its matched text, so space joining never touches prose.
+            sb.Append(plan.LinkLines.Contains(i) ? plan.Texts[i] : rebuilt[i].Text);
             // A joined break emits nothing between the two lines, so the link's halves meet with
             // no separator.
             if (i < lines.Count - 1 && !plan.JoinsNext[i])
