@@ -558,9 +558,15 @@ internal sealed class LibraryWindow : ApplicationWindow
     private void ReloadCloud(bool quiet = false)
     {
         // Replacing the source also cancels the local thumbnail loop, since both share _loadCts.
-        _loadCts?.Cancel();
-        var cts = new CancellationTokenSource();
-        _loadCts = cts;
+        // A quiet refresh over a cloud listing already shown keeps the running thumbnail pass and
+        // its token; that pass is cancelled below only when the grid is rebuilt.
+        var cts = quiet && _cloudSignature.Length > 0 && _app.Account.IsSignedIn ? _loadCts : null;
+        if (cts == null)
+        {
+            _loadCts?.Cancel();
+            cts = new CancellationTokenSource();
+            _loadCts = cts;
+        }
 
         _title.SetText("Cloud library");
         _openFolder.SetVisible(false);
@@ -670,6 +676,11 @@ internal sealed class LibraryWindow : ApplicationWindow
                 }
 
                 _cloudSignature = newSignature;
+                // The old cards go, so their thumbnail pass stops and the new cards get a pass of
+                // their own.
+                cts.Cancel();
+                cts = new CancellationTokenSource();
+                _loadCts = cts;
                 ClearGrid();
                 if (listResult.Items.Count == 0)
                 {
