@@ -72,22 +72,14 @@ public sealed class LibraryTests(StandInServer server)
         var window = new LibraryWindow(app);
         window.Present();
         Find<ToggleButton>(window, b => b.GetLabel() == "Cloud")!.Active = true;
-        Pump(() => Find<Picture>(window, p => true) is not null);
+        OnboardingTests.Pump(() => Find<Picture>(window, p => true) is not null);
 
         // What the window's return to focus and the timer run: the listing comes back unchanged.
         typeof(LibraryWindow).GetMethod("RefreshQuietly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(window, null);
-        var painted = Pump(() => Find<Picture>(window, p => p.GetPaintable() is null) is null);
+        var painted = OnboardingTests.Pump(() => Find<Picture>(window, p => p.GetPaintable() is null) is null);
         window.Destroy();
 
         Assert.True(painted);
-    }
-
-    private static bool Pump(Func<bool> until)
-    {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!until() && DateTime.UtcNow < end)
-            GLib.MainContext.Default().Iteration(false);
-        return until();
     }
 
     private static T? Find<T>(Widget root, Func<T, bool> match) where T : Widget

@@ -39,7 +39,7 @@ public sealed class OnboardingTests(StandInServer server)
     }
 
     /// <summary>Runs the default main context until the condition holds or ten seconds pass.</summary>
-    private static bool Pump(Func<bool> until)
+    internal static bool Pump(Func<bool> until)
     {
         var end = DateTime.UtcNow.AddSeconds(10);
         while (!until() && DateTime.UtcNow < end)
